@@ -1,3 +1,3 @@
 using System.Reflection;
 
-[assembly: AssemblyVersion("0.128.1.0")]
+[assembly: AssemblyVersion("0.131.29.0")]

@@ -68,7 +68,7 @@ internal sealed class AtlasPointsCommand : ConsoleCommand {
                 return;
             }
             int added = 0;
-            AtlasProgress next = current.GrantDeveloperPoints(amount, ref added);
+            AtlasProgress next = current.GrantDeveloperPoints(amount, out added);
             // Commit is skipped when nothing was added, for example when the character is already
             // at the cap, so a no-op grant writes no save.
             if (added > 0) AtlasCharacterSave.Commit(player, current, next);

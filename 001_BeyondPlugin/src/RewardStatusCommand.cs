@@ -1,3 +1,4 @@
+using System;
 using Jotunn.Entities;
 
 namespace Beyond.Plugin;

@@ -1,3 +1,5 @@
+using System;
+
 namespace Beyond.Plugin;
 
 internal static class RuntimeConstruction

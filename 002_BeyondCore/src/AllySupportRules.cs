@@ -1,3 +1,5 @@
+using System;
+
 namespace Beyond.Core;
 
 public static class AllySupportRules

@@ -10,7 +10,7 @@ public static class BasinRevision4Layout
  /// Landmark-defined districts.
  public static readonly IReadOnlyList<RealmDistrict> Districts=System.Array.AsReadOnly(new RealmDistrict[]{new(0,"Lantern Shelf",-96,14,-140),new(1,"Whispercut Valley",-132,16,-16),new(2,"Mirrorfen",24,-2,-36),new(3,"The Hanging Wood",114,34,54),new(4,"Sunderfall Gorge",134,12,-70),new(5,"The Undervein",-38,-10,34),new(6,"Glasswind Saddle",-68,58,126),new(7,"The Broken Crown",38,86,128),new(8,"Cinder Garden",54,12,-136)});
  /// Trails linking the districts.
- public static readonly RealmPoint[][] Routes={new[]{P(0),new(-142,15,-98),P(1)},new[]{P(1),new(-162,27,49),new(-134,40,100),P(6)},new[]{P(6),new(-34,64,166),new(20,69,169),new(-8,76,113),new(64,82,94),P(7)},new[]{P(7),new(110,72,156),new(157,57,115),P(3)},new[]{P(3),new(128,24,10),new(117,18,-35),P(4)},new[]{P(4),new(126,13,-127),P(8)},new[]{P(8),new(-12,12,-165),P(0)},new[]{P(1),new(-92,5,-65),new(-56,-2,-65),new(12,-2,-66),new(35,-2,-66),new(70,0,-65),P(4)},new[]{new(-56,-2,-65),new(-10,3,-108),P(8)},new[]{P(1),new(-70,3,12),new(-20,-2,18),new(35,10,24),P(3)},new[]{P(2),new(35,-2,-66)},new[]{new(70,0,-65),new(80,12,-12),P(3)},new[]{P(1),new(-125,17,14)},new[]{new(-134,40,100),new(-154,40,116)},new[]{new(-56,-2,-65),new(-62,-2,-42)}};
+ public static readonly RealmPoint[][] Routes={new[]{P(0),new(-142,15,-98),P(1)},new[]{P(1),new(-162,27,49),new(-134,40,100),P(6)},new[]{P(6),new(-34,64,166),new(20,69,169),new(-8,76,113),new(64,82,94),P(7)},new[]{P(7),new(110,72,156),new(157,57,115),P(3)},new[]{P(3),new(128,24,10),new(117,18,-35),P(4)},new[]{P(4),new(126,13,-127),P(8)},new[]{P(8),new(-12,12,-165),P(0)},new[]{P(1),new(-92,5,-65),new(-56,-2,-65),new(12,-2,-66),new(35,-2,-66),new(70,0,-65),P(4)},new[]{new(-56,-2,-65),new(-10,3,-108),P(8)},new[]{P(1),new(-70,3,12),new(-20,-2,18),new(35,10,24),P(3)},new[]{P(2),new(35,-2,-66)},new[]{new(70,0,-65),new(80,12,-12),P(3)},new[]{P(1),new(-125,17,14)},new RealmPoint[]{new(-134,40,100),new(-154,40,116)},new RealmPoint[]{new(-56,-2,-65),new(-62,-2,-42)}};
  private static readonly RealmPoint[][] CaveWaypoints={new[]{new(-125,17,14),new(-128,11,35),new(-113,4,55),new(-88,-3,57),new(-63,-10,34),P(5)},new[]{new(-154,40,116),new(-144,32,138),new(-100,22,132),new(-76,13,120),new(-64,5,99),new(-53,-2,80),new(-38,-10,60),P(5)},new[]{new(-62,-2,-42),new(-77,-4,-18),new(-65,-10,9),P(5)}};
  public static readonly RealmPoint[][] Caves=SmoothCaves();
  public static readonly RealmPoint[] GorgeWater={new(177,24,36),new(177,24,12),new(176,10,-2),new(176,10,-26),new(177,-4,-44),new(168,-4,-58)};
@@ -21,9 +21,9 @@ public static class BasinRevision4Layout
  private static readonly BasinRevision4Building[] OriginalBuildings={new(0,BasinBuildingKind.GateHall,-9,-8,4,6),new(0,BasinBuildingKind.BrokenTower,9,7,7,7),new(2,BasinBuildingKind.RuinedHall,-6,2,4,8),new(2,BasinBuildingKind.BrokenTower,7,4,6,6),new(2,BasinBuildingKind.RuinedHall,0,-9,4,4,90),new(3,BasinBuildingKind.TimberHall,-4,8,8,8),new(3,BasinBuildingKind.TimberHall,-20,10,4,6)};
  public static readonly BasinRevision4Building[] Buildings=AllBuildings();
  public static readonly int[] FoundationDistricts={0,2,3,7};
- public static readonly RealmPoint[][] EscapeRoutes={new[]{new(177,22.4f,24),new(169,24.6f,24),new(156,24.9f,24),
+ public static readonly RealmPoint[][] EscapeRoutes={new RealmPoint[]{new(177,22.4f,24),new(169,24.6f,24),new(156,24.9f,24),
  new(158,23,5),new(128,24,10)},new[]{new(176,8.4f,-14),new(168,10.5f,-14),new(157,12,-21),new(148,14,-38),P(4)},
- new[]{new(177,-5.6f,-46),new(184,-3.2f,-46),new(181,1,-62),new(168,6,-80),new(151,12,-96),new(126,13,-127)}};
+ new RealmPoint[]{new(177,-5.6f,-46),new(184,-3.2f,-46),new(181,1,-62),new(168,6,-80),new(151,12,-96),new(126,13,-127)}};
  public static readonly (string Name,int Family,float X,float Z,float Radius)[] Settings={
  ("Rootlit forest",0,-94,-132,47),("Fern ravine",0,140,5,45),("Old-growth grove",0,110,68,56),
  ("Reed marsh",1,-10,7,35),("Drowned fen",1,26,-35,43),("Overgrown shore",1,58,-16,30),

@@ -81,6 +81,15 @@ namespace Beyond.Core
     }
     public readonly struct RiftEncounterPackMember
     {
+        /// <summary>
+        /// Omitted health and damage factors default to 1, the unscaled value.
+        /// </summary>
+        public RiftEncounterPackMember(string creatureId, RiftEncounterMemberRole role, int nativeLevel,
+            int modifierCount, float healthFactor = 1f, float damageFactor = 1f)
+        {
+            CreatureId = creatureId; Role = role; NativeLevel = nativeLevel;
+            ModifierCount = modifierCount; HealthFactor = healthFactor; DamageFactor = damageFactor;
+        }
         public string CreatureId { get; }
         public RiftEncounterMemberRole Role { get; }
         public int NativeLevel { get; }

@@ -225,12 +225,12 @@ public static class RiftStreamDensityRules
         if (room.Natural != null) foreach (var section in room.Natural.Sections)
             {
                 if (section.Vertices.Count == 0) continue;
-                var high = section.Vertices.Max(v => v.Y); var low = section.Vertices.Min(v => v.Y);
+                var high = section.Vertices.Max(v => v.y); var low = section.Vertices.Min(v => v.y);
                 if (high < pad.Height - 0.35f || low > top + 0.35f) continue;
                 // Natural sections are tested by their axis-aligned bounding box, so concave
                 // sections block more space than they fill.
-                var dx = Math.Max(0, Math.Max(section.Vertices.Min(v => v.X) - pad.X, pad.X - section.Vertices.Max(v => v.X)));
-                var dz = Math.Max(0, Math.Max(section.Vertices.Min(v => v.Z) - pad.Z, pad.Z - section.Vertices.Max(v => v.Z)));
+                var dx = Math.Max(0, Math.Max(section.Vertices.Min(v => v.x) - pad.X, pad.X - section.Vertices.Max(v => v.x)));
+                var dz = Math.Max(0, Math.Max(section.Vertices.Min(v => v.z) - pad.Z, pad.Z - section.Vertices.Max(v => v.z)));
                 if (dx * dx + dz * dz < blocked * blocked) return false;
             }
         return true;

@@ -44,7 +44,8 @@ public static class EndlessRiftPlanner
         int combatRule = 0,
         EmpoweredRiftSnapshot empowered = null,
         int itemLevelRule = 0,
-        int tabletDropRule = 0)
+        int tabletDropRule = 0,
+        RiftOptionalRoster optionalRoster = null)
     {
         if (chapter < 0) throw new ArgumentOutOfRangeException(nameof(chapter));
         cancellation.ThrowIfCancellationRequested();
@@ -113,7 +114,7 @@ public static class EndlessRiftPlanner
         }
         var request = new RiftRequest(seed, rank, atlas, rewardRule, balanceRule, entryRule,
             rosterRule, sharedRewardRule, earlyLootRule, 0, combatRule, empowered,
-            itemLevelRule, tabletDropRule);
+            itemLevelRule, tabletDropRule, optionalRoster);
         // Validation runs on the finished layout, and generation fails rather than returning an
         // inconsistent plan.
         Validate(rooms, links, cancellation);

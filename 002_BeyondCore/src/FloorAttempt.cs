@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Beyond.Core;
 
 /// <summary>
@@ -138,7 +142,7 @@ public sealed class FloorAttempt
     {
         string[] alive = _participants.Where(p => p.Value).Select(p => p.Key).ToArray();
         // alive has at least one entry here, since both callers need a living participant.
-        _allocations = Rules.SharedRewardRule != SharedRewardRule.None
+        _allocations = Rules.SharedRewardRule != 0
             ? SharedClearRewards.Create(Rules.CoinPool, 0, alive[0], alive, Rules.SharedRewardRule).Shares
                 .ToDictionary(s => s.Character, s => s.Coins, StringComparer.Ordinal)
             : CoinSplit.Divide(Rules.CoinPool, alive);

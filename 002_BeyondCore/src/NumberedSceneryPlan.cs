@@ -99,7 +99,7 @@ namespace Beyond.Core
                 }
 
                 var point = FloorRoute.For(floor).NearestTrailPoint(s.X, s.Z);
-                if (SegmentDistance(x, z, s.X, s.Z, point.x, point.z) < radius + 1.7)
+                if (SegmentDistance(x, z, s.X, s.Z, point.X, point.Z) < radius + 1.7)
                 {
                     return false;
                 }
@@ -235,9 +235,9 @@ namespace Beyond.Core
                                    kind == FloorSiteKind.Memorial;
                         var point = route.NearestTrailPoint(x, z);
                         // The yaw turns the site to face away from its nearest trail point.
-                        var yaw = Math.Atan2(x - point.x, z - point.z) * 180 / Math.PI;
-                        var contact = TerrainContact.Range(floor, x, z, footprint.width / 2 + .25, footprint.depth / 2 + .25, yaw);
-                        var range = contact.max - contact.min;
+                        var yaw = Math.Atan2(x - point.X, z - point.Z) * 180 / Math.PI;
+                        var contact = TerrainContact.Range(floor, x, z, footprint.Width / 2 + .25, footprint.Depth / 2 + .25, yaw);
+                        var range = contact.High - contact.Low;
                         if (range > (gate ? .8d : 2.3d))
                         {
                             continue;
@@ -293,8 +293,8 @@ namespace Beyond.Core
                     {
                         var yaw = angle * 180 / Math.PI - 90;
                         var contact = TerrainContact.Range(floor, x, z, 1, .5, yaw);
-                        var top = contact.max + (floor == 8 || floor == 19 ? .75 : count % 3 == 0 ? 2.1 : 1.1);
-                        var bottom = contact.min - .3;
+                        var top = contact.High + (floor == 8 || floor == 19 ? .75 : count % 3 == 0 ? 2.1 : 1.1);
+                        var bottom = contact.Low - .3;
                         // Layers are stacked down from the top until they cover the low ground
                         // under the piece. Example: top 3.1 and bottom -.3 give 4 layers, with the
                         // lowest at y = -.9.
@@ -389,7 +389,7 @@ namespace Beyond.Core
         public static double FootprintRange(int floor, double x, double z, double radius)
         {
             var contact = TerrainContact.Range(floor, x, z, radius, radius, 0);
-            return contact.max - contact.min;
+            return contact.High - contact.Low;
         }
         private static double Distance(double x, double z, double xx, double zz) => Math.Sqrt((x - xx) * (x - xx) + (z - zz) * (z - zz));
 
@@ -412,7 +412,7 @@ namespace Beyond.Core
                 }
 
                 var point = route.NearestTrailPoint(s.X, s.Z);
-                if (SegmentDistance(x, z, s.X, s.Z, point.x, point.z) < radius + 1.7)
+                if (SegmentDistance(x, z, s.X, s.Z, point.X, point.Z) < radius + 1.7)
                 {
                     return false;
                 }

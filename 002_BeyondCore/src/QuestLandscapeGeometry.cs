@@ -601,7 +601,7 @@ namespace Beyond.Core
       // Vertices are not shared, three per triangle, so the cap allows about 20000 triangles.
       if (vertices.Count > 60000)
         throw new InvalidOperationException($"Quest boundary exceeds its finite single-upload vertex budget: {id} / {vertices.Count}.");
-      return new RiftStoneMesh(id, piece.Kind == QuestSceneryKind.Bedrock ? RiftStoneKind.Floor : RiftStoneKind.Wall, vertices.ToArray(), triangles.ToArray(), uvs.ToArray(), normals.ToArray(), 0.0f, 0.0f);
+      return new RiftStoneMesh(id, piece.Kind == QuestSceneryKind.Bedrock ? RiftStoneKind.Slab : RiftStoneKind.Ledge, vertices.ToArray(), triangles.ToArray(), uvs.ToArray(), normals.ToArray(), 0.0f, 0.0f);
     }
 
     private static Surface Escarpment(QuestSceneryPiece piece)

@@ -381,14 +381,14 @@ namespace Beyond.Core
                         var vertex = surface.Vertices[i];
                         var normal = surface.Normals[i];
                         var uv = surface.UV[i];
-                        writer.Write(vertex.x);
-                        writer.Write(vertex.y);
-                        writer.Write(vertex.z);
-                        writer.Write(normal.x);
-                        writer.Write(normal.y);
-                        writer.Write(normal.z);
-                        writer.Write(uv.u);
-                        writer.Write(uv.v);
+                        writer.Write(vertex.X);
+                        writer.Write(vertex.Y);
+                        writer.Write(vertex.Z);
+                        writer.Write(normal.X);
+                        writer.Write(normal.Y);
+                        writer.Write(normal.Z);
+                        writer.Write(uv.U);
+                        writer.Write(uv.V);
                     }
                     foreach (var index in surface.Triangles) writer.Write(index);
                 }

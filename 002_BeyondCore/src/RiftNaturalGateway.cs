@@ -24,9 +24,9 @@ namespace Beyond.Core
             MeshId = meshId;
             // The arch centre sits at most 28.25 out and is pulled inward so its outer bound stays
             // within 31.
-            CentreOutward = System.Math.Min(28.25f, 31 - Mesh.Bounds.Max.outward);
+            CentreOutward = System.Math.Min(28.25f, 31 - Mesh.Bounds.Max.Z);
             // The flat floor starts GroundMargin inside the arch's inner foot.
-            FloorInnerEdge = CentreOutward + Mesh.Bounds.Min.outward - GroundMargin;
+            FloorInnerEdge = CentreOutward + Mesh.Bounds.Min.Z - GroundMargin;
             // Rounded outward to the 2 m grid: half width 7.5 gives 8.
             FlatGridHalfWidth = (float)System.Math.Ceiling(FloorHalfWidth / 2) * 2;
             // Rounded down to the 2 m grid so the flat region extends inward rather than leaving a

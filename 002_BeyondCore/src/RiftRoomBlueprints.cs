@@ -55,7 +55,7 @@ public static class RiftRoomBlueprints
     public static RiftRoomBlueprint Build(string prefab, RiftSocket openings)
     {
         if (!RiftRoomCatalogue.ByPrefab.TryGetValue(prefab, out RiftRoomTemplate? template) ||
-            !template.Supports(openings))
+            !template.Supports(openings, 0))
         {
             throw new System.ArgumentException("Unknown room or unsupported local sockets.");
         }
@@ -627,7 +627,7 @@ public static class RiftRoomBlueprints
     /// Sixteen arrival spots in a four-by-four grid 2.4 m apart, columns at -3.6, -1.2, 1.2 and
     /// 3.6, rows from z = 6 down to -1.2.
     /// </summary>
-    public static IReadOnlyList<(float, float)> ArrivalPads { get; } = System.Array.AsReadOnly(
+    public static IReadOnlyList<(float X, float Z)> ArrivalPads { get; } = System.Array.AsReadOnly(
         Enumerable.Range(0, PartySize)
             .Select(i => ((i % 4 - 1.5f) * 2.4f, 6f - i / 4 * 2.4f))
             .ToArray());

@@ -23,6 +23,7 @@ public sealed class RiftWalkPlanData
     public int combatRule;
     public int itemLevelRule;
     public int tabletDropRule;
+    public RiftOptionalRosterData optionalRoster;
     public EmpoweredRiftSnapshotData empowered;
     public int focus;
     public string[] nodes = Array.Empty<string>();

@@ -55,45 +55,7 @@ namespace Beyond.Core
             Contains(slot, x, y, z);
     }
 
-    /// <summary>
-    /// The pure high-tier experience weighting rule: only effective gross
-    /// health difficulty above the Floor-15 baseline earns more experience.
-    /// </summary>
-    public static class RiftXpScaling
-    {
-        public const float BloodmistMore = 1.5f;
-        public const float ExtraHealthWeight = 0.20f;
-
-        /// <summary>
-        /// Multiplies XP by a difficulty weight. Rule 0 uses the raw health ratio; rule 1 adds only
-        /// 20% of the excess over the Floor-15 baseline and never goes below 1. For example, a
-        /// ratio of 3 gives 1.4 under rule 1 and 3 under rule 0, then × 1.5 with bloodmist. On
-        /// failure, result keeps the native XP.
-        /// </summary>
-        public static bool TryScale(
-            float nativeXp, float healthDifficulty, float floor15Difficulty,
-            bool bloodmist, out float result, int balanceRule = 0)
-        {
-            result = nativeXp;
-            if (!PositiveFinite(nativeXp) || !PositiveFinite(healthDifficulty) ||
-                !PositiveFinite(floor15Difficulty) ||
-                (balanceRule < 0 || balanceRule > 1)) return false;
-            double ratio = (double)healthDifficulty / floor15Difficulty;
-            double difficultyWeight = balanceRule == 1
-                ? 1d + ExtraHealthWeight * Math.Max(0d, ratio - 1d) : ratio;
-            // Computed in double so that overflow is detected instead of becoming infinity.
-            double product = nativeXp * difficultyWeight * (bloodmist ? BloodmistMore : 1f);
-            if (product > float.MaxValue) return false;
-            float rounded = (float)product;
-            // Rejects a product that rounds to zero when cast to float.
-            if (!PositiveFinite(rounded)) return false;
-            result = rounded;
-            return true;
-        }
-
-        private static bool PositiveFinite(float value) =>
-            value > 0f && !float.IsNaN(value) && !float.IsInfinity(value);
-    }
+    // RiftXpScaling stands in RiftXpScaling.cs (the form with TryScaleBudget and the pack multiplier).
 
     /// <summary>
     /// Canonical native progression facts.

@@ -171,11 +171,11 @@ public static class RiftGatewayTransition
             var ux=b.X-a.X;var uy=b.Y-a.Y;var uz=b.Z-a.Z;var vx=c.X-a.X;var vy=c.Y-a.Y;var vz=c.Z-a.Z;
             var ax=Math.Abs(uy*vz-uz*vy);var ay=Math.Abs(uz*vx-ux*vz);var az=Math.Abs(ux*vy-uy*vx);
             foreach(var corner in new[]{a,b,c}){
-                var world=RiftNaturalGateway.Point(side,corner.X,corner.Z);triangles.Add(vertices.Count);vertices.Add((world.X,corner.Y,world.Z));
+                var world=RiftNaturalGateway.Point(side,corner.X,corner.Z);triangles.Add(vertices.Count);vertices.Add((world.x,corner.Y,world.z));
                 const float textureScale=3.5f;uvs.Add(ay>=ax&&ay>=az?(corner.X/textureScale,corner.Z/textureScale):ax>=az?(corner.Z/textureScale,corner.Y/textureScale):(corner.X/textureScale,corner.Y/textureScale));
             }
         }
-        return new RiftStoneRoomSurface("Recessed solid gateway vault "+side+" "+gateway.MeshId,vertices,triangles,uvs,walkable:true,clipColliders:true,solidVolume:true,clipTextured:true);
+        return new RiftStoneRoomSurface("Recessed solid gateway vault "+side+" "+gateway.MeshId,vertices,triangles,uvs,true,true,true,true);
     }
     /// <summary>
     /// Projects each gateway mesh triangle onto XZ and returns the lowest positive height above the
@@ -351,14 +351,4 @@ public static class RiftHighGroundSpawns
     }
 }
 
-public static class RiftRules
-{
-    public const int EntryCoins=2000,TraderFloor=20,LivingLimit=100,UnlockFloor=14,MinimumRooms=10,StandardRoomLimit=18,ExtraRoomLimit=4,RoomLimit=StandardRoomLimit+ExtraRoomLimit,MinimumRank=1,MaximumRank=10,GridRadius=4;
-    public const string PlanRevision="astral-rifts-plan-2-natural-through-rooms";
-    public static bool CanOpen(int highestCompletedFloor)=>highestCompletedFloor>=UnlockFloor;
-    /// <summary>
-    /// Summed as long so that large counts cannot overflow before the comparison with the 100
-    /// limit.
-    /// </summary>
-    public static bool CanReserve(int living,int reserved,int births)=>living>=0&&reserved>=0&&births>0&&(long)living+reserved+births<=LivingLimit;
-}
+// RiftRules stands in RiftRules.cs.

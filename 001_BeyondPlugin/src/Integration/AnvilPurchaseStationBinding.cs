@@ -8,7 +8,6 @@ using BepInEx;
 using Beyond.Core;
 using Beyond.Plugin;
 using Beyond.Plugin.World;
-using Beyond.Plugin.UI;
 
 namespace Beyond.Plugin.Integration;
 

@@ -1,6 +1,6 @@
 using HarmonyLib;
 using System; using System.Collections.Generic; using System.Globalization; using Beyond.Core;
-using Beyond.Plugin.Safety; using Beyond.Plugin.Runtime; using Beyond.Plugin.World; using Jotunn.Managers; using UnityEngine;
+using Beyond.Plugin.Runtime; using Beyond.Plugin.World; using Jotunn.Managers; using UnityEngine;
 namespace Beyond.Plugin.Integration;
 
 // Owner-thread finishing of stateless bank results.

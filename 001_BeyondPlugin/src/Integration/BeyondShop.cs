@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
 using Beyond.Core;
-using Beyond.Plugin.I18N;
-using Beyond.Plugin.Integration.Pov6;
 using Beyond.Plugin.Runtime;
 using Beyond.Plugin.World;
 using HarmonyLib;

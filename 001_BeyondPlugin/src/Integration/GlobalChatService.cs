@@ -20,6 +20,7 @@ namespace Beyond.Plugin.Integration;
 internal sealed class GlobalChatService : IDisposable
 {
     private readonly ConfigEntry<bool> _enabled;
+    private readonly ConfigEntry<bool> _availableOutside;
     private readonly ManualLogSource _log;
     private GlobalChatSteamIsolation _isolation;
     private Callback<LobbyChatMsg_t> _chat;
@@ -54,10 +55,22 @@ internal sealed class GlobalChatService : IDisposable
         // Read once at construction, so changing this option mid-session has no effect until the
         // next launch.
         _startupDisabled = config.Bind("01 - Chat", "Start with chat disabled", false, "Start each game launch with chat disabled, overriding the remembered Enabled preference without erasing it. You can enable chat manually for the session. Changing character, world or server does not disable it again. Changes to this option take effect next game launch.").Value;
+        _availableOutside = config.Bind("01 - Chat", "Available outside Beyond", false, "Also keep chat available in ordinary worlds, not only in Beyond's trader realm, numbered floors or Astral Rifts.");
         _log = log;
     }
 
     public bool Enabled => !_startupDisabled && _enabled.Value;
+
+    /// <summary>The menu's "Beyond chat: Always" setting.</summary>
+    public bool AvailableOutsideBeyond => _availableOutside.Value;
+
+    public void ToggleAvailability() => _availableOutside.Value = !_availableOutside.Value;
+
+    /// <summary>
+    /// Inside Beyond the host's access decides; outside it, chat needs the "Always" setting and a
+    /// living local character in a loaded world.
+    /// </summary>
+    public bool CanParticipate(bool beyondAccess, bool localWorld) => beyondAccess || (AvailableOutsideBeyond && localWorld);
     public bool Connected => _room != CSteamID.Nil && _eligible && Enabled && _controlsReady && !_unavailable;
     public string Status { get; private set; } = L.Wire("Available in the trader realm, numbered floors or Astral Rifts (T0-10).");
     /// <summary>

@@ -8,12 +8,6 @@ using Newtonsoft.Json.Linq;
 
 namespace Beyond.Plugin.Integration
 {
-    /// <summary>
-    /// ClaimItem and CreateListing move no coins; DebitCoins and CreditCoins need a claim id and an
-    /// amount.
-    /// </summary>
-    internal enum MarketplaceNativeEffect { CreateListing, ClaimItem, DebitCoins, CreditCoins }
-
     internal sealed class MarketplaceLedgerScope
     {
         internal string Origin { get; }

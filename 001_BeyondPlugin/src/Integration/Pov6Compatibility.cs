@@ -13,7 +13,13 @@ namespace Beyond.Plugin.Integration
     internal static class Pov6Compatibility
     {
         internal const string MinimumPluginVersion = "6.0.16";
-        private static readonly Version MinimumVersion = new Version(MinimumPluginVersion);
+        internal const string Guid = BeyondPlugin.PathOfValheimanGuid;
+        /// <summary>
+        /// The PoV build that the legacy (schema 1, pov615) marketplace bridge was reviewed
+        /// against; MarketplaceItemsCodec accepts schema 1 items only from this version.
+        /// </summary>
+        internal const string Version = "6.0.15";
+        private static readonly System.Version MinimumVersion = new System.Version(MinimumPluginVersion);
         /// <summary>
         /// Assumes the dependency is loaded; it throws a KeyNotFoundException otherwise, so call it
         /// only after Require succeeded.

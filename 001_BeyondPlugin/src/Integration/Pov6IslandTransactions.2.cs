@@ -4,13 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Beyond.Plugin.Service;
 using Beyond.Plugin.World;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PathOfValheiman.Character;
-using PathOfValheiman.Script;
-using PathOfValheiman.Traders;
 using UnityEngine;
 
 namespace Beyond.Plugin.Integration

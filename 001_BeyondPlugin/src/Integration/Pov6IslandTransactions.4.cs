@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using BepInEx;
-using Beyond.Plugin.PassiveTree.Encounters.HallMaps;
+using PassiveTree.Encounters.HallMaps;
 using Beyond.Plugin.World;
 using HarmonyLib;
 using Jotunn.Managers;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using Beyond.Plugin;
-using Beyond.Plugin.Preview;
-using Beyond.Plugin.Quest;
 using Beyond.Plugin.World;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -565,7 +563,7 @@ namespace Beyond.Plugin.Integration
                 actor.GetLong("mellarel.beyond.pov6.island.identity.user", 0L),
                 actor.GetLong("mellarel.beyond.pov6.island.identity.id", 0L));
         }
-        internal static (long User, uint Id) CanonicalAddress(ZDO actor)
+        internal static (long user, uint id) CanonicalAddress(ZDO actor)
         {
             long user = actor.GetLong("mellarel.beyond.pov6.island.identity.user", 0L);
             long id = actor.GetLong("mellarel.beyond.pov6.island.identity.id", 0L);

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Beyond.Plugin.Integration
 {
     /// <summary>Native-only clearing of PoV's survival and armour-crush punishments.</summary>
-    internal static class Pov6SurvivorRestoration
+    internal static class SurvivorRestoration
     {
         private static Type _timed;
         private static Type _sunder;
@@ -48,7 +48,7 @@ namespace Beyond.Plugin.Integration
             return field;
         }
 
-        internal static void Clear(Player player)
+        internal static void Apply(Player player)
         {
             Validate();
             if (player == null || player != Player.m_localPlayer)

@@ -173,6 +173,14 @@ namespace Beyond.Plugin.Integration
             return reason.Length == 0;
         }
 
+        /// <summary>
+        /// Preflight for opening a quest preview: the cave troll health check, and for quests 1
+        /// and 2 the same modifier rule as the quest ambush.
+        /// </summary>
+        internal static bool QuestOpeningReady(int questPreview, out string reason) =>
+            QuestOpeningPreflight.Allows(questPreview, PovSpawnHealth.ValidateCaveTroll,
+                () => ModifierBlock(2, false, false), out reason);
+
         internal static bool ModifiersAllowRift(int tier, out string reason)
         {
             reason = "";

@@ -316,7 +316,7 @@ internal static class PovBossLoot
     /// <summary>
     /// Throws if the PoV plugin is not loaded or the type is absent.
     /// </summary>
-    private static Type RequiredType(string name) => Chainloader.PluginInfos["prirazo.pathofvalheiman"].Instance.GetType().Assembly.GetType(name, true)!;
+    private static Type RequiredType(string name) => Chainloader.PluginInfos[BeyondPlugin.PathOfValheimanGuid].Instance.GetType().Assembly.GetType(name, true)!;
 
     /// <summary>
     /// Field type defaults to string; a type mismatch is rejected so reflected SetValue calls

@@ -50,7 +50,7 @@ internal static class PovEnemyHealthNumbers
     private static MethodInfo? Inspect()
     {
         Assembly pov = Pov6Compatibility.Require("Enemy health-number presentation", new[] { "hud" });
-        string version = Chainloader.PluginInfos["prirazo.pathofvalheiman"].Metadata.Version.ToString();
+        string version = Chainloader.PluginInfos[BeyondPlugin.PathOfValheimanGuid].Metadata.Version.ToString();
         // 6.0.14 passes the checks but returns null, so it is verified and left unpatched; only
         // 6.0.15 and 6.0.16 get patched.
         bool current = version == "6.0.15" || version == "6.0.16";

@@ -1,6 +1,5 @@
 using System;
 using Beyond.Core;
-using Beyond.Plugin.Ascendancies;
 using Jotunn.Configs;
 using UnityEngine;
 

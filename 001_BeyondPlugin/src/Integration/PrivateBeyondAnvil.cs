@@ -430,10 +430,10 @@ namespace Beyond.Plugin.Integration {
           // A non-ordinary nested action promotes the already running outer action, because the
           // outer frame's ordinary classification no longer holds.
           if (!saveAsOrdinary && _action != null) Promote(_action);
-          _depth++; return new ActionFrame { Route = PrivateRunicSession.Push() };
+          _depth++; return new ActionFrame { Route = PrivateRunicSession.Push(false) };
         }
         if (!PrivateRunicSession.ActionAllowed(container, false, kind)) return null;
-        admission = PrivateRunicSession.Push();
+        admission = PrivateRunicSession.Push(false);
         if (_owner == null || !Access() || Blocked(_owner) || !CharacterSave.Checkpointed || _state == null || _inventory == null) throw new InvalidOperationException("This private anvil is waiting for a saved operation. Its property is retained.");
         string raw = _owner.m_customData.TryGetValue(Key, out string value) ? value : "";
         // The raw character value has to match what was loaded at open. Any other writer to this
@@ -898,7 +898,7 @@ namespace Beyond.Plugin.Integration {
       [HarmonyPriority(FirstPrivate)] static bool Prefix(bool __runOriginal, ref bool __result) {
         Container shown = Shown; if (!IsStation(shown)) return true;
         var admission = PrivateRunicSessionRules.NativeCallback(
-          __runOriginal, Handles(shown) && NativeActionAdmitted(shown), PrivateRunicSession.Admitted(shown, true));
+          __runOriginal, Handles(shown) && NativeActionAdmitted(shown), PrivateRunicSession.Admitted(shown, true), false);
         if (admission == PrivateRunicSessionRules.CallbackAdmission.AllowOriginal) return true;
         __result = admission == PrivateRunicSessionRules.CallbackAdmission.Allow; return false;
       }
@@ -1012,7 +1012,7 @@ namespace Beyond.Plugin.Integration {
     }
     internal static string PurchaseUnavailable(Player player, string prefab, int quantity) {
       try {
-        if (PrivateRunicSession.PresentationBlocked()) return L.Text("Finish the other private workshop operation first.");
+        if (PrivateRunicSession.PresentationBlocked(false)) return L.Text("Finish the other private workshop operation first.");
         Container container = _container;
         if (player != _owner || container == null || !IsPrivate(container) || Busy || _failed || _state == null || _inventory == null || NativeBusy(container))
           return L.Text("Open your ready private anvil first.");
@@ -1243,7 +1243,7 @@ namespace Beyond.Plugin.Integration {
         ShowRecovery(pending.Container, pending.Owner, new InvalidOperationException("Make room in your inventory before recovering the stored item."));
         return;
       }
-      using (PrivateRunicSession.Push())
+      using (PrivateRunicSession.Push(false))
         Execute(pending.Container, "recovery-withdraw", () => {
           if (_inventory == null || _inventory.GetAllItems().SingleOrDefault() != item)
             throw new InvalidOperationException("The stored equipment changed before recovery.");
@@ -1350,7 +1350,7 @@ namespace Beyond.Plugin.Integration {
         if (PrivateRunicSession.Active(Shown) && !Handles(Shown)) return;
         Tick();
         if (_container != null && IsOpen(_container) && _owner != null) {
-          if (PrivateRunicSession.RefreshChrome(_container) && _container != null && _owner != null) PrivateBeyondAnvilView.Refresh(_container, _owner.GetPlayerName());
+          if (PrivateRunicSession.RefreshChrome(_container, false) && _container != null && _owner != null) PrivateBeyondAnvilView.Refresh(_container, _owner.GetPlayerName());
           else PrivateBeyondAnvilView.Hide();
         } else PrivateBeyondAnvilView.Hide();
       }

@@ -4,7 +4,6 @@ using BepInEx;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Beyond.Plugin.Config;
 namespace Beyond.Plugin.Integration {
     /// <summary>
     /// Keeps one overlay surface per native window, keyed by whether it is the rune window (true)

@@ -10,6 +10,7 @@ using Beyond.Plugin.Runtime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using ProphecyPacket = Beyond.Core.ProphecyPacket;
 
 namespace Beyond.Plugin.Integration
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PassiveTree;
 using PassiveTree.Loot;
-using static Beyond.BeyondPlugin;
 
 namespace Beyond.Plugin.Integration;
 

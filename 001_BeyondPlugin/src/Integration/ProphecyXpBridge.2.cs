@@ -1,4 +1,5 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using System.Reflection; using BepInEx.Logging; using HarmonyLib; using Valheiman.Api; using UnityEngine; using Beyond.Core; using Beyond.Plugin; using Beyond.Plugin.Runtime; using Beyond.Plugin.World;
+using ProphecyPacket = Beyond.Plugin.Runtime.ProphecyPacket;
 namespace Beyond.Plugin.Integration {
 internal static partial class ProphecyXpBridge {
     /// <summary>

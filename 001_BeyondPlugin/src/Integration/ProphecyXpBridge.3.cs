@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using Beyond.Core;
 using Beyond.Plugin.Runtime;
-using Beyond.Plugin.Systems;
 using Beyond.Plugin.World;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -188,12 +187,12 @@ internal static partial class ProphecyXpBridge
         byte[] target;
         try
         {
-            using (var prepared = new ProphecyEvidence(staging, archive: false))
+            using (var prepared = new ProphecyEvidence(staging, false))
                 prepared.Checkpoint(GenerationTarget(header, publications));
             // The staged target is reopened and counted (header, checkpoint, one record per
             // publication) before the live journal is touched, so an unreadable target never
             // replaces it.
-            using (var reopened = new ProphecyEvidence(staging, archive: false))
+            using (var reopened = new ProphecyEvidence(staging, false))
                 if (reopened.Records.Count != publications.Length + 2) throw new InvalidDataException("Incomplete Prophecy generation target.");
             target = File.ReadAllBytes(staging);
         }

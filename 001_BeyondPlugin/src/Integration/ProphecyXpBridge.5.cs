@@ -68,7 +68,7 @@ namespace Beyond.Plugin.Integration
                 packet.Character = owner.Identity.Character;
                 packet.Source = ZNet.GetUID();
                 PublishOwner(owner, new ProphecyPublication { Kind = "death", Death = packet },
-                    publishTransport: true);
+                    persist: true);
             }
             // A connected client with the RPC registered sends at once. Otherwise the notice waits
             // for ProtocolTick, up to 128.
@@ -210,7 +210,7 @@ namespace Beyond.Plugin.Integration
                 OwnerLedger localBaseline = Owner();
                 if (localBaseline != null && p.Character == localBaseline.Identity.Character
                     && p.Stream != localBaseline.Identity.Epoch && p.Generation >= localBaseline.Identity.Generation)
-                    RotateOwner(localBaseline, "rebase", dismissCurrent: false, minimumGeneration: p.Generation);
+                    RotateOwner(localBaseline, "rebase", discardAll: false, generationFloor: p.Generation);
                 return;
             }
             if (p.Kind == "published")

@@ -7,6 +7,7 @@ using Beyond.Core;
 using Beyond.Plugin.Runtime;
 using Newtonsoft.Json;
 using UnityEngine;
+using ProphecyPacket = Beyond.Plugin.Runtime.ProphecyPacket;
 
 namespace Beyond.Plugin.Integration;
 
@@ -460,7 +461,7 @@ internal static partial class ProphecyXpBridge
     private static readonly Queue<ProphecyPacket> NativeDeaths = new();
     private static readonly SortedDictionary<long, ProphecyCredit> Incoming = new();
     private static readonly HashSet<long> AcceptedCredits = [];
-    private static readonly Dictionary<long, (double, int)> ReceiveRates = new();
-    private static readonly Dictionary<string, (long, long)> AwaitingManifest = new(StringComparer.Ordinal);
+    private static readonly Dictionary<long, (double Start, int Count)> ReceiveRates = new();
+    private static readonly Dictionary<string, (long Character, long Source)> AwaitingManifest = new(StringComparer.Ordinal);
     private static string _incomingStream = "";
 }

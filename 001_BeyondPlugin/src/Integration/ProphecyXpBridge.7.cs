@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Beyond.Core;
 using Beyond.Plugin.Runtime;
+using ProphecyPacket = Beyond.Plugin.Runtime.ProphecyPacket;
 
 namespace Beyond.Plugin.Integration;
 
@@ -31,7 +32,7 @@ internal static partial class ProphecyXpBridge
         internal readonly Queue<string> ShrineRetirement = new Queue<string>();
         internal readonly HashSet<string> Issued = new HashSet<string>(StringComparer.Ordinal);
         internal readonly Dictionary<long, PublicationStream> Publications = new Dictionary<long, PublicationStream>();
-        internal readonly Queue<(long, long)> PendingPublications = new Queue<(long, long)>();
+        internal readonly Queue<(long Character, long Sequence)> PendingPublications = new Queue<(long Character, long Sequence)>();
         internal long MaintenanceRevision = -1L;
 
         /// <summary>

@@ -7,6 +7,7 @@ using Beyond.Plugin.Runtime;
 using Beyond.Core;
 using HarmonyLib;
 using UnityEngine;
+using ProphecyPacket = Beyond.Plugin.Runtime.ProphecyPacket;
 
 namespace Beyond.Plugin.Integration
 // Durable exact-event settlement for PathOfValheiman combat progression.

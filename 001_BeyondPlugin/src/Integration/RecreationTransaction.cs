@@ -172,7 +172,7 @@ namespace Beyond.Plugin.Integration
         {
             // The candidate must be a separate object with its own dictionary, or writing it back
             // would change the original during checks.
-            if (ReferenceEquals(original,candidate)||System.ReferenceEquals(original.m_customData,candidate.m_customData))
+            if (ReferenceEquals(original,candidate)||object.ReferenceEquals(original.m_customData,candidate.m_customData))
                 throw new System.InvalidOperationException("Recreation did not produce detached item data.");
             // Putting the original metadata on a clone of the candidate means any remaining
             // difference in the packs is outside custom data.

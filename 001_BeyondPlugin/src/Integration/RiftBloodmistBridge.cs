@@ -5,8 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using Beyond.Core;
-using Beyond.Plugin.Packs;
-using Beyond.Plugin.Scenarios;
 using Beyond.Plugin.Runtime;
 using Beyond.Plugin.World;
 using HarmonyLib;

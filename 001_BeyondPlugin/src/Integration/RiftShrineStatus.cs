@@ -1,5 +1,4 @@
 using Beyond.Core;
-using Beyond.Logic.Combat;
 using UnityEngine;
 
 namespace Beyond.Plugin.Integration

@@ -405,6 +405,12 @@ namespace Beyond.Plugin.Integration
         /// Optional prefabs need their bit set in both the host mask and the local mask.
         /// </summary>
         internal static bool Available(ShopOffer offer, int hostMask, int localMask) => !offer.OptionalPrefab || (hostMask & localMask & offer.OptionalBit) != 0;
+        /// <summary>
+        /// One purchase packet of the offer must fit in a single native stack of its prefab; a
+        /// missing prefab reads as stack size 0 and is refused.
+        /// </summary>
+        internal static bool PacketStackCompatible(ShopOffer offer, int packetStack) =>
+            offer != null && packetStack >= 1 && offer.Quantity >= 1 && offer.Quantity <= packetStack;
         internal static bool ValidSnapshot(ShopPrices prices)
         {
             // Only balance stock revisions 0 and 1 are accepted.

@@ -89,7 +89,7 @@ namespace Beyond.Plugin.Integration
             // calls skip them rather than retrying.
             if (_resolved) return;
             _resolved = true;
-            var asm = BepInEx.Bootstrap.Chainloader.PluginInfos["prirazo.pathofvalheiman"].Instance.GetType().Assembly;
+            var asm = BepInEx.Bootstrap.Chainloader.PluginInfos[BeyondPlugin.PathOfValheimanGuid].Instance.GetType().Assembly;
             _action = asm.GetType("PassiveTree.Runes")?.GetMethod(
                 "ActionOf",
                 System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public,
@@ -185,7 +185,7 @@ namespace Beyond.Plugin.Integration
             finally { _questXpSharePending = previous; }
         }
 
-        static System.Type Pov(string name) => BepInEx.Bootstrap.Chainloader.PluginInfos["prirazo.pathofvalheiman"].Instance.GetType().Assembly.GetType(name, true);
+        static System.Type Pov(string name) => BepInEx.Bootstrap.Chainloader.PluginInfos[BeyondPlugin.PathOfValheimanGuid].Instance.GetType().Assembly.GetType(name, true);
         internal static bool At(Vector3 p) => BeyondPlugin.Instance?.Runtime?.IsBeyondPosition(p) == true;
         /// <summary>
         /// Only creatures with a valid network view whose ZDO is marked as managed get neutral

@@ -694,7 +694,7 @@ internal sealed class AtlasTreeView : IDisposable
         AtlasSnapshot next = default;
         // Adding a node also learns the path that leads to it. The working allocation and the
         // refund marks reset to this new draft.
-        if (!AtlasAllocation.TryAddPath(_draft, id, _saved.Earned, ref next, ref reason))
+        if (!AtlasAllocation.TryAddPath(_draft, id, _saved.Earned, out next, out reason))
         { Message(L.Resolve(reason)); return; }
         _working = next; _refundRoots.Clear(); _refundSelection.Clear(); _draft = next;
         Message(""); Paint();

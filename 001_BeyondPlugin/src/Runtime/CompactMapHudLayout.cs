@@ -30,7 +30,7 @@ internal static class CompactMapHudLayout{private static readonly FieldInfo Stat
  // Font size is taken in screen pixels by scaling fontSize by the on-screen width ratio. Text
  // larger than 16 px is shrunk toward 16, so 32 px gives stackScale 0.5; it is never enlarged.
  if(empowered!=null&&TryBounds(empowered,out HudBox current)){width=current.Width;height=current.Height;Text label=empowered.GetComponent<Text>();float font=label==null?16f:label.fontSize*current.Width/empowered.rect.width;stackScale=Math.Min(1f,16f/Math.Max(1f,font));}
- if(!HudPlacement.TryPinnedStack(Screen.width,Screen.height,mapBox,width,height,stackScale,ref stack,ref text,ref mapScale,ref textScale)){Plugin.Integration.PovCompactHud.Release();return;}
+ if(!HudPlacement.TryPinnedStack(Screen.width,Screen.height,mapBox,width,height,stackScale,out stack,out text,out mapScale,out textScale)){Plugin.Integration.PovCompactHud.Release();return;}
  // Capture must come before the scale and move, and Seal after them. Seal writes into the last
  // lease, so this pairing must not be interleaved with another Capture.
  Capture(map);map.localScale*=mapScale;if(TryBounds(map,out old))Move(map,old,stack);Seal(map);MapBounds=stack;HudBox reserved=stack;if(empowered!=null&&text.HasValue){Capture(empowered);empowered.localScale*=textScale;if(TryBounds(empowered,out old))Move(empowered,old,text.Value);Seal(empowered);reserved=Union(reserved,text.Value);}Obstacles.Add(reserved);
@@ -40,13 +40,13 @@ internal static class CompactMapHudLayout{private static readonly FieldInfo Stat
  Target(RiftShrineHud.VisibleRect);RectTransform range=null,goal=null;BeyondPlugin.Instance?.RiftWalk?.EmpoweredHudObjective(out range,out goal);Target(range);Target(goal);
  // If a panel cannot be placed, it keeps its spot and its box still counts as an obstacle.
  // Obstacles are capped at 12 so the list never grows past its preallocated size.
- HudBox placed=default;foreach(RectTransform rect in Targets)if(TryRegion(rect,out old))if(HudPlacement.TryPlaceDownOrLeft(Screen.width,Screen.height,old,Obstacles,ref placed)){Capture(rect);Move(rect,old,placed);Seal(rect);Obstacles.Add(placed);}else if(Obstacles.Count<12)Obstacles.Add(old);
+ HudBox placed=default;foreach(RectTransform rect in Targets)if(TryRegion(rect,out old))if(HudPlacement.TryPlaceDownOrLeft(Screen.width,Screen.height,old,Obstacles,out placed)){Capture(rect);Move(rect,old,placed);Seal(rect);Obstacles.Add(placed);}else if(Obstacles.Count<12)Obstacles.Add(old);
  }catch(Exception exception){Restore();Plugin.Integration.PovCompactHud.Release();MapBounds=null;Obstacles.Clear();if(!_warned){_warned=true;Debug.LogWarning("Beyond optional compact HUD placement unavailable: "+exception.Message);}}}
  /// <summary>
  /// A prophecy box is right-aligned with the map, 12 px below the reserved stack, and is then
  /// placed clear of every obstacle. It fails before any Tick has set MapBounds.
  /// </summary>
- internal static bool TryProphecy(float width,float height,out HudBox placed){placed=default;if(!MapBounds.HasValue||Obstacles.Count==0)return false;HudBox map=MapBounds.Value;return HudPlacement.TryPlace(Screen.width,Screen.height,new HudBox(map.Right-width,Obstacles[0].Bottom+12f,width,height),Obstacles,ref placed);}
+ internal static bool TryProphecy(float width,float height,out HudBox placed){placed=default;if(!MapBounds.HasValue||Obstacles.Count==0)return false;HudBox map=MapBounds.Value;return HudPlacement.TryPlace(Screen.width,Screen.height,new HudBox(map.Right-width,Obstacles[0].Bottom+12f,width,height),Obstacles,out placed);}
  /// <summary>
  /// At most 8 targets, with no duplicates. A child of an existing target is skipped, and targets
  /// nested under a new rect are dropped, so no transform is moved twice.

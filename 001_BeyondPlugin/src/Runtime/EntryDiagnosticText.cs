@@ -3,7 +3,6 @@ using Beyond.Plugin.Integration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using static Beyond.Core.RiftProtocol;
 
 namespace Beyond.Plugin.Runtime;
 

@@ -1,7 +1,6 @@
 using System;
 using BepInEx.Configuration;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.Integration.Auth;
 using SoftReferenceableAssets;
 namespace Beyond.Plugin.Runtime
 {

@@ -249,7 +249,8 @@ namespace Beyond.Plugin.Runtime
                         MarketplaceAccountIntent intent = Intent(
                             begin,
                             MarketplaceAccountEffect.None,
-                            MarketplaceAccountCanonical.ItemDigest(listing.ItemJson));
+                            MarketplaceAccountCanonical.ItemDigest(listing.ItemJson),
+                            0);
                         _needsRecovery = true;
                         MarketplaceAccountLedger.Begin(Player.m_localPlayer, intent);
                         Begin(

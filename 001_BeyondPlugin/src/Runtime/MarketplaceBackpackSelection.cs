@@ -91,7 +91,7 @@ internal sealed class MarketplaceBackpackSelection
             snapshot.Cells == null || snapshot.Cells.Count > 512)
             throw new ArgumentException("Unsupported local marketplace backpack.");
         // Called only to validate the status text; the result is discarded.
-        _ = MarketplacePresentation.Plain(snapshot.Status, 240);
+        MarketplacePresentation.Plain(snapshot.Status, 240);
 
         // Older generations, or older revisions of the same generation, are ignored without error.
         if (snapshot.Generation < Generation ||
@@ -107,7 +107,7 @@ internal sealed class MarketplaceBackpackSelection
                 source.Y < 0 || source.Y >= snapshot.Rows)
                 throw new ArgumentException("Unsupported local backpack cell.");
             var card = MarketplacePresentation.CopyBackpackCard(source.Card);
-            _ = MarketplacePresentation.Plain(source.BlockedReason, 240);
+            MarketplacePresentation.Plain(source.BlockedReason, 240);
             var cell = new MarketplaceBackpackCell(
                 source.X, source.Y, card, source.BlockedReason, source.Dimmed);
             if (!items.TryAdd(card.Id, cell) ||

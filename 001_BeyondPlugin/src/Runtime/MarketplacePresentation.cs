@@ -95,13 +95,13 @@ internal static class MarketplacePurchaseDelivery {
         // Only a used coin-debit proof leads to delivery. Anything else returns false with no
         // callback.
         if (proof.Intent.Effect != Beyond.Plugin.Integration.MarketplaceAccountEffect.DebitCoins || proof.Unused) return false;
-        Beyond.Plugin.Integration.MarketplaceAccountBegin begin = Beyond.Plugin.Integration.MarketplaceAccountWire.ReadBegin(proof.Intent.BeginJson);
-        if (begin.Kind != Beyond.Plugin.Integration.MarketplaceAccountKind.DebitCoins || begin.ListingId == null) throw new InvalidOperationException("A paid purchase requires its exact listing.");
+        MarketplaceAccountBegin begin = MarketplaceAccountWire.ReadBegin(proof.Intent.BeginJson);
+        if (begin.Kind != MarketplaceAccountKind.DebitCoins || begin.ListingId == null) throw new InvalidOperationException("A paid purchase requires its exact listing.");
         // A scope change or a world that is not ready defers the item to Deliveries. The purchase
         // still counts as handled and returns true.
         if (!proof.Intent.Scope.Matches(current) || !ready()) pending(L.Text("Purchase saved. Your item is waiting in Deliveries."));
         else if (!hasRoom()) pending(L.Text("Purchase saved. Your backpack is full. Collect your item from Deliveries when you have space."));
-        else collect(Beyond.Plugin.Integration.MarketplaceAccountWire.BuyerItemClaimId(begin.ListingId));
+        else collect(MarketplaceAccountWire.BuyerItemClaimId(begin.ListingId));
         return true;
     }
 }

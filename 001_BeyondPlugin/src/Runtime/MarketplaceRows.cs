@@ -82,8 +82,8 @@ namespace Beyond.Plugin.Runtime {
 				catch (Exception exception) when (attempt < MaximumAttempts && !cancellation.IsCancellationRequested && Transient(exception)) {
 					// MarketplaceHttpFailure is tested before the general HTTP case because it
 					// derives from HttpRequestException.
-					var failure = exception is MarketplaceHttpFailure ? MarketplaceAvailabilityFailure.NotListed
-						: exception is OperationCanceledException ? MarketplaceAvailabilityFailure.TimedOut : MarketplaceAvailabilityFailure.ServiceUnavailable;
+					var failure = exception is MarketplaceHttpFailure ? MarketplaceAvailabilityFailure.TemporaryHttp
+						: exception is OperationCanceledException ? MarketplaceAvailabilityFailure.Timeout : MarketplaceAvailabilityFailure.Transport;
 					// Elapsed time is clamped to the range 0 to 600000 ms before the int cast, so
 					// a stalled clock or a very long request cannot overflow.
 					var elapsed = (int)Math.Min(600000d, Math.Max(0d, (System.Diagnostics.Stopwatch.GetTimestamp() - started) * 1000d / System.Diagnostics.Stopwatch.Frequency));
@@ -103,5 +103,21 @@ namespace Beyond.Plugin.Runtime {
 
 		/// Accepts an already classified, finite HTTP status.
 		internal MarketplaceHttpFailure(int status) : base("Marketplace request was refused.") => this.Status = status;
+
+		/// The statuses a server declared safe to repeat: 408, 500 and 502 to 504.
+		internal bool Temporary => Status == 408 || Status == 500 || (Status >= 502 && Status <= 504);
+	}
+
+	/// Bounds the availability check before sign-in: the same attempt limit as a safe read, a
+	/// backoff of 500 ms more per attempt, and 30 seconds for the whole check.
+	internal static class MarketplaceAvailabilityRetry {
+		internal const int MaximumAttempts = MarketplaceAvailabilityRequest.MaximumAttempts;
+		internal static readonly TimeSpan Deadline = TimeSpan.FromSeconds(30);
+		internal static TimeSpan Delay(int attempt) => TimeSpan.FromMilliseconds(500d * attempt);
+	}
+
+	/// The service answered the availability check with a ticket version this build does not speak.
+	internal sealed class MarketplaceAvailabilityRejected : Exception {
+		internal MarketplaceAvailabilityRejected() : base("Marketplace sign-in version is not supported.") { }
 	}
 }

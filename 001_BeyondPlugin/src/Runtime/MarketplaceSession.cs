@@ -309,7 +309,7 @@ internal sealed class MarketplaceSession: IDisposable, IMarketplaceAccountTransp
                         _token = "";
                         _tokenExpires = default;
                         _availability = null;
-                        if (MarketplaceView.IsOpen) MarketplaceView.SetTradeStatus(
+                        if (MarketplaceView.IsOpen) MarketplaceView.SetStatus(
                             MarketplaceView.Generation, L.Text("Your market sign-in expired. Sign in again, then reconcile the trade."));
                         FinancialAvailabilityChanged?.Invoke();
                     }

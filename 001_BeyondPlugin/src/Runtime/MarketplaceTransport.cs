@@ -11,6 +11,10 @@ internal interface IMarketplaceAccountTransport
     bool Current { get; }
     bool FinancialReady { get; }
     bool RecoveryReady { get; }
+    /// <summary>
+    /// How many open listings and claims the account may hold.
+    /// </summary>
+    int Capacity { get; }
     Beyond.Plugin.Integration.MarketplaceAccountScope Scope { get; }
     void GetAccountState(Action<MarketplaceAccountState> success, Action failure);
     void GetAccountListing(string id, Action<MarketplaceTradeListing> success, Action failure);
@@ -46,7 +50,7 @@ internal interface IMarketplaceTradingTransport
     void SendCommand(MarketplaceTradeCommand command, Action<MarketplaceCommandReply> success, Action failure);
 }
 
-internal enum MarketplaceAccountBeginFailure { Uncertain, Conflict }
+internal enum MarketplaceAccountBeginFailure { Uncertain, Conflict, Capacity, Closed, InvalidRequest, RateLimited, SignInRequired, Unavailable }
 
 internal enum MarketplaceAccountKind { DepositItem, DebitCoins, CollectClaim, CancelListing }
 
@@ -54,16 +58,16 @@ internal enum MarketplaceAccountKind { DepositItem, DebitCoins, CollectClaim, Ca
 /// Name is shared with the Integration enum of the same name; the namespace picks which one is
 /// meant.
 /// </summary>
-internal enum MarketplaceAccountPhase { Prepared, Armed, Committed, Released }
+internal enum MarketplaceAccountPhase { Prepared, Armed, Committed, Released, Rejected }
 
-internal enum MarketplaceAccountStep { Arm, Commit, Release }
+internal enum MarketplaceAccountStep { Arm, Commit, Release, NativeDispositionCheckpointed }
 
 /// <summary>
 /// Kinds of availability failure: timeout, transport, or temporary HTTP error.
 /// </summary>
 internal enum MarketplaceAvailabilityFailure { Timeout, Transport, TemporaryHttp }
 
-internal enum MarketplaceCardAction { None, Buy, PayReservation, List, CancelListing, Collect }
+internal enum MarketplaceCardAction { None, Buy, PayReservation, List, CancelListing, Collect, Cancel, Return, Sell, View }
 
 internal enum MarketplaceFilter { All, Weapons, Armour, Accessories }
 
@@ -71,11 +75,19 @@ internal enum MarketplacePriceProblem { None, Missing, Digits, Bounds, Minimum }
 
 internal enum MarketplaceSort { Newest, PriceAscending, PriceDescending }
 
-internal enum MarketplaceTab { Buy, Sell, Listings, Deliveries }
+internal enum MarketplaceTab { Buy, Sell, Listings, Deliveries, Browse, Claims, Market }
 
 internal enum MarketplaceTradeClaimKind { BuyerItem, SellerCoins, SellerReturn }
 
-internal enum MarketplaceTradeKind { PrepareListing, ConfirmDeposit, Reserve, ConfirmPayment,
-    CancelListing, CancelReservation, AcknowledgeClaim, AbandonDeposit }
+/// <summary>
+/// Why a new trade cannot start now; None means it can.
+/// </summary>
+internal enum MarketplaceTradeBlocker { None, SignIn, Account, Catalogue, ItemSupport, InventoryContext, InventoryDelivery,
+    Service, ServerUnavailable, Recovery, Interaction, Busy }
 
-internal enum MarketplaceTradeState { DepositPending, Active, Reserved, Sold, Cancelled }
+internal enum MarketplaceTradeKind { PrepareListing, ConfirmDeposit, Reserve, ConfirmPayment,
+    CancelListing, CancelReservation, AcknowledgeClaim, AbandonDeposit, AbandonPreparedSale, CompleteAdmission,
+    CompleteDebit, List, ReleasePreparedPurchase, ReleaseReservation }
+
+internal enum MarketplaceTradeState { DepositPending, Active, Reserved, Sold, Cancelled, CancellationFailed, Listed, SaleFailed,
+    Withdrawn }

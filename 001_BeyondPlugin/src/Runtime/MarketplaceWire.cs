@@ -38,6 +38,9 @@ namespace Beyond.Plugin.Runtime
         {
             internal string State = "", Token = "";
             internal DateTimeOffset ExpiresAt;
+            internal string Status = "", Account = "";
+            internal int AuthVersion;
+            internal DateTimeOffset CreatedAt;
         }
 
         internal sealed class AccountState { internal string SteamId = ""; internal DateTimeOffset ExpiresAt; }
@@ -497,5 +500,73 @@ namespace Beyond.Plugin.Runtime
                 return text.ToString();
             }
         }
+
+        // Steam ticket sign-in, version 2: capabilities, a challenge, then one poll that carries
+        // the ticket. The ticket limit is TicketMaximumBytes written as hex.
+        internal const int ExactTicketVersion = 2, RecoveryAuthVersion = 2;
+        internal const int SteamTicketMaximumHexLength = TicketMaximumBytes * 2;
+        /// <summary>
+        /// A recovery session lasts at most two hours, the same bound as an approved poll token.
+        /// </summary>
+        internal const double RecoverySessionSeconds = 7200;
+        internal sealed class TicketCapabilityState { internal int Version; }
+        internal sealed class TicketChallenge { internal string RequestId = "", PollToken = "", Audience = "", ChallengeNonce = "", Account = ""; }
+        internal static TicketCapabilityState TicketCapabilities(byte[] bytes)
+        {
+            JObject v = Read(bytes, MaximumBytes, 8192);
+            Shape(v, "version", "appId", "maxTicketBytes");
+            if (Integer(v, "appId", 892970, 892970) != 892970 || Integer(v, "maxTicketBytes", TicketMaximumBytes, TicketMaximumBytes) != TicketMaximumBytes) throw Invalid();
+            return new TicketCapabilityState { Version = (int)Integer(v, "version", 1, 1000) };
+        }
+        internal static TicketChallenge Challenge(byte[] bytes)
+        {
+            JObject v = Read(bytes, MaximumBytes, 8192);
+            Shape(v, "requestId", "pollToken", "audience", "challengeNonce", "account");
+            string request = Text(v, "requestId", 32), poll = Text(v, "pollToken", 43), audience = Text(v, "audience", 64),
+                nonce = Text(v, "challengeNonce", 43), account = Text(v, "account", 64);
+            GuidId(request);
+            // The audience must carry the version 2 prefix; the account is the opaque binding the
+            // poll must repeat.
+            if (!Secret(poll) || !Secret(nonce) || audience.Length <= TicketAudiencePrefixV2.Length ||
+                !audience.StartsWith(TicketAudiencePrefixV2, StringComparison.Ordinal) || account.Length == 0) throw Invalid();
+            return new TicketChallenge { RequestId = request, PollToken = poll, Audience = audience, ChallengeNonce = nonce, Account = account };
+        }
+        internal static string WritePollRequest(string requestId, string pollToken, string ticket, string challengeNonce)
+        {
+            GuidId(requestId);
+            // An empty ticket is allowed, so an oversized one reaches the server as a rejection;
+            // any other ticket must be upper-case hex of even length.
+            if (!Secret(pollToken) || !Secret(challengeNonce) || ticket == null || ticket.Length > SteamTicketMaximumHexLength || ticket.Length % 2 != 0 ||
+                !ticket.All(character => (character >= '0' && character <= '9') || (character >= 'A' && character <= 'F')))
+                throw Invalid();
+            using (StringWriter text = new StringWriter(CultureInfo.InvariantCulture))
+            {
+                using (JsonTextWriter v = new JsonTextWriter(text)) { v.WriteStartObject(); v.WritePropertyName("requestId"); v.WriteValue(requestId); v.WritePropertyName("pollToken"); v.WriteValue(pollToken); v.WritePropertyName("ticket"); v.WriteValue(ticket); v.WritePropertyName("challengeNonce"); v.WriteValue(challengeNonce); v.WriteEndObject(); }
+                return text.ToString();
+            }
+        }
+        internal static PollState Poll(byte[] bytes)
+        {
+            JObject v = Read(bytes);
+            Shape(v, "status", "accessToken", "account", "authVersion", "createdAt", "expiresAt");
+            string status = Text(v, "status", 32);
+            if (status != "pending" && status != "approved" && status != "denied" && status != "expired" && status != "unavailable") throw Invalid();
+            if (status != "approved") return new PollState { Status = status };
+            string token = Text(v, "accessToken", 47), account = Text(v, "account", 64);
+            if (!token.StartsWith("bm1.", StringComparison.Ordinal) || !Secret(token.Substring(4)) || account.Length == 0) throw Invalid();
+            DateTimeOffset created;
+            if (!DateTimeOffset.TryParse(Text(v, "createdAt", 64), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out created) || created.Offset != TimeSpan.Zero) throw Invalid();
+            // The expiry is checked against the issue time, with the same bound as a pairing poll.
+            return new PollState
+            {
+                Status = status, State = status, Token = token, Account = account,
+                AuthVersion = (int)Integer(v, "authVersion", 1, 1000), CreatedAt = created,
+                ExpiresAt = Expiry(v, "expiresAt", created, TimeSpan.FromHours(2).Add(TimeSpan.FromMinutes(1)))
+            };
+        }
+        /// <summary>
+        /// The poll must name the same account binding as the challenge it answers.
+        /// </summary>
+        internal static bool MatchesAccount(string challenge, string approved) { return challenge.Length != 0 && string.Equals(challenge, approved, StringComparison.Ordinal); }
     }
 }

@@ -1,6 +1,4 @@
-using Beyond.Contracts;
 using Beyond.Core;
-using Beyond.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,6 +1,5 @@
 using System;
 using Beyond.Core;
-using Beyond.UI;
 using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;

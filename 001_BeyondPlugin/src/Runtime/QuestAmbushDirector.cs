@@ -357,7 +357,7 @@ internal sealed class QuestAmbushDirector : IDisposable
         {
             // The stored key value must equal the hash fact, and the prefab hash must match the
             // authored prefab for that index.
-            return plan.TryActor(fact, index, ref definition)
+            return plan.TryActor(fact, index, out definition)
                 && actor.GetPrefab() == definition.Prefab.GetStableHashCode()
                 && actor.GetString(QuestKey, "") == fact;
         }

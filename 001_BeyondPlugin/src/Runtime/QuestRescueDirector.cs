@@ -608,7 +608,7 @@ namespace Beyond.Plugin.Runtime
       QuestAmbushActor actor = default;
       // The hash, index, prefab and quest key must all agree with the plan built from layoutHash;
       // an unparsable layout rejects the record.
-      return plan.TryGuard(hash, index, ref actor) &&
+      return plan.TryGuard(hash, index, out actor) &&
         z.GetPrefab() == actor.Prefab.GetStableHashCode() &&
         z.GetString(QuestKey, "") == hash;
     }
@@ -649,7 +649,7 @@ namespace Beyond.Plugin.Runtime
     {
       if (z == null || !z.IsValid() || !RiftCreatures.Owned(z)) return false;
       QuestAmbushActor definition = default;
-      return QuestRescuePlan.TryCurrentGuard(z.GetInt("mellarel.beyond.rift.actor", -1), ref definition) &&
+      return QuestRescuePlan.TryCurrentGuard(z.GetInt("mellarel.beyond.rift.actor", -1), out definition) &&
         z.GetPrefab() == definition.Prefab.GetStableHashCode() &&
         z.GetString(QuestKey, "").Length == 64 &&
         z.GetString(QuestKey, "") == z.GetString("mellarel.beyond.rift.hash", "");
@@ -820,7 +820,7 @@ namespace Beyond.Plugin.Runtime
       try
       {
         index = _reinforcements.NextIndex;
-        if (!QuestRescuePlan.TryCurrentGuard(index, ref definition))
+        if (!QuestRescuePlan.TryCurrentGuard(index, out definition))
           throw new InvalidOperationException("Quest reinforcement definition changed.");
         Guard guard = _guards[index];
         GameObject prefab = EnemyPrefabRegistry.Require(definition.Prefab);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using Beyond.Core;
-using Beyond.Plugin.Scene;
 using UnityEngine;
 
 namespace Beyond.Plugin.Runtime

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Beyond.Core;
-using Beyond.Plugin.Constants;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
 using BepInEx.Logging;

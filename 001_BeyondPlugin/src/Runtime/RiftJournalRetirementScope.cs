@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Beyond.Plugin.Constants;
 using Beyond.Plugin.Integration;
 using Newtonsoft.Json.Linq;
 using Beyond.Core;

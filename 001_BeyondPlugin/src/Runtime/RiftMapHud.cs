@@ -1676,7 +1676,7 @@ namespace Beyond.Plugin.Runtime
                 value.Append(L.Text("Theme damage: +30%")).Append("\n");
             }
             value.Append(request.CombatRule > 0 ? AtlasWording.Summary(request.Atlas, true, request.CombatRule)
-                : AtlasWording.Summary(effects)).Append("\n\n")
+                : AtlasWording.Summary(effects, true)).Append("\n\n")
                 .Append(AtlasWording.ChallengeNotes);
             value.Append(L.Text("\n\n<b>Rewards</b>\n"));
             value.Append(request.CombatRule > 0 ? AtlasWording.Summary(request.Atlas, false, request.CombatRule)
@@ -1931,7 +1931,7 @@ namespace Beyond.Plugin.Runtime
                     if (!EmpoweredHudLayout.TryRegion(hudRoot.rect.width,
                         hudRoot.rect.height, map,
                         labelHeight, _empoweredObstacles, pass == 1,
-                        ref labelBounds, 0))
+                        out labelBounds, 0))
                     {
                         continue;
                     }
@@ -1952,7 +1952,7 @@ namespace Beyond.Plugin.Runtime
                         if (EmpoweredHudLayout.TryRegion(hudRoot.rect.width,
                             hudRoot.rect.height, map,
                             labelHeight, _empoweredObstacles, pass == 1,
-                            ref textBounds, preferred + 4))
+                            out textBounds, preferred + 4))
                         {
                             rect.anchoredPosition = new Vector2(textBounds.Left,
                                 -textBounds.Top);
@@ -2030,6 +2030,17 @@ namespace Beyond.Plugin.Runtime
         /// <summary>
         /// Clearing the cached hash and run forces a full rebuild when the label is shown again.
         /// </summary>
+        /// <summary>
+        /// Lays the Empowered modifier label out again now (a moved map skips the .2 second poll)
+        /// and returns it, or null while it is hidden.
+        /// </summary>
+        internal RectTransform ReflowEmpoweredHud(bool mapMoved)
+        {
+            if (mapMoved) _empoweredPollAt = 0f;
+            UpdateEmpoweredHud();
+            return _empoweredLabel != null && _empoweredLabel.gameObject.activeSelf ? _empoweredLabel.rectTransform : null;
+        }
+
         void HideEmpoweredHud(bool resetRetry = false)
         {
             if (_empoweredLabel != null)

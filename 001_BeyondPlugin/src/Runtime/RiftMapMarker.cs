@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using BepInEx.Logging;
 using Beyond.Core;
-using Beyond.Plugin.Constants;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
 using HarmonyLib;

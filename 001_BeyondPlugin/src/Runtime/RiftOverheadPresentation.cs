@@ -272,6 +272,7 @@ namespace Beyond.Plugin.Runtime
         public RiftStreamTraderState[] streamTraders = Array.Empty<RiftStreamTraderState>();
         public QuestJourneyState questJourney; public QuestGuardMapState questGuards; public int questMirrorWeapon;
         public int questVictoryXp;
+        public RiftOptionalRosterData optionalSupport; public bool rewardRecoveryCheckpoint; public int gateProofVersion; public long gateChallenge, gateSequence; public bool gateClear;
     }
 
     internal sealed class QuestObjectiveInteraction : MonoBehaviour, Hoverable, Interactable

@@ -1,9 +1,6 @@
 using BepInEx;
 using Beyond.Core;
-using Beyond.Plugin.Guard;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.Protocol;
-using Beyond.Plugin.Reference;
 using Beyond.Plugin.World;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +8,6 @@ using System.Runtime.InteropServices;
 using Jotunn.Managers;
 using Newtonsoft.Json;
 using System;
-using Beyond.Plugin.Persistence;
 using BepInEx.Logging;
 using UnityEngine;
 

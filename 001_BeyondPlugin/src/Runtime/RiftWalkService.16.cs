@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Beyond.Core;
-using Beyond.Plugin.Fellowship;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.Profiles;
 using Beyond.Plugin.World;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -88,17 +86,20 @@ namespace Beyond.Plugin.Runtime
         /// Endless streams, including retained ones and those held by sessions, are checked before
         /// the fixed scenes; the first match wins.
         /// </summary>
+        private static bool ContainsRiftPosition(RiftNativeStreamScene scene, Vector3 point) => scene != null && scene.ContainsPosition(point);
+        private static bool ContainsRiftPosition(RiftNativeScene scene, Vector3 point) => scene != null && scene.ContainsPosition(point);
+
         internal bool NavigationAt(Vector3 point)
         {
             if (float.IsNaN(point.x) || float.IsInfinity(point.x) || float.IsNaN(point.z) || float.IsInfinity(point.z)) return false;
             if (ContainsRiftPosition(_endlessLocal, point)) return true;
             foreach (var retained in _retainedStreams)
-                if (ContainsRiftPosition(retained.scene, point)) return true;
+                if (ContainsRiftPosition(retained.Scene, point)) return true;
             foreach (var session in _sessions.Values)
                 if (ContainsRiftPosition(session.Endless?.Stream, point)) return true;
             if (ContainsRiftPosition(_localScene, point)) return true;
             foreach (var retained in _retainedScenes)
-                if (ContainsRiftPosition(retained.scene, point)) return true;
+                if (ContainsRiftPosition(retained.Scene, point)) return true;
             foreach (var session in _sessions.Values)
                 if (ContainsRiftPosition(session.Scene, point)) return true;
             return false;
@@ -160,9 +161,14 @@ namespace Beyond.Plugin.Runtime
             {
                 // Markers rebuild at most every 0.2 seconds, about five times a second.
                 _mapNext = Now + 0.2d;
-                // mapCount is never raised here, so the capacity check in the chest loop compares
-                // against zero.
+                // AddEndlessMapMarker raises mapCount; markers past the buffer capacity are dropped.
                 int mapCount = 0;
+                void AddEndlessMapMarker(Vector3 position, RiftMapMark mark, string label = "", bool area = false,
+                    float heading = 0f, RiftShrineKind shrineKind = RiftShrineKind.None)
+                {
+                    if (mapCount >= _mapMarkers.Length) return;
+                    _mapMarkers[mapCount++] = new RiftMapMarker(position, mark, label, area, heading, shrineKind);
+                }
                 Vector3 playerPos = Player.m_localPlayer.transform.position;
                 AddEndlessMapMarker(playerPos, RiftMapMark.You, L.Text("You"));
                 foreach (EndlessRiftStreamRoom window in _endlessWindow.Rooms)
@@ -287,7 +293,7 @@ namespace Beyond.Plugin.Runtime
                                 if (_endlessLocal.RoomScene(markerRoom)?.ContainsPosition(markerPoint) == true)
                                 {
                                     AddEndlessMapMarker(markerPoint,
-                                        markerOpened ? RiftMapMark.ChestOpened : RiftMapMark.ChestSealed);
+                                        markerOpened ? RiftMapMark.OpenedSupplyChest : RiftMapMark.SupplyChest);
                                     break;
                                 }
                             }
@@ -323,7 +329,7 @@ namespace Beyond.Plugin.Runtime
             bool hubInput = BeyondPlugin.Instance?.Runtime?.Client?.MenuOwnsInput == true;
             _riftMap.Tick(hubInput);
             _riftObjective.Update(!_riftMap.Expanded && RiftMapHud.CanShow(hubInput),
-                _riftObjectiveTitle, _riftMap.ThemeColour, _riftMap.CombatTheme);
+                _riftObjectiveTitle, _riftObjectiveDetail, _riftMap.ThemeColour, _riftMap.CombatTheme);
         }
 
         // World/run transitions need an explicit, destructive boundary.

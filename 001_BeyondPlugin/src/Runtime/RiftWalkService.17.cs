@@ -112,7 +112,7 @@ internal sealed partial class RiftWalkService : IDisposable
             // Optional support data is legal only on an "optsupport" packet and only if the roster
             // restores.
             if (packet.optionalSupport != null && (packet.kind != "optsupport" ||
-                !RiftOptionalRoster.TryRestore(packet.optionalSupport, ref optionalRoster, ref optionalError)))
+                !RiftOptionalRoster.TryRestore(packet.optionalSupport, out optionalRoster, out optionalError)))
                 return;
             foreach (string id in packet.nodes)
                 if (id == null || id.Length > 48) return;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using LocalizationManager;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Compression;
@@ -10,7 +9,6 @@ using ZNetPack=global::ZPackage;
 using UnityEngine;
 using Beyond.Core;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.UI;
 using Beyond.Plugin.World;
 using Monster=Beyond.Core.BeyondMonsterSpawner.MonsterSpec;
 

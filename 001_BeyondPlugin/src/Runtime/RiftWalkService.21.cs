@@ -14,7 +14,6 @@ using Beyond.Plugin.World;
 using Beyond.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static Beyond.Plugin.Runtime.RiftMoveProtocol;
 using Object = UnityEngine.Object;
 
 namespace Beyond.Plugin.Runtime
@@ -466,6 +465,13 @@ namespace Beyond.Plugin.Runtime
             internal double NextSend;
             internal EmpoweredTabletChest Art;
             internal string Identity = "";
+            // A chest keeps the same spacing from bloodmist offers, shrine offers and traders as
+            // from other chests.
+            private bool Near(Vector3 other) => (Position - other).sqrMagnitude <
+                EmpoweredTabletChestRules.MinimumSpacing * EmpoweredTabletChestRules.MinimumSpacing;
+            internal bool BloodmistCollides(IEnumerable<RiftBloodmistOfferState> offers) => offers.Any(o => o != null && Near(o.position));
+            internal bool ShrineCollides(IEnumerable<ShrineRoom> rooms) => rooms.Any(r => r?.Offer != null && Near(r.Offer.position));
+            internal bool TraderCollides(IEnumerable<EndlessTraderNode> traders) => traders.Any(t => t != null && t.Ready && Near(t.Point));
         }
 
         private sealed class TabletTreasureState

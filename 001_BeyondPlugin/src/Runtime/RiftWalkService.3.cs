@@ -195,7 +195,7 @@ internal sealed partial class RiftWalkService : IDisposable {
                     string? evictable = null;
                     foreach (KeyValuePair<string,(RiftPlan,RiftEncounterPlan)> pair in _lootPlans) {
                         bool live=false;
-                        foreach ((string Run,int _,RiftNativeScene _) retained in _retainedScenes)
+                        foreach ((string Run,int,RiftNativeScene) retained in _retainedScenes)
                             if (retained.Run==pair.Key) { live=true; break; }
                         if (!live) { evictable=pair.Key; break; }
                     }
@@ -231,7 +231,7 @@ internal sealed partial class RiftWalkService : IDisposable {
         TickQuestRecoveryEntry();
         // A portal is built only while the gate is open, its art is ready and the retry time has
         // passed. The quest-ready cue plays once per token.
-        foreach (Gate gate in _gates.Values) { bool open = Now < gate.Expires; bool questGate = gate.Packet.questPreview > 0; bool artReady = !questGate || !open || PrepareQuestPortalArt(); if (open && artReady && gate.Portal == null && Now >= gate.PortalRetryAt) { int slot = gate.Packet.slot; bool enterQuest = questGate; gate.Portal = CreateClientPortal(gate.Packet.origin, gate.Packet.yaw, questGate ? "Enter quest preview" : "Enter Astral Rift", () => Feedback(Enter(slot, !enterQuest)), gate.PortalStyle, ref gate.PortalRetryAt); } gate.Portal?.SetVisible(open); if (open && gate.Portal?.PresentationReady == true && _token.Length == 32 && gate.QuestReadyPresentedToken != _token && gate.Packet.questPreview > 0 && _phase == "prepared" && LocalReady && QuestPortalArtReady && gate.Packet.run == _run && gate.Packet.hash == _hash && gate.Packet.slot == _slot && _admissionPlan?.Request.QuestPreview == gate.Packet.questPreview) { gate.QuestReadyPresentedToken=_token; QuestPreviewView.Close(); _hudNext=0; _questReadySound.Play(); } }
+        foreach (Gate gate in _gates.Values) { bool open = Now < gate.Expires; bool gateQuest = gate.Packet.questPreview > 0; bool artReady = !gateQuest || !open || PrepareQuestPortalArt(); if (open && artReady && gate.Portal == null && Now >= gate.PortalRetryAt) { int slot = gate.Packet.slot; bool enterQuest = gateQuest; gate.Portal = CreateClientPortal(gate.Packet.origin, gate.Packet.yaw, gateQuest ? "Enter quest preview" : "Enter Astral Rift", () => Feedback(Enter(slot, !enterQuest)), gate.PortalStyle, ref gate.PortalRetryAt); } gate.Portal?.SetVisible(open); if (open && gate.Portal?.PresentationReady == true && _token.Length == 32 && gate.QuestReadyPresentedToken != _token && gate.Packet.questPreview > 0 && _phase == "prepared" && LocalReady && QuestPortalArtReady && gate.Packet.run == _run && gate.Packet.hash == _hash && gate.Packet.slot == _slot && _admissionPlan?.Request.QuestPreview == gate.Packet.questPreview) { gate.QuestReadyPresentedToken=_token; QuestPreviewView.Close(); _hudNext=0; _questReadySound.Play(); } }
         if (player == null) return;
         // Quest arrival is recorded once per token, only when the marker matches this run.
         if (_phase == "inside" && CurrentQuestPreview > 0 && _questArrivalToken != _token &&

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Logging;
 using Beyond.Core;
-using Beyond.Plugin.Gear;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
 using Jotunn.Extensions;
@@ -42,8 +41,8 @@ namespace Beyond.Plugin.Runtime
         /// </summary>
         private long _restoredTraderBoss = long.MinValue;
         private readonly Dictionary<int, Gate> _gates = new Dictionary<int, Gate>();
-        private readonly List<(string Scene, int Persistent, RiftNativeScene Scope)> _retainedScenes =
-            new List<(string Scene, int Persistent, RiftNativeScene Scope)>();
+        private readonly List<(string Run, int Slot, RiftNativeScene Scene)> _retainedScenes =
+            new List<(string Run, int Slot, RiftNativeScene Scene)>();
         private string _questPortalFailure = "";
         private string _run = "";
         private string _token = "";
@@ -76,7 +75,7 @@ namespace Beyond.Plugin.Runtime
         private long _endlessSelectedTraderBoss = -1L;
         private EndlessBossChoice[] _endlessChoices = Array.Empty<EndlessBossChoice>();
         private readonly Dictionary<long, RiftWalkPortal> _endlessPortals = new Dictionary<long, RiftWalkPortal>();
-        private readonly List<(string Scene, int Persistent, RiftNativeStreamScene Scope)> _retainedStreams =
+        private readonly List<(string Run, int Slot, RiftNativeStreamScene Scene)> _retainedStreams =
             new List<(string, int, RiftNativeStreamScene)>();
         private readonly Dictionary<string, StreamCombatState> _streamCombats =
             new Dictionary<string, StreamCombatState>(StringComparer.Ordinal);

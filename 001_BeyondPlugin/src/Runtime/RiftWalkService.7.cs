@@ -15,8 +15,6 @@ namespace Beyond.Plugin.Runtime;
 
 internal sealed partial class RiftWalkService : IDisposable
 {
-    double _nextTablet;
-
     static string EntrancePlacementReason(bool hub, int questPreview = 0)
     {
         if (questPreview > 0)
@@ -246,7 +244,7 @@ internal sealed partial class RiftWalkService : IDisposable
     /// </summary>
     static bool Outdoor(Vector3 p)
     {
-        var anchor = new PortalAnchor(p.x, p.y, p.z);
+        var anchor = new PortalAnchor(p.x, p.y, p.z, 0f);
         return anchor.Valid
             && p.y < 4000
             && BeyondPlugin.Instance?.Runtime?.IsBeyondPosition(p) != true
@@ -445,6 +443,24 @@ internal sealed partial class RiftWalkService : IDisposable
             throw new InvalidOperationException("Tablet replay checkpoint is unsupported; its original was retained.");
         return sequence;
     }
+    /// <summary>
+    /// Sends the Tablet opening once its reservation checkpoint is saved, in the same form as a
+    /// paid opening with the frozen Tablet snapshot attached. Nothing is sent when the owner or the
+    /// saved operation changed meanwhile; the saved operation is then settled by the Tablet probes.
+    /// </summary>
+    void SendTabletRequest(Player owner, ItemDrop.ItemData item, int rank, EmpoweredRiftSnapshot source, long sequence,
+        bool hub, TrialClient client, string hubRun, string hubToken, Vector3 hubOrigin, Vector3 gate, float yaw, AtlasProgress atlas)
+    {
+        if (owner != Player.m_localPlayer || !owner.GetInventory().ContainsItem(item) ||
+            !owner.m_customData.TryGetValue(TabletOperation, out var checkpoint) || checkpoint != _tabletCheckpoint) return;
+        var saved = RiftTierProfile.ApplyAtlas(rank, atlas.Allocation);
+        Request(new RiftWalkPacket
+        {
+            kind = "tabletopen", rank = rank, tablet = source.Capture(), tabletSequence = sequence,
+            nodes = new List<string>(saved.Nodes).ToArray(), focus = (int)saved.Focus, origin = gate, yaw = yaw
+        });
+        _phase = "opening"; _clientDeadline = Now + 610.0;
+    }
     string RequestTablet(ItemDrop.ItemData item)
     {
         var owner = Player.m_localPlayer;
@@ -486,7 +502,7 @@ internal sealed partial class RiftWalkService : IDisposable
             var account = CharacterSave.Get(owner);
             var binding = new EmpoweredRiftBinding(Guid.NewGuid().ToString("N"), owner.GetPlayerID(), World, Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), account.epoch, account.dismissedBefore);
             EmpoweredRiftSnapshot source = null;
-            if (!EmpoweredRiftSnapshot.TryCreate(binding, "DragonEgg", TabletFingerprint(item), new('0', 64), sourceModifiers, ref source, ref message))
+            if (!EmpoweredRiftSnapshot.TryCreate(binding, "DragonEgg", TabletFingerprint(item), new('0', 64), sourceModifiers, out source, out message))
                 return TabletRefused(owner, message);
             if (!TryAdmissionTier(rank, source, out var protocolRequirement))
                 return TabletRefused(owner, L.Wire("This Tablet's Rift tier is unsupported.", []));

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Beyond.Common;
-using Beyond.Content;
 using Beyond.Core;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
@@ -125,7 +123,8 @@ namespace Beyond.Plugin.Runtime
                 if (!EmpoweredTabletChestRules.ClearsTravelLanes(local.x + bounds.center.x, local.z + bounds.center.z,
                     bounds.extents.x + 0.5f, bounds.extents.z + 1f)) return;
                 // Spacing is compared squared. Each chest must also clear bloodmist offers,
-                // shrines and traders.
+                // shrines and traders, measured from this candidate point.
+                offer.Position = point;
                 if (state.Offers.Values.Any(other => ReferenceEquals(other, offer) == false &&
                     (point - other.Position).sqrMagnitude < EmpoweredTabletChestRules.MinimumSpacing *
                     EmpoweredTabletChestRules.MinimumSpacing) || offer.BloodmistCollides(s.BloodmistOffers.Values) ||

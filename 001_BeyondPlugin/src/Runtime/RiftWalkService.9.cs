@@ -303,7 +303,7 @@ namespace Beyond.Plugin.Runtime
                 EndlessRiftStreamPlan window = default;
                 string why = default;
                 if (EndlessRiftStreamPolicy.TryWindow(e.Seed, occupied, required,
-                    ref window, ref why, e.MinimumSpine))
+                    out window, out why, e.MinimumSpine))
                 {
                     e.WantedFirst = window.FirstSpine;
                     e.WantedLast = window.LastSpine;
@@ -401,7 +401,7 @@ namespace Beyond.Plugin.Runtime
                     pendingBoss + 1);
             else if (e.DropId >= 0) e.Status = L.Wire("Releasing distant empty rooms; current ground is retained.");
             else if (!walking) e.Status = L.Wire("Preparing the next rooms on every party member's machine. The forward doorway waits safely.");
-            else if (EndlessRiftStreamPlanner.TryBossRoute(reachedSpine, ref bossStage, ref bossBranch, ref bossRoom) && bossStage == pendingBoss)
+            else if (EndlessRiftStreamPlanner.TryBossRoute(reachedSpine, out bossStage, out bossBranch, out bossRoom) && bossStage == pendingBoss)
                 e.Status = TryGetEndlessBossRoom(s, pendingBoss, out _)
                     ? L.Wire("The chosen boss is the party objective. Regroup through its arena, defeat it and continue onward.")
                     : L.Wire("Both routes can advance. Follow the party leader into either boss arena to commit this checkpoint.");

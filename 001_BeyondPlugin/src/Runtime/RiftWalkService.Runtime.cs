@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using Beyond.Core;
-using Beyond.Core.Configuration;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.Net;
 using Beyond.Plugin.World;
 using UnityEngine;
 
@@ -144,8 +142,8 @@ namespace Beyond.Plugin.Runtime {
 					return session.Scene.OutdoorExposureAt(position);
 			}
 			foreach (var retained in _retainedStreams)
-				if (retained.Stream.ContainsPosition(position))
-					return retained.Stream.OutdoorExposureAt(position);
+				if (retained.Scene.ContainsPosition(position))
+					return retained.Scene.OutdoorExposureAt(position);
 			foreach (var retained in _retainedScenes)
 				if (retained.Scene.Ready && retained.Scene.ContainsPosition(position))
 					return retained.Scene.OutdoorExposureAt(position);
@@ -224,7 +222,7 @@ namespace Beyond.Plugin.Runtime {
 					if (fresh) foreach (var actor in _mapState.actors)
 						if (actor.alive && (actor.named || actor.elite) && actor.room >= 0 &&
 							actor.room < plan.Rooms.Count && scene.ContainsPosition(actor.position))
-							Add(actor.position, actor.named ? RiftMapMark.Named : RiftMapMark.Elite, actor.name, !actor.present);
+							Add(actor.position, actor.named ? RiftMapMark.Boss : RiftMapMark.Elite, actor.name, !actor.present);
 					if (_exitPortal != null)
 						Add(_exitPortal.Position, RiftMapMark.Escape, L.Text("Escape · no reward / no reentry"), false);
 					if (MapTraderPoint is Vector3 traderPoint)
@@ -260,7 +258,7 @@ namespace Beyond.Plugin.Runtime {
 				// The objective panel shows only for paid or endless runs, and never while the map
 				// is expanded.
 				_riftObjective.Update((_paidLocal || plan.IsEndless) && !_riftMap.Expanded &&
-					RiftMapHud.CanShow(menu), objectiveTitle, _riftMap.ThemeColour, _riftMap.CombatTheme);
+					RiftMapHud.CanShow(menu), objectiveTitle, _riftObjectiveDetail, _riftMap.ThemeColour, _riftMap.CombatTheme);
 			} catch (Exception caught) {
 				_riftMap?.Fail(caught);
 				_riftObjective.Hide();
@@ -334,7 +332,7 @@ namespace Beyond.Plugin.Runtime {
 						foreach (var guard in _questGuardMap.guards) {
 							if (count >= _mapMarkers.Length || !scene.ContainsPosition(guard.position)) continue;
 							_mapMarkers[count++] = new RiftMapMarker(guard.position,
-								QuestRescuePlan.IsJailer(guard.actor) ? RiftMapMark.QuestJailer : RiftMapMark.QuestGuard,
+								QuestRescuePlan.IsJailer(guard.actor) ? RiftMapMark.QuestJailer : RiftMapMark.QuestEnemy,
 								QuestRescuePlan.IsJailer(guard.actor) ? L.Text("Jailer") : QuestRescuePlan.IsReinforcement(guard.actor) ? L.Text("Ambusher") : L.Text("Mine guard"));
 						}
 						// When fewer guards are located than remain, both counts are shown. For

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using Beyond.Core;
-using Beyond.Plugin.Audio;
-using Beyond.Plugin.enums;
 using Beyond.Plugin.World;
 using BepInEx.Logging;
 using HarmonyLib;

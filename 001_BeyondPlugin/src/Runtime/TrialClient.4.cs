@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Threading.Tasks;
-using Beyond.Content;
 using Beyond.Core;
-using Beyond.Plugin.Combat;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
 using UnityEngine;

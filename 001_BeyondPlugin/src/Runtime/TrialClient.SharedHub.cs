@@ -448,6 +448,30 @@ internal sealed partial class TrialClient
         else ServerCharacterOperations.AfterDurable(() => CompleteHubReturnTransfers(player));
     }
 
+    /// <summary>
+    /// Ends a hub arrival once its checkpoint is saved: the checkpoint key is kept, so a repeated
+    /// enter only re-sends the reply, the transfer is cleared and the host is told.
+    /// </summary>
+    private void CompleteHubArrivalTransfers(Player player)
+    {
+        var order = _hubTransfer;
+        if (player != Player.m_localPlayer || order == null || order.kind != "hub_enter") return;
+        _hubCheckpoint = order.run + ":" + order.preparation;
+        _hubTransfer = null;
+        HubReply("hub_arrived", order.run, order.preparation);
+    }
+
+    /// <summary>
+    /// Ends a hub return once the player stands at the saved origin: the return transfer and the
+    /// arrival checkpoint key are cleared.
+    /// </summary>
+    private void CompleteHubReturnTransfers(Player player)
+    {
+        if (player != Player.m_localPlayer) return;
+        if (_hubTransfer?.kind == "hub_return") _hubTransfer = null;
+        _hubCheckpoint = "";
+    }
+
     private void HubReply(string kind, string run, string token)
     {
         _network.Request(CharacterRequest.WithCharacter(new TrialRequest

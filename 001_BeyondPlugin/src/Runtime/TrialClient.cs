@@ -27,16 +27,6 @@ namespace Beyond.Plugin.Runtime
         private Task<MarketplaceRecoveryDiscovery> _marketRecoveryProbe;
         private bool _marketRecoveryWarned;
         private bool _marketRecoveryEligible;
-        private sealed class AnvilBuyTicket
-        {
-            public string Id, Run, Token;
-            public long World, Character;
-            public ZDOID ActorId;
-            public ZDO Actor;
-            public float Until;
-            public object ViewContext;
-            public AnvilPurchaseFeedback Feedback = new();
-        }
         private AnvilBuyTicket _anvilBuy;
         private Player _apiMarkerOwner;
         private long _apiMarkerWorld;
@@ -452,7 +442,7 @@ namespace Beyond.Plugin.Runtime
 
         private RiftShrinePresentation _entryShrinePresentation = new();
         private readonly ManualLogSource _shrineLog;
-        private RiftShrineState _entryShrineState = RiftShrineState.Charging;
+        private RiftShrineState _entryShrineState;
         private float _dismissalRetry, _dismissalDeadline;
         private bool _dismissalAwaitingHost;
         private TrialOrder _dismissalHubReturn;
@@ -576,19 +566,38 @@ namespace Beyond.Plugin.Runtime
             }
         }
         internal void RefreshCharacter() => _nextHello = 0f;
+        /// <summary>
+        /// The client's side of the reward diagnostics: the character and bank state last received
+        /// from the host, and the locally saved account.
+        /// </summary>
+        internal string RewardStatus
+        {
+            get
+            {
+                TrialState state = _state;
+                Player player = Player.m_localPlayer;
+                string local = "no local character";
+                if (player != null)
+                {
+                    try
+                    {
+                        var account = CharacterSave.Get(player);
+                        local = "epoch=" + account.epoch + "; revision=" + account.revision + "; balance=" + account.balance
+                            + "; dismissedBefore=" + account.dismissedBefore;
+                    }
+                    catch (Exception error) { local = "unreadable: " + error.GetBaseException().Message; }
+                }
+                return "Client reward state: " + (state == null ? "no host state" : "ready=" + state.characterReady
+                    + "; blocked=" + state.bankBlocked + "; epoch=" + state.characterEpoch + "; revision=" + state.bankRevision
+                    + "; balance=" + state.bankBalance + "; commercePending=" + state.commercePending)
+                    + "\nLocal account: " + local;
+            }
+        }
         private bool _hubReturnConflict;
         private HubReturnContext.ReturnOnly _returnOnlyContext;
         private long _returnOnlySequence;
         private float _nextReadyReply;
         private RunicChestBuyTicket _runicChestBuy;
-
-        private sealed class RunicChestBuyTicket
-        {
-            public string Id, World, Character, Room, Chest, Request;
-            public bool Scrolls;
-            public float Until;
-            public RunicChestPurchaseFeedback Feedback = new();
-        }
 
         private TrialOrder _hubTransfer;
         private float _nextHubReply;

@@ -296,6 +296,31 @@ internal sealed partial class TrialHost : IDisposable
             FootprintAvailable(slot, floor)) _world.ReleaseLayout(slot, floor);
     }
 
+    /// <summary>
+    /// A support reply or arrival counts only for the session's own support preparation: same
+    /// token, run, floor and slot.
+    /// </summary>
+    private static bool MatchesSupport(Session session, TrialRequest request) =>
+        session.SupportIdentity.Matches(request.preparation, request.run, request.floor, request.slot);
+
+    /// <summary>
+    /// A client's answer to a departure preparation: "floorprepared" confirms the pending
+    /// preparation it names, "floorpreparefail" cancels it. Replies naming another peer,
+    /// character or preparation are consumed without effect.
+    /// </summary>
+    private bool HandlePreparationReply(Member member, TrialRequest request)
+    {
+        if (request.kind != "floorprepared" && request.kind != "floorpreparefail") return false;
+        PendingPreparation pending = _preparing;
+        if (pending == null || !pending.State.Matches(member.Peer, member.Character, request.preparation, "",
+            request.floor, request.slot)) return true;
+        if (request.kind == "floorprepared")
+            pending.State.Confirm(member.Peer, member.Character, request.preparation, "", request.floor, request.slot);
+        else
+            CancelPreparation("Floor preparation failed on your client. No coins were charged.");
+        return true;
+    }
+
     private void TickFloorPreparation()
     {
         PendingPreparation pending = _preparing;

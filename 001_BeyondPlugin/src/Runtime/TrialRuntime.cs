@@ -143,7 +143,7 @@ namespace Beyond.Plugin.Runtime {
   /// The compact HUD map is returned only when the client's map view belongs to the current world.
   /// </summary>
   internal bool TryProphecyHudMap(out RectTransform map){map=null;return _client!=null&&ZNet.instance!=null&&_client.TryMap(out VisitMapContext view)&&view.Scope.World==ZNet.instance.GetWorldUID()&&(map=_map?.CompactHudRoot)!=null;}
-  internal string RewardStatus=>"Beyond reward diagnostics: version="+BeyondPlugin.Version+"; world="+ZNet.instance?.GetWorldUID()+"; server="+ZNet.instance?.IsServer()+"\n"+(_host?.RewardStatus??"Host queue is remote; also run beyond_rewards on the host.")+"\n"+(_client?.RewardStatus??"No local client.")+"\n"+CommerceOwner.DiagnosticStatus()+"\n"+(BeyondPlugin.Instance?.RiftWalk?.RewardStatus??"No Rift outcome service.");
+  internal string RewardStatus=>"Beyond reward diagnostics: version="+BeyondPlugin.PluginVersion+"; world="+ZNet.instance?.GetWorldUID()+"; server="+ZNet.instance?.IsServer()+"\n"+(_host?.RewardStatus??"Host queue is remote; also run beyond_rewards on the host.")+"\n"+(_client?.RewardStatus??"No local client.")+"\n"+CommerceOwner.DiagnosticStatus()+"\n"+(BeyondPlugin.Instance?.RiftWalk?.RewardStatus??"No Rift outcome service.");
   internal bool SharedRewardSchemaReady(int rule){return _host?.SharedRewardSchemaReady(rule)??false;}
   internal void RequireSharedRewardSchema(int rule){if(_host==null)throw new InvalidOperationException("Cooperative reward journal upgrade requires host authority.");_host.RequireSharedRewardSchema(rule);}
   internal void RequireRiftBossRewardSchema(){if(_host==null)throw new InvalidOperationException("The Beyond host journal is unavailable for the continuous boss reward boundary.");_host.RequireRiftBossRewardSchema();}

@@ -28,7 +28,7 @@ internal static class BalrogAggro
             try
             {
                 var stats = Pov6Compatibility.Require("Balrog passive-tree aggro", "stats");
-                var plugin = Chainloader.PluginInfos["modmaker.pathofvalheiman"];
+                var plugin = Chainloader.PluginInfos[BeyondPlugin.PathOfValheimanGuid];
                 string hash = PovBinaryCompatibility.AssemblyHash(plugin.Metadata.Version.ToString());
                 // An empty hash means the installed version has no inspected binary; the
                 // reflective reader is then refused rather than guessed at.

@@ -87,7 +87,7 @@ internal static class BalrogArt
         var renderer = mesh.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMesh = _model.Mesh; renderer.sharedMaterials = _model.Materials;
         // The bounds are fixed and mirrored like the mesh. With updateWhenOffscreen off, culling
         // relies on these bounds.
-        renderer.bones = bones; renderer.rootBone = bones[_model.Bones["Root"]]; renderer.quality = SkinQuality.Bone4; renderer.localBounds = new Bounds(Mirror(new(-.6f, 5.3f, 2.5f)), new(23f, 16.5f, 25.5f));
+        renderer.bones = bones; renderer.rootBone = bones[_model.Bones["Root"]]; renderer.quality = SkinQuality.Bone4; renderer.localBounds = new Bounds(Mirror(new Vector3(-.6f, 5.3f, 2.5f)), new(23f, 16.5f, 25.5f));
         renderer.updateWhenOffscreen = false; renderer.shadowCastingMode = ShadowCastingMode.On; renderer.receiveShadows = true;
         }
         prefab.AddComponent<BalrogAnimation>().Initialize(_model, bones);

@@ -556,11 +556,11 @@ internal sealed class ConclaveAgent : MonoBehaviour
 				foreach (var candidate in Character.GetAllCharacters())
 				{
 					if (!ConclaveFaction.Hostile(_body, candidate)) continue;
-					var distance = (candidate.transform.position - transform.position).sqrMagnitude;
-					if (distance < nearest && _ai.CanSenseTarget(candidate))
+					var gap = (candidate.transform.position - transform.position).sqrMagnitude;
+					if (gap < nearest && _ai.CanSenseTarget(candidate))
 					{
 						_target = candidate;
-						nearest = distance;
+						nearest = gap;
 					}
 				}
 			}

@@ -638,4 +638,16 @@ namespace Beyond.Plugin.World
         }
         private void OnDestroy() => ConclaveArmy.Remove(this);
     }
+
+    /// <summary>
+    /// The stored state of one army slot. Released is 0, the value of a slot never written, so an
+    /// unused wing slot can be born into like a released one.
+    /// </summary>
+    internal enum ConclaveSlotState
+    {
+        Released = 0,
+        Requested = 1,
+        Materialising = 2,
+        Bonded = 3,
+    }
 }

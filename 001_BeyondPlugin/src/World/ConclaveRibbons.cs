@@ -155,7 +155,7 @@ internal sealed class ConclaveRibbons
         System.Numerics.Vector3 start = default, end = default;
         for (int branch = 0; branch < branches; branch++)
         {
-            ConclaveLightning.Branch(from, to, seed, branch, spread, ref start, ref end);
+            ConclaveLightning.Branch(from, to, seed, branch, spread, out start, out end);
             Vector3 root = new(start.X, start.Y, start.Z), tip = new(end.X, end.Y, end.Z);
             for (int i = 0; i < 9; i++)
             {

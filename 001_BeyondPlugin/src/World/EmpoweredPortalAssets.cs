@@ -75,7 +75,7 @@ internal sealed class EmpoweredPortalAssets : IDisposable {
                 ownedFlow.SetPixelData(buffer, 0);
                 // Lower mips are generated from level zero, then the CPU copy is dropped.
                 ownedFlow.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-                Shader additive = CosmicPortalAssets.Native("Additive");
+                Material additive = CosmicPortalAssets.Native("Additive");
                 _flow = Own(new Material(additive) {
                     name = "Beyond unstable additive fracture", mainTexture = ownedFlow,
                     mainTextureScale = Vector2.one, mainTextureOffset = Vector2.zero,
@@ -107,12 +107,12 @@ internal sealed class EmpoweredPortalAssets : IDisposable {
     /// </summary>
     private Mesh Mesh(EmpoweredPortalKind kind, bool halo) {
         var art = EmpoweredPortalArt.Cracks(kind, halo);
-        Vector3[] positions = new Vector3[art.Positions.Length / 3];
+        Vector3[] positions = new Vector3[art.Vertices.Length / 3];
         Vector2[] uvs = new Vector2[positions.Length];
         WorldColor[] colors = new WorldColor[positions.Length];
         for (int i = 0; i < positions.Length; i++) {
-            positions[i] = new Vector3(art.Positions[i * 3], art.Positions[i * 3 + 1], art.Positions[i * 3 + 2]);
-            uvs[i] = new Vector2(art.Uvs[i * 2], art.Uvs[i * 2 + 1]);
+            positions[i] = new Vector3(art.Vertices[i * 3], art.Vertices[i * 3 + 1], art.Vertices[i * 3 + 2]);
+            uvs[i] = new Vector2(art.Uv[i * 2], art.Uv[i * 2 + 1]);
             colors[i] = new WorldColor(art.Colors[i * 4], art.Colors[i * 4 + 1], art.Colors[i * 4 + 2], art.Colors[i * 4 + 3]);
         }
         Mesh mesh = Own(new Mesh {

@@ -1,6 +1,7 @@
 using Beyond.Plugin.Integration;
 using System.Collections.Generic;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Beyond.Plugin.World;
 
@@ -88,6 +89,52 @@ internal sealed class EncounterActors(PovAdapter pov, Vector3 arena, int floor, 
         }
         point = default;
         return false;
+    }
+
+    // Places one creature of this run near a local arena point. The prefab must already be
+    // registered for network spawning and the spot must pass Position; the body is tagged with the
+    // run, the arena and its home before Beyond's power and modifiers are applied. A champion gets
+    // the named-target health.
+    public bool Spawn(string run, BossCreature creature, Vector3 local, bool champion,
+        EncounterParticipants participants, out ZDOID id)
+    {
+        id = default;
+        if (_stopped) return false;
+        _run = run;
+        var prefab = EnemyPrefabRegistry.Require(creature.Prefab);
+        var capsule = prefab.GetComponent<CapsuleCollider>();
+        // The template's own capsule sets the spacing; a body without one is treated as 1 wide.
+        var radius = capsule == null ? 1f : capsule.radius * Mathf.Abs(prefab.transform.localScale.x);
+        if (!Position(local, radius, prefab.GetComponent<Character>().m_flying, participants, out var point))
+            return false;
+        var instance = Object.Instantiate(prefab, point, Quaternion.identity);
+        try
+        {
+            var zdo = instance.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("mellarel.beyond.run", run);
+            zdo.Set("mellarel.beyond.arena", _arena);
+            zdo.Set("mellarel.beyond.home", point);
+            id = zdo.m_uid;
+            _owned.Add(id);
+            _pov.ConfigureSpawn(instance.GetComponent<Character>(), creature.Level, creature.Modifiers,
+                champion ? _power.ForNamedTarget() : _power, _floor);
+            return true;
+        }
+        catch
+        {
+            // A spawn that fails after instantiation is removed so it never becomes an untracked
+            // enemy.
+            if (ZNetScene.instance != null)
+            {
+                var view = instance.GetComponent<ZNetView>();
+                if (view != null && view.IsValid())
+                {
+                    view.ClaimOwnership();
+                    ZNetScene.instance.Destroy(instance);
+                }
+            }
+            throw;
+        }
     }
 
     public void Destroy(ZDOID id)

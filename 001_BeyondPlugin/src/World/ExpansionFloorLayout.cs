@@ -7,7 +7,7 @@ namespace Beyond.Plugin.World;
 internal static class ExpansionFloorLayout
 {
     private static Vector3 At(RouteRoom room, float y = 0)
-        => new Vector3(room.X, y, room.Z);
+        => new Vector3((float)room.X, y, (float)room.Z);
     /// <summary>
     /// The entry is raised 2 units above the first room of the route.
     /// </summary>

@@ -4,7 +4,6 @@ using HarmonyLib;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.Rendering;
 
 namespace Beyond.Plugin.World;

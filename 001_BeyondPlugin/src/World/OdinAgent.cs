@@ -346,10 +346,10 @@ namespace Beyond.Plugin.World
                 {
                     if (Hostile(candidate) && (Actor != OdinActor.Raven || candidate is Player))
                     {
-                        float distance = (candidate.transform.position - transform.position).sqrMagnitude;
-                        if (distance < best && _ai.CanSeeTarget(candidate))
+                        float gap = (candidate.transform.position - transform.position).sqrMagnitude;
+                        if (gap < best && _ai.CanSeeTarget(candidate))
                         {
-                            best = distance;
+                            best = gap;
                             _target = candidate;
                         }
                     }
@@ -1361,8 +1361,8 @@ namespace Beyond.Plugin.World
             // after all 192 the scan starts again from the first.
             for (int attempt = 0; attempt < 6 && _arrivalSite < 192; attempt++)
             {
-                OdinPlacementRules.BossOffset(_arrivalSite++, ref right, ref behind,
-                    ref height);
+                OdinPlacementRules.BossOffset(_arrivalSite++, out right, out behind,
+                    out height);
                 Vector3 target = challenger.GetPosition();
                 // Arrival offsets are relative to the challenger's rotation, and a candidate is
                 // used only when the boss fits there and has an attack line to the challenger.
@@ -2105,8 +2105,8 @@ namespace Beyond.Plugin.World
             float right = 0, behind = 0, height = 0;
             for (int attempt = 0; attempt < 6 && _pursuitSite < 108; attempt++)
             {
-                OdinPursuitRules.Offset(_pursuitSite++, ref right, ref behind,
-                    ref height);
+                OdinPursuitRules.Offset(_pursuitSite++, out right, out behind,
+                    out height);
                 Vector3 candidate = target + new Vector3(right, 0, behind);
                 if (!_pursuitPlacement.TryBoss(candidate, out Vector3 spawn)
                     || !HiddenFromView(spawn, _viewOrigin, _viewForward,

@@ -282,7 +282,7 @@ namespace Beyond.Plugin.World
                     for (int i=0;i<12;i++)
                     {
                         float a0=i/12f*Mathf.PI*2,a1=(i+.78f)/12f*Mathf.PI*2;
-                        var p0=_agent.Origin+new Vector3(Mathf.Cos(a0)*r,0.12f,Mathf.Sin(a0)*r), p1=_agent.Origin+new Vector3(Mathf.Cos(a1)*r,.15f,Mathf.Sin(a1)*r);
+                        Vector3 p0=_agent.Origin+new Vector3(Mathf.Cos(a0)*r,0.12f,Mathf.Sin(a0)*r), p1=_agent.Origin+new Vector3(Mathf.Cos(a1)*r,.15f,Mathf.Sin(a1)*r);
                         Electrical(Channel(p0,p1,52+i,age,8),9,0.015f,fade*power,true);
                     }
                     // Dust is emitted on its own 0.12 s clock, not once per rebuild.

@@ -7,7 +7,7 @@ internal static class PortalPlacement
 {
     private static readonly int Ground = LayerMask.GetMask("terrain", "piece", "static_solid", "Default");
     private static readonly int Solid = Ground | LayerMask.GetMask("character", "character_net");
-    internal static PortalAnchor Anchor(Vector3 point, float yaw) => new(point.x, point.y, point.z, yaw);
+    internal static PortalAnchor Anchor(Vector3 point, float yaw = 0f) => new(point.x, point.y, point.z, yaw);
 
     /// <summary>Grounded, level dry-land clearance for the arch body.</summary>
     public static bool Clear(Vector3 point, bool quest = false, float yaw = 0) => Anchor(point, yaw).Valid && ZoneSystem.instance != null && point.y > ZoneSystem.instance.m_waterLevel + 0.2f

@@ -159,7 +159,7 @@ namespace Beyond.Plugin.World
             {
                 Core.QuestAmbushActor value = default;
                 if (!QuestAmbushDirector.IsExactActor(native, run, slot, layout) ||
-                    !new Core.QuestAmbushPlan(layout).TryActor(hash, actor, ref value) ||
+                    !new Core.QuestAmbushPlan(layout).TryActor(hash, actor, out value) ||
                     native.GetPrefab() != value.Prefab.GetStableHashCode())
                 {
                     return false;
@@ -172,9 +172,9 @@ namespace Beyond.Plugin.World
             }
             if (quest == 2)
             {
-                Core.QuestRescueActor value = default;
+                Core.QuestAmbushActor value = default;
                 if (!QuestRescueDirector.IsExactActor(native, run, slot, layout) ||
-                    !new Core.QuestRescuePlan(layout).TryGuard(hash, actor, ref value) ||
+                    !new Core.QuestRescuePlan(layout).TryGuard(hash, actor, out value) ||
                     native.GetPrefab() != value.Prefab.GetStableHashCode())
                 {
                     return false;

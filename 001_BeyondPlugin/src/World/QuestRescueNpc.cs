@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using Valheiman.Api;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.UI;
 
 namespace Beyond.Plugin.World;
 

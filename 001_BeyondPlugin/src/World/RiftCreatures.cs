@@ -214,6 +214,12 @@ internal static class RiftCreatures {
     if (!Ready) throw new InvalidOperationException("Rift actor sources are still warming: " + Status);
   }
 
+  /// <summary>
+  /// Prepares one admitted optional creature the way the catalogue's own creatures are prepared;
+  /// a replay reuses the prepared template.
+  /// </summary>
+  internal static void RegisterOptional(RiftEncounterCreature creature) => RegisterOne(creature);
+
   static void RegisterOne(RiftEncounterCreature source) {
     var prefab = PrefabFor(source);
     // Conclave clones already exist, so components are added only when missing, which keeps

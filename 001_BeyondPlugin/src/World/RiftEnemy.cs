@@ -3,6 +3,7 @@ using Beyond.Core;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using System.Text;
@@ -154,6 +155,7 @@ internal sealed class RiftEncounterPackPrefab : MonoBehaviour {
 
 internal static class RiftEncounterPackPrefabs {
     static readonly Dictionary<string, RiftEncounterPackPrefab> Templates = new(StringComparer.Ordinal);
+    static readonly Dictionary<string, GameObject[]> OptionalActors = new(StringComparer.Ordinal);
     static ZNetScene _scene; static GameObject _root;
     /// <summary>
     /// Templates belong to a single ZNetScene instance. A scene swap counts as not ready until the
@@ -164,7 +166,7 @@ internal static class RiftEncounterPackPrefabs {
 
     internal static void ClearWorld() {
         if (_root != null) UnityEngine.Object.Destroy(_root);
-        _root = null; _scene = null; Templates.Clear();
+        _root = null; _scene = null; Templates.Clear(); OptionalActors.Clear();
     }
 
     internal static bool WarmStep() {
@@ -184,6 +186,21 @@ internal static class RiftEncounterPackPrefabs {
         // next step retries the same pack.
         try { var template = go.AddComponent<RiftEncounterPackPrefab>(); template.Bind(definition); Templates.Add(definition.Id, template); return Ready; }
         catch { UnityEngine.Object.Destroy(go); throw; }
+    }
+    /// <summary>
+    /// Binds an optional formation to its actors' network prefabs. Optional members come from the
+    /// optional catalogue, not the encounter catalogue, and their bindings are kept apart, so Ready
+    /// and Count still describe the encounter catalogue alone.
+    /// </summary>
+    internal static void PrepareOptional(RiftEncounterPackTemplate definition) {
+        var actors = new GameObject[definition.Formation.Count];
+        for (int i = 0; i < actors.Length; i++) {
+            string id = definition.Formation[i].CreatureId;
+            var entry = RiftOptionalEnemyCatalogue.Entries.FirstOrDefault(e => e.Creature.Id == id)
+                ?? throw new InvalidOperationException("Unknown optional Rift formation member: " + id);
+            actors[i] = EnemyPrefabRegistry.Require(RiftCreatures.PrefabFor(entry.Creature));
+        }
+        OptionalActors[definition.Id] = actors;
     }
     internal static RiftEncounterPackPrefab Require(string id) {
         // A template is rejected if the catalogue hash changed or its actor count no longer

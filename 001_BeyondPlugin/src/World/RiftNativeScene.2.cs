@@ -16,7 +16,7 @@ internal sealed partial class RiftNativeScene : IDisposable
         if (blueprint.Natural != null) { foreach (Action action in NaturalRoomSteps(room)) yield return action; yield break; }
         // Cells with a timber tile take no stone floor piece, because the timber tile covers them.
         HashSet<(int X, int Z)> raisedCells = new(blueprint.Floor.Where(t => t.Timber).Select(t => (t.X, t.Z)));
-        foreach (RiftFloorTile? part in blueprint.Floor)
+        foreach (RiftFloorTile part in blueprint.Floor)
         {
             // Tilts the tile along its slope and stretches it to cover the slope length. Slope 0.5
             // gives a length of 2 * sqrt(1.25), about 2.24, and a pitch of about -26.6 degrees.
@@ -25,7 +25,7 @@ internal sealed partial class RiftNativeScene : IDisposable
             if (!part.Timber)
                 yield return () => Piece(room, "MountainKit_int_floor_2x2", new(part.X,blueprint.CeilingHeight,part.Z), Quaternion.Euler(180,0,0), Vector3.one, ceiling:true);
         }
-        foreach (Action action in TerraceSteps(room)) yield return action;
+        foreach (Action action in TerraceBackingSteps(room)) yield return action;
         foreach (IGrouping<int, RiftFloorTile> row in blueprint.Floor.Where(t => !t.Timber).GroupBy(t => t.Z))
         {
             int[] columns = row.Select(t => t.X).OrderBy(x => x).ToArray();
@@ -69,7 +69,7 @@ internal sealed partial class RiftNativeScene : IDisposable
             // bottom of 4, it is 2 high, centred at 5.
             yield return () => Support(room.Root, "Closed masonry course", new Vector3(x,(blueprint.WallHeight+bottom)*.5f,z), new Vector3(2,blueprint.WallHeight-bottom,1), Quaternion.Euler(0,yaw,0));
         }
-        foreach (RiftDressing? part in blueprint.Dressing) yield return () => Detail(room, part);
+        foreach (RiftDressing part in blueprint.Dressing) yield return () => Detail(room, part);
         if (IsCatalogue)
         {
             foreach (Vector3 side in new[] { Vector3.forward, Vector3.right, Vector3.back, Vector3.left })

@@ -226,9 +226,9 @@ sealed partial class RiftNativeScene : IDisposable
             var xx = x;
             var zz = z;
             yield return () => Piece(model, "MountainKit_int_floor_2x2",
-                new(xx, 0, zz), Quaternion.identity);
+                new(xx, 0, zz), Quaternion.identity, Vector3.one);
             yield return () => Piece(model, "MountainKit_int_floor_2x2",
-                new(xx, height, zz), Quaternion.Euler(180, 0, 0), ceiling: true);
+                new(xx, height, zz), Quaternion.Euler(180, 0, 0), Vector3.one, ceiling: true);
         }
         // Supports come in 8-long slabs, with the last one shortened. Start 0 and end 20 give 0-8,
         // 8-16 and a 4-long slab at 16-20.
@@ -256,7 +256,7 @@ sealed partial class RiftNativeScene : IDisposable
             {
                 var yy = y;
                 yield return () => Piece(model, "stone_wall_2x1",
-                    new(side * 6, yy + 1, zz), Quaternion.Euler(0, 90, 0));
+                    new(side * 6, yy + 1, zz), Quaternion.Euler(0, 90, 0), Vector3.one);
             }
             yield return () => Support(model.Root, "Enclosed passage wall",
                 new(side * 6, height * .5f, zz), new(1, height, 2),
@@ -318,7 +318,7 @@ sealed partial class RiftNativeScene : IDisposable
                     cap = NaturalDescription(
                         surface.Label, surface.Vertices, surface.Triangles,
                         surface.UV, surface.Normals, true, false, source.Scale);
-                    cap.Snow = visual.UseSnow;
+                    cap.Snow = visual.Snow;
                 };
                 yield return () => NaturalSurface(room, cap, false,
                     new(source.X, source.Y, source.Z), Quaternion.Euler(0, source.Yaw, 0));

@@ -572,6 +572,12 @@ internal sealed partial class RiftNativeScene : IDisposable
                 QueryTriggerInteraction.Ignore);
         }
 
+        // A footing point must fall on one of the room's floor cells (2-unit squares keyed by
+        // their odd centre coordinate) and inside the visible outline, with 0.15 of tolerance.
+        bool ProbeFoot(float px, float pz) =>
+            room.FloorCells.Contains((Mathf.FloorToInt(px / 2f) * 2 + 1, Mathf.FloorToInt(pz / 2f) * 2 + 1)) &&
+            (room.VisibleOutline?.Contains(px, pz, 0.15f) ?? true);
+
         // Octagon corners sit at 22.5 degrees plus multiples of 45, pushed out by 1/cos(22.5
         // degrees) so that each edge midpoint lies on the ellipse with semi-axes 0.1625 and
         // 0.2125. Corner 0 is about (0.1625, 0, 0.088).

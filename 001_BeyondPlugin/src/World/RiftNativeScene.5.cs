@@ -384,8 +384,11 @@ internal sealed partial class RiftNativeScene : IDisposable
             worldSupply.x - arrivalPad.x,
             worldSupply.z - arrivalPad.z).sqrMagnitude < 16)
             return false;
-        return RiftSupplyChest.TryPosition(
-            worldSupply, rotation, room.Root, out position, out rejection);
+        // The chest's own support check reports no reason of its own.
+        rejection = "chest-support";
+        if (!RiftSupplyChest.TryPosition(worldSupply, rotation, room.Root, out position)) return false;
+        rejection = "";
+        return true;
     }
 
     internal Vector3 RoomPoint(int index, Vector3 local) =>

@@ -18,19 +18,19 @@ internal sealed partial class RiftNativeScene : IDisposable
         var b = Mathf.Cos(MathF.PI / 8F);
         return new Vector3(Mathf.Cos(a) / b * 0.1625F, 0, Mathf.Sin(a) / b * 0.2125F);
     }
-    private void RequireClearance(string label, Vector3 local, [Optional, DefaultParameterValue(0.45F)] float radius, [Optional, DefaultParameterValue(2F)] float height, ref auz build)
+    private void CheckStreamRoomClearance(string label, Vector3 local, [Optional, DefaultParameterValue(0.45F)] float radius, [Optional, DefaultParameterValue(2F)] float height, Room room)
     {
         // The query starts 0.2 above the point so the floor under it isn't reported. With the
         // defaults the end centres sit 0.65 and 1.75 above local, spanning 0.2 to 2.2. Height must
         // be at least twice radius to keep the ends in order.
-        var b = build.room.Root.TransformPoint(local + Vector3.up * (0.2F));
+        var b = room.Root.TransformPoint(local + Vector3.up * (0.2F));
         // Any hit fails the build. The fixed buffer may truncate, but only a count above zero
         // matters, and the message names the first collider.
         if (Physics.OverlapCapsuleNonAlloc(b + Vector3.up * radius, b + Vector3.up * (height - radius), radius,
             _clearanceHits, LayerMask.GetMask("static_solid"), QueryTriggerInteraction.Ignore) > 0)
         {
             throw new InvalidOperationException("Streamed Rift clearance blocked: " +
-                build.room.Root.name + "; " + label + "; " + _clearanceHits[0].name);
+                room.Root.name + "; " + label + "; " + _clearanceHits[0].name);
         }
     }
     internal sealed class Batch

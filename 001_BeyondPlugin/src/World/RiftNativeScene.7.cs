@@ -19,7 +19,7 @@ namespace Beyond.Plugin.World
             // A quest preview replaces the whole build with the quest steps.
             if (Plan.Request.QuestPreview > 0)
             {
-                foreach (var step in QuestSteps()) yield return step;
+                foreach (var step in QuestScenerySteps()) yield return step;
             }
             else
             {

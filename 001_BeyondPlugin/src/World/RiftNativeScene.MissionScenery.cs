@@ -19,8 +19,8 @@ internal sealed partial class RiftNativeScene : IDisposable
     /// </summary>
     internal IEnumerable<Action> QuestScenerySteps()
     {
-        ast plan = new ast();
-        plan.jpw = this;
+        QuestBuild plan = new QuestBuild();
+        plan.scene = this;
         // Fails early on a rendering client without instancing; headless servers skip this because
         // they draw nothing.
         if (!ServerPresentation.Headless && !SystemInfo.supportsInstancing)
@@ -29,11 +29,11 @@ internal sealed partial class RiftNativeScene : IDisposable
         }
         plan.quest = Plan.Request.QuestPreview;
         plan.headless = ServerPresentation.Headless;
-        Task<(QuestLandscapeLayout, List<QuestSceneryPiece>)> layoutTask = Task.Run<(QuestLandscapeLayout, List<QuestSceneryPiece>)>(plan.jpx);
+        Task<(QuestLandscapeLayout, List<QuestSceneryPiece>)> layoutTask = Task.Run<(QuestLandscapeLayout, List<QuestSceneryPiece>)>(plan.LoadLandscape);
         while (!layoutTask.IsCompleted)
         {
             // Keeps yielding until the layout task ends, so the frame never blocks on it.
-            yield return asq.jnt.jpk;
+            yield return Lambdas.Instance.NoOp;
         }
         if (layoutTask.IsFaulted)
         {
@@ -61,10 +61,10 @@ internal sealed partial class RiftNativeScene : IDisposable
 
         foreach (QuestSceneryPiece piece in plan.pieces)
         {
-            asu survey = new asu();
-            survey.jqb = plan;
+            QuestPieceBudget survey = new QuestPieceBudget();
+            survey.build = plan;
             survey.piece = piece;
-            yield return survey.jqc;
+            yield return survey.PlanPiece;
         }
 
         List<string> required = new List<string>(plan.@required);
@@ -77,29 +77,29 @@ internal sealed partial class RiftNativeScene : IDisposable
 
         foreach ((string, bool) model in plan.models)
         {
-            asv build = new asv();
-            build.jqd = plan;
+            QuestModelPreparation build = new QuestModelPreparation();
+            build.build = plan;
             build.source = model;
-            yield return build.jqe;
+            yield return build.Prepare;
         }
 
         // Surfaces and materials are visual only, so the whole block is skipped on a headless
         // server.
         if (!ServerPresentation.Headless)
         {
-            asw surfaces = new asw();
-            surfaces.jqf = plan;
+            QuestStoneUpload surfaces = new QuestStoneUpload();
+            surfaces.build = plan;
             surfaces.stonePaint = null;
-            Task surfaceTask = Task.Run(surfaces.jqg);
+            Task surfaceTask = Task.Run(surfaces.ReadPaint);
             while (!surfaceTask.IsCompleted)
             {
-                yield return asq.jnt.jpl;
+                yield return Lambdas.Instance.SecondNoOp;
             }
             if (surfaceTask.IsFaulted)
             {
                 throw new InvalidOperationException("Quest surface preparation failed.", surfaceTask.Exception);
             }
-            yield return surfaces.jqh;
+            yield return surfaces.Upload;
 
             // A family's material is built only when some piece without a native prefab uses it,
             // so unused families cost nothing.
@@ -107,7 +107,7 @@ internal sealed partial class RiftNativeScene : IDisposable
             foreach (string family in families)
             {
                 bool needed = false;
-                foreach (QuestSceneryPiece piece in surfaces.jqf.pieces)
+                foreach (QuestSceneryPiece piece in surfaces.build.pieces)
                 {
                     if (QuestNativeAssets.PrefabFor(piece) == null && QuestSceneryMesh.MaterialFamily(piece) == family)
                     {
@@ -119,20 +119,20 @@ internal sealed partial class RiftNativeScene : IDisposable
                 {
                     continue;
                 }
-                asx material = new asx();
-                material.jqi = surfaces;
+                QuestTextureUpload material = new QuestTextureUpload();
+                material.stone = surfaces;
                 material.surface = family;
-                yield return material.jqj;
+                yield return material.Create;
             }
         }
 
         plan.room = new Room();
-        yield return plan.jpy;
+        yield return plan.CreateRoom;
 
         foreach (QuestSceneryPiece piece in plan.pieces)
         {
-            asy placement = new asy();
-            placement.jqk = plan;
+            QuestPiecePlacement placement = new QuestPiecePlacement();
+            placement.build = plan;
             placement.piece = piece;
             placement.shape = null;
             placement.prefab = QuestNativeAssets.PrefabFor(placement.piece);
@@ -142,37 +142,37 @@ internal sealed partial class RiftNativeScene : IDisposable
             placement.rotation = Quaternion.Euler(0f, placement.piece.Yaw, 0f);
             if (placement.prefab != null)
             {
-                asz native = new asz();
-                native.jqq = placement;
+                QuestModelPlacement native = new QuestModelPlacement();
+                native.placement = placement;
                 native.flame = null;
                 // A headless server builds a native piece only when it has collision, since
                 // nothing is drawn there.
-                if (!ServerPresentation.Headless || native.jqq.piece.Collision)
+                if (!ServerPresentation.Headless || native.placement.piece.Collision)
                 {
-                    yield return native.jqr;
+                    yield return native.Place;
                 }
-                if (native.jqq.piece.Kind is QuestSceneryKind.Torch or QuestSceneryKind.Brazier)
+                if (native.placement.piece.Kind is QuestSceneryKind.Torch or QuestSceneryKind.Brazier)
                 {
-                    yield return native.jqs;
+                    yield return native.AddFixture;
                 }
                 continue;
             }
 
-            yield return placement.jql;
+            yield return placement.ResolveShape;
             // The cage gate takes its own step in place of the usual mesh and collision steps.
             if (placement.piece.Asset == "iron_cage_gate")
             {
-                yield return placement.jqm;
+                yield return placement.BuildCageGate;
                 continue;
             }
-            yield return placement.jqn;
+            yield return placement.PlaceSurface;
             if (placement.piece.Collision)
             {
-                yield return placement.jqo;
+                yield return placement.PlaceCollision;
             }
             if (placement.piece.Kind is QuestSceneryKind.Torch or QuestSceneryKind.Brazier)
             {
-                yield return placement.jqp;
+                yield return placement.PlaceFixture;
             }
         }
 
@@ -185,30 +185,30 @@ internal sealed partial class RiftNativeScene : IDisposable
         plan.escapeColliders = new List<BoxCollider>(plan.landscape.EscapeBarriers.Count);
         foreach (QuestBoundaryBarrier barrier in plan.landscape.EscapeBarriers)
         {
-            ata escape = new ata();
-            escape.jqt = plan;
+            QuestBarrierPlacement escape = new QuestBarrierPlacement();
+            escape.build = plan;
             escape.barrier = barrier;
-            yield return escape.jqu;
+            yield return escape.Place;
         }
-        yield return plan.jpz;
-        yield return asq.jnt.jpm;
+        yield return plan.FinalizeRoom;
+        yield return Lambdas.Instance.SyncPhysics;
 
         // These colliders are handled only after the two steps above, which run once every barrier
         // exists.
         foreach (BoxCollider collider in plan.escapeColliders)
         {
-            atb escapeCollider = new atb();
+            QuestBarrierCheck escapeCollider = new QuestBarrierCheck();
             escapeCollider.collider = collider;
-            yield return escapeCollider.jqv;
+            yield return escapeCollider.Validate;
         }
 
         foreach ((float, float) probe in QuestRouteSupport.Probes(plan.landscape))
         {
-            atc support = new atc();
-            support.jqw = plan;
+            QuestRouteCheck support = new QuestRouteCheck();
+            support.build = plan;
             support.p = probe;
-            yield return support.jqx;
+            yield return support.Validate;
         }
-        yield return plan.jqa;
+        yield return plan.MarkFinished;
     }
 }

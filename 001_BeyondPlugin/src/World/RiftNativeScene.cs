@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using UI;
 using UnityEngine;
 using Logger = Jotunn.Logger;
 
@@ -91,7 +90,6 @@ internal sealed partial class RiftNativeScene : System.IDisposable
     internal Beyond.Core.RiftRoomBlueprint RoomBlueprint(int index) => _rooms[index].Blueprint;
     internal RiftAquaticRoom AquaticRoom(int index) =>
         index < 0 || index >= _rooms.Count ? null : _rooms[index].Root.GetComponent<RiftAquaticRoom>();
-    internal static readonly Vector3 InspectionOrigin = new(0f, 800f, 0f);
     internal RiftNativeScene(Beyond.Core.RiftPlan plan, bool catalogue = false, Vector3? origin = null)
     {
         Plan = plan;
@@ -112,7 +110,7 @@ internal sealed partial class RiftNativeScene : System.IDisposable
             _assets = plan.Request.QuestPreview > 0
                 ? new RiftNativeAssetLease(Beyond.Core.QuestNativeAssets.Ids)
                 : new RiftNativeAssetLease();
-            _scenery = new NativeScenery(_root.transform, includeDecorations: true, _assets.Resolve, _assets.ResolveMaterial);
+            _scenery = new NativeScenery(_root.transform, true, _assets.Resolve, _assets.ResolveMaterial);
         }
         else
         {
@@ -121,7 +119,7 @@ internal sealed partial class RiftNativeScene : System.IDisposable
             _scenery = _session.Scenery;
         }
         // Build runs lazily, and nothing is built until Step advances it.
-        _work = new Beyond.Core.PreparationWork(Build().GetEnumerator());
+        _work = new Beyond.Core.PreparationWork(RealisedSteps().GetEnumerator());
         // AttachLifetime() enables native Camera.onPreCull for non-headless hosts.
         // Keep imperative rendering attached for the native root's whole lifetime.
         AttachLifetime();

@@ -115,7 +115,7 @@ internal static class RiftRoomSessionCache
             // Kept inactive so prefab sources built under it never render or run in the scene.
             Sources = new GameObject("Beyond inactive world-session Rift sources");
             Sources.SetActive(false);
-            Scenery = new NativeScenery(Sources.transform, asyncCore: true, Assets.Resolve, Assets.ResolveMaterial);
+            Scenery = new NativeScenery(Sources.transform, true, Assets.Resolve, Assets.ResolveMaterial);
             Builder = RiftNativeScene.CreateModuleBuilder(Assets, Scenery);
             CancellationToken token = _cancel.Token;
             // Planning runs off the main thread and must not touch Unity objects; it is cancelled

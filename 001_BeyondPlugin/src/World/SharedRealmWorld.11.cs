@@ -28,6 +28,15 @@ internal sealed partial class SharedRealmWorld : IDisposable
 
     internal float CombatHeight(float x, float z) => _basinSurface.Height(x, z);
 
+    // The current (revision 6) basin's ground, as each earlier revision has its own RevisionN
+    // height and normal.
+    internal float BasinHeight(float x, float z) => _basinSurface.Height(x, z);
+
+    // Central difference over 1 m with a vertical of 1, as the earlier revisions' normals.
+    private Vector3 BasinNormal(float x, float z) => new Vector3(
+        BasinHeight(x - .5f, z) - BasinHeight(x + .5f, z), 1f,
+        BasinHeight(x, z - .5f) - BasinHeight(x, z + .5f)).normalized;
+
     private IEnumerable<Action> BuildPreview()
     {
         foreach (BossCreature source in BasinRealmCreatures.Definitions)

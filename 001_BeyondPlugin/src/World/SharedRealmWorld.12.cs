@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using Beyond.Core;
-using Beyond.Plugin.Config;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -184,7 +183,7 @@ namespace Beyond.Plugin.World
                 outerLower.y = BasinHeight(outerLower.x, outerLower.z); outerUpper.y = BasinHeight(outerUpper.x, outerUpper.z);
                 builder.Quad(outerLower, lower, upper, outerUpper, Vector2.zero, Vector2.up, Vector2.one, Vector2.right, true);
             }
-            ObjectMesh("continuous arched cave", builder.Build("Basin organic cave shell"), _showcaseMaterials[6]);
+            ObjectMesh("continuous arched cave", builder.Build("Basin organic cave shell"), _showcaseMaterials[6], true);
         }
         private void BasinCaveChamber()
         {
@@ -340,7 +339,7 @@ namespace Beyond.Plugin.World
                 // When there is no basin water, the river level is used near the river, within
                 // half-width + 16. Elsewhere the level is -4.
                 if (float.IsNegativeInfinity(water))
-                    water = FracturedBasinLayout.RiverDistance(px, pz, ref riverWater) < FracturedBasinLayout.RiverHalfWidth(px, pz) + 16 ? riverWater : -4;
+                    water = FracturedBasinLayout.RiverDistance(px, pz, out riverWater) < FracturedBasinLayout.RiverHalfWidth(px, pz) + 16 ? riverWater : -4;
                 // Reeds need to be within 4.5 of the shore, between 0.35 below and 2.4 above the
                 // water, and on flat ground.
                 if (_basinSurface.ShoreDistance(px, pz) > 4.5f || py < water - .35f || py > water + 2.4f || _basinSurface.Reserved(px, pz, -.5f) || _basinSurface.Opening(px, pz) || BasinNormal(px, pz).y < .72f)

@@ -197,24 +197,24 @@ namespace Beyond.Plugin.World
                         // A light is placed only if the centre and all eight points on a 1.6-unit
                         // ring beside the cave have finite heights; any gap skips the whole
                         // pocket.
-                        if (!float.IsFinite(drk(p.x, p.z)))
+                        if (!float.IsFinite(PreviewBasinFloorY(p.x, p.z)))
                         {
                             return;
                         }
                         for (var z = 0; z < 8; z++)
                         {
                             var a = z * Mathf.PI / 4f;
-                            if (!float.IsFinite(drk(p.x + Mathf.Cos(a) * 1.6f, p.z + Mathf.Sin(a) * 1.6f)))
+                            if (!float.IsFinite(PreviewBasinFloorY(p.x + Mathf.Cos(a) * 1.6f, p.z + Mathf.Sin(a) * 1.6f)))
                             {
                                 return;
                             }
                         }
                         _scenery.PlaceLandscape(_root.transform, "Rock_3", p, 2f,
-                            point.x * 17f, Vector3.up, false, .65f, drk);
+                            point.x * 17f, Vector3.up, false, .65f, PreviewBasinFloorY);
                         _scenery.PlaceLandscape(_root.transform, _showcaseRecipes[3].Glow, p, 1.4f,
-                            point.x * 17f, Vector3.up, false, .38f, drk, true, false,
+                            point.x * 17f, Vector3.up, false, .38f, PreviewBasinFloorY, true, false,
                             new Color(.27f, .43f, .52f));
-                        p.y = drk(p.x, p.z);
+                        p.y = PreviewBasinFloorY(p.x, p.z);
                         _plantLights.Add(p + Vector3.up, new Color(.4f, .57f, .64f));
                         // Two objects are counted because a rock and a glowing plant are placed
                         // together.

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
 using Beyond.Core;
-using Beyond.Plugin.Entities;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Valheim.SettingsGui;
@@ -547,7 +546,7 @@ namespace Beyond.Plugin.World
                 var middle = (floor0 + floor1) * 0.5f;
                 // Walls are left out only where a cave passes within 10 m, so tunnels open into
                 // the chamber.
-                if (BasinRevision2Layout.CaveDistance(middle.x, middle.z, ref nearest) > 10f)
+                if (BasinRevision2Layout.CaveDistance(middle.x, middle.z, out nearest) > 10f)
                     builder.Quad(floor0, floor1, eave1, eave0, Vector2.zero, Vector2.right,
                         new Vector2(1f, 0.6f), new Vector2(0f, 0.6f), true);
             }

@@ -6,10 +6,6 @@ namespace Beyond.Plugin.World
 {
     internal sealed partial class SharedRealmWorld
     {
-        private Beyond.Core.BasinRevision3SurfaceGrid _revision3BasinSurface;
-        private int _revision3BasinObjects;
-        private PreviewClutter _revision3BasinCaveClutter;
-        private Texture2D _revision3BasinFlatNormal;
         /// <summary>
         /// Yields deferred build steps for one cave path: paired rock walls, a roof slab and floor
         /// fragments at up to 28 evenly spaced sections, then one clutter batch holding every
@@ -198,7 +194,7 @@ namespace Beyond.Plugin.World
                 farRight.y = Revision3BasinHeight(farRight.x, farRight.z);
                 mesh.Quad(farLeft, left, right, farRight, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
             }
-            ObjectMesh("continuous arched cave", mesh.Build("Basin organic cave shell"), _showcaseMaterials[6]);
+            ObjectMesh("continuous arched cave", mesh.Build("Basin organic cave shell"), _showcaseMaterials[6], true);
         }
         private void Revision3BasinCaveChamber()
         {
@@ -448,17 +444,17 @@ namespace Beyond.Plugin.World
                         var rock = Revision3BasinOrigin + point + new Vector3(4f, 0f, 0f);
                         // Rocks are placed only where the height function gives a finite value at
                         // the center and at eight points on a 1.6-unit ring around it.
-                        if (!float.IsFinite(dog(rock.x, rock.z))) return;
+                        if (!float.IsFinite(Revision3CaveFloor(rock.x, rock.z))) return;
                         for (var step = 0; step < 8; step++)
                         {
                             var angle = step * Mathf.PI * .25f;
-                            if (!float.IsFinite(dog(rock.x + Mathf.Cos(angle) * 1.6f, rock.z + Mathf.Sin(angle) * 1.6f))) return;
+                            if (!float.IsFinite(Revision3CaveFloor(rock.x + Mathf.Cos(angle) * 1.6f, rock.z + Mathf.Sin(angle) * 1.6f))) return;
                         }
-                        _scenery.PlaceLandscape(_root.transform, "Rock_3", rock, 3.1f, point.x * 17f, Vector3.up, false, .65f, dog);
+                        _scenery.PlaceLandscape(_root.transform, "Rock_3", rock, 3.1f, point.x * 17f, Vector3.up, false, .65f, Revision3CaveFloor);
                         _scenery.PlaceLandscape(_root.transform, _showcaseRecipes[3].Glow, rock, 2.4f, point.x * 17f,
-                            Vector3.up, false, .38f, dog, true, false, new Color(.27f, .43f, .52f));
+                            Vector3.up, false, .38f, Revision3CaveFloor, true, false, new Color(.27f, .43f, .52f));
                         // The light sits one unit above the resolved ground height.
-                        rock.y = dog(rock.x, rock.z); _plantLights.Add(rock + Vector3.up, new Color(.4f, .57f, .64f));
+                        rock.y = Revision3CaveFloor(rock.x, rock.z); _plantLights.Add(rock + Vector3.up, new Color(.4f, .57f, .64f));
                         _revision3BasinObjects += 2;
                     };
                 }

@@ -344,7 +344,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
         BasinMeshBuilder basinMeshBuilder = new BasinMeshBuilder();
         // V runs along the river at 0.12 per segment, so the texture continues across patches
         // without a seam.
-        basinMeshBuilder.Quad(vector5, vector7, vector8, vector6, new Vector2(0f, (float)(i - 1) * 0.12f), new Vector2(0f, (float)i * 0.12f), new Vector2(1f, (float)i * 0.12f), new Vector2(1f, (float)(i - 1) * 0.12f), vertical: false);
+        basinMeshBuilder.Quad(vector5, vector7, vector8, vector6, new Vector2(0f, (float)(i - 1) * 0.12f), new Vector2(0f, (float)i * 0.12f), new Vector2(1f, (float)i * 0.12f), new Vector2(1f, (float)(i - 1) * 0.12f), doubleSided: false);
         Bounds owner = new Bounds(vector5, Vector3.zero);
         owner.Encapsulate(vector7);
         owner.Encapsulate(vector6);
@@ -372,7 +372,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
             float num3 = -(float)Math.PI / 2f + (float)(i + 1) * (float)Math.PI / 18f;
             Vector3 vector4 = this.Revision3RiverBank(vector, vector2 * Mathf.Cos(num2) + vector3 * Mathf.Sin(num2));
             Vector3 vector5 = this.Revision3RiverBank(vector, vector2 * Mathf.Cos(num3) + vector3 * Mathf.Sin(num3));
-            basinMeshBuilder.Triangle(vector, vector4, vector5, Vector2.zero, new Vector2(vector4.x, vector4.z) * 0.04f, new Vector2(vector5.x, vector5.z) * 0.04f, vertical: true);
+            basinMeshBuilder.Triangle(vector, vector4, vector5, Vector2.zero, new Vector2(vector4.x, vector4.z) * 0.04f, new Vector2(vector5.x, vector5.z) * 0.04f, doubleSided: true);
             owner.Encapsulate(vector4);
             owner.Encapsulate(vector5);
         }
@@ -493,7 +493,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
 
                 byte[][] item2 = new byte[2][]
                 {
-                    Beyond.Core.BasinRevision4TerrainArt.Atlas(item, variant: false, cancellationToken),
+                    Beyond.Core.BasinRevision4TerrainArt.Atlas(item, false, cancellationToken),
                     Beyond.Core.BasinRevision4TerrainArt.Atlas(item, variant: true, cancellationToken)
                 };
                 return new System.ValueTuple<Beyond.Core.BasinRevision4SurfaceGrid, byte[][], byte[][], Beyond.Core.BasinRevision4VistaField>(item, array, item2, Beyond.Core.BasinRevision4VistaField.Build(cancellationToken));
@@ -527,12 +527,12 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
 
         yield return delegate
         {
-            this._revision4BasinTerrainMaterial = this.Revision4BasinGroundMaterial(-1, variant: false, this._revision4BasinSurfaceTask.Result.Item3[0], 2048);
+            this._revision4BasinTerrainMaterial = this.Revision4BasinGroundMaterial(-1, false, this._revision4BasinSurfaceTask.Result.Item3[0], 2048);
             this._materials.Add(this._revision4BasinTerrainMaterial);
         };
         yield return delegate
         {
-            this._revision4BasinHorizonMaterial = this.Revision4BasinGroundMaterial(-1, variant: false, this._revision4BasinSurfaceTask.Result.Item3[1], 1024);
+            this._revision4BasinHorizonMaterial = this.Revision4BasinGroundMaterial(-1, false, this._revision4BasinSurfaceTask.Result.Item3[1], 1024);
             this._materials.Add(this._revision4BasinHorizonMaterial);
             this._revision4BasinVistas = this._revision4BasinSurfaceTask.Result.Item4;
         };

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Beyond.Core;
-using Beyond.Plugin.GUI.Prefabs;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -34,7 +34,7 @@ internal sealed partial class SharedRealmWorld : IDisposable
 
     private const int Revision2BasinHalf = 224;
     private BasinRevision2SurfaceGrid _revision2BasinSurface;
-    private Task<(BasinRevision2SurfaceGrid surface, byte[][] splat)> _revision2BasinSurfaceTask;
+    private Task<(BasinRevision2SurfaceGrid Surface, byte[][] Art)> _revision2BasinSurfaceTask;
     private CancellationTokenSource _revision2BasinCancellation;
     private int _revision2BasinGroundVertices;
     private int _revision2BasinGroundTriangles;
@@ -47,7 +47,7 @@ internal sealed partial class SharedRealmWorld : IDisposable
 
     private const int Revision3BasinHalf = 224;
     private BasinRevision3SurfaceGrid _revision3BasinSurface;
-    private Task<(BasinRevision3SurfaceGrid surface, byte[][] layerA, byte[][] layerB, BasinRevision3VistaField vistas)> _revision3BasinSurfaceTask;
+    private Task<(BasinRevision3SurfaceGrid surface, byte[][] atlases, byte[][] surfaces, BasinRevision3VistaField field)> _revision3BasinSurfaceTask;
     private CancellationTokenSource _revision3BasinCancellation;
     private Material _revision3BasinTerrainMaterial;
     private Material _revision3BasinHorizonMaterial;

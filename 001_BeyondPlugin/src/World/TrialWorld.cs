@@ -50,7 +50,7 @@ internal sealed class TrialWorld : IDisposable {
                 yield return delegate { pixels = Task.Run(() => TrialArenaArt.Ground(token), token); };
                 while (!pixels.IsCompleted) yield return delegate { };
                 yield return delegate { _scenery.PrepareRiftStoneTexture(); };
-                yield return delegate { _scenery.RiftNaturalMaterial(interior:true, cave:false); };
+                yield return delegate { _scenery.RiftNaturalMaterial(true, false); };
                 yield return delegate {
                     // 1024 x 1024 RGBA32 with mipmaps. The pixel data from the worker must match
                     // this size and format for SetPixelData at mip 0.
@@ -67,7 +67,7 @@ internal sealed class TrialWorld : IDisposable {
                     // pixels can no longer be changed from the CPU.
                     ground.Apply(updateMipmaps: true, makeNoLongerReadable: true);
                     // Private copy: the shared natural material is not mutated.
-                    _trialGround = new Material(_scenery.RiftNaturalMaterial(interior:true, cave:false)) {
+                    _trialGround = new Material(_scenery.RiftNaturalMaterial(true, false)) {
                         name = "Beyond Trial opaque ground", mainTexture = ground };
                     // The same ground texture is used as the moss layer when the shader has one,
                     // so no differently textured moss shows through.
@@ -86,7 +86,7 @@ internal sealed class TrialWorld : IDisposable {
                     _island.RecalculateTangents();
                 };
                 yield return delegate {
-                    _trialStone = new Material(_scenery.RiftNaturalMaterial(interior:true, cave:false)) {
+                    _trialStone = new Material(_scenery.RiftNaturalMaterial(true, false)) {
                         name = "Beyond Trial weathered charcoal stone" };
                     if (_trialStone.HasProperty("_Color"))
                         _trialStone.color = new Color(0.47f, 0.46f, 0.49f, 1f);
@@ -287,6 +287,16 @@ internal sealed class TrialWorld : IDisposable {
     }
     public bool IsBeyond(Vector3 p) => TryFloorAt(p, out _);
     /// <summary>
+    /// True where any slot's arena or shop of any floor 0..20 stands or can stand, laid out or
+    /// not, so nothing is built where a layout may later appear.
+    /// </summary>
+    internal bool IsBuildingArea(Vector3 p) {
+        for (int floor = 0; floor <= 20; floor++)
+            for (int slot = 0; slot < 4; slot++)
+                if (IsArena(p, slot, floor) || IsShop(p, slot, floor)) return true;
+        return false;
+    }
+    /// <summary>
     /// Maps a point to its API area. The shared refuge is tested first and reports floor and slot
     /// as -1. Otherwise the first layout whose arena or shop contains the point wins, and only
     /// floors that currently have a layout are considered.
@@ -342,8 +352,8 @@ internal sealed class TrialWorld : IDisposable {
             Material wall = _rock = decor;
             _gate = Portal(GatePosition, InteractionKind.Gate);
             _island = IslandMesh(); _boundary = BoundaryMesh();
-            _scenery = new NativeScenery(_root.transform, floor:false);
-            _floorScenery = new NativeScenery(_root.transform, floor:true);
+            _scenery = new NativeScenery(_root.transform, false);
+            _floorScenery = new NativeScenery(_root.transform, true);
             _refuge = new TraderRefuge(_scenery);
             // Needs _root and _refuge, so it must follow their creation. RequestSharedHub returns
             // early while Ready is false.
@@ -930,6 +940,8 @@ internal sealed class TrialWorld : IDisposable {
     }
     internal bool Pov6IslandServicesReady => _pov6IslandServices?.Ready ?? false;
     internal bool Pov6IslandServicesAnyReady => _pov6IslandServices?.AnyReady ?? false;
+    internal bool Pov6IslandServicesAvailable => _pov6IslandServices?.Available ?? false;
+    internal bool Pov6IslandServicesUnavailable => _pov6IslandServices?.Unavailable ?? false;
     internal string Pov6IslandServicesError => _pov6IslandServices?.Error ?? "";
     internal string Pov6IslandServicesDiagnostic => _pov6IslandServices?.DiagnosticStatus ??
         "Island records: preparation has not started.";

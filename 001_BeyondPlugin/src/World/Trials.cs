@@ -8,9 +8,7 @@ using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using Beyond.Core;
-using Beyond.Plugin.DataAssets;
 using Beyond.Plugin.Integration;
-using Beyond.Plugin.Run;
 
 namespace Beyond.Plugin.World;
 
@@ -524,9 +522,9 @@ internal static class VoidAttackAssets {
         if (Stone.HasProperty("_EmissionColor"))
             Stone.SetColor("_EmissionColor", new Color(0.3f, 0.15f, 0.5f));
 
-        Bolt = Mesh("Beyond curved split bolt", VoidAttackGeometry.Shell(),
+        Bolt = Mesh("Beyond curved split bolt", VoidAttackGeometry.Shell(false),
             new Vector2(0f, 0.5f));
-        BoltCore = Mesh("Beyond bolt heart", VoidAttackGeometry.Core(),
+        BoltCore = Mesh("Beyond bolt heart", VoidAttackGeometry.Core(false),
             new Vector2(0.5f, 0.5f));
         Seed = Mesh("Beyond fractured brood husk", VoidAttackGeometry.Shell(true),
             new Vector2(0f, 0.5f));

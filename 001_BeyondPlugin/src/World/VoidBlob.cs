@@ -87,7 +87,7 @@ internal static class VoidBlob
             body.direction = 0; body.radius = .7753361f; body.height = 2.7524428f; body.center = new Vector3(0, .7753361f, 0);
             humanoid.m_eye.SetParent(clone.transform, false); humanoid.m_eye.localPosition = Vector3.up * 1.2017709f;
             // A headless server passes no material, since there is nothing to render.
-            VoidRevisionArt.Attach(clone, "voidblob", ServerPresentation.Headless ? null : VoidModels.Materials[0], create: true);
+            VoidRevisionArt.Attach(clone, "voidblob", ServerPresentation.Headless ? null : VoidModels.Materials[0], keepAnimator: true);
             MonsterAI ai = clone.GetComponent<MonsterAI>();
             ai.m_sleeping = false; ai.m_randomFly = false; ai.m_attackPlayerObjects = false; ai.m_jumpInterval = 0;
             ai.m_consumeItems = new List<ItemDrop>(); ai.m_avoidFire = false; ai.m_afraidOfFire = false; ai.m_minAttackInterval = 3.6f;

@@ -305,7 +305,7 @@ internal sealed class VoidCreatureAgent : MonoBehaviour {
         _lastStepAge = 0;
         _pounceContact.Reset();
         System.Numerics.Vector3 contactStart = default, contactEnd = default;
-        if (attack == VoidAttack.DashPath) _pounceContact.Sample(zdo.GetInt(Key + "seq"), 0, ContactPoint(origin), ref contactStart, ref contactEnd);
+        if (attack == VoidAttack.DashPath) _pounceContact.Sample(zdo.GetInt(Key + "seq"), 0, ContactPoint(origin), out contactStart, out contactEnd);
         _body.SetLookDir(forward);
         if (Kind != VoidKind.Stalker || attack != VoidAttack.DashPath) _ai.StopMoving();
         if (attack == VoidAttack.HollowShower) {
@@ -357,7 +357,7 @@ internal sealed class VoidCreatureAgent : MonoBehaviour {
             System.Numerics.Vector3 oldStart = default, oldEnd = default;
             // Dash contact is swept between the previous and current contact points that the
             // sampler supplies. When the sampler returns false, no sweep happens this frame.
-            if (!_pounceContact.Sample(n, age, ContactPoint(transform.position), ref oldStart, ref oldEnd)) return;
+            if (!_pounceContact.Sample(n, age, ContactPoint(transform.position), out oldStart, out oldEnd)) return;
             oldFrameStart = UnityPoint(oldStart);
             oldFrameEnd = UnityPoint(oldEnd);
         } else if (!window) return;

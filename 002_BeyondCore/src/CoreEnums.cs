@@ -1,0 +1,979 @@
+using System;
+
+namespace Beyond.Core
+{
+    /// <summary>Atlas affix focus; Vitality and Armour are the same values as Life and Defence.</summary>
+    public enum AtlasAffixFocus
+    {
+        Lightning,
+        Physical,
+        Fire,
+        Cold,
+        Life,
+        Defence,
+        Vitality = Life,
+        Armour = Defence
+    }
+
+    public enum AtlasNodeKind
+    {
+        Small,
+        Keystone,
+        Notable,
+        Minor,
+        Passive,
+        Curse,
+        Compound
+    }
+
+    /// <summary>Atlas effect totals; the value indexes AtlasEffects and every member needs an AtlasCatalogue.Cap case.</summary>
+    public enum AtlasStat
+    {
+        ClearCoins,
+        Bounty,
+        EliteBounty,
+        Health,
+        Damage,
+        NamedHealth,
+        UniqueChance,
+        AffixFamilyWeight,
+        AffixTierWeight,
+        Packs,
+        EliteMix,
+        ExtraUniqueCandidate,
+        DuplicateChance,
+        RareChance,
+        EssenceChance,
+        ConclaveChance,
+        ConclaveBounty,
+        ConclaveNamedChance,
+        SideRouteBounty,
+        TwinBossChance,
+        BloodmistChance,
+        BloodmistBounty,
+        BloodmistHealth,
+        PotentialChance,
+        Rooms,
+        RequiredNamed,
+        Loops,
+        Reinforcements,
+        ConclaveRooms,
+        ConclaveNamedRooms,
+        MinimumUniqueCandidates,
+        PotentialLevels,
+        GuaranteedRare,
+        OptionalNamed,
+        TwinGuardians,
+        GuaranteedAffixFamily,
+        BestAffixTier,
+        GuaranteedEssence,
+        Heirloom,
+        EssenceGuardian,
+        CuratedUnique,
+        ConclaveHeavy,
+        SearchRadius
+    }
+
+    public enum AuricFinish
+    {
+        Earth,
+        Ivory,
+        Gold,
+        Blue,
+        Crystal
+    }
+
+    public enum BasinBuildingKind
+    {
+        BrokenTower,
+        GateHall,
+        RuinedHall,
+        TimberHall,
+        CoveredLink,
+        CollapsedChurch,
+        Watchpost,
+        Round,
+        Hearth,
+        PamirBarn,
+        AsiaOpenHall,
+        BalkanCastle,
+        AsiaMainHall,
+        PamirHearth,
+        Sawmill,
+        Bridge,
+        TempleRemains,
+        NoaitStave,
+        Longhall,
+        Civic,
+        Pier,
+        WarmRing,
+        Shipyard,
+        Archive,
+        LongHouse,
+        Bathhouse,
+        Cloister,
+        Ruin,
+        Camp
+    }
+
+    public enum BasinPlaceKind
+    {
+        Homestead,
+        Watchpost,
+        HallRuin,
+        Lookout,
+        Burial,
+        Quarry,
+        Cistern,
+        Shrine,
+        GraveCairn,
+        ReturnSeat,
+        Observation,
+        VigilOuter,
+        LongLoop,
+        SurvivalRing,
+        Devotion,
+        EntryWatch,
+        RuinStairs,
+        LowFire,
+        FrameAnchor,
+        ThresholdTable,
+        Overlook,
+        Gateway
+    }
+
+    public enum BeyondDifficultyPreset
+    {
+        Normal,
+        Hard,
+        Hell,
+        BEYOND,
+        Story
+    }
+
+    /// <summary>Attack ids; ConclaveSoundTiming keeps 25 plan slots indexed by the value.</summary>
+    public enum ConclaveAttack
+    {
+        None,
+        TwinCut,
+        Lunge,
+        Resonance,
+        Shade,
+        Disruptor,
+        Blink,
+        Cleave,
+        Spin,
+        IonPair,
+        Strafe,
+        Guardian,
+        Barrier,
+        Storm,
+        Feedback,
+        CannonPair,
+        Overload,
+        Lash,
+        Ring,
+        Thermal,
+        CoreVent,
+        Launch,
+        Lance,
+        Descent,
+        Sortie
+    }
+
+    /// <summary>Sound cues; ConclaveSound.Render accepts values 0 to 23.</summary>
+    public enum ConclaveCue
+    {
+        Charge,
+        Storm,
+        Thermal,
+        Beam,
+        Field,
+        Hover,
+        Ring,
+        Vent,
+        Death,
+        ShieldBreak,
+        Warp,
+        Launch,
+        HeavyStep,
+        Step,
+        Blade,
+        BladeHit,
+        Cannon,
+        CannonHit,
+        Dock,
+        Plasma,
+        PlasmaHit,
+        Psi,
+        ShieldHit,
+        ShieldRise
+    }
+
+    /// <summary>Conclave unit kinds; the first twelve follow ConclaveRoster.All, which is indexed by the value.</summary>
+    public enum ConclaveKind
+    {
+        Zealot,
+        Adept,
+        Stalker,
+        DarkTemplar,
+        Phoenix,
+        Sentry,
+        HighTemplar,
+        Immortal,
+        Archon,
+        Colossus,
+        Carrier,
+        Interceptor,
+        Dragoon,
+        Mothership,
+        ArchonOfIfrit,
+        Sentinel,
+        BalanceBoss,
+        ArchonAnvil,
+        OverloadRail,
+        ChainBlades,
+        WarScythe,
+        Inferno,
+        GuardianHealer,
+        Shade,
+        WarMind,
+        Hawk,
+        Hopper,
+        Sapper,
+        Medic,
+        Warden,
+        Scout,
+        Bulwark,
+        RiftCarrier,
+        Wingling,
+        Sovereign,
+        MysticalCloak,
+        ShadeOfAscension,
+        Firefly,
+        Cleaver,
+        Crawler,
+        Frontguard,
+        Aegis,
+        Furnace,
+        Conductor,
+        Crucible,
+        WarlordArchon,
+        StormRevenant,
+        ConduitIdol,
+        SiegeColossus,
+        ScytheKing,
+        Cinder,
+        Mistcaller,
+        Vigilant,
+        Ash,
+        Mercy
+    }
+
+    public enum ConclaveRole
+    {
+        Lieutenant,
+        Ruler,
+        Normal,
+        Support,
+        Elite,
+        Boss,
+        Summon,
+        BossFirstWave,
+        BossSecondWave,
+        Launch,
+        Magic,
+        Artillery,
+        Shielded
+    }
+
+    public enum EmpoweredPortalKind
+    {
+        Empowered,
+        Corrupted,
+        Uber,
+        Ordinary,
+        CorruptedEmpowered,
+        Fortune,
+        Defense,
+        Combat
+    }
+
+    public enum EmpoweredRiftDecision
+    {
+        Rejected,
+        Duplicate,
+        Changed
+    }
+
+    public enum EmpoweredRiftPhase
+    {
+        Unused,
+        Prepared,
+        EntryObserved,
+        PendingNativeCheckpoint,
+        Committed,
+        Abandoned
+    }
+
+    public enum EmpoweredTabletAffixSide
+    {
+        Suffix,
+        Prefix
+    }
+
+    public enum EmpoweredTabletCorruptionOutcome
+    {
+        Destroy,
+        Implicit,
+        Destroyed,
+        Converted,
+        Gained,
+        Uber,
+        Failed,
+        Restored,
+        Nothing
+    }
+
+    public enum EmpoweredTabletMagicOperation
+    {
+        Enhance,
+        Reforge,
+        Magic
+    }
+
+    /// <summary>Tablet stat totals; the value indexes the totals array and every member needs an EmpoweredTabletRules.Cap case.</summary>
+    public enum EmpoweredTabletStat
+    {
+        RewardRarity,
+        Quantity,
+        Experience,
+        Gold,
+        RuneChance,
+        UniqueChance,
+        BossExperience,
+        BossRarity,
+        PackDensity,
+        EliteChance,
+        ShrineChance,
+        ExtraChests,
+        BloodmistChance,
+        TwinBossChance,
+        TabletDropChance,
+        Health,
+        Damage,
+        MovementSpeed,
+        AttackSpeed,
+        FireDamage,
+        FrostDamage,
+        LightningDamage,
+        Resistance,
+        ExtraModifiers,
+        ExtraStars,
+        BossHealth,
+        HealthRecoveryPenalty,
+        StaminaRecoveryPenalty,
+        EitrRecoveryPenalty,
+        Penetration,
+        HazardCount,
+        ExtraProjectiles,
+        AffixTierWeight,
+        LuckyUnique,
+        Potential
+    }
+
+    public enum FloorDressingKind
+    {
+        Monolith,
+        Log,
+        Rock,
+        Slab,
+        Crystal,
+        Tree,
+        Tor,
+        GolemCrystal
+    }
+
+    /// <summary>Floor objectives; Survival is the same value as Survive.</summary>
+    public enum FloorObjective
+    {
+        Survive,
+        Survival = Survive,
+        BossKill,
+        CheckpointProgress
+    }
+
+    public enum FloorPhase
+    {
+        Admission,
+        Arriving,
+        Active,
+        Shop,
+        Failed,
+        Closed,
+        Creatures,
+        Immediate,
+        Successful,
+        Recovery,
+        Escaping,
+        Resting,
+        Completed,
+        Trial,
+        Cleared,
+        ClearedIdle,
+        Countdown,
+        Fighting,
+        BossReady,
+        Preparing,
+        HazardGrace,
+        Entering,
+        Clearing,
+        RewardOpen,
+        FailureFinish,
+        SuccessDelay,
+        Victory,
+        Placed,
+        Open,
+        Exhausted
+    }
+
+    public enum FloorSiteKind
+    {
+        Gate,
+        Memorial,
+        Hall,
+        Shelter,
+        RootGarden,
+        Shrine,
+        Watch,
+        Quarry
+    }
+
+    /// <summary>Health roles in rising order; NumberedHealthCurve checks the Normal..Boss range.</summary>
+    public enum NumberedHealthRole
+    {
+        Normal,
+        Elite,
+        Named,
+        Boss
+    }
+
+    public enum OdinActor
+    {
+        Odin,
+        Raven,
+        Valkyrie,
+        AllFather,
+        Challenger,
+        Father,
+        Odd,
+        Sigrun,
+        Ravn,
+        All,
+        Allfather = AllFather
+    }
+
+    public enum OdinChallengeOutcome
+    {
+        None,
+        Failure,
+        Victory,
+        InsulterDied
+    }
+
+    public enum OdinMove
+    {
+        Sentence,
+        Volley,
+        Stormbreak,
+        Summon,
+        Dive,
+        Charge,
+        Ranged,
+        None,
+        Idle,
+        RavenTalons,
+        RavenVolley,
+        Calling,
+        Shockwave,
+        Peircing,
+        ValkyrieVolley,
+        RavenCharge,
+        StormSentence,
+        ImpactVolley,
+        ConvergenceQuake,
+        BagloonGates,
+        BravestLightning,
+        ValkyrieFeathers,
+        FocusedStrike,
+        Scatter,
+        Storm,
+        Talon,
+        Breath,
+        Stalk
+    }
+
+    public enum PreparationPhase
+    {
+        Ready,
+        Failed,
+        Cancelled,
+        Building,
+        Queued,
+        Prepared,
+        Complete
+    }
+
+    public enum ProgressCreditDecision
+    {
+        Wait,
+        Grant,
+        Obsolete,
+        NoCredit,
+        AlreadyRecorded,
+        Reject,
+        Deferred
+    }
+
+    public enum QuestAmbushRole
+    {
+        Melee,
+        Spear,
+        Shaman,
+        CaveHound,
+        CaveCrawler,
+        CaveTroll,
+        Knight,
+        Noble,
+        Platform,
+        Butcher,
+        EntryDefender,
+        InvestigationDefender,
+        CameraDefender,
+        TimerArcher,
+        FinaleDefender,
+        FinaleSentry,
+        Skeleton,
+        Drake,
+        Greyling,
+        Greydwarf,
+        Elite,
+        Troll,
+        Brute,
+        Stationary
+    }
+
+    public enum QuestMapObjectiveStage
+    {
+        ReturnToEntry,
+        Foreman,
+        AmbushEscape,
+        ReturnToTraders,
+        EscortReturning,
+        MinerFree,
+        CageKey,
+        GobbosKey,
+        MinerManifest,
+        ReleaseMiner,
+        Restoring,
+        BalrogMirror,
+        Balrog,
+        Forge,
+        Waiting,
+        FindForeman,
+        FreeSurvivor,
+        ReturnToJailedSurvivor,
+        EscortSurvivor,
+        CrossBridge,
+        MeetMirrorPlayer,
+        AttuneRekindling,
+        RekindAltar,
+        ReturnToKeeper,
+        ReportToElian,
+        UseEntrancePortal,
+        ReachChamber,
+        InitialReposition,
+        Unknown,
+        Search,
+        Survive,
+        Guards,
+        FindCage,
+        Escort,
+        FinishEscort,
+        Return,
+        Gate,
+        Mirrors,
+        Return3,
+        ReachForeman,
+        SurviveFirstBreach,
+        BreakCageGuards,
+        OpenCage,
+        GuideMinerOut,
+        KeepMinerSafe,
+        ReturnToElian,
+        ApproachBalrogBridge,
+        OpenForgeSeal,
+        WaitForAltarSave,
+        ReturnAfterFinalQuest,
+        BreakBalrogShield,
+        None,
+        TomardCage,
+        TomardDown,
+        TomardEscort,
+        Bridge,
+        Crossing,
+        Shrine,
+        Ember,
+        ReturnMiner,
+        Entrance,
+        Descent
+    }
+
+    public enum QuestSceneryKind
+    {
+        Wall,
+        Bedrock,
+        Rubble,
+        Chain,
+        Rail,
+        Arch,
+        Marker,
+        Beam,
+        Azurite,
+        Brazier,
+        Hazard,
+        Altar,
+        CoalsGlow,
+        AzuriteGlow,
+        Coals,
+        CookingTrench,
+        Platform,
+        Torch
+    }
+
+    public enum RealmResetAction
+    {
+        MoveGrave,
+        Keep,
+        RetireActor,
+        ClearLooseItem,
+        KeepRecord,
+        ReturnGrave
+    }
+
+    public enum RevivalLife
+    {
+        Fighting,
+        Downed,
+        Eliminated,
+        Active,
+        Down
+    }
+
+    public enum RiftConnectorStyle
+    {
+        Closed,
+        OutdoorOutdoor,
+        IndoorIndoor,
+        LargeIndoor,
+        OutdoorIndoor,
+        IndoorOutdoor,
+        StoneStair,
+        StoneShelfAlcove,
+        OutdoorToIndoor,
+        IndoorToOutdoor,
+        Rambla,
+        Estuary,
+        FlatPassage,
+        NaturalBridge,
+        CavernTunnel,
+        ChamberWidth,
+        Passage
+    }
+
+    /// <summary>Damage themes; the value indexes the eight-entry extra damage table.</summary>
+    public enum RiftDamageTheme
+    {
+        Blunt,
+        Slash,
+        Pierce,
+        Fire,
+        Frost,
+        Lightning,
+        Poison,
+        Spirit
+    }
+
+    public enum RiftDressingKind
+    {
+        Roof,
+        Hanging,
+        Cover,
+        Torch,
+        WallMasonry,
+        Post,
+        Rubble,
+        Relic,
+        Rock,
+        Plant,
+        Emitter,
+        Bench,
+        Gate,
+        Pendant,
+        Fixture,
+        Plinth,
+        Canopy
+    }
+
+    public enum RiftEncounterMemberRole
+    {
+        Boss,
+        Elite,
+        Monster,
+        Minion
+    }
+
+    public enum RiftInteriorMotif
+    {
+        BreachedGallery,
+        ProcessionalCrypt,
+        FallenReliquary
+    }
+
+    public enum RiftLampMount
+    {
+        Ceiling,
+        Wall,
+        Ground,
+        HalfHeight,
+        ShaftBase
+    }
+
+    public enum RiftOutdoorStyle
+    {
+        Snow,
+        Grass,
+        Marsh,
+        Earth,
+        Snowfield,
+        WoodRuin,
+        Beach,
+        Heath,
+        Rainforest,
+        Volcanic
+    }
+
+    public enum RiftRoomCategory
+    {
+        Conclave,
+        Guardian,
+        Named,
+        Entry,
+        Passage,
+        Combat,
+        Optional,
+        Rest,
+        Shop,
+        Boss,
+        EndlessClearTransition,
+        Start,
+        OutdoorClearing
+    }
+
+    public enum RiftRoomRole
+    {
+        Arrival,
+        Guardian,
+        Entry,
+        Objective,
+        Branch,
+        Combat,
+        Passage,
+        Start,
+        Trial,
+        Connector,
+        Named,
+        Nemesis,
+        ConclaveNamed,
+        Conclave,
+        RequiredNamed,
+        OptionalNamed,
+        Boss,
+        Treasure,
+        Trader,
+        Shrine,
+        Entrance,
+        Accepted,
+        Holotype
+    }
+
+    /// <summary>Shrine kinds 0 to 9 (RiftShrineRules.KindCount), in the order of the shrine command's help text; the other names are the same kinds.</summary>
+    public enum RiftShrineKind
+    {
+        None = -1,
+        Xp,
+        Haste,
+        Regeneration,
+        Aegis,
+        Frenzy,
+        Attribute,
+        Might,
+        Ward,
+        Endurance,
+        Wellspring,
+        Insight = Xp,
+        Alacrity = Haste,
+        Celerity = Haste,
+        Clarity = Regeneration,
+        Arcane = Regeneration,
+        Vitality = Regeneration,
+        Fortitude = Aegis,
+        Shield = Aegis,
+        Ember = Frenzy,
+        SpiritWhetstone = Attribute,
+        Focus = Attribute,
+        Menace = Might,
+        Recovery = Wellspring
+    }
+
+    /// <summary>Open sides of a rift room, one bit a side (side index 0..3 is 1 << side).</summary>
+    [Flags]
+    public enum RiftSocket
+    {
+        None = 0,
+        North = 1,
+        East = 2,
+        South = 4,
+        West = 8,
+        All = North | East | South | West,
+        Nowhere = None
+    }
+
+    public enum ServerCharacterCheckpointDecision
+    {
+        Rejected,
+        Duplicate,
+        Changed
+    }
+
+    public enum ServerCharacterCheckpointPhase
+    {
+        Prepared,
+        Ambiguous,
+        ResultStaged,
+        Committed
+    }
+
+    public enum SitePartKind
+    {
+        Piece,
+        Natural,
+        Surface,
+        Beam,
+        Roof,
+        LowerSockets,
+        NativeSurface,
+        roof_45
+    }
+
+    public enum TrialCreature
+    {
+        Greydwarf,
+        Troll,
+        Bear
+    }
+
+    /// <summary>Map dot marks; a shared map frame carries only marks 0 to 2.</summary>
+    public enum VisitMapMark
+    {
+        Live,
+        Shared,
+        LocalPortal,
+        Bleed,
+        Creature,
+        Territory,
+        Boss,
+        Shop,
+        Gate
+    }
+
+    public enum VoidAttack
+    {
+        None,
+        Pulse,
+        Summon,
+        Bolt,
+        Claw,
+        Sweep,
+        ReturnSweep,
+        Fracture,
+        Advance,
+        Pounce,
+        Shards,
+        Rupture,
+        Brood,
+        McGuffinSwipe,
+        McGuffinReverse,
+        VoidBroodSting,
+        McGuffinRain,
+        McGuffinCircle,
+        McGuffinLance,
+        McGuffinBeam,
+        McGuffinAbyss,
+        HollowShower,
+        Idle,
+        DashPath,
+        BroodShot,
+        ClawArc,
+        Relay,
+        Volley,
+        ImplantSummon,
+        ScatterVolley,
+        Swipe,
+        BladeRead,
+        MineBurst,
+        Bolts,
+        Lunge,
+        Area,
+        Homing,
+        Ring,
+        Cross,
+        Wakes,
+        Field,
+        Assault,
+        SoulPulse,
+        Screech,
+        Dash,
+        Nova,
+        Falter,
+        Ultimate,
+        AshPulse,
+        Spirits,
+        RivenSweep,
+        ReturningRend,
+        Gravebreak,
+        HollowPulse,
+        SeveringAdvance,
+        Rend,
+        Abomination
+    }
+
+    public enum VoidKind
+    {
+        Stalker,
+        Cantor,
+        Eidolon,
+        Riftstalker,
+        Void,
+        Blob,
+        Boss,
+        Hollow,
+        Ordered,
+        Sentinel,
+        Skirmisher,
+        Ranged,
+        Hunter,
+        Herald,
+        HollowCantor
+    }
+}

@@ -1,0 +1,159 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// The parts with state: capabilities, version, registries, windows and stores.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Valheiman.Api
+{
+    public partial class Pov
+    {
+        /// <summary>The public API version this stand-in offers.</summary>
+        public static readonly System.Version ApiVersion = new System.Version(1, 9, 0);
+        /// <summary>The mod version this stand-in stands for.</summary>
+        public static readonly System.Version ModVersion = new System.Version(6, 0, 16);
+        private static readonly HashSet<string> Capabilities = new HashSet<string>(StringComparer.Ordinal)
+        {
+            "affixes.catalog", "affixes.custom", "ascendancies", "attributes", "ballistas", "creatures", "difficulty",
+            "equipment", "events", "gems", "hud", "hud.claim", "items.details", "items.kinds", "progress", "shield",
+            "stats", "trees", "trees.custom",
+        };
+        public static bool Has(string feature) { return feature != null && Capabilities.Contains(feature); }
+        public static bool AtLeast(int major, int minor) { return ModVersion.CompareTo(new System.Version(major, minor)) >= 0; }
+    }
+
+    public partial class Creatures
+    {
+        private static readonly Dictionary<string, string> Left = new Dictionary<string, string>(StringComparer.Ordinal);
+        /// <summary>Keeps prefabs another plug-in scales itself; the owner is kept beside it.</summary>
+        public static void LeaveAlone(string prefabName, string pluginGuid) { if (!string.IsNullOrEmpty(prefabName)) Left[prefabName] = pluginGuid; }
+        public static bool IsLeftAlone(string prefabName) { return prefabName != null && Left.ContainsKey(prefabName); }
+        public static int BiomeLevel(Heightmap.Biome biome)
+        {
+            switch (biome)
+            {
+                case Heightmap.Biome.Meadows: return 1;
+                case Heightmap.Biome.BlackForest: return 10;
+                case Heightmap.Biome.Swamp: return 20;
+                case Heightmap.Biome.Mountain: return 30;
+                case Heightmap.Biome.Plains: return 40;
+                case Heightmap.Biome.Mistlands: return 50;
+                case Heightmap.Biome.AshLands: return 60;
+                case Heightmap.Biome.DeepNorth: return 70;
+                case Heightmap.Biome.Ocean: return 20;
+                default: return 1;
+            }
+        }
+    }
+
+    public partial class Grant
+    {
+        /// <summary>Tree experience granted so far, by kind.</summary>
+        public static readonly Dictionary<XpKind, float> Granted = new Dictionary<XpKind, float>();
+        public static bool TreeXp(float amount, XpKind kind, string source)
+        {
+            if (!(amount > 0f) || float.IsInfinity(amount)) return false;
+            float had; Granted.TryGetValue(kind, out had); Granted[kind] = had + amount; return true;
+        }
+    }
+
+    public partial class Stats
+    {
+        private static readonly Dictionary<string, float> Values = new Dictionary<string, float>(StringComparer.Ordinal);
+        public static float Get(string id) { float v; return id != null && Values.TryGetValue(id, out v) ? v : 0f; }
+        public static void Set(string id, float value) { if (id != null) Values[id] = value; }
+    }
+}
+
+namespace PassiveTree.UI
+{
+    public partial class TreeWindow
+    {
+        public static bool IsOpen { get; private set; }
+        public static TreeWindow Instance { get; set; }
+        public static void Ensure()
+        {
+            if (Instance != null) return;
+            var go = new GameObject("PassiveTree.TreeWindow");
+            Instance = go.AddComponent<TreeWindow>();
+        }
+        public void Open() { IsOpen = true; }
+        public void Close() { IsOpen = false; }
+    }
+
+    public partial class RuneChestWindow
+    {
+        private static RectTransform window;
+        private static Container shown;
+        public static bool IsOpen { get { return shown != null; } }
+        public static Container Current { get { return shown; } }
+        public static void Open(Container container) { shown = container; }
+        public static void Close() { shown = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void TakeAll(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void PlaceStacks(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void DropOutside(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void DepositClick(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod) { }
+
+    }
+
+    public partial class RunicAnvilWindow
+    {
+        private static RectTransform window;
+        private static Container shown;
+        public static bool IsOpen { get { return shown != null; } }
+        public static Container Current { get { return shown; } }
+        public static void Open(Container container) { shown = container; }
+        public static void Close() { shown = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnForge() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnUpgrade() { }
+
+    }
+}
+
+namespace PassiveTree
+{
+    public partial class RuneChest
+    {
+        /// <summary>The rune balances of one chest, kept on the chest itself.</summary>
+        public partial class Store
+        {
+            private bool Busy;
+            private readonly Dictionary<string, Balance> _book = new Dictionary<string, Balance>(StringComparer.Ordinal);
+            [MethodImpl(MethodImplOptions.NoInlining)] public Dictionary<string, Balance> Read() { return new Dictionary<string, Balance>(_book, StringComparer.Ordinal); }
+            public void Write(Dictionary<string, Balance> book) { _book.Clear(); if (book != null) foreach (var pair in book) _book[pair.Key] = pair.Value; }
+            public bool Damaged { [MethodImpl(MethodImplOptions.NoInlining)] get { return false; } }
+            [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+        }
+    }
+}
+
+namespace PassiveTree.RunicCraft
+{
+    public partial class Anvil
+    {
+        /// <summary>The stock of one anvil, kept on the anvil itself.</summary>
+        public partial class Store
+        {
+            private bool Busy;
+            private readonly Dictionary<string, long> _stock = new Dictionary<string, long>(StringComparer.Ordinal);
+            [MethodImpl(MethodImplOptions.NoInlining)] public Dictionary<string, long> Read() { return new Dictionary<string, long>(_stock, StringComparer.Ordinal); }
+            public void Write(Dictionary<string, long> stock) { _stock.Clear(); if (stock != null) foreach (var pair in stock) _stock[pair.Key] = pair.Value; }
+            public string Raw
+            {
+                [MethodImpl(MethodImplOptions.NoInlining)] get
+                {
+                    var parts = new List<string>();
+                    foreach (var pair in _stock) parts.Add(pair.Key + "=" + pair.Value);
+                    return string.Join(";", parts);
+                }
+            }
+            public bool Damaged { [MethodImpl(MethodImplOptions.NoInlining)] get { return false; } }
+            [MethodImpl(MethodImplOptions.NoInlining)] private void RPC_Claim(long sender) { }
+        }
+    }
+}

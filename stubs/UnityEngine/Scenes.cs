@@ -1,0 +1,16 @@
+// Plain stand-in for the Unity engine (scenes), written from this project's calls. One scene is loaded: the world.
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        internal int m_Handle;
+
+        public string name => m_Handle != 0 ? "main" : null;
+        public bool IsValid() => m_Handle != 0;
+    }
+
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => new Scene { m_Handle = 1 };
+    }
+}
