@@ -270,21 +270,22 @@ namespace Beyond.Core
         Mercy
     }
 
+    /// <summary>Conclave roles; Lieutenant is the same value as Elite, and Ruler and the boss waves as Boss.</summary>
     public enum ConclaveRole
     {
-        Lieutenant,
-        Ruler,
         Normal,
         Support,
         Elite,
         Boss,
         Summon,
-        BossFirstWave,
-        BossSecondWave,
         Launch,
         Magic,
         Artillery,
-        Shielded
+        Shielded,
+        Lieutenant = Elite,
+        Ruler = Boss,
+        BossFirstWave = Boss,
+        BossSecondWave = Boss
     }
 
     public enum EmpoweredPortalKind
@@ -763,48 +764,50 @@ namespace Beyond.Core
         Volcanic
     }
 
+    /// <summary>Room template categories; Start and Boss are the same values as Entry and Guardian.</summary>
     public enum RiftRoomCategory
     {
-        Conclave,
-        Guardian,
-        Named,
         Entry,
         Passage,
         Combat,
+        Named,
+        Guardian,
         Optional,
+        Conclave,
         Rest,
         Shop,
-        Boss,
         EndlessClearTransition,
-        Start,
-        OutdoorClearing
+        OutdoorClearing,
+        Start = Entry,
+        Boss = Guardian
     }
 
+    /// <summary>Room roles, stored as int; the later names are the same roles under the planners' other names (see RiftRoomCatalogue.Category).</summary>
     public enum RiftRoomRole
     {
-        Arrival,
-        Guardian,
         Entry,
-        Objective,
-        Branch,
-        Combat,
         Passage,
-        Start,
-        Trial,
-        Connector,
-        Named,
-        Nemesis,
-        ConclaveNamed,
-        Conclave,
+        Combat,
         RequiredNamed,
+        Guardian,
         OptionalNamed,
-        Boss,
+        Conclave,
+        ConclaveNamed,
         Treasure,
         Trader,
         Shrine,
-        Entrance,
         Accepted,
-        Holotype
+        Holotype,
+        Arrival = Entry,
+        Start = Entry,
+        Entrance = Entry,
+        Connector = Passage,
+        Named = RequiredNamed,
+        Objective = RequiredNamed,
+        Nemesis = OptionalNamed,
+        Branch = OptionalNamed,
+        Trial = Guardian,
+        Boss = Guardian
     }
 
     /// <summary>Shrine kinds 0 to 9 (RiftShrineRules.KindCount), in the order of the shrine command's help text; the other names are the same kinds.</summary>

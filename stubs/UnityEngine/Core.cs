@@ -45,11 +45,7 @@ namespace UnityEngine
             timeAsDouble = s_Time + dt * timeScale;
         }
 
-        private static void OnTimeChanged()
-        {
-            Object.RunPendingDestroys();
-            MonoBehaviour.RunInvokes();
-        }
+        private static void OnTimeChanged() => Object.RunPendingDestroys();
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -179,24 +175,19 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
         Return = 13,
         Escape = 27,
-        Space = 32,
         Minus = 45,
         Equals = 61,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
+        F = 102,
         KeypadMinus = 269,
         KeypadPlus = 270,
         KeypadEnter = 271,
-        UpArrow = 273,
-        DownArrow = 274,
         RightArrow = 275,
         LeftArrow = 276,
         Home = 278,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        F7 = 288,
+        F8 = 289,
         RightShift = 303,
         LeftShift = 304,
         RightControl = 305,
@@ -206,8 +197,5 @@ namespace UnityEngine
         RightCommand = 309,
         LeftCommand = 310,
         AltGr = 313,
-        Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325,
     }
 }

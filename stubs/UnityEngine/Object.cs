@@ -9,23 +9,12 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61,
-    }
+    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
         private static int s_NextId;
-        private readonly int m_InstanceID = --s_NextId;
+        private readonly int m_InstanceID = System.Threading.Interlocked.Decrement(ref s_NextId);
         private string m_Name = "";
         internal bool m_Destroyed;
 
@@ -34,7 +23,7 @@ namespace UnityEngine
 
         public Object()
         {
-            if (!(this is Component) && !(this is GameObject)) s_Assets.Add(new WeakReference<Object>(this));
+            if (!(this is Component) && !(this is GameObject)) lock (s_Assets) s_Assets.Add(new WeakReference<Object>(this));
         }
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
@@ -90,22 +79,22 @@ namespace UnityEngine
 
         // --- instantiation -------------------------------------------------------------------------------
 
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, default, default);
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, false, default, default);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)CloneObject(original, parent, false, default, default);
+            => (T)CloneObject(original, parent, worldPositionStays, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)CloneObject(original, null, true, position, rotation);
+            => (T)CloneObject(original, null, false, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)CloneObject(original, parent, true, position, rotation);
+            => (T)CloneObject(original, parent, false, true, position, rotation);
 
-        private static Object CloneObject(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
+        private static Object CloneObject(Object original, Transform parent, bool worldPositionStays, bool placed, Vector3 position, Quaternion rotation)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
             if (sourceGo == null)
             {
-                Object copy = (Object)original.MemberwiseCloneObject();
+                Object copy = original.CloneAsset();
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -113,7 +102,12 @@ namespace UnityEngine
             GameObject clone = GameObject.CloneHierarchy(sourceGo, map);
             clone.name = sourceGo.name + "(Clone)";
             Transform t = clone.transform;
-            if (parent != null) t.SetParent(parent, false);
+            if (worldPositionStays)
+            {
+                t.SetPositionAndRotation(sourceGo.transform.position, sourceGo.transform.rotation);
+                t.localScale = sourceGo.transform.lossyScale;
+            }
+            if (parent != null) t.SetParent(parent, worldPositionStays);
             if (placed) { t.position = position; t.rotation = rotation; }
             GameObject.FixReferences(map);
             clone.RunAwakeIfActive();
@@ -124,9 +118,13 @@ namespace UnityEngine
         {
             Object copy = (Object)MemberwiseClone();
             copy.m_Destroyed = false;
-            typeof(Object).GetField(nameof(m_InstanceID), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, --s_NextId);
+            typeof(Object).GetField(nameof(m_InstanceID), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, System.Threading.Interlocked.Decrement(ref s_NextId));
+            if (!(copy is Component)) lock (s_Assets) s_Assets.Add(new WeakReference<Object>(copy));
             return copy;
         }
+
+        // A copy of an object outside the hierarchy; types holding their own collections copy those too.
+        internal virtual Object CloneAsset() => (Object)MemberwiseCloneObject();
 
         // --- lookups ------------------------------------------------------------------------------------
 
@@ -153,26 +151,33 @@ namespace UnityEngine
                     if (type.IsInstanceOfType(c) && !IsNull(c)) yield return c;
             }
             if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject)) yield break;
-            s_Assets.RemoveAll(w => !w.TryGetTarget(out Object o) || o.m_Destroyed);
-            foreach (WeakReference<Object> w in s_Assets.ToArray())
+            WeakReference<Object>[] assets;
+            lock (s_Assets)
+            {
+                s_Assets.RemoveAll(w => !w.TryGetTarget(out Object o) || o.m_Destroyed);
+                assets = s_Assets.ToArray();
+            }
+            foreach (WeakReference<Object> w in assets)
                 if (w.TryGetTarget(out Object o) && type.IsInstanceOfType(o)) yield return o;
         }
 
         // --- engine messages (private methods found by reflection, as the engine does) ------------------
 
+        private static readonly Dictionary<(Type, string), MethodInfo> s_Messages = new Dictionary<(Type, string), MethodInfo>();
+
         internal static void SendMessageTo(object target, string method)
         {
-            for (Type t = target.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            Type type = target.GetType();
+            if (!s_Messages.TryGetValue((type, method), out MethodInfo m))
             {
-                MethodInfo m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
-                    null, Type.EmptyTypes, null);
-                if (m != null)
-                {
-                    try { m.Invoke(target, null); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    return;
-                }
+                for (Type t = type; t != null && t != typeof(Object) && m == null; t = t.BaseType)
+                    m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
+                        null, Type.EmptyTypes, null);
+                s_Messages[(type, method)] = m;
             }
+            if (m == null) return;
+            try { m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
     }
 
@@ -197,8 +202,6 @@ namespace UnityEngine
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public sealed class GameObject : Object
     {
@@ -286,16 +289,10 @@ namespace UnityEngine
                 if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (c.GetType().Name == type && !c.m_Destroyed) return c;
-            return null;
-        }
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null && !(component is Object o && o.m_Destroyed);
+            return component != null;
         }
         public T[] GetComponents<T>()
         {
@@ -303,11 +300,6 @@ namespace UnityEngine
             foreach (Component c in m_Components)
                 if (c is T t && !c.m_Destroyed) list.Add(t);
             return list.ToArray();
-        }
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
         }
         public Component[] GetComponents(Type type)
         {
@@ -319,8 +311,7 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
+        private Component GetComponentInChildren(Type type, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return null;
             Component c = GetComponent(type);
@@ -340,13 +331,7 @@ namespace UnityEngine
             CollectInChildren(list, includeInactive);
             return list.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            CollectInChildren(results, includeInactive);
-        }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
             var list = new List<Component>();
             CollectInChildren(list, includeInactive);
@@ -361,20 +346,16 @@ namespace UnityEngine
                 child.gameObject.CollectInChildren(list, includeInactive);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = m_Transform; t != null; t = t.parent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                Component c = t.gameObject.GetComponent(type);
-                if (c != null) return c;
+                if (!t.gameObject.activeInHierarchy) continue;
+                Component c = t.gameObject.GetComponent(typeof(T));
+                if (c != null) return (T)(object)c;
             }
-            return null;
+            return default;
         }
-
 
         public static GameObject Find(string name)
         {
@@ -516,18 +497,13 @@ namespace UnityEngine
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(type, includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -550,34 +526,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        // Invoke(name, delay): the named method runs when the host's Time reaches the delay.
-        private readonly List<(string Method, float Due)> m_Invokes = new List<(string, float)>();
-        private static readonly List<MonoBehaviour> s_WithInvokes = new List<MonoBehaviour>();
-
-        public void Invoke(string methodName, float time)
-        {
-            m_Invokes.Add((methodName, Time.time + time));
-            if (!s_WithInvokes.Contains(this)) s_WithInvokes.Add(this);
-            if (time <= 0f) RunInvokes();
-        }
-
-        internal static void RunInvokes()
-        {
-            foreach (MonoBehaviour mb in s_WithInvokes.ToArray())
-            {
-                if (mb.m_Destroyed) { s_WithInvokes.Remove(mb); continue; }
-                for (int i = 0; i < mb.m_Invokes.Count; i++)
-                {
-                    if (mb.m_Invokes[i].Due > Time.time) continue;
-                    string method = mb.m_Invokes[i].Method;
-                    mb.m_Invokes.RemoveAt(i--);
-                    if (mb.isActiveAndEnabled) SendMessageTo(mb, method);
-                }
-                if (mb.m_Invokes.Count == 0) s_WithInvokes.Remove(mb);
-            }
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public enum Space { World, Self }

@@ -16,6 +16,17 @@ namespace UnityEngine
 
         public Mesh() { }
 
+        internal override Object CloneAsset()
+        {
+            var copy = new Mesh
+            {
+                m_Vertices = m_Vertices, m_Normals = m_Normals, m_Uv = m_Uv, m_Colors = m_Colors,
+                m_SubMeshes = new List<int[]>(m_SubMeshes),
+                boneWeights = boneWeights, bindposes = bindposes, indexFormat = indexFormat, bounds = bounds,
+            };
+            return copy;
+        }
+
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector2[] uv { get => (Vector2[])m_Uv.Clone(); set => m_Uv = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
@@ -169,6 +180,13 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
+
+        internal override Object CloneAsset()
+        {
+            var copy = (Texture2D)base.CloneAsset();
+            copy.m_Pixels = (Color32[])m_Pixels?.Clone();
+            return copy;
+        }
 
         private static Texture2D s_White;
         public static Texture2D whiteTexture
@@ -340,6 +358,8 @@ namespace UnityEngine
         private readonly Dictionary<string, string> m_Tags = new Dictionary<string, string>();
 
         public Material(Shader shader) { this.shader = shader; }
+
+        internal override Object CloneAsset() => new Material(this);
         public Material(Material source)
         {
             shader = source.shader;

@@ -1,11 +1,11 @@
-// Plain stand-in for the Unity engine (scenes), written from this project's calls. One scene is loaded: the world.
+// Plain stand-in for the Unity engine (scenes), written from this project's calls.
+// One scene is loaded, the world, and every GameObject lives in it.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
         internal int m_Handle;
 
-        public string name => m_Handle != 0 ? "main" : null;
         public bool IsValid() => m_Handle != 0;
     }
 

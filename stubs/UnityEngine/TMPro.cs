@@ -29,6 +29,7 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public float lineSpacing { get; set; }
         public float paragraphSpacing { get; set; }
+        public float characterSpacing { get; set; }
         public TextOverflowModes overflowMode { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public bool richText { get; set; } = true;

@@ -307,7 +307,7 @@ public class CharacterAnimEvent : MonoBehaviour
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    public readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+    public Dictionary<string, object> m_values = new Dictionary<string, object>();
     public void SetTrigger(string name) { }
     public void SetBool(string name, bool value) => m_values[name] = value;
     public void SetBool(int hash, bool value) => m_values[hash.ToString()] = value;
@@ -455,7 +455,7 @@ public class EnemyHud : MonoBehaviour
     public float m_maxShowDistance = 10f;
     public float m_maxShowDistanceBoss = 100f;
     public float m_hoverShowDuration = 60f;
-    public readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public virtual void Awake() => instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateHuds(Player player, Sadle sadle, float dt) { }
@@ -504,8 +504,8 @@ public class Pathfinding : MonoBehaviour
     public float m_linkCost = 10f;
     public float m_linkWidth = 1f;
     public float m_updateInterval = 5f;
-    public readonly Dictionary<Vector3Int, NavMeshTile> m_tiles = new Dictionary<Vector3Int, NavMeshTile>();
-    public readonly Dictionary<AgentType, AgentSettings> m_agentSettings = new Dictionary<AgentType, AgentSettings>();
+    public Dictionary<Vector3Int, NavMeshTile> m_tiles = new Dictionary<Vector3Int, NavMeshTile>();
+    public Dictionary<AgentType, AgentSettings> m_agentSettings = new Dictionary<AgentType, AgentSettings>();
 
     public virtual void Awake() => instance = this;
 

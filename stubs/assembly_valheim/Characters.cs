@@ -100,11 +100,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman = new SEMan(this, m_nview);
         m_localMaxHealth = m_health;
         m_localHealth = m_health;
-        if (m_nview != null && m_nview.GetZDO() != null)
+        if (m_nview != null)
         {
-            ZDO zdo = m_nview.GetZDO();
-            if (zdo.GetFloat(ZDOVars.s_maxHealth, 0f) <= 0f) zdo.Set(ZDOVars.s_maxHealth, m_health);
-            if (zdo.GetFloat(ZDOVars.s_health, -1f) < 0f) zdo.Set(ZDOVars.s_health, m_health);
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
             m_nview.Register<float, bool>("RPC_Heal", RPC_Heal);
             m_nview.Register<Vector3>("RPC_Stagger", RPC_Stagger);
@@ -524,12 +521,12 @@ public class Player : Humanoid
     public float m_biomeTimer;
     public float m_stamina = 50f;
     public float m_eitr;
-    public readonly HashSet<string> m_knownRecipes = new HashSet<string>();
-    public readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
-    public readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    public readonly HashSet<string> m_uniques = new HashSet<string>();
-    public readonly HashSet<string> m_trophies = new HashSet<string>();
-    public readonly List<string> m_addUniqueKeyQueue = new List<string>();
+    public HashSet<string> m_knownRecipes = new HashSet<string>();
+    public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
+    public HashSet<string> m_uniques = new HashSet<string>();
+    public HashSet<string> m_trophies = new HashSet<string>();
+    public List<string> m_addUniqueKeyQueue = new List<string>();
     public bool m_teleporting;
     public bool m_inCutscene;
     public bool m_inIntro;
@@ -707,11 +704,11 @@ public class Player : Humanoid
     public bool TryPlacePiece(Piece piece)
     {
         if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) return false;
-        return PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true);
+        return PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true, m_noPlacementCost);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool free = false)
     {
         if (piece == null) return false;
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);

@@ -200,6 +200,21 @@ public class HitData
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
+
+    // Applies one resistance to a damage amount and adds the result to the total of its kind.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float ApplyModifier(float baseDamage, DamageModifier mod, ref float normalDmg, ref float resistantDmg, ref float weakDmg, ref float immuneDmg)
+    {
+        float d = DamageTypes.ApplyModifier(baseDamage, mod);
+        switch (mod)
+        {
+            case DamageModifier.Resistant: case DamageModifier.VeryResistant: case DamageModifier.SlightlyResistant: resistantDmg += d; break;
+            case DamageModifier.Weak: case DamageModifier.VeryWeak: case DamageModifier.SlightlyWeak: weakDmg += d; break;
+            case DamageModifier.Immune: case DamageModifier.Ignore: immuneDmg += baseDamage; break;
+            default: normalDmg += d; break;
+        }
+        return d;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
     public DamageModifier ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier) => m_damage.ApplyResistance(modifiers, out significantModifier);
@@ -253,7 +268,7 @@ public class Skills : MonoBehaviour
         Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105,
         Farming = 106, Crafting = 107, Ride = 110, All = 999
     }
-    public readonly Dictionary<SkillType, float> m_skillData = new Dictionary<SkillType, float>();
+    public Dictionary<SkillType, float> m_skillData = new Dictionary<SkillType, float>();
     public float GetSkillLevel(SkillType skillType) => m_skillData.TryGetValue(skillType, out float v) ? v : 0f;
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
     public void RaiseSkill(SkillType skillType, float factor = 1f) => m_skillData[skillType] = Mathf.Min(100f, GetSkillLevel(skillType) + factor);
@@ -643,9 +658,9 @@ public class Aoe : MonoBehaviour
 // A character's status effects: added, found, removed, and asked for their modifiers.
 public class SEMan
 {
-    public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    public readonly Character m_character;
-    public readonly ZNetView m_nview;
+    public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+    public Character m_character;
+    public ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
 
@@ -803,4 +818,27 @@ public class SE_Shield : StatusEffect
     public EffectList m_hitEffects = new EffectList();
     public float m_totalAbsorbDamage;
     public float m_damage;
+}
+
+// Spawns what an attack or projectile brings with it (minions, area effects).
+public class SpawnAbility : MonoBehaviour, IProjectile
+{
+    [Serializable]
+    public class LevelUpSettings
+    {
+        public Skills.SkillType m_skill;
+        public int m_skillLevel;
+        public int m_setLevel;
+        public int m_maxSpawns;
+    }
+
+    public GameObject[] m_spawnPrefab = Array.Empty<GameObject>();
+    public List<LevelUpSettings> m_levelUpSettings = new List<LevelUpSettings>();
+    public bool m_alertSpawnedCreature = true;
+    public float m_spawnRadius = 3f;
+    public int m_maxSpawned = 3;
+    public float m_initialSpawnDelay;
+    public Character m_owner;
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) => m_owner = owner;
+    public string GetTooltipString(int itemQuality) => "";
 }

@@ -49,9 +49,9 @@ public class Terminal : MonoBehaviour
         public bool AllowInDevBuild;
         public bool RemoteCommand;
         public bool OnlyAdmin;
-        public readonly ConsoleEvent action;
-        public readonly ConsoleEventFailable actionFailable;
-        public readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
+        public ConsoleEvent action;
+        public ConsoleEventFailable actionFailable;
+        public ConsoleOptionsFetcher m_tabOptionsFetcher;
         public List<string> m_tabOptions;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
@@ -101,8 +101,8 @@ public class Terminal : MonoBehaviour
     // Developer commands ("devcommands"); a host sets this as on a local host with devcommands enabled.
     public static bool m_cheat;
     public static bool m_showTests;
-    public readonly List<string> m_chatBuffer = new List<string>();
-    public readonly List<string> m_history = new List<string>();
+    public List<string> m_chatBuffer = new List<string>();
+    public List<string> m_history = new List<string>();
     public string m_lastEntry = "";
     public GameObject m_chatWindow;
     public TMPro.TMP_Text m_output;

@@ -185,7 +185,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool compare = false)
             => item.m_shared.m_description ?? "";
 
         // Writes the item after its prefab hash; Load reads it back in the same order.
@@ -489,14 +489,13 @@ public class Inventory
             }
             if (left > 0)
             {
+                item.m_stack = left;
                 if (FindEmptySlot(TopFirst(item), out Vector2i pos))
                 {
-                    ItemDrop.ItemData rest = item.Clone();
-                    rest.m_stack = left;
-                    rest.m_gridPos = pos;
-                    m_inventory.Add(rest);
+                    item.m_gridPos = pos;
+                    m_inventory.Add(item);
                 }
-                else { item.m_stack = left; added = false; }
+                else added = false;
             }
         }
         else if (FindEmptySlot(TopFirst(item), out Vector2i pos))
@@ -662,8 +661,7 @@ public class Inventory
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed() { UpdateTotalWeight(); m_onChanged?.Invoke(); }
-    public void Changed(bool skipWeight) { if (!skipWeight) UpdateTotalWeight(); m_onChanged?.Invoke(); }
+    public void Changed(bool skipWeight = false, bool quiet = false) { if (!skipWeight) UpdateTotalWeight(); if (!quiet) m_onChanged?.Invoke(); }
 
     public void Save(ZPackage pkg)
     {

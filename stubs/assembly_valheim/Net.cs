@@ -132,7 +132,7 @@ public class ZPackage
 // A connection to one peer. On this one machine every call is handed to the local handlers.
 public class ZRpc
 {
-    public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     public ISocket m_socket;
 
     public ZRpc() { }
@@ -285,8 +285,8 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
-    public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
-    public readonly bool m_server;
+    public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    public bool m_server;
     public long m_id;
     public Action<long> m_onNewPeer;
 

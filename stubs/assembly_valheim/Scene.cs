@@ -15,7 +15,7 @@ public class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
     public ZDO m_zdo;
-    public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public virtual void Awake()
     {
@@ -78,7 +78,7 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     public virtual void Awake()
     {

@@ -10,22 +10,6 @@ public class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
 
-    public class Element
-    {
-        public Vector2i m_pos;
-        public GameObject m_go;
-        public Image m_icon;
-        public TMPro.TMP_Text m_amount;
-        public TMPro.TMP_Text m_quality;
-        public Image m_equiped;
-        public Image m_queued;
-        public GameObject m_selected;
-        public Image m_noteleport;
-        public Image m_food;
-        public UITooltip m_tooltip;
-        public GuiBar m_durability;
-        public bool m_used;
-    }
 
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
@@ -39,7 +23,7 @@ public class InventoryGrid : MonoBehaviour
     public int m_height = 4;
     public Vector2i m_selected = new Vector2i(0, 0);
     public Inventory m_inventory;
-    public readonly List<Element> m_elements = new List<Element>();
+    public List<InventoryElement> m_elements = new List<InventoryElement>();
 
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) { m_inventory = inventory; if (inventory != null) { m_width = inventory.GetWidth(); m_height = inventory.GetHeight(); } }
     [MethodImpl(MethodImplOptions.NoInlining)] public Inventory GetInventory() => m_inventory;
@@ -48,8 +32,8 @@ public class InventoryGrid : MonoBehaviour
     public Vector2i GetSelection() => m_selected;
     public void SetSelection(Vector2i pos) => m_selected = pos;
     public bool IsGamepadActive() => false;
-    public Element GetElement(int x, int y, int width) { int i = y * width + x; return i >= 0 && i < m_elements.Count ? m_elements[i] : null; }
-    public Element GetHoveredElement() => null;
+    public InventoryElement GetElement(int x, int y, int width) { int i = y * width + x; return i >= 0 && i < m_elements.Count ? m_elements[i] : null; }
+    public InventoryElement GetHoveredElement() => null;
 
     // Drops a dragged item on a slot: onto an empty slot or a matching stack, or swapping with what is there.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -67,6 +51,26 @@ public class InventoryGrid : MonoBehaviour
         }
         return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
     }
+}
+
+// One slot of an inventory grid on screen.
+public class InventoryElement : MonoBehaviour
+{
+    public Vector2i m_pos;
+    public GameObject m_go;
+    public Image m_icon;
+    public Button m_button;
+    public TMPro.TMP_Text m_amount;
+    public TMPro.TMP_Text m_quality;
+    public Image m_equiped;
+    public Image m_queued;
+    public GameObject m_selected;
+    public Image m_noteleport;
+    public Image m_food;
+    public UITooltip m_tooltip;
+    public GuiBar m_durability;
+    public bool m_used;
+    public void Initialize(int x, int y) { m_pos = new Vector2i(x, y); m_go = gameObject; }
 }
 
 public class InventoryGui : MonoBehaviour
@@ -309,7 +313,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = (Action)Delegate.Combine(m_inventory.m_onChanged, new Action(OnContainerChanged));
-        if (m_nview != null && m_nview.GetZDO() != null)
+        if (m_nview != null)
         {
             m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
             m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
@@ -433,17 +437,18 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load()
+    public bool Load()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null || zdo.DataRevision == m_lastRevision) return;
+        if (zdo == null || zdo.DataRevision == m_lastRevision) return false;
         string data = zdo.GetString(ZDOVars.s_items, "");
-        if (string.IsNullOrEmpty(data) || data == m_lastDataString) return;
+        if (string.IsNullOrEmpty(data) || data == m_lastDataString) return true;
         m_loading = true;
         m_inventory.Load(new ZPackage(data));
         m_loading = false;
         m_lastRevision = zdo.DataRevision;
         m_lastDataString = data;
+        return true;
     }
 }
 
@@ -646,7 +651,7 @@ public class MessageHud : MonoBehaviour
     public static MessageHud instance;
     public TMPro.TMP_Text m_messageText;
     public TMPro.TMP_Text m_messageCenterText;
-    public readonly List<string> m_shown = new List<string>();
+    public List<string> m_shown = new List<string>();
 
     public virtual void Awake() { instance = this; }
     public virtual void OnDestroy() { if (instance == this) instance = null; }
@@ -700,7 +705,7 @@ public class Minimap : MonoBehaviour
     public float m_pixelSize = 64f;
     public Texture2D m_mapTexture;
     public MapMode m_mode;
-    public readonly List<PinData> m_pins = new List<PinData>();
+    public List<PinData> m_pins = new List<PinData>();
     public bool[] m_explored;
 
     public virtual void Awake() { instance = this; }
@@ -736,7 +741,7 @@ public class Minimap : MonoBehaviour
 public class Chat : Terminal
 {
     public static Chat instance;
-    public readonly List<string> m_npcTexts = new List<string>();
+    public List<string> m_npcTexts = new List<string>();
     public bool m_focus;
 
     public override void Awake() { base.Awake(); instance = this; }

@@ -106,7 +106,7 @@ public class Localization
 {
     public static Localization m_instance;
     public static Localization instance => m_instance ??= new Localization();
-    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    public Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public string Localize(string text)
     {
@@ -212,7 +212,7 @@ public class Game : MonoBehaviour
 
 public class PlayerStats
 {
-    public readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
+    public Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
     public void IncrementDeaths() => this[PlayerStatType.Deaths]++;
     public float this[PlayerStatType type] { get => m_stats.TryGetValue(type, out float v) ? v : 0f; set => m_stats[type] = value; }
 }
@@ -227,7 +227,7 @@ public class PlayerProfile
     public bool m_usedCheats;
     public PlayerStats m_playerStats = new PlayerStats();
     public Action onReceivedInventory;
-    public readonly Dictionary<string, string> m_knownWorlds = new Dictionary<string, string>();
+    public Dictionary<string, string> m_knownWorlds = new Dictionary<string, string>();
     public string m_filename = "";
     public string m_playerName = "";
     public long m_playerID;
@@ -303,8 +303,8 @@ public class FileWriter
 
     public BinaryWriter m_binary;
     public WriterStatus Status { get; private set; }
-    public readonly string m_path;
-    public readonly MemoryStream m_stream = new MemoryStream();
+    public string m_path;
+    public MemoryStream m_stream = new MemoryStream();
 
     public FileWriter(string path, FileHelpers.FileHelperType fileHelperType = FileHelpers.FileHelperType.Binary, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
@@ -442,10 +442,10 @@ public class ZoneSystem : MonoBehaviour
     public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
-    public readonly HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
-    public readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    public HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
+    public HashSet<string> m_globalKeys = new HashSet<string>();
     public List<string> m_tempGlobalKeysSaveClone = new List<string>();
-    public readonly Dictionary<string, Sprite> m_locationIcons = new Dictionary<string, Sprite>();
+    public Dictionary<string, Sprite> m_locationIcons = new Dictionary<string, Sprite>();
 
     public virtual void Awake() => instance = this;
 
@@ -474,7 +474,7 @@ public class ZoneSystem : MonoBehaviour
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public readonly World m_world;
+    public World m_world;
     public WorldGenerator(World world) { m_world = world; instance = this; }
     public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;

@@ -44,13 +44,13 @@ public class ZDO
     public Quaternion m_rotation = Quaternion.identity;
     public Vector2i m_sector;
 
-    public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    public readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    public readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    public readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
-    public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    public readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
+    public Dictionary<int, float> m_floats = new Dictionary<int, float>();
+    public Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
+    public Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
+    public Dictionary<int, int> m_ints = new Dictionary<int, int>();
+    public Dictionary<int, long> m_longs = new Dictionary<int, long>();
+    public Dictionary<int, string> m_strings = new Dictionary<int, string>();
+    public Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public ZDO() { }
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; m_sector = ZoneSystem.GetZone(position); }
@@ -175,11 +175,11 @@ public class ZDO
     }
 }
 
-public readonly struct SimulationDistance
+public struct SimulationDistance
 {
-    public readonly int Near;
-    public readonly int Distant;
-    public readonly bool IncludeDistant;
+    public int Near;
+    public int Distant;
+    public bool IncludeDistant;
     public SimulationDistance(int near, int distant, bool includeDistant = false) { Near = near; Distant = distant; IncludeDistant = includeDistant; }
 }
 
@@ -188,14 +188,14 @@ public class ZDOMan
 {
     public static ZDOMan instance;
     public static long s_sessionID;
-    public readonly long m_sessionID;
+    public long m_sessionID;
     public uint m_nextUid = 1u;
     public const int c_width = 512;
-    public readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[c_width * c_width];
-    public readonly Dictionary<Vector2i, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2i, List<ZDO>>();
-    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-    public readonly Dictionary<int, List<ZDO>> m_portalObjects = new Dictionary<int, List<ZDO>>();
-    public readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
+    public List<ZDO>[] m_objectsBySector = new List<ZDO>[c_width * c_width];
+    public Dictionary<Vector2i, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2i, List<ZDO>>();
+    public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    public Dictionary<int, List<ZDO>> m_portalObjects = new Dictionary<int, List<ZDO>>();
+    public List<ZDOID> m_destroySendList = new List<ZDOID>();
     public Action<ZDO> m_onZDODestroyed;
 
     public ZDOMan(int width = 512) { instance = this; m_sessionID = s_sessionID = ZNet.GetUID(); }

@@ -696,6 +696,7 @@ namespace Beyond.Plugin.Integration
             else
                 ServerCharacterOperations.AfterDurable(Complete);
             reply(new TrialRequest { kind = "commerceresult", transaction = op.id, result = "done" });
+            return true;
             void Complete()
             {
                 if (order.riftClear != null) BeyondPlugin.Instance?.RiftWalk?.ClearGrantCheckpointed(order.riftClear);

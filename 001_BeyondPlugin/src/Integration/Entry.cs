@@ -4,7 +4,6 @@ using System.Linq;
 using Beyond.Core;
 using Jotunn.Managers;
 using Newtonsoft.Json;
-using PathOfValheiman;
 using UnityEngine;
 
 namespace Beyond.Plugin.Integration;

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using Beyond.Core;
-using PathOfValheiman;
 
 namespace Beyond.Plugin.Integration
 {

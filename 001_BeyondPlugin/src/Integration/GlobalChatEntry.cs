@@ -15,6 +15,13 @@ namespace Beyond.Plugin.Integration
             // Local wall-clock time at construction, not send time; invariant culture keeps the
             // 24-hour form, e.g. "14:05".
             TimeText = DateTime.Now.ToString("HH:mm", CultureInfo.InvariantCulture);
+            ReceivedAt = GlobalChatService.Now;
+        }
+
+        /// <summary>Monotonic seconds (GlobalChatService.Now) when the row was received.</summary>
+        public double ReceivedAt
+        {
+            get;
         }
 
         public ulong Sender

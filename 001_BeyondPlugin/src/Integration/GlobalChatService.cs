@@ -42,7 +42,7 @@ internal sealed class GlobalChatService : IDisposable
     /// <summary>
     /// Monotonic seconds, so deadlines here are unaffected by wall-clock changes.
     /// </summary>
-    private static double Now => (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+    internal static double Now => (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
     private double _nextPoll, _lastMove;
     private long _sessionWorld, _sessionCharacter;
     private int _frame, _frameReceived;

@@ -42,7 +42,7 @@ namespace Beyond.Plugin.Integration
             private ObjectDB _database; private Beyond.Core.MarketplaceAscension616Recipes _recipes; private Beyond.Core.MarketplaceAscension616Policy.Table _table; private Dictionary<string,int> _biomes; private Dictionary<string,int> _craftCache; private IEnumerator<int> _build;
             internal JObject Root{get;private set;}=AscensionUnavailable("unavailable");
             string _fingerprint="";
-            internal AscensionReferenceCapture(){_build=Build().GetEnumerator();}
+            internal AscensionReferenceCapture(){_build=Capture().GetEnumerator();}
             internal bool Step()
             {
                 NativeThread(); if(_build==null) return true;

@@ -50,7 +50,7 @@ internal static partial class MarketplaceItems
             int budget = 0;
             foreach (PassiveTree.Loot.UniqueItems.Line line in current.Lines)
             {
-                if (LegacyLineCapable(line, 0, ref budget))
+                if (UniqueLineReady(line, 0, ref budget))
                 {
                     return true;
                 }
@@ -310,7 +310,7 @@ internal static partial class MarketplaceItems
             JArray lines = new();
             foreach (PassiveTree.Loot.UniqueItems.Line line in definition.Lines)
             {
-                lines.Add(LegacyLineProjection(line, 0, ref budget));
+                lines.Add(UniqueLineJson(line, 0, ref budget));
             }
 
             return new JObject

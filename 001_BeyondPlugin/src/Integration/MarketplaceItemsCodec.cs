@@ -42,6 +42,8 @@ namespace Beyond.Plugin.Integration{
     return (values.DamageBits==null||values.DamageBits.Value!=2147483648U&&Finite(values.DamageBits.Value,true))&&(values.DamagePerLevelBits==null||values.DamagePerLevelBits.Value!=2147483648U&&Finite(values.DamagePerLevelBits.Value,true));
   }
   internal static bool Plain(string value,int maximum){if(value==null||value.Length>maximum)return false;foreach(char character in value)if(char.IsControl(character)||char.IsSurrogate(character)||character=='<'||character=='>'||char.GetUnicodeCategory(character)==UnicodeCategory.Format)return false;return true;}
+  /// <summary>A named real parameter: an id key and a finite value within the codec's bound.</summary>
+  internal static bool SafeReal(string key,double value)=>Id(key,64)&&!double.IsNaN(value)&&!double.IsInfinity(value)&&Math.Abs(value)<=1000000000d;
   internal static bool Id(string value,int maximum)=>!string.IsNullOrEmpty(value)&&value.Length<=maximum&&value.All(c=>c>='a'&&c<='z'||c>='A'&&c<='Z'||c>='0'&&c<='9'||c=='.'||c=='-'||c=='_');
   internal static bool Digest(string value)=>value!=null&&value.Length==64&&value.All(c=>c>='0'&&c<='9'||c>='a'&&c<='f');
   internal static JObject Object(string json)

@@ -34,6 +34,12 @@ internal static class NativeGameCompatibility
     internal static bool BurnClient(string hash) =>
         hash == Client1021Hash || hash == Client1030Hash || hash == Client1031Hash;
 
+    /// <summary>
+    /// Game builds whose resistance code was inspected for the Odin resistance hooks: the
+    /// inspected clients and the 0.210.21 dedicated server.
+    /// </summary>
+    internal static bool Resistance(string hash) => BurnClient(hash) || hash == Server1021Hash;
+
     internal static bool MinimapPostfixModule(Guid module) =>
         module == Pov602Module || module == Pov615Module || module == Pov616Module;
 }

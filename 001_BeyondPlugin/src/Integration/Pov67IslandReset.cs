@@ -131,7 +131,7 @@ internal sealed class Pov67IslandReset
 					// Authorization is rechecked at most once per second.
 					if (Time.unscaledTime >= _nextAuthorization)
 					{
-						_authorized = Pov6IslandTransactions.ResetAuthorized();
+						_authorized = Pov6IslandTransactions.ResetAuthorized(false);
 						_nextAuthorization = Time.unscaledTime + 1f;
 					}
 					if (!_authorized)
@@ -199,7 +199,7 @@ internal sealed class Pov67IslandReset
 						// destruction is pending.
 						if (_destroying != zdoid)
 						{
-							if (!Pov6IslandTransactions.ResetAuthorized(synchronize: true))
+							if (!Pov6IslandTransactions.ResetAuthorized(recordUse: true))
 							{
 								Error = "The island reset's owner authorization is missing; old contents remain intact.";
 							}

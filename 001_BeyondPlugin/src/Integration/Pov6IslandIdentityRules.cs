@@ -32,7 +32,7 @@ internal static class Pov6IslandIdentityRules
 
     internal static bool CompletionFrontier(
         int schema, long sequence, string challenge, long retiredSequence,
-        long? lastDoneSequence, long? pendingSequence)
+        long? lastDoneSequence, long? pendingSequence = null)
     {
         // Schema 1 skips every frontier check.
         if (schema == 1)

@@ -15,7 +15,6 @@ using PassiveTree;
 using PassiveTree.Loot;
 using PassiveTree.RunicCraft;
 using PassiveTree.UI;
-using PathOfValheiman;
 using Splatform;
 using UnityEngine;
 using UnityEngine.EventSystems;

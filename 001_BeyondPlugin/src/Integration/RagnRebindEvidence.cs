@@ -62,7 +62,7 @@ internal static partial class RagnRebindEvidence
     /// True only for a schema-2 "ragn" state of this world and epoch with no pending packet;
     /// malformed fields make it false instead of throwing.
     /// </summary>
-    internal static bool Settled(JObject state, long world, int epoch)
+    internal static bool Settled(JObject state, long world, int epoch, string service = "ragn")
     {
         try
         {
@@ -72,7 +72,7 @@ internal static partial class RagnRebindEvidence
                 || world == 0 || Integer(state, "epoch", 0) != epoch || !Pov6IslandIdentityRules.KnownEpoch(epoch)
                 || Integer(state, "actorUser") == 0 || Id(state, "actorId") == 0
                 || state["service"]?.Type != JTokenType.String
-                || (string)state["service"]! != "ragn" || !Hash(Text(state, "native"))
+                || (string)state["service"]! != service || !Hash(Text(state, "native"))
                 || state["pending"]?.Type != JTokenType.Null
                 || !Token(Text(state, "challenge")))
                 return false;

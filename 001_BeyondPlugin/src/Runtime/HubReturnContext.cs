@@ -41,7 +41,7 @@ namespace Beyond.Plugin.Runtime
             // native values exactly, case included.
             return membership == (int)MembershipState.Hub
                 && sharedHub
-                && nativePhase == Transport.NativeRunPhase.Hub
+                && nativePhase == "hub"
                 && Guid.TryParseExact(hostRun, "N", out Guid a) && a != Guid.Empty
                 && Guid.TryParseExact(hostToken, "N", out Guid b) && b != Guid.Empty
                 && string.Equals(hostRun, nativeRun, StringComparison.Ordinal)

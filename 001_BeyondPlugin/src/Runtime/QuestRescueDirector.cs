@@ -550,7 +550,7 @@ namespace Beyond.Plugin.Runtime
         !native.GetBool("mellarel.beyond.rift.death", false) &&
         !native.GetBool(NativeDeathKey, false);
       if (exact && native.Persistent && alive) return "";
-      string facts = FormattableString.Invariant(
+      string facts = string.Create(System.Globalization.CultureInfo.InvariantCulture,
         $"uid={native.m_uid}, prefab={native.GetPrefab()}, persistent={native.Persistent}, " +
         $"health={health}, actor={native.GetInt("mellarel.beyond.rift.actor", -1)}, " +
         $"slot={native.GetInt("mellarel.beyond.rift.slot", -1)}, run={Bounded(native.GetString("mellarel.beyond.rift.run", ""))}, " +

@@ -266,6 +266,19 @@ namespace Beyond.Plugin.Runtime
   }
   return false;
  }
+ // An abandoned reward (its character's epoch changed before payment) counts as settled: the
+ // matching recipient's gold is marked done without a payment, so the outcome can retire.
+ internal bool ResolveAbandonedGold(Beyond.Core.CommerceOperation operation){
+  if(_faulted||operation==null)return false;
+  foreach(var item in _manifest.pending){
+   var share=item.outcome.shares.FirstOrDefault(s=>s.transaction==operation.id&&s.character.ToString(CultureInfo.InvariantCulture)==operation.character);
+   if(share==null)continue;
+   var recipient=item.recipients.Find(r=>r.character==share.character);if(recipient==null)return false;
+   if(!recipient.goldDone){recipient.goldDone=true;SaveCheckpoint();}
+   return true;
+  }
+  return false;
+ }
  // Retirement is a bounded saga: the checkpoint first marks the outcome as retiring, the old
  // result-file deletion is synchronous and verified, and removal from the checkpoint only follows
  // durable proof that every recipient's credit is done.

@@ -185,8 +185,8 @@ internal sealed partial class RiftWalkService : IDisposable
         // Native actors still inside the footprint are culled against the shared budget until none
         // remain.
         foreach(var sequence in combat.Rooms.Values)
-            if(sequence.Director.HasNativeActorIn(room.Contains))
-            {sequence.Director.CullActorsIn(room.Contains,ref combat.NativeRetirementBudget);return false;}
+            if(sequence.Director.HasNativeActorIn(p=>RiftWalkContent.Contains(room,p.x,p.y,p.z)))
+            {sequence.Director.CullActorsIn(p=>RiftWalkContent.Contains(room,p.x,p.y,p.z),ref combat.NativeRetirementBudget);return false;}
         return true;
     }
     private void ForgetEndlessCombatRoom(Session s,long id)

@@ -233,7 +233,7 @@ internal sealed partial class RiftWalkService : IDisposable
         // The member must stand within 6 units of the exit point, measured 0.15 above its recorded
         // height.
         if (Vector3.Distance(position, session.Scene.RoomPoint(0,
-            new Vector3(exit.X, exit.Height + 0.15f, exit.Z))) > 6f) return false;
+            new Vector3(exit.X, exit.Y + 0.15f, exit.Z))) > 6f) return false;
         // Returning true stops the caller from falling through to Return. That fall-through would
         // end the visit while a claim or menu is still open.
         if (blocked || participant.Progress.Claiming)

@@ -477,7 +477,7 @@ namespace Beyond.Plugin.Runtime
         private sealed class TabletTreasureState
         {
             internal int Count;
-            internal readonly Dictionary<(long, int), TabletTreasureOffer> Offers = new();
+            internal readonly Dictionary<(long Room, int Index), TabletTreasureOffer> Offers = new();
         }
 
         private sealed class TabletTreasureClientOffer

@@ -81,8 +81,8 @@ namespace Beyond.Plugin.Runtime
             new Dictionary<string, StreamCombatState>(StringComparer.Ordinal);
         private readonly Dictionary<string, RiftPlan> _streamAdmissionPlans =
             new Dictionary<string, RiftPlan>(StringComparer.Ordinal);
-        private readonly Dictionary<(string, long), RiftStreamEncounter> _streamLootCache =
-            new Dictionary<(string, long), RiftStreamEncounter>();
+        private readonly Dictionary<(string Run, long Room), RiftStreamEncounter> _streamLootCache =
+            new Dictionary<(string Run, long Room), RiftStreamEncounter>();
 
         private readonly RiftLoadingHud _loadingHud = new RiftLoadingHud(false);
         private readonly RiftLoadingHud _manualLoadingHud = new RiftLoadingHud(true);

@@ -59,7 +59,7 @@ namespace Beyond.Plugin.Runtime {
 				// A result of 0 means there is no leader, so the leader character is set to 0 as
 				// well.
 				long character = next != 0 ? s.Members[next].Character : 0;
-				s.Journal?.Append("leader-changed", previous, next, character);
+				s.Journal?.Append("leader-changed", new { previous, next, character });
 				s.LeaderPeer = next;
 				s.LeaderCharacter = character;
 				// NextPlay is zeroed on a leader change, as it is when the trader becomes ready.
@@ -98,7 +98,7 @@ namespace Beyond.Plugin.Runtime {
 			if (s.TraderRoom >= 0 || s.Scene?.Ready != true || s.LeaderCharacter == 0) return;
 			int room = s.Scene.RoomAtOrNearest(s.ClearLeaderPosition);
 			if (room < 0) return;
-			s.Journal?.Append("trader-room-frozen", room, s.LeaderCharacter, s.ClearLeaderPosition);
+			s.Journal?.Append("trader-room-frozen", new { room, character = s.LeaderCharacter, position = s.ClearLeaderPosition });
 			s.ClearLeaderCharacter = s.LeaderCharacter;
 			s.TraderRoom = room;
 			s.TraderProbe = 0;
@@ -117,7 +117,7 @@ namespace Beyond.Plugin.Runtime {
 			for (int tries = 0; tries < 2; tries++) {
 				int candidate = s.TraderProbe++ % count;
 				if (!s.Scene.TryTraderPoint(s.TraderRoom, candidate, s.ClearLeaderPosition, out Vector3 point)) continue;
-				s.Journal?.Append("trader-position-ready", s.TraderRoom, s.ClearLeaderCharacter, point);
+				s.Journal?.Append("trader-position-ready", new { room = s.TraderRoom, character = s.ClearLeaderCharacter, position = point });
 				s.TraderPosition = point;
 				s.TraderReady = true;
 				s.NextPlay = 0;
@@ -317,7 +317,7 @@ namespace Beyond.Plugin.Runtime {
 					if (other == null || other == player || other.IsDead() || other.IsTeleporting() ||
 						!scene.ContainsPosition(other.transform.position)) continue;
 					_mapMarkers[count++] = new RiftMapMarker(
-						other.transform.position, RiftMapMark.Player, other.GetPlayerName());
+						other.transform.position, RiftMapMark.Player, other.GetPlayerName(), false);
 					localPlayers++;
 				}
 				count = AddQuestMapGoals(scene, plan.Request.QuestPreview, stage, count);
@@ -333,7 +333,7 @@ namespace Beyond.Plugin.Runtime {
 							if (count >= _mapMarkers.Length || !scene.ContainsPosition(guard.position)) continue;
 							_mapMarkers[count++] = new RiftMapMarker(guard.position,
 								QuestRescuePlan.IsJailer(guard.actor) ? RiftMapMark.QuestJailer : RiftMapMark.QuestEnemy,
-								QuestRescuePlan.IsJailer(guard.actor) ? L.Text("Jailer") : QuestRescuePlan.IsReinforcement(guard.actor) ? L.Text("Ambusher") : L.Text("Mine guard"));
+								QuestRescuePlan.IsJailer(guard.actor) ? L.Text("Jailer") : QuestRescuePlan.IsReinforcement(guard.actor) ? L.Text("Ambusher") : L.Text("Mine guard"), false);
 						}
 						// When fewer guards are located than remain, both counts are shown. For
 						// example, 5 remaining with 3 located gives "Enemies remaining: 5 ·
@@ -392,7 +392,7 @@ namespace Beyond.Plugin.Runtime {
 			}
 			void Add(Vector3 point, RiftMapMark mark, string name) {
 				if (count >= _mapMarkers.Length) return;
-				_mapMarkers[count++] = new RiftMapMarker(point, mark, name);
+				_mapMarkers[count++] = new RiftMapMarker(point, mark, name, false);
 			}
 			switch (stage) {
 			case QuestMapObjectiveStage.Foreman:

@@ -46,6 +46,22 @@ namespace Beyond.Plugin.Runtime
         {
             _network = network; _travel = travel; _host = host; _log = log;
         }
+        /// <summary>
+        /// A realm creature died on its owner's client, which already flagged its record. The
+        /// saved spawn slot holding that record notes the death, so the record's later absence is
+        /// not mistaken for an unexplained loss.
+        /// </summary>
+        internal void ReportDeath(ZDO zdo)
+        {
+            if (!_initialized || _journal == null || zdo == null) return;
+            foreach (var slot in _journal.Data.enclaveSlots)
+                if (slot.phase is "alive" or "dying" && new ZDOID(slot.user, slot.id) == zdo.m_uid)
+                {
+                    slot.DeathProcessed();
+                    _journal.Save();
+                    return;
+                }
+        }
         public bool BusyPeer(long peer) { return _journal != null && _journal.Data.visits.Any(v => { string a; Vector3 p; bool o; return TrialHost.RealmPlayer(peer, out a, out p, out o) && v.character == a; }); }
         private static bool Finite(Vector3 p) { return !(float.IsNaN(p.x) || float.IsNaN(p.y) || float.IsNaN(p.z) || float.IsInfinity(p.x) || float.IsInfinity(p.y) || float.IsInfinity(p.z)); }
         private bool SafeOutdoor(Vector3 p) { return RealmVisitRecovery.CanAcknowledge(Finite(p), p.y, SharedRealmWorld.Contains(p), _travel.IsBeyond(p)); }

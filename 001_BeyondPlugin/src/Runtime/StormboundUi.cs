@@ -391,7 +391,7 @@ internal static class NumberedShrineState
         // The expected position is the arena plus 512 units per slot, plus the floor's layout
         // offset and the anchor, with the height taken from the terrain at the anchor. For
         // example, slot 2 shifts x by 1024.
-        var expected = state.arena + new Vector3(state.slot * 512 + origin.x + (float)anchor.x, (float)Beyond.Core.FloorTerrain.Height(state.completedFloor, anchor.x, anchor.z), origin.z + (float)anchor.z);
+        var expected = state.arena + new Vector3(state.slot * 512 + origin.X + (float)anchor.x, (float)Beyond.Core.FloorTerrain.Height(state.completedFloor, anchor.x, anchor.z), origin.Z + (float)anchor.z);
         foreach (var offer in shrine.offers)
             if (offer is null || !Guid.TryParseExact(offer.id, "N", out _) || offer.descriptor != state.run || offer.room != state.completedFloor || !RiftShrineRules.ValidKind(offer.kind) || offer.yaw != 0f || (offer.position - expected).sqrMagnitude > 1f) return false;
         foreach (var buff in shrine.buffs)

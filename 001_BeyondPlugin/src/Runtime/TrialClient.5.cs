@@ -497,6 +497,16 @@ namespace Beyond.Plugin.Runtime
             !_state.bankBlocked && !_state.commercePending &&
             _state.bankTransaction.Length == 0 && !Shop.PurchaseBusy &&
             !Pov6IslandTransactions.Blocked(Player.m_localPlayer);
+        /// <summary>
+        /// Like HubCanLaunch, except that the commerce in flight may be the Rift entry payment
+        /// itself: the pending transaction must then be that payment, for this run and amount.
+        /// </summary>
+        internal bool HubCanContinueRiftPayment(CommerceOperation payment, string run, int amount) =>
+            HubAccess && _state != null && payment != null && !_state.bankBlocked &&
+            payment.run == run && payment.amount == amount &&
+            (!_state.commercePending || _state.commerceTransaction == payment.id) &&
+            (_state.bankTransaction.Length == 0 || _state.bankTransaction == payment.id) &&
+            !Shop.PurchaseBusy && !Pov6IslandTransactions.Blocked(Player.m_localPlayer);
         internal bool TryTabletHubLaunch(
             out VisitChainMarker.Record marker, out string reason) =>
             TryTabletHubAccess(false, Vector3.zero, out marker, out reason);

@@ -71,7 +71,7 @@ namespace Beyond.Plugin.Runtime
         private HostStartupStatus _startupStatus;
         private float _startupReceived;
         private float _nextFloorReturnCheckpoint;
-        private (long World, long Character, Vector3 Position)? _deathReturn;
+        private (long Owner, long World, Vector3 Point)? _deathReturn;
         private long _chatWorld, _chatCharacter;
         private bool _chatVisit;
         /// <summary>
@@ -440,7 +440,7 @@ namespace Beyond.Plugin.Runtime
             _nextBossProgress = 0f;
         }
 
-        private RiftShrinePresentation _entryShrinePresentation = new();
+        private RiftShrinePresentation _entryShrinePresentation;
         private readonly ManualLogSource _shrineLog;
         private RiftShrineState _entryShrineState;
         private float _dismissalRetry, _dismissalDeadline;

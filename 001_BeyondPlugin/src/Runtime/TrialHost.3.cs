@@ -693,6 +693,81 @@ internal sealed partial class TrialHost : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sends the member the host's current view: the world's support anchors, the member's own
+    /// character and bank record, the session it belongs to (or its recovery record), the open
+    /// entrance gate, its floor preparation and the stone lease, then the shared hub part. Every
+    /// state carries a new sequence number, so a client drops an older one that arrives late.
+    /// </summary>
+    private void SendState(Member member)
+    {
+        if (ZNet.instance == null) return;
+        WorldRecord data = _journal.Data;
+        Session owned = Owned(member);
+        RecoveryRecord record = _journal.Find(member.Character);
+        long.TryParse(member.Character, NumberStyles.None, CultureInfo.InvariantCulture, out long character);
+        bool stoneOwner = _stoneLease.Owner == member.Peer;
+        var state = new TrialState
+        {
+            world = ZNet.instance.GetWorldUID(), sequence = ++_sequence, hostTime = Time.timeAsDouble,
+            lockFloorsBehindBossProgression = _settings.LockFloorsBehindBossProgression.Value,
+            onlySellDiscoveredItems = _settings.OnlySellDiscoveredItems.Value,
+            noDurabilityLoss = _settings.NoDurabilityLoss.Value,
+            difficulty = (int)_settings.Difficulty.Value,
+            entryRate = _settings.EntryCoinsPerFloor.Value, rewardRate = _settings.ClearCoinsPerFloor.Value,
+            trialReward = _settings.CoinPool.Value,
+            stone = data.stone, arena = data.arena, shop = data.shop, legacyShop = data.legacyShop,
+            entrancePlaced = data.placed,
+            membership = member.Membership, supportToken = member.SupportToken,
+            characterReady = member.CharacterReady, bankBlocked = member.BankBlocked,
+            bankBalance = member.BankBalance, bankRevision = member.BankRevision,
+            dismissedBefore = Bank.DismissedBefore(member.Character), characterEpoch = member.CharacterEpoch,
+            best = member.Best, trackingSince = member.TrackingSince, deaths = member.Deaths, bossKills = member.BossKills,
+            bossProgressCharacter = character, characterBossTier = member.NativeBossTier,
+            characterBossMask = member.NativeBossMask, characterYagluth = member.NativeYagluth,
+            balrogQuestDefeated = member.BalrogQuestDefeated,
+            stoneOwned = stoneOwner, stoneToken = stoneOwner ? _stoneLease.Token : "",
+            stoneBusy = _stoneLease.Owner != 0 && !stoneOwner,
+            prices = _settings.SnapshotShop()
+        };
+        if (owned != null)
+        {
+            FloorAttempt attempt = owned.Attempt;
+            state.run = owned.Run; state.slot = owned.Slot; state.completedFloor = owned.Floor;
+            state.prices = owned.Prices; state.phase = (int)attempt.Phase;
+            state.entry = (float)attempt.EntrySecondsRemaining; state.arrival = (float)attempt.ArrivalSecondsRemaining;
+            state.remaining = (float)attempt.SurvivalSecondsRemaining; state.pressure = attempt.EnemyPressureStage;
+            state.objective = attempt.ObjectiveLabel; state.pool = attempt.Rules.CoinPool;
+            state.sharedRewardRule = attempt.Rules.SharedRewardRule;
+            state.healthScale = owned.Power.Health; state.namedHealthScale = owned.Power.NamedHealth;
+            state.damageScale = owned.Power.Damage;
+        }
+        else if (record != null)
+        {
+            state.run = record.run; state.slot = record.slot; state.completedFloor = record.floor;
+        }
+        // The open entrance gate is shown to everyone; gateForYou tells whether this member may
+        // step through it now, as the "enter" request checks.
+        Session admission = Admission;
+        if (admission != null)
+        {
+            state.gateOpen = true; state.admissionRun = admission.Run;
+            state.gatePosition = new Vector3(admission.Gate.X, admission.Gate.Y, admission.Gate.Z);
+            state.gateYaw = admission.Gate.Yaw;
+            state.gateForYou = member.CharacterReady &&
+                ServerBossProgression.AllowsFloor(member.NativeBossTier, admission.Floor,
+                    _settings.LockFloorsBehindBossProgression.Value) &&
+                (IsHubPeer(member.Peer) || member.Membership == 0 && record == null);
+        }
+        if (_preparing != null && _preparing.Peer == member.Peer)
+        {
+            state.preparation = _preparing.Token; state.preparingFloor = _preparing.Floor;
+            state.preparingSlot = _preparing.Slot;
+        }
+        SharedHubState(member, state);
+        _network.State(member.Peer, state);
+    }
+
     private void SendArenaOrder(Member member, Session session)
     {
         // Other members may already be in the native round. A late joiner still
@@ -894,7 +969,7 @@ internal sealed partial class TrialHost : IDisposable
         if (shopVisit?.state is "preparing" or "paying")
         {
             shopVisit.Cancel();
-            _journal.Save(flush: true);
+            _journal.Save(durable: true);
             ReconcileTraderRefund(member);
         }
         member.Membership = 4;

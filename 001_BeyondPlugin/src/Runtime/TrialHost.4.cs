@@ -267,7 +267,7 @@ namespace Beyond.Plugin.Runtime
             }
             if (flag)
             {
-                _journal.Save(force: true);
+                _journal.Save(durable: true);
             }
         }
 
@@ -284,7 +284,7 @@ namespace Beyond.Plugin.Runtime
                 // stale cancel does nothing. The cancel is saved before the refund is queued.
                 if (traderVisitAdmission != null && request.run == traderVisitAdmission.run && request.preparation == traderVisitAdmission.token && traderVisitAdmission.Cancel())
                 {
-                    _journal.Save(force: true);
+                    _journal.Save(durable: true);
                     ReconcileTraderRefund(m);
                     Return(m);
                 }
@@ -294,7 +294,7 @@ namespace Beyond.Plugin.Runtime
             {
                 return false;
             }
-            AcceptCharacter(m, request, reset: false);
+            AcceptCharacter(m, request, recoverProgress: false);
             // The client must echo the bank revision and balance it was shown. If these differ,
             // the fee it agreed to may be out of date.
             if (request.bankRevision != m.BankRevision || request.characterBalance != m.BankBalance)
@@ -393,10 +393,10 @@ namespace Beyond.Plugin.Runtime
             recoveryRecord.awardIssued = true;
             recoveryRecord.hubPayment = item.payment;
             recoveryRecord.hubToken = item.token;
-            recoveryRecord.hubPrices = _settings.SnapshotShop(directTrader: true);
+            recoveryRecord.hubPrices = _settings.SnapshotShop(includeNativeBossStock: true);
             // Saved with force before any in-memory membership change. After a crash the journal
             // then already records the admission that recovery must resolve.
-            _journal.Save(force: true);
+            _journal.Save(durable: true);
             _sharedHubReset.MarkUsed();
             m.Membership = 3;
             m.SupportToken = "";
@@ -458,7 +458,7 @@ namespace Beyond.Plugin.Runtime
                 {
                     return false;
                 }
-                _journal.Save(force: true);
+                _journal.Save(durable: true);
                 QueueCommerce(m, "entry", traderVisitAdmission.amount, traderVisitAdmission.floor, traderVisitAdmission.run, traderVisitAdmission.EntrySource, traderVisitAdmission.payment, "", 0, 0, 0, null);
             }
             else if (traderVisitAdmission.state == "paying")
@@ -510,7 +510,7 @@ namespace Beyond.Plugin.Runtime
             {
                 if (traderVisitAdmission.Issue())
                 {
-                    _journal.Save(force: true);
+                    _journal.Save(durable: true);
                     SendState(m);
                     SendSharedHubOrder(m);
                 }
@@ -525,7 +525,7 @@ namespace Beyond.Plugin.Runtime
         {
             if (a.Cancel())
             {
-                _journal.Save(force: true);
+                _journal.Save(durable: true);
                 ReconcileTraderRefund(m);
                 Return(m);
                 Tell(m.Peer, L.Wire("Trader travel cancelled. Any confirmed payment is returned to its original sources; unresolved evidence is retained."));
@@ -550,7 +550,7 @@ namespace Beyond.Plugin.Runtime
                 if (item.state == "queued")
                 {
                     item.state = "declined";
-                    _journal.Save(force: true);
+                    _journal.Save(durable: true);
                 }
                 if (!(item.state != "done"))
                 {

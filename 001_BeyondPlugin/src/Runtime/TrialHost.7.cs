@@ -480,7 +480,7 @@ internal sealed partial class TrialHost : IDisposable
                         EntryShrineJournal.Append("consumed", receipt);
                     }, out RiftShrineGrant immediate) && immediate != null)
             {
-                EntryShrineJournal.RecordCredit(immediate.Id, true);
+                EntryShrineJournal.RecordCredit(immediate.Id);
                 shrine.Buff = new RiftShrineBuffState
                 {
                     id = immediate.Id,

@@ -47,3 +47,23 @@ internal static class Role
 {
     internal const int Spectator = 0;
 }
+
+// TrialState.phase is the session's FloorPhase as a number (SendState): the four phases a floor
+// passes through while it is played, before it fails or closes.
+
+/// <summary>
+/// Floor phases in which an entry shrine may be used.
+/// </summary>
+internal static class TrialPhase
+{
+    internal const int Ready = (int)Beyond.Core.FloorPhase.Admission, Running = (int)Beyond.Core.FloorPhase.Arriving,
+        Stabilized = (int)Beyond.Core.FloorPhase.Active, Completed = (int)Beyond.Core.FloorPhase.Shop;
+}
+
+/// <summary>
+/// Floor phases of a fight: arrivals locked in, then the fight itself.
+/// </summary>
+internal static class CombatPhase
+{
+    internal const int Locked = (int)Beyond.Core.FloorPhase.Arriving, Active = (int)Beyond.Core.FloorPhase.Active;
+}

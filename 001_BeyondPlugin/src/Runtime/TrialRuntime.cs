@@ -97,8 +97,8 @@ namespace Beyond.Plugin.Runtime {
      // Network callbacks are detached first so no message can reach a half-disposed service during
      // the cleanup steps.
      if(_network!=null){_network.RequestReceived=null;_network.StateReceived=null;_network.StartupReceived=null;_network.OrderReceived=null;_network.MapReceived=null;}
-    },("island services",ResetPov6Island),("travel screen",BeyondTravelScreen.Reset),("visit map",()=>map?.Dispose()),("Allfather priest",()=>odin?.Dispose()),("shared realm",()=>realm?.Dispose()),
-     ("host",()=>host?.Dispose()),("client",()=>client?.Dispose()),("world",()=>world?.Dispose()),("combat effects",BeyondCombatEffects.Reset),
+    },new (string Name,Action Release)[]{("island services",ResetPov6Island),("travel screen",BeyondTravelScreen.Reset),("visit map",()=>map?.Dispose()),("Allfather priest",()=>odin?.Dispose()),("shared realm",()=>realm?.Dispose()),
+     ("host",()=>host?.Dispose()),("client",()=>client?.Dispose()),("world",()=>world?.Dispose()),("combat effects",BeyondCombatEffects.Reset)},
      (label,error)=>_log.LogError("Beyond "+label+" cleanup failed; remaining releases continue. "+error));}
   public void Dispose(){Reset();}
   internal bool TryGrantEndlessHub(long peer,string run,Vector3 origin,out string reason){reason="Beyond host is not ready.";return _host!=null&&_host.TryGrantEndlessHub(peer,run,origin,out reason);}

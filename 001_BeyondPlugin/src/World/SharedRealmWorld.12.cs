@@ -208,7 +208,7 @@ namespace Beyond.Plugin.World
                 topNext.y = Math.Max(c.y, FracturedBasinLayout.ChamberDoorTop(q.x, q.z));
                 builder.Quad(topPoint, topNext, tq, tp, Vector2.zero, Vector2.right, new Vector2(1, .6f), new Vector2(0, .6f), true);
             }
-            ObjectMesh("irregular connected cave chamber", builder.Build("Basin arched chamber"), _showcaseMaterials[6]);
+            ObjectMesh("irregular connected cave chamber", builder.Build("Basin arched chamber"), _showcaseMaterials[6], true);
         }
 
         private IEnumerable<Action> BasinCover()

@@ -31,7 +31,7 @@ namespace Beyond.Plugin.World
         /// Stays between 21 and 25, since the two waves add at most ±2.
         /// </summary>
         internal static float SwayHeight(float t) => 23f + Mathf.Sin(t * 3f) * 1.2f + Mathf.Cos(t * 5f) * .8f;
-        void ClipRevision2Triangle(Vector3 a, Vector3 b, Vector3 c, ref amu d)
+        void ClipRevision2Triangle(Vector3 a, Vector3 b, Vector3 c, ref LakePatchContext d)
         {
             var v = new List<Vector3> { a, b, c };
             var o = new List<Vector3>(4);
@@ -63,13 +63,13 @@ namespace Beyond.Plugin.World
         /// A point is kept only if both terms are &gt;= 0: the basin height must be at or below -4,
         /// and the lake mask must be at least 0.09. For example, a mask of 0.15 gives 0.96.
         /// </summary>
-        float Revision2ClipDistance(Vector3 p, ref amu r) => Math.Min(-4f - Revision2BasinHeight(p.x, p.z), (BasinRevision2Layout.LakeMask(p.x, p.z) - .09f) * 16f);
+        float Revision2ClipDistance(Vector3 p, ref LakePatchContext r) => Math.Min(-4f - Revision2BasinHeight(p.x, p.z), (BasinRevision2Layout.LakeMask(p.x, p.z) - .09f) * 16f);
         /// <summary>
         /// One texture repeat spans 25 world units.
         /// </summary>
         internal static Vector2 Revision2Uv(Vector3 p) => new Vector2(p.x, p.z) * .04f;
         internal static float Revision3CaveFloor(float x, float z) => Revision3BasinOrigin.y + BasinRevision3Layout.CaveFloorHeight(x - Revision3BasinOrigin.x, z - Revision3BasinOrigin.z);
-        void ClipRevision3Triangle(Vector3 a, Vector3 b, Vector3 c, ref aby d)
+        void ClipRevision3Triangle(Vector3 a, Vector3 b, Vector3 c, ref LakePatchContext d)
         {
             var v = new List<Vector3> { a, b, c };
             var o = new List<Vector3>(4);
@@ -87,10 +87,10 @@ namespace Beyond.Plugin.World
             foreach (var p in o)
                 if (!d.any) { d.bounds = new Bounds(p, Vector3.zero); d.any = true; } else d.bounds.Encapsulate(p);
         }
-        float Revision3ClipDistance(Vector3 p, ref aby r) => Math.Min(-4f - Revision3BasinHeight(p.x, p.z), (BasinRevision3Layout.LakeMask(p.x, p.z) - .09f) * 16f);
+        float Revision3ClipDistance(Vector3 p, ref LakePatchContext r) => Math.Min(-4f - Revision3BasinHeight(p.x, p.z), (BasinRevision3Layout.LakeMask(p.x, p.z) - .09f) * 16f);
         internal static Vector2 Revision3Uv(Vector3 p) => new Vector2(p.x, p.z) * .04f;
         internal static float Revision4CaveFloor(float x, float z) => Revision4BasinOrigin.y + BasinRevision4Layout.CaveFloorHeight(x - Revision4BasinOrigin.x, z - Revision4BasinOrigin.z);
-        void ClipRevision4Triangle(Vector3 a, Vector3 b, Vector3 c, ref aee d)
+        void ClipRevision4Triangle(Vector3 a, Vector3 b, Vector3 c, ref LakePatchContext d)
         {
             var v = new List<Vector3> { a, b, c };
             var o = new List<Vector3>(4);
@@ -108,10 +108,10 @@ namespace Beyond.Plugin.World
             foreach (var p in o)
                 if (!d.any) { d.bounds = new Bounds(p, Vector3.zero); d.any = true; } else d.bounds.Encapsulate(p);
         }
-        float Revision4ClipDistance(Vector3 p, ref aee r) => Math.Min(-4f - Revision4BasinHeight(p.x, p.z), (BasinRevision4Layout.LakeMask(p.x, p.z) - .09f) * 16f);
+        float Revision4ClipDistance(Vector3 p, ref LakePatchContext r) => Math.Min(-4f - Revision4BasinHeight(p.x, p.z), (BasinRevision4Layout.LakeMask(p.x, p.z) - .09f) * 16f);
         internal static Vector2 Revision4Uv(Vector3 p) => new Vector2(p.x, p.z) * .04f;
         internal static float Revision5CaveFloor(float x, float z) => Revision5BasinOrigin.y + BasinRevision5Layout.CaveFloorHeight(x - Revision5BasinOrigin.x, z - Revision5BasinOrigin.z);
-        void ClipRevision5Triangle(Vector3 a, Vector3 b, Vector3 c, ref agr d)
+        void ClipRevision5Triangle(Vector3 a, Vector3 b, Vector3 c, ref LakePatchContext d)
         {
             var v = new List<Vector3> { a, b, c };
             var o = new List<Vector3>(4);
@@ -129,7 +129,7 @@ namespace Beyond.Plugin.World
             foreach (var p in o)
                 if (!d.any) { d.bounds = new Bounds(p, Vector3.zero); d.any = true; } else d.bounds.Encapsulate(p);
         }
-        float Revision5ClipDistance(Vector3 p, ref agr r) => Math.Min(-4f - Revision5BasinHeight(p.x, p.z), (BasinRevision5Layout.LakeMask(p.x, p.z) - .09f) * 16f);
+        float Revision5ClipDistance(Vector3 p, ref LakePatchContext r) => Math.Min(-4f - Revision5BasinHeight(p.x, p.z), (BasinRevision5Layout.LakeMask(p.x, p.z) - .09f) * 16f);
         internal static Vector2 Revision5Uv(Vector3 p) => new Vector2(p.x, p.z) * .04f;
         void PrepareAuricMaterials()
         {

@@ -499,6 +499,13 @@ internal sealed partial class SharedRealmWorld : IDisposable
         var mesh = new BasinMeshBuilder();
         var bounds = default(Bounds);
         bool any = false;
+        // Clips one triangle against the shore into mesh, widening bounds by what it keeps.
+        void AddLakeTriangle(Vector3 p, Vector3 q, Vector3 r)
+        {
+            var context = new LakePatchContext { owner = this, mesh = mesh, any = any, bounds = bounds };
+            ClipRevision2Triangle(p, q, r, ref context);
+            any = context.any; bounds = context.bounds;
+        }
         for (int xx = x; xx < x + 16; xx++)
             for (int zz = z; zz < z + 16; zz++)
             {

@@ -225,7 +225,7 @@ namespace Beyond.Plugin.World
                 // leaving openings where tunnels join.
                 if (wall > 10f) mesh.Quad(a, b, down, up, Vector2.zero, Vector2.right, new Vector2(1f, .6f), new Vector2(0f, .6f));
             }
-            ObjectMesh("irregular connected cave chamber", mesh.Build("Basin arched chamber"), _showcaseMaterials[6]);
+            ObjectMesh("irregular connected cave chamber", mesh.Build("Basin arched chamber"), _showcaseMaterials[6], true);
         }
         /// <summary>
         /// Loads the debris mesh first, which every cell needs, then picks up to three grass types

@@ -398,8 +398,8 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
                 Vector3 vector2 = new Vector3((float)px, y, (float)(pz + 1));
                 Vector3 vector3 = new Vector3((float)(px + 1), y, (float)pz);
                 Vector3 vector4 = new Vector3((float)(px + 1), y, (float)(pz + 1));
-                SharedRealmWorld.AddLakeTriangle(vector, vector2, vector3, ref context);
-                SharedRealmWorld.AddLakeTriangle(vector3, vector2, vector4, ref context);
+                ClipRevision3Triangle(vector, vector2, vector3, ref context);
+                ClipRevision3Triangle(vector3, vector2, vector4, ref context);
             }
         }
 
@@ -494,7 +494,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
                 byte[][] item2 = new byte[2][]
                 {
                     Beyond.Core.BasinRevision4TerrainArt.Atlas(item, false, cancellationToken),
-                    Beyond.Core.BasinRevision4TerrainArt.Atlas(item, variant: true, cancellationToken)
+                    Beyond.Core.BasinRevision4TerrainArt.Atlas(item, true, cancellationToken)
                 };
                 return new System.ValueTuple<Beyond.Core.BasinRevision4SurfaceGrid, byte[][], byte[][], Beyond.Core.BasinRevision4VistaField>(item, array, item2, Beyond.Core.BasinRevision4VistaField.Build(cancellationToken));
             }, cancellationToken);

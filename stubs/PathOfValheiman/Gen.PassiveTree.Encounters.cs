@@ -1,0 +1,100 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace PassiveTree.Encounters
+{
+    public partial class TreasureMaps
+    {
+        public static bool IsMap(ItemDrop.ItemData item) { return default; }
+        public static bool IsRead(ItemDrop.ItemData item) { return default; }
+        public static int TargetBiome(object pos, object level) { return default; }
+    }
+    public partial class TreasureMapKinds
+    {
+        public static bool Known(string a0) { return default; }
+    }
+    public partial class EncounterWorld
+    {
+        public static int PlaceLevel(Vector3 outdoorOrigin) { return 1; }
+        public static Heightmap.Biome BiomeAt(Vector3 actorOrigin) { return Heightmap.Biome.Meadows; }
+    }
+    public partial class WorldReach
+    {
+        public static int Level { get; set; }
+    }
+    public partial class Sigrid
+    {
+        public static object RollStock { get; set; }
+        public static string Title { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Complete(int count) {  }
+        private bool grounded;
+    }
+    public partial class Wanderer
+    {
+        public static object Roll { get; set; }
+        public static bool CanAppear(int level, object a1) { return default; }
+        public static string Title { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Deliver(int count) {  }
+        private float grounded;
+    }
+    public partial class Merchants
+    {
+        public static string Pack(ItemDrop.ItemData item) { return default; }
+        public static bool OpenTo(Player player, ItemDrop.ItemData item, int level) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnAsk(long sender, ZPackage zPackage) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Deliver(PassiveTree.Encounters.Merchants.Entry entry, ZDOID? zDOID, UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Settle(ZDOID zDOID, UnityEngine.Vector3 vector3) {  }
+        public static PassiveTree.Encounters.Merchants.Cat[] Cats { get; set; } = new PassiveTree.Encounters.Merchants.Cat[0];
+        public static List<GameObject> Bases(PassiveTree.Encounters.Merchants.Cat cat, Player player, int level) { return new List<GameObject>(); }
+        public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return 0; }
+        public static string CatName(PassiveTree.Encounters.Merchants.Cat cat) { return cat.ToString(); }
+        public static List<PassiveTree.Encounters.Merchants.Entry> Ledger(ZDO actor) { return new List<PassiveTree.Encounters.Merchants.Entry>(); }
+    }
+    public partial class Layout
+    {
+        public static PassiveTree.Encounters.Layout Get(string id) { return null; }
+        public List<PassiveTree.Encounters.Layout.Part> Parts { get; set; } = new List<PassiveTree.Encounters.Layout.Part>();
+    }
+    public partial class Merchants
+    {
+        public partial class Entry
+        {
+            public string Nonce { get; set; }
+            public long Player { get; set; }
+            public PassiveTree.Encounters.Merchants.Kind Kind { get; set; }
+            public int Cat { get; set; }
+            public int Level { get; set; }
+            public int Price { get; set; }
+            public int Seed { get; set; }
+            public string Biome { get; set; }
+            public string Encode() { return default; }
+            public static PassiveTree.Encounters.Merchants.Entry Decode(string entry) { return null; }
+        }
+    }
+    public partial class RagnStall
+    {
+        public static string Name { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
+    }
+    public partial class Layout
+    {
+        public partial class Part
+        {
+            public string Prefab { get; set; }
+            public UnityEngine.Vector3 Pos { get; set; }
+            public UnityEngine.Vector3 Scale { get; set; }
+        }
+    }
+}

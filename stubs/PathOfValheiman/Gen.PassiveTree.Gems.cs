@@ -1,0 +1,58 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace PassiveTree.Gems
+{
+    public partial class GemCatalog
+    {
+        public static PassiveTree.Gems.GemDef OfPrefab(string id) { return null; }
+    }
+    public partial class GemItems
+    {
+        public static bool IsUncut(string id) { return default; }
+        public static int RankForLevel(int level) { return default; }
+    }
+    public partial class GemDef
+    {
+        public Newtonsoft.Json.Linq.JToken Id { get; set; }
+        public Dictionary<string, float> Params { get; set; } = new Dictionary<string, float>();
+        public Dictionary<string, float> PctParam { get; set; } = new Dictionary<string, float>();
+        public List<string> Drawbacks { get; set; } = new List<string>();
+        public Dictionary<string, int> Counts { get; set; } = new Dictionary<string, int>();
+        public List<string> Grows { get; set; } = new List<string>();
+    }
+    public partial class GemHand
+    {
+        public static bool IsHand(ItemDrop.ItemData source) { return default; }
+        public static ItemDrop.ItemData Lifted { get; set; }
+    }
+    public partial class BoardState
+    {
+        public Dictionary<int, PassiveTree.Gems.GemInstance> Cells { get; set; } = new Dictionary<int, PassiveTree.Gems.GemInstance>();
+    }
+    public partial class GemRuntime
+    {
+        public partial class OnHit
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Character character, HitData hitData) {  }
+        }
+    }
+    public partial class GemRuntime
+    {
+        public partial class OnDeath
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character) {  }
+        }
+    }
+    public partial class GemInstance
+    {
+        public string Iid { get; set; }
+    }
+    public partial class GemRuntime
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Run(PassiveTree.Gems.Node node, PassiveTree.Gems.GemEvent gemEvent, Player player) { }
+    }
+}

@@ -1,0 +1,443 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace PassiveTree.Loot
+{
+    public partial class GearEnvelope
+    {
+        public static PassiveTree.Loot.GearEnvelope Of(ItemDrop.ItemData source) { return default; }
+        public static PassiveTree.Loot.GearEnvelope Decode(string envelope) { return default; }
+        public string Guid { get; set; }
+        public void Write(ItemDrop.ItemData candidate) {  }
+        public string Encode() { return default; }
+        public int ItemLevel { get; set; }
+        public string Origin { get; set; }
+        public static bool Has(ItemDrop.ItemData probe) { return default; }
+        public List<PassiveTree.Loot.GearEnvelope.Affix> Affixes { get; set; } = new List<PassiveTree.Loot.GearEnvelope.Affix>();
+        public int Count(PassiveTree.Loot.LootCatalog.Place place) { int n = 0; foreach (var a in Affixes) if (a != null && a.Place == place) n++; return n; }
+        public string[] Extensions { get; set; } = new string[0];
+    }
+    public partial class LootSystem
+    {
+        public static PassiveTree.Loot.LootSystem.Gate GateOf(PassiveTree.Loot.LootSystem.Group currency) { return default; }
+        public static bool SpecialItems { get; set; }
+        public static bool Disabled { get; set; }
+        public static bool Allows(PassiveTree.Loot.LootSystem.Group currency, string source) { return default; }
+        public static float CurrencyMultiplier { get; set; }
+        public static float DropRate { get; set; }
+        public static float GemMultiplier { get; set; } = 1f;
+    }
+    public partial class LootDrops
+    {
+        public static object GearCandidates { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(PassiveTree.Loot.LootDrops.Context ctx) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void GearPool(Player player) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context context) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void TableAllows(PassiveTree.Loot.LootDrops.Context context, string id) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void JewelReward(PassiveTree.Loot.LootDrops.Context context, System.Random random) {  }
+    }
+    public partial class LootCatalog
+    {
+        public static void Ensure() {  }
+        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.CurrencyDef> Currency { get; set; }
+        public static PassiveTree.Loot.LootCatalog.AffixDef Find(string affixId) { return default; }
+        public static double UniqueChance { get; set; }
+        public static float UniqueWeightFloor { get; set; }
+        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.EntryDef> Uniques { get; set; }
+        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.TableDef> Tables { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Load() {  }
+        public static HashSet<string> Exclude { get; set; } = new HashSet<string>();
+        public static Dictionary<string, PassiveTree.Loot.LootCatalog.CurrencyDef> CurrencyMakers { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.CurrencyDef>();
+        public static List<PassiveTree.Loot.LootCatalog.CountWeight> MagicCount { get; set; } = new List<PassiveTree.Loot.LootCatalog.CountWeight>();
+        public static List<PassiveTree.Loot.LootCatalog.CountWeight> RareCount { get; set; } = new List<PassiveTree.Loot.LootCatalog.CountWeight>();
+        public static Dictionary<string, PassiveTree.Loot.LootCatalog.TableDef> Sources { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.TableDef>();
+        public static Dictionary<string, PassiveTree.Loot.LootCatalog.BaseRollDef> ItemBaseRolls { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.BaseRollDef>();
+        public static List<PassiveTree.Loot.LootCatalog.AffixDef> Affixes { get; set; } = new List<PassiveTree.Loot.LootCatalog.AffixDef>();
+    }
+    public partial class ItemAscension
+    {
+        public static Heightmap.Biome BaseBiome(string name) { return default; }
+        public static string ClassOf(ItemDrop.ItemData.SharedData shared, string id) { return default; }
+        public static Heightmap.Biome BiomeOf(ItemDrop.ItemData item) { return default; }
+        public static bool Has(ItemDrop.ItemData item) { return default; }
+        public static bool CanApply(string brand, ItemDrop.ItemData item, ref string why) { return default; }
+        public static bool Apply(string brand, ItemDrop.ItemData candidate, ref string why) { return default; }
+        public static int Level(ItemDrop.ItemData candidate) { return default; }
+        public static bool Is(string id) { return default; }
+        public static Dictionary<string, Heightmap.Biome> Targets { get; set; } = new Dictionary<string, Heightmap.Biome>();
+        public static string Of(ItemDrop.ItemData candidate) { return null; }
+        private static Dictionary<string, Heightmap.Biome> biomeCache = new Dictionary<string, Heightmap.Biome>();
+    }
+    public partial class LootDrops
+    {
+        public partial class Context
+        {
+            public Player Gate { get; set; }
+            public string Source { get; set; }
+            public string Creature { get; set; }
+            public string EventId { get; set; }
+            public UnityEngine.Vector3 Pos { get; set; }
+            public int Level { get; set; }
+            public string Biome { get; set; }
+            public int Stars { get; set; }
+            public bool Boss { get; set; }
+            public float Quantity { get; set; }
+            public bool Corrupted { get; set; }
+            public bool NoGear { get; set; }
+            public bool Monolith { get; set; }
+            public float Rarity { get; set; }
+            public bool NoExtra { get; set; }
+        }
+    }
+    public partial class LootCatalog
+    {
+        public partial class CurrencyDef
+        {
+            public float Weight { get; set; }
+            public string Id { get; set; }
+            public string Family { get; set; }
+            public int Tier { get; set; }
+            public bool Corrupted { get; set; }
+            public int MinLevel { get; set; }
+            public int StackMin { get; set; }
+            public int StackMax { get; set; }
+            public System.Reflection.MethodInfo Method { get; set; }
+            public int MaxLevel { get; set; }
+        }
+    }
+    public partial class LootDrops
+    {
+        public partial class Reward
+        {
+            public UnityEngine.GameObject Prefab { get; set; }
+            public int Stack { get; set; }
+            public bool Gear { get; set; }
+            public bool Jewel { get; set; }
+            public bool Unique { get; set; }
+            public System.Collections.Generic.IDictionary<string, string> Data { get; set; }
+            public PassiveTree.ItemRarity Rarity { get; set; }
+        }
+    }
+    public partial class LootCatalog
+    {
+        public partial class AffixDef
+        {
+            public PassiveTree.Loot.LootCatalog.Target Target { get; set; }
+            public string[] AllowAny { get; set; }
+            public string Group { get; set; }
+            public string[] Families { get; set; }
+            public string Text { get; set; }
+            public bool AutoText { get; set; }
+            public bool Scaled { get; set; }
+            public string Id { get; set; }
+            public int Rev { get; set; }
+            public int MinLevel { get; set; }
+            public int MaxLevel { get; set; }
+            public float Weight { get; set; }
+            public bool Generation { get; set; }
+            public bool Enchant { get; set; }
+            public string[] AllowAll { get; set; }
+            public string[] DenyAny { get; set; }
+            public bool Fits(PassiveTree.Loot.ItemTags tags, int itemLevel) { return default; }
+            public bool UsableOn(PassiveTree.Loot.ItemTags tags) { return default; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void FitsTags(PassiveTree.Loot.ItemTags itemTags) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void SummonOk(PassiveTree.Loot.ItemTags itemTags) {  }
+            public List<PassiveTree.Loot.LootCatalog.ModTemplate> Mods { get; set; } = new List<PassiveTree.Loot.LootCatalog.ModTemplate>();
+            public List<PassiveTree.Loot.LootCatalog.TierDef> Tiers { get; set; } = new List<PassiveTree.Loot.LootCatalog.TierDef>();
+            public PassiveTree.Loot.LootCatalog.TierDef Tier(string tier) { foreach (var t in Tiers) if (t != null && t.Id == tier) return t; return null; }
+            public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
+        }
+    }
+    public partial class LootCatalog
+    {
+        public partial class TierDef
+        {
+            public string Id { get; set; }
+            public float Min { get; set; }
+            public float Max { get; set; }
+            public float Step { get; set; }
+            public int MinLevel { get; set; }
+            public int MaxLevel { get; set; }
+            public int Weight { get; set; }
+            public bool Special { get; set; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool Allows(int itemLevel) { return default; }
+        }
+    }
+    public partial class GearEnvelope
+    {
+        public partial class Affix
+        {
+            public string Def { get; set; }
+            public int Rev { get; set; }
+            public PassiveTree.Loot.LootCatalog.Target Target { get; set; }
+            public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
+            public string Tier { get; set; }
+            public object Definition { get; set; }
+            public List<PassiveTree.Loot.GearEnvelope.RawMod> Mods { get; set; } = new List<PassiveTree.Loot.GearEnvelope.RawMod>();
+        }
+    }
+    public partial class GearEnvelope
+    {
+        public partial class RawMod
+        {
+            public float Rolled { get; set; }
+            public bool Known { get; set; }
+            public int Stat { get; set; }
+            public int Form { get; set; }
+            public int[] Overs { get; set; }
+            public float Value { get; set; }
+        }
+    }
+    public partial class RuneActions
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanTarget(string rune, ItemDrop.ItemData it) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Apply(string rune, ItemDrop.ItemData it, ref string why, ref string done, Inventory holder) { return default; }
+        public static bool SelfUse(string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Raise(ItemDrop.ItemData itemData, PassiveTree.ItemRarity itemRarity, PassiveTree.ItemRarity itemRarity2, System.Random random, float amount, string id, ref string id2, ref string id22) { return default; }
+        public static Dictionary<string, string> Essences { get; set; } = new Dictionary<string, string>();
+        public static ItemDrop.ItemData LastResult { get; set; }
+    }
+    public partial class LootRoller
+    {
+        public static bool AddAffix(ItemDrop.ItemData candidate, object a1, object a2, float rarity, System.Random rng, ref string rollDetail) { return default; }
+        public static PassiveTree.Loot.GearEnvelope.Affix Rematerialize(PassiveTree.Loot.LootCatalog.AffixDef definition, PassiveTree.Loot.LootCatalog.TierDef tier, PassiveTree.Loot.ItemTags tags, System.Random rng) { return default; }
+        public static bool Generate(ItemDrop.ItemData item, int itemLevel, PassiveTree.ItemRarity rarity, int a3, System.Random rng, string origin, out string rollReason) { rollReason = default; return default; }
+        public static float Curve(float rarity) { return default; }
+        public static float BestTierMult { get; set; }
+        public static float RareBias { get; set; }
+        public static float MaxRoll { get; set; }
+        public static bool Lucky { get; set; }
+        public static bool Stale(PassiveTree.Loot.GearEnvelope.Affix affix) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Capacity(PassiveTree.ItemRarity r, object place) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int RollCount(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ReforgeMagic(ItemDrop.ItemData item, float rarityBonus, System.Random rng, ref string why) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float WeightOf(PassiveTree.Loot.LootCatalog.AffixDef affixDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootCatalog.TierDef PickTier(PassiveTree.Loot.LootCatalog.AffixDef affixDef, int count, float amount, System.Random random) { return default; }
+        public static PassiveTree.ItemRarity RollRarity(System.Random rng, int a1, int a2, int a3) { return PassiveTree.ItemRarity.Common; }
+        public static Dictionary<string, float> WeightMult { get; set; }
+        public static float MagicPlusBoost(int level, float rarity) { return 1f; }
+    }
+    public partial class ItemTags
+    {
+        public bool Has(string tag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemTags Of(ItemDrop.ItemData item) { return default; }
+        public System.Collections.Generic.IEnumerable<string> All { get; set; }
+    }
+    public partial class ItemSeal
+    {
+        public static bool Is(ItemDrop.ItemData item, object sealedAffix) { return default; }
+        public static float Since(ItemDrop.ItemData item) { return default; }
+        public static string Of(ItemDrop.ItemData it) { return null; }
+    }
+    public partial class LootCatalog
+    {
+        public partial class EntryDef
+        {
+            public string Id { get; set; }
+            public float Weight { get; set; }
+            public bool From(object biome, object creature, bool a2, bool a3) { return default; }
+            public int StackMin { get; set; }
+            public int StackMax { get; set; }
+            public int MinLevel { get; set; }
+            public int MaxLevel { get; set; }
+        }
+    }
+    public partial class LootCatalog
+    {
+        public partial class TableDef
+        {
+            public float Chance { get; set; }
+            public float Attempts { get; set; }
+            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.EntryDef> Entries { get; set; }
+            public float Lambda { get; set; }
+            public float Gear { get; set; }
+            public float Currency { get; set; }
+            public float Jewel { get; set; }
+            public List<string> Creatures { get; set; } = new List<string>();
+        }
+    }
+    public partial class ItemSockets
+    {
+        public static PassiveTree.Loot.ItemSockets.Sigil SigilOf(string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanHave(ItemDrop.ItemData it) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int SocketUnderMouse(InventoryElement inventoryElement) { return default; }
+        public static bool IsBoss(string id) { return false; }
+    }
+    public partial class ItemSockets
+    {
+        public partial class Sigil
+        {
+            public string Id { get; set; }
+            public string[] Tags { get; set; }
+            public Newtonsoft.Json.Linq.JToken Blight { get; set; }
+        }
+    }
+    public partial class UniqueGear
+    {
+        public static bool Is(ItemDrop.ItemData item) { return default; }
+        public static PassiveTree.Loot.UniqueGear.Def Find(string id) { return null; }
+        public static PassiveTree.Loot.UniqueGear.Def Of(ItemDrop.ItemData item) { return null; }
+    }
+    public partial class LootCatalog
+    {
+        public partial class BaseRollDef
+        {
+            public float Damage { get; set; }
+            public float DamagePerLevel { get; set; }
+            public float AscensionDamage { get; set; }
+            public bool OneHandedAscension { get; set; }
+            public float CritChance { get; set; }
+            public float BreakCoefficient { get; set; }
+            public float BleedSeconds { get; set; }
+        }
+    }
+    public partial class TierNames
+    {
+        public static bool Reserved(string id) { return false; }
+        public static int Number(string id) { int n; return id != null && id.StartsWith("t") && int.TryParse(id.Substring(1), out n) ? n : 0; }
+    }
+    public partial class LootCatalog
+    {
+        public partial class ModTemplate
+        {
+            public bool HasShape { get; set; }
+            public int Stat { get; set; }
+            public int Form { get; set; }
+            public PassiveTree.Subject[] Overs { get; set; }
+            public float Scale { get; set; }
+            public PassiveTree.Mod Shape { get; set; }
+        }
+    }
+    public partial class UniqueItems
+    {
+        public partial class Line
+        {
+            public string Affix { get; set; }
+            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.UniqueItems.PoolEntry> Pool { get; set; }
+            public int Count { get; set; }
+            public bool HasRange { get; set; }
+            public float Min { get; set; }
+            public float Max { get; set; }
+            public float Weight { get; set; }
+            public string Ref { get; set; }
+            public bool Distinct { get; set; }
+            public List<PassiveTree.Loot.UniqueItems.Line> OneOf { get; set; } = new List<PassiveTree.Loot.UniqueItems.Line>();
+        }
+    }
+    public partial class UniqueItems
+    {
+        public partial class PoolEntry
+        {
+            public float Min { get; set; }
+            public float Max { get; set; }
+            public string Ref { get; set; }
+            public float Weight { get; set; }
+        }
+    }
+    public partial class BossSigils
+    {
+        public static PassiveTree.Loot.BossSigils.Slot SlotOf(ItemDrop.ItemData source) { return default; }
+        public static bool Known(string sigil) { return default; }
+        public static List<PassiveTree.Loot.BossSigils.Line> Lines { get; set; } = new List<PassiveTree.Loot.BossSigils.Line>();
+    }
+    public partial class BossSigils
+    {
+        public partial class Slot
+        {
+            public int Value { get; set; }
+        }
+    }
+    public partial class BossSigils
+    {
+        public partial class Line
+        {
+            public bool Local { get; set; }
+            public string Id { get; set; }
+            public string Sigil { get; set; }
+            public object Node { get; set; }
+            public System.Delegate Build { get; set; }
+            public string LocalBuild { get; set; }
+            public int[] Power { get; set; } = new int[0];
+            public int[] Fixed { get; set; } = new int[0];
+            public int[] Steady { get; set; } = new int[0];
+            public int[] Slots { get; set; } = new int[0];
+            public string[] NodeNames { get; set; }
+        }
+    }
+    public partial class UniqueGear
+    {
+        public partial class Def
+        {
+            public string Id { get; set; }
+            public Newtonsoft.Json.Linq.JToken Key { get; set; }
+            public Newtonsoft.Json.Linq.JToken Rev { get; set; }
+            public Newtonsoft.Json.Linq.JToken Level { get; set; }
+            public string Defence { get; set; }
+            public Newtonsoft.Json.Linq.JToken Kind { get; set; }
+            public Newtonsoft.Json.Linq.JToken Donor { get; set; }
+            public bool Loot { get; set; }
+            public string Pending { get; set; }
+            public List<PassiveTree.LootAffixes.Rolled> Rows { get; set; } = new List<PassiveTree.LootAffixes.Rolled>();
+            public string Base { get; set; }
+            public string TierId { get; set; }
+        }
+    }
+    public partial class UniqueItems
+    {
+        public static PassiveTree.Loot.UniqueItems.Def Find(string id) { return default; }
+        public static bool OldRevision(ItemDrop.ItemData item) { return default; }
+        public static bool Stale(object named, object rolled) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Round(float amount, float amount2) { return default; }
+        public static PassiveTree.Loot.UniqueItems.Def FindFor(ItemDrop.ItemData item) { return null; }
+        public static bool TryRange(PassiveTree.Loot.UniqueItems.Def definition, PassiveTree.LootAffixes.Rolled row, out float low, out float high) { low = 0f; high = 0f; return false; }
+        private static Dictionary<string, PassiveTree.Loot.UniqueItems.Def> history = new Dictionary<string, PassiveTree.Loot.UniqueItems.Def>();
+    }
+    public partial class UniqueItems
+    {
+        public partial class Def
+        {
+            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.UniqueItems.Line> Lines { get; set; }
+            public string Id { get; set; }
+            public int Revision { get; set; }
+        }
+    }
+    public partial class CraftLevel
+    {
+        public static int OfPrefab(string name) { return 1; }
+        private static Dictionary<string, int> cache = new Dictionary<string, int>();
+        private static Dictionary<string, Heightmap.Biome> materials = new Dictionary<string, Heightmap.Biome>();
+        private static Dictionary<string, Heightmap.Biome> stations = new Dictionary<string, Heightmap.Biome>();
+    }
+    public partial class RingRecipes
+    {
+        public static bool Craftable(string name) { return default; }
+    }
+    public partial class WeaponProfile
+    {
+        public PassiveTree.Loot.WeaponKind Kind { get; set; }
+        public PassiveTree.Loot.WeaponGroup Groups { get; set; }
+    }
+    public partial class WeaponAffixes
+    {
+        public static PassiveTree.Loot.WeaponProfile For(ItemDrop.ItemData clone) { return default; }
+    }
+    public partial class ItemAscension
+    {
+        public partial class Data
+        {
+            public HitData.DamageTypes D;
+            public HitData.DamageTypes DL;
+            public bool LevelOnly;
+            public string Essence;
+            public string Ref;
+            public Heightmap.Biome Biome;
+        }
+    }
+}

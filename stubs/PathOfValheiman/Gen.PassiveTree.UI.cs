@@ -1,0 +1,195 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace PassiveTree.UI
+{
+    public partial class ItemTooltip
+    {
+        public static void RefreshCurrent() {  }
+        private static System.Collections.Generic.List<TMPro.TextMeshProUGUI> linked;
+        private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<UnityEngine.UI.Image, string>> glyphs;
+        public static bool Details { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        private static bool allShown;
+        public static bool Plain;
+        public static UnityEngine.Color LootTint;
+        public partial class Affix { }
+        public partial class Core { }
+        public partial class Model { }
+        public partial class Sheet { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.UI.ItemTooltip.Model BuildCore(ItemDrop.ItemData item) { return new PassiveTree.UI.ItemTooltip.Model(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Show(PassiveTree.UI.ItemTooltip.Sheet sheet, PassiveTree.UI.ItemTooltip.Model model) { }
+    }
+    public partial class NodeView
+    {
+        public PassiveTree.Node Node { get; set; }
+        public PassiveTree.UI.TreeWindow Window { get; set; }
+        public bool TickHover(float unscaledDeltaTime) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShowHitLine(bool flag) {  }
+        public UnityEngine.UI.Image Bg { get; set; }
+        public UnityEngine.UI.Image Ring { get; set; }
+        public UnityEngine.UI.Image Glow { get; set; }
+        public UnityEngine.UI.Image Icon { get; set; }
+        private bool hover;
+    }
+    public partial class TreeStyle
+    {
+        public static float Size(PassiveTree.NodeSize size) { return default; }
+        public static UnityEngine.Color DarkFill { get; set; }
+    }
+    public partial class TreeWindow
+    {
+        public UnityEngine.Transform Root { get; set; }
+        public bool Building { get; set; }
+        public void Pan(UnityEngine.Vector2 delta) {  }
+        public void Zoom(float delta) {  }
+        public void ZoomBy(float a0) {  }
+        public void MarkCullDirty() {  }
+        public void MarkVisibleDirty() {  }
+        public static bool TypingInSearch { get; set; }
+        private GameObject payStrip;
+        private UnityEngine.UI.Button respecBtn;
+        private UnityEngine.UI.Button resetAllBtn;
+        private RectTransform rootRect;
+        private RectTransform tooltip;
+        private RectTransform topSearchGroup;
+    }
+    public partial class UiKit
+    {
+        public static UnityEngine.Color Body { get; set; }
+        public static UnityEngine.Color Gold { get; set; }
+        public static UnityEngine.Color Dim { get; set; }
+        public static UnityEngine.Sprite ArtPanel { get; set; }
+        public static UnityEngine.Sprite White { get; set; }
+        public static UnityEngine.Sprite StartMark { get; set; }
+        public static UnityEngine.Sprite Circle { get; set; }
+        public static UnityEngine.Sprite NodeFrame(PassiveTree.NodeSize size, int state) { return default; }
+        public static UnityEngine.UI.Button Button(UnityEngine.Transform parent, string label, UnityEngine.Vector2 anchor, UnityEngine.Vector2 position, UnityEngine.Vector2 size, UnityEngine.Events.UnityAction click, float a6, bool primary, object a8) { return default; }
+        public static void Stretch(UnityEngine.GameObject gameObject, float a1, float a2, float a3, float a4) {  }
+        public static UnityEngine.Color Danger { get; set; }
+        public static UnityEngine.UI.Graphic Image(UnityEngine.RectTransform _content, string a1, UnityEngine.Sprite white, UnityEngine.Color white2) { return default; }
+        public static System.Action<bool> PinMark(UnityEngine.RectTransform _tooltip) { return default; }
+        public static UnityEngine.Sprite ArtButton(string a0) { return default; }
+        public static UnityEngine.Texture2D Zone(string a0, bool a1) { return default; }
+        public static TMPro.TextMeshProUGUI Text(RectTransform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment) { return Text(parent, name, text, size, color, alignment, false); }
+        public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment, bool title) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var label = go.AddComponent<TMPro.TextMeshProUGUI>(); label.text = text; label.fontSize = size; label.color = color; return label; }
+    }
+    public partial class SearchText
+    {
+        public static string FoldForSearch(string value) { return (value ?? "").ToLowerInvariant(); }
+    }
+    public partial class SearchScan
+    {
+        public static void Step(System.Collections.Generic.List<(string Id, string Search)> _index, System.Collections.Generic.List<string> terms, ref int cursor, bool a3, int count, System.Collections.Generic.HashSet<string> _hits, System.Collections.Generic.List<string> autocomplete) {  }
+    }
+    public partial class SearchVisualPolicy
+    {
+        public static bool DimNode(bool searching, bool hit, bool allocated, bool queued, bool refund) { return default; }
+    }
+    public partial class TreeSearchInput
+    {
+        public static void FocusAll() {  }
+        public static void Blur() {  }
+        public static void ClearQuery() {  }
+        public void SetTextWithoutNotify(string a0) {  }
+        public UnityEngine.Events.UnityEvent<string> onValueChanged { get; set; } = new UnityEngine.Events.UnityEvent<string>();
+        public UnityEngine.Events.UnityEvent<string> onSelect { get; set; } = new UnityEngine.Events.UnityEvent<string>();
+        public UnityEngine.Events.UnityEvent<string> onDeselect { get; set; } = new UnityEngine.Events.UnityEvent<string>();
+        public UnityEngine.Events.UnityEvent<string> onEndEdit { get; set; } = new UnityEngine.Events.UnityEvent<string>();
+        public UnityEngine.UI.Graphic placeholder { get; set; }
+        public Action EscapeKey;
+        public Action<bool> FinishEditing;
+    }
+    public partial class LinkView
+    {
+        public UnityEngine.Vector2[] Path { get; set; }
+        public bool Refund { get; set; }
+        public bool Taken { get; set; }
+        public bool Half { get; set; }
+    }
+    public partial class LinkMesh
+    {
+        public bool Glow { get; set; }
+        public float Width { get; set; }
+        public bool CutByZones { get; set; }
+        public List<PassiveTree.UI.LinkView> Links { get; set; } = new List<PassiveTree.UI.LinkView>();
+    }
+    public partial class CorruptionFx
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Shatter(InventoryGrid grid, ItemDrop.ItemData item) {  }
+    }
+    public partial class RunicAnvilWindow
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RunicAnvilWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton inputButton) {  }
+        private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> stockCells;
+        private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> slotCells;
+        private static UnityEngine.UI.Button forge;
+        private static UnityEngine.UI.Button upgrade;
+        private static PassiveTree.UI.RunicAnvilWindow.Cell targetCell;
+    }
+    public partial class RunicAnvilWindow
+    {
+        public partial class Cell
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public void OnDrop(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
+            public string Id;
+            public int Slot;
+            public bool Target;
+        }
+    }
+    public partial class TreeSwitchFeedback
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Paint() {  }
+        private UnityEngine.UI.Image warmth;
+    }
+    public partial class RuneChestWindow
+    {
+        public static string[][] SlotRows { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RuneChestWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton inputButton) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static InventoryElement WorkingElement(ItemDrop.ItemData itemData) { return default; }
+        private static System.Collections.Generic.List<PassiveTree.UI.RuneChestWindow.Cell> cells;
+        private static float builtSpace;
+    }
+    public partial class RuneChestWindow
+    {
+        public partial class Cell
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public void OnDrop(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerDown(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
+            public UnityEngine.UI.Image Icon;
+            public TMPro.TMP_Text Number;
+            public UITooltip Tip;
+            public InventoryElement Element;
+            public string Id;
+        }
+    }
+    public partial class RefinedUI
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Window(UnityEngine.Transform transform, string id, float amount, float amount2, ref TMPro.TextMeshProUGUI textMeshProUGUI, string id2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Row(string id) {  }
+    }
+    public partial class TreeControlsHelp
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Create(UnityEngine.Transform transform) {  }
+    }
+    public partial class TrashMode
+    {
+        public static bool Active { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool InventoryGui_OnSelectedItem(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void InventoryGui_Update(InventoryGui inventoryGui) {  }
+    }
+    public partial class EnchantWindow
+    {
+        public static bool Open { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Select(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData, InventoryGrid.Modifier modifier) { return default; }
+    }
+    public partial class EnemyHealthText
+    {
+        public partial class UpdateHuds
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix() {  }
+        }
+    }
+}

@@ -1,0 +1,718 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace PassiveTree
+{
+    public partial class Progress
+    {
+        public static long CostPerPoint { get; set; }
+        public static PassiveTree.Progress.RespecPay PayWith { get; set; }
+        public static object[] PointCost { get; set; }
+        public int RefundCost(int earned) { return default; }
+        public bool CanPay(int price) { return default; }
+        public bool PayCoins(int price) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void AddXp(float amount, string id, bool flag, UnityEngine.Vector3? vector3, bool flag2, string id2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void FinishStats(PassiveTree.StatSet statSet, PassiveTree.Progress progress) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void DeriveAttributes(PassiveTree.StatSet statSet) {  }
+        public static PassiveTree.Progress Current { get; set; }
+        public static string PayLabel() { return PayWith == PassiveTree.Progress.RespecPay.Eyes ? "eyes" : "coins"; }
+        public static void RecomputeStats() { }
+        public Player Owner { get; set; }
+        public int Purse() { return 0; }
+    }
+    public partial class EnemyDifficulty
+    {
+        public static int Classify(string body) { return default; }
+        public static float Soften(float targetDamage, bool a1) { return default; }
+        public static float BossShare(PassiveTree.EnemyDifficulty.Stage native, bool a1, float a2) { return default; }
+        public static object CreatureHealthFactor(string species, float @value) { return default; }
+        public static bool SystemOn { get; set; }
+        public static void SetScaledMaxHealth(Character body, float maximum) {  }
+        public static void Ensure(Character body) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Eligible(Character character) {  }
+        public static float BossHealthFactor(string sourcePrefab) { return 1f; }
+        private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
+    }
+    public partial class EnemyDifficulty
+    {
+        public partial class Profile
+        {
+            public bool Enabled { get; set; }
+            public float Factor(PassiveTree.EnemyDifficulty.Stage native, bool a1, bool a2) { return default; }
+        }
+    }
+    public partial class CreatureStars
+    {
+        public static bool ForeignLevels { get; set; }
+        public static bool RealBoss(Character body) { return default; }
+    }
+    public partial class RarityRoll
+    {
+        public static int StarMore(object a0, int a1) { return default; }
+        public static float DamageFactor(int nativeLevel) { return default; }
+        public static PassiveTree.Tunables.Knob StarHealth { get; set; }
+    }
+    public partial class BossStars
+    {
+        public static float DamageFactor(int nativeLevel) { return default; }
+        public static PassiveTree.Tunables.Knob Health { get; set; }
+    }
+    public partial class CreatureRarity
+    {
+        public static bool Working { get; set; }
+    }
+    public partial class Belts
+    {
+        public static PassiveTree.Belts.Kind Find(string name) { return default; }
+        public static List<PassiveTree.Belts.Kind> All { get; set; } = new List<PassiveTree.Belts.Kind>();
+    }
+    public partial class Rarity
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanHave(ItemDrop.ItemData item) { return default; }
+        public static void Set(ItemDrop.ItemData candidate, PassiveTree.ItemRarity magic) {  }
+        public static bool Fixed(ItemDrop.ItemData donor, ref PassiveTree.ItemRarity rarity) { return default; }
+        public static PassiveTree.ItemRarity Capped(ItemDrop.ItemData item, PassiveTree.ItemRarity rarity) { return default; }
+        public static PassiveTree.ItemRarity Of(ItemDrop.ItemData item) { PassiveTree.ItemRarity r; return item != null && item.m_customData != null && item.m_customData.TryGetValue("pt.rarity", out var s) && Enum.TryParse(s, out r) ? r : PassiveTree.ItemRarity.Common; }
+        public static PassiveTree.Rarity.Def Of(PassiveTree.ItemRarity rarity) { return new PassiveTree.Rarity.Def { Rarity = rarity, Name = Color.white }; }
+        public partial class Def { public PassiveTree.ItemRarity Rarity { get; set; } public Color Name { get; set; } }
+    }
+    public partial class Jewels
+    {
+        public static bool Is(ItemDrop.ItemData item) { return default; }
+        public static System.Collections.Generic.IEnumerable<PassiveTree.Jewels.Kind> All { get; set; }
+        public static PassiveTree.Jewels.Kind Find(string id) { return default; }
+        public static bool HasHand { get; set; }
+        public static bool IsSpecial(ItemDrop.ItemData target) { return default; }
+        public static ItemDrop.ItemData Lifted { get; set; }
+        public static List<PassiveTree.Jewels.Kind> Bases { get; set; } = new List<PassiveTree.Jewels.Kind>();
+    }
+    public partial class Runes
+    {
+        public static bool IsCurrency(ItemDrop.ItemData item) { return default; }
+        public static void CurrencyUsed() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string ActionOf(ItemDrop.ItemData it) { return default; }
+        public static List<PassiveTree.Runes.Kind> All { get; set; } = new List<PassiveTree.Runes.Kind>();
+        public static PassiveTree.Runes.Kind Of(ItemDrop.ItemData donor) { return null; }
+    }
+    public partial class LootAffixes
+    {
+        public static bool HasUnique(string id) { return default; }
+        public static PassiveTree.LootAffixes.Def Find(string affix) { return default; }
+        public static PassiveTree.LootAffixes.Def AllocatesNode { get; set; }
+        public static System.Collections.Generic.IEnumerable<PassiveTree.LootAffixes.Def> WombPenalties { get; set; }
+        public static PassiveTree.LootAffixes.Def SkeletonArchers { get; set; }
+        public static PassiveTree.LootAffixes.Def SkeletonMages { get; set; }
+        public static PassiveTree.LootAffixes.Def JewelFreeAround { get; set; }
+        public static PassiveTree.LootAffixes.Def JewelTheme { get; set; }
+        public static PassiveTree.LootAffixes.Def PathStat { get; set; }
+        public static PassiveTree.LootAffixes.Def ChoirSmall { get; set; }
+        public static PassiveTree.LootAffixes.Def ChoirNotable { get; set; }
+        public static PassiveTree.LootAffixes.Def HuginGain { get; set; }
+        public static PassiveTree.LootAffixes.Def HearthKept { get; set; }
+        public static PassiveTree.LootAffixes.Def FlameSpirit { get; set; }
+        public static PassiveTree.LootAffixes.Def WinterDebt { get; set; }
+        public static PassiveTree.LootAffixes.Def ThroneLone { get; set; }
+        public static PassiveTree.LootAffixes.Def OathWear { get; set; }
+        public static PassiveTree.LootAffixes.Def HelTribute { get; set; }
+        public static PassiveTree.LootAffixes.Def MeadSlots { get; set; }
+        public static PassiveTree.LootAffixes.Def KvasirMeadDuration { get; set; }
+        public static PassiveTree.LootAffixes.Def KvasirMeadPotency { get; set; }
+        public static PassiveTree.LootAffixes.Def AllResistMinus { get; set; }
+        public static PassiveTree.LootAffixes.Def ExtraStart { get; set; }
+        public static PassiveTree.LootAffixes.Def RingRadius { get; set; }
+        public static PassiveTree.LootAffixes.Def RingResist { get; set; }
+        public static PassiveTree.LootAffixes.Def CorruptMagicEffect { get; set; }
+        public static PassiveTree.LootAffixes.Def TearSmall { get; set; }
+        public static PassiveTree.LootAffixes.Def TearNotable { get; set; }
+        public static PassiveTree.LootAffixes.Def JewelRiftTo { get; set; }
+        public static PassiveTree.LootAffixes.Def JewelAddsNode { get; set; }
+        public static PassiveTree.LootAffixes.Def CrownShare { get; set; }
+        public static bool Rolled_(ItemDrop.ItemData probe) { return default; }
+        public static System.Collections.Generic.List<PassiveTree.LootAffixes.Rolled> Of(ItemDrop.ItemData item) { return default; }
+        public static string Encode(System.Collections.Generic.List<PassiveTree.LootAffixes.Rolled> rows) { return default; }
+        public static bool Legacy(ItemDrop.ItemData item) { return default; }
+        public static bool EnsureRolled(ItemDrop.ItemData clone, bool a1) { return default; }
+        public static bool RerollValues(ItemDrop.ItemData clone, System.Random rng) { return default; }
+        public static string[] RadiusNames { get; set; } = new string[0];
+        public static float[] RadiusUnits { get; set; } = new float[0];
+        public static string PathOf(string reference) { return null; }
+        private static Dictionary<string, string> CrownStat = new Dictionary<string, string>();
+        private static Dictionary<string, PassiveTree.LootAffixes.UniqueDef> uniques = new Dictionary<string, PassiveTree.LootAffixes.UniqueDef>();
+    }
+    public partial class Rings
+    {
+        public static PassiveTree.Rings.Kind Find(string name) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.IEnumerable<UnityEngine.GameObject> LootBases(string biome) { return default; }
+        public static bool DropsEverywhere(string name) { return default; }
+        public static List<PassiveTree.Rings.Kind> All { get; set; } = new List<PassiveTree.Rings.Kind>();
+    }
+    public partial class BiomeLevels
+    {
+        public static Heightmap.Biome BiomeAt(int level) { return default; }
+        public static int Of(Heightmap.Biome floorBiome) { return default; }
+        private static Dictionary<Heightmap.Biome, int> levels = new Dictionary<Heightmap.Biome, int>();
+    }
+    public partial class Belts
+    {
+        public partial class Kind
+        {
+            public bool Unique { get; set; }
+            public string Id { get; set; }
+            public float GlobalWeight { get; set; }
+            public int Level { get; set; }
+        }
+    }
+    public partial class LootFilter
+    {
+        public static bool Blocked(string currencyId) { return default; }
+    }
+    public partial class CustomStats
+    {
+        public static bool Find(string attributeId, out PassiveTree.Stat stat) { stat = default; return default; }
+    }
+    public partial class ItemCorruption
+    {
+        public static bool Is(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Corrupt(ItemDrop.ItemData it, System.Random rng, bool allowDestroy) { return default; }
+        public static string LastDetail { get; set; }
+        public static PassiveTree.ItemCorruption.Outcome Last { get; set; }
+        public static void Set(ItemDrop.ItemData candidate) {  }
+        public static bool BornCorrupted(ItemDrop.ItemData id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Pick(System.Random random, bool flag) { return default; }
+        public static PassiveTree.ItemCorruption.Outcome? Forced { get; set; }
+    }
+    public partial class ItemAffixes
+    {
+        public static void Invalidate(ItemDrop.ItemData original) {  }
+    }
+    public partial class Identify
+    {
+        public static bool Unidentified(ItemDrop.ItemData it) { return default; }
+        public static bool Armed { get; set; }
+        public static Newtonsoft.Json.Linq.JToken Relevant(ItemDrop.ItemData donor) { return default; }
+        public static bool ArmFromChest(Container chest, string recreationSlot) { return default; }
+        public static void Birth(ItemDrop.ItemData item) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanTarget(ItemDrop.ItemData rune, ItemDrop.ItemData item) { return default; }
+        public static bool ShiftHeld { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Disarm() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void RuneTarget(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void RuneRightClick(InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void MarkHandled() {  }
+        public static ItemDrop.ItemData ArmedSigil { get; set; }
+        private static ItemDrop.ItemData armed;
+        private static Container armedChest;
+    }
+    public partial class Influences
+    {
+        public static List<string> Of(ItemDrop.ItemData it) { return new List<string>(); }
+        public static PassiveTree.Influences.Def Find(string influence) { foreach (var d in All) if (d.Id == influence) return d; return null; }
+        public static List<PassiveTree.Influences.Def> All { get; set; } = new List<PassiveTree.Influences.Def>();
+        public partial class Def { public string Id { get; set; } }
+    }
+    public partial class ProjectileMods
+    {
+        public static bool IsProjectileAttack(Attack __instance) { return default; }
+    }
+    public partial class Jewels
+    {
+        public partial class Kind
+        {
+            public string Id { get; set; }
+            public float GlobalWeight { get; set; }
+            public string Base { get; set; }
+            public int FamilyLimit { get; set; }
+            public int Limit { get; set; }
+            public string Family { get; set; }
+            public string Icon { get; set; }
+            public string Name { get; set; }
+            public string Flavor { get; set; }
+            public float Zone { get; set; }
+            public string Influence { get; set; }
+            public Newtonsoft.Json.Linq.JToken OwnFrame { get; set; }
+            public Newtonsoft.Json.Linq.JToken RunicZone { get; set; }
+            public Newtonsoft.Json.Linq.JToken Crimson { get; set; }
+            public Newtonsoft.Json.Linq.JToken Emerald { get; set; }
+            public Newtonsoft.Json.Linq.JToken Amber { get; set; }
+            public Newtonsoft.Json.Linq.JToken FixedRadius { get; set; }
+            public string Skin { get; set; }
+            public Newtonsoft.Json.Linq.JToken GlobalMinLevel { get; set; }
+            public Color Tint { get; set; }
+            public PassiveTree.ItemRarity? Rarity { get; set; }
+        }
+    }
+    public partial class EquipmentDefences
+    {
+        public static Newtonsoft.Json.Linq.JToken Wear(ItemDrop.ItemData donor) { return default; }
+    }
+    public partial class Mod
+    {
+        public PassiveTree.Stat Key { get; set; }
+        public PassiveTree.Form Form { get; set; }
+        public float Value { get; set; }
+        public float Per { get; set; }
+        public float Count { get; set; }
+        public float Cooldown { get; set; }
+        public float Cap { get; set; }
+        public PassiveTree.Subject[] Overs { get; set; }
+        public PassiveTree.Gate[] Gates { get; set; }
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Extra { get; set; }
+        public string Icon { get; set; }
+        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; }
+        public Newtonsoft.Json.Linq.JToken Broken { get; set; }
+        public Newtonsoft.Json.Linq.JToken Craft { get; set; }
+        public PassiveTree.Stat Stat { get; set; }
+        public Mod(PassiveTree.Stat stat, float value, bool local) { Stat = stat; Key = stat; Value = value; }
+        public Mod() { }
+        public PassiveTree.Stat Source { get; set; }
+        public PassiveTree.AffixSource From { get; set; }
+    }
+    public partial class Implicits
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Rerollable(ItemDrop.ItemData item) { return default; }
+        public static void Reroll(ItemDrop.ItemData clone, System.Random rng) {  }
+        public static void Roll(ItemDrop.ItemData item, System.Random rng) {  }
+        public static List<(PassiveTree.Implicits.Def def, int value)> Ranges(ItemDrop.ItemData donor) { return new List<(PassiveTree.Implicits.Def def, int value)>(); }
+        public static List<(PassiveTree.Implicits.Def def, int value)> Of(ItemDrop.ItemData query) { return new List<(PassiveTree.Implicits.Def def, int value)>(); }
+    }
+    public partial class Implicits
+    {
+        public partial class Def
+        {
+            public string Id { get; set; }
+            public string Text { get; set; }
+            public int Min { get; set; }
+            public int Max { get; set; }
+            public System.Delegate Shown { get; set; }
+            public System.Delegate Grants { get; set; }
+            public System.Delegate GrantsMany { get; set; }
+        }
+    }
+    public partial class Tunables
+    {
+        public static float Of(string id) { return default; }
+        public static List<PassiveTree.Tunables.Knob> All { get; set; } = new List<PassiveTree.Tunables.Knob>();
+    }
+    public partial class Subjects
+    {
+        public bool FitsAll(PassiveTree.Subject[] subjects) { return default; }
+        public bool Accepts(PassiveTree.Subject[] subjects) { return default; }
+        public PassiveTree.Subjects Slotted() { return default; }
+        public static PassiveTree.Subjects Of(params PassiveTree.Subject[] subjects) { return new PassiveTree.Subjects { List = new List<PassiveTree.Subject>(subjects) }; }
+        public List<PassiveTree.Subject> List { get; set; } = new List<PassiveTree.Subject>();
+    }
+    public partial class Tunables
+    {
+        public partial class Knob
+        {
+            public string Id { get; set; }
+            public float Base { get; set; }
+            public int Owner { get; set; }
+            public Newtonsoft.Json.Linq.JToken Pct { get; set; }
+            public string Unit { get; set; }
+            public float Value { get; set; }
+        }
+    }
+    public partial class MinionSacrifice
+    {
+        public static PassiveTree.AltAttacks.Provider Provider { get; set; }
+    }
+    public partial class LootAffixes
+    {
+        public partial class UniqueDef
+        {
+            public System.Delegate Custom { get; set; }
+            public System.Collections.Generic.IEnumerable<(PassiveTree.LootAffixes.Def[] Pool, int Pick)> Groups { get; set; }
+        }
+    }
+    public partial class LootAffixes
+    {
+        public partial class Def
+        {
+            public bool ModRef { get; set; }
+            public string Id { get; set; }
+            public bool NodeRef { get; set; }
+            public bool PathRef { get; set; }
+            public bool ThemeRef { get; set; }
+            public System.Delegate Shown { get; set; }
+            public string Text { get; set; }
+            public System.Collections.Generic.IEnumerable<PassiveTree.LootAffixes.Tier> Tiers { get; set; }
+            public int Weight { get; set; }
+            public object Place { get; set; }
+            public bool Whole { get; set; }
+            public Newtonsoft.Json.Linq.JToken SmallNodes { get; set; }
+        }
+    }
+    public partial class Tree
+    {
+        public static Dictionary<string, PassiveTree.Node> Nodes { get; set; } = new Dictionary<string, PassiveTree.Node>();
+    }
+    public partial class Node
+    {
+        public string Name { get; set; }
+        public string Id { get; set; }
+        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; }
+        public string Extra { get; set; }
+        public string Icon { get; set; }
+        public string NameKey { get; set; }
+        public System.Collections.Generic.List<string> MasteryUnlocks { get; set; }
+        public string MasteryId { get; set; }
+        public Newtonsoft.Json.Linq.JToken Sig { get; set; }
+        public int Branch { get; set; }
+        public System.Collections.Generic.List<string> Links { get; set; }
+        public Newtonsoft.Json.Linq.JToken MasteryNotable { get; set; }
+        public Newtonsoft.Json.Linq.JToken DefaultChoice { get; set; }
+        public Newtonsoft.Json.Linq.JToken Broken { get; set; }
+        public string Category { get; set; }
+        public System.Collections.Generic.List<string> Tags { get; set; }
+        public System.Collections.Generic.List<string> TopicTerms { get; set; }
+        public List<PassiveTree.Mod> Options { get; set; }
+        public Vector2 Pos { get; set; }
+        public PassiveTree.NodeSize Size { get; set; }
+    }
+    public partial class TreePaths
+    {
+        public static List<PassiveTree.TreePaths.Path> All { get; set; } = new List<PassiveTree.TreePaths.Path>();
+        public partial class Path { public string Key { get; set; } public string Name { get; set; } }
+    }
+    public partial class LootAffixes
+    {
+        public partial class Tier
+        {
+            public float Min { get; set; }
+            public float Max { get; set; }
+            public Newtonsoft.Json.Linq.JToken Weight { get; set; }
+        }
+    }
+    public partial class RuneChest
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Currency(ItemDrop.ItemData it) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Craft(Container container, Inventory inventory, string id, ItemDrop.ItemData itemData, ref string id2, ref string id22) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Sample(Container container, string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Spend(Container container, string id, int count) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refund(Container container, string id, int count) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Deposit(Container container, Inventory inventory, ItemDrop.ItemData itemData, int count, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Withdraw(Container container, string id, Inventory inventory) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(Container container, string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int StackFrom(Container container, System.Collections.Generic.IEnumerable<ItemDrop.ItemData> iEnumerable, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container container) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return default; }
+    }
+    public partial class LootAffixes
+    {
+        public partial class Rolled
+        {
+            public float Value { get; set; }
+            public PassiveTree.LootAffixes.Def Def { get; set; }
+            public string Ref { get; set; }
+            public string Affix { get; set; }
+            public string Id { get; set; }
+        }
+    }
+    public partial class ForgeHost
+    {
+        public static System.Collections.Generic.IEnumerable<PassiveTree.ForgeHost.Slot> Slots { get; set; }
+        public static bool Eligible(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool EligibleKind(ItemDrop.ItemData it) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Animate(Player player, PassiveTree.ForgeHost.Slot slot) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float T(string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Mirror(PassiveTree.ForgeHost.Slot slot) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Tick(Player player) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnBladeHit(Character character, HitData hitData, Character character2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Copy(ItemDrop.ItemData itemData, long sender) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Broken(int count, ZDOID zDOID) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Dismiss(PassiveTree.ForgeHost.Slot slot, PassiveTree.ForgeMasterFx.Cue? cue) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Break(Player player, PassiveTree.ForgeHost.Slot slot) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Holds(PassiveTree.ForgeHost.Slot slot) { return 0f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Keep(Player player, PassiveTree.ForgeHost.Slot slot) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(PassiveTree.ForgeHost.Slot slot) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ForgeHost.HitOutcome WearFromHit(Character victim, HitData hit) { return null; }
+    }
+    public partial class ForgeHost
+    {
+        public partial class Slot
+        {
+            public ItemDrop.ItemData Item { get; set; }
+            public bool Alive { get; set; }
+            public int Index { get; set; }
+            public ZDOID Id { get; set; }
+            public bool Broken { get; set; }
+            public Character Blade { get; set; }
+            public float ReviveAt { get; set; }
+            public float ReadyAt { get; set; }
+        }
+    }
+    public partial class ForgeHost
+    {
+        public partial class Blade
+        {
+            public long Keeper { get; set; }
+            public int SlotIndex { get; set; }
+        }
+    }
+    public partial class RarityMods
+    {
+        public static PassiveTree.RarityMods.Mod Read(ZDO a0) { return default; }
+    }
+    public partial class BallistaPiece
+    {
+        public long Builder { get; set; }
+        public ZNetView GetComponent() { return default; }
+    }
+    public partial class RuneChest
+    {
+        public partial class Balance
+        {
+            public System.Numerics.BigInteger Count { get; set; }
+            public ItemDrop.ItemData Sample { get; set; }
+            public string Packed { get; set; }
+        }
+    }
+    public partial class SharedXp
+    {
+        public static bool On { get; set; }
+    }
+    public partial class FallenRunes
+    {
+        public static List<string> Themes() { return new List<string>(); }
+    }
+    public partial class AllyLinks
+    {
+        public static bool IsTransferred(HitData hit) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.IEnumerable<(Player Player, PassiveTree.AllyLinks.Packet Packet)> DonorsOf(Character character) { return default; }
+    }
+    public partial class MinionLife
+    {
+        public static bool Active { get; set; }
+        public static long KeeperId { get; set; }
+        public Character GetComponent() { return default; }
+        public static void Take() { }
+    }
+    public partial class Effects
+    {
+        public static void Refresh(Player player) {  }
+    }
+    public partial class CreatureBonuses
+    {
+        public static float MinionAttackSpeed(Character c) { return 1f; }
+    }
+    public partial class StatSet
+    {
+        public void AddAll(PassiveTree.Mod[] attributeMods) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public float Get(PassiveTree.Stat stat) { return default; }
+    }
+    public partial class Runes
+    {
+        public partial class Kind
+        {
+            public string Recipe { get; set; }
+            public string Id { get; set; }
+            public PassiveTree.Runes.RuneCat Cat { get; set; }
+            public Newtonsoft.Json.Linq.JToken Stack { get; set; }
+            public Newtonsoft.Json.Linq.JToken Consumable { get; set; }
+        }
+    }
+    public partial class Gate
+    {
+        public PassiveTree.Trigger After { get; set; }
+        public PassiveTree.Condition When { get; set; }
+        public float Threshold { get; set; }
+        public PassiveTree.Subject Over { get; set; }
+        public Gate(PassiveTree.Condition a0, float a1, PassiveTree.Subject a2) { }
+        public Gate() { }
+    }
+    public partial class Attrs
+    {
+        public static PassiveTree.Stat Live(PassiveTree.Stat key) { return key; }
+        public static PassiveTree.Stat Canon(PassiveTree.Stat key) { return key; }
+        public static PassiveTree.Form NativeForm(PassiveTree.Stat stat) { return PassiveTree.Form.Added; }
+        public static (PassiveTree.Stat, PassiveTree.Form) Normalize(PassiveTree.Stat key, PassiveTree.Form form) { return (key, form); }
+    }
+    public partial class StatText
+    {
+        public static string Clause(object head, object tail) { return default; }
+        public static bool Scales(PassiveTree.Stat key) { return default; }
+        public static string DescribeHead(PassiveTree.Mod mod, Func<string, string> name) { return mod == null ? "" : mod.Key.ToString(); }
+        public static string DescribeTail(PassiveTree.Mod mod) { return ""; }
+    }
+    public partial class SkillCooldown
+    {
+        public static bool Is(PassiveTree.Stat key) { return default; }
+    }
+    public partial class TreePaths
+    {
+        public partial class Path
+        {
+            public int Sector { get; set; }
+            public string Attr { get; set; }
+        }
+    }
+    public partial class UniqueOps
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShieldWore(float amount) {  }
+    }
+    public partial class WombOfCorruption
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Drops(PassiveTree.Loot.LootDrops.Context context, System.Random random) {  }
+        private static PassiveTree.Stat[][] PenaltyStats = new PassiveTree.Stat[0][];
+    }
+    public partial class SnapToGround
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Snap() {  }
+    }
+    public partial class Ballista
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void RaisePlaced(PassiveTree.BallistaPiece ballistaPiece, Player player) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Player BuilderOf(HitData hitData) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ZDOID ShotFrom(HitData hitData) { return default; }
+    }
+    public partial class RuneChest
+    {
+        public partial class Store
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public void Save() {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool Commit(System.Collections.Generic.Dictionary<string, PassiveTree.RuneChest.Balance> dictionary, string id, bool flag) { return default; }
+        }
+    }
+    public partial class BossSigilPowers
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static HitData.DamageTypes HealthHit(Character character, HitData.DamageTypes damageTypes, float amount) { return default; }
+    }
+    public partial class StackRules
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void SameData(ItemDrop.ItemData itemData, ItemDrop.ItemData itemData2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Bookkeeping(string id) {  }
+    }
+    public partial class Penetration
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Apply(HitData hitData, HitData.DamageModifiers damageModifiers, ref HitData.DamageModifier damageModifier) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static HitData.DamageModifier Display(HitData hitData, HitData.DamageType damageType, HitData.DamageModifier damageModifier) { return default; }
+    }
+    public partial class PenetrationMath
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Resistance(HitData.DamageModifier damageModifier, ref float amount) { return default; }
+    }
+    public partial class ForgeMaster
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void MendTick(Player player) {  }
+    }
+    public partial class Cooldowns
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(float amount, PassiveTree.Subject subject) { return default; }
+    }
+    public partial class ForgeMaster
+    {
+        public partial class KeepShare
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(ItemDrop.ItemData itemData, int count, float amount) {  }
+        }
+    }
+    public partial class ForgeHost
+    {
+        public partial class Catch
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character, HitData hitData) {  }
+        }
+    }
+    public partial class ForgeHost
+    {
+        public partial class Immune
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Character character, HitData hitData) { return default; }
+        }
+    }
+    public partial class ForgeHost
+    {
+        public partial class SceneEnd
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix() {  }
+        }
+    }
+    public partial class TimedStatus
+    {
+        public partial class SE_TreeTimed
+        {
+            public bool Harmful;
+        }
+    }
+    public partial class RarityMods3
+    {
+        public partial class Sunder
+        {
+            private float crush;
+            private static PassiveTree.RarityMods3.Sunder mine;
+        }
+    }
+    public partial class StatusQueue
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Later(System.Action action) {  }
+    }
+    public partial class KillCredit
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Player Of(Character character) { return default; }
+    }
+    public partial class CreatureTags
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Minion(Character character) { return default; }
+    }
+    public partial class LinkWardenNet
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Player Bearer(Character character, int count) { return default; }
+    }
+    public partial class AllyLinks
+    {
+        public partial class TakeForAlly
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character, HitData hitData) {  }
+        }
+    }
+    public partial class BlightBlood
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Blighted(Character character) { return default; }
+    }
+    public partial class BlightMist
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsBlighted(Character character) { return default; }
+    }
+    public partial class XpSources
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void AllyKill() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float KillXp() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Award(Character target, bool ownBlow = true) { }
+    }
+    public partial class Provoke
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Character ProvokerOf(Character character) { return default; }
+    }
+    public partial class CreatureArmour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(Character character) { return default; }
+    }
+    public partial class Rings
+    {
+        public partial class Kind
+        {
+            public string Id { get; set; }
+        }
+    }
+    public partial class AltAttacks
+    {
+        public partial class Provider
+        {
+            public string Id { get; set; }
+            public Func<ItemDrop.ItemData, bool> Applies { get; set; }
+            public Func<ItemDrop.ItemData, Attack> Make { get; set; }
+            public Func<ItemDrop.ItemData, string> Name { get; set; }
+        }
+    }
+    public partial class StarterStaves
+    {
+        private static Dictionary<string, float> blastDivisors = new Dictionary<string, float>();
+    }
+}

@@ -1,0 +1,152 @@
+// Plain stand-in for the mod "Path of Valheiman" (treextr.pathofvalheiman 6.0.16), written from this project's calls.
+// Members as the project calls them; values set are the values read back.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+namespace Valheiman.Api
+{
+    public partial class CustomAttribute
+    {
+        public string Id { get; set; }
+        public string Text { get; set; }
+        public bool Percent { get; set; }
+        public bool Flag { get; set; }
+    }
+    public partial class Attributes
+    {
+        public static bool Register(Valheiman.Api.CustomAttribute attribute) { return default; }
+        public static bool AddAffix(Valheiman.Api.CustomAffix affix) { return default; }
+        public static string Describe(Valheiman.Api.AttributeRow row) { return default; }
+    }
+    public partial class CustomAffix
+    {
+        public string Id { get; set; }
+        public string Attribute { get; set; }
+        public bool Prefix { get; set; }
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public float Step { get; set; }
+        public int Weight { get; set; }
+        public int MinLevel { get; set; }
+        public int MaxLevel { get; set; }
+        public System.Collections.Generic.List<string> ItemTags { get; set; }
+    }
+    public partial class Creatures
+    {
+        public static Valheiman.Api.Rarity RarityOf(Character enemy) { return Valheiman.Api.Rarity.Normal; }
+        public static List<string> ModifiersOf(Character enemy) { return new List<string>(); }
+        public static int Level(Character enemy) { return enemy == null ? 0 : enemy.GetLevel(); }
+        public static float DamageFactor(Character enemy) { return 1f; }
+    }
+    public partial class Difficulty
+    {
+        public static int? Preset { get; set; }
+        public static int? VanillaCombat { get; set; }
+    }
+    public partial class Shield
+    {
+        public static float Current { get; set; }
+        public static bool Enabled { get; set; }
+        public static int Max { get; set; }
+    }
+    public partial class Equipment
+    {
+        public static int BackpackRows(Player player) { return default; }
+        public static bool IsCellPosition(Player player, Vector2i cell) { return default; }
+        public static bool On { get; set; }
+        public static string HostedBy { get; set; }
+        public static bool Accepts(string id, ItemDrop.ItemData item) { return default; }
+        public static bool IsRing(ItemDrop.ItemData item) { return default; }
+        public static System.Collections.Generic.IEnumerable<Valheiman.Api.CellInfo> Cells { get; set; }
+        public static ItemDrop.ItemData ItemIn(Player owner, string id) { return null; }
+    }
+    public partial class Items
+    {
+        public static System.Collections.Generic.IReadOnlyList<Valheiman.Api.SocketInfo> Sockets(ItemDrop.ItemData item) { return default; }
+        public static string Kind(ItemDrop.ItemData donor) { return default; }
+        public static bool IsIdentified(ItemDrop.ItemData item) { return default; }
+        public static int AffixLimit(Valheiman.Api.Rarity magic, Valheiman.Api.AffixPlace prefix) { return default; }
+        public static Valheiman.Api.Rarity RarityOf(ItemDrop.ItemData item) { return default; }
+        public static int ItemLevel(ItemDrop.ItemData item) { return default; }
+        public static bool IsCorrupted(ItemDrop.ItemData item) { return default; }
+        public static System.Collections.Generic.IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item) { return default; }
+    }
+    public partial class SocketInfo
+    {
+        public string Kind { get; set; }
+        public string Sigil { get; set; }
+    }
+    public partial class AffixCatalog
+    {
+        public static bool CanRollOn(object id, ItemDrop.ItemData donor, int level) { return default; }
+        public static List<string> TagsOf(ItemDrop.ItemData donor) { return new List<string>(); }
+        public static Valheiman.Api.AffixDefinition Get(string id) { return null; }
+    }
+    public partial class AffixInfo
+    {
+        public string Text { get; set; }
+        public string Tier { get; set; }
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public Valheiman.Api.AffixStat[] Stats { get; set; }
+        public string Id { get; set; }
+    }
+    public partial class AffixStat
+    {
+        public float Value { get; set; }
+        public string Stat { get; set; }
+        public float Scale { get; set; }
+        public List<string> Subjects { get; set; } = new List<string>();
+        public string Form { get; set; }
+    }
+    public partial class AttributeRow
+    {
+        public string Attribute { get; set; }
+        public string Form { get; set; }
+        public float Value { get; set; }
+        public List<string> Chips { get; set; } = new List<string>();
+    }
+    public partial class AffixDefinition
+    {
+        public float Weight { get; set; }
+        public Valheiman.Api.AffixPlace Place { get; set; }
+        public string Id { get; set; }
+        public bool Local { get; set; }
+        public string Group { get; set; }
+        public List<Valheiman.Api.AffixTierInfo> Tiers { get; set; } = new List<Valheiman.Api.AffixTierInfo>();
+        public List<Valheiman.Api.AffixStat> Stats { get; set; } = new List<Valheiman.Api.AffixStat>();
+    }
+    public partial class AffixTierInfo
+    {
+        public bool Special { get; set; }
+        public bool Endgame { get; set; }
+        public int MinLevel { get; set; }
+        public int MaxLevel { get; set; }
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public float Weight { get; set; }
+        public string Id { get; set; }
+    }
+    public partial class HudPieces
+    {
+        public static System.Collections.Generic.IEnumerable<Valheiman.Api.HudPiece> Pieces() { return default; }
+        public static void Claim(string id, string owner) {  }
+    }
+    public partial class HudPiece
+    {
+        public string Id { get; set; }
+        public string ClaimedBy { get; set; }
+        public UnityEngine.RectTransform Rect { get; set; }
+    }
+    public partial class CellInfo
+    {
+        public Valheiman.Api.CellKind Kind { get; set; }
+        public bool Worn { get; set; }
+        public string Id { get; set; }
+    }
+    public partial class Progression
+    {
+        public static bool TreeOpen { get; set; }
+    }
+}
