@@ -117,7 +117,7 @@ internal sealed class BeyondSettings
         {
             // Floor-category offers are filed under Shop.Floor tabs. Every other category gets its
             // own "32 - Shop" section.
-            _offerPrices[offer.PriceIndex] = layout.Bind(offer.Category == BossCategory.Floor
+            _offerPrices[offer.PriceIndex] = layout.Bind(offer.Category == ShopCategory.Floor
                     ? "Shop.Floor" + offer.ConfigTab
                     : "32 - Shop " + offer.Category, offer.PriceSetting, offer.DefaultPrice,
                 new ConfigDescription("Coin price for " + offer.Quantity + " " + offer.DisplayName + ". Captured at run start.", new AcceptableValueRange<int>(1, 1000000), admin));

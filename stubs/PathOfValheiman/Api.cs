@@ -157,3 +157,52 @@ namespace PassiveTree.RunicCraft
         }
     }
 }
+
+namespace PassiveTree
+{
+    /// <summary>The mod's loader entry: adding it to a GameObject registers "treextr.pathofvalheiman" 6.0.16.</summary>
+    [BepInEx.BepInPlugin(Guid, "Path of Valheiman", ModVersion)]
+    public class Plugin : BepInEx.BaseUnityPlugin
+    {
+        public const string Guid = "treextr.pathofvalheiman";
+        public const string ModVersion = "6.0.16";
+        private static BepInEx.Configuration.ConfigEntry<bool> RespecFree;
+        private void Awake()
+        {
+            RespecFree = Config.Bind("Tree", "RespecFree", false, "Refunds of tree points cost nothing.");
+        }
+    }
+}
+
+namespace PassiveTree.Loot
+{
+    /// <summary>The scope of an affix, as values of the catalogue's target.</summary>
+    public static class AffixTarget
+    {
+        public const LootCatalog.Target Local = LootCatalog.Target.Local;
+        public const LootCatalog.Target Global = LootCatalog.Target.Global;
+    }
+}
+
+namespace PassiveTree.Encounters.HallMaps
+{
+    /// <summary>A shop the hall-map window lists and buys from.</summary>
+    public abstract class ShopSource
+    {
+        public abstract string Title { get; }
+        public abstract string Info { get; }
+        public abstract long Sig { get; }
+        public abstract bool Busy { get; }
+        public abstract bool Here { get; }
+        public abstract List<ShopRow> Rows();
+        public abstract void Buy(int index, Action<string, bool> say);
+    }
+
+    public partial class HallMapShopWindow
+    {
+        public static ShopSource Current { get; private set; }
+        public static bool IsOpen { get { return Current != null; } }
+        public static void Open(ShopSource source) { Current = source; }
+        public static void Close() { Current = null; }
+    }
+}

@@ -25,10 +25,6 @@ namespace PassiveTree.Encounters.HallMaps
         public string Price { get; set; }
         public bool Sold { get; set; }
     }
-    public partial class HallMapShopWindow
-    {
-        public static void Open(object a0) {  }
-    }
     public partial class RoomDef
     {
         public int Biome { get; set; }

@@ -168,11 +168,7 @@ namespace PassiveTree.UI
     public partial class RefinedUI
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Window(UnityEngine.Transform transform, string id, float amount, float amount2, ref TMPro.TextMeshProUGUI textMeshProUGUI, string id2) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Row(string id) {  }
-    }
-    public partial class TreeControlsHelp
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Create(UnityEngine.Transform transform) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Sprite Row(string id) { return null; }
     }
     public partial class TrashMode
     {
@@ -191,5 +187,9 @@ namespace PassiveTree.UI
         {
             [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix() {  }
         }
+    }
+    public partial class TreeControlsHelp
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Create(Transform parent) { }
     }
 }

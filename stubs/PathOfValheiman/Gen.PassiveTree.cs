@@ -699,6 +699,7 @@ namespace PassiveTree
         public partial class Kind
         {
             public string Id { get; set; }
+            public Heightmap.Biome Biome { get; set; }
         }
     }
     public partial class AltAttacks

@@ -211,7 +211,7 @@ namespace PassiveTree.Loot
         public partial class TableDef { }
         public partial class TierDef { }
         public enum Place { Prefix, Suffix }
-        public enum Target { Armour, Expedition, Item }
+        public enum Target { Item, Armour, Expedition, Local, Global }
     }
     public partial class LootDrops
     {
@@ -241,7 +241,6 @@ namespace PassiveTree.Loot
     public partial class RingRecipes { }
     public enum WeaponKind { Axes, BloodMagic, Bombs, Bows, Clubs, Crossbows, ElementalMagic, Fist, Knives, None, Pickaxe, Polearms, Sceptres, Spears, Swords, Tools, Torches, Traps }
     public enum WeaponGroup { Hand, Paired, TwoHanded }
-    public enum AffixTarget { Global, Local }
 }
 namespace PassiveTree.RunicCraft
 {
@@ -306,7 +305,6 @@ namespace PassiveTree.Encounters.HallMaps
     public partial class ShopRow { }
     public partial class RoomDef { }
     public partial class HallMapShopWindow { }
-    public enum ShopSource {  }
 }
 namespace PassiveTree.Gems
 {

@@ -170,7 +170,6 @@ namespace UnityEngine
     {
         private Color32[] m_Pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -195,7 +194,7 @@ namespace UnityEngine
             {
                 if (s_White == null)
                 {
-                    s_White = new Texture2D(4, 4) { name = "UnityWhite" };
+                    s_White = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
                     var white = new Color32[16];
                     Array.Fill(white, new Color32(255, 255, 255, 255));
                     s_White.SetPixels32(white);

@@ -10,7 +10,6 @@ using Beyond.Core;
 using Beyond.Plugin;
 using BepInEx.Configuration;
 using HarmonyLib;
-using HarmonyLib.Tools;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

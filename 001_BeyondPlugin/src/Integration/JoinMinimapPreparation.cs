@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace Beyond.Plugin.Integration;
+using World = global::World;
 
 /// <summary>
 /// Replaces the game's one-frame world map generation on first update with a staged build spread

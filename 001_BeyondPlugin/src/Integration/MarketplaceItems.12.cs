@@ -203,7 +203,7 @@ namespace Beyond.Plugin.Integration
             string cls = TypedClass(donor, family);
             s.tags = ItemTags.Of(donor);
             PassiveTree.ItemRarity rarity = default;
-            string fixedRarity = PassiveTree.Rarity.Fixed(donor, ref rarity) ?
+            string fixedRarity = PassiveTree.Rarity.Fixed(donor, out rarity) ?
                 rarity.ToString().ToLowerInvariant() : null;
             if (captureStage != null) captureStage("ImplicitProjection");
             JArray impl; string implErr = null;

@@ -158,7 +158,7 @@ internal static partial class MarketplaceItems
             LootCatalog.AffixDef def = LootCatalog.Find(affix.Definition);
             bool enchant = false;
             if (def is null || !MarketplacePov615Policy.TryAffixRole(_typedProfile == MarketplaceCatalogueProfiles.Current616, def.Generation, def.Enchant,
-                    item.State.Enchant?.Definition == def.Id, ref enchant) ||
+                    item.State.Enchant?.Definition == def.Id, out enchant) ||
                     TypedDefinition(def).ToString(Formatting.None) != definitionToken.ToString(Formatting.None) ||
                 def.Rev != affix.Revision || (int)def.Place != affix.Place || (int)def.Target != affix.Target ||
                 !groups.Add(string.IsNullOrEmpty(def.Group) ? def.Id : def.Group) || (!enchant && !AffixCatalog.CanRollOn(def.Id, donor, item.Gear.ItemLevel)))

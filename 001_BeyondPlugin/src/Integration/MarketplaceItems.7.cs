@@ -107,7 +107,7 @@ internal static partial class MarketplaceItems
             ? null
             : revisions.FirstOrDefault(d => d.Revision == 1) ?? current;
         // The null-revision profile is always added first, before the numbered ones.
-        LegacyProfile(null, currentProjection, builtin, context, profiles, semantics);
+        LegacyProfile(null, currentProjection, builtin, context, profiles, semantics, id);
         foreach (PassiveTree.Loot.UniqueItems.Def revision in revisions)
         {
             LegacyProfile(revision.Revision, revision, null, context, profiles, semantics);

@@ -172,6 +172,52 @@ internal static partial class MarketplaceItems
     /// </summary>
     private static JObject TypedEnhancementRules(ItemDrop.ItemData donor, string family) => null;
 
+    /// <summary>
+    /// Adds one legacy-loot profile for a unique revision (null for items saved without one): the
+    /// approved bindings built from the definition's lines, or from the built-in unique rows of
+    /// item builtinId when there is no authored definition, and its semantic entry with the
+    /// source, the line projection and the definitions and references the bindings use.
+    /// </summary>
+    private static void LegacyProfile(int? revision, PassiveTree.Loot.UniqueItems.Def definition,
+        PassiveTree.LootAffixes.UniqueDef builtin, LegacyProjectionContext context, JArray profiles, JArray semantics,
+        string builtinId = null)
+    {
+        var bindings = new JArray();
+        var lines = new JArray();
+        var duplicate = new HashSet<string>(StringComparer.Ordinal);
+        if (definition != null)
+        {
+            int budget = 0;
+            foreach (PassiveTree.Loot.UniqueItems.Line line in definition.Lines)
+                LegacyLine(line, 0, ref budget, bindings, lines, duplicate, context);
+        }
+        else if (builtin != null && builtinId != null) LegacyBuiltinRows(builtinId, bindings, duplicate, context);
+        else throw MarketplaceItemsCodec.Bad();
+        var definitions = new JArray();
+        var references = new JArray();
+        var usedDefinitions = new HashSet<string>(StringComparer.Ordinal);
+        var usedReferences = new HashSet<string>(StringComparer.Ordinal);
+        foreach (JObject binding in bindings.OfType<JObject>())
+        {
+            string id = (string)binding["definition"];
+            if (id == null) continue;
+            if (usedDefinitions.Add(id)) definitions.Add(context.Definition(id));
+            string reference = (string)binding["reference"];
+            if (reference != null && usedReferences.Add(id + "\0" + reference))
+                references.Add(context.Reference(PassiveTree.LootAffixes.Find(id) ?? throw MarketplaceItemsCodec.Bad(), reference));
+        }
+        JToken revisionToken = revision.HasValue ? new JValue(revision.Value) : JValue.CreateNull();
+        profiles.Add(new JObject { ["revision"] = revisionToken, ["bindings"] = bindings });
+        semantics.Add(new JObject
+        {
+            ["revision"] = revisionToken.DeepClone(),
+            ["source"] = LegacyDefinitionSource(definition, builtin),
+            ["lines"] = lines,
+            ["definitions"] = definitions,
+            ["references"] = references
+        });
+    }
+
     /// <summary>A text field that is JSON null when absent.</summary>
     private static JToken AscensionNull(string value) => value == null ? JValue.CreateNull() : new JValue(value);
 

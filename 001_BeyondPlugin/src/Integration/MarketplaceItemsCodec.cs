@@ -84,7 +84,7 @@ namespace Beyond.Plugin.Integration{
   /// fail to parse and throw instead of wrapping.
   /// </summary>
   internal static int Int(JToken token,int minimum,int maximum){long number;if(token?.Type!=JTokenType.Integer||!long.TryParse(token.ToString(Formatting.None),NumberStyles.AllowLeadingSign,CultureInfo.InvariantCulture,out number)||number<minimum||number>maximum)throw Bad();return (int)number;}
-  private static long Long(JToken token){long number;if(token?.Type!=JTokenType.Integer||!long.TryParse(token.ToString(Formatting.None),NumberStyles.AllowLeadingSign,CultureInfo.InvariantCulture,out number))throw Bad();return number;}
+  internal static long Long(JToken token){long number;if(token?.Type!=JTokenType.Integer||!long.TryParse(token.ToString(Formatting.None),NumberStyles.AllowLeadingSign,CultureInfo.InvariantCulture,out number))throw Bad();return number;}
   /// <summary>
   /// NumberStyles.None refuses signs and whitespace, so only plain digits within uint range pass.
   /// </summary>

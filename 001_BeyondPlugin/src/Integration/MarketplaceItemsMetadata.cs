@@ -50,10 +50,10 @@ internal static class MarketplaceItemsMetadata
     {
         // The "R" round-trip form must equal the input exactly, and values that are not finite or
         // fail the unsigned check are rejected.
-        if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result) || !MarketplaceItemsCodec.Finite(MarketplaceItemsCodec.Bits(result), signed: false) || result.ToString("R", CultureInfo.InvariantCulture) != value) throw MarketplaceItemsCodec.Bad();
+        if (!float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float result) || !MarketplaceItemsCodec.Finite(MarketplaceItemsCodec.Bits(result), positive: true) || result.ToString("R", CultureInfo.InvariantCulture) != value) throw MarketplaceItemsCodec.Bad();
         return MarketplaceItemsCodec.Bits(result);
     }
-    private static string F(uint value) => MarketplaceItemsCodec.Finite(value, signed: false) ? MarketplaceItemsCodec.Float(value).ToString("R", CultureInfo.InvariantCulture) : throw MarketplaceItemsCodec.Bad();
+    private static string F(uint value) => MarketplaceItemsCodec.Finite(value, positive: true) ? MarketplaceItemsCodec.Float(value).ToString("R", CultureInfo.InvariantCulture) : throw MarketplaceItemsCodec.Bad();
     private static string I(int value) => value.ToString(CultureInfo.InvariantCulture);
     private static int? OptionalInt(Dictionary<string, string> data, string key, int maximum = int.MaxValue) => TryText(data, key, out string? value) ? Integer(value, 1, maximum) : null;
     private static string? OptionalText(Dictionary<string, string> data, string key) => TryText(data, key, out string? value) ? value : null;

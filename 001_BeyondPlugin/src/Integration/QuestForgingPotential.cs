@@ -51,7 +51,7 @@ namespace Beyond.Plugin.Integration {
    // maximum.
    if(item.m_customData==null||!item.m_customData.TryGetValue(RecordKey,out value)){reason=L.Text("This item has no saved forging-potential record. Use native crafting before restoring it.");return false;}
    NativeForgingPotentialRecord record=default(NativeForgingPotentialRecord);
-   if(!NativeForgingPotentialRecord.TryRead(value,ref record)){reason=L.Text("This item's forging-potential record is unsupported or damaged. Its original data was kept.");return false;}
+   if(!NativeForgingPotentialRecord.TryRead(value,out record)){reason=L.Text("This item's forging-potential record is unsupported or damaged. Its original data was kept.");return false;}
    float bonus=Potential.Bonus(item);if(float.IsNaN(bonus)||float.IsInfinity(bonus)){reason=L.Text("This item's forging-potential bonus cannot be read safely.");return false;}
    baseMaximum=record.BaseMaximum;Potential.Of(item,ref current,ref maximum);
    // Valid reads need a positive maximum and 0 <= current <= maximum.
@@ -63,7 +63,7 @@ namespace Beyond.Plugin.Integration {
    RequireSupported();
    string value;NativeForgingPotentialRecord record=default(NativeForgingPotentialRecord);
    // The requested base may equal or lower the saved base but never raise it.
-   if(item.m_customData==null||!item.m_customData.TryGetValue(RecordKey,out value)||!NativeForgingPotentialRecord.TryRead(value,ref record)||baseMaximum>record.BaseMaximum)
+   if(item.m_customData==null||!item.m_customData.TryGetValue(RecordKey,out value)||!NativeForgingPotentialRecord.TryRead(value,out record)||baseMaximum>record.BaseMaximum)
     throw new InvalidDataException("Native restoration cannot increase or guess the saved base maximum.");
    // Invalidate runs after the write so cached affixes are rebuilt from the new record.
    item.m_customData[RecordKey]=NativeForgingPotentialRecord.Full(baseMaximum);ItemAffixes.Invalidate(item);

@@ -27,7 +27,7 @@ internal static class RecreationBossRewards
         // server-only ZDO serial/journal.
         if (ZNet.instance?.IsServer() != true || !journal.SupportsRecreationDrops
             || !RecreationDropRules.CanBegin(plan.Request.Rank, actor.Creature.Id,
-                actor.Named, credit != 0, true, cheated) || encounters.LayoutHash != plan.ContentHash
+                actor.Named, credit != 0, true, cheated, false) || encounters.LayoutHash != plan.ContentHash
             || actor.Slot < 0 || actor.Slot >= encounters.Actors.Count
             || !ReferenceEquals(encounters.Actors[actor.Slot], actor)
             || !RiftBossUniquePolicy.PositionValid(slot, position.x, position.y, position.z))

@@ -74,7 +74,7 @@ journal.Append("balrog-jewels-completed",new{Schema=1,Identity=identity,Result="
 /// stays reproducible from rng without disturbing other game randomness. _materializing is also
 /// restored, which keeps nested calls intact.
 /// </summary>
-private static List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context context,PassiveTree.Loot.LootDrops.Reward reward,System.Random rng) { var old=UnityEngine.Random.state; GameObject previous=_materializing; try { _materializing=reward.Prefab; UnityEngine.Random.InitState(rng.Next()); return PassiveTree.Loot.LootDrops.Materialize(context,new List<PassiveTree.Loot.LootDrops.Reward>{reward},rng); } finally { _materializing=previous; UnityEngine.Random.state=old; } }
+internal static List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context context,PassiveTree.Loot.LootDrops.Reward reward,System.Random rng) { var old=UnityEngine.Random.state; GameObject previous=_materializing; try { _materializing=reward.Prefab; UnityEngine.Random.InitState(rng.Next()); return PassiveTree.Loot.LootDrops.Materialize(context,new List<PassiveTree.Loot.LootDrops.Reward>{reward},rng); } finally { _materializing=previous; UnityEngine.Random.state=old; } }
 /// <summary>
 /// The payload starts with the encoding byte 110, which the intent entry records. It is bounded at
 /// 4096 bytes to keep journal entries small.

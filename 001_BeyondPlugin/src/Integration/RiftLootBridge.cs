@@ -306,7 +306,7 @@ namespace Beyond.Plugin.Integration
                 FinalizeClearItems(items,rng,profile,"native",original); EmpoweredTabletRewards.MaybeAddTablet(items,rng,profile); return;
             }
             // Ordinary affixes are present before Rift-specific, bounded optional rerolls.
-            foreach(var item in items)RiftAffixRewards.Apply(item,rng,profile,treasure:false);
+            foreach(var item in items)RiftAffixRewards.Apply(item,rng,profile,bestFirst:false);
             // The final guardian gets up to 3 bonus rares from ExaltedChance. Two more chance
             // rolls can each add one, and the loop below caps the total at 4.
             int optional=profile.FinalGuardian?Math.Min(3,profile.Effects[AtlasStat.ExaltedChance]):0;

@@ -6,6 +6,7 @@ using HarmonyLib;
 
 namespace Beyond.Plugin.Integration
 {
+    using World = global::World;
     internal static class RiftRecoverySaveProof
     {
         /// <summary>

@@ -567,6 +567,12 @@ namespace Beyond.Plugin.Runtime
         }
         internal void RefreshCharacter() => _nextHello = 0f;
         /// <summary>
+        /// The floor run that Epic Loot rewards belong to: the state's run while this character is
+        /// sent to, fighting in or surviving a floor arena (memberships 1, 2 and 5), otherwise
+        /// empty.
+        /// </summary>
+        internal string EpicLootRun => _state is { sharedHub: false, membership: 1 or 2 or 5 } state ? state.run : "";
+        /// <summary>
         /// The client's side of the reward diagnostics: the character and bank state last received
         /// from the host, and the locally saved account.
         /// </summary>

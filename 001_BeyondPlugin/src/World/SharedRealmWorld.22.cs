@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Beyond.Plugin.World
 {
-    internal sealed partial class SharedRealmWorld : IDisposable
+    internal sealed partial class SharedRealmWorld
     {
     }
 
