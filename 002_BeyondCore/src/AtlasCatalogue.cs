@@ -182,7 +182,7 @@ public static class AtlasCatalogue
         AtlasStat.MinimumUniqueCandidates => 4,
         AtlasStat.PotentialChance or AtlasStat.PotentialLevels => int.MaxValue,
         AtlasStat.GuaranteedRare => 3,
-        AtlasStat.OptionalNamed or AtlasStat.TwinGuardians or AtlasStat.GuaranteedAffixFamily or AtlasStat.BestAffixTier or AtlasStat.GuaranteedEssence or AtlasStat.Heirloom or AtlasStat.EssenceGuardian or AtlasStat.CuratedUnique or AtlasStat.ConclaveHeavy or AtlasStat.SearchRadius => 1,
+        AtlasStat.OptionalNamed or AtlasStat.TwinGuardians or AtlasStat.GuaranteedAffixFamily or AtlasStat.BestAffixTier or AtlasStat.GuaranteedEssence or AtlasStat.Heirloom or AtlasStat.EssenceGuardian or AtlasStat.CuratedUnique or AtlasStat.ConclaveHeavy => 1,
         _ => throw new ArgumentOutOfRangeException(nameof(stat))
     };
     private static Spec N(string name, AtlasEffect[] effects, string reward, string challenge) => new(name, effects, reward, challenge);

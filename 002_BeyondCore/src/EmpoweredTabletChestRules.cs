@@ -15,6 +15,8 @@ public static class EmpoweredTabletChestRules
     public const int MaximumPerSection = 16;
     public const float TravelLaneHalfWidth = 5f;
     public const float ArrivalClearance = 2f;
+    /// <summary>Least distance, in metres, between a treasure chest and another chest or interactable.</summary>
+    public const float MinimumSpacing = 4f;
 
     /// <summary>
     /// A non-boss main-path room whose two distinct neighbours are present.

@@ -103,6 +103,11 @@ public sealed class EndlessRiftStreamPlan
     public ReadOnlyCollection<EndlessRiftStreamRoom> Rooms { get; }
     public ReadOnlyCollection<EndlessRiftStreamLink> Links { get; }
     public string ContentHash { get; }
+    /// <summary>
+    /// Largest room id in this section, or -1 when it holds no room; a room with a higher id lies
+    /// past the visible end of the section.
+    /// </summary>
+    public long LastVisiblePhysical => Rooms.Count == 0 ? -1 : Rooms.Max(room => room.Id);
 
     public RiftPlan MapPlan { get; }
 }

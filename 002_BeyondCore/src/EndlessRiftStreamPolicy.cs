@@ -4,6 +4,13 @@ using System; using System.Collections.Generic;
 public static class EndlessRiftStreamPolicy
 {
     /// <summary>
+    /// A release request authorizes removing the dropped room. A later plain drop request for the
+    /// same room and generation keeps an authorization already given; any other request leaves the
+    /// room sealed but not authorized for removal.
+    /// </summary>
+    public static bool RetirementReleaseAuthorized(long currentDrop,long currentGeneration,bool currentAuthorized,long requestedDrop,long requestedGeneration,bool release)=>
+        release || (currentAuthorized && currentDrop==requestedDrop && currentGeneration==requestedGeneration);
+    /// <summary>
     /// Uses the travel ordinal, so a boss side room counts by its physical slot, not its numeric
     /// id.
     /// </summary>

@@ -17,7 +17,19 @@ public enum HostStartupStage
     PlayerLoading,
     ContentBlocked,
     InitializationBlocked,
-    RequestRejected
+    RequestRejected,
+    // Other names the plug-in's host start uses for the stages above (same values, so Valid and
+    // Message read them as those stages).
+    WaitingForWorld = WaitingForSpawn,
+    Locating = WaitingForSpawn,
+    WaitingTerrain = LoadingTerrain,
+    NoSpace = FindingEntrance,
+    WaitingNative = WaitingForObjects,
+    PlacingWorld = BuildingSupport,
+    EnemyRecovery = Recovering,
+    WaitingPlayer = PlayerLoading,
+    Native = InitializationBlocked,
+    Rejected = RequestRejected
 }
 
 public sealed class HostStartupStatus

@@ -75,6 +75,19 @@ public static class RiftCombatRules
         return basisPoints / 10000 + (Next(ref value, 10000) <
             basisPoints % 10000 ? 1 : 0);
     }
+    /// <summary>
+    /// Damage theme shared by every encounter of one ten-encounter section: encounters 0 to 9 of a
+    /// seed share one theme, 10 to 19 the next roll, and so on.
+    /// </summary>
+    public static RiftDamageTheme Theme(uint seed, long encounterOrdinal)
+    {
+        if (encounterOrdinal < 0) throw new ArgumentOutOfRangeException(nameof(encounterOrdinal));
+        long section = encounterOrdinal / 10;
+        var value = Mix(seed ^ 0x54484D31);
+        value = Mix(value ^ (uint)section);
+        value = Mix(value ^ (uint)(section >> 32));
+        return (RiftDamageTheme)Next(ref value, Enum.GetValues(typeof(RiftDamageTheme)).Length);
+    }
     public static float ResistancePenetration(int tier)
     {
         if (!RiftTierProfile.IsSupportedTier(tier)) throw new ArgumentOutOfRangeException(nameof(tier));

@@ -31,6 +31,16 @@ namespace Beyond.Core
             return rule == 0 ? nativeItemLevel : Math.Max(nativeItemLevel, floor);
         }
 
+        /// <summary>
+        /// Beyond sources below the Rift tiers (floors, trials and their bosses) raise lower rolls
+        /// to the tier 1 floor, the lowest Rift floor.
+        /// </summary>
+        public static int LowerSource(int nativeItemLevel)
+        {
+            if (nativeItemLevel < 0) throw new ArgumentOutOfRangeException(nameof(nativeItemLevel));
+            return Math.Max(nativeItemLevel, Floor(1));
+        }
+
         public static int Apply(RiftRequest request, int nativeItemLevel)
         {
             if (request == null) throw new ArgumentNullException(nameof(request));

@@ -30,6 +30,16 @@ namespace Beyond.Core
         }
 
         /// <summary>
+        /// The proof written with a save: a valid loaded proof is carried forward unchanged while it
+        /// is retained (no run has started since it was loaded); otherwise the current token.
+        /// </summary>
+        public static string CreateProof(string currentToken, string loadedToken, bool retainLoaded)
+        {
+            if (!RiftDigest.Valid(currentToken)) { throw new ArgumentException("A canonical recovery token is required.", nameof(currentToken)); }
+            return retainLoaded && RiftDigest.Valid(loadedToken) ? loadedToken : currentToken;
+        }
+
+        /// <summary>
         /// Skipping recovery needs a successful native load, no active work, no occupants, and two
         /// valid tokens that are equal under ordinal comparison.
         /// </summary>

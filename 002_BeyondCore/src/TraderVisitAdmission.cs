@@ -7,6 +7,8 @@ namespace Beyond.Core {
         public string character = "", epoch = "", run = "", token = "", payment = "", state = "preparing";
         public int floor, amount;
         public float originX, originY, originZ;
+        /// <summary>Set once a cancelled visit's payment is settled; refund reconciliation skips released visits.</summary>
+        public bool released;
         public string EntrySource => "hub:entry:" + run;
         public string RefundSource => "hub:refund:" + run;
         /// <summary>

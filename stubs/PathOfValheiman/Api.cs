@@ -119,6 +119,52 @@ namespace PassiveTree
 {
     public partial class RuneChest
     {
+        internal static string KeyOf(ItemDrop.ItemData item)
+        {
+            return item == null ? null : item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+        }
+        private static Store StoreOf(Container container) { return container == null ? null : container.GetComponent<Store>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return StoreOf(container) != null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Deposit(Container container, Inventory inventory, ItemDrop.ItemData item, int count, bool all)
+        {
+            Store store = StoreOf(container); string key = KeyOf(item);
+            if (store == null || key == null || count < 1 || item.m_stack < count) return false;
+            if (inventory != null && !inventory.RemoveItem(item, count)) return false;
+            Balance balance;
+            if (!store.Book.TryGetValue(key, out balance)) store.Book[key] = balance = new Balance { Sample = item.Clone() };
+            balance.Count += count;
+            return true;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Withdraw(Container container, string id, Inventory inventory)
+        {
+            Store store = StoreOf(container); Balance balance;
+            if (store == null || id == null || !store.Book.TryGetValue(id, out balance) || balance.Count <= 0 || balance.Sample == null) return 0;
+            int take = (int)System.Numerics.BigInteger.Min(balance.Count, Math.Max(1, balance.Sample.m_shared.m_maxStackSize));
+            ItemDrop.ItemData stack = balance.Sample.Clone(); stack.m_stack = take;
+            if (inventory != null && !inventory.AddItem(stack)) return 0;
+            balance.Count -= take;
+            if (balance.Count <= 0) store.Book.Remove(id);
+            return take;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Spend(Container container, string id, int count)
+        {
+            Store store = StoreOf(container); Balance balance;
+            if (store == null || id == null || count < 0 || !store.Book.TryGetValue(id, out balance) || balance.Count < count) return false;
+            balance.Count -= count;
+            return true;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refund(Container container, string id, int count)
+        {
+            Store store = StoreOf(container); Balance balance;
+            if (store == null || id == null || count < 1) return;
+            if (!store.Book.TryGetValue(id, out balance)) store.Book[id] = balance = new Balance();
+            balance.Count += count;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Sample(Container container, string id)
+        {
+            Store store = StoreOf(container); Balance balance;
+            return store != null && id != null && store.Book.TryGetValue(id, out balance) ? balance.Sample : null;
+        }
         /// <summary>The rune balances of one chest, kept on the chest itself.</summary>
         public partial class Store
         {
@@ -126,6 +172,7 @@ namespace PassiveTree
             private readonly Dictionary<string, Balance> _book = new Dictionary<string, Balance>(StringComparer.Ordinal);
             [MethodImpl(MethodImplOptions.NoInlining)] public Dictionary<string, Balance> Read() { return new Dictionary<string, Balance>(_book, StringComparer.Ordinal); }
             public void Write(Dictionary<string, Balance> book) { _book.Clear(); if (book != null) foreach (var pair in book) _book[pair.Key] = pair.Value; }
+            internal Dictionary<string, Balance> Book { get { return _book; } }
             public bool Damaged { [MethodImpl(MethodImplOptions.NoInlining)] get { return false; } }
             [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
         }
@@ -136,6 +183,33 @@ namespace PassiveTree.RunicCraft
 {
     public partial class Anvil
     {
+        private static Store StoreOf(Container container) { return container == null ? null : container.GetComponent<Store>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return StoreOf(container) != null; }
+        public static bool Deposit(Container c, Inventory from, ItemDrop.ItemData item, int amount)
+        {
+            Store store = StoreOf(c); string key = PassiveTree.RuneChest.KeyOf(item);
+            if (store == null || key == null || amount < 1 || item.m_stack < amount) return false;
+            if (from != null && !from.RemoveItem(item, amount)) return false;
+            long had; store.Stock.TryGetValue(key, out had); store.Stock[key] = had + amount;
+            if (!store.Samples.ContainsKey(key)) store.Samples[key] = item.Clone();
+            return true;
+        }
+        public static int Withdraw(Container c, string id, Inventory to, int want)
+        {
+            Store store = StoreOf(c); long had; ItemDrop.ItemData sample;
+            if (store == null || id == null || want < 1 || !store.Stock.TryGetValue(id, out had) || had < 1 || !store.Samples.TryGetValue(id, out sample)) return 0;
+            int take = (int)Math.Min(Math.Min(had, want), Math.Max(1, sample.m_shared.m_maxStackSize));
+            ItemDrop.ItemData stack = sample.Clone(); stack.m_stack = take;
+            if (to != null && !to.AddItem(stack)) return 0;
+            if (had - take > 0) store.Stock[id] = had - take; else store.Stock.Remove(id);
+            return take;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string[] Slots(Container container) { Store store = StoreOf(container); return store == null ? new string[0] : (string[])store.SlotIds.Clone(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void SetSlots(Container container, string[] ids, int count)
+        {
+            Store store = StoreOf(container); if (store == null || ids == null) return;
+            var kept = new string[Math.Max(0, Math.Min(count, ids.Length))]; Array.Copy(ids, kept, kept.Length); store.SlotIds = kept;
+        }
         /// <summary>The stock of one anvil, kept on the anvil itself.</summary>
         public partial class Store
         {
@@ -143,6 +217,9 @@ namespace PassiveTree.RunicCraft
             private readonly Dictionary<string, long> _stock = new Dictionary<string, long>(StringComparer.Ordinal);
             [MethodImpl(MethodImplOptions.NoInlining)] public Dictionary<string, long> Read() { return new Dictionary<string, long>(_stock, StringComparer.Ordinal); }
             public void Write(Dictionary<string, long> stock) { _stock.Clear(); if (stock != null) foreach (var pair in stock) _stock[pair.Key] = pair.Value; }
+            internal Dictionary<string, long> Stock { get { return _stock; } }
+            internal readonly Dictionary<string, ItemDrop.ItemData> Samples = new Dictionary<string, ItemDrop.ItemData>(StringComparer.Ordinal);
+            internal string[] SlotIds = new string[0];
             public string Raw
             {
                 [MethodImpl(MethodImplOptions.NoInlining)] get

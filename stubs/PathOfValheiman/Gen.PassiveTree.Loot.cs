@@ -35,23 +35,23 @@ namespace PassiveTree.Loot
         public static object GearCandidates { get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(PassiveTree.Loot.LootDrops.Context ctx) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void GearPool(Player player) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context context) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void TableAllows(PassiveTree.Loot.LootDrops.Context context, string id) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void JewelReward(PassiveTree.Loot.LootDrops.Context context, System.Random random) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static List<GameObject> GearPool(Player player) { return new List<GameObject>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward JewelReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool TableAllows(PassiveTree.Loot.LootDrops.Context ctx, string id) { return true; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context ctx) { return new List<PassiveTree.Loot.LootCatalog.EntryDef>(); }
     }
     public partial class LootCatalog
     {
         public static void Ensure() {  }
-        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.CurrencyDef> Currency { get; set; }
+        public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CurrencyDef> Currency { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CurrencyDef>();
         public static PassiveTree.Loot.LootCatalog.AffixDef Find(string affixId) { return default; }
         public static double UniqueChance { get; set; }
         public static float UniqueWeightFloor { get; set; }
-        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.EntryDef> Uniques { get; set; }
-        public static System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.TableDef> Tables { get; set; }
+        public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> Uniques { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef>();
+        public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.TableDef> Tables { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.TableDef>();
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Load() {  }
         public static HashSet<string> Exclude { get; set; } = new HashSet<string>();
         public static Dictionary<string, PassiveTree.Loot.LootCatalog.CurrencyDef> CurrencyMakers { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.CurrencyDef>();
@@ -145,14 +145,14 @@ namespace PassiveTree.Loot
             public bool Enchant { get; set; }
             public string[] AllowAll { get; set; }
             public string[] DenyAny { get; set; }
-            public bool Fits(PassiveTree.Loot.ItemTags tags, int itemLevel) { return default; }
-            public bool UsableOn(PassiveTree.Loot.ItemTags tags) { return default; }
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void FitsTags(PassiveTree.Loot.ItemTags itemTags) {  }
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void SummonOk(PassiveTree.Loot.ItemTags itemTags) {  }
             public List<PassiveTree.Loot.LootCatalog.ModTemplate> Mods { get; set; } = new List<PassiveTree.Loot.LootCatalog.ModTemplate>();
             public List<PassiveTree.Loot.LootCatalog.TierDef> Tiers { get; set; } = new List<PassiveTree.Loot.LootCatalog.TierDef>();
             public PassiveTree.Loot.LootCatalog.TierDef Tier(string tier) { foreach (var t in Tiers) if (t != null && t.Id == tier) return t; return null; }
             public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool Fits(PassiveTree.Loot.ItemTags tags, int itemLevel) { return UsableOn(tags); }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool FitsTags(PassiveTree.Loot.ItemTags tags) { return true; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool SummonOk(PassiveTree.Loot.ItemTags tags) { return true; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool UsableOn(PassiveTree.Loot.ItemTags tags) { return FitsTags(tags) && SummonOk(tags); }
         }
     }
     public partial class LootCatalog
@@ -179,8 +179,8 @@ namespace PassiveTree.Loot
             public PassiveTree.Loot.LootCatalog.Target Target { get; set; }
             public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
             public string Tier { get; set; }
-            public object Definition { get; set; }
             public List<PassiveTree.Loot.GearEnvelope.RawMod> Mods { get; set; } = new List<PassiveTree.Loot.GearEnvelope.RawMod>();
+            public PassiveTree.Loot.LootCatalog.AffixDef Definition { get; set; }
         }
     }
     public partial class GearEnvelope
@@ -228,7 +228,7 @@ namespace PassiveTree.Loot
     {
         public bool Has(string tag) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemTags Of(ItemDrop.ItemData item) { return default; }
-        public System.Collections.Generic.IEnumerable<string> All { get; set; }
+        public System.Collections.Generic.List<string> All { get; set; } = new System.Collections.Generic.List<string>();
     }
     public partial class ItemSeal
     {
@@ -255,7 +255,7 @@ namespace PassiveTree.Loot
         {
             public float Chance { get; set; }
             public float Attempts { get; set; }
-            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.LootCatalog.EntryDef> Entries { get; set; }
+            public System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> Entries { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef>();
             public float Lambda { get; set; }
             public float Gear { get; set; }
             public float Currency { get; set; }
@@ -320,7 +320,7 @@ namespace PassiveTree.Loot
         public partial class Line
         {
             public string Affix { get; set; }
-            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.UniqueItems.PoolEntry> Pool { get; set; }
+            public System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.PoolEntry> Pool { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.PoolEntry>();
             public int Count { get; set; }
             public bool HasRange { get; set; }
             public float Min { get; set; }
@@ -403,7 +403,7 @@ namespace PassiveTree.Loot
     {
         public partial class Def
         {
-            public System.Collections.Generic.IEnumerable<PassiveTree.Loot.UniqueItems.Line> Lines { get; set; }
+            public System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.Line> Lines { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.Line>();
             public string Id { get; set; }
             public int Revision { get; set; }
         }

@@ -26,18 +26,13 @@ namespace PassiveTree.RunicCraft
     {
         public static bool IsCache(Container container) { return default; }
         public static bool Waiting(Container container) { return default; }
-        public static bool Deposit(Container c, Inventory from, ItemDrop.ItemData item, int amount) { return default; }
-        public static int Withdraw(Container c, string id, Inventory to, int want) { return default; }
         public static float StageOf(Container container) { return default; }
         public static void Strike(Container container, int a1) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container container, System.Action action) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Upgrade(Container container, ref string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int Spill(Container container, int count) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container container) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string[] Slots(Container container) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void SetSlots(Container container, string[] id, int count) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanWriteChest(Container container, Player player) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return default; }
         public static ItemDrop.ItemData Sample(string key) { return null; }
         public static string[] Stages { get; set; } = new string[0];
         private static float holdUntil;
@@ -73,7 +68,7 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Enchants
     {
-        public static System.Collections.Generic.IEnumerable<PassiveTree.RunicCraft.Enchants.Theme> Themes { get; set; }
+        public static System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme> Themes { get; set; } = new System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme>();
         public static int Level(object gate, PassiveTree.RunicCraft.Enchants.Theme theme) { return default; }
         public static bool HasBossRows(string source) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Fits(ItemDrop.ItemData it) { return default; }

@@ -22,21 +22,22 @@ namespace PassiveTree
         public static void RecomputeStats() { }
         public Player Owner { get; set; }
         public int Purse() { return 0; }
+        public PassiveTree.StatSet Stats { get; set; } = new PassiveTree.StatSet();
     }
     public partial class EnemyDifficulty
     {
         public static int Classify(string body) { return default; }
         public static float Soften(float targetDamage, bool a1) { return default; }
         public static float BossShare(PassiveTree.EnemyDifficulty.Stage native, bool a1, float a2) { return default; }
-        public static object CreatureHealthFactor(string species, float @value) { return default; }
         public static bool SystemOn { get; set; }
         public static void SetScaledMaxHealth(Character body, float maximum) {  }
         public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character character) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Eligible(Character character) {  }
         public static float BossHealthFactor(string sourcePrefab) { return 1f; }
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
+        public static float CreatureHealthFactor(string species, float value) { return 1f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool Eligible(Character c) { return c != null && !c.IsPlayer(); }
     }
     public partial class EnemyDifficulty
     {
@@ -84,7 +85,7 @@ namespace PassiveTree
     public partial class Jewels
     {
         public static bool Is(ItemDrop.ItemData item) { return default; }
-        public static System.Collections.Generic.IEnumerable<PassiveTree.Jewels.Kind> All { get; set; }
+        public static System.Collections.Generic.List<PassiveTree.Jewels.Kind> All { get; set; } = new System.Collections.Generic.List<PassiveTree.Jewels.Kind>();
         public static PassiveTree.Jewels.Kind Find(string id) { return default; }
         public static bool HasHand { get; set; }
         public static bool IsSpecial(ItemDrop.ItemData target) { return default; }
@@ -104,7 +105,7 @@ namespace PassiveTree
         public static bool HasUnique(string id) { return default; }
         public static PassiveTree.LootAffixes.Def Find(string affix) { return default; }
         public static PassiveTree.LootAffixes.Def AllocatesNode { get; set; }
-        public static System.Collections.Generic.IEnumerable<PassiveTree.LootAffixes.Def> WombPenalties { get; set; }
+        public static System.Collections.Generic.List<PassiveTree.LootAffixes.Def> WombPenalties { get; set; } = new System.Collections.Generic.List<PassiveTree.LootAffixes.Def>();
         public static PassiveTree.LootAffixes.Def SkeletonArchers { get; set; }
         public static PassiveTree.LootAffixes.Def SkeletonMages { get; set; }
         public static PassiveTree.LootAffixes.Def JewelFreeAround { get; set; }
@@ -264,7 +265,7 @@ namespace PassiveTree
         public string Name { get; set; }
         public string Extra { get; set; }
         public string Icon { get; set; }
-        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; }
+        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; } = new System.Collections.Generic.List<PassiveTree.Mod>();
         public Newtonsoft.Json.Linq.JToken Broken { get; set; }
         public Newtonsoft.Json.Linq.JToken Craft { get; set; }
         public PassiveTree.Stat Stat { get; set; }
@@ -328,7 +329,7 @@ namespace PassiveTree
         public partial class UniqueDef
         {
             public System.Delegate Custom { get; set; }
-            public System.Collections.Generic.IEnumerable<(PassiveTree.LootAffixes.Def[] Pool, int Pick)> Groups { get; set; }
+            public System.Collections.Generic.List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)> Groups { get; set; } = new System.Collections.Generic.List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)>();
         }
     }
     public partial class LootAffixes
@@ -342,7 +343,7 @@ namespace PassiveTree
             public bool ThemeRef { get; set; }
             public System.Delegate Shown { get; set; }
             public string Text { get; set; }
-            public System.Collections.Generic.IEnumerable<PassiveTree.LootAffixes.Tier> Tiers { get; set; }
+            public System.Collections.Generic.List<PassiveTree.LootAffixes.Tier> Tiers { get; set; } = new System.Collections.Generic.List<PassiveTree.LootAffixes.Tier>();
             public int Weight { get; set; }
             public object Place { get; set; }
             public bool Whole { get; set; }
@@ -357,21 +358,21 @@ namespace PassiveTree
     {
         public string Name { get; set; }
         public string Id { get; set; }
-        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; }
+        public System.Collections.Generic.List<PassiveTree.Mod> Mods { get; set; } = new System.Collections.Generic.List<PassiveTree.Mod>();
         public string Extra { get; set; }
         public string Icon { get; set; }
         public string NameKey { get; set; }
-        public System.Collections.Generic.List<string> MasteryUnlocks { get; set; }
+        public System.Collections.Generic.List<string> MasteryUnlocks { get; set; } = new System.Collections.Generic.List<string>();
         public string MasteryId { get; set; }
         public Newtonsoft.Json.Linq.JToken Sig { get; set; }
         public int Branch { get; set; }
-        public System.Collections.Generic.List<string> Links { get; set; }
+        public System.Collections.Generic.List<string> Links { get; set; } = new System.Collections.Generic.List<string>();
         public Newtonsoft.Json.Linq.JToken MasteryNotable { get; set; }
         public Newtonsoft.Json.Linq.JToken DefaultChoice { get; set; }
         public Newtonsoft.Json.Linq.JToken Broken { get; set; }
         public string Category { get; set; }
-        public System.Collections.Generic.List<string> Tags { get; set; }
-        public System.Collections.Generic.List<string> TopicTerms { get; set; }
+        public System.Collections.Generic.List<string> Tags { get; set; } = new System.Collections.Generic.List<string>();
+        public System.Collections.Generic.List<string> TopicTerms { get; set; } = new System.Collections.Generic.List<string>();
         public List<PassiveTree.Mod> Options { get; set; }
         public Vector2 Pos { get; set; }
         public PassiveTree.NodeSize Size { get; set; }
@@ -394,15 +395,9 @@ namespace PassiveTree
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Currency(ItemDrop.ItemData it) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Craft(Container container, Inventory inventory, string id, ItemDrop.ItemData itemData, ref string id2, ref string id22) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Sample(Container container, string id) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Spend(Container container, string id, int count) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refund(Container container, string id, int count) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Deposit(Container container, Inventory inventory, ItemDrop.ItemData itemData, int count, bool flag) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int Withdraw(Container container, string id, Inventory inventory) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(Container container, string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int StackFrom(Container container, System.Collections.Generic.IEnumerable<ItemDrop.ItemData> iEnumerable, bool flag) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container container) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return default; }
     }
     public partial class LootAffixes
     {
@@ -417,7 +412,6 @@ namespace PassiveTree
     }
     public partial class ForgeHost
     {
-        public static System.Collections.Generic.IEnumerable<PassiveTree.ForgeHost.Slot> Slots { get; set; }
         public static bool Eligible(ItemDrop.ItemData item) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool EligibleKind(ItemDrop.ItemData it) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Animate(Player player, PassiveTree.ForgeHost.Slot slot) { return default; }
@@ -433,6 +427,7 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Keep(Player player, PassiveTree.ForgeHost.Slot slot) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(PassiveTree.ForgeHost.Slot slot) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ForgeHost.HitOutcome WearFromHit(Character victim, HitData hit) { return null; }
+        public static PassiveTree.ForgeHost.Slot[] Slots { get; set; } = new PassiveTree.ForgeHost.Slot[0];
     }
     public partial class ForgeHost
     {
@@ -557,11 +552,6 @@ namespace PassiveTree
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static void ShieldWore(float amount) {  }
     }
-    public partial class WombOfCorruption
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Drops(PassiveTree.Loot.LootDrops.Context context, System.Random random) {  }
-        private static PassiveTree.Stat[][] PenaltyStats = new PassiveTree.Stat[0][];
-    }
     public partial class SnapToGround
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public void Snap() {  }
@@ -586,8 +576,8 @@ namespace PassiveTree
     }
     public partial class StackRules
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void SameData(ItemDrop.ItemData itemData, ItemDrop.ItemData itemData2) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Bookkeeping(string id) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool SameData(ItemDrop.ItemData a, ItemDrop.ItemData b) { return a != null && b != null && a.m_quality == b.m_quality && a.m_variant == b.m_variant; }
     }
     public partial class Penetration
     {
@@ -715,5 +705,10 @@ namespace PassiveTree
     public partial class StarterStaves
     {
         private static Dictionary<string, float> blastDivisors = new Dictionary<string, float>();
+    }
+    public partial class WombOfCorruption
+    {
+        private static PassiveTree.Stat[][] PenaltyStats = new PassiveTree.Stat[0][];
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool Drops(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return false; }
     }
 }

@@ -15,9 +15,11 @@ namespace Valheiman.Api
     }
     public partial class Attributes
     {
-        public static bool Register(Valheiman.Api.CustomAttribute attribute) { return default; }
-        public static bool AddAffix(Valheiman.Api.CustomAffix affix) { return default; }
-        public static string Describe(Valheiman.Api.AttributeRow row) { return default; }
+        public static readonly Dictionary<string, Valheiman.Api.CustomAttribute> Registered = new Dictionary<string, Valheiman.Api.CustomAttribute>(StringComparer.Ordinal);
+        public static readonly Dictionary<string, Valheiman.Api.CustomAffix> RegisteredAffixes = new Dictionary<string, Valheiman.Api.CustomAffix>(StringComparer.Ordinal);
+        public static bool Register(Valheiman.Api.CustomAttribute attribute) { if (attribute == null || string.IsNullOrEmpty(attribute.Id) || Registered.ContainsKey(attribute.Id)) return false; Registered[attribute.Id] = attribute; return true; }
+        public static bool AddAffix(Valheiman.Api.CustomAffix affix) { if (affix == null || string.IsNullOrEmpty(affix.Id) || RegisteredAffixes.ContainsKey(affix.Id)) return false; RegisteredAffixes[affix.Id] = affix; return true; }
+        public static string Describe(Valheiman.Api.AttributeRow row) { return row == null ? "" : string.Join(" ", row.Chips); }
     }
     public partial class CustomAffix
     {
@@ -30,7 +32,7 @@ namespace Valheiman.Api
         public int Weight { get; set; }
         public int MinLevel { get; set; }
         public int MaxLevel { get; set; }
-        public System.Collections.Generic.List<string> ItemTags { get; set; }
+        public System.Collections.Generic.List<string> ItemTags { get; set; } = new System.Collections.Generic.List<string>();
     }
     public partial class Creatures
     {
@@ -41,8 +43,8 @@ namespace Valheiman.Api
     }
     public partial class Difficulty
     {
-        public static int? Preset { get; set; }
-        public static int? VanillaCombat { get; set; }
+        public static int Preset { get; set; }
+        public static int VanillaCombat { get; set; }
     }
     public partial class Shield
     {
@@ -58,19 +60,19 @@ namespace Valheiman.Api
         public static string HostedBy { get; set; }
         public static bool Accepts(string id, ItemDrop.ItemData item) { return default; }
         public static bool IsRing(ItemDrop.ItemData item) { return default; }
-        public static System.Collections.Generic.IEnumerable<Valheiman.Api.CellInfo> Cells { get; set; }
+        public static System.Collections.Generic.List<Valheiman.Api.CellInfo> Cells { get; set; } = new System.Collections.Generic.List<Valheiman.Api.CellInfo>();
         public static ItemDrop.ItemData ItemIn(Player owner, string id) { return null; }
     }
     public partial class Items
     {
-        public static System.Collections.Generic.IReadOnlyList<Valheiman.Api.SocketInfo> Sockets(ItemDrop.ItemData item) { return default; }
         public static string Kind(ItemDrop.ItemData donor) { return default; }
         public static bool IsIdentified(ItemDrop.ItemData item) { return default; }
         public static int AffixLimit(Valheiman.Api.Rarity magic, Valheiman.Api.AffixPlace prefix) { return default; }
         public static Valheiman.Api.Rarity RarityOf(ItemDrop.ItemData item) { return default; }
         public static int ItemLevel(ItemDrop.ItemData item) { return default; }
         public static bool IsCorrupted(ItemDrop.ItemData item) { return default; }
-        public static System.Collections.Generic.IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item) { return default; }
+        public static IReadOnlyList<Valheiman.Api.SocketInfo> Sockets(ItemDrop.ItemData item) { return new List<Valheiman.Api.SocketInfo>(); }
+        public static IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item) { return new List<Valheiman.Api.AffixInfo>(); }
     }
     public partial class SocketInfo
     {
@@ -79,9 +81,9 @@ namespace Valheiman.Api
     }
     public partial class AffixCatalog
     {
-        public static bool CanRollOn(object id, ItemDrop.ItemData donor, int level) { return default; }
         public static List<string> TagsOf(ItemDrop.ItemData donor) { return new List<string>(); }
         public static Valheiman.Api.AffixDefinition Get(string id) { return null; }
+        public static bool CanRollOn(string id, ItemDrop.ItemData donor, int level) { return false; }
     }
     public partial class AffixInfo
     {
@@ -116,6 +118,7 @@ namespace Valheiman.Api
         public string Group { get; set; }
         public List<Valheiman.Api.AffixTierInfo> Tiers { get; set; } = new List<Valheiman.Api.AffixTierInfo>();
         public List<Valheiman.Api.AffixStat> Stats { get; set; } = new List<Valheiman.Api.AffixStat>();
+        public bool Rolls { get; set; }
     }
     public partial class AffixTierInfo
     {
@@ -130,8 +133,10 @@ namespace Valheiman.Api
     }
     public partial class HudPieces
     {
-        public static System.Collections.Generic.IEnumerable<Valheiman.Api.HudPiece> Pieces() { return default; }
-        public static void Claim(string id, string owner) {  }
+        public static readonly List<Valheiman.Api.HudPiece> All = new List<Valheiman.Api.HudPiece>();
+        public static readonly Dictionary<string, string> Claims = new Dictionary<string, string>(StringComparer.Ordinal);
+        public static IEnumerable<Valheiman.Api.HudPiece> Pieces() { return All.ToArray(); }
+        public static void Claim(string id, string owner) { if (id != null) Claims[id] = owner; }
     }
     public partial class HudPiece
     {
@@ -147,6 +152,6 @@ namespace Valheiman.Api
     }
     public partial class Progression
     {
-        public static bool TreeOpen { get; set; }
+        public static bool TreeOpen { get { return PassiveTree.UI.TreeWindow.IsOpen; } }
     }
 }

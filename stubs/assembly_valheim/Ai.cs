@@ -25,11 +25,11 @@ public class BaseAI : MonoBehaviour
     public EffectList m_idleSound = new EffectList();
     public EffectList m_alertedEffects = new EffectList();
     public Action<AggravatedReason> m_onBecameAggravated;
-    public Character m_character;
-    public ZNetView m_nview;
-    public bool m_alerted;
-    public Vector3 m_spawnPoint;
-    public float m_regenTimer;
+    internal Character m_character;
+    internal ZNetView m_nview;
+    internal bool m_alerted;
+    internal Vector3 m_spawnPoint;
+    internal float m_regenTimer;
     public float m_randomMoveInterval = 5f;
     public float m_jumpInterval;
     public bool m_randomFly;
@@ -40,7 +40,7 @@ public class BaseAI : MonoBehaviour
     public string m_alertedMessage = "";
     public EffectList m_sleepEffects = new EffectList();
     public EffectList m_wakeupEffects = new EffectList();
-    public bool m_eventCreature;
+    internal bool m_eventCreature;
     public void Alert() { SetAlerted(true); }
     public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;
     public bool IsEventCreature() => m_eventCreature;
@@ -165,9 +165,9 @@ public class MonsterAI : BaseAI
     public float m_consumeSearchRange = 5f;
     public float m_consumeSearchInterval = 10f;
     public Action<ItemDrop> m_onConsumedItem;
-    public Character m_targetCreature;
-    public StaticTarget m_targetStatic;
-    public float m_updateTargetTimer;
+    internal Character m_targetCreature;
+    internal StaticTarget m_targetStatic;
+    internal float m_updateTargetTimer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
@@ -429,7 +429,7 @@ public class WeakSpot : MonoBehaviour
 
 public class EnemyHud : MonoBehaviour
 {
-    public class HudData
+    internal class HudData
     {
         public Character m_character;
         public BaseAI m_ai;
@@ -455,7 +455,7 @@ public class EnemyHud : MonoBehaviour
     public float m_maxShowDistance = 10f;
     public float m_maxShowDistanceBoss = 100f;
     public float m_hoverShowDuration = 60f;
-    public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    internal Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public virtual void Awake() => instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateHuds(Player player, Sadle sadle, float dt) { }
@@ -581,4 +581,16 @@ public class Pathfinding : MonoBehaviour
         pos = new Vector3(p.x, Math.Min(p.y, top), p.z);
         return true;
     }
+}
+
+// Turns a character's head and eyes towards a target; nothing turns on this machine.
+public class LookAt : MonoBehaviour
+{
+    public Transform m_head;
+    public float m_lookAtWeight = 0.5f;
+    private Vector3 m_target;
+    private bool m_haveTarget;
+    public void SetLoockAtTarget(Vector3 target) { m_target = target; m_haveTarget = true; }
+    public void ResetTarget() => m_haveTarget = false;
+    public bool HaveTarget() => m_haveTarget;
 }

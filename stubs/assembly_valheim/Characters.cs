@@ -69,24 +69,24 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsDebugFlying() => false;
     public bool IsDodgeInvincible() => false;
 
-    public ZNetView m_nview;
-    public SEMan m_seman;
-    public Animator m_animator;
-    public ZSyncAnimation m_zanim;
-    public Rigidbody m_body;
-    public BaseAI m_baseAI;
-    public HitData m_lastHit;
-    public int m_level = 1;
-    public bool m_dead;
-    public float m_staggerTimer;
-    public Vector3 m_moveDir = Vector3.zero;
-    public Vector3 m_lookDir = Vector3.forward;
-    public bool m_run;
-    public bool m_walk;
-    public float m_cachedLiquidDepth;
-    public float m_localHealth;
-    public float m_localMaxHealth;
-    public bool m_tamed;
+    internal ZNetView m_nview;
+    internal SEMan m_seman;
+    internal Animator m_animator;
+    internal ZSyncAnimation m_zanim;
+    internal Rigidbody m_body;
+    internal BaseAI m_baseAI;
+    internal HitData m_lastHit;
+    internal int m_level = 1;
+    internal bool m_dead;
+    internal float m_staggerTimer;
+    internal Vector3 m_moveDir = Vector3.zero;
+    internal Vector3 m_lookDir = Vector3.forward;
+    internal bool m_run;
+    internal bool m_walk;
+    internal float m_cachedLiquidDepth;
+    internal float m_localHealth;
+    internal float m_localMaxHealth;
+    internal bool m_tamed;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
@@ -333,23 +333,23 @@ public class Humanoid : Character
     public EffectList m_equipEffects = new EffectList();
     public EffectList m_perfectBlockEffect = new EffectList();
 
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    public ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData m_leftItem;
-    public ItemDrop.ItemData m_chestItem;
-    public ItemDrop.ItemData m_legItem;
-    public ItemDrop.ItemData m_ammoItem;
-    public ItemDrop.ItemData m_helmetItem;
-    public ItemDrop.ItemData m_shoulderItem;
-    public ItemDrop.ItemData m_utilityItem;
-    public ItemDrop.ItemData m_trinketItem;
-    public ItemDrop.ItemData m_hiddenLeftItem;
-    public ItemDrop.ItemData m_hiddenRightItem;
-    public Attack m_currentAttack;
-    public bool m_currentAttackIsSecondary;
-    public Attack m_previousAttack;
-    public float m_lastCombatTimer;
-    public VisEquipment m_visEquipment;
+    internal Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    internal ItemDrop.ItemData m_rightItem;
+    internal ItemDrop.ItemData m_leftItem;
+    internal ItemDrop.ItemData m_chestItem;
+    internal ItemDrop.ItemData m_legItem;
+    internal ItemDrop.ItemData m_ammoItem;
+    internal ItemDrop.ItemData m_helmetItem;
+    internal ItemDrop.ItemData m_shoulderItem;
+    internal ItemDrop.ItemData m_utilityItem;
+    internal ItemDrop.ItemData m_trinketItem;
+    internal ItemDrop.ItemData m_hiddenLeftItem;
+    internal ItemDrop.ItemData m_hiddenRightItem;
+    internal Attack m_currentAttack;
+    internal bool m_currentAttackIsSecondary;
+    internal Attack m_previousAttack;
+    internal float m_lastCombatTimer;
+    internal VisEquipment m_visEquipment;
 
     public override void Awake()
     {

@@ -14,7 +14,7 @@ public class ZNetView : MonoBehaviour
     public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
-    public ZDO m_zdo;
+    internal ZDO m_zdo;
     public Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public virtual void Awake()

@@ -885,7 +885,8 @@ public class ZSFX : MonoBehaviour
     public void Stop() { }
     public bool IsPlaying() => false;
     public void FadeOut() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroyingSfx() { }
+    // Called when the sound object goes away.
+    internal Action<ZSFX> OnDestroyingSfx;
 }
 
 public class TimedDestruction : MonoBehaviour
@@ -1002,3 +1003,25 @@ public class ParticleMist : MonoBehaviour
 }
 
 
+
+// The altar stone of a boss: its lit mesh and the item it takes.
+public class BossStone : MonoBehaviour
+{
+    public ItemStand m_itemStand;
+    public GameObject m_activeEffect;
+    public EffectList m_activateStep = new EffectList();
+    public MeshRenderer m_mesh;
+    public int m_emissiveMaterialIndex;
+    public Color m_activeEmissiveColor = Color.white;
+    public bool IsActivated() => m_itemStand != null && m_itemStand.HaveAttachment();
+}
+
+public class ItemStand : MonoBehaviour
+{
+    public string m_name = "";
+    public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
+    private ItemDrop.ItemData m_attached;
+    public bool HaveAttachment() => m_attached != null;
+    public void SetAttachment(ItemDrop.ItemData item) => m_attached = item;
+    public ItemDrop.ItemData GetAttachment() => m_attached;
+}

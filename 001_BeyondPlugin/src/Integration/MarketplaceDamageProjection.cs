@@ -8,9 +8,10 @@ namespace Beyond.Plugin.Integration;
 /// slash, pierce, chop, pickaxe, fire, frost, lightning, poison, spirit) before character
 /// effects. The base is the native damage plus the per-level growth for each quality step above
 /// the first; unless the vectors are frozen by an ascension, the item's rolled base multipliers
-/// scale them. Modifiers then apply to the words in their mask: form 0 adds an increase fraction,
-/// form 1 adds flat damage, form 2 multiplies by one plus its value. Any other form, or a result
-/// that is not finite, leaves the projection unavailable rather than guessing.
+/// scale them. Modifiers, whose forms are PoV's modifier forms, then apply to the words in their
+/// mask: Added adds flat damage, Inc adds an increase fraction and More multiplies by one plus its
+/// value. Any other form, or a result that is not finite, leaves the projection unavailable
+/// rather than guessing.
 /// </summary>
 internal static class MarketplaceDamageProjection
 {
@@ -71,13 +72,10 @@ internal static class MarketplaceDamageProjection
             for (int word = 0; word < Words; word++)
             {
                 if ((modifier.Mask & (1 << word)) == 0) continue;
-                switch (modifier.Form)
-                {
-                    case 0: increased[word] += modifier.Value; break;
-                    case 1: added[word] += modifier.Value; break;
-                    case 2: more[word] *= 1f + modifier.Value; break;
-                    default: return false;
-                }
+                if (modifier.Form == (int)PassiveTree.Form.Added) added[word] += modifier.Value;
+                else if (modifier.Form == (int)PassiveTree.Form.Inc) increased[word] += modifier.Value;
+                else if (modifier.Form == (int)PassiveTree.Form.More) more[word] *= 1f + modifier.Value;
+                else return false;
             }
         }
         for (int word = 0; word < Words; word++)

@@ -11,7 +11,6 @@ using HarmonyLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Valheiman.Api;
-using Valheiman.ItemLevel;
 using UnityEngine;
 namespace Beyond.Plugin.Integration {
 internal static partial class MarketplaceItems {

@@ -211,7 +211,7 @@ internal static class PovAtlasBridge
         finally { _tipField.SetValue(window, oldTip); _rootRect.SetValue(window, oldRoot); }
     }
 
-    internal static Sprite Row(string state) { return (Sprite)_row.Invoke(null, [state]); }
+    internal static Sprite Row(string state = "") { return (Sprite)_row.Invoke(null, [state]); }
 
     private static MethodInfo _tab;
     private static MethodInfo _paint;

@@ -899,8 +899,8 @@ namespace Beyond.Plugin.Integration {
         Container shown = Shown; if (!IsStation(shown)) return true;
         var admission = PrivateRunicSessionRules.NativeCallback(
           __runOriginal, Handles(shown) && NativeActionAdmitted(shown), PrivateRunicSession.Admitted(shown, true), false);
-        if (admission == PrivateRunicSessionRules.CallbackAdmission.AllowOriginal) return true;
-        __result = admission == PrivateRunicSessionRules.CallbackAdmission.Allow; return false;
+        if (admission == PrivateRunicSessionRules.CallbackAdmission.Execute) return true;
+        __result = admission == PrivateRunicSessionRules.CallbackAdmission.Neutral; return false;
       }
     }
     [HarmonyPatch] static class Interaction {

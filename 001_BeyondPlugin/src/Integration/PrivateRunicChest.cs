@@ -2722,10 +2722,10 @@ namespace Beyond.Plugin.Integration
                     || __originalMethod.DeclaringType?.DeclaringType == typeof(MirrorRune);
                 var disposition = PrivateRunicSessionRules.NativeCallback(
                     __runOriginal, private_action, owner, modal_action);
-                if (disposition == PrivateRunicSessionRules.CallbackAdmission.Original)
+                if (disposition == PrivateRunicSessionRules.CallbackAdmission.Execute)
                     return true;
                 // Stop sets the result to true; any other non-original outcome sets it to false.
-                __result = disposition == PrivateRunicSessionRules.CallbackAdmission.Stop;
+                __result = disposition == PrivateRunicSessionRules.CallbackAdmission.Neutral;
                 return false;
             }
         }

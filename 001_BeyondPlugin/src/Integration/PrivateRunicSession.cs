@@ -253,7 +253,7 @@ internal static class PrivateRunicSession {
             var readiness = PrivateRunicSessionRules.Readiness(
                 ReferenceEquals(shown, container), window != null && window.gameObject.activeSelf,
                 window != null && window.gameObject.activeInHierarchy, Time.unscaledTime, _readyUntil);
-            if (readiness != PrivateRunicSessionRules.ViewReadiness.Converged) {
+            if (readiness != PrivateRunicSessionRules.ViewReadiness.Ready) {
                 if (runes) _runeReady = false; else _anvilReady = false;
                 if (readiness == PrivateRunicSessionRules.ViewReadiness.Waiting) return false;
                 string inactive = "none";
@@ -392,7 +392,7 @@ internal static class PrivateRunicSession {
     private static bool RetainedGrid(InventoryGrid grid, out Container container, out Inventory inventory) {
         // A captured grid is honoured only while its scope's lane is the current lane and that
         // surface still admits native actions.
-        for (RouteScope route = _routes; route != null; route = route.Previous) if (ReferenceEquals(route.CapturedGrid, grid) && route.Container != null && route.Inventory != null && (route.Runes ? _lane == PrivateRunicSessionRules.Lane.RuneChest : _lane == PrivateRunicSessionRules.Lane.Anvil) && (route.Runes ? PrivateRunicChest.NativeActionAdmitted(route.Container) : PrivateBeyondAnvil.NativeActionAdmitted(route.Container))) {
+        for (RouteScope route = _routes; route != null; route = route.Previous) if (ReferenceEquals(route.CapturedGrid, grid) && route.Container != null && route.Inventory != null && (route.Runes ? _lane == PrivateRunicSessionRules.Lane.Runes : _lane == PrivateRunicSessionRules.Lane.Anvil) && (route.Runes ? PrivateRunicChest.NativeActionAdmitted(route.Container) : PrivateBeyondAnvil.NativeActionAdmitted(route.Container))) {
             container = route.Container;
             inventory = route.Inventory;
             return true;
@@ -431,7 +431,7 @@ internal static class PrivateRunicSession {
                 Container = shown;
                 Inventory = runes ? PrivateRunicChest.Projected(shown) : PrivateBeyondAnvil.Projected(shown);
             }
-            PrivateRunicSession._lane = runes ? PrivateRunicSessionRules.Lane.RuneChest : PrivateRunicSessionRules.Lane.Anvil;
+            PrivateRunicSession._lane = runes ? PrivateRunicSessionRules.Lane.Runes : PrivateRunicSessionRules.Lane.Anvil;
             PrivateRunicSession._routes = this;
         }
         public void Dispose() {
@@ -482,7 +482,7 @@ internal static class PrivateRunicSession {
         if (container == null) return false;
         // Whether a station routes to a lane depends on the current lane, activity and which panel
         // is bound; the decision itself is made in the rules.
-        return PrivateRunicSessionRules.Routes(_lane, runes ? PrivateRunicSessionRules.Lane.RuneChest : PrivateRunicSessionRules.Lane.Anvil, Active(container), ReferenceEquals(runes ? PrivateRunicChest.Active : PrivateBeyondAnvil.Active, container), (runes ? PrivateBeyondAnvil.Active : PrivateRunicChest.Active) != null);
+        return PrivateRunicSessionRules.Routes(_lane, runes ? PrivateRunicSessionRules.Lane.Runes : PrivateRunicSessionRules.Lane.Anvil, Active(container), ReferenceEquals(runes ? PrivateRunicChest.Active : PrivateBeyondAnvil.Active, container), (runes ? PrivateBeyondAnvil.Active : PrivateRunicChest.Active) != null);
     }
 
     // A counterparty mutation blocks this lane's presentation.
@@ -509,7 +509,7 @@ internal static class PrivateRunicSession {
             ? PrivateAnvilPurchaseContext.KeepView
             : PrivateRunicChestPurchaseContext.KeepView;
         return PrivateRunicSessionRules.CanAct(_lane,
-            runes ? PrivateRunicSessionRules.Lane.RuneChest : PrivateRunicSessionRules.Lane.Anvil,
+            runes ? PrivateRunicSessionRules.Lane.Runes : PrivateRunicSessionRules.Lane.Anvil,
             Active(container), InputReady(container), _viewFailure.Length > 0,
             runes ? PrivateBeyondAnvil.Busy : PrivateRunicChest.Busy,
             runes ? PrivateBeyondAnvil.SwitchPending : PrivateRunicChest.SwitchPending,
@@ -725,19 +725,19 @@ internal static class PrivateRunicSession {
             // An outer route decides the lane; otherwise take-all and stack-all go to the rune
             // chest, then the drag source, the item's projection, an armed identify, and
             // rune-currency moves decide before defaulting to the anvil.
-            if (_lane != PrivateRunicSessionRules.Lane.Idle) return _lane;
-            if (method == "OnTakeAll" || method == "OnStackAll") return PrivateRunicSessionRules.Lane.RuneChest;
+            if (_lane != PrivateRunicSessionRules.Lane.None) return _lane;
+            if (method == "OnTakeAll" || method == "OnStackAll") return PrivateRunicSessionRules.Lane.Runes;
             Inventory source = DragSource.GetValue(gui) as Inventory;
-            if (PrivateRunicChest.OwnsInventory(source)) return PrivateRunicSessionRules.Lane.RuneChest;
+            if (PrivateRunicChest.OwnsInventory(source)) return PrivateRunicSessionRules.Lane.Runes;
             if (PrivateBeyondAnvil.OwnsInventory(source)) return PrivateRunicSessionRules.Lane.Anvil;
             ItemDrop.ItemData item = arguments.Length > 1 ? arguments[1] as ItemDrop.ItemData : null;
-            if (item != null && PrivateRunicChest.Projected(_station).ContainsItem(item)) return PrivateRunicSessionRules.Lane.RuneChest;
+            if (item != null && PrivateRunicChest.Projected(_station).ContainsItem(item)) return PrivateRunicSessionRules.Lane.Runes;
             if (item != null && PrivateBeyondAnvil.Projected(_station).ContainsItem(item)) return PrivateRunicSessionRules.Lane.Anvil;
-            if (Identify.Armed && ReferenceEquals(ArmedChest.GetValue(null), _station)) return PrivateRunicSessionRules.Lane.RuneChest;
+            if (Identify.Armed && ReferenceEquals(ArmedChest.GetValue(null), _station)) return PrivateRunicSessionRules.Lane.Runes;
             if (method == "OnSelectedItem" && arguments.Length == 4 && arguments[3] is InventoryGrid.Modifier modifier &&
                 modifier == InventoryGrid.Modifier.Move && item != null && Player.m_localPlayer.GetInventory().ContainsItem(item) &&
                 (RuneChest.Currency(item) || RecreationRune.IsSupported(item) || MirrorRune.IsSupported(item)))
-                return PrivateRunicSessionRules.Lane.RuneChest;
+                return PrivateRunicSessionRules.Lane.Runes;
             return PrivateRunicSessionRules.Lane.Anvil;
         }
         [HarmonyPriority(2000)]
@@ -746,16 +746,16 @@ internal static class PrivateRunicSession {
             Container shown = PrivateBeyondAnvil.Shown;
             if (!Active(shown)) return true;
             var lane = InventoryLane(__instance, __originalMethod.Name, __args);
-            __state = Push(lane == PrivateRunicSessionRules.Lane.RuneChest);
+            __state = Push(lane == PrivateRunicSessionRules.Lane.Runes);
             if (!__runOriginal || !InputReady(shown)) return false;
             Inventory source = DragSource.GetValue(__instance) as Inventory;
             ItemDrop.ItemData item = __args.Length > 1 ? __args[1] as ItemDrop.ItemData : null;
             // Items from the other lane's inventory or projection are refused.
-            if ((lane == PrivateRunicSessionRules.Lane.RuneChest ? PrivateBeyondAnvil.OwnsInventory(source) ||
+            if ((lane == PrivateRunicSessionRules.Lane.Runes ? PrivateBeyondAnvil.OwnsInventory(source) ||
                 item != null && PrivateBeyondAnvil.Projected(shown).ContainsItem(item) :
                 PrivateRunicChest.OwnsInventory(source) || item != null && PrivateRunicChest.Projected(shown).ContainsItem(item)))
                 return RefuseTransfer();
-            return !PresentationBlocked(lane == PrivateRunicSessionRules.Lane.RuneChest);
+            return !PresentationBlocked(lane == PrivateRunicSessionRules.Lane.Runes);
         }
         [HarmonyPriority(Priority.Last)]
         private static Exception Finalizer(Exception __exception, RouteScope __state) {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Beyond.Core;
 using HarmonyLib;
 using PassiveTree;
-using PassiveTree.Combat;
 using PassiveTree.Loot;
 using UnityEngine;
 using Random = System.Random;

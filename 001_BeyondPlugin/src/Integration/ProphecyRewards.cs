@@ -105,7 +105,7 @@ internal static class ProphecyRewards
             if (LootSystem.Disabled) return L.Text("PoV loot is disabled.");
             if (category == "maps") return ProphecyMapRewards.Unavailable(Context(player, floor, "prophecy:availability"));
             if (Pov6SupplyRewards.IsCategory(category)) return Pov6SupplyRewards.Unavailable(Context(player, floor, "prophecy:availability"), category, false);
-            if (!GuaranteedUniqueCategory(category) && category is not "runes" and not "sigils" and not "jewels" and (LootSystem.DropRate <= 0f || !float.IsFinite(LootSystem.DropRate))) return L.Text("PoV equipment drops are disabled.");
+            if (!GuaranteedUniqueCategory(category) && category is not "runes" and not "sigils" and not "jewels" && (LootSystem.DropRate <= 0f || !float.IsFinite(LootSystem.DropRate))) return L.Text("PoV equipment drops are disabled.");
             var source = GuaranteedUniqueCategory(category) ? LootSystem.Group.Boss
                 : category is "runes" or "sigils" ? LootSystem.Group.Rune
                 : category == "jewels" ? LootSystem.Group.Jewel : LootSystem.Group.Equipment;

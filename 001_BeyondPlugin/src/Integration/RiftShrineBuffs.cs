@@ -829,9 +829,9 @@ internal static class RiftShrineBuffs
         // Highest priority makes the private copy and damage bonus happen before other prefixes
         // see the hit. Ward runs just above low priority and Aegis very low, so the shield absorbs
         // damage that is already reduced.
-        _patches.Patch(direct, prefix: By(nameof(DamagePrefix), Priority.Highest));
+        _patches.Patch(direct, prefix: By(nameof(DamagePrefix), Priority.First));
         _patches.Patch(apply,
-            prefix: By(nameof(PrepareDefensiveHitPrefix), Priority.Highest));
+            prefix: By(nameof(PrepareDefensiveHitPrefix), Priority.First));
         _patches.Patch(apply,
             prefix: By(nameof(WardPrefix), Priority.Low + 1));
         _patches.Patch(apply,
