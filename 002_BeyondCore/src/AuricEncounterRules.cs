@@ -22,7 +22,7 @@ public static class AuricEncounterRules{
  public static bool Elite(ConclaveKind kind)=>ConclaveRoster.For(kind).Role is ConclaveRole.Lieutenant or ConclaveRole.Ruler;
  public static int Zealots(ConclaveKind kind)=>kind switch{ConclaveKind.Immortal=>4,ConclaveKind.Archon=>6,ConclaveKind.Colossus=>8,ConclaveKind.Carrier=>10,_=>0};
  public static int Templars(ConclaveKind kind)=>kind==ConclaveKind.Immortal?1:Elite(kind)?2:0;
- public static int Adepts(ConclaveKind kind)=>kind is ConclaveKind.Mothership or ConclaveKind.Carrier?1:kind==ConclaveKind.Colossus?2:0;
+ public static int Adepts(ConclaveKind kind)=>kind is ConclaveKind.Archon or ConclaveKind.Carrier?1:kind==ConclaveKind.Colossus?2:0;
  public static int Phoenixes(ConclaveKind kind)=>kind switch{ConclaveKind.Colossus=>1,ConclaveKind.Carrier=>2,_=>0};
  public static int Sentries(ConclaveKind kind)=>Elite(kind)&&kind!=ConclaveKind.Immortal?1:0;
  /// <summary>

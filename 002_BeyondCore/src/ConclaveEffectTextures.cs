@@ -2,7 +2,8 @@ using System;
 
 namespace Beyond.Core
 {
-    public enum ConclaveEffectTexture { Channel, Flare, Cloud, Flow, Bolt }
+    /// <summary>ChannelNoise, Current and Stars are the plug-in's names for Channel, Flow and Bolt.</summary>
+    public enum ConclaveEffectTexture { Channel, Flare, Cloud, Flow, Bolt, ChannelNoise = Channel, Current = Flow, Stars = Bolt }
 
     /// <summary>
     /// Deterministic engine-neutral 128x128 four-channel effect textures;

@@ -78,6 +78,14 @@ public static class EndlessRiftStreamPlanner
         return result;
     }
     public static void ReturnSpineRange(long id,out long first,out long last){ if(!TryDecode(id,out var ordinal,out var kind))throw new ArgumentOutOfRangeException(nameof(id));last=first=ordinal;if((kind==0||kind==1)&&TryBossRoute(ordinal,out _,out var routeFirst,out var routeLast)){first=routeFirst;last=routeLast;} }
+    /// <summary>
+    /// The kind 1 room standing at physical spine position ordinal: on a boss route the side room
+    /// placed there (its own ordinal may be the swapped one), else the branch entry; the spine room
+    /// itself when the position has no such room, so the result is always a valid id.
+    /// </summary>
+    public static long ReturnSpin1Id(long ordinal){ var spine=SpineId(ordinal); return TryBossRoute(ordinal,out var checkpoint,out _,out _)?SideIdAtPhysical(ordinal,checkpoint):HasBranch(ordinal)?spine+1:spine; }
+    /// <summary>The branch end (kind 2) at spine position ordinal, or the spine room itself when there is no branch.</summary>
+    public static long ReturnSpin2Id(long ordinal){ var spine=SpineId(ordinal); return HasBranch(ordinal)?spine+2:spine; }
     public static long TravelSpineOrdinal(long id){ if(!TryDecode(id,out var ordinal,out var kind))throw new ArgumentOutOfRangeException(nameof(id)); return kind==1&&TryBossRoute(ordinal,out var checkpoint,out _,out _)?SwapBossPosition(ordinal,checkpoint):ordinal; }
     public static long BossExitNeighbour(long candidateId)
     { if(!TryDecode(candidateId,out var ordinal,out var kind)||kind is not (0 or 1)||!TryBossRoute(ordinal,out var checkpoint,out _,out _)||ordinal!=checkpoint)throw new ArgumentOutOfRangeException(nameof(candidateId)); return kind==0?SpineId(checkpoint+1):SideIdAtPhysical(SwapBossPosition(checkpoint,checkpoint)+1,checkpoint); }

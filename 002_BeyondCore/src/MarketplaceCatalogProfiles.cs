@@ -111,5 +111,14 @@ namespace Beyond.Core
             new MarketplaceCatalogueNativeIdentity("0b95eb428fc049039058dad694621afb",
                 "b887f219bafcbe81b7bf1a8eaaa6988b08bba96d05211cd9a8506675aa20044c",
                 2538496L);
+        /// <summary>
+        /// The runtime game module the portable catalogue witness is checked against (module id as
+        /// the plug-in's inventory delivery pins it; digest as its review capture pins it). It is
+        /// not an accepted current module.
+        /// </summary>
+        public static MarketplaceCatalogueNativeIdentity Native1032 { get; } =
+            new MarketplaceCatalogueNativeIdentity("b3cf4adf08764019832477f50fd4f5af",
+                "9b7eeda2705790b33bb66dd0f092d65eb24f73333b061648a186bd687f534ca4",
+                2538496L);
     }
 }

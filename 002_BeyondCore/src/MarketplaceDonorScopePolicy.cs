@@ -13,9 +13,9 @@ namespace Beyond.Core
     {
         /// <summary>
         /// Unsupported is never stored in Fields. Only Field returns it, for a name or type that is
-        /// not in the table.
+        /// not in the table. AppearanceUnverified is the plug-in's name for Appearance.
         /// </summary>
-        public enum Route { Value, Gameplay, Appearance, Unsupported }
+        public enum Route { Value, Gameplay, Appearance, Unsupported, AppearanceUnverified = Appearance }
         public const string Id = "quadano-scoped-donor-v1";
         /// <summary>
         /// This is a fixed string held next to the table. Nothing in this class derives it from

@@ -17,5 +17,11 @@ namespace Beyond.Core {
             // The coins must lie between 1 and 1000000. The epoch must be a GUID with no hyphens.
             return verified&&checkpointPoint&&survivor&&coins>0&&coins<=1000000&&Guid.TryParseExact(epoch,"N",out _);
         }
+
+        /// <summary>As above, and the share's epoch must also be the character's current epoch, so
+        /// a share from before a character reset never bundles.</summary>
+        public static bool BundleEligible(int schema,bool checkpointPoint,bool survivor,int coins,string epoch,string currentEpoch) {
+            return BundleEligible(schema,checkpointPoint,survivor,coins,epoch)&&string.Equals(epoch,currentEpoch,StringComparison.Ordinal);
+        }
     }
 }

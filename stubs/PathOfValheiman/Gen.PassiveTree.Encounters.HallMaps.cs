@@ -33,4 +33,18 @@ namespace PassiveTree.Encounters.HallMaps
         public int MinLevel { get; set; }
         public string Id { get; set; }
     }
+    public partial class HallMapShop
+    {
+        public partial class OnHaldor
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Trader trader, Humanoid humanoid, bool flag, bool flag2, ref bool flag22) { return default; }
+        }
+    }
+    public partial class HallMapShop
+    {
+        public partial class HaldorHover
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Trader trader, ref string id) {  }
+        }
+    }
 }

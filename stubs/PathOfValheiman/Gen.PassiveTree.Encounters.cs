@@ -25,29 +25,6 @@ namespace PassiveTree.Encounters
     {
         public static int Level { get; set; }
     }
-    public partial class Sigrid
-    {
-        public static object RollStock { get; set; }
-        public static string Title { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Complete(int count) {  }
-        private bool grounded;
-    }
-    public partial class Wanderer
-    {
-        public static object Roll { get; set; }
-        public static bool CanAppear(int level, object a1) { return default; }
-        public static string Title { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void Deliver(int count) {  }
-        private float grounded;
-    }
     public partial class Merchants
     {
         public static string Pack(ItemDrop.ItemData item) { return default; }
@@ -60,6 +37,18 @@ namespace PassiveTree.Encounters
         public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return 0; }
         public static string CatName(PassiveTree.Encounters.Merchants.Cat cat) { return cat.ToString(); }
         public static List<PassiveTree.Encounters.Merchants.Entry> Ledger(ZDO actor) { return new List<PassiveTree.Encounters.Merchants.Entry>(); }
+    }
+    public partial class Wanderer
+    {
+        public static bool CanAppear(int level, object a1) { return default; }
+        public static string Title { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Deliver(int count) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Roll(int count, UnityEngine.Vector3 vector3, string id, System.Random random) { return default; }
+        private float grounded;
     }
     public partial class Layout
     {
@@ -88,6 +77,17 @@ namespace PassiveTree.Encounters
         [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
     }
+    public partial class Sigrid
+    {
+        public static string Title { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Complete(int count) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void RollStock(ZDO zDO, UnityEngine.Vector3 vector3, int count, string id, System.Random random) {  }
+        private bool grounded;
+    }
     public partial class Layout
     {
         public partial class Part
@@ -96,5 +96,26 @@ namespace PassiveTree.Encounters
             public UnityEngine.Vector3 Pos { get; set; }
             public UnityEngine.Vector3 Scale { get; set; }
         }
+    }
+    public partial class MerchantsUi
+    {
+        public partial class OnShow
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(StoreGui storeGui, Trader trader) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(StoreGui storeGui) {  }
+        }
+    }
+    public partial class MerchantsUi
+    {
+        public partial class TalkToRagn
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Trader trader, bool flag, ref bool flag2) { return default; }
+        }
+    }
+    public partial class MerchantsUi
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OpenRagn(PassiveTree.Encounters.RagnStall ragnStall) {  }
+        public static PassiveTree.Encounters.RagnStall Ragn { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+        public static PassiveTree.Encounters.MerchantsUi.Mode Now { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
     }
 }

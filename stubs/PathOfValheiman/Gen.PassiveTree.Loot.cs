@@ -30,19 +30,6 @@ namespace PassiveTree.Loot
         public static float DropRate { get; set; }
         public static float GemMultiplier { get; set; } = 1f;
     }
-    public partial class LootDrops
-    {
-        public static object GearCandidates { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(PassiveTree.Loot.LootDrops.Context ctx) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static List<GameObject> GearPool(Player player) { return new List<GameObject>(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward JewelReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool TableAllows(PassiveTree.Loot.LootDrops.Context ctx, string id) { return true; }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context ctx) { return new List<PassiveTree.Loot.LootCatalog.EntryDef>(); }
-    }
     public partial class LootCatalog
     {
         public static void Ensure() {  }
@@ -125,6 +112,20 @@ namespace PassiveTree.Loot
             public PassiveTree.ItemRarity Rarity { get; set; }
         }
     }
+    public partial class LootDrops
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(PassiveTree.Loot.LootDrops.Context ctx) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<UnityEngine.GameObject> GearCandidates(Player player, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Chest() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static List<GameObject> GearPool(Player player) { return new List<GameObject>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward JewelReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool TableAllows(PassiveTree.Loot.LootDrops.Context ctx, string id) { return true; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context ctx) { return new List<PassiveTree.Loot.LootCatalog.EntryDef>(); }
+    }
     public partial class LootCatalog
     {
         public partial class AffixDef
@@ -201,6 +202,7 @@ namespace PassiveTree.Loot
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Apply(string rune, ItemDrop.ItemData it, ref string why, ref string done, Inventory holder) { return default; }
         public static bool SelfUse(string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Raise(ItemDrop.ItemData itemData, PassiveTree.ItemRarity itemRarity, PassiveTree.ItemRarity itemRarity2, System.Random random, float amount, string id, ref string id2, ref string id22) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void UseSelf(string id, Player player, ref string id2) {  }
         public static Dictionary<string, string> Essences { get; set; } = new Dictionary<string, string>();
         public static ItemDrop.ItemData LastResult { get; set; }
     }
@@ -215,7 +217,6 @@ namespace PassiveTree.Loot
         public static float MaxRoll { get; set; }
         public static bool Lucky { get; set; }
         public static bool Stale(PassiveTree.Loot.GearEnvelope.Affix affix) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int Capacity(PassiveTree.ItemRarity r, object place) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int RollCount(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool ReforgeMagic(ItemDrop.ItemData item, float rarityBonus, System.Random rng, ref string why) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float WeightOf(PassiveTree.Loot.LootCatalog.AffixDef affixDef) { return default; }
@@ -223,6 +224,7 @@ namespace PassiveTree.Loot
         public static PassiveTree.ItemRarity RollRarity(System.Random rng, int a1, int a2, int a3) { return PassiveTree.ItemRarity.Common; }
         public static Dictionary<string, float> WeightMult { get; set; }
         public static float MagicPlusBoost(int level, float rarity) { return 1f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Capacity(PassiveTree.ItemRarity r, PassiveTree.Loot.LootCatalog.Place place) { return r == PassiveTree.ItemRarity.Magic ? 1 : r == PassiveTree.ItemRarity.Rare ? 3 : 0; }
     }
     public partial class ItemTags
     {

@@ -10,7 +10,6 @@ namespace PassiveTree
     {
         public static long CostPerPoint { get; set; }
         public static PassiveTree.Progress.RespecPay PayWith { get; set; }
-        public static object[] PointCost { get; set; }
         public int RefundCost(int earned) { return default; }
         public bool CanPay(int price) { return default; }
         public bool PayCoins(int price) { return default; }
@@ -23,6 +22,7 @@ namespace PassiveTree
         public Player Owner { get; set; }
         public int Purse() { return 0; }
         public PassiveTree.StatSet Stats { get; set; } = new PassiveTree.StatSet();
+        public static int PointCost { get; set; } = 1;
     }
     public partial class EnemyDifficulty
     {
@@ -34,10 +34,12 @@ namespace PassiveTree
         public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void StageAt(UnityEngine.Vector3 vector3) {  }
         public static float BossHealthFactor(string sourcePrefab) { return 1f; }
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
         public static float CreatureHealthFactor(string species, float value) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool Eligible(Character c) { return c != null && !c.IsPlayer(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static float GradedPen(PassiveTree.EnemyDifficulty.Profile profile, Character c, bool boss) { return 0f; }
     }
     public partial class EnemyDifficulty
     {
@@ -51,16 +53,22 @@ namespace PassiveTree
     {
         public static bool ForeignLevels { get; set; }
         public static bool RealBoss(Character body) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool OwnStars(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CreatureManagerOwnsLevels(BepInEx.PluginInfo pluginInfo) { return default; }
     }
     public partial class RarityRoll
     {
-        public static int StarMore(object a0, int a1) { return default; }
         public static float DamageFactor(int nativeLevel) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float HealthFactor(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(Character character) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void RollStars(Character character, int count) {  }
         public static PassiveTree.Tunables.Knob StarHealth { get; set; }
+        public static float StarMore(float factor, int stars) { return Mathf.Pow(factor, Math.Max(0, stars)); }
     }
     public partial class BossStars
     {
         public static float DamageFactor(int nativeLevel) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(Character character) {  }
         public static PassiveTree.Tunables.Knob Health { get; set; }
     }
     public partial class CreatureRarity
@@ -156,6 +164,8 @@ namespace PassiveTree
     {
         public static Heightmap.Biome BiomeAt(int level) { return default; }
         public static int Of(Heightmap.Biome floorBiome) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareOfLevel(int count, int count2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareAt(UnityEngine.Vector3 vector3, int count) {  }
         private static Dictionary<Heightmap.Biome, int> levels = new Dictionary<Heightmap.Biome, int>();
     }
     public partial class Belts
@@ -345,9 +355,9 @@ namespace PassiveTree
             public string Text { get; set; }
             public System.Collections.Generic.List<PassiveTree.LootAffixes.Tier> Tiers { get; set; } = new System.Collections.Generic.List<PassiveTree.LootAffixes.Tier>();
             public int Weight { get; set; }
-            public object Place { get; set; }
             public bool Whole { get; set; }
             public Newtonsoft.Json.Linq.JToken SmallNodes { get; set; }
+            public PassiveTree.LootAffixes.Slot Place { get; set; }
         }
     }
     public partial class Tree
@@ -427,28 +437,20 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Keep(Player player, PassiveTree.ForgeHost.Slot slot) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(PassiveTree.ForgeHost.Slot slot) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ForgeHost.HitOutcome WearFromHit(Character victim, HitData hit) { return null; }
-        public static PassiveTree.ForgeHost.Slot[] Slots { get; set; } = new PassiveTree.ForgeHost.Slot[0];
+        public static readonly PassiveTree.ForgeHost.Slot[] Slots = new PassiveTree.ForgeHost.Slot[0];
     }
     public partial class ForgeHost
     {
         public partial class Slot
         {
-            public ItemDrop.ItemData Item { get; set; }
-            public bool Alive { get; set; }
-            public int Index { get; set; }
-            public ZDOID Id { get; set; }
+            public ItemDrop.ItemData Item;
+            public int Index;
+            public ZDOID Id;
             public bool Broken { get; set; }
-            public Character Blade { get; set; }
-            public float ReviveAt { get; set; }
-            public float ReadyAt { get; set; }
-        }
-    }
-    public partial class ForgeHost
-    {
-        public partial class Blade
-        {
-            public long Keeper { get; set; }
-            public int SlotIndex { get; set; }
+            public Character Blade;
+            public float ReviveAt;
+            public float ReadyAt;
+            public bool Alive { get; set; }
         }
     }
     public partial class RarityMods
@@ -457,8 +459,8 @@ namespace PassiveTree
     }
     public partial class BallistaPiece
     {
-        public long Builder { get; set; }
         public ZNetView GetComponent() { return default; }
+        public long Builder { get; set; }
     }
     public partial class RuneChest
     {
@@ -492,6 +494,8 @@ namespace PassiveTree
     public partial class Effects
     {
         public static void Refresh(Player player) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ScaleAilment(SEMan sEMan, int count, float amount) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void NearFire(UnityEngine.Vector3 vector3) {  }
     }
     public partial class CreatureBonuses
     {
@@ -531,10 +535,10 @@ namespace PassiveTree
     }
     public partial class StatText
     {
-        public static string Clause(object head, object tail) { return default; }
         public static bool Scales(PassiveTree.Stat key) { return default; }
         public static string DescribeHead(PassiveTree.Mod mod, Func<string, string> name) { return mod == null ? "" : mod.Key.ToString(); }
         public static string DescribeTail(PassiveTree.Mod mod) { return ""; }
+        public static string Clause(string head, string tail) { return string.IsNullOrEmpty(tail) ? head : head + " " + tail; }
     }
     public partial class SkillCooldown
     {
@@ -683,6 +687,83 @@ namespace PassiveTree
     public partial class CreatureArmour
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(Character character) { return default; }
+    }
+    public partial class Effects
+    {
+        public partial class SEMan_AddStatusEffect
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(SEMan sEMan, StatusEffect statusEffect) {  }
+        }
+    }
+    public partial class AilmentOps
+    {
+        public partial class Residual
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(SEMan sEMan, StatusEffect statusEffect) {  }
+        }
+    }
+    public partial class EventNet
+    {
+        public partial class Ignited
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(SEMan sEMan, StatusEffect statusEffect, ref bool flag) {  }
+        }
+    }
+    public partial class AilmentOps
+    {
+        public partial class Ground
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Player player) {  }
+        }
+    }
+    public partial class Conveniences
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void FireSleep(Player player) {  }
+        private static bool asked;
+        private static bool refused;
+    }
+    public partial class Effects
+    {
+        public partial class CharacterAnimEvent_CustomFixedUpdate
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(CharacterAnimEvent characterAnimEvent) {  }
+        }
+    }
+    public partial class WorldChests
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsWorld() { return default; }
+    }
+    public partial class CreatureLevels
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void AreaLevel(UnityEngine.Vector3 vector3, bool flag) {  }
+    }
+    public partial class MonsterPower
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Of(Character character) {  }
+    }
+    public partial class CorruptZones
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void At(UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Inside(UnityEngine.Vector3 vector3) {  }
+    }
+    public partial class CreatureStars
+    {
+        public partial class Attack_GetLevelDamageFactor
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Attack attack, ref float amount) {  }
+        }
+    }
+    public partial class RarityHud
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ForeignStars(UnityEngine.GameObject gameObject) { return default; }
+    }
+    public partial class ForgeHost
+    {
+        public partial class Blade
+        {
+            public int SlotIndex { get; set; }
+            public long Keeper { get; set; }
+        }
     }
     public partial class Rings
     {

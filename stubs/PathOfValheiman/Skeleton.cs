@@ -2,7 +2,11 @@
 // Type skeletons; members are in the files beside this one.
 namespace PassiveTree
 {
-    public partial class AilmentOps { }
+    public partial class AilmentOps
+    {
+        public partial class Ground { }
+        public partial class Residual { }
+    }
     public partial class AllyLinks
     {
         public partial class Packet { }
@@ -34,16 +38,26 @@ namespace PassiveTree
     public partial class CreatureBonuses { }
     public partial class CreatureLevels { }
     public partial class CreatureRarity { }
-    public partial class CreatureStars { }
+    public partial class CreatureStars
+    {
+        public partial class Attack_GetLevelDamageFactor { }
+    }
     public partial class CreatureTags { }
-    public partial class Effects { }
+    public partial class Effects
+    {
+        public partial class CharacterAnimEvent_CustomFixedUpdate { }
+        public partial class SEMan_AddStatusEffect { }
+    }
     public partial class EnemyDifficulty
     {
         public partial class Profile { }
         public enum Stage { Meadows, SeventhTime }
     }
     public partial class EquipmentDefences { }
-    public partial class EventNet { }
+    public partial class EventNet
+    {
+        public partial class Ignited { }
+    }
     public partial class ForgeHost
     {
         public partial class Slot { }
@@ -84,9 +98,9 @@ namespace PassiveTree
     {
         public partial class Def { }
         public partial class Rolled { }
-        public partial class Slot { }
         public partial class Tier { }
         public partial class UniqueDef { }
+        public enum Slot {  }
     }
     public partial class LootFilter { }
     public partial class MinionLife { }
@@ -290,7 +304,12 @@ namespace PassiveTree.Encounters
         public enum Cat {  }
         public enum Kind { Reward, Gamble }
     }
-    public partial class MerchantsUi { }
+    public partial class MerchantsUi
+    {
+        public partial class OnShow { }
+        public partial class TalkToRagn { }
+        public enum Mode { Stock, Gamble }
+    }
     public partial class TreasureMapKinds { }
     public partial class TreasureMaps { }
     public partial class WorldReach { }
@@ -301,7 +320,11 @@ namespace PassiveTree.Encounters
 namespace PassiveTree.Encounters.HallMaps
 {
     public partial class HallMapDefs { }
-    public partial class HallMapShop { }
+    public partial class HallMapShop
+    {
+        public partial class HaldorHover { }
+        public partial class OnHaldor { }
+    }
     public partial class ShopRow { }
     public partial class RoomDef { }
     public partial class HallMapShopWindow { }

@@ -407,7 +407,7 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out string v) ? v : "";
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => m_Tags.TryGetValue(tag, out string v) ? v : defaultValue;
     }
 
     public sealed class MaterialPropertyBlock

@@ -127,6 +127,18 @@ namespace UnityEngine
 
     public class GUIStyle
     {
+        internal GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            normal = new GUIStyleState { textColor = other.normal.textColor };
+        }
+
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }

@@ -936,6 +936,20 @@ public class Odin : MonoBehaviour { }
 public class Raven : MonoBehaviour { }
 public class Valkyrie : MonoBehaviour { }
 
+// Thor's flight across the sky in a thunderstorm: moves forward at its speed until its time is up.
+public class ThorFly : MonoBehaviour
+{
+    public float m_speed = 100f;
+    public float m_ttl = 10f;
+    private float m_timer;
+    public void Update()
+    {
+        m_timer += Time.deltaTime;
+        if (m_timer > m_ttl) { UnityEngine.Object.Destroy(gameObject); return; }
+        transform.position = transform.position + transform.forward * (m_speed * Time.deltaTime);
+    }
+}
+
 public class Thunder : MonoBehaviour
 {
     public float m_strikeIntervalMin = 3f;

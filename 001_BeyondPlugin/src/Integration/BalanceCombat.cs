@@ -121,7 +121,7 @@ internal static class BalanceCombat
         // The stage is stored before the revision, so the stage patches read both together once
         // Current becomes true.
         zdo.Set(StageKey, stage); zdo.Set(RevisionKey, 1);
-        return new(power.Health * health, power.Damage * damage, power.NamedHealth.HasValue ? power.NamedHealth.Value * health : null, 1, power.Difficulty);
+        return new(power.Health * health, power.Damage * damage, power.NamedHealth * health, 1, power.Difficulty);
     }
 
     private static float ReferenceHealthCorrection(int stage) => Beyond.Core.BalanceCombatRules.ChassisRatio(NativeHealthFactor(stage, Beyond.Core.BalanceCombatRules.Reference(stage)), NativeHealthFactor(stage, ""));

@@ -17,8 +17,12 @@ internal static class BeyondEquipmentRepair
     /// Returns true only when the repair pass ran or a required save was flushed; false means it
     /// was refused, deferred or paused.
     /// </summary>
-    internal static bool TryRepair(Player player, string context, bool checkpoint = true)
+    internal static bool TryRepair(Player player, string context, bool checkpoint = true,
+        bool quiet = false, bool preserveItemIdentity = false)
     {
+        // Keeping the repaired items' identity means saving them durably, as a checkpoint does;
+        // quiet only hides the HUD warnings.
+        checkpoint |= preserveItemIdentity;
         // Only the local player whose id matches the loaded profile is repaired, and never before
         // the network and game exist.
         if (player == null || player != Player.m_localPlayer || player.GetPlayerID() == 0 ||
@@ -50,7 +54,7 @@ internal static class BeyondEquipmentRepair
         if (Blocked(player))
         {
             Defer(player, context, false);
-            Warn(player, L.Text("Equipment repair waits for the pending inventory operation. Safe return remains available."));
+            if (!quiet) Warn(player, L.Text("Equipment repair waits for the pending inventory operation. Safe return remains available."));
             return false;
         }
         // A previous pass already changed durability but its save did not finish, so only the save
@@ -108,7 +112,7 @@ internal static class BeyondEquipmentRepair
         }
         catch (Exception exception)
         {
-            Warn(player, L.Text("Beyond equipment repair paused; owned items and recovery evidence are retained."));
+            if (!quiet) Warn(player, L.Text("Beyond equipment repair paused; owned items and recovery evidence are retained."));
             Debug.LogWarning($"Beyond equipment repair ({context}) paused: {exception.GetBaseException().Message}");
             return false;
         }

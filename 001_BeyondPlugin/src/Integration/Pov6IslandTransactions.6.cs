@@ -71,7 +71,7 @@ namespace Beyond.Plugin.Integration
                     // is never reachable under both the old and the replacement id at once.
                     ZDOMan.instance.m_objectsByID.Remove(existing.m_uid);
                     TagIdentity(existing, user, id);
-                    // The replacement id always uses ID 0; ActorUid below and the rollback remove
+                    // The replacement id always uses ID 0; the check below and the rollback remove
                     // use the same pair, so they must stay in step.
                     ZDOMan.instance.m_objectsByID.Add(new ZDOID(replacement, 0U), existing);
                     try {
@@ -90,7 +90,7 @@ namespace Beyond.Plugin.Integration
                             "Island identity update failed; native ZDOs, stock and proof were kept.",
                             exception);
                     }
-                    return ActorUid(replacement, 0);
+                    return "";
                 }, () => {
                     // The anchor is rechecked at completion, not only on entry, because the map
                     // may have changed while each service was rekeyed; it must still be the exact
@@ -99,18 +99,13 @@ namespace Beyond.Plugin.Integration
                     if (!anchor.IsValid() || !anchor.Persistent ||
                         objects == null || !objects.TryGetValue(anchor.m_uid, out ZDO latest) ||
                         latest != anchor
-                        || !string.Equals(anchor.GetString(Pov6IslandWorld.tAnchor, ""),
-                            Pov6IslandWorld.AnchorValue(), StringComparison.Ordinal))
+                        || !AnchorMetadata(anchor, original))
                         throw new InvalidDataException(
                             "Current host failed the exact island anchor proof; actors and proof were kept.");
-                    // Territory fields are written only when a creation intent was found for the
+                    // Identity tags are written only when a creation intent was found for the
                     // anchor; otherwise the anchor is left as proven.
                     if (anchorIntent) {
-                        var territory = Pov6IslandScenery.TerritoryOid();
-                        anchor.Set(Pov6IslandWorld.tAnchor, Pov6IslandWorld.AnchorValue());
-                        anchor.Set(Pov6IslandWorld.tTerritoryOid, territory.Value);
-                        anchor.Set(Pov6IslandWorld.tTerritoryUser, territory.User);
-                        anchor.Set(Pov6IslandWorld.tTerritoryId, territory.Id);
+                        TagIdentity(anchor, user, id);
                         anchor.SyncServerData();
                     }
                 }, message => ZLog.LogWarning(message));

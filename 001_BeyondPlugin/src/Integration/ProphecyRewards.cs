@@ -621,7 +621,7 @@ internal static class ProphecyRewards
         // Load fills an instance in place. Clone the native ItemData so we
         // never mutate the immutable prefab's blueprint.
         var item = data.Clone(); item.m_dropPrefab = prefab;
-        int observedIdentity = ItemDrop.ItemData.Load(package, item, (Version.Item)version);
+        int observedIdentity = ItemDrop.ItemData.Load(package, item, (global::Version.Item)version);
         // The native load returns the hash of the stored identity. It must equal the hash of the
         // prefab name written ahead of it, or the payload was assembled for a different item.
         if (observedIdentity != prefabName.GetStableHashCode()) throw new InvalidDataException("Prophecy item identity differs from its frozen payload.");

@@ -32,6 +32,22 @@ namespace Beyond.Plugin.Runtime
         }
 
         /// <summary>
+        /// Authorizes a retirement resumed from its checkpoint: a numbered clear still needs its
+        /// closed fence for the same run; a purchase still needs its closed journal operation and
+        /// the exact completed family that operation wrote.
+        /// </summary>
+        private bool ClosedPurchase(Integration.CompletedRecordRetirementFiles.Candidate candidate)
+        {
+            if (candidate.Kind == "numbered-clear")
+                return candidate.Fence != null && candidate.Fence.Value<string>("run") == candidate.Id &&
+                    ClosedClearFence(candidate.Fence);
+            var op = _journal.Data.commerce.FirstOrDefault(o => o.id == candidate.Id);
+            return op != null && ClosedPurchase(op) && (Integration.PrivateRunicChestPurchasePolicy.IsDirect(op)
+                ? Integration.RunicChestPurchaseStationBinding.MatchesCompletedFamily(candidate, op)
+                : Integration.AnvilPurchaseStationBinding.MatchesCompletedFamily(candidate, op));
+        }
+
+        /// <summary>
         /// Does at most one unit of retirement work per call: an interrupted retirement first, then
         /// one closed purchase, then one clear-reward file.
         /// </summary>

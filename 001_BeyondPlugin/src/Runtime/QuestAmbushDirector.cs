@@ -265,6 +265,50 @@ internal sealed class QuestAmbushDirector : IDisposable
         }
     }
 
+    /// <summary>
+    /// Instantiates one allocated ambush actor and stamps the identity IsExactActor reads back,
+    /// then gives it the tier-10 quest profile: native level 2, no modifiers, the T10 power scaled
+    /// by its role, and the Floor15 XP baseline. Actor 0 is the stationary brute, whose fixed
+    /// health budget is stamped before configuration and published after it; every other actor
+    /// publishes its quest guard health.
+    /// </summary>
+    private void Birth(Actor actor, QuestAmbushActor definition, GameObject prefab, Vector3 point)
+    {
+        var instance = UnityEngine.Object.Instantiate(prefab, point, _scene.RoomRotation(0));
+        var view = instance.GetComponent<ZNetView>();
+        // A body without a valid network record is removed at once, so no local-only actor remains.
+        if (view == null || !view.IsValid())
+        {
+            UnityEngine.Object.Destroy(instance);
+            throw new InvalidOperationException("Quest ambush allocation has no native network record.");
+        }
+        var native = view.GetZDO();
+        actor.Id = native.m_uid;
+        native.Set("mellarel.beyond.run", _run);
+        native.Set("mellarel.beyond.rift.run", _run);
+        native.Set("mellarel.beyond.rift.actor", actor.Index);
+        native.Set("mellarel.beyond.rift.hash", _plan.ContentHash);
+        native.Set("mellarel.beyond.rift.slot", _slot);
+        native.Set(QuestKey, _plan.ContentHash);
+        native.Set("mellarel.beyond.home", point);
+        native.Set(RiftXpBridge.Floor15BaselineKey, _floor15.Health);
+        var body = instance.GetComponent<Character>();
+        var ai = instance.GetComponent<MonsterAI>();
+        ai.SetDespawnInDay(false);
+        ai.SetEventCreature(false);
+        // Actor 0 is the stationary brute of the mine; every other actor is an ordinary guard.
+        var brute = actor.Index == 0;
+        if (brute) QuestCaveTrollHealth.Stamp(body, native, _slot, _run, _plan.LayoutHash, 1);
+        _pov.ConfigureSpawn(body, 2, 0, new CreaturePower(_t10.Health * definition.HealthFactor,
+                _t10.Damage * definition.DamageFactor, _t10.NamedHealth * definition.HealthFactor,
+                _t10.BalanceRule, _t10.Difficulty),
+            RiftTierProgression.LootFloor(10, 1), initializeRiftHealth: true, riftBoss: brute);
+        if (brute) QuestCaveTrollHealth.Initialize(body);
+        else PovSpawnHealth.InitializeQuestGuard(body, _run, _slot, _plan.LayoutHash, 1);
+        _log?.Invoke("Quest ambush actor born: run=" + _run + ", actor=" + actor.Index + ", role=" + definition.Role
+            + ", native=" + actor.Id + ", maximum=" + body.GetMaxHealth() + ".");
+    }
+
     /// <summary>Validates the full normal route and immediate native support/headroom/player reserve.</summary>
     private bool TryPosition(Actor actor, QuestAmbushActor definition, GameObject prefab,
         IReadOnlyList<(long Id, Vector3 Position)> players, out Vector3 point)

@@ -248,6 +248,54 @@ namespace Beyond.Plugin.Runtime
             _prepared = true;
             return true;
         }
+        /// <summary>
+        /// Instantiates the quest's single Balrog at the bridge start and stamps the identity
+        /// MatchesActor reads back, in stage 0 with its ward down and its two-phase image rules and
+        /// shared XP pool. It is bound to this director before its fresh quest configuration
+        /// (native level 1, no modifiers, T10 power) and its health publication.
+        /// </summary>
+        private void Birth(GameObject prefab, Vector3 start)
+        {
+            _instance = UnityEngine.Object.Instantiate(prefab, start, _scene.RoomRotation(0));
+            var view = _instance.GetComponent<ZNetView>();
+            if (view == null || !view.IsValid())
+            {
+                UnityEngine.Object.Destroy(_instance);
+                _instance = null;
+                throw new InvalidOperationException("Quest Balrog allocation has no native network record.");
+            }
+            var data = view.GetZDO();
+            _id = data.m_uid;
+            _authority = data.GetOwner();
+            data.Set("mellarel.beyond.run", _run);
+            data.Set("mellarel.beyond.rift.run", _run);
+            data.Set("mellarel.beyond.rift.actor", OriginalActor);
+            data.Set("mellarel.beyond.rift.slot", _slot);
+            data.Set("mellarel.beyond.rift.hash", ContentHash);
+            data.Set(QuestKey, ContentHash);
+            data.Set(StageKey, 0);
+            data.Set(MirrorRulesKey, "last-ember-balrog-3-player-images");
+            data.Set(WardKey, false);
+            data.Set(MirrorBrokenKey, false);
+            data.Set(MirrorKey, false);
+            data.Set(PhaseCountKey, QuestBalrogRewards.MirrorPhases);
+            data.Set(RewardPoolKey, QuestBalrogRewards.XpPool);
+            data.Set(RiftXpBridge.Floor15BaselineKey, _floor15.Health);
+            data.Set("mellarel.beyond.home", start);
+            data.Set("mellarel.beyond.balrog.initialized", true);
+            data.Set("mellarel.beyond.balrog.home", start);
+            data.Set("mellarel.beyond.balrog.cooldown", BalrogAgent.Ticks(BalrogAgent.Now + 2d));
+            var control = _instance.GetComponent<QuestBalrogControl>() ??
+                throw new InvalidOperationException("Native Balrog phase control is not prepared.");
+            control.Director = this;
+            var body = _instance.GetComponent<Character>();
+            _pov.ConfigureSpawn(body, 1, 0, _t10, RiftTierProgression.LootFloor(10, 1),
+                initializeRiftHealth: true, riftBoss: true, earlyRift: false, questBalrogBirth: true);
+            PovSpawnHealth.InitializeQuestBalrog(body, HealthLayoutHash);
+            _log?.Invoke("Quest Balrog allocated: run=" + _run + ", id=" + _id + ", maximum=" + body.GetMaxHealth() +
+                "; stage 0 at the bridge start, shield down.");
+        }
+
         internal bool VerifyPreparedAdmission()
         {
             MainThread();
@@ -1321,6 +1369,64 @@ namespace Beyond.Plugin.Runtime
                 }
                 else if (now >= row.Deadline) Fail("player image native health/appearance initialization failed " + image);
             }
+        }
+        /// <summary>
+        /// Instantiates one reserved player image facing the original and stamps the identity
+        /// MatchesMirror reads back, in stage 3 (shielded, not yet ready). A Rift checkpoint image
+        /// also carries the checkpoint tags and its parent's frozen combat tier. The image takes
+        /// its captured appearance, then its fresh quest configuration and the per-image health
+        /// target; TickMirror marks it ready once that has settled.
+        /// </summary>
+        private void BirthMirror(Image row, int image, Vector3 grounded)
+        {
+            var original = ZDOMan.instance.GetZDO(_id);
+            if (original == null || !MatchesActor(original))
+                throw new InvalidOperationException("Player image birth lost its exact original.");
+            var prefab = EnemyPrefabRegistry.Require("Beyond_QuestPlayerMirror");
+            var facing = original.GetPosition() - grounded;
+            facing.y = 0f;
+            var rotation = facing.sqrMagnitude > 0.0001f ? Quaternion.LookRotation(facing) : _scene.RoomRotation(0);
+            var instance = UnityEngine.Object.Instantiate(prefab, grounded, rotation);
+            var view = instance.GetComponent<ZNetView>();
+            if (view == null || !view.IsValid())
+            {
+                UnityEngine.Object.Destroy(instance);
+                throw new InvalidOperationException("Player image allocation has no native network record.");
+            }
+            var data = view.GetZDO();
+            row.Id = data.m_uid;
+            row.Instance = instance;
+            row.Authority = data.GetOwner();
+            data.Set("mellarel.beyond.run", _run);
+            data.Set("mellarel.beyond.rift.run", _run);
+            data.Set("mellarel.beyond.rift.actor", ImageSlot(image));
+            data.Set("mellarel.beyond.rift.slot", _slot);
+            data.Set("mellarel.beyond.rift.hash", ContentHash);
+            data.Set(QuestKey, ContentHash);
+            data.Set(StageKey, 3);
+            data.Set(MirrorRulesKey, "last-ember-balrog-3-player-images");
+            data.Set(MirrorKey, true);
+            data.Set(SourceCharacterKey, row.Source);
+            data.Set(ParentUserKey, _id.UserID);
+            data.Set(ParentSerialKey, (long)_id.ID);
+            data.Set(PhaseCountKey, _rift?.Phases ?? QuestBalrogRewards.MirrorPhases);
+            data.Set("mellarel.beyond.home", grounded);
+            if (_rift != null)
+            {
+                StampCheckpoint(data, true);
+                RiftCombatModifiers.InheritImageBirth(original, data);
+            }
+            var control = instance.GetComponent<QuestBalrogControl>() ??
+                throw new InvalidOperationException("Player image phase control is not prepared.");
+            control.Director = this;
+            QuestPlayerMirrorAppearance.Apply(instance.GetComponent<Humanoid>(), row.Look);
+            var body = instance.GetComponent<Character>();
+            _pov.ConfigureSpawn(body, 1, 0, _t10, RiftTierProgression.LootFloor(10, 1),
+                initializeRiftHealth: true, riftBoss: true, earlyRift: false, questBalrogBirth: true);
+            PovSpawnHealth.InitializeQuestBalrog(body, HealthLayoutHash);
+            RiftImageEvent("uber-balrog-image-born", row, image);
+            _log?.Invoke("Quest player image born: run=" + _run + "; image=" + image + "; source=" + row.Source +
+                "; target HP=" + _imageTargetHealth + ".");
         }
         private static void ObserveMirrorAuthority(Image row, ZDO data)
         {

@@ -566,6 +566,47 @@ namespace Beyond.Plugin.Runtime
       _log?.Invoke("Quest rescue preparation rejected: run=" + _run + ", " + actor + ", " + detail);
       Fail(L.Text("The mine encounter changed during preparation. Begin a new expedition."));
     }
+    /// <summary>
+    /// Instantiates one allocated guard, stamps its exact identity and gives it the tier-10 quest
+    /// profile (native level 2, no modifiers, T10 power scaled by its role, Floor15 XP baseline).
+    /// The jailer takes the fixed brute health budget; every other guard publishes its quest guard
+    /// health, and each ordinary initial guard adds its maximum to the captive's health budget.
+    /// During preparation the guard's AI is held off until admission restores it.
+    /// </summary>
+    private void BirthGuard(Guard guard, QuestAmbushActor definition, GameObject prefab, Vector3 point)
+    {
+      GameObject instance = Instantiate(prefab, point, out ZDO native);
+      guard.Id = native.m_uid;
+      Stamp(native, guard.Index, point);
+      native.Set(RiftXpBridge.Floor15BaselineKey, _floor15.Health);
+      ObserveAuthority(guard, native);
+      Character body = instance.GetComponent<Character>();
+      MonsterAI ai = instance.GetComponent<MonsterAI>();
+      ai.SetDespawnInDay(false); ai.SetEventCreature(false);
+      bool jailer = QuestRescuePlan.IsJailer(guard.Index);
+      if (jailer) QuestCaveTrollHealth.Stamp(body, native, _slot, _run, _plan.LayoutHash, 2);
+      _pov.ConfigureSpawn(body, 2, 0, new CreaturePower(_t10.Health * definition.HealthFactor,
+          _t10.Damage * definition.DamageFactor, _t10.NamedHealth * definition.HealthFactor,
+          _t10.BalanceRule, _t10.Difficulty),
+        RiftTierProgression.LootFloor(10, 1), initializeRiftHealth: true, riftBoss: jailer);
+      if (jailer) QuestCaveTrollHealth.Initialize(body);
+      else PovSpawnHealth.InitializeQuestGuard(body, _run, _slot, _plan.LayoutHash, 2);
+      if (!jailer && QuestRescuePlan.IsInitialGuard(guard.Index))
+      {
+        _ordinaryHealthCount++;
+        _ordinaryMinimumHealth = Math.Min(_ordinaryMinimumHealth, body.GetMaxHealth());
+      }
+      if (!_prepared)
+      {
+        // Held still until the prepared roster is admitted; RestorePreparationAI puts the saved
+        // state back.
+        guard.PreparationAI = ai;
+        guard.PreparationAIEnabled = ai.enabled;
+        ai.enabled = false;
+      }
+      _log?.Invoke("Quest rescue guard born: run=" + _run + ", actor=" + guard.Index + ", role=" + definition.Role +
+        ", native=" + guard.Id + ", maximum=" + body.GetMaxHealth() + (_prepared ? "; retreat ambush." : "; prepared, AI held."));
+    }
     private void BirthNpc(GameObject prefab, Vector3 point)
     {
       // The 23 ordinary guards provide the captive's health budget; one

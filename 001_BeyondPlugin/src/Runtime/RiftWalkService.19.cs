@@ -10,7 +10,6 @@ using UnityEngine;
 using Beyond.Core;
 using Beyond.Plugin.Integration;
 using Beyond.Plugin.World;
-using Monster=Beyond.Core.BeyondMonsterSpawner.MonsterSpec;
 
 namespace Beyond.Plugin.Runtime;
 
