@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Beyond.Core;
 
 namespace Beyond.Plugin
@@ -482,7 +483,7 @@ namespace Beyond.Plugin
             var result = new List<string>();
             // Rows follow enum declaration order, not node order, so moving an AtlasStat member
             // changes the order shown.
-            foreach (AtlasStat stat in Enum.GetValues(typeof(AtlasStat)))
+            foreach (AtlasStat stat in Enum.GetValues(typeof(AtlasStat)).Cast<AtlasStat>().Distinct())
             {
                 // Each stat is read through the effects indexer for every enum member. IsChallenge
                 // throws for any stat it does not list, so new stats must be added there too.

@@ -40,7 +40,8 @@ public sealed class AtlasEffects
     internal AtlasEffects(IEnumerable<string> nodes, bool historical = false)
     {
         _values = new int[Enum.GetValues(typeof(AtlasStat)).Length];
-        // SearchRadius has a base of 1 before any node adds to it.
+        // SearchRadius (another name for MinimumUniqueCandidates) has a base of 1 before any node
+        // adds to it; each node then adds its value - 1.
         _values[(int)AtlasStat.SearchRadius] = 1;
         foreach (string id in nodes)
             foreach (AtlasEffect effect in (historical ? AtlasCatalogue.HistoricalById : AtlasCatalogue.ById)[id].Effects)

@@ -808,7 +808,6 @@ namespace Beyond.Core
         Knight,
         Noble,
         Platform,
-        Butcher,
         EntryDefender,
         InvestigationDefender,
         CameraDefender,
@@ -822,7 +821,9 @@ namespace Beyond.Core
         Elite,
         Troll,
         Brute,
-        Stationary
+        // The plug-in's names for the stationary cave-troll brute (ambush actor 0, the rescue jailer).
+        Butcher = CaveTroll,
+        Stationary = CaveTroll
     }
 
     public enum QuestMapObjectiveStage

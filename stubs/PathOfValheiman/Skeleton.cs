@@ -350,6 +350,7 @@ namespace PassiveTree.Gems
     public partial class GemHand { }
     public partial class GemPlayer { }
     public partial class BoardState { }
+    public partial class Crafting { }
 }
 namespace PassiveTree.UI
 {

@@ -9,7 +9,7 @@ namespace Beyond.Plugin.Runtime
     {
         internal static string Trigger(int slot, string lens)
         {
-            if (slot < 0 || slot >= ProphecyProgress.SlotCount) throw new ArgumentOutOfRangeException(nameof(slot));
+            if (slot < 0 || slot >= ProphecyCatalogue.SlotCount) throw new ArgumentOutOfRangeException(nameof(slot));
             // Reject an unknown server value rather than borrowing another lens.
             ProphecyCatalogue.Lens(lens);
             // The count comes from the lens, so the same slot can ask for different numbers.
@@ -28,7 +28,7 @@ namespace Beyond.Plugin.Runtime
         internal static string Tooltip(ProphecyProgress state, int slot)
         {
             if (state == null) throw new ArgumentNullException(nameof(state));
-            if (slot < 0 || slot >= ProphecyProgress.SlotCount) throw new ArgumentOutOfRangeException(nameof(slot));
+            if (slot < 0 || slot >= ProphecyCatalogue.SlotCount) throw new ArgumentOutOfRangeException(nameof(slot));
             if (!state.IsSlotUnlocked(slot)) return L.Format("Unlocks at {0} lifetime Favor.", ProphecyCatalogue.SlotUnlockFavor(slot).ToString("N0", CultureInfo.InvariantCulture));
             ProphecyRecipe recipe = state.SelectedRecipe(slot);
             if (recipe == null) return L.Text("No prophecy equipped. Visit Völva on the trader island to choose a reward and lens.");

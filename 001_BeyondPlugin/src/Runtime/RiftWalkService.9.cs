@@ -513,19 +513,8 @@ namespace Beyond.Plugin.Runtime
 
         private static IEnumerable<long> EndlessSiblingRooms(long id)
         {
-            // Id -2 yields the boss rooms of both branches plus the platforms once. Other negative
-            // ids yield nothing.
-            if (id == -2)
-            {
-                for (int branch = 0; branch < 2; branch++)
-                    for (int x = EndlessRiftStreamPlanner.BossRoomRadius;
-                        x <= EndlessRiftStreamPlanner.BossRoomRadius; x++)
-                    {
-                        yield return EndlessRiftStreamPlanner.BossRoomId(branch, x);
-                        if (branch == 0) yield return EndlessRiftStreamPlanner.BossPlatformId(x);
-                    }
-            }
-            else if (id >= 0)
+            // Negative ids yield nothing: the endless planner has no separate boss rooms.
+            if (id >= 0)
             {
                 long spine = EndlessRiftStreamPlanner.TravelSpineOrdinal(id);
                 yield return EndlessRiftStreamPlanner.SpineId(spine);
