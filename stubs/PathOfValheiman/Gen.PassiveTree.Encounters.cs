@@ -18,8 +18,8 @@ namespace PassiveTree.Encounters
     }
     public partial class EncounterWorld
     {
-        public static int PlaceLevel(Vector3 outdoorOrigin) { return 1; }
-        public static Heightmap.Biome BiomeAt(Vector3 actorOrigin) { return Heightmap.Biome.Meadows; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int PlaceLevel(Vector3 outdoorOrigin) { return 1; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(Vector3 actorOrigin) { return Heightmap.Biome.Meadows; }
     }
     public partial class WorldReach
     {
@@ -37,6 +37,8 @@ namespace PassiveTree.Encounters
         public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return 0; }
         public static string CatName(PassiveTree.Encounters.Merchants.Cat cat) { return cat.ToString(); }
         public static List<PassiveTree.Encounters.Merchants.Entry> Ledger(ZDO actor) { return new List<PassiveTree.Encounters.Merchants.Entry>(); }
+        public static ItemDrop.ItemData Unpack(string packed) { return null; }
+        public static ItemDrop.ItemData ItemOf(PassiveTree.Encounters.Merchants.Entry entry, Player player, Vector3 origin) { return null; }
     }
     public partial class Wanderer
     {
@@ -117,5 +119,9 @@ namespace PassiveTree.Encounters
         [MethodImpl(MethodImplOptions.NoInlining)] public static void OpenRagn(PassiveTree.Encounters.RagnStall ragnStall) {  }
         public static PassiveTree.Encounters.RagnStall Ragn { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
         public static PassiveTree.Encounters.MerchantsUi.Mode Now { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+    }
+    public partial class Finds
+    {
+        public static List<string> Items(ZDO actor) { return new List<string>(); }
     }
 }

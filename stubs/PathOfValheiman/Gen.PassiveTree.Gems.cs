@@ -55,4 +55,13 @@ namespace PassiveTree.Gems
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Run(PassiveTree.Gems.Node node, PassiveTree.Gems.GemEvent gemEvent, Player player) { }
     }
+    public partial class Crafting
+    {
+        private static bool crafting;
+    }
+    public partial class GemPlayer
+    {
+        private static PassiveTree.Gems.BoardState state;
+        private static Player owner;
+    }
 }

@@ -8,21 +8,21 @@ namespace PassiveTree.Loot
 {
     public partial class GearEnvelope
     {
-        public static PassiveTree.Loot.GearEnvelope Of(ItemDrop.ItemData source) { return default; }
-        public static PassiveTree.Loot.GearEnvelope Decode(string envelope) { return default; }
         public string Guid { get; set; }
-        public void Write(ItemDrop.ItemData candidate) {  }
-        public string Encode() { return default; }
         public int ItemLevel { get; set; }
         public string Origin { get; set; }
-        public static bool Has(ItemDrop.ItemData probe) { return default; }
         public List<PassiveTree.Loot.GearEnvelope.Affix> Affixes { get; set; } = new List<PassiveTree.Loot.GearEnvelope.Affix>();
         public int Count(PassiveTree.Loot.LootCatalog.Place place) { int n = 0; foreach (var a in Affixes) if (a != null && a.Place == place) n++; return n; }
         public string[] Extensions { get; set; } = new string[0];
+        public static PassiveTree.Loot.GearEnvelope Of(ItemDrop.ItemData source) { string s; return source != null && source.m_customData != null && source.m_customData.TryGetValue("pt.gear", out s) ? Decode(s) ?? new PassiveTree.Loot.GearEnvelope() : new PassiveTree.Loot.GearEnvelope(); }
+        public static bool Has(ItemDrop.ItemData probe) { return probe != null && probe.m_customData != null && probe.m_customData.ContainsKey("pt.gear"); }
+        public void Write(ItemDrop.ItemData candidate) { if (candidate != null && candidate.m_customData != null) candidate.m_customData["pt.gear"] = Encode(); }
+        public string Encode() { return Newtonsoft.Json.JsonConvert.SerializeObject(this, new Newtonsoft.Json.JsonSerializerSettings { ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore }); }
+        public static PassiveTree.Loot.GearEnvelope Decode(string envelope) { if (string.IsNullOrEmpty(envelope)) return null; try { return Newtonsoft.Json.JsonConvert.DeserializeObject<PassiveTree.Loot.GearEnvelope>(envelope); } catch (Newtonsoft.Json.JsonException) { return null; } }
     }
     public partial class LootSystem
     {
-        public static PassiveTree.Loot.LootSystem.Gate GateOf(PassiveTree.Loot.LootSystem.Group currency) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootSystem.Gate GateOf(PassiveTree.Loot.LootSystem.Group currency) { return default; }
         public static bool SpecialItems { get; set; }
         public static bool Disabled { get; set; }
         public static bool Allows(PassiveTree.Loot.LootSystem.Group currency, string source) { return default; }
@@ -34,7 +34,6 @@ namespace PassiveTree.Loot
     {
         public static void Ensure() {  }
         public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CurrencyDef> Currency { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CurrencyDef>();
-        public static PassiveTree.Loot.LootCatalog.AffixDef Find(string affixId) { return default; }
         public static double UniqueChance { get; set; }
         public static float UniqueWeightFloor { get; set; }
         public static System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> Uniques { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef>();
@@ -47,20 +46,22 @@ namespace PassiveTree.Loot
         public static Dictionary<string, PassiveTree.Loot.LootCatalog.TableDef> Sources { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.TableDef>();
         public static Dictionary<string, PassiveTree.Loot.LootCatalog.BaseRollDef> ItemBaseRolls { get; set; } = new Dictionary<string, PassiveTree.Loot.LootCatalog.BaseRollDef>();
         public static List<PassiveTree.Loot.LootCatalog.AffixDef> Affixes { get; set; } = new List<PassiveTree.Loot.LootCatalog.AffixDef>();
+        public static PassiveTree.Loot.LootCatalog.AffixDef Find(string affixId) { foreach (var d in Affixes) if (d != null && d.Id == affixId) return d; return null; }
     }
     public partial class ItemAscension
     {
         public static Heightmap.Biome BaseBiome(string name) { return default; }
         public static string ClassOf(ItemDrop.ItemData.SharedData shared, string id) { return default; }
-        public static Heightmap.Biome BiomeOf(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeOf(ItemDrop.ItemData item) { return default; }
         public static bool Has(ItemDrop.ItemData item) { return default; }
         public static bool CanApply(string brand, ItemDrop.ItemData item, ref string why) { return default; }
         public static bool Apply(string brand, ItemDrop.ItemData candidate, ref string why) { return default; }
-        public static int Level(ItemDrop.ItemData candidate) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Level(ItemDrop.ItemData candidate) { return default; }
         public static bool Is(string id) { return default; }
         public static Dictionary<string, Heightmap.Biome> Targets { get; set; } = new Dictionary<string, Heightmap.Biome>();
-        public static string Of(ItemDrop.ItemData candidate) { return null; }
         private static Dictionary<string, Heightmap.Biome> biomeCache = new Dictionary<string, Heightmap.Biome>();
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.EnemyDifficulty.Stage SummonStage(string prefab) { return PassiveTree.EnemyDifficulty.Stage.Meadows; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemAscension.Data Of(ItemDrop.ItemData candidate) { return null; }
     }
     public partial class LootDrops
     {
@@ -181,7 +182,7 @@ namespace PassiveTree.Loot
             public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
             public string Tier { get; set; }
             public List<PassiveTree.Loot.GearEnvelope.RawMod> Mods { get; set; } = new List<PassiveTree.Loot.GearEnvelope.RawMod>();
-            public PassiveTree.Loot.LootCatalog.AffixDef Definition { get; set; }
+            [Newtonsoft.Json.JsonIgnore] public PassiveTree.Loot.LootCatalog.AffixDef Definition { get { return PassiveTree.Loot.LootCatalog.Find(Def); } set { Def = value == null ? null : value.Id; } }
         }
     }
     public partial class GearEnvelope
@@ -208,16 +209,13 @@ namespace PassiveTree.Loot
     }
     public partial class LootRoller
     {
-        public static bool AddAffix(ItemDrop.ItemData candidate, object a1, object a2, float rarity, System.Random rng, ref string rollDetail) { return default; }
-        public static PassiveTree.Loot.GearEnvelope.Affix Rematerialize(PassiveTree.Loot.LootCatalog.AffixDef definition, PassiveTree.Loot.LootCatalog.TierDef tier, PassiveTree.Loot.ItemTags tags, System.Random rng) { return default; }
-        public static bool Generate(ItemDrop.ItemData item, int itemLevel, PassiveTree.ItemRarity rarity, int a3, System.Random rng, string origin, out string rollReason) { rollReason = default; return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.GearEnvelope.Affix Rematerialize(PassiveTree.Loot.LootCatalog.AffixDef definition, PassiveTree.Loot.LootCatalog.TierDef tier, PassiveTree.Loot.ItemTags tags, System.Random rng) { return default; }
         public static float Curve(float rarity) { return default; }
         public static float BestTierMult { get; set; }
         public static float RareBias { get; set; }
         public static float MaxRoll { get; set; }
         public static bool Lucky { get; set; }
         public static bool Stale(PassiveTree.Loot.GearEnvelope.Affix affix) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int RollCount(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool ReforgeMagic(ItemDrop.ItemData item, float rarityBonus, System.Random rng, ref string why) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float WeightOf(PassiveTree.Loot.LootCatalog.AffixDef affixDef) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootCatalog.TierDef PickTier(PassiveTree.Loot.LootCatalog.AffixDef affixDef, int count, float amount, System.Random random) { return default; }
@@ -225,12 +223,16 @@ namespace PassiveTree.Loot
         public static Dictionary<string, float> WeightMult { get; set; }
         public static float MagicPlusBoost(int level, float rarity) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int Capacity(PassiveTree.ItemRarity r, PassiveTree.Loot.LootCatalog.Place place) { return r == PassiveTree.ItemRarity.Magic ? 1 : r == PassiveTree.ItemRarity.Rare ? 3 : 0; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Generate(ItemDrop.ItemData item, int itemLevel, PassiveTree.ItemRarity rarity, float rarityBonus, System.Random rng, string origin, out string rollReason) { rollReason = null; return false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int RollCount(System.Random rng, List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return table == null || table.Count == 0 ? 0 : 1; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool AddAffix(ItemDrop.ItemData candidate, string id, PassiveTree.Loot.LootCatalog.Place? place, float rarity, System.Random rng, ref string rollDetail) { return false; }
     }
     public partial class ItemTags
     {
         public bool Has(string tag) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemTags Of(ItemDrop.ItemData item) { return default; }
         public System.Collections.Generic.List<string> All { get; set; } = new System.Collections.Generic.List<string>();
+        private HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);
     }
     public partial class ItemSeal
     {
@@ -363,14 +365,14 @@ namespace PassiveTree.Loot
             public bool Local { get; set; }
             public string Id { get; set; }
             public string Sigil { get; set; }
-            public object Node { get; set; }
-            public System.Delegate Build { get; set; }
-            public string LocalBuild { get; set; }
-            public int[] Power { get; set; } = new int[0];
-            public int[] Fixed { get; set; } = new int[0];
-            public int[] Steady { get; set; } = new int[0];
             public int[] Slots { get; set; } = new int[0];
             public string[] NodeNames { get; set; }
+            public float[] Power { get; set; } = new float[0];
+            public float[] Fixed { get; set; } = new float[0];
+            public float[] Steady { get; set; } = new float[0];
+            public string Node { get; set; }
+            public Delegate LocalBuild { get; set; }
+            public Delegate Build { get; set; }
         }
     }
     public partial class UniqueGear
@@ -378,9 +380,6 @@ namespace PassiveTree.Loot
         public partial class Def
         {
             public string Id { get; set; }
-            public Newtonsoft.Json.Linq.JToken Key { get; set; }
-            public Newtonsoft.Json.Linq.JToken Rev { get; set; }
-            public Newtonsoft.Json.Linq.JToken Level { get; set; }
             public string Defence { get; set; }
             public Newtonsoft.Json.Linq.JToken Kind { get; set; }
             public Newtonsoft.Json.Linq.JToken Donor { get; set; }
@@ -389,17 +388,21 @@ namespace PassiveTree.Loot
             public List<PassiveTree.LootAffixes.Rolled> Rows { get; set; } = new List<PassiveTree.LootAffixes.Rolled>();
             public string Base { get; set; }
             public string TierId { get; set; }
+            public int Rev { get; set; }
+            public int Level { get; set; }
+            public string Key { get; set; }
         }
     }
     public partial class UniqueItems
     {
         public static PassiveTree.Loot.UniqueItems.Def Find(string id) { return default; }
         public static bool OldRevision(ItemDrop.ItemData item) { return default; }
-        public static bool Stale(object named, object rolled) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float Round(float amount, float amount2) { return default; }
         public static PassiveTree.Loot.UniqueItems.Def FindFor(ItemDrop.ItemData item) { return null; }
-        public static bool TryRange(PassiveTree.Loot.UniqueItems.Def definition, PassiveTree.LootAffixes.Rolled row, out float low, out float high) { low = 0f; high = 0f; return false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool TryRange(PassiveTree.Loot.UniqueItems.Def definition, PassiveTree.LootAffixes.Rolled row, out float low, out float high) { low = 0f; high = 0f; return false; }
         private static Dictionary<string, PassiveTree.Loot.UniqueItems.Def> history = new Dictionary<string, PassiveTree.Loot.UniqueItems.Def>();
+        [MethodImpl(MethodImplOptions.NoInlining)] private static List<PassiveTree.Loot.UniqueItems.PoolEntry> RefPool(string reference) { return new List<PassiveTree.Loot.UniqueItems.PoolEntry>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Stale(PassiveTree.Loot.UniqueItems.Def named, List<PassiveTree.LootAffixes.Rolled> rolled) { return false; }
     }
     public partial class UniqueItems
     {
@@ -408,6 +411,9 @@ namespace PassiveTree.Loot
             public System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.Line> Lines { get; set; } = new System.Collections.Generic.List<PassiveTree.Loot.UniqueItems.Line>();
             public string Id { get; set; }
             public int Revision { get; set; }
+            public int Rev { get; set; }
+            public int Level { get; set; }
+            public string Key { get; set; }
         }
     }
     public partial class CraftLevel

@@ -25,8 +25,7 @@ namespace PassiveTree.RunicCraft
     public partial class Anvil
     {
         public static bool IsCache(Container container) { return default; }
-        public static bool Waiting(Container container) { return default; }
-        public static float StageOf(Container container) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Waiting(Container container) { return default; }
         public static void Strike(Container container, int a1) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container container, System.Action action) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Upgrade(Container container, ref string id) { return default; }
@@ -36,10 +35,12 @@ namespace PassiveTree.RunicCraft
         public static ItemDrop.ItemData Sample(string key) { return null; }
         public static string[] Stages { get; set; } = new string[0];
         private static float holdUntil;
+        private static class Interact { [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Container __instance, Humanoid character, bool hold, ref bool __result) { return true; } }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int StageOf(Container container) { return 0; }
     }
     public partial class AnvilLook
     {
-        public static void Refresh(Container container) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(Container container) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Update() {  }
     }
     public partial class Craft
@@ -52,7 +53,7 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Craft
     {
-        public static PassiveTree.RunicCraft.Craft.Outcome Commit(Container c, System.Collections.Generic.IList<string> mods) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.RunicCraft.Craft.Outcome Commit(Container c, System.Collections.Generic.IList<string> mods) { return default; }
     }
     public partial class AlloyDef
     {
@@ -70,7 +71,7 @@ namespace PassiveTree.RunicCraft
     {
         public static System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme> Themes { get; set; } = new System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme>();
         public static int Level(object gate, PassiveTree.RunicCraft.Enchants.Theme theme) { return default; }
-        public static bool HasBossRows(string source) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool HasBossRows(string source) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Fits(ItemDrop.ItemData it) { return default; }
         public static List<PassiveTree.RunicCraft.Enchants.Row> Rows { get; set; } = new List<PassiveTree.RunicCraft.Enchants.Row>();
         public partial class Row { public PassiveTree.RunicCraft.Enchants.Theme Theme { get; set; } }
@@ -84,9 +85,9 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Potential
     {
-        public static bool Eligible(ItemDrop.ItemData item) { return default; }
-        public static float Bonus(ItemDrop.ItemData item) { return default; }
-        public static void Of(ItemDrop.ItemData item, ref int current, ref int maximum) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Eligible(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Bonus(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Of(ItemDrop.ItemData item, ref int current, ref int maximum) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Set(ItemDrop.ItemData itemData, int count, int count2) {  }
     }
     public partial class GlyphDef

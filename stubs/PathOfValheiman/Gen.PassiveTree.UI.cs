@@ -69,30 +69,27 @@ namespace PassiveTree.UI
         public static UnityEngine.UI.Button Button(UnityEngine.Transform parent, string label, UnityEngine.Vector2 anchor, UnityEngine.Vector2 position, UnityEngine.Vector2 size, UnityEngine.Events.UnityAction click, float a6, bool primary, object a8) { return default; }
         public static void Stretch(UnityEngine.GameObject gameObject, float a1, float a2, float a3, float a4) {  }
         public static UnityEngine.Color Danger { get; set; }
-        public static UnityEngine.UI.Graphic Image(UnityEngine.RectTransform _content, string a1, UnityEngine.Sprite white, UnityEngine.Color white2) { return default; }
         public static System.Action<bool> PinMark(UnityEngine.RectTransform _tooltip) { return default; }
         public static UnityEngine.Sprite ArtButton(string a0) { return default; }
         public static UnityEngine.Texture2D Zone(string a0, bool a1) { return default; }
-        public static TMPro.TextMeshProUGUI Text(RectTransform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment) { return Text(parent, name, text, size, color, alignment, false); }
-        public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment, bool title) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var label = go.AddComponent<TMPro.TextMeshProUGUI>(); label.text = text; label.fontSize = size; label.color = color; return label; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static TMPro.TextMeshProUGUI Text(RectTransform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment) { return Text(parent, name, text, size, color, alignment, false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment, bool title) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var label = go.AddComponent<TMPro.TextMeshProUGUI>(); label.text = text; label.fontSize = size; label.color = color; return label; }
+        public static UnityEngine.UI.Image Image(Transform parent, string name, Sprite sprite, Color color) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var image = go.AddComponent<UnityEngine.UI.Image>(); image.sprite = sprite; image.color = color; return image; }
     }
     public partial class SearchText
     {
-        public static string FoldForSearch(string value) { return (value ?? "").ToLowerInvariant(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string FoldForSearch(string value) { return (value ?? "").ToLowerInvariant(); }
     }
     public partial class SearchScan
     {
-        public static void Step(System.Collections.Generic.List<(string Id, string Search)> _index, System.Collections.Generic.List<string> terms, ref int cursor, bool a3, int count, System.Collections.Generic.HashSet<string> _hits, System.Collections.Generic.List<string> autocomplete) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Step(List<(string Id, string Search)> index, List<string> terms, ref int cursor, bool all, int budget, HashSet<string> hits, List<string> autocomplete) { if (index == null || terms == null || hits == null) return true; int end = Math.Min(index.Count, cursor + Math.Max(0, budget)); for (; cursor < end; cursor++) { var row = index[cursor]; bool ok = all; foreach (var term in terms) { bool has = row.Search != null && row.Search.Contains(term); ok = all ? ok && has : ok || has; } if (ok) hits.Add(row.Id); } return cursor >= index.Count; }
     }
     public partial class SearchVisualPolicy
     {
-        public static bool DimNode(bool searching, bool hit, bool allocated, bool queued, bool refund) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool DimNode(bool searching, bool hit, bool allocated, bool queued, bool refund) { return default; }
     }
     public partial class TreeSearchInput
     {
-        public static void FocusAll() {  }
-        public static void Blur() {  }
-        public static void ClearQuery() {  }
         public void SetTextWithoutNotify(string a0) {  }
         public UnityEngine.Events.UnityEvent<string> onValueChanged { get; set; } = new UnityEngine.Events.UnityEvent<string>();
         public UnityEngine.Events.UnityEvent<string> onSelect { get; set; } = new UnityEngine.Events.UnityEvent<string>();
@@ -101,6 +98,9 @@ namespace PassiveTree.UI
         public UnityEngine.UI.Graphic placeholder { get; set; }
         public Action EscapeKey;
         public Action<bool> FinishEditing;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void FocusAll() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Blur() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ClearQuery() { SetTextWithoutNotify(""); }
     }
     public partial class LinkView
     {

@@ -18,11 +18,11 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)] public static void DeriveAttributes(PassiveTree.StatSet statSet) {  }
         public static PassiveTree.Progress Current { get; set; }
         public static string PayLabel() { return PayWith == PassiveTree.Progress.RespecPay.Eyes ? "eyes" : "coins"; }
-        public static void RecomputeStats() { }
         public Player Owner { get; set; }
         public int Purse() { return 0; }
         public PassiveTree.StatSet Stats { get; set; } = new PassiveTree.StatSet();
         public static int PointCost { get; set; } = 1;
+        [MethodImpl(MethodImplOptions.NoInlining)] public void RecomputeStats() { }
     }
     public partial class EnemyDifficulty
     {
@@ -31,7 +31,7 @@ namespace PassiveTree
         public static float BossShare(PassiveTree.EnemyDifficulty.Stage native, bool a1, float a2) { return default; }
         public static bool SystemOn { get; set; }
         public static void SetScaledMaxHealth(Character body, float maximum) {  }
-        public static void Ensure(Character body) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character character) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void StageAt(UnityEngine.Vector3 vector3) {  }
@@ -52,7 +52,7 @@ namespace PassiveTree
     public partial class CreatureStars
     {
         public static bool ForeignLevels { get; set; }
-        public static bool RealBoss(Character body) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool RealBoss(Character body) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool OwnStars(Character character) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CreatureManagerOwnsLevels(BepInEx.PluginInfo pluginInfo) { return default; }
     }
@@ -83,12 +83,12 @@ namespace PassiveTree
     public partial class Rarity
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanHave(ItemDrop.ItemData item) { return default; }
-        public static void Set(ItemDrop.ItemData candidate, PassiveTree.ItemRarity magic) {  }
-        public static bool Fixed(ItemDrop.ItemData donor, ref PassiveTree.ItemRarity rarity) { return default; }
         public static PassiveTree.ItemRarity Capped(ItemDrop.ItemData item, PassiveTree.ItemRarity rarity) { return default; }
-        public static PassiveTree.ItemRarity Of(ItemDrop.ItemData item) { PassiveTree.ItemRarity r; return item != null && item.m_customData != null && item.m_customData.TryGetValue("pt.rarity", out var s) && Enum.TryParse(s, out r) ? r : PassiveTree.ItemRarity.Common; }
-        public static PassiveTree.Rarity.Def Of(PassiveTree.ItemRarity rarity) { return new PassiveTree.Rarity.Def { Rarity = rarity, Name = Color.white }; }
         public partial class Def { public PassiveTree.ItemRarity Rarity { get; set; } public Color Name { get; set; } }
+        public static bool Fixed(ItemDrop.ItemData item, out PassiveTree.ItemRarity rarity) { rarity = Of(item); return false; }
+        public static PassiveTree.ItemRarity Of(ItemDrop.ItemData item) { PassiveTree.ItemRarity r; string s; return item != null && item.m_customData != null && item.m_customData.TryGetValue("pt.rarity", out s) && Enum.TryParse(s, true, out r) ? r : PassiveTree.ItemRarity.Common; }
+        public static PassiveTree.Rarity.Def Of(PassiveTree.ItemRarity rarity) { return new PassiveTree.Rarity.Def { Rarity = rarity, Name = Color.white }; }
+        public static void Set(ItemDrop.ItemData item, PassiveTree.ItemRarity rarity) { if (item != null && item.m_customData != null) item.m_customData["pt.rarity"] = rarity.ToString().ToLowerInvariant(); }
     }
     public partial class Jewels
     {
@@ -113,7 +113,6 @@ namespace PassiveTree
         public static bool HasUnique(string id) { return default; }
         public static PassiveTree.LootAffixes.Def Find(string affix) { return default; }
         public static PassiveTree.LootAffixes.Def AllocatesNode { get; set; }
-        public static System.Collections.Generic.List<PassiveTree.LootAffixes.Def> WombPenalties { get; set; } = new System.Collections.Generic.List<PassiveTree.LootAffixes.Def>();
         public static PassiveTree.LootAffixes.Def SkeletonArchers { get; set; }
         public static PassiveTree.LootAffixes.Def SkeletonMages { get; set; }
         public static PassiveTree.LootAffixes.Def JewelFreeAround { get; set; }
@@ -152,6 +151,7 @@ namespace PassiveTree
         public static string PathOf(string reference) { return null; }
         private static Dictionary<string, string> CrownStat = new Dictionary<string, string>();
         private static Dictionary<string, PassiveTree.LootAffixes.UniqueDef> uniques = new Dictionary<string, PassiveTree.LootAffixes.UniqueDef>();
+        public static PassiveTree.LootAffixes.Def[] WombPenalties { get; set; } = new PassiveTree.LootAffixes.Def[0];
     }
     public partial class Rings
     {
@@ -162,8 +162,8 @@ namespace PassiveTree
     }
     public partial class BiomeLevels
     {
-        public static Heightmap.Biome BiomeAt(int level) { return default; }
-        public static int Of(Heightmap.Biome floorBiome) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(int level) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Of(Heightmap.Biome floorBiome) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareOfLevel(int count, int count2) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareAt(UnityEngine.Vector3 vector3, int count) {  }
         private static Dictionary<Heightmap.Biome, int> levels = new Dictionary<Heightmap.Biome, int>();
@@ -188,35 +188,38 @@ namespace PassiveTree
     }
     public partial class ItemCorruption
     {
-        public static bool Is(ItemDrop.ItemData item) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Corrupt(ItemDrop.ItemData it, System.Random rng, bool allowDestroy) { return default; }
         public static string LastDetail { get; set; }
         public static PassiveTree.ItemCorruption.Outcome Last { get; set; }
         public static void Set(ItemDrop.ItemData candidate) {  }
-        public static bool BornCorrupted(ItemDrop.ItemData id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Pick(System.Random random, bool flag) { return default; }
         public static PassiveTree.ItemCorruption.Outcome? Forced { get; set; }
+        public static bool BornCorrupted(ItemDrop.ItemData item) { return item != null && item.m_customData != null && item.m_customData.ContainsKey("pt.corrupt.born"); }
+        public static bool BornCorrupted(string id) { return false; }
+        public static bool Is(ItemDrop.ItemData item) { string s; return item != null && item.m_customData != null && item.m_customData.TryGetValue("pt.corrupt", out s) && s == "1"; }
     }
     public partial class ItemAffixes
     {
-        public static void Invalidate(ItemDrop.ItemData original) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Invalidate(ItemDrop.ItemData original) {  }
     }
     public partial class Identify
     {
-        public static bool Unidentified(ItemDrop.ItemData it) { return default; }
         public static bool Armed { get; set; }
         public static Newtonsoft.Json.Linq.JToken Relevant(ItemDrop.ItemData donor) { return default; }
-        public static bool ArmFromChest(Container chest, string recreationSlot) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ArmFromChest(Container chest, string recreationSlot) { return default; }
         public static void Birth(ItemDrop.ItemData item) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanTarget(ItemDrop.ItemData rune, ItemDrop.ItemData item) { return default; }
         public static bool ShiftHeld { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Disarm() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void RuneTarget(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void RuneRightClick(InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void MarkHandled() {  }
         public static ItemDrop.ItemData ArmedSigil { get; set; }
         private static ItemDrop.ItemData armed;
         private static Container armedChest;
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void CancelRune() { armed = null; armedChest = null; }
+        private static class Cursor { [MethodImpl(MethodImplOptions.NoInlining)] public static void Show(Sprite icon) { } }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool RuneTarget(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item) { return true; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool RuneRightClick(InventoryGrid grid, ItemDrop.ItemData item) { return true; }
+        public static bool Unidentified(ItemDrop.ItemData it) { return it != null && it.m_customData != null && it.m_customData.ContainsKey("pt.unid"); }
     }
     public partial class Influences
     {
@@ -289,8 +292,9 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Rerollable(ItemDrop.ItemData item) { return default; }
         public static void Reroll(ItemDrop.ItemData clone, System.Random rng) {  }
         public static void Roll(ItemDrop.ItemData item, System.Random rng) {  }
-        public static List<(PassiveTree.Implicits.Def def, int value)> Ranges(ItemDrop.ItemData donor) { return new List<(PassiveTree.Implicits.Def def, int value)>(); }
         public static List<(PassiveTree.Implicits.Def def, int value)> Of(ItemDrop.ItemData query) { return new List<(PassiveTree.Implicits.Def def, int value)>(); }
+        private static Dictionary<string, List<(PassiveTree.Implicits.Def Def, int Minimum, int Maximum)>> bases = new Dictionary<string, List<(PassiveTree.Implicits.Def Def, int Minimum, int Maximum)>>();
+        public static Dictionary<string, (int Minimum, int Maximum)> Ranges(ItemDrop.ItemData donor) { return new Dictionary<string, (int Minimum, int Maximum)>(); }
     }
     public partial class Implicits
     {
@@ -301,14 +305,16 @@ namespace PassiveTree
             public int Min { get; set; }
             public int Max { get; set; }
             public System.Delegate Shown { get; set; }
-            public System.Delegate Grants { get; set; }
             public System.Delegate GrantsMany { get; set; }
+            public Func<int, PassiveTree.Mod> Grants { get; set; }
         }
     }
     public partial class Tunables
     {
         public static float Of(string id) { return default; }
         public static List<PassiveTree.Tunables.Knob> All { get; set; } = new List<PassiveTree.Tunables.Knob>();
+        private static readonly Dictionary<string, PassiveTree.Tunables.Knob> byId = new Dictionary<string, PassiveTree.Tunables.Knob>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, float> edits = new Dictionary<string, float>(StringComparer.Ordinal);
     }
     public partial class Subjects
     {
@@ -338,8 +344,8 @@ namespace PassiveTree
     {
         public partial class UniqueDef
         {
-            public System.Delegate Custom { get; set; }
-            public System.Collections.Generic.List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)> Groups { get; set; } = new System.Collections.Generic.List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)>();
+            public Delegate Custom;
+            public List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)> Groups = new List<(PassiveTree.LootAffixes.Def[] Pool, int Pick)>();
         }
     }
     public partial class LootAffixes
@@ -353,11 +359,11 @@ namespace PassiveTree
             public bool ThemeRef { get; set; }
             public System.Delegate Shown { get; set; }
             public string Text { get; set; }
-            public System.Collections.Generic.List<PassiveTree.LootAffixes.Tier> Tiers { get; set; } = new System.Collections.Generic.List<PassiveTree.LootAffixes.Tier>();
             public int Weight { get; set; }
             public bool Whole { get; set; }
             public Newtonsoft.Json.Linq.JToken SmallNodes { get; set; }
             public PassiveTree.LootAffixes.Slot Place { get; set; }
+            public PassiveTree.LootAffixes.Tier[] Tiers { get; set; } = new PassiveTree.LootAffixes.Tier[0];
         }
     }
     public partial class Tree
@@ -422,7 +428,7 @@ namespace PassiveTree
     }
     public partial class ForgeHost
     {
-        public static bool Eligible(ItemDrop.ItemData item) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Eligible(ItemDrop.ItemData item) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool EligibleKind(ItemDrop.ItemData it) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Animate(Player player, PassiveTree.ForgeHost.Slot slot) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float T(string id) { return default; }
@@ -451,16 +457,13 @@ namespace PassiveTree
             public float ReviveAt;
             public float ReadyAt;
             public bool Alive { get; set; }
+            public float LastH;
+            public float LastK;
         }
     }
     public partial class RarityMods
     {
         public static PassiveTree.RarityMods.Mod Read(ZDO a0) { return default; }
-    }
-    public partial class BallistaPiece
-    {
-        public ZNetView GetComponent() { return default; }
-        public long Builder { get; set; }
     }
     public partial class RuneChest
     {
@@ -486,20 +489,19 @@ namespace PassiveTree
     }
     public partial class MinionLife
     {
-        public static bool Active { get; set; }
-        public static long KeeperId { get; set; }
-        public Character GetComponent() { return default; }
-        public static void Take() { }
+        public bool Active { get; set; }
+        public long KeeperId { get; set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Take(HitData hit) { }
     }
     public partial class Effects
     {
-        public static void Refresh(Player player) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(Player player) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void ScaleAilment(SEMan sEMan, int count, float amount) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void NearFire(UnityEngine.Vector3 vector3) {  }
     }
     public partial class CreatureBonuses
     {
-        public static float MinionAttackSpeed(Character c) { return 1f; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float MinionAttackSpeed(Character c) { return 1f; }
     }
     public partial class StatSet
     {
@@ -786,10 +788,25 @@ namespace PassiveTree
     public partial class StarterStaves
     {
         private static Dictionary<string, float> blastDivisors = new Dictionary<string, float>();
+        private static readonly HashSet<string> volleyStaves = new HashSet<string>(StringComparer.Ordinal);
     }
     public partial class WombOfCorruption
     {
         private static PassiveTree.Stat[][] PenaltyStats = new PassiveTree.Stat[0][];
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool Drops(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return false; }
+    }
+    public partial class BallistaPiece
+    {
+        public long Builder { get; set; }
+    }
+    public partial class WeaponProcs
+    {
+        private struct Chances { public float Primary; public float Secondary; }
+    }
+    public partial class VanillaResists
+    {
+        public partial class Marked { }
+        public partial class Ledger { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Layer(HitData hit, PassiveTree.VanillaResists.Marked marked, PassiveTree.VanillaResists.Ledger ledger, HitData.DamageType type, float amount) { }
     }
 }

@@ -66,13 +66,14 @@ namespace Valheiman.Api
     public partial class Items
     {
         public static string Kind(ItemDrop.ItemData donor) { return default; }
-        public static bool IsIdentified(ItemDrop.ItemData item) { return default; }
         public static int AffixLimit(Valheiman.Api.Rarity magic, Valheiman.Api.AffixPlace prefix) { return default; }
-        public static Valheiman.Api.Rarity RarityOf(ItemDrop.ItemData item) { return default; }
-        public static int ItemLevel(ItemDrop.ItemData item) { return default; }
-        public static bool IsCorrupted(ItemDrop.ItemData item) { return default; }
         public static IReadOnlyList<Valheiman.Api.SocketInfo> Sockets(ItemDrop.ItemData item) { return new List<Valheiman.Api.SocketInfo>(); }
         public static IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item) { return new List<Valheiman.Api.AffixInfo>(); }
+        public static bool IsCorrupted(ItemDrop.ItemData item) { return PassiveTree.ItemCorruption.Is(item); }
+        public static bool IsIdentified(ItemDrop.ItemData item) { return item != null && !PassiveTree.Identify.Unidentified(item); }
+        public static Valheiman.Api.Rarity RarityOf(ItemDrop.ItemData item) { var r = PassiveTree.Rarity.Of(item); return r == PassiveTree.ItemRarity.Magic ? Valheiman.Api.Rarity.Magic : r == PassiveTree.ItemRarity.Common ? Valheiman.Api.Rarity.Normal : Valheiman.Api.Rarity.Rare; }
+        public static int ItemLevel(ItemDrop.ItemData item) { return PassiveTree.Loot.GearEnvelope.Has(item) ? PassiveTree.Loot.GearEnvelope.Of(item).ItemLevel : 0; }
+        public static IReadOnlyList<Valheiman.Api.ImplicitInfo> Implicits(ItemDrop.ItemData item) { return new List<Valheiman.Api.ImplicitInfo>(); }
     }
     public partial class SocketInfo
     {
@@ -153,5 +154,12 @@ namespace Valheiman.Api
     public partial class Progression
     {
         public static bool TreeOpen { get { return PassiveTree.UI.TreeWindow.IsOpen; } }
+    }
+    public partial class ImplicitInfo
+    {
+        public string Id { get; set; }
+        public float Min { get; set; }
+        public float Max { get; set; }
+        public float Value { get; set; }
     }
 }

@@ -18,7 +18,6 @@ namespace PassiveTree
     }
     public partial class Attrs { }
     public partial class Ballista { }
-    public partial class BallistaPiece { }
     public partial class Belts
     {
         public partial class Kind { }
@@ -103,7 +102,6 @@ namespace PassiveTree
         public enum Slot {  }
     }
     public partial class LootFilter { }
-    public partial class MinionLife { }
     public partial class MinionSacrifice { }
     public partial class Minions
     {
@@ -185,6 +183,8 @@ namespace PassiveTree
     public enum Trigger {  }
     public enum Condition {  }
     public enum AffixSource {  }
+    public partial class BallistaPiece : UnityEngine.MonoBehaviour { }
+    public partial class MinionLife : UnityEngine.MonoBehaviour { }
 }
 namespace PassiveTree.Gear
 {
@@ -289,10 +289,7 @@ namespace PassiveTree.Encounters
         public enum Op {  }
     }
     public partial class EncounterWorld { }
-    public partial class Finds
-    {
-        public partial class Items { }
-    }
+    public partial class Finds { }
     public partial class Layout
     {
         public partial class Part { }
@@ -383,7 +380,7 @@ namespace PassiveTree.UI
     }
     public partial class NodeView : UnityEngine.MonoBehaviour { }
     public partial class TreeSwitchFeedback : UnityEngine.MonoBehaviour { }
-    public partial class LinkMesh : UnityEngine.UI.Graphic { }
+    public partial class LinkMesh : UnityEngine.UI.MaskableGraphic { }
     public partial class TreeSearchInput : TMPro.TMP_InputField { }
 }
 namespace Valheiman.Api
@@ -414,4 +411,5 @@ namespace Valheiman.Api
     public enum XpKind { Combat }
     public enum AffixPlace { Prefix, Suffix }
     public enum CellKind { Trinkets, Utility }
+    public partial class ImplicitInfo { }
 }

@@ -160,7 +160,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
-    public Transform GetHeadPoint() => m_head != null ? m_head : transform;
+    public Vector3 GetHeadPoint() => m_head != null ? m_head.position : transform.position + Vector3.up * 1.8f;
     public float GetLiquidLevel() => -10000f;
     public Animator GetAnimator() => m_animator;
     public Rigidbody GetBody() => m_body;
@@ -614,7 +614,6 @@ public class Player : Humanoid
     public List<string> GetTrophies() => new List<string>(m_trophies);
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
     public bool HaveRequirements(Piece piece, RequirementMode mode) => true;
-    public Vector3 GetHeadPoint2() => transform.position + Vector3.up * 1.8f;
 
     [MethodImpl(MethodImplOptions.NoInlining)] public void AddKnownItem(ItemDrop.ItemData item) { m_knownMaterial.Add(item.m_shared.m_name); }
     [MethodImpl(MethodImplOptions.NoInlining)] public void ResetCharacterKnownItems() { m_knownMaterial.Clear(); }
@@ -681,11 +680,12 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public new void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    public new bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         m_teleporting = false;
         transform.position = pos;
         transform.rotation = rot;
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

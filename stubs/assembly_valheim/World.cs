@@ -703,9 +703,9 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool m_supports = true;
     public bool m_triggerPrivateArea = true;
     public HitData.DamageModifiers m_damages;
-    public GameObject m_snow;
-    public GameObject m_snowWorn;
-    public GameObject m_snowBroken;
+    public MeshRenderer m_snow;
+    public MeshRenderer m_snowWorn;
+    public MeshRenderer m_snowBroken;
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;

@@ -3,7 +3,7 @@ using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using PassiveTree;
-using PassiveTree.RuneChest;
+using static PassiveTree.RuneChest;
 using UnityEngine;
 using Object = UnityEngine.Object;
 namespace Beyond.Plugin.Integration;

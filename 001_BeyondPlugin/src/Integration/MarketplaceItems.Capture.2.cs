@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Beyond.Core;
 using Valheiman.Api;
+using Rarity = Valheiman.Api.Rarity;
 using MarketplaceCodec = Beyond.Plugin.Integration.MarketplaceItemsCodec;
 
 namespace Beyond.Plugin.Integration

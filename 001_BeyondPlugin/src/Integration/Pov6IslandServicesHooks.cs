@@ -3,6 +3,7 @@ using Beyond.Core;
 using HarmonyLib;
 using PassiveTree;
 using PassiveTree.Encounters;
+using HallMaps = PassiveTree.Encounters.HallMaps;
 using PassiveTree.RunicCraft;
 using System;
 using System.Collections;

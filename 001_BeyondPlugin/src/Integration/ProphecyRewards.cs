@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using PassiveTree;
 using PassiveTree.Loot;
 using Valheiman.Api;
+using Rarity = PassiveTree.Rarity;
 
 // Frontend prophecy evaluation delegates to the exact native LootDrops families.
 internal static class ProphecyRewards
