@@ -22,7 +22,7 @@ namespace BeyondHost
         public LocalHost(string folder)
         {
             Directory.CreateDirectory(folder);
-            Paths.GameRootPath = folder;
+            Paths.GameRootPath = Path.Combine(folder, "game");
             Environment.SetEnvironmentVariable("BEYOND_LOCAL_DATA", Path.Combine(folder, "local"));
             BepInEx.Logging.Logger.LineWritten += _log.Add;
             // The game's own world: this machine hosts it, with developer commands on.
@@ -36,21 +36,19 @@ namespace BeyondHost
             var player = new GameObject("Player").AddComponent<Player>();
             player.m_playerID = 1001;
             player.SetLocalPlayer();
-            // The loader's entries for the plug-ins this one needs.
-            Register("com.jotunn.jotunn", "Jotunn", "2.30.2");
-            Register("treextr.pathofvalheiman", "PathOfValheiman", "6.0.16");
+            // Jotunn's entry and its GUI canvases, as once the game's menu scene is up.
+            Chainloader.PluginInfos["com.jotunn.jotunn"] = new PluginInfo { Metadata = new BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.2") };
+            GUIManager.CreateCustomGUI();
         }
 
         public IReadOnlyList<string> Log => _log;
 
-        private static void Register(string guid, string name, string version) =>
-            Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
-
-        /// <summary>Starts every plug-in class of the assembly as the loader would, then raises the game's registration events.</summary>
-        public void Start(Assembly assembly)
+        /// <summary>Starts every plug-in class of the assemblies, in order, as the loader would, then raises the game's registration events.</summary>
+        public void Start(params Assembly[] assemblies)
         {
             _plugin = new GameObject("BepInEx_Manager");
-            foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
+            _plugin.AddComponent<ThreadingHelper>();
+            foreach (Type type in assemblies.SelectMany(a => a.GetTypes()).Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
                 _plugin.AddComponent(type);
             PrefabManager.InvokeOnVanillaPrefabsAvailable();
             PrefabManager.InvokeOnPrefabsRegistered();

@@ -15,7 +15,7 @@ namespace Valheiman.Api
         public static readonly System.Version ModVersion = new System.Version(6, 0, 16);
         private static readonly HashSet<string> Capabilities = new HashSet<string>(StringComparer.Ordinal)
         {
-            "affixes.catalog", "affixes.custom", "ascendancies", "attributes", "ballistas", "creatures", "difficulty",
+            "affixes.catalog", "affixes.custom", "ascendancies", "attributes", "ballistas", "creatures", "creatures.leave-alone", "difficulty",
             "equipment", "events", "gems", "hud", "hud.claim", "items.details", "items.kinds", "progress", "shield",
             "stats", "trees", "trees.custom",
         };

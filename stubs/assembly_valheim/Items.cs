@@ -510,6 +510,9 @@ public class Inventory
 
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
 
+    // The form the plug-in asks for by reflection; the flag is passed false and changes nothing here.
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool flag) => AddItem(item, amount, x, y);
+
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
     {
         amount = Math.Min(amount, item.m_stack);
