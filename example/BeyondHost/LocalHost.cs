@@ -23,6 +23,7 @@ namespace BeyondHost
         {
             Directory.CreateDirectory(folder);
             Paths.GameRootPath = Path.Combine(folder, "game");
+            Utils.SetSaveDataPath(Path.Combine(folder, "save"));
             Environment.SetEnvironmentVariable("BEYOND_LOCAL_DATA", Path.Combine(folder, "local"));
             BepInEx.Logging.Logger.LineWritten += _log.Add;
             // The game's own world: this machine hosts it, with developer commands on.

@@ -92,10 +92,28 @@ namespace PassiveTree.UI
         public static void Close() { shown = null; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui) { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void TakeAll(InventoryGui gui) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void PlaceStacks(InventoryGui gui) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void DropOutside(InventoryGui gui) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void DepositClick(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod) { }
+        // The mod's hooks on the game's inventory callbacks while the rune chest is shown: the chest takes them over.
+        private static class TakeAll
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui) { return shown == null; }
+        }
+        private static class PlaceStacks
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui) { return shown == null; }
+        }
+        private static class DropOutside
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui) { return shown == null; }
+        }
+        private static class DepositClick
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod)
+            {
+                if (shown == null || item == null || grid == null) return true;
+                PassiveTree.RuneChest.Deposit(shown, grid.GetInventory(), item, item.m_stack, mod == InventoryGrid.Modifier.Move);
+                return false;
+            }
+        }
 
     }
 
@@ -107,10 +125,34 @@ namespace PassiveTree.UI
         public static Container Current { get { return shown; } }
         public static void Open(Container container) { shown = container; }
         public static void Close() { shown = null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui)
+        {
+            if (gui == null || shown == null) return;
+            // The anvil takes the place of the game's container panel while it is shown.
+            if (gui.m_container != null) gui.m_container.gameObject.SetActive(false);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void OnForge() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void OnUpgrade() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnRepair() { }
+        // The mod's hooks on the game's inventory callbacks while the anvil is shown: the anvil takes them over.
+        private static class TakeAll
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui) { return shown == null; }
+        }
+        private static class DropOutside
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui) { return shown == null; }
+        }
+        private static class Deposit
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+            {
+                if (shown == null || item == null || grid == null) return true;
+                PassiveTree.RunicCraft.Anvil.Deposit(shown, grid.GetInventory(), item, item.m_stack);
+                return false;
+            }
+        }
 
     }
 }
@@ -123,46 +165,55 @@ namespace PassiveTree
         {
             return item == null ? null : item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
         }
-        private static Store StoreOf(Container container) { return container == null ? null : container.GetComponent<Store>(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return StoreOf(container) != null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Deposit(Container container, Inventory inventory, ItemDrop.ItemData item, int count, bool all)
+        private static Store StoreOf(Container c) { return c == null ? null : c.GetComponent<Store>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container c) { return StoreOf(c) != null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Deposit(Container c, Inventory from, ItemDrop.ItemData item, int amount, bool all)
         {
-            Store store = StoreOf(container); string key = KeyOf(item);
-            if (store == null || key == null || count < 1 || item.m_stack < count) return false;
-            if (inventory != null && !inventory.RemoveItem(item, count)) return false;
+            Store store = StoreOf(c); string key = KeyOf(item);
+            if (store == null || key == null || amount < 1 || item.m_stack < amount) return false;
+            if (from != null && !from.RemoveItem(item, amount)) return false;
             Balance balance;
             if (!store.Book.TryGetValue(key, out balance)) store.Book[key] = balance = new Balance { Sample = item.Clone() };
-            balance.Count += count;
+            balance.Count += amount;
             return true;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int Withdraw(Container container, string id, Inventory inventory)
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Withdraw(Container c, string id, Inventory to)
         {
-            Store store = StoreOf(container); Balance balance;
+            Store store = StoreOf(c); Balance balance;
             if (store == null || id == null || !store.Book.TryGetValue(id, out balance) || balance.Count <= 0 || balance.Sample == null) return 0;
             int take = (int)System.Numerics.BigInteger.Min(balance.Count, Math.Max(1, balance.Sample.m_shared.m_maxStackSize));
             ItemDrop.ItemData stack = balance.Sample.Clone(); stack.m_stack = take;
-            if (inventory != null && !inventory.AddItem(stack)) return 0;
+            if (to != null && !to.AddItem(stack)) return 0;
             balance.Count -= take;
             if (balance.Count <= 0) store.Book.Remove(id);
             return take;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Spend(Container container, string id, int count)
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Spend(Container c, string id, int count)
         {
-            Store store = StoreOf(container); Balance balance;
+            Store store = StoreOf(c); Balance balance;
             if (store == null || id == null || count < 0 || !store.Book.TryGetValue(id, out balance) || balance.Count < count) return false;
             balance.Count -= count;
             return true;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refund(Container container, string id, int count)
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refund(Container c, string id, int count)
         {
-            Store store = StoreOf(container); Balance balance;
+            Store store = StoreOf(c); Balance balance;
             if (store == null || id == null || count < 1) return;
             if (!store.Book.TryGetValue(id, out balance)) store.Book[id] = balance = new Balance();
             balance.Count += count;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Sample(Container container, string id)
+        // Who may use a chest: any chest that has its store is open, writable and granted here.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Writable(Container c) { return StoreOf(c) != null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Open(Container c) { return StoreOf(c) != null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Granted(Container c) { return StoreOf(c) != null; }
+        private static class Stack
         {
-            Store store = StoreOf(container); Balance balance;
+            // A chest's "stack all" goes to its rune book, not to the game's container.
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Container c) { return StoreOf(c) == null; }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Sample(Container c, string id)
+        {
+            Store store = StoreOf(c); Balance balance;
             return store != null && id != null && store.Book.TryGetValue(id, out balance) ? balance.Sample : null;
         }
         /// <summary>The rune balances of one chest, kept on the chest itself.</summary>
@@ -183,8 +234,8 @@ namespace PassiveTree.RunicCraft
 {
     public partial class Anvil
     {
-        private static Store StoreOf(Container container) { return container == null ? null : container.GetComponent<Store>(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container container) { return StoreOf(container) != null; }
+        private static Store StoreOf(Container c) { return c == null ? null : c.GetComponent<Store>(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Is(Container c) { return StoreOf(c) != null; }
         public static bool Deposit(Container c, Inventory from, ItemDrop.ItemData item, int amount)
         {
             Store store = StoreOf(c); string key = PassiveTree.RuneChest.KeyOf(item);
@@ -204,11 +255,16 @@ namespace PassiveTree.RunicCraft
             if (had - take > 0) store.Stock[id] = had - take; else store.Stock.Remove(id);
             return take;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string[] Slots(Container container) { Store store = StoreOf(container); return store == null ? new string[0] : (string[])store.SlotIds.Clone(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void SetSlots(Container container, string[] ids, int count)
+        private static class Stack
         {
-            Store store = StoreOf(container); if (store == null || ids == null) return;
-            var kept = new string[Math.Max(0, Math.Min(count, ids.Length))]; Array.Copy(ids, kept, kept.Length); store.SlotIds = kept;
+            // An anvil's "stack all" goes to its stock, not to the game's container.
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Container c) { return StoreOf(c) == null; }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string[] Slots(Container c) { Store store = StoreOf(c); return store == null ? new string[0] : (string[])store.SlotIds.Clone(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void SetSlots(Container c, string[] shared, int open)
+        {
+            Store store = StoreOf(c); if (store == null || shared == null) return;
+            var kept = new string[Math.Max(0, Math.Min(open, shared.Length))]; Array.Copy(shared, kept, kept.Length); store.SlotIds = kept;
         }
         /// <summary>The stock of one anvil, kept on the anvil itself.</summary>
         public partial class Store
@@ -231,6 +287,7 @@ namespace PassiveTree.RunicCraft
             }
             public bool Damaged { [MethodImpl(MethodImplOptions.NoInlining)] get { return false; } }
             [MethodImpl(MethodImplOptions.NoInlining)] private void RPC_Claim(long sender) { }
+            [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
         }
     }
 }

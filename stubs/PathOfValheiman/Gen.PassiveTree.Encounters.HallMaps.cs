@@ -15,9 +15,9 @@ namespace PassiveTree.Encounters.HallMaps
         public static int Price(PassiveTree.Encounters.HallMaps.RoomDef room) { return 0; }
         public static List<PassiveTree.Encounters.HallMaps.RoomDef> Offerable(int level) { return new List<PassiveTree.Encounters.HallMaps.RoomDef>(); }
         public static List<PassiveTree.Encounters.HallMaps.RoomDef> Make(string eventId, int seed, int level) { return new List<PassiveTree.Encounters.HallMaps.RoomDef>(); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string UseRenewal(Player player) { return null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ServerRenew(string requester, string id, ref string why) { return false; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static string RenewNow(Player player, string id) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string UseRenewal(Player p) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ServerRenew(string requester, string target, ref string why) { return false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string RenewNow(Player player, string target) { return null; }
     }
     public partial class ShopRow
     {

@@ -29,9 +29,9 @@ namespace PassiveTree.Encounters
     {
         public static string Pack(ItemDrop.ItemData item) { return default; }
         public static bool OpenTo(Player player, ItemDrop.ItemData item, int level) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnAsk(long sender, ZPackage zPackage) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Deliver(PassiveTree.Encounters.Merchants.Entry entry, ZDOID? zDOID, UnityEngine.Vector3 vector3) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Settle(ZDOID zDOID, UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnAsk(long sender, ZPackage pkg) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Deliver(PassiveTree.Encounters.Merchants.Entry e, ZDOID? where, UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Settle(ZDOID zid, UnityEngine.Vector3 vector3) {  }
         public static PassiveTree.Encounters.Merchants.Cat[] Cats { get; set; } = new PassiveTree.Encounters.Merchants.Cat[0];
         public static List<GameObject> Bases(PassiveTree.Encounters.Merchants.Cat cat, Player player, int level) { return new List<GameObject>(); }
         public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return 0; }
@@ -44,7 +44,7 @@ namespace PassiveTree.Encounters
     {
         public static bool CanAppear(int level, object a1) { return default; }
         public static string Title { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zdo, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
@@ -82,7 +82,7 @@ namespace PassiveTree.Encounters
     public partial class Sigrid
     {
         public static string Title { get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zDO, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Encounters.EncounterDesk.Code Serve(ZDO zdo, PassiveTree.Encounters.EncounterDesk.Op op, ref int count, long sender, long sender2) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public bool Interact(Humanoid humanoid, bool flag, bool flag2) { return default; }
@@ -123,5 +123,31 @@ namespace PassiveTree.Encounters
     public partial class Finds
     {
         public static List<string> Items(ZDO actor) { return new List<string>(); }
+    }
+    public partial class MerchantSale
+    {
+        /// <summary>Sells the item to the merchant for its value; returns why not, or null when sold.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public static string Sell(Player player, ItemDrop.ItemData item, ZDOID merchant, Action<string, int, bool> done)
+        {
+            if (player == null || item == null) return "Nothing to sell.";
+            int price = item.GetValue();
+            if (price <= 0) return "The merchant does not buy this.";
+            if (!player.GetInventory().RemoveItem(item, item.m_stack)) return "The item is gone.";
+            if (done != null) done(item.m_shared.m_name, price, true);
+            return null;
+        }
+    }
+    public partial class MerchantsUi
+    {
+        public static readonly List<ItemDrop.ItemData> Stock = new List<ItemDrop.ItemData>();
+        /// <summary>Buys the listed row; false when the row is not listed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Buy(int index)
+        {
+            if (index < 0 || index >= Stock.Count || Player.m_localPlayer == null) return false;
+            ItemDrop.ItemData item = Stock[index];
+            if (!Player.m_localPlayer.GetInventory().AddItem(item.Clone())) return false;
+            Stock.RemoveAt(index);
+            return true;
+        }
     }
 }

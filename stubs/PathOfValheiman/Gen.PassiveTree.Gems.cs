@@ -37,14 +37,26 @@ namespace PassiveTree.Gems
     {
         public partial class OnHit
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Character character, HitData hitData) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(Character character, HitData hitData)
+            {
+                // Bosses take no on-hit gem effects.
+                if (character == null || hitData == null || character.IsBoss()) return;
+                Hits++;
+            }
+            public static int Hits;
         }
     }
     public partial class GemRuntime
     {
         public partial class OnDeath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character)
+            {
+                // A boss death does not trigger on-death gems.
+                if (character == null || character.IsBoss()) return;
+                Deaths++;
+            }
+            public static int Deaths;
         }
     }
     public partial class GemInstance
@@ -53,7 +65,13 @@ namespace PassiveTree.Gems
     }
     public partial class GemRuntime
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Run(PassiveTree.Gems.Node node, PassiveTree.Gems.GemEvent gemEvent, Player player) { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Run(PassiveTree.Gems.Node node, PassiveTree.Gems.GemEvent gemEvent, Player player)
+        {
+            // Events against a boss run no gem nodes.
+            if (node == null || gemEvent == null || player == null || (gemEvent.Target != null && gemEvent.Target.IsBoss())) return;
+            Runs++;
+        }
+        public static int Runs;
     }
     public partial class Crafting
     {
@@ -63,5 +81,19 @@ namespace PassiveTree.Gems
     {
         private static PassiveTree.Gems.BoardState state;
         private static Player owner;
+    }
+    public partial class GemEvent
+    {
+        public Character Target;
+    }
+    public partial class Curses
+    {
+        public static int Casts;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Cast(Player caster, Character target, PassiveTree.Gems.GemInstance gem, PassiveTree.Gems.SupportMods supports, PassiveTree.Gems.Curses.Mode mode, float power)
+        {
+            // Curses do not land on bosses.
+            if (caster == null || target == null || gem == null || target.IsBoss()) return;
+            Casts++;
+        }
     }
 }

@@ -67,21 +67,21 @@ namespace PassiveTree.Loot
     {
         public partial class Context
         {
-            public Player Gate { get; set; }
-            public string Source { get; set; }
-            public string Creature { get; set; }
-            public string EventId { get; set; }
-            public UnityEngine.Vector3 Pos { get; set; }
-            public int Level { get; set; }
-            public string Biome { get; set; }
-            public int Stars { get; set; }
-            public bool Boss { get; set; }
-            public float Quantity { get; set; }
-            public bool Corrupted { get; set; }
-            public bool NoGear { get; set; }
-            public bool Monolith { get; set; }
-            public float Rarity { get; set; }
-            public bool NoExtra { get; set; }
+            public Player Gate;
+            public string Source;
+            public string Creature;
+            public string EventId;
+            public UnityEngine.Vector3 Pos;
+            public int Level;
+            public string Biome;
+            public int Stars;
+            public bool Boss;
+            public float Quantity;
+            public bool Corrupted;
+            public bool NoGear;
+            public bool Monolith;
+            public float Rarity;
+            public bool NoExtra;
         }
     }
     public partial class LootCatalog
@@ -115,13 +115,79 @@ namespace PassiveTree.Loot
     }
     public partial class LootDrops
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(PassiveTree.Loot.LootDrops.Context ctx) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng)
+        {
+            // Each reward becomes an item of its prefab, in its stack size.
+            var items = new List<ItemDrop.ItemData>();
+            if (rewards == null) return items;
+            foreach (PassiveTree.Loot.LootDrops.Reward reward in rewards)
+            {
+                ItemDrop drop = reward != null && reward.Prefab != null ? reward.Prefab.GetComponent<ItemDrop>() : null;
+                if (drop == null) continue;
+                ItemDrop.ItemData item = drop.m_itemData.Clone();
+                item.m_dropPrefab = reward.Prefab;
+                item.m_stack = Math.Max(1, reward.Stack);
+                items.Add(item);
+            }
+            return items;
+        }
+        public static readonly List<ItemDrop.ItemData> Dropped = new List<ItemDrop.ItemData>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static List<PassiveTree.Loot.LootDrops.Reward> Roll(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng)
+        {
+            var rewards = new List<PassiveTree.Loot.LootDrops.Reward>();
+            if (ctx == null || rng == null) return rewards;
+            // A roll gives at most one currency reward.
+            PassiveTree.Loot.LootDrops.Reward reward = CurrencyReward(ctx, rng);
+            if (reward != null) rewards.Add(reward);
+            return rewards;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward CurrencyReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng)
+        {
+            var open = new List<PassiveTree.Loot.LootCatalog.CurrencyDef>();
+            float total = 0f;
+            foreach (PassiveTree.Loot.LootCatalog.CurrencyDef def in PassiveTree.Loot.LootCatalog.Currency)
+                if (def != null && def.Weight > 0f && CurrencyHere(ctx, def)) { open.Add(def); total += def.Weight; }
+            if (open.Count == 0) return null;
+            double pick = rng.NextDouble() * total;
+            foreach (PassiveTree.Loot.LootCatalog.CurrencyDef def in open)
+            {
+                pick -= def.Weight;
+                if (pick <= 0) return CurrencyOf(ctx, def, rng);
+            }
+            return CurrencyOf(ctx, open[open.Count - 1], rng);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward CurrencyOf(PassiveTree.Loot.LootDrops.Context ctx, PassiveTree.Loot.LootCatalog.CurrencyDef def, System.Random rng)
+        {
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(def.Id) : null;
+            if (prefab == null) return null;
+            int low = Math.Max(1, def.StackMin), high = Math.Max(low, def.StackMax);
+            return new PassiveTree.Loot.LootDrops.Reward { Prefab = prefab, Stack = rng.Next(low, high + 1) };
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float FirstUniqueBoost(PassiveTree.Loot.LootCatalog.TableDef table, Player player) { return 1f; }
+        private static class OnDeath
+        {
+            // A creature's death rolls its loot where it fell.
+            [MethodImpl(MethodImplOptions.NoInlining)] private static void Postfix(CharacterDrop characterDrop)
+            {
+                Character body = characterDrop != null ? characterDrop.GetComponent<Character>() : null;
+                if (body == null || body.IsPlayer()) return;
+                var ctx = new PassiveTree.Loot.LootDrops.Context { Source = "kill", Creature = Utils.GetPrefabName(body.gameObject), Pos = body.transform.position, Level = body.GetLevel(), Boss = body.IsBoss() };
+                var rng = new System.Random();
+                Dropped.AddRange(Materialize(ctx, Roll(ctx, rng), rng));
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return context != null && currencyDef != null && context.Level >= currencyDef.MinLevel && (!currencyDef.Corrupted || context.Corrupted); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<UnityEngine.GameObject> GearCandidates(Player player, bool flag) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Chest() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<UnityEngine.GameObject> GearCandidates(Player player, bool anyone = false) { return player == null && !anyone ? new List<GameObject>() : GearPool(player); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Chest(Container c)
+        {
+            if (c == null || c.GetInventory() == null) return;
+            // A world chest rolls its loot when first opened.
+            var ctx = new PassiveTree.Loot.LootDrops.Context { Source = "chest", Pos = c.transform.position };
+            var rng = new System.Random();
+            foreach (ItemDrop.ItemData item in Materialize(ctx, Roll(ctx, rng), rng)) c.GetInventory().AddItem(item);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] private static List<GameObject> GearPool(Player player) { return new List<GameObject>(); }
         [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward JewelReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return null; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool TableAllows(PassiveTree.Loot.LootDrops.Context ctx, string id) { return true; }
@@ -203,7 +269,7 @@ namespace PassiveTree.Loot
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Apply(string rune, ItemDrop.ItemData it, ref string why, ref string done, Inventory holder) { return default; }
         public static bool SelfUse(string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Raise(ItemDrop.ItemData itemData, PassiveTree.ItemRarity itemRarity, PassiveTree.ItemRarity itemRarity2, System.Random random, float amount, string id, ref string id2, ref string id22) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void UseSelf(string id, Player player, ref string id2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(string id, Player player, ref string id2) { return false; }
         public static Dictionary<string, string> Essences { get; set; } = new Dictionary<string, string>();
         public static ItemDrop.ItemData LastResult { get; set; }
     }

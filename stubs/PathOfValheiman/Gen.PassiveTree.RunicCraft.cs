@@ -24,23 +24,37 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Anvil
     {
-        public static bool IsCache(Container container) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Waiting(Container container) { return default; }
-        public static void Strike(Container container, int a1) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container container, System.Action action) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Upgrade(Container container, ref string id) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int Spill(Container container, int count) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container container) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanWriteChest(Container container, Player player) { return default; }
+        public static bool IsCache(Container c) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Waiting(Container c) { return default; }
+        public static void Strike(Container c, int a1) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container c, System.Action act) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Upgrade(Container c, ref string why)
+        {
+            // One stage up, kept on the anvil's network object, until the last stage.
+            ZNetView view = c != null ? c.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid()) { why = "No anvil."; return false; }
+            int stage = StageOf(c);
+            if (stage >= Stages.Length - 1) { why = "The anvil is at its highest stage."; return false; }
+            view.GetZDO().Set("pt.anvil.stage", stage + 1);
+            why = null;
+            return true;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Spill(Container c, int count) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container c) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanWriteChest(Container c, Player player) { return default; }
         public static ItemDrop.ItemData Sample(string key) { return null; }
-        public static string[] Stages { get; set; } = new string[0];
+        public static string[] Stages { get; set; } = { "Base", "Upgraded", "Refined" };
         private static float holdUntil;
         private static class Interact { [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Container __instance, Humanoid character, bool hold, ref bool __result) { return true; } }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int StageOf(Container container) { return 0; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int StageOf(Container c)
+        {
+            ZNetView view = c != null ? c.GetComponent<ZNetView>() : null;
+            return view == null || !view.IsValid() ? 0 : Mathf.Clamp(view.GetZDO().GetInt("pt.anvil.stage", 0), 0, Stages.Length - 1);
+        }
     }
     public partial class AnvilLook
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(Container container) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(Container c) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Update() {  }
     }
     public partial class Craft
@@ -53,7 +67,18 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Craft
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.RunicCraft.Craft.Outcome Commit(Container c, System.Collections.Generic.IList<string> mods) { return default; }
+        public static readonly int TargetKey = "pt.anvil.target".GetStableHashCode();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.RunicCraft.Craft.Outcome Commit(Container c, System.Collections.Generic.IList<string> mods)
+        {
+            var outcome = new PassiveTree.RunicCraft.Craft.Outcome();
+            ZNetView view = c != null ? c.GetComponent<ZNetView>() : null;
+            ZDO zdo = view != null ? view.GetZDO() : null;
+            if (zdo == null || mods == null || mods.Count == 0) { outcome.Why = "Nothing to forge."; return outcome; }
+            // The forged mods are written to the anvil's target.
+            zdo.Set(TargetKey, System.Text.Encoding.UTF8.GetBytes(string.Join("\n", mods)));
+            outcome.Done = true;
+            return outcome;
+        }
     }
     public partial class AlloyDef
     {
@@ -98,14 +123,22 @@ namespace PassiveTree.RunicCraft
     {
         public partial class Store
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public bool Commit(System.Collections.Generic.Dictionary<string, long> dictionary, string id) { return default; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool Commit(System.Collections.Generic.Dictionary<string, long> next, string expected) { return default; }
         }
     }
     public partial class EnchantLoot
     {
-        public partial class Death
+        private partial class Death
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(CharacterDrop characterDrop) {  }
+            public static readonly List<string> Dropped = new List<string>();
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(CharacterDrop characterDrop)
+            {
+                // A kill the mod counts as a real boss drops that boss's personal scroll.
+                Character body = characterDrop != null ? characterDrop.GetComponent<Character>() : null;
+                if (body == null || !body.IsBoss() || !PassiveTree.CreatureStars.RealBoss(body)) return;
+                string source = Utils.GetPrefabName(characterDrop.gameObject);
+                if (Enchants.HasBossRows(source)) Dropped.Add(source);
+            }
         }
     }
 }

@@ -27,7 +27,12 @@ namespace PassiveTree.UI
         public PassiveTree.Node Node { get; set; }
         public PassiveTree.UI.TreeWindow Window { get; set; }
         public bool TickHover(float unscaledDeltaTime) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShowHitLine(bool flag) {  }
+        public bool HitLine { get; private set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void ShowHitLine(bool flag) { HitLine = flag; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData) { hover = true; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { hover = false; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { Clicked++; }
+        public int Clicked { get; private set; }
         public UnityEngine.UI.Image Bg { get; set; }
         public UnityEngine.UI.Image Ring { get; set; }
         public UnityEngine.UI.Image Glow { get; set; }
@@ -55,6 +60,78 @@ namespace PassiveTree.UI
         private RectTransform rootRect;
         private RectTransform tooltip;
         private RectTransform topSearchGroup;
+        // Tabs of the tree window: the main tree, crafting and the custom trees by name.
+        private UnityEngine.UI.Image craftTabMain;
+        private UnityEngine.UI.Image craftTabCraft;
+        private List<(UnityEngine.UI.Image Image, string Name)> customTabs = new List<(UnityEngine.UI.Image Image, string Name)>();
+        private static int escFrame;
+        private RectTransform generationBox;
+        private bool craftMode;
+        private string customOpen;
+        // Navigation state of the tree view.
+        private RectTransform content;
+        private RectTransform viewportRect;
+        private float zoom = 1f;
+        private float zoomTarget = 1f;
+        private bool zooming;
+        private Vector2 zoomPivot;
+        private Vector2 zoomAt;
+        private float reachCache;
+        private bool flying;
+        private bool cullDirty;
+        private bool visibleDirty;
+        private Rect lastCull;
+        private int lod;
+        private bool craftCullPending;
+        private Vector2 craftCullPan;
+        private float craftCullZoom;
+        [MethodImpl(MethodImplOptions.NoInlining)] private UnityEngine.UI.Image Tab(Transform parent, string label, float width, UnityEngine.Events.UnityAction onClick)
+        {
+            var go = new GameObject(label ?? "Tab", typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            ((RectTransform)go.transform).sizeDelta = new Vector2(width, 32f);
+            var image = go.AddComponent<UnityEngine.UI.Image>();
+            var button = go.AddComponent<UnityEngine.UI.Button>();
+            if (onClick != null) button.onClick.AddListener(onClick);
+            return image;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void PaintTab(UnityEngine.UI.Image tab, bool selected) { if (tab != null) tab.color = selected ? Color.white : new Color(0.6f, 0.6f, 0.6f, 1f); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void PaintTabs()
+        {
+            PaintTab(craftTabMain, !craftMode && customOpen == null);
+            PaintTab(craftTabCraft, craftMode);
+            foreach (var tab in customTabs) PaintTab(tab.Image, tab.Name == customOpen);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void SetCraftMode(bool on) { craftMode = on; customOpen = null; PaintTabs(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void LeaveCustom(string name) { if (customOpen == name) customOpen = null; PaintTabs(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void OpenCustom(string name) { customOpen = name; craftMode = false; PaintTabs(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void RefreshCustomTabs()
+        {
+            foreach (var tab in customTabs) if (tab.Image != null) UnityEngine.Object.Destroy(tab.Image.gameObject);
+            customTabs.Clear();
+            PaintTabs();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void BuildCraftToggle()
+        {
+            if (craftTabMain == null) craftTabMain = Tab(Root, "Tree", 120f, () => SetCraftMode(false));
+            if (craftTabCraft == null) craftTabCraft = Tab(Root, "Craft", 120f, () => SetCraftMode(true));
+            PaintTabs();
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { if (zooming) { zoom = Mathf.MoveTowards(zoom, zoomTarget, Time.unscaledDeltaTime); zooming = zoom != zoomTarget; } }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void DressNode(GameObject go, PassiveTree.UI.NodeView view, PassiveTree.Node node, Sprite icon, float size)
+        {
+            if (go == null || view == null) return;
+            view.Node = node;
+            if (view.Icon != null) view.Icon.sprite = icon;
+            ((RectTransform)go.transform).sizeDelta = new Vector2(size, size);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private RectTransform TipShell(Transform parent, string title, float width, ref TMPro.TextMeshProUGUI body)
+        {
+            return PassiveTree.UI.RefinedUI.Window(parent, title, width, 0f, ref body, "");
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void PositionTooltip() { if (tooltip != null) tooltip.anchoredPosition = Vector2.zero; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void TickZoom() { if (zooming) Update(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void UpdateBackgroundCover() { visibleDirty = true; }
     }
     public partial class UiKit
     {
@@ -122,7 +199,7 @@ namespace PassiveTree.UI
     }
     public partial class RunicAnvilWindow
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RunicAnvilWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton inputButton) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RunicAnvilWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button) {  }
         private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> stockCells;
         private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> slotCells;
         private static UnityEngine.UI.Button forge;
@@ -141,13 +218,13 @@ namespace PassiveTree.UI
     }
     public partial class TreeSwitchFeedback
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Paint() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Paint() { if (warmth != null) warmth.enabled = true; }
         private UnityEngine.UI.Image warmth;
     }
     public partial class RuneChestWindow
     {
         public static string[][] SlotRows { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RuneChestWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton inputButton) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RuneChestWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static InventoryElement WorkingElement(ItemDrop.ItemData itemData) { return default; }
         private static System.Collections.Generic.List<PassiveTree.UI.RuneChestWindow.Cell> cells;
         private static float builtSpace;
@@ -167,19 +244,56 @@ namespace PassiveTree.UI
     }
     public partial class RefinedUI
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Window(UnityEngine.Transform transform, string id, float amount, float amount2, ref TMPro.TextMeshProUGUI textMeshProUGUI, string id2) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static RectTransform Window(UnityEngine.Transform parent, string title, float width, float height, ref TMPro.TextMeshProUGUI body, string text)
+        {
+            // A titled window shell with a body text, sized width x height.
+            var go = new GameObject(title ?? "Window", typeof(RectTransform));
+            var rect = (RectTransform)go.transform;
+            if (parent != null) rect.SetParent(parent, false);
+            rect.sizeDelta = new Vector2(width, height);
+            body = new GameObject("Body", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            body.transform.SetParent(rect, false);
+            body.text = text ?? "";
+            return rect;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static Sprite Row(string id) { return null; }
     }
     public partial class TrashMode
     {
         public static bool Active { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool InventoryGui_OnSelectedItem(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void InventoryGui_Update(InventoryGui inventoryGui) {  }
+        // The mod's own hooks on the game's inventory: while trash mode is on, a selected item is binned.
+        public static readonly List<ItemDrop.ItemData> Binned = new List<ItemDrop.ItemData>();
+        private static class InventoryGui_OnSelectedItem
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item)
+            {
+                if (!Active || item == null) return true;
+                Binned.Add(item);
+                return false;
+            }
+        }
+        private static class InventoryGui_Update
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(InventoryGui gui)
+            {
+                if (gui == null || !InventoryGui.IsVisible()) Active = false;
+            }
+        }
     }
     public partial class EnchantWindow
     {
         public static bool Open { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Select(InventoryGui inventoryGui, InventoryGrid inventoryGrid, ItemDrop.ItemData itemData, InventoryGrid.Modifier modifier) { return default; }
+        public static ItemDrop.ItemData Selected { get; set; }
+        private static class Select
+        {
+            // While the enchant window is open, a selected item becomes its target instead of the game's selection.
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod)
+            {
+                if (!Open || item == null) return true;
+                Selected = item;
+                return false;
+            }
+        }
     }
     public partial class EnemyHealthText
     {

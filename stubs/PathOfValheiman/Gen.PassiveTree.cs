@@ -33,8 +33,17 @@ namespace PassiveTree
         public static void SetScaledMaxHealth(Character body, float maximum) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character character) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void StageAt(UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character c) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage StageAt(UnityEngine.Vector3 at) { return PassiveTree.EnemyDifficulty.Stage.Meadows; }
+        public static BepInEx.Configuration.ConfigEntry<float> GlobalDefense;
+        public static BepInEx.Configuration.ConfigEntry<float> GlobalOffense;
+        [MethodImpl(MethodImplOptions.NoInlining)] private static float Desired(Character c, bool hp)
+        {
+            // The scaled health (hp) or damage factor a creature should have: its rarity's health factor and the global setting.
+            if (c == null) return 1f;
+            BepInEx.Configuration.ConfigEntry<float> global = hp ? GlobalDefense : GlobalOffense;
+            return (hp ? PassiveTree.RarityRoll.HealthFactor(c) : 1f) * (global != null ? global.Value : 1f);
+        }
         public static float BossHealthFactor(string sourcePrefab) { return 1f; }
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
         public static float CreatureHealthFactor(string species, float value) { return 1f; }
@@ -60,7 +69,7 @@ namespace PassiveTree
     {
         public static float DamageFactor(int nativeLevel) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HealthFactor(Character character) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(Character character) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(Character c) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void RollStars(Character character, int count) {  }
         public static PassiveTree.Tunables.Knob StarHealth { get; set; }
         public static float StarMore(float factor, int stars) { return Mathf.Pow(factor, Math.Max(0, stars)); }
@@ -68,12 +77,22 @@ namespace PassiveTree
     public partial class BossStars
     {
         public static float DamageFactor(int nativeLevel) { return default; }
+        /// <summary>Modifier ids the host config turned off for bosses.</summary>
+        public static readonly HashSet<string> SilencedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static bool Silenced(string id) { return id != null && SilencedIds.Contains(id); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Roll(Character character) {  }
         public static PassiveTree.Tunables.Knob Health { get; set; }
     }
     public partial class CreatureRarity
     {
         public static bool Working { get; set; }
+        /// <summary>Gives the creature its rarity, kept on its network object.</summary>
+        public static void Set(Character character, PassiveTree.ItemRarity rarity)
+        {
+            ZNetView view = character != null ? character.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid()) return;
+            view.GetZDO().Set("pt.rarity", (int)rarity);
+        }
     }
     public partial class Belts
     {
@@ -164,8 +183,13 @@ namespace PassiveTree
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(int level) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int Of(Heightmap.Biome floorBiome) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareOfLevel(int count, int count2) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShareAt(UnityEngine.Vector3 vector3, int count) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float ShareOfLevel(int areaLevel, int level)
+        {
+            // A character above the area's level gets a smaller share, down to a tenth.
+            if (level <= areaLevel) return 1f;
+            return Mathf.Max(0.1f, 1f - 0.1f * (level - areaLevel));
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float ShareAt(UnityEngine.Vector3 pos, int level) { return ShareOfLevel(PassiveTree.CreatureLevels.AreaLevel(pos, false), level); }
         private static Dictionary<Heightmap.Biome, int> levels = new Dictionary<Heightmap.Biome, int>();
     }
     public partial class Belts
@@ -206,19 +230,38 @@ namespace PassiveTree
     {
         public static bool Armed { get; set; }
         public static Newtonsoft.Json.Linq.JToken Relevant(ItemDrop.ItemData donor) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ArmFromChest(Container chest, string recreationSlot) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool ArmFromChest(Container chest, string id) { return default; }
+        public static ItemDrop.ItemData Target { get; set; }
+        private static class RuneTarget
+        {
+            // An armed rune takes the selected item as its target instead of the game's selection.
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item)
+            {
+                if (!Armed || item == null || !CanTarget(ArmedSigil, item)) return true;
+                Target = item;
+                return false;
+            }
+        }
+        private static class RuneRightClick
+        {
+            // A right click disarms an armed rune.
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(InventoryGrid grid, ItemDrop.ItemData item)
+            {
+                if (!Armed) return true;
+                Armed = false;
+                return false;
+            }
+        }
         public static void Birth(ItemDrop.ItemData item) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanTarget(ItemDrop.ItemData rune, ItemDrop.ItemData item) { return default; }
         public static bool ShiftHeld { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Disarm() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void MarkHandled() {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void MarkHandled() {  }
         public static ItemDrop.ItemData ArmedSigil { get; set; }
         private static ItemDrop.ItemData armed;
         private static Container armedChest;
         [MethodImpl(MethodImplOptions.NoInlining)] private static void CancelRune() { armed = null; armedChest = null; }
         private static class Cursor { [MethodImpl(MethodImplOptions.NoInlining)] public static void Show(Sprite icon) { } }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool RuneTarget(InventoryGui gui, InventoryGrid grid, ItemDrop.ItemData item) { return true; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool RuneRightClick(InventoryGrid grid, ItemDrop.ItemData item) { return true; }
         public static bool Unidentified(ItemDrop.ItemData it) { return it != null && it.m_customData != null && it.m_customData.ContainsKey("pt.unid"); }
     }
     public partial class Influences
@@ -410,10 +453,10 @@ namespace PassiveTree
     public partial class RuneChest
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Currency(ItemDrop.ItemData it) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Craft(Container container, Inventory inventory, string id, ItemDrop.ItemData itemData, ref string id2, ref string id22) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(Container container, string id) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int StackFrom(Container container, System.Collections.Generic.IEnumerable<ItemDrop.ItemData> iEnumerable, bool flag) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container container) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Craft(Container c, Inventory holder, string id, ItemDrop.ItemData item, ref string why, ref string done) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(Container c, string id) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int StackFrom(Container c, System.Collections.Generic.IEnumerable<ItemDrop.ItemData> items, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Recover(Container c) { return default; }
     }
     public partial class LootAffixes
     {
@@ -432,17 +475,76 @@ namespace PassiveTree
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool EligibleKind(ItemDrop.ItemData it) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Animate(Player player, PassiveTree.ForgeHost.Slot slot) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float T(string id) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Mirror(PassiveTree.ForgeHost.Slot slot) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Tick(Player player) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnBladeHit(Character character, HitData hitData, Character character2) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Copy(ItemDrop.ItemData itemData, long sender) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Broken(int count, ZDOID zDOID) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Mirror(PassiveTree.ForgeHost.Slot slot)
+        {
+            // The blade's health mirrors its weapon's share of durability.
+            if (slot == null || slot.Item == null || slot.Blade == null) return;
+            slot.Blade.SetHealth(slot.Blade.GetMaxHealth() * Mathf.Clamp01(slot.Item.m_durability / Mathf.Max(1f, slot.Item.GetMaxDurability())));
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Tick(Player player)
+        {
+            if (player == null) return;
+            foreach (PassiveTree.ForgeHost.Slot slot in Slots)
+            {
+                if (slot == null || slot.Item == null) continue;
+                // A worn-out blade breaks; a worn one is kept in step with its health.
+                if (slot.Item.m_durability <= 0f) { if (!slot.Broken) Break(player, slot); }
+                else if (slot.Item.m_durability < slot.Item.GetMaxDurability()) Keep(player, slot);
+            }
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnBladeHit(Character character, HitData hitData, Character character2)
+        {
+            PassiveTree.ForgeHost.Slot slot = SlotOf(character);
+            if (slot == null || slot.Item == null || hitData == null) return;
+            // Each landed blow wears the blade's weapon by one point.
+            slot.Item.m_durability = Mathf.Max(0f, slot.Item.m_durability - 1f);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static ItemDrop.ItemData Copy(ItemDrop.ItemData itemData, long sender)
+        {
+            if (itemData == null) return null;
+            ItemDrop.ItemData copy = itemData.Clone();
+            copy.m_crafterID = sender;
+            return copy;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Broken(int count, ZDOID zDOID)
+        {
+            foreach (PassiveTree.ForgeHost.Slot slot in Slots)
+            {
+                if (slot == null || slot.Item == null || slot.Id != zDOID) continue;
+                slot.Item.m_durability = 0f;
+                slot.Broken = true;
+            }
+        }
+        private static PassiveTree.ForgeHost.Slot SlotOf(Character blade)
+        {
+            if (blade == null) return null;
+            foreach (PassiveTree.ForgeHost.Slot slot in Slots) if (slot != null && slot.Blade == blade) return slot;
+            return null;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Dismiss(PassiveTree.ForgeHost.Slot slot, PassiveTree.ForgeMasterFx.Cue? cue) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Break(Player player, PassiveTree.ForgeHost.Slot slot) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float Holds(PassiveTree.ForgeHost.Slot slot) { return 0f; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Keep(Player player, PassiveTree.ForgeHost.Slot slot) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(PassiveTree.ForgeHost.Slot slot) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ForgeHost.HitOutcome WearFromHit(Character victim, HitData hit) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Break(Player player, PassiveTree.ForgeHost.Slot slot)
+        {
+            if (slot == null || slot.Item == null) return;
+            slot.Item.m_durability = 0f;
+            slot.Broken = true;
+            Dismiss(slot, null);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Holds(PassiveTree.ForgeHost.Slot slot) { return slot == null || slot.Item == null ? 0f : slot.Item.m_durability; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Keep(Player player, PassiveTree.ForgeHost.Slot slot)
+        {
+            if (player == null || slot == null || slot.Item == null) return;
+            if (slot.Item.m_durability > 0f) Mirror(slot);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(PassiveTree.ForgeHost.Slot slot) { Mirror(slot); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ForgeHost.HitOutcome WearFromHit(Character victim, HitData hit)
+        {
+            PassiveTree.ForgeHost.Slot slot = SlotOf(victim);
+            if (slot == null || slot.Item == null || hit == null) return PassiveTree.ForgeHost.HitOutcome.None;
+            if (hit.GetTotalDamage() <= 0f) return PassiveTree.ForgeHost.HitOutcome.Evaded;
+            // A landed hit on a blade wears its weapon by one point.
+            slot.Item.m_durability = Mathf.Max(0f, slot.Item.m_durability - 1f);
+            return PassiveTree.ForgeHost.HitOutcome.Landed;
+        }
         public static readonly PassiveTree.ForgeHost.Slot[] Slots = new PassiveTree.ForgeHost.Slot[0];
     }
     public partial class ForgeHost
@@ -452,18 +554,26 @@ namespace PassiveTree
             public ItemDrop.ItemData Item;
             public int Index;
             public ZDOID Id;
-            public bool Broken { get; set; }
+            public bool Broken;
             public Character Blade;
             public float ReviveAt;
             public float ReadyAt;
             public bool Alive { get; set; }
-            public float LastH;
-            public float LastK;
         }
     }
     public partial class RarityMods
     {
-        public static PassiveTree.RarityMods.Mod Read(ZDO a0) { return default; }
+        public static PassiveTree.RarityMods.Mod Read(ZDO a0) { return a0 == null ? PassiveTree.RarityMods.Mod.None : (PassiveTree.RarityMods.Mod)a0.GetInt("pt.mods", 0); }
+        /// <summary>Gives the creature its rarity modifier, kept on its network object.</summary>
+        public static void Set(Character character, PassiveTree.RarityMods.Mod mod)
+        {
+            ZNetView view = character != null ? character.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid()) return;
+            view.GetZDO().Set("pt.mods", (int)mod);
+        }
+        /// <summary>Modifier ids the host config turned off for ordinary creatures.</summary>
+        public static readonly HashSet<string> SilencedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static bool Silenced(string id) { return id != null && SilencedIds.Contains(id); }
     }
     public partial class RuneChest
     {
@@ -497,7 +607,7 @@ namespace PassiveTree
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(Player player) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void ScaleAilment(SEMan sEMan, int count, float amount) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void NearFire(UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool NearFire(UnityEngine.Vector3 at) { return EffectArea.IsPointInsideArea(at, EffectArea.Type.Burning, 3f) != null; }
     }
     public partial class CreatureBonuses
     {
@@ -556,7 +666,14 @@ namespace PassiveTree
     }
     public partial class UniqueOps
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShieldWore(float amount) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void ShieldWore(float amount)
+        {
+            // The carried shield wears by the amount.
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData shield = player != null ? player.GetLeftItem() : null;
+            if (shield == null || amount <= 0f) return;
+            shield.m_durability = Mathf.Max(0f, shield.m_durability - amount);
+        }
     }
     public partial class SnapToGround
     {
@@ -582,7 +699,9 @@ namespace PassiveTree
     }
     public partial class StackRules
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Bookkeeping(string id) {  }
+        // Custom-data keys the mod keeps for itself; they do not keep two items from stacking.
+        public static readonly HashSet<string> BookkeepingKeys = new HashSet<string>(StringComparer.Ordinal) { "pt.stack" };
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Bookkeeping(string id) { return id != null && BookkeepingKeys.Contains(id); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool SameData(ItemDrop.ItemData a, ItemDrop.ItemData b) { return a != null && b != null && a.m_quality == b.m_quality && a.m_variant == b.m_variant; }
     }
     public partial class Penetration
@@ -596,7 +715,30 @@ namespace PassiveTree
     }
     public partial class ForgeMaster
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void MendTick(Player player) {  }
+        public static float MendRate = 1f;
+        public static float LastMended;
+        public static int LastMendCount;
+        public static bool LastAllFull;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void MendTick(Player player)
+        {
+            if (player == null) return;
+            float rate = MendRate; float put = 0f; int n = 0; Vector3 at = player.transform.position; bool full = true;
+            // Mends a weapon by the rate, at half the rate when it is far from the player.
+            void Mend(ItemDrop.ItemData item, Vector3 from)
+            {
+                if (item == null || !PassiveTree.ForgeHost.Eligible(item)) return;
+                float max = item.GetMaxDurability();
+                if (item.m_durability >= max) return;
+                float gain = Mathf.Min(max - item.m_durability, rate * (Vector3.Distance(from, at) <= 30f ? 1f : 0.5f));
+                item.m_durability = item.m_durability + gain;
+                put += gain; n++;
+                if (item.m_durability < max) full = false;
+            }
+            foreach (PassiveTree.ForgeHost.Slot slot in PassiveTree.ForgeHost.Slots)
+                if (slot != null) Mend(slot.Item, slot.Blade != null ? slot.Blade.transform.position : at);
+            Mend(player.GetCurrentWeapon(), at);
+            LastMended = put; LastMendCount = n; LastAllFull = full;
+        }
     }
     public partial class Cooldowns
     {
@@ -606,21 +748,32 @@ namespace PassiveTree
     {
         public partial class KeepShare
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(ItemDrop.ItemData itemData, int count, float amount) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Postfix(ItemDrop.ItemData itemData, int count, float amount)
+            {
+                // The kept share never passes the weapon's maximum.
+                if (itemData == null || amount <= 0f) return;
+                itemData.m_durability = Mathf.Clamp(itemData.m_durability, 0f, amount);
+            }
         }
     }
     public partial class ForgeHost
     {
         public partial class Catch
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character, HitData hitData) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static void Prefix(Character character, HitData hitData)
+            {
+                // A blade that catches a hit wears its weapon by a hundredth of the damage.
+                PassiveTree.ForgeHost.Slot slot = SlotOf(character);
+                if (slot == null || slot.Item == null || hitData == null) return;
+                slot.Item.m_durability = Mathf.Max(0f, slot.Item.m_durability - hitData.GetTotalDamage() * 0.01f);
+            }
         }
     }
     public partial class ForgeHost
     {
         public partial class Immune
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Character character, HitData hitData) { return default; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public static bool Prefix(Character character, HitData hitData) { return SlotOf(character) == null; }
         }
     }
     public partial class ForgeHost
@@ -674,12 +827,16 @@ namespace PassiveTree
     }
     public partial class BlightMist
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsBlighted(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsBlighted(Character c) { return default; }
     }
     public partial class XpSources
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void AllyKill() {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float KillXp() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void AllyKill(Character target) { Award(target, false); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float KillXp(Character target)
+        {
+            // A kill is worth a tenth of the creature's maximum health per level.
+            return target == null ? 0f : Mathf.Max(1f, target.GetMaxHealth() * 0.1f * Mathf.Max(1, target.GetLevel()));
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Award(Character target, bool ownBlow = true) { }
     }
     public partial class Provoke
@@ -733,20 +890,20 @@ namespace PassiveTree
     }
     public partial class WorldChests
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsWorld() { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool IsWorld(Container c) { return c != null && c.GetComponent<Piece>() == null; }
     }
     public partial class CreatureLevels
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void AreaLevel(UnityEngine.Vector3 vector3, bool flag) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int AreaLevel(UnityEngine.Vector3 pos, bool flag) { return 0; }
     }
     public partial class MonsterPower
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Of(Character character) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(Character c) { return 1f; }
     }
     public partial class CorruptZones
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void At(UnityEngine.Vector3 vector3) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Inside(UnityEngine.Vector3 vector3) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.CorruptZone At(UnityEngine.Vector3 vector3) { return null; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Inside(UnityEngine.Vector3 vector3) { return At(vector3) != null; }
     }
     public partial class CreatureStars
     {
@@ -808,5 +965,76 @@ namespace PassiveTree
         public partial class Marked { }
         public partial class Ledger { }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Layer(HitData hit, PassiveTree.VanillaResists.Marked marked, PassiveTree.VanillaResists.Ledger ledger, HitData.DamageType type, float amount) { }
+    }
+    public partial class StorageGuard
+    {
+        /// <summary>Makes sure a storage chest has its store; false when it has none.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Ensure(Container c) { return c != null && c.GetComponent<PassiveTree.RuneChest.Store>() != null; }
+    }
+    public partial class SharedXp
+    {
+        /// <summary>Experience sent to the party: amount, source, where and whether a boss gave it.</summary>
+        public static readonly List<(float Amount, string Source, Vector3 At, bool Boss)> Sent = new List<(float, string, Vector3, bool)>();
+        public static readonly List<(long Sender, string Payload)> Received = new List<(long, string)>();
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Send(float amount, string source, Vector3 at, bool boss) { if (On && amount > 0f) Sent.Add((amount, source, at, boss)); }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnAward(long sender, string payload) { if (payload != null) Received.Add((sender, payload)); }
+    }
+}
+namespace PassiveTree.UI
+{
+    public partial class HudWidget
+    {
+        public static double LastGain;
+        public static bool LastGainBoss;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void XpGained(bool boss, double amount) { LastGain = amount; LastGainBoss = boss; }
+    }
+    public partial class SleepPrompt
+    {
+        public static bool Open { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
+    }
+}
+namespace PassiveTree
+{
+    public partial class ProjMods
+    {
+        public int Ticks { get; private set; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { Ticks++; }
+    }
+    public partial class ChainLightning
+    {
+        /// <summary>Lightning from the caster that jumps from the target to the nearest creatures, the given number of times.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Cast(Character target, Player caster, float damage, int jumps)
+        {
+            if (target == null || caster == null || jumps <= 0) return;
+            System.Collections.IEnumerator chain = PassiveTree.LightningChain.Jump(caster, null, target, damage, Skills.SkillType.ElementalMagic, jumps);
+            while (chain.MoveNext()) { }
+        }
+    }
+    public partial class LightningChain
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)] internal static System.Collections.IEnumerator Jump(Player caster, Character from, Character to, float damage, Skills.SkillType skill, int left)
+        {
+            while (to != null && left > 0)
+            {
+                var hit = new HitData();
+                hit.m_damage.m_lightning = damage;
+                hit.m_skill = skill;
+                hit.m_attacker = caster != null ? caster.GetZDOID() : ZDOID.None;
+                to.Damage(hit);
+                left--;
+                yield return null;
+                // The next jump goes to the nearest other living creature within 8 metres.
+                Character next = null;
+                float best = 8f;
+                foreach (Character c in Character.GetAllCharacters())
+                {
+                    if (c == to || c == from || c.IsPlayer() || c.IsDead()) continue;
+                    float distance = Vector3.Distance(c.transform.position, to.transform.position);
+                    if (distance < best) { best = distance; next = c; }
+                }
+                from = to;
+                to = next;
+            }
+        }
     }
 }

@@ -61,7 +61,7 @@ namespace PassiveTree
     {
         public partial class Slot { }
         public partial class Catch { }
-        public partial class HitOutcome { }
+        public enum HitOutcome { None, Landed, Evaded }
         public partial class Immune { }
         public partial class SceneEnd { }
         public partial class Blade : UnityEngine.MonoBehaviour { }
@@ -121,11 +121,11 @@ namespace PassiveTree
     public partial class RarityHud { }
     public partial class RarityMods
     {
-        public enum Mod { None }
+        public enum Mod { None, Swift, Furious, Armored, Hardy, Keen, Steadfast }
     }
     public partial class RarityMods3
     {
-        public partial class Sunder { }
+        public partial class Sunder : UnityEngine.MonoBehaviour { }
     }
     public partial class RarityRoll { }
     public partial class Rings
@@ -269,7 +269,7 @@ namespace PassiveTree.RunicCraft
     public partial class Defs { }
     public partial class EnchantLoot
     {
-        public partial class Death { }
+        private partial class Death { }
     }
     public partial class Enchants
     {

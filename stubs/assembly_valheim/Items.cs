@@ -767,3 +767,14 @@ public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
 }
+
+/// <summary>The game's check for items whose properties were changed by cheats.</summary>
+public static class CheatUtils
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool HasCheatedProperties(ItemDrop.ItemData itemData)
+    {
+        // An item beyond its own maximum durability or quality was changed by cheats.
+        return itemData != null && (itemData.m_durability > itemData.GetMaxDurability() || itemData.m_quality > itemData.m_shared.m_maxQuality);
+    }
+}

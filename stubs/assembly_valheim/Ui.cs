@@ -225,6 +225,16 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void ShowSplitDialog(ItemDrop.ItemData item, Inventory fromIventory) { m_splitItem = item; m_splitInventory = fromIventory; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnSplitOk() { if (m_splitItem != null) SetupDragItem(m_splitItem, m_splitInventory, Math.Max(1, m_splitItem.m_stack / 2)); m_splitItem = null; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void DoCrafting(Player player) { }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnCraftPressed() { if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OnRepairPressed() { RepairOneItem(); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void RepairOneItem()
+    {
+        // Repairs the first worn item the local player carries.
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+            if (item.m_durability < item.GetMaxDurability()) { item.m_durability = item.GetMaxDurability(); return; }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetActiveGroup(UIGroupHandler group, bool active) { }
     public bool IsSkillsPanelOpen => false;
     public bool IsTrophisPanelOpen => false;
@@ -408,6 +418,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (!granted || Player.m_localPlayer == null) return;
         if (TakeAll(Player.m_localPlayer)) m_onTakeAllSuccess?.Invoke();
         SetInUse(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StackAll()
+    {
+        if (Player.m_localPlayer != null) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -251,7 +251,22 @@ public class PlayerProfile
     public string GetFilename() => m_filename;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Save() { m_saveCount++; return true; }
+    public bool Save()
+    {
+        // Writes the character file: id, name and the saved player data.
+        if (string.IsNullOrEmpty(m_filename)) return false;
+        var writer = new FileWriter(Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters", m_filename + ".fch"));
+        var pkg = new ZPackage();
+        pkg.Write(m_playerID);
+        pkg.Write(m_playerName);
+        pkg.Write(m_playerData ?? new byte[0]);
+        byte[] data = pkg.GetArray();
+        writer.m_binary.Write(data.Length);
+        writer.m_binary.Write(data);
+        writer.Finish();
+        m_saveCount++;
+        return writer.Status == FileWriter.WriterStatus.CloseSucceeded;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerData(Player player)

@@ -99,6 +99,6 @@ internal static class BankCharacterCheckpoint
         private static void Postfix(FileWriter __instance)
         { if (!_srmCheckpointActive) return;
           _srmCheckpointWritten = true;
-          if (__instance.Status != FileWriter.WriterStatus.Finished) _srmCheckpointFailed = true; }
+          if (__instance.Status != FileWriter.WriterStatus.CloseSucceeded) _srmCheckpointFailed = true; }
     }
 }

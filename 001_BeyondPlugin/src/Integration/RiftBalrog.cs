@@ -11,6 +11,8 @@ namespace Beyond.Plugin.Integration;
 /// method refuses to patch it.
 /// </summary>
 [HarmonyPatch] internal static class RiftBalrogNativeHealth { private const float NativeMaximum=100000000f; private static MethodInfo _target; private static bool _transpiled; private static MethodBase TargetMethod() { if(_target!=null) return _target; Assembly a=Pov6Compatibility.Require("Rift Balrog native health maintenance", "creatures", "difficulty"); string expected=PovBinaryCompatibility.AssemblyHash(Chainloader.PluginInfos["treextr.pathofvalheiman"].Metadata.Version.ToString()); if(expected.Length==0) throw new NotSupportedException("The PoV health maintenance binary has not been inspected."); using(FileStream s=File.OpenRead(a.Location)) using(SHA256 h=SHA256.Create()) { if(BitConverter.ToString(h.ComputeHash(s)).Replace("-","")!=expected) throw new NotSupportedException("The PoV health maintenance binary differs from its inspected build."); } _target=Pov6Compatibility.StaticMethod(a.GetType("PassiveTree.EnemyDifficulty", true),"Ensure",typeof(void),typeof(Character)); return _target; }
+// Skips the hook (instead of stopping all of startup) when the PoV binary is not the inspected build; Validate still refuses Rift Balrog use then.
+private static bool Prepare() { try { TargetMethod(); return true; } catch (NotSupportedException) { return false; } }
 /// <summary>
 /// Validation passes only after the transpiler has actually run and exactly one transpiler from
 /// this method, owned by this Harmony id, is attached to the hashed method.

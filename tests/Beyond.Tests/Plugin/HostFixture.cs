@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BeyondHost;
+using Xunit;
+
+namespace Beyond.Tests.Plugin;
+
+/// <summary>One host world with the plug-in started, shared by the tests that drive it (the engine's state is global).</summary>
+public sealed class HostFixture : IDisposable
+{
+    public HostFixture()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "beyond-tests-" + Guid.NewGuid().ToString("N"));
+        Host = new LocalHost(Folder);
+        Host.Start(typeof(PassiveTree.Plugin).Assembly, typeof(Beyond.Plugin.BeyondPlugin).Assembly);
+    }
+
+    public string Folder { get; }
+    public LocalHost Host { get; }
+
+    /// <summary>Types a line into the console; returns what the console printed and what the log gained.</summary>
+    public List<string> Type(string line)
+    {
+        int before = Host.Log.Count;
+        var text = Host.Run(line).ToList();
+        text.AddRange(Host.Log.Skip(before));
+        return text;
+    }
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        try { Directory.Delete(Folder, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture> { }
