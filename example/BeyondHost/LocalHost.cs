@@ -31,6 +31,7 @@ namespace BeyondHost
             world.AddComponent<ZNet>().SetupLocalHost(new World("HostWorld", "HostSeed"));
             world.AddComponent<ZNetScene>();
             world.AddComponent<ObjectDB>();
+            world.AddComponent<ZoneSystem>().SetLocationIcon("StartTemple", Vector3.zero);
             world.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Host") { m_playerID = 1001 });
             world.AddComponent<global::Console>();
             Terminal.m_cheat = true;

@@ -310,10 +310,11 @@ namespace UnityEngine
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        private Component GetComponentInChildren(Type type, bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive, true);
+        // The object asked is searched even while inactive (callers read a label of a hidden button); inactive children are skipped unless includeInactive.
+        private Component GetComponentInChildren(Type type, bool includeInactive, bool root = false)
         {
-            if (!includeInactive && !activeInHierarchy) return null;
+            if (!root && !includeInactive && !m_ActiveSelf) return null;
             Component c = GetComponent(type);
             if (c != null) return c;
             foreach (Transform child in m_Transform.m_Children)

@@ -474,7 +474,10 @@ public class ZoneSystem : MonoBehaviour
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
     public bool IsBlocked(Vector3 p) => false;
     public Sprite GetLocationIcon(string name) => m_locationIcons.TryGetValue(name, out Sprite s) ? s : null;
-    public bool GetLocationIcon(string name, out Vector3 pos) { pos = Vector3.zero; return false; }
+    // Where each placed location's map icon stands, by location name.
+    public Dictionary<string, Vector3> m_locationIconPositions = new Dictionary<string, Vector3>();
+    public bool GetLocationIcon(string name, out Vector3 pos) => m_locationIconPositions.TryGetValue(name, out pos);
+    public void SetLocationIcon(string name, Vector3 pos) => m_locationIconPositions[name] = pos;
     public void SetLocationIcon(string name, Sprite icon) => m_locationIcons[name] = icon;
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
