@@ -1,0 +1,96 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Beyond.Tests.Plugin;
+
+/// <summary>Each console command the plug-in registers, typed into the game's console of the host world.</summary>
+[Collection("host")]
+public class CommandTests
+{
+    private readonly HostFixture _host;
+    public CommandTests(HostFixture host) => _host = host;
+
+    private string Type(string line) => string.Join("\n", _host.Type(line));
+
+    [Fact]
+    public void BankAddCreditsTheCharactersBank()
+    {
+        var added = Regex.Match(Type("beyond_bank_add 500"), @"Added 500 coins\. Beyond bank: (\d+)\.");
+        Assert.True(added.Success);
+        Assert.Contains("balance=" + added.Groups[1].Value + ";", Type("beyond_rewards"));
+        Assert.StartsWith("Local host, devcommands: beyond_bank_add", Type("beyond_bank_add -5"));
+    }
+
+    [Fact]
+    public void AtlasPointsAreAddedWithinTheirRange()
+    {
+        Assert.Contains("Added 5 developer Atlas points.", Type("beyond_atlas_points 5"));
+        Assert.StartsWith("Local host, devcommands: beyond_atlas_points <1-100>", Type("beyond_atlas_points 500"));
+        Assert.StartsWith("Opening Beyond.", Type("beyond_atlas"));
+    }
+
+    [Fact]
+    public void PerformanceCaptureStartsReportsAndStops()
+    {
+        Assert.Contains("Beyond performance capture started", Type("beyond_perf start"));
+        Assert.Contains("Beyond performance running", Type("beyond_perf status"));
+        Assert.Contains("Beyond performance stopped by owner", Type("beyond_perf stop"));
+        Assert.StartsWith("Beyond performance stopped;", Type("beyond_perf status"));
+    }
+
+    [Fact]
+    public void UnlockAllSavesFloorCompletion() =>
+        Assert.StartsWith("Saved Beyond completion through Floor20", Type("beyond_unlockall"));
+
+    [Fact]
+    public void RiftInspectionPreparesAndIsReleased()
+    {
+        Assert.StartsWith("Preparing native random layout.", Type("beyond_rift_prepare 42 3"));
+        Assert.Contains("Planning native room assembly", Type("beyond_rift_status"));
+        Assert.StartsWith("Unoccupied Rift inspection scene released.", Type("beyond_rift_cancel"));
+        Assert.StartsWith("beyond_rift_prepare <seed> [tier1-10]", Type("beyond_rift_prepare"));
+    }
+
+    [Fact]
+    public void RiftWalkWithoutAnOpenRiftRefuses()
+    {
+        Assert.StartsWith("No Astral Rift walk is prepared.", Type("beyond_rift_walk_status"));
+        Assert.StartsWith("No Astral Rift visit is active.", Type("beyond_rift_exit"));
+        Assert.StartsWith("No open Rift entrance is within", Type("beyond_rift_enter"));
+    }
+
+    [Fact]
+    public void ConclaveWillNotSpawnWithoutItsRegistry() =>
+        Assert.StartsWith("Conclave registry: 0/12; incomplete; do not spawn.", Type("beyond_conclave spawn carrier"));
+
+    [Fact]
+    public void MirrorEncounterReportsAndGuardsItsStart()
+    {
+        Assert.StartsWith("No mirror encounter.", Type("beyond_mirror status"));
+        Assert.StartsWith("Use the dedicated copied-save development profile", Type("beyond_mirror start"));
+    }
+
+    [Fact]
+    public void MarketplaceCaptureNeedsTheTestEnvironment() =>
+        Assert.StartsWith("Catalogue capture requires the dedicated copied-save test environment.", Type("beyond_market capture"));
+
+    [Fact]
+    public void RuneSpawnsWaitForTheirPreparedRune()
+    {
+        Assert.Contains("Rune of Recreation is still preparing.", Type("beyond_recreation"));
+        Assert.Contains("Rune of Mirroring is still preparing.", Type("beyond_mirroring"));
+    }
+
+    [Fact]
+    public void TabletSpawnStopsOnAnUnauditedRuneBuild() =>
+        Assert.Contains("No tablet was dropped.", Type("beyond_rift_tablet"));
+
+    [Fact]
+    public void QuestSceneryPreviewOpens() =>
+        Assert.StartsWith("Close the console to view The Last Ember quest scenery.", Type("beyond_quests"));
+
+    [Fact]
+    public void RewardDiagnosticsDescribeTheHostQueue() =>
+        Assert.Contains("Host reward queue: character=1001; ready=True", Type("beyond_rewards"));
+}
