@@ -48,7 +48,7 @@ public class CommandTests
     {
         Assert.StartsWith("Preparing native random layout.", Type("beyond_rift_prepare 42 3"));
         string status = Type("beyond_rift_status");
-        Assert.True(status.Contains("Planning native room assembly") || status.StartsWith("Ready"), status);
+        Assert.True(status.Contains("Planning native room assembly") || status.Contains("; rooms "), status);
         Assert.StartsWith("Unoccupied Rift inspection scene released.", Type("beyond_rift_cancel"));
         Assert.StartsWith("beyond_rift_prepare <seed> [tier1-10]", Type("beyond_rift_prepare"));
     }
