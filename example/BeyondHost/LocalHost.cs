@@ -55,6 +55,8 @@ namespace BeyondHost
             PrefabManager.InvokeOnVanillaPrefabsAvailable();
             PrefabManager.InvokeOnPrefabsRegistered();
             ItemManager.InvokeOnItemsRegistered();
+            // The character enters the world: its file, when there is one, is read back onto the local player.
+            if (Game.instance.GetPlayerProfile().Load()) Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer);
             Tick(3);
         }
 
@@ -82,6 +84,7 @@ namespace BeyondHost
 
         public void Dispose()
         {
+            Game.instance?.SavePlayerProfile(true); // as on logout
             if (_plugin != null) UnityEngine.Object.DestroyImmediate(_plugin);
             BepInEx.Logging.Logger.LineWritten -= _log.Add;
         }

@@ -255,7 +255,7 @@ public class PlayerProfile
     {
         // Writes the character file: id, name and the saved player data.
         if (string.IsNullOrEmpty(m_filename)) return false;
-        var writer = new FileWriter(Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters", m_filename + ".fch"));
+        var writer = new FileWriter(CharacterPath());
         var pkg = new ZPackage();
         pkg.Write(m_playerID);
         pkg.Write(m_playerName);
@@ -267,6 +267,21 @@ public class PlayerProfile
         m_saveCount++;
         return writer.Status == FileWriter.WriterStatus.CloseSucceeded;
     }
+
+    /// <summary>Reads the character file back (id, name and the saved player data); false when there is none.</summary>
+    public bool Load()
+    {
+        if (string.IsNullOrEmpty(m_filename) || !File.Exists(CharacterPath())) return false;
+        using var reader = new BinaryReader(File.OpenRead(CharacterPath()));
+        var pkg = new ZPackage(reader.ReadBytes(reader.ReadInt32()));
+        m_playerID = pkg.ReadLong();
+        m_playerName = pkg.ReadString();
+        m_playerData = pkg.ReadByteArray();
+        if (m_playerData.Length == 0) m_playerData = null;
+        return true;
+    }
+
+    private string CharacterPath() => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters_local", m_filename + ".fch");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SavePlayerData(Player player)
