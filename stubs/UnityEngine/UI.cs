@@ -110,14 +110,25 @@ namespace UnityEngine
         public static Rect safeArea => new Rect(0f, 0f, width, height);
     }
 
-    // No keyboard or mouse: nothing is ever pressed.
+    // The keyboard as the host drives it: keys held, and those pressed or released this frame.
     public static class Input
     {
+        private static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+
         public static Vector3 mousePosition { get; set; }
         public static string compositionString => "";
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
+
+        // The host presses (true) or releases (false) a key before a frame.
+        public static void SetKey(KeyCode key, bool pressed)
+        {
+            if (pressed ? s_Held.Add(key) : s_Held.Remove(key)) (pressed ? s_Down : s_Up).Add(key);
+        }
+
+        // The host ends a frame: this frame's presses and releases are over.
+        public static void EndFrame() { s_Down.Clear(); s_Up.Clear(); }
     }
 
     public class GUIStyleState

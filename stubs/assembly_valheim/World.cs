@@ -149,8 +149,8 @@ public static class ZInput
     public static void ResetButtonStatus(string name) => s_down.Remove(name);
     public static void SetButtonDown(string name) => s_down.Add(name);
     public static bool IsGamepadActive() => false;
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
-    public static bool GetKey(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static Vector2 GetJoyLeftStick(bool smooth = true) => Vector2.zero;
     public static float GetMouseScrollWheel() => 0f;
 }
