@@ -1,5 +1,5 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
-// No physics world runs here: colliders and bodies hold their values, and casts and overlaps find nothing.
+// No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes.
 using System;
 using System.Collections.Generic;
 
@@ -36,7 +36,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            return enabled && gameObject.activeInHierarchy && Physics.Hit(this, bounds, ray.origin, ray.direction, maxDistance, out hitInfo);
         }
     }
 
@@ -140,7 +140,8 @@ namespace UnityEngine
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
     }
 
-    // No colliders are simulated: every cast misses and every overlap is empty.
+    // No bodies move here, but queries test the enabled colliders of active objects by their world boxes (Collider.bounds):
+    // the layer mask picks the layers, triggers count unless the query ignores them, and a cast starting inside a box does not hit it.
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
@@ -150,64 +151,174 @@ namespace UnityEngine
 
         public static void SyncTransforms() { }
 
+        private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
+        {
+            var list = new List<Collider>();
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)) list.Add(c);
+            return list;
+        }
+
+        // Where the segment origin + dir * [0, length] first meets the box; axis is -1 when it starts inside.
+        internal static bool Enter(Bounds b, Vector3 origin, Vector3 dir, float length, out float enter, out int axis)
+        {
+            enter = 0f;
+            axis = -1;
+            float exit = length;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(dir[i]) < 1E-8f)
+                {
+                    if (origin[i] < b.min[i] || origin[i] > b.max[i]) return false;
+                    continue;
+                }
+                float t1 = (b.min[i] - origin[i]) / dir[i], t2 = (b.max[i] - origin[i]) / dir[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > enter) { enter = t1; axis = i; }
+                exit = Mathf.Min(exit, t2);
+                if (enter > exit) return false;
+            }
+            return true;
+        }
+
+        internal static bool Hit(Collider c, Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            if (!Enter(b, origin, dir, maxDistance, out float enter, out int axis) || axis < 0) return false;
+            Vector3 normal = Vector3.zero;
+            normal[axis] = -Mathf.Sign(dir[axis]);
+            hit = new RaycastHit { point = origin + dir * enter, normal = normal, distance = enter, collider = c };
+            return true;
+        }
+
+        // A shape swept along a ray: each box is grown by the shape's half size, nearest hit first.
+        private static RaycastHit[] Cast(Vector3 origin, Vector3 direction, Vector3 halfSize, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            if (dir.sqrMagnitude < 0.5f) return hits.ToArray();
+            foreach (Collider c in Candidates(layerMask, triggers))
+            {
+                Bounds b = c.bounds;
+                b.Expand(halfSize * 2f);
+                if (Hit(c, b, origin, dir, maxDistance, out RaycastHit hit)) hits.Add(hit);
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+
+        private static bool First(RaycastHit[] hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.Length > 0 ? hits[0] : default;
+            return hits.Length > 0;
+        }
+
+        private static int Copy<T>(T[] found, T[] results)
+        {
+            int n = Math.Min(found.Length, results.Length);
+            Array.Copy(found, results, n);
+            return n;
+        }
+
+        private static Collider[] Overlap(Func<Bounds, bool> touches, int layerMask, QueryTriggerInteraction triggers)
+            => Candidates(layerMask, triggers).FindAll(c => touches(c.bounds)).ToArray();
+
+        private static bool TouchesSphere(Bounds b, Vector3 position, float radius) => (b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius;
+
+        private static bool TouchesCapsule(Bounds b, Vector3 point0, Vector3 point1, float radius)
+        {
+            b.Expand(radius * 2f);
+            Vector3 d = point1 - point0;
+            return b.Contains(point0) || Enter(b, point0, d.normalized, d.magnitude, out _, out _);
+        }
+
+        private static Bounds OrientedBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            if (orientation.Equals(default(Quaternion))) orientation = Quaternion.identity;
+            var b = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            return b;
+        }
+
+        private static Vector3 CapsuleHalf(Vector3 point1, Vector3 point2, float radius)
+        {
+            Vector3 d = point2 - point1;
+            return new Vector3(Mathf.Abs(d.x), Mathf.Abs(d.y), Mathf.Abs(d.z)) * 0.5f + Vector3.one * radius;
+        }
+
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => First(Cast(origin, direction, Vector3.zero, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<RaycastHit>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Array.Empty<RaycastHit>();
+            => Cast(origin, direction, Vector3.zero, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Copy(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => First(Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Copy(Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask, queryTriggerInteraction), results);
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        { hitInfo = default; return false; }
+            => First(Cast((point1 + point2) * 0.5f, direction, CapsuleHalf(point1, point2, radius), maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(b => TouchesSphere(b, position, radius), layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Bounds box = OrientedBox(center, halfExtents, orientation);
+            return Overlap(b => b.Intersects(box), layerMask, queryTriggerInteraction);
+        }
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Copy(Overlap(b => TouchesSphere(b, position, radius), layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Array.Empty<Collider>();
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(b => TouchesCapsule(b, point0, point1, radius), layerMask, queryTriggerInteraction);
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Copy(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
