@@ -275,6 +275,8 @@ namespace UnityEngine
                 replacement.Attach(this);
                 return replacement;
             }
+            // A UI graphic lives on a RectTransform, which the engine adds with it.
+            if (typeof(UI.Graphic).IsAssignableFrom(componentType)) AddComponent(typeof(RectTransform));
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.Attach(this);
             m_Components.Add(c);
