@@ -81,6 +81,8 @@ public class Terminal : MonoBehaviour
         public void RunAction(ConsoleEventArgs args)
         {
             if (args.Length >= 2) { List<string> opts = GetTabOptions(); if (opts != null) foreach (string o in opts) if (string.Equals(args[1], o, StringComparison.OrdinalIgnoreCase)) { args.Args[1] = o; break; } }
+            // A cheat command marks the playing character's profile, as the game does.
+            if (IsCheat && Game.instance?.GetPlayerProfile() is PlayerProfile profile) profile.m_usedCheats = true;
             if (action != null) { action(args); return; }
             object r = actionFailable?.Invoke(args);
             if (r is string s && s.Length > 0) args.Context.AddString("<color=#8B0000>Error executing command. " + s + "</color>");
