@@ -581,7 +581,7 @@ public class Player : Humanoid
     public long GetPlayerID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; m_nview?.GetZDO()?.Set(ZDOVars.s_playerID, playerID); m_nview?.GetZDO()?.Set(ZDOVars.s_playerName, name); }
     public string GetPlayerName() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
-    public void SetLocalPlayer() { m_localPlayer = this; }
+    public void SetLocalPlayer() { m_localPlayer = this; InGameGui.Ensure(); }
     public override bool IsTeleporting() => m_teleporting;
     public override bool InCutscene() => m_inCutscene;
     public bool InIntro() => m_inIntro;

@@ -121,9 +121,11 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        m_inventoryRoot?.gameObject.SetActive(true);
         m_activeGroupIndex = activeGroup;
         if (m_currentContainer != null && m_currentContainer != container) CloseContainer();
         m_currentContainer = container;
+        m_container?.gameObject.SetActive(container != null);
         if (container != null) container.SetInUse(true);
         m_firstContainerUpdate = true;
     }
@@ -133,6 +135,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!m_visible) return;
         m_visible = false;
+        m_inventoryRoot?.gameObject.SetActive(false);
         SetupDragItem(null, null, 1);
         CloseContainer();
     }
@@ -142,6 +145,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        m_container?.gameObject.SetActive(false);
         if (m_dragInventory != null && m_dragInventory != Player.m_localPlayer?.GetInventory()) SetupDragItem(null, null, 1);
     }
 
@@ -583,11 +587,12 @@ public class StoreGui : MonoBehaviour
         if (m_trader == trader && m_visible) return;
         m_trader = trader;
         m_visible = true;
+        m_rootPanel?.SetActive(true);
         FillList();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() { m_trader = null; m_visible = false; m_selectedItem = null; }
+    public void Hide() { m_trader = null; m_visible = false; m_selectedItem = null; m_rootPanel?.SetActive(false); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { if (!m_visible) return; UpdateRecipeGamepadInput(); }
@@ -677,6 +682,9 @@ public class MessageHud : MonoBehaviour
         string line = Localization.instance != null ? Localization.instance.Localize(text) : text;
         if (amount > 1) line += " x" + amount;
         m_shown.Add(line);
+        TMPro.TMP_Text label = type == MessageType.Center ? m_messageCenterText : m_messageText;
+        if (label != null) label.text = line;
+        Debug.Log("Message: " + line);
     }
 
     public void ShowBiomeFoundMsg(string text, bool playStinger) => ShowMessage(MessageType.Center, text);
@@ -733,7 +741,12 @@ public class Minimap : MonoBehaviour
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
     public MapMode GetMode() => m_mode;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetMapMode(MapMode mode) => m_mode = mode;
+    public void SetMapMode(MapMode mode)
+    {
+        m_mode = mode;
+        m_smallRoot?.SetActive(mode == MapMode.Small);
+        m_largeRoot?.SetActive(mode == MapMode.Large);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, PlatformUserID author = default)
@@ -832,3 +845,96 @@ public class GameCamera : MonoBehaviour
 }
 
 public class KeyHints : MonoBehaviour { public static KeyHints instance; }
+
+// The game's in-world interface as its scene holds it once the local player is in the world: a canvas with the HUD,
+// messages, inventory, store and map, each with the plain parts this project reads; windows show only while open.
+internal static class InGameGui
+{
+    internal static void Ensure()
+    {
+        if (Hud.instance != null) return;
+        GameObject gui = Part("GUI", null);
+        gui.AddComponent<Canvas>();
+        gui.AddComponent<GraphicRaycaster>();
+        Transform root = gui.transform;
+
+        Hud hud = Part("Hud", root).AddComponent<Hud>();
+        hud.m_rootObject = Part("hudroot", hud.transform);
+        hud.m_loadingScreen = Part("LoadingBlack", hud.transform).AddComponent<CanvasGroup>();
+        hud.m_loadingScreen.alpha = 0f;
+        hud.m_crosshair = Part("crosshair", hud.m_rootObject.transform);
+        hud.m_hoverName = Label("HoverName", hud.m_rootObject.transform);
+        hud.m_pieceSelectionWindow = Part("BuildHud", hud.m_rootObject.transform, false);
+        hud.m_healthPanel = Rect("HealthPanel", hud.m_rootObject.transform);
+        hud.m_statusEffectListRoot = Rect("StatusEffects", hud.m_rootObject.transform);
+        hud.m_damageScreen = Part("Damaged", hud.m_rootObject.transform).AddComponent<Image>();
+
+        MessageHud messages = Part("MessageHud", root).AddComponent<MessageHud>();
+        messages.m_messageText = Label("TopLeftMessage", messages.transform);
+        messages.m_messageCenterText = Label("CenterMessage", messages.transform);
+
+        InventoryGui inventory = Part("InventoryGui", root).AddComponent<InventoryGui>();
+        inventory.m_inventoryRoot = Rect("root", inventory.transform, false);
+        inventory.m_player = Rect("Player", inventory.m_inventoryRoot);
+        inventory.m_playerGrid = Part("PlayerGrid", inventory.m_player).AddComponent<InventoryGrid>();
+        inventory.m_playerGrid.m_gridRoot = Rect("Root", inventory.m_playerGrid.transform);
+        inventory.m_container = Rect("Container", inventory.m_inventoryRoot, false);
+        inventory.m_containerName = Label("container_name", inventory.m_container);
+        inventory.m_containerWeight = Label("Weight", inventory.m_container);
+        inventory.m_containerGrid = Part("ContainerGrid", inventory.m_container).AddComponent<InventoryGrid>();
+        inventory.m_containerGrid.m_gridRoot = Rect("Root", inventory.m_containerGrid.transform);
+        inventory.m_takeAllButton = Button("Take all", inventory.m_container, inventory.OnTakeAll);
+        inventory.m_stackAllButton = Button("Stack all", inventory.m_container, inventory.OnStackAll);
+        inventory.m_crafting = Rect("Crafting", inventory.m_inventoryRoot);
+        inventory.m_craftingStationName = Label("StationName", inventory.m_crafting);
+        inventory.m_info = Rect("Info", inventory.m_inventoryRoot);
+        inventory.m_infoPanel = Rect("InfoPanel", inventory.m_info);
+        inventory.m_splitPanel = Part("SplitDialog", inventory.transform, false);
+
+        StoreGui store = Part("Store", root).AddComponent<StoreGui>();
+        store.m_rootPanel = Part("Store", store.transform, false);
+        store.m_listRoot = Rect("ListRoot", store.m_rootPanel.transform);
+        store.m_listElement = Part("ItemElement", store.m_rootPanel.transform, false);
+        Label("name", store.m_listElement.transform);
+        Label("price", store.m_listElement.transform);
+        store.m_listScroll = Part("Scrollbar", store.m_rootPanel.transform).AddComponent<Scrollbar>();
+        store.m_itemEnsureVisible = store.m_listRoot.gameObject.AddComponent<ScrollRectEnsureVisible>();
+        store.m_coinText = Label("coins", store.m_rootPanel.transform);
+        store.m_buyButton = Button("Buy", store.m_rootPanel.transform, store.BuySelectedItem);
+        store.m_sellButton = Button("Sell", store.m_rootPanel.transform, store.SellItem);
+
+        Minimap map = Part("Minimap", root).AddComponent<Minimap>();
+        map.m_smallRoot = Part("small", map.transform);
+        map.m_largeRoot = Part("large", map.transform, false);
+        map.m_mapImageSmall = Part("map", map.m_smallRoot.transform).AddComponent<RawImage>();
+        map.m_mapImageLarge = Part("map", map.m_largeRoot.transform).AddComponent<RawImage>();
+        map.m_pinRootSmall = Rect("pin_root", map.m_smallRoot.transform);
+        map.m_pinRootLarge = Rect("pin_root", map.m_largeRoot.transform);
+        map.m_biomeNameSmall = Label("biome", map.m_smallRoot.transform);
+        map.m_biomeNameLarge = Label("biome", map.m_largeRoot.transform);
+        map.m_mapTexture = new Texture2D(map.m_textureSize, map.m_textureSize, TextureFormat.RGBA32, false);
+        map.m_mode = Minimap.MapMode.Small;
+    }
+
+    private static GameObject Part(string name, Transform parent, bool active = true)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        if (parent != null) go.transform.SetParent(parent, false);
+        go.SetActive(active);
+        return go;
+    }
+
+    private static RectTransform Rect(string name, Transform parent, bool active = true) => (RectTransform)Part(name, parent, active).transform;
+
+    private static TMPro.TMP_Text Label(string name, Transform parent) => Part(name, parent).AddComponent<TMPro.TextMeshProUGUI>();
+
+    private static Button Button(string label, Transform parent, UnityEngine.Events.UnityAction onClick)
+    {
+        GameObject go = Part(label, parent);
+        go.AddComponent<Image>();
+        Button button = go.AddComponent<Button>();
+        button.onClick.AddListener(onClick);
+        Label("Text", go.transform).text = label;
+        return button;
+    }
+}
