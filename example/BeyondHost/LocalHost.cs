@@ -3,10 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace BeyondHost
 {
@@ -18,6 +22,7 @@ namespace BeyondHost
     {
         private readonly List<string> _log = new List<string>();
         private GameObject _plugin;
+        private UnitySynchronizationContext _gameThread;
 
         public LocalHost(string folder)
         {
@@ -41,6 +46,18 @@ namespace BeyondHost
             // Jotunn's entry and its GUI canvases, as once the game's menu scene is up.
             Chainloader.PluginInfos["com.jotunn.jotunn"] = new PluginInfo { Metadata = new BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.2") };
             GUIManager.CreateCustomGUI();
+            _gameThread = UnitySynchronizationContext.InitializeSynchronizationContext();
+            MakeGround();
+        }
+
+        /// <summary>The world's flat ground: a terrain collider whose top stands 2 m above the water, with the local player on it.</summary>
+        private static void MakeGround()
+        {
+            float top = ZoneSystem.instance.m_waterLevel + 2f;
+            var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            ground.AddComponent<BoxCollider>().size = new Vector3(20000f, 10f, 20000f);
+            ground.transform.position = new Vector3(0f, top - 5f, 0f);
+            Player.m_localPlayer.transform.position = new Vector3(0f, top, 0f);
         }
 
         public IReadOnlyList<string> Log => _log;
@@ -58,14 +75,120 @@ namespace BeyondHost
             Tick(3);
         }
 
-        /// <summary>Types one line into the game's console and returns what the console printed.</summary>
+        /// <summary>Does a user's action (key, click, use, wait, ui) or types the line into the game's console; returns what the console printed and what the action showed.</summary>
         public IReadOnlyList<string> Run(string line)
         {
             Terminal.s_log.Clear();
-            global::Console.instance.TryRunCommand(line);
-            Tick(3);
-            return Terminal.s_log.ToList();
+            string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            string argument = words.Length > 1 ? words[1].Trim() : "";
+            List<string> shown = (words.Length > 0 ? words[0] : "") switch
+            {
+                "key" => PressKeys(argument),
+                "click" => Click(argument),
+                "use" => Use(argument),
+                "wait" => Wait(argument),
+                "ui" => Screen(),
+                _ => null,
+            };
+            if (shown == null)
+            {
+                global::Console.instance.TryRunCommand(line);
+                Tick(3);
+            }
+            return Terminal.s_log.Concat(shown ?? new List<string>()).ToList();
         }
+
+        /// <summary>Presses the keys (joined by +) for one frame, then lets them go.</summary>
+        private List<string> PressKeys(string keys)
+        {
+            var codes = new List<KeyCode>();
+            foreach (string name in keys.Split('+'))
+            {
+                if (!Enum.TryParse(name.Trim(), true, out KeyCode code) || code == KeyCode.None) return new List<string> { "Unknown key: " + name };
+                codes.Add(code);
+            }
+            codes.ForEach(code => Input.SetKey(code, true));
+            Tick(1);
+            codes.ForEach(code => Input.SetKey(code, false));
+            Tick(3);
+            return new List<string>();
+        }
+
+        /// <summary>Clicks the visible button with that label, as the mouse would.</summary>
+        private List<string> Click(string label)
+        {
+            Button button = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Button>())
+                .Where(b => Shown(b.transform) && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(b => b.IsInteractable() ? 0 : 1).FirstOrDefault();
+            if (button == null) return new List<string> { "No visible button: " + label };
+            if (!button.IsInteractable()) return new List<string> { "The button cannot be pressed now: " + label };
+            button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Tick(3);
+            return new List<string>();
+        }
+
+        /// <summary>Makes the player use the nearest object of that name, as the game's use key does.</summary>
+        private List<string> Use(string name)
+        {
+            Player player = Player.m_localPlayer;
+            GameObject target = player == null ? null : UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
+                .Where(go => string.Equals(go.name.Replace("(Clone)", ""), name, StringComparison.OrdinalIgnoreCase) && go.GetComponentInParent<Interactable>() != null)
+                .OrderBy(go => Vector3.Distance(go.transform.position, player.transform.position)).FirstOrDefault();
+            if (target == null) return new List<string> { "Nothing to use here: " + name };
+            bool used = player.Interact(target, false, false);
+            Tick(3);
+            return used ? new List<string>() : new List<string> { "Nothing happens." };
+        }
+
+        /// <summary>Runs frames until that many seconds of game time and of real time have passed.</summary>
+        private List<string> Wait(string seconds)
+        {
+            if (!float.TryParse(seconds, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float wait) || wait < 0f)
+                return new List<string> { "Wait how many seconds? " + seconds };
+            double start = Time.timeAsDouble;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (Time.timeAsDouble - start < wait || clock.Elapsed.TotalSeconds < wait)
+            {
+                Tick(1);
+                double ahead = Time.timeAsDouble - start - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            }
+            return new List<string>();
+        }
+
+        /// <summary>The text of every visible window: each shown child of a canvas, with its visible texts.</summary>
+        private static List<string> Screen()
+        {
+            var lines = new List<string>();
+            foreach (GameObject window in VisibleWindows())
+            {
+                List<string> texts = window.GetComponentsInChildren<Graphic>().Where(g => Shown(g.transform)).Select(Text)
+                    .Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+                if (texts.Count == 0) continue;
+                lines.Add("[" + window.name + "]");
+                lines.AddRange(texts.Select(t => "  " + t.Replace("\n", "\n  ")));
+            }
+            return lines.Count > 0 ? lines : new List<string> { "(no window is open)" };
+        }
+
+        private static IEnumerable<GameObject> VisibleWindows()
+            => UnityEngine.Object.FindObjectsOfType<Canvas>().Where(c => c.rootCanvas == c).SelectMany(c => c.transform.Cast<Transform>())
+                .Where(t => Shown(t)).Select(t => t.gameObject);
+
+        // Active, and not faded out by a canvas group on the way up.
+        private static bool Shown(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return false;
+            for (; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha <= 0f) return false;
+            return true;
+        }
+
+        private static string Text(Graphic graphic)
+            => Regex.Replace(graphic is Text text ? text.text : graphic is TMPro.TMP_Text tmp ? tmp.text : "", "<[^>]*>", "").Trim();
+
+        private static string Label(Button button)
+            => button.GetComponentsInChildren<Graphic>().Select(Text).FirstOrDefault(t => t.Length > 0) ?? "";
 
         /// <summary>Runs frames as the engine does: Update, LateUpdate and OnGUI of every live behaviour.</summary>
         public void Tick(int frames)
@@ -73,10 +196,12 @@ namespace BeyondHost
             for (int frame = 0; frame < frames; frame++)
             {
                 Time.Advance(0.02f);
+                _gameThread.ExecuteTasks();
                 foreach (string message in new[] { "Update", "LateUpdate", "OnGUI" })
                     foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                         if (behaviour != null && behaviour.isActiveAndEnabled)
                             behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(behaviour, null);
+                Input.EndFrame();
             }
         }
 
