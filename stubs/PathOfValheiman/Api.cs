@@ -78,8 +78,50 @@ namespace PassiveTree.UI
             var go = new GameObject("PassiveTree.TreeWindow");
             Instance = go.AddComponent<TreeWindow>();
         }
-        public void Open() { IsOpen = true; }
-        public void Close() { IsOpen = false; }
+        // The window's parts, built on the first opening: a canvas root with its background, the tree's viewport and
+        // content, the search box, the refund buttons and currency strip, a tooltip, and the tab bar.
+        private RectTransform tabBar;
+        public void Open()
+        {
+            if (Root == null) Build();
+            Root.gameObject.SetActive(true);
+            IsOpen = true;
+        }
+        public void Close() { IsOpen = false; if (Root != null) Root.gameObject.SetActive(false); }
+        private void Build()
+        {
+            Building = true;
+            rootRect = Rect(transform, "Root"); rootRect.sizeDelta = new Vector2(1920f, 1080f);
+            rootRect.gameObject.AddComponent<Canvas>();
+            Root = rootRect;
+            UiKit.Stretch(UiKit.Image(Root, "Bg", UiKit.ArtPanel, new Color(0.08f, 0.08f, 0.09f, 0.96f)).gameObject, 0f, 0f, 0f, 0f);
+            viewportRect = Rect(Root, "Viewport"); UiKit.Stretch(viewportRect.gameObject, 20f, 20f, 64f, 20f);
+            content = Rect(viewportRect, "Content");
+            topSearchGroup = Rect(Root, "Search"); topSearchGroup.sizeDelta = new Vector2(420f, 36f); topSearchGroup.anchoredPosition = new Vector2(0f, 500f);
+            var input = topSearchGroup.gameObject.AddComponent<TreeSearchInput>();
+            UiKit.Stretch(UiKit.Image(topSearchGroup, "SearchSurface", UiKit.White, Color.white).gameObject, 0f, 0f, 0f, 0f);
+            RectTransform text = Rect(topSearchGroup, "TextViewport"); UiKit.Stretch(text.gameObject, 38f, 12f, 2f, 2f);
+            input.placeholder = UiKit.Text(text, "Placeholder", "Search the tree", 16f, UiKit.Dim, TMPro.TextAlignmentOptions.TopLeft, false);
+            UiKit.Text(topSearchGroup, "SearchCount", "", 14f, UiKit.Dim, TMPro.TextAlignmentOptions.MidlineRight, false);
+            UiKit.Button(topSearchGroup, "x", new Vector2(1f, 0.5f), new Vector2(-16f, 0f), new Vector2(28f, 28f), input.ClearQuery, 16f, false, null).name = "SearchClear";
+            respecBtn = UiKit.Button(Root, "Refund points", new Vector2(1f, 0f), new Vector2(-160f, 40f), new Vector2(300f, 38f), null, 18f, false, null);
+            resetAllBtn = UiKit.Button(Root, "Refund all", new Vector2(1f, 0f), new Vector2(-470f, 40f), new Vector2(300f, 38f), null, 18f, false, null);
+            payStrip = Rect(Root, "PayStrip").gameObject; ((RectTransform)payStrip.transform).sizeDelta = new Vector2(300f, 30f);
+            UiKit.Button(payStrip.transform, "Coins", new Vector2(0f, 0.5f), new Vector2(75f, 0f), new Vector2(146f, 30f), () => Progress.PayWith = Progress.RespecPay.Coins, 14f, false, null).name = "StripCoins";
+            UiKit.Button(payStrip.transform, "Eyes", new Vector2(1f, 0.5f), new Vector2(-75f, 0f), new Vector2(146f, 30f), () => Progress.PayWith = Progress.RespecPay.Eyes, 14f, false, null).name = "StripEyes";
+            TMPro.TextMeshProUGUI body = null;
+            tooltip = TipShell(Root, "Tooltip", 420f, ref body); tooltip.gameObject.SetActive(false);
+            TreeControlsHelp.Create(Root);
+            tabBar = Rect(Root, "Tabs"); tabBar.anchorMin = tabBar.anchorMax = new Vector2(0.5f, 1f); tabBar.sizeDelta = new Vector2(348f, 36f);
+            BuildCraftToggle();
+            Building = false;
+        }
+        private static RectTransform Rect(Transform parent, string name)
+        {
+            var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            return rect;
+        }
     }
 
     public partial class RuneChestWindow
@@ -301,9 +343,19 @@ namespace PassiveTree
         public const string Guid = "treextr.pathofvalheiman";
         public const string ModVersion = "6.0.16";
         private static BepInEx.Configuration.ConfigEntry<bool> RespecFree;
+        internal static BepInEx.Configuration.ConfigEntry<bool> DifficultyOn;
+        internal static bool RespecIsFree { get { return RespecFree != null && RespecFree.Value; } }
         private void Awake()
         {
             RespecFree = Config.Bind("Tree", "RespecFree", false, "Refunds of tree points cost nothing.");
+            DifficultyOn = Config.Bind("Difficulty", "Enabled", true, "The mod's enemy difficulty system.");
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ModContent.Register;
+        }
+        // The local player's tree progress follows the local player.
+        private void Update()
+        {
+            if (Player.m_localPlayer != null && PassiveTree.Progress.Current?.Owner != Player.m_localPlayer)
+                PassiveTree.Progress.Current = new PassiveTree.Progress { Owner = Player.m_localPlayer };
         }
     }
 }

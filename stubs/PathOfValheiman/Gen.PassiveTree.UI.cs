@@ -41,8 +41,8 @@ namespace PassiveTree.UI
     }
     public partial class TreeStyle
     {
-        public static float Size(PassiveTree.NodeSize size) { return default; }
-        public static UnityEngine.Color DarkFill { get; set; }
+        public static float Size(PassiveTree.NodeSize size) { return size == PassiveTree.NodeSize.Small ? 46f : size == PassiveTree.NodeSize.Medium ? 64f : size == PassiveTree.NodeSize.Large ? 84f : 96f; }
+        public static UnityEngine.Color DarkFill { get; set; } = new Color(0.1f, 0.1f, 0.11f, 1f);
     }
     public partial class TreeWindow
     {
@@ -85,17 +85,22 @@ namespace PassiveTree.UI
         private bool craftCullPending;
         private Vector2 craftCullPan;
         private float craftCullZoom;
-        [MethodImpl(MethodImplOptions.NoInlining)] private UnityEngine.UI.Image Tab(Transform parent, string label, float width, UnityEngine.Events.UnityAction onClick)
+        // A tab of the tab bar, 170 wide, its left edge at x.
+        [MethodImpl(MethodImplOptions.NoInlining)] private UnityEngine.UI.Image Tab(Transform parent, string label, float x, UnityEngine.Events.UnityAction onClick)
         {
             var go = new GameObject(label ?? "Tab", typeof(RectTransform));
             if (parent != null) go.transform.SetParent(parent, false);
-            ((RectTransform)go.transform).sizeDelta = new Vector2(width, 32f);
+            var rect = (RectTransform)go.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 0.5f);
+            rect.anchoredPosition = new Vector2(x, 0f); rect.sizeDelta = new Vector2(170f, 32f);
+            UiKit.Text(rect, "Label", label, 18f, UiKit.Body, TMPro.TextAlignmentOptions.Center, false);
+            go.AddComponent<PassiveTree.UI.TreeSwitchFeedback>();
             var image = go.AddComponent<UnityEngine.UI.Image>();
             var button = go.AddComponent<UnityEngine.UI.Button>();
             if (onClick != null) button.onClick.AddListener(onClick);
             return image;
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] private void PaintTab(UnityEngine.UI.Image tab, bool selected) { if (tab != null) tab.color = selected ? Color.white : new Color(0.6f, 0.6f, 0.6f, 1f); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private void PaintTab(UnityEngine.UI.Image tab, bool selected) { if (tab != null) { tab.color = selected ? Color.white : new Color(0.6f, 0.6f, 0.6f, 1f); tab.GetComponent<PassiveTree.UI.TreeSwitchFeedback>()?.Paint(); } }
         [MethodImpl(MethodImplOptions.NoInlining)] private void PaintTabs()
         {
             PaintTab(craftTabMain, !craftMode && customOpen == null);
@@ -113,8 +118,8 @@ namespace PassiveTree.UI
         }
         [MethodImpl(MethodImplOptions.NoInlining)] private void BuildCraftToggle()
         {
-            if (craftTabMain == null) craftTabMain = Tab(Root, "Tree", 120f, () => SetCraftMode(false));
-            if (craftTabCraft == null) craftTabCraft = Tab(Root, "Craft", 120f, () => SetCraftMode(true));
+            if (craftTabMain == null) craftTabMain = Tab(tabBar, "Tree", 0f, () => SetCraftMode(false));
+            if (craftTabCraft == null) craftTabCraft = Tab(tabBar, "Craft", 178f, () => SetCraftMode(true));
             PaintTabs();
         }
         [MethodImpl(MethodImplOptions.NoInlining)] private void Update() { if (zooming) { zoom = Mathf.MoveTowards(zoom, zoomTarget, Time.unscaledDeltaTime); zooming = zoom != zoomTarget; } }
@@ -122,7 +127,12 @@ namespace PassiveTree.UI
         {
             if (go == null || view == null) return;
             view.Node = node;
-            if (view.Icon != null) view.Icon.sprite = icon;
+            // A node is its dark fill, its frame, a glow and its icon, stacked.
+            if (view.Bg == null) view.Bg = UiKit.Image(go.transform, "Bg", UiKit.Circle, TreeStyle.DarkFill);
+            if (view.Glow == null) view.Glow = UiKit.Image(go.transform, "Glow", UiKit.Circle, Color.clear);
+            if (view.Ring == null) view.Ring = UiKit.Image(go.transform, "Ring", UiKit.NodeFrame(node != null ? node.Size : NodeSize.Small, 0), Color.white);
+            if (view.Icon == null) view.Icon = UiKit.Image(go.transform, "Icon", icon, Color.white);
+            view.Icon.sprite = icon;
             ((RectTransform)go.transform).sizeDelta = new Vector2(size, size);
         }
         [MethodImpl(MethodImplOptions.NoInlining)] private RectTransform TipShell(Transform parent, string title, float width, ref TMPro.TextMeshProUGUI body)
@@ -135,20 +145,58 @@ namespace PassiveTree.UI
     }
     public partial class UiKit
     {
-        public static UnityEngine.Color Body { get; set; }
-        public static UnityEngine.Color Gold { get; set; }
-        public static UnityEngine.Color Dim { get; set; }
-        public static UnityEngine.Sprite ArtPanel { get; set; }
-        public static UnityEngine.Sprite White { get; set; }
-        public static UnityEngine.Sprite StartMark { get; set; }
-        public static UnityEngine.Sprite Circle { get; set; }
-        public static UnityEngine.Sprite NodeFrame(PassiveTree.NodeSize size, int state) { return default; }
-        public static UnityEngine.UI.Button Button(UnityEngine.Transform parent, string label, UnityEngine.Vector2 anchor, UnityEngine.Vector2 position, UnityEngine.Vector2 size, UnityEngine.Events.UnityAction click, float a6, bool primary, object a8) { return default; }
-        public static void Stretch(UnityEngine.GameObject gameObject, float a1, float a2, float a3, float a4) {  }
-        public static UnityEngine.Color Danger { get; set; }
-        public static System.Action<bool> PinMark(UnityEngine.RectTransform _tooltip) { return default; }
-        public static UnityEngine.Sprite ArtButton(string a0) { return default; }
-        public static UnityEngine.Texture2D Zone(string a0, bool a1) { return default; }
+        public static UnityEngine.Color Body { get; set; } = new Color(0.9f, 0.88f, 0.82f, 1f);
+        public static UnityEngine.Color Gold { get; set; } = new Color(0.86f, 0.7f, 0.38f, 1f);
+        public static UnityEngine.Color Dim { get; set; } = new Color(0.6f, 0.58f, 0.54f, 1f);
+        public static UnityEngine.Sprite ArtPanel { get; set; } = Blank("ArtPanel");
+        public static UnityEngine.Sprite White { get; set; } = Blank("White");
+        public static UnityEngine.Sprite StartMark { get; set; } = Blank("StartMark");
+        public static UnityEngine.Sprite Circle { get; set; } = Blank("Circle");
+        private static readonly Dictionary<string, Sprite> art = new Dictionary<string, Sprite>();
+        // Blank art, one sprite per name.
+        private static Sprite Blank(string name)
+        {
+            var sprite = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
+        }
+        private static Sprite Art(string name) { Sprite sprite; if (!art.TryGetValue(name, out sprite)) art[name] = sprite = Blank(name); return sprite; }
+        public static UnityEngine.Sprite NodeFrame(PassiveTree.NodeSize size, int state) { return Art("frame." + size + "." + state); }
+        /// <summary>A button with its label, anchored at anchor and placed at position, that calls click.</summary>
+        public static UnityEngine.UI.Button Button(UnityEngine.Transform parent, string label, UnityEngine.Vector2 anchor, UnityEngine.Vector2 position, UnityEngine.Vector2 size, UnityEngine.Events.UnityAction click, float a6, bool primary, object a8)
+        {
+            var go = new GameObject(label ?? "Button", typeof(RectTransform));
+            var rect = (RectTransform)go.transform;
+            if (parent != null) rect.SetParent(parent, false);
+            rect.anchorMin = rect.anchorMax = anchor; rect.anchoredPosition = position; rect.sizeDelta = size;
+            var image = go.AddComponent<UnityEngine.UI.Image>();
+            image.sprite = ArtButton(primary ? "primary" : "normal");
+            var button = go.AddComponent<UnityEngine.UI.Button>();
+            button.targetGraphic = image;
+            if (click != null) button.onClick.AddListener(click);
+            Stretch(Text(rect, "Text", label, a6, Body, TMPro.TextAlignmentOptions.Center, false).gameObject, 0f, 0f, 0f, 0f);
+            return button;
+        }
+        /// <summary>Fills the parent, inset by left, right, top and bottom.</summary>
+        public static void Stretch(UnityEngine.GameObject gameObject, float a1, float a2, float a3, float a4)
+        {
+            var rect = gameObject != null ? gameObject.transform as RectTransform : null;
+            if (rect == null) return;
+            rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one;
+            rect.offsetMin = new Vector2(a1, a4); rect.offsetMax = new Vector2(-a2, -a3);
+        }
+        public static UnityEngine.Color Danger { get; set; } = new Color(0.85f, 0.25f, 0.2f, 1f);
+        /// <summary>A pin mark in the tooltip's corner, shown while the tooltip is pinned.</summary>
+        public static System.Action<bool> PinMark(UnityEngine.RectTransform _tooltip)
+        {
+            if (_tooltip == null) return shown => { };
+            var mark = Image(_tooltip, "Pin", Art("pin"), Gold);
+            mark.gameObject.SetActive(false);
+            return shown => { if (mark != null) mark.gameObject.SetActive(shown); };
+        }
+        public static UnityEngine.Sprite ArtButton(string a0) { return Art("button." + a0); }
+        private static readonly Dictionary<string, Texture2D> zones = new Dictionary<string, Texture2D>();
+        public static UnityEngine.Texture2D Zone(string a0, bool a1) { Texture2D zone; if (!zones.TryGetValue(a0 + a1, out zone)) zones[a0 + a1] = zone = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = a0 }; return zone; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static TMPro.TextMeshProUGUI Text(RectTransform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment) { return Text(parent, name, text, size, color, alignment, false); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static TMPro.TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TMPro.TextAlignmentOptions alignment, bool title) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var label = go.AddComponent<TMPro.TextMeshProUGUI>(); label.text = text; label.fontSize = size; label.color = color; return label; }
         public static UnityEngine.UI.Image Image(Transform parent, string name, Sprite sprite, Color color) { var go = new GameObject(name); if (parent != null) go.transform.SetParent(parent, false); var image = go.AddComponent<UnityEngine.UI.Image>(); image.sprite = sprite; image.color = color; return image; }
@@ -304,6 +352,14 @@ namespace PassiveTree.UI
     }
     public partial class TreeControlsHelp
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Create(Transform parent) { }
+        /// <summary>The panel listing the tree's mouse and key controls.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)] public static RectTransform Create(Transform parent)
+        {
+            var rect = (RectTransform)new GameObject("TreeControlsHelp", typeof(RectTransform)).transform;
+            if (parent != null) rect.SetParent(parent, false);
+            rect.sizeDelta = new Vector2(318f, 220f);
+            UiKit.Stretch(UiKit.Text(rect, "Text", "Drag: pan\nWheel: zoom\nClick: allocate\nCtrl+F: search", 15f, UiKit.Dim, TMPro.TextAlignmentOptions.TopLeft, false).gameObject, 8f, 8f, 8f, 8f);
+            return rect;
+        }
     }
 }

@@ -8,18 +8,34 @@ namespace PassiveTree
 {
     public partial class Progress
     {
-        public static long CostPerPoint { get; set; }
+        /// <summary>The price of one refunded point in the chosen currency: PointCost coins or one eye, none when refunds are free.</summary>
+        public static long CostPerPoint { get { return Plugin.RespecIsFree ? 0 : PayWith == PassiveTree.Progress.RespecPay.Eyes ? 1 : PointCost; } }
         public static PassiveTree.Progress.RespecPay PayWith { get; set; }
-        public int RefundCost(int earned) { return default; }
-        public bool CanPay(int price) { return default; }
-        public bool PayCoins(int price) { return default; }
+        public int RefundCost(int earned) { return (int)Math.Min(int.MaxValue, Math.Max(0L, CostPerPoint * earned)); }
+        public bool CanPay(int price) { return price <= 0 || Purse() >= price; }
+        /// <summary>Takes the price from the owner's coins, or from the eyes, in the chosen currency; false when the purse is short.</summary>
+        public bool PayCoins(int price)
+        {
+            if (!CanPay(price)) return false;
+            if (price <= 0) return true;
+            if (PayWith == PassiveTree.Progress.RespecPay.Eyes) Eyes -= price;
+            else Owner.GetInventory().RemoveItem(CoinName(), price);
+            return true;
+        }
+        /// <summary>Eyes held for refunds.</summary>
+        public int Eyes { get; set; }
+        private static string CoinName()
+        {
+            GameObject coins = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
+            return coins != null ? coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "$item_coins";
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public void AddXp(float amount, string id, bool flag, UnityEngine.Vector3? vector3, bool flag2, string id2) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void FinishStats(PassiveTree.StatSet statSet, PassiveTree.Progress progress) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void DeriveAttributes(PassiveTree.StatSet statSet) {  }
         public static PassiveTree.Progress Current { get; set; }
         public static string PayLabel() { return PayWith == PassiveTree.Progress.RespecPay.Eyes ? "eyes" : "coins"; }
         public Player Owner { get; set; }
-        public int Purse() { return 0; }
+        public int Purse() { return PayWith == PassiveTree.Progress.RespecPay.Eyes ? Eyes : Owner != null ? Owner.GetInventory().CountItems(CoinName()) : 0; }
         public PassiveTree.StatSet Stats { get; set; } = new PassiveTree.StatSet();
         public static int PointCost { get; set; } = 1;
         [MethodImpl(MethodImplOptions.NoInlining)] public void RecomputeStats() { }
@@ -29,7 +45,8 @@ namespace PassiveTree
         public static int Classify(string body) { return default; }
         public static float Soften(float targetDamage, bool a1) { return default; }
         public static float BossShare(PassiveTree.EnemyDifficulty.Stage native, bool a1, float a2) { return default; }
-        public static bool SystemOn { get; set; }
+        /// <summary>The mod's difficulty setting, kept in its configuration file (on unless turned off).</summary>
+        public static bool SystemOn { get { return Plugin.DifficultyOn != null && Plugin.DifficultyOn.Value; } set { if (Plugin.DifficultyOn != null) Plugin.DifficultyOn.Value = value; } }
         public static void SetScaledMaxHealth(Character body, float maximum) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }

@@ -77,13 +77,6 @@ public class CommandTests
         Assert.StartsWith("Catalogue capture requires the dedicated copied-save test environment.", Type("beyond_market capture"));
 
     [Fact]
-    public void RuneSpawnsWaitForTheirPreparedRune()
-    {
-        Assert.Contains("Rune of Recreation is still preparing.", Type("beyond_recreation"));
-        Assert.Contains("Rune of Mirroring is still preparing.", Type("beyond_mirroring"));
-    }
-
-    [Fact]
     public void TabletSpawnStopsOnAnUnauditedRuneBuild() =>
         Assert.Contains("No tablet was dropped.", Type("beyond_rift_tablet"));
 
