@@ -777,11 +777,11 @@ namespace Beyond.Core
 
     public enum PreparationPhase
     {
+        Queued,
         Ready,
         Failed,
         Cancelled,
         Building,
-        Queued,
         Prepared,
         Complete
     }
