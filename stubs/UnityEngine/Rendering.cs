@@ -254,16 +254,22 @@ namespace UnityEngine
     {
         private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
-        // Reads the width and height from a PNG's IHDR header and gives the texture that size (pixels stay blank).
+        // Decodes the image (PNG, JPEG, ...) into the texture's size and RGBA pixels; rows run bottom-up, as the engine keeps them.
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
         {
-            if (tex == null || data == null || data.Length < 24) return false;
-            for (int i = 0; i < 8; i++) if (data[i] != PngSignature[i]) return false;
-            if (data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
-            int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
-            int h = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            if (w <= 0 || h <= 0) return false;
-            tex.Resize(w, h);
+            if (tex == null || data == null) return false;
+            StbImageSharp.ImageResult image;
+            try { image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            tex.Resize(image.Width, image.Height);
+            var pixels = new Color32[image.Width * image.Height];
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                {
+                    int i = ((image.Height - 1 - y) * image.Width + x) * 4;
+                    pixels[y * image.Width + x] = new Color32(image.Data[i], image.Data[i + 1], image.Data[i + 2], image.Data[i + 3]);
+                }
+            tex.SetPixels32(pixels);
             return true;
         }
 
