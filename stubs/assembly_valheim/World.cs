@@ -479,14 +479,16 @@ public class ZoneSystem : MonoBehaviour
 
     public virtual void Awake() => instance = this;
 
-    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
+    public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * m_zoneSize, 0f, id.y * m_zoneSize);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => true;
-    public float GetGroundHeight(Vector3 p) => 0f;
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
-    public float GetSolidHeight(Vector3 p) => 0f;
-    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = 0f; return true; }
+    public float GetGroundHeight(Vector3 p) => Top(p, LayerMask.GetMask("terrain"));
+    public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
+    public float GetSolidHeight(Vector3 p) => Top(p, Physics.DefaultRaycastLayers);
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) { height = GetSolidHeight(p); return true; }
+    // The highest collider under the point on those layers (the world's ground), or 0 where there is none.
+    private static float Top(Vector3 p, int mask) => Physics.Raycast(new Vector3(p.x, 10000f, p.z), Vector3.down, out RaycastHit hit, 20000f, mask) ? hit.point.y : 0f;
     public bool IsBlocked(Vector3 p) => false;
     public Sprite GetLocationIcon(string name) => m_locationIcons.TryGetValue(name, out Sprite s) ? s : null;
     // Where each placed location's map icon stands, by location name.
