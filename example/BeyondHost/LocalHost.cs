@@ -35,9 +35,11 @@ namespace BeyondHost
             world.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Host") { m_playerID = 1001 });
             world.AddComponent<global::Console>();
             Terminal.m_cheat = true;
-            var player = new GameObject("Player").AddComponent<Player>();
+            // The local character enters the world from the game's Player prefab, carrying one plain weapon.
+            var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
             player.m_playerID = 1001;
             player.SetLocalPlayer();
+            player.EquipItem(player.GetInventory().AddItem("SwordIron", 1, 1, 0, 1001, "Host"));
             // Jotunn's entry and its GUI canvases, as once the game's menu scene is up.
             Chainloader.PluginInfos["com.jotunn.jotunn"] = new PluginInfo { Metadata = new BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.2") };
             GUIManager.CreateCustomGUI();

@@ -30,6 +30,7 @@ public class BaseAI : MonoBehaviour
     internal bool m_alerted;
     internal Vector3 m_spawnPoint;
     internal float m_regenTimer;
+    internal float m_timeSinceHurt;
     public float m_randomMoveInterval = 5f;
     public float m_jumpInterval;
     public bool m_randomFly;
@@ -168,6 +169,7 @@ public class MonsterAI : BaseAI
     internal Character m_targetCreature;
     internal StaticTarget m_targetStatic;
     internal float m_updateTargetTimer;
+    internal float m_timeSinceAttacking;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)

@@ -711,7 +711,12 @@ public class ObjectDB : MonoBehaviour
     public List<Recipe> m_recipes = new List<Recipe>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
-    public virtual void Awake() { instance = this; UpdateRegisters(); }
+    public virtual void Awake()
+    {
+        instance = this;
+        foreach (GameObject item in GameContent.Items()) if (!m_items.Contains(item)) m_items.Add(item);
+        UpdateRegisters();
+    }
 
     public void UpdateRegisters()
     {

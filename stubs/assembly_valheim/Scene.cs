@@ -83,6 +83,7 @@ public class ZNetScene : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        foreach (GameObject p in GameContent.ScenePrefabs()) if (!m_prefabs.Contains(p)) m_prefabs.Add(p);
         foreach (GameObject p in m_prefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
         foreach (GameObject p in m_nonNetViewPrefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
     }

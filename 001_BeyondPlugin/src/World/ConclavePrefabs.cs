@@ -77,7 +77,7 @@ internal static class ConclavePrefabs
         ComboDamage = reference_damage * 0.5f;
         // Archon legacy health is the Jotun Warrior's health times 1.25 times the Archon roster
         // health factor; for example, 800 HP with a factor of 2 gives 2000.
-        ArchonLegacyHealth = humanoid.m_health * 1.25f * ConclaveRoster.For(ConclaveKind.WarlordArchon).Health;
+        ArchonLegacyHealth = humanoid.m_health * 1.25f * ConclaveRoster.For(ConclaveKind.Archon).Health;
         Material reference_material = null;
         // Headless servers skip the material lookup, and reference_material stays null for
         // ConclaveArt.Prepare.

@@ -1,0 +1,180 @@
+// Plain stand-in for the game (assembly_valheim), written from this project's calls: the game's own content that
+// the plug-in looks up by name, as one plain table. Each row is a kind, a prefab name and the few values the
+// plug-in's checks read; names and values come from the plug-in's own tables and literals. The prefabs are built
+// once, kept under an inactive holder (so none of them wakes), and go into ZNetScene, ObjectDB and the
+// soft-referenced asset list when those start.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using SoftReferenceableAssets;
+using UnityEngine;
+
+internal static class GameContent
+{
+    // creature <name> <capsule radius> <capsule height> [weapon ...]  (no weapon named: the plain SwordIron)
+    //   capsules sit within the plug-in's Rift body reserves; other creatures take 0.5 x 2
+    // player <name> <radius> <height>; npc <name> (a trader)
+    // weapon <name> <damage> [projectile]; item <name> <max stack>; piece <name>; effect <name>
+    // asset <name> <id> / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them
+    private static readonly string[] Rows =
+    {
+        "player Player 0.5 2",
+        "creature Greyling 0.65 2.5", "creature Greydwarf 0.75 3", "creature Greydwarf_Elite 1.1 4",
+        "creature Greydwarf_Shaman 0.85 3.5", "creature Greydwarf_Frozen 1 3.5", "creature Troll 1.5 8 troll_log_swing_h troll_log_swing_v troll_groundslam",
+        "creature TrollFrost 4 8", "creature Bjorn 0.5 2", "creature Goblin 0.7 2.5 GoblinClub GoblinSword GoblinSpear",
+        "creature GoblinArcher 0.5 2", "creature GoblinBrute 1.8 6", "creature GoblinShaman 0.7 3", "creature Skeleton 0.55 2.5",
+        "creature Skeleton_Poison 0.8 3", "creature Charred_Melee 0.8 3.5", "creature Charred_Archer 0.8 3.5", "creature Charred_Mage 1.1 4",
+        "creature Charred_Twitcher 1 3.5", "creature Abomination 2.25 6", "creature Draugr 0.7 3", "creature Draugr_Ranged 0.7 3",
+        "creature Draugr_Elite 1 3.5", "creature Blob 1 2.5", "creature BlobElite 1.5 4", "creature BlobTar 1.1 3", "creature Wraith 1 3",
+        "creature Wolf 0.75 2", "creature Fenring 1.1 4", "creature Fenring_Cultist 0.75 3.5", "creature Ulv 0.85 2.5",
+        "creature StoneGolem 2 7", "creature Surtling 0.75 2.5", "creature Hatchling 2 4", "creature Bat 0.8 2", "creature Lox 2.25 4.5",
+        "creature Deathsquito 1 2.5", "creature Seeker 1.25 3", "creature SeekerBrute 2.5 6", "creature SeekerBrood 0.75 2",
+        "creature Tick 0.65 1.5", "creature Gjall 2.5 5.5", "creature Morgen 0.5 2", "creature Morgen_NonSleeping 2 6",
+        "creature Asksvin 1.5 3.5", "creature Volture 1.5 3", "creature Frysling 1.1 3", "creature JotunWarrior 2 6",
+        "creature JotunWarriorDualWield 2.5 7", "creature JotunWitch 1.5 6", "creature Leech 0.75 1.5", "creature Neck 0.5 2",
+        "creature Serpent 0.5 2", "creature Dverger 0.5 2", "creature Eikthyr 3.5 7", "creature gd_king 5 16", "creature Bonemass 5 12",
+        "creature Dragon 5 10", "creature GoblinKing 5 13", "creature SeekerQueen 5 14", "creature Fader 5 16", "creature FrozenKing_p3 5 16",
+        "weapon SwordIron 55", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
+        "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 GoblinSpear_projectile",
+        "item Coins 999", "item Iron 30",
+        "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
+        "npc Haldor", "npc Hildir",
+        "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
+        "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
+        "asset Bush01 dbaa58657db866140b989ca4a0fc01c2", "asset FirTree 2df9e7c6781b0445d80ec9b77abcaac7",
+        "asset SwampTree2 493d9250796534ef1bde7b83c5b89645", "asset instanced_swamp_grass 9ae8c2c3c3aea40da805a1789d66705b",
+        "asset instanced_swamp_ormbunke c4e4bc20650af483c8466f36ef6b1ddd", "asset instanced_meadows_grass bbfe65a2578914f908dbcf4cabe8f40f",
+        "asset instanced_meadows_grass_short add19f016d42f432b947dc85bced4290", "asset instanced_forest_groundcover_snow bafb8632bb40e214a8ea8ddd2816e882",
+        "asset SnowFirTree_small 448832aecb830884c977d2295beee5f1", "asset caverock_curvedrock af884e287e72932408253b6e0d145917",
+        "asset caverock_curvedwallbig 425d10da7d40cc4498fa695eb3e9e429", "asset caverock_floorbig 4e7e148c113af754d995ff7f3a36df04",
+        "asset caverock_floorsmall dab67317e44e1c246b0bfc9f51582d77", "asset caverock_pillar 747736bf0bf282b42b433d50804a12d1",
+        "asset caverock_stalagmite 562542d4063fbdf459f2ff515fec3798", "asset caverock_stalagtite b8f71307c76921d47820d3b06dafcd1d",
+        "asset caverock_rockbun bef271839ce739f4dbbefb8281a0fc1d", "asset HoleRock_small1 2a03fc3cfbef8b2ccbb62a5c06b95ac9",
+        "asset crypt_skeleton_laying 0f23c459f3365624cb1138b89b8d4caf", "asset crypt_hangingchain 51285f66a4a7cc2468da281ec10bbc98",
+        "asset crypt_hangingskeleton b3a8cef269fba498ca8198a89d268e86", "asset Morkhalla_Statue_base 2586c2e32bce363e9a48da184558aac0",
+        "asset Morkhalla_StatuePieceFace 5152882fb3f38b943854849ab7a08eed", "asset Morkhalla_StonePillar 2fc16b297a13e4c878e4817b93798e2b",
+        "asset Morkhalla_Rubble_mix 27b06c09e85db478faa314dc43e5c50a", "asset Morkhalla_Rubble2 50b82d9bd1f75384197915520e418b2a",
+        "asset Morkhalla_Wall_broken_center 87ef072b5c69178fdb07b558c0b973cc", "asset Morkhalla_StonePillarSupport 9e104357843f98044a010cbf67cdc677",
+        "asset Morkhalla_StonePillar_broken_bottom a5ccf0f04114e0bd5ad2c6045d275342", "asset stone_stair 5f9dc6ce6dfb04c40914c6c85fd75c8a",
+        "asset MountainKit_brazier f2527ee7bf37763469fbe2a988ef4b72", "asset CastleKit_brazier d080655966ef74c46a452e1c697784ad",
+        "asset piece_walltorch 778da688a38474f53ac49b87e1169858", "asset piece_brazierceiling01 9868abb743f0ae142b322b302b3dfd4c",
+        "asset fire_pit_iron ba64841fbb6c42f19ab51d0c862a1afa", "asset piece_groundtorch_blue 4a7b8bb81be70f076b226ffa8672d5ab",
+        "material Curvedrock_mat c97d02abb40f3f647b375d30047487ae", "material Pillar_mat 9cf94977b7a8cd74d918cd3003484e6e",
+        "material water_surface 0dc2c0d4d016f4335a32e1b95288bf27",
+    };
+
+    private const float Health = 100f;
+    private static GameObject _holder;
+    private static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>(StringComparer.Ordinal);
+
+    /// <summary>The game's scene prefabs (the loose on-demand assets aside), for ZNetScene.</summary>
+    internal static IEnumerable<GameObject> ScenePrefabs() { Build(); foreach (GameObject p in Prefabs.Values) if (p.GetComponent<ZNetView>() != null) yield return p; }
+
+    /// <summary>The item prefabs (those with an ItemDrop), for ObjectDB.</summary>
+    internal static IEnumerable<GameObject> Items() { Build(); foreach (GameObject p in Prefabs.Values) if (p.GetComponent<ItemDrop>() != null) yield return p; }
+
+    private static void Build()
+    {
+        if (_holder != null) return;
+        _holder = new GameObject("GameContent");
+        _holder.SetActive(false);
+        // Weapons and items first, so the creatures that carry them find them.
+        foreach (string kind in new[] { "weapon", "item", "piece", "npc", "effect", "asset", "material", "creature", "player" })
+            foreach (string row in Rows)
+            {
+                string[] v = row.Split(' ');
+                if (v[0] == kind && Add(v) is GameObject go) Prefabs[v[1]] = go;
+            }
+    }
+
+    private static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    private static GameObject New(string name, bool net = true)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(_holder.transform, false);
+        if (net) go.AddComponent<ZNetView>();
+        return go;
+    }
+
+    private static GameObject Add(string[] v)
+    {
+        string name = v[1];
+        switch (v[0])
+        {
+            case "weapon":
+            {
+                GameObject go = Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+                var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_damages.m_slash = F(v[2]);
+                shared.m_attack.m_attackAnimation = name;
+                if (v.Length > 3)
+                {
+                    shared.m_attack.m_attackProjectile = Prefabs[v[3]] = New(v[3]);
+                    shared.m_attack.m_attackProjectile.AddComponent<Projectile>();
+                }
+                return go;
+            }
+            case "item": return Item(name, ItemDrop.ItemData.ItemType.Material, int.Parse(v[2], CultureInfo.InvariantCulture));
+            case "piece": { GameObject go = New(name); go.AddComponent<Piece>(); return go; }
+            case "effect": return New(name, false);
+            case "npc":
+            {
+                GameObject go = New(name);
+                go.AddComponent<CapsuleCollider>();
+                go.AddComponent<Trader>();
+                new GameObject("Visual").transform.SetParent(go.transform, false);
+                return go;
+            }
+            case "asset": return (GameObject)(Runtime.s_assets[Id(v[2])] = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false));
+            case "material": Runtime.s_assets[Id(v[2])] = new Material((Shader)null) { name = name }; return null;
+            default: return Creature(v);
+        }
+    }
+
+    private static AssetID Id(string text) { AssetID.TryParse(text, out AssetID id); return id; }
+
+    private static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+    {
+        GameObject go = New(name);
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_shared.m_maxStackSize = stack;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    // A body as the game's creatures have: net view, physics, capsule, humanoid with its eye and animated visual,
+    // AI, drops and sync; the player has its equipment view and controller instead of the AI and drops.
+    private static GameObject Creature(string[] v)
+    {
+        string name = v[1];
+        bool player = v[0] == "player";
+        GameObject go = New(name);
+        go.AddComponent<Rigidbody>();
+        var capsule = go.AddComponent<CapsuleCollider>();
+        capsule.radius = F(v[2]);
+        capsule.height = F(v[3]);
+        capsule.center = new Vector3(0f, capsule.height * 0.5f, 0f);
+        Humanoid body = player ? go.AddComponent<Player>() : go.AddComponent<Humanoid>();
+        body.m_name = name;
+        body.m_health = Health;
+        var eye = new GameObject("EyePos").transform;
+        eye.SetParent(go.transform, false);
+        eye.localPosition = new Vector3(0f, capsule.height * 0.9f, 0f);
+        body.m_eye = eye;
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>();
+        var weapons = new List<GameObject>();
+        for (int i = 4; i < v.Length; i++) weapons.Add(Prefabs[v[i]]);
+        if (weapons.Count == 0) weapons.Add(Prefabs["SwordIron"]);
+        body.m_randomWeapon = weapons.ToArray();
+        if (player) { go.AddComponent<VisEquipment>(); go.AddComponent<PlayerController>(); }
+        else { go.AddComponent<MonsterAI>(); go.AddComponent<CharacterDrop>(); }
+        go.AddComponent<ZSyncTransform>();
+        go.AddComponent<ZSyncAnimation>();
+        return go;
+    }
+}
