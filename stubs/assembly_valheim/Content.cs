@@ -13,8 +13,9 @@ internal static class GameContent
 {
     // creature <name> <capsule radius> <capsule height> [weapon ...]  (no weapon named: the plain SwordIron)
     //   capsules sit within the plug-in's Rift body reserves; other creatures take 0.5 x 2
-    // player <name> <radius> <height>; npc <name> (a trader)
-    // weapon <name> <damage> [projectile]; item <name> <max stack>; piece <name>; effect <name>
+    // player <name> <radius> <height>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
+    // weapon <name> <damage> [projectile]; weapons <damage> <name ...>
+    // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them
     private static readonly string[] Rows =
     {
@@ -36,8 +37,41 @@ internal static class GameContent
         "creature Dragon 5 10", "creature GoblinKing 5 13", "creature SeekerQueen 5 14", "creature Fader 5 16", "creature FrozenKing_p3 5 16",
         "weapon SwordIron 55", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
         "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 GoblinSpear_projectile",
-        "item Coins 999", "item Iron 30",
-        "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
+        "items 100 Coins Iron DragonEgg Thunderstone Acorn ArrowBloodGold ArrowBronze ArrowCarapace ArrowCharred ArrowFire",
+        "items 100 ArrowFlint ArrowFrost ArrowIron ArrowNeedle ArrowObsidian ArrowPoison ArrowSilver ArrowWood AskBladder",
+        "items 100 AskHide AsksvinMeat BarkaBranch Barley BarleyFlour BeechSeeds Bilebag BirchSeeds BjornHide BjornMeat",
+        "items 100 BjornPaw BlackCore BlackMarble BlackMetal Blackwood BlobVial Bloodbag Blueberries BoltBlackmetal",
+        "items 100 BoltBloodGold BoltBone BoltCarapace BoltCharred BoltIron BoneFragments BoneMawSerpentMeat",
+        "items 100 BonemawSerpentTooth Bronze BugMeat Carapace Carrot CarrotSeeds CelestialFeather CeramicPlate Chain",
+        "items 100 CharredBone Charredskull ChickenMeat Chitin Cloudberry Coal Copper CrownJewel CryptKey Crystal Dandelion",
+        "items 100 DeerHide DeerMeat DragonTear DvergrNeedle Ectoplasm Eitr ElakingHairBundle ElderBark Entrails FaderDrop",
+        "items 100 Feathers Fiddleheadfern FineWood FirCone FirConeFrost FishRaw FlametalNew Flax Flint FreezeGland FrostCore",
+        "items 100 Frostwood FrozenFuel FrozenKingDrop GiantBloodSack Gold Grausten GreydwarfEye Guck HardAntler HareMeat Honey",
+        "items 100 Ice JuteBlue JuteRed Kale KaleSeeds Lantern LeatherScraps Leatherstraps LinenThread Lingonberry LoxMeat",
+        "items 100 LoxPelt Mandible MechanicalSpring MoleClaws MoltenCore MooseHide MooseMeat MooseSinew MorgenHeart",
+        "items 100 MorgenSinew Mushroom MushroomJotunPuffs MushroomMagecap MushroomSmokePuff MushroomYellow NeckTail Needle",
+        "items 100 NornThread Oat OatFlour OatSeeds Obsidian Onion OnionSeeds Ooze OozeMork PineCone Poteitr PoteitrSeeds",
+        "items 100 ProustitePowder QueenBee QueenDrop Raspberry RawMeat Resin Root RoundLog RoyalJelly Sap ScaleHide",
+        "items 100 SealBlubber SealHide SerpentMeat SerpentScale SharpeningStone ShieldCore Silver Snowball Softtissue Stone",
+        "items 100 SulfurStone SurtlingCore Tar Thistle Tin TrollHide TrophyAbomination TrophyAsksvin TrophyBarka TrophyBjorn",
+        "items 100 TrophyBjornUndead TrophyBlob TrophyBlob_Frost TrophyBlob_Lava TrophyBlob_Morkhalla TrophyBoar",
+        "items 100 TrophyBonemawSerpent TrophyCharredArcher TrophyCharredMage TrophyCharredMelee TrophyCultist",
+        "items 100 TrophyDeathsquito TrophyDeer TrophyDraugr TrophyDraugrElite TrophyDvergr TrophyElaking TrophyFallenValkyrie",
+        "items 100 TrophyFenring TrophyFrostTroll TrophyGhost TrophyGjall TrophyGoblin TrophyGoblinBrute TrophyGoblinShaman",
+        "items 100 TrophyGreydwarf TrophyGreydwarfBrute TrophyGreydwarfShaman TrophyGrowth TrophyHare TrophyHatchling",
+        "items 100 TrophyJotunWarrior TrophyJotunWitch TrophyKvastur TrophyLeech TrophyLox TrophyMole TrophyMoose TrophyMorgen",
+        "items 100 TrophyNeck TrophySGolem TrophySeal TrophySeeker TrophySeekerBrute TrophySerpent TrophySkeleton",
+        "items 100 TrophySkeletonPoison TrophySurtling TrophyTick TrophyUlv TrophyVolture TrophyWolf TrophyWraith TrophyWrithan",
+        "items 100 Turnip TurnipSeeds UndeadBjornRibcage Vineberry Voidplasm VoltureEgg VoltureMeat Wishbone Wisp WolfClaw",
+        "items 100 WolfFang WolfHairBundle WolfMeat WolfPelt Wood WrithanRoots YagluthDrop YggdrasilWood",
+        "food 100 LoxPie BloodPudding FishWraps MeadHealthMedium MeadStaminaMedium HoneyGlazedChicken MisthareSupreme",
+        "food 100 MeatPlatter FishAndBread MushroomOmelette Salad SeekerAspic YggdrasilPorridge MagicallyStuffedShroom",
+        "food 100 PiquantPie RoastedCrustPie MarinatedGreens SealSoup MooseKebab Pancakes OatmealLingonberryJam FishSoup",
+        "food 100 OvenPancake MeadHealthMajor MeadEitrMinor MeadHealthLingering MeadStaminaLingering MeadEitrLingering",
+        "weapons 10 AxeBerzerkrLightning BowAshlandsStorm CrossbowRipperLightning MaceEldnerLightning StaffLightning",
+        "weapons 10 SwordNiedhoggLightning THSwordSlayerLightning",
+        "armor ArmorIronChest",
+        "chest piece_chest", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
         "npc Haldor", "npc Hildir",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
@@ -79,11 +113,14 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "item", "piece", "npc", "effect", "asset", "material", "creature", "player" })
+        foreach (string kind in new[] { "weapon", "weapons", "items", "food", "armor", "piece", "chest", "npc", "asset", "material", "creature", "player" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
-                if (v[0] == kind && Add(v) is GameObject go) Prefabs[v[1]] = go;
+                if (v[0] != kind) continue;
+                if (kind is "weapons" or "items" or "food")
+                    for (int i = 2; i < v.Length; i++) Prefabs[v[i]] = Add(new[] { kind, v[i], v[1] });
+                else if (Add(v) is GameObject go) Prefabs[v[1]] = go;
             }
     }
 
@@ -103,6 +140,7 @@ internal static class GameContent
         switch (v[0])
         {
             case "weapon":
+            case "weapons":
             {
                 GameObject go = Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
                 var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -115,9 +153,17 @@ internal static class GameContent
                 }
                 return go;
             }
-            case "item": return Item(name, ItemDrop.ItemData.ItemType.Material, int.Parse(v[2], CultureInfo.InvariantCulture));
-            case "piece": { GameObject go = New(name); go.AddComponent<Piece>(); return go; }
-            case "effect": return New(name, false);
+            case "items": return Item(name, ItemDrop.ItemData.ItemType.Material, int.Parse(v[2], CultureInfo.InvariantCulture));
+            case "food": return Item(name, ItemDrop.ItemData.ItemType.Consumable, int.Parse(v[2], CultureInfo.InvariantCulture));
+            case "armor": return Item(name, ItemDrop.ItemData.ItemType.Chest, 1);
+            case "piece":
+            case "chest":
+            {
+                GameObject go = New(name);
+                go.AddComponent<Piece>();
+                if (v[0] == "chest") go.AddComponent<Container>();
+                return go;
+            }
             case "npc":
             {
                 GameObject go = New(name);
