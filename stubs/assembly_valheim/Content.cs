@@ -13,13 +13,13 @@ internal static class GameContent
 {
     // creature <name> <capsule radius> <capsule height> [weapon ...]  (no weapon named: the plain SwordIron)
     //   capsules sit within the plug-in's Rift body reserves; other creatures take 0.5 x 2
-    // player <name> <radius> <height>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
+    // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
     // weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them
     private static readonly string[] Rows =
     {
-        "player Player 0.5 2",
+        "player Player 0.5 2 PlayerUnarmed",
         "creature Greyling 0.65 2.5", "creature Greydwarf 0.75 3", "creature Greydwarf_Elite 1.1 4",
         "creature Greydwarf_Shaman 0.85 3.5", "creature Greydwarf_Frozen 1 3.5", "creature Troll 1.5 8 troll_log_swing_h troll_log_swing_v troll_groundslam",
         "creature TrollFrost 4 8", "creature Bjorn 0.5 2", "creature Goblin 0.7 2.5 GoblinClub GoblinSword GoblinSpear",
@@ -30,13 +30,13 @@ internal static class GameContent
         "creature Wolf 0.75 2", "creature Fenring 1.1 4", "creature Fenring_Cultist 0.75 3.5", "creature Ulv 0.85 2.5",
         "creature StoneGolem 2 7", "creature Surtling 0.75 2.5", "creature Hatchling 2 4", "creature Bat 0.8 2", "creature Lox 2.25 4.5",
         "creature Deathsquito 1 2.5", "creature Seeker 1.25 3", "creature SeekerBrute 2.5 6", "creature SeekerBrood 0.75 2",
-        "creature Tick 0.65 1.5", "creature Gjall 2.5 5.5", "creature Morgen 0.5 2", "creature Morgen_NonSleeping 2 6",
+        "creature Tick 0.65 1.5", "creature Gjall 2.5 5.5 gjall_attack_spit", "creature Morgen 0.5 2", "creature Morgen_NonSleeping 2 6",
         "creature Asksvin 1.5 3.5", "creature Volture 1.5 3", "creature Frysling 1.1 3", "creature JotunWarrior 2 6",
         "creature JotunWarriorDualWield 2.5 7", "creature JotunWitch 1.5 6", "creature Leech 0.75 1.5", "creature Neck 0.5 2",
         "creature Serpent 0.5 2", "creature Dverger 0.5 2", "creature Eikthyr 3.5 7", "creature gd_king 5 16", "creature Bonemass 5 12",
         "creature Dragon 5 10", "creature GoblinKing 5 13", "creature SeekerQueen 5 14", "creature Fader 5 16", "creature FrozenKing_p3 5 16",
-        "weapon SwordIron 55", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
-        "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 GoblinSpear_projectile",
+        "weapon SwordIron 55", "weapon PlayerUnarmed 10", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
+        "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 bow_projectile", "weapon gjall_attack_spit 10 bow_projectile",
         "items 100 Coins Iron DragonEgg Thunderstone Acorn ArrowBloodGold ArrowBronze ArrowCarapace ArrowCharred ArrowFire",
         "items 100 ArrowFlint ArrowFrost ArrowIron ArrowNeedle ArrowObsidian ArrowPoison ArrowSilver ArrowWood AskBladder",
         "items 100 AskHide AsksvinMeat BarkaBranch Barley BarleyFlour BeechSeeds Bilebag BirchSeeds BjornHide BjornMeat",
@@ -148,8 +148,13 @@ internal static class GameContent
                 shared.m_attack.m_attackAnimation = name;
                 if (v.Length > 3)
                 {
-                    shared.m_attack.m_attackProjectile = Prefabs[v[3]] = New(v[3]);
-                    shared.m_attack.m_attackProjectile.AddComponent<Projectile>();
+                    if (!Prefabs.TryGetValue(v[3], out GameObject projectile))
+                    {
+                        Prefabs[v[3]] = projectile = New(v[3]);
+                        projectile.AddComponent<Projectile>();
+                    }
+                    shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+                    shared.m_attack.m_attackProjectile = projectile;
                 }
                 return go;
             }
@@ -216,7 +221,8 @@ internal static class GameContent
         var weapons = new List<GameObject>();
         for (int i = 4; i < v.Length; i++) weapons.Add(Prefabs[v[i]]);
         if (weapons.Count == 0) weapons.Add(Prefabs["SwordIron"]);
-        body.m_randomWeapon = weapons.ToArray();
+        if (player) body.m_unarmedWeapon = weapons[0].GetComponent<ItemDrop>();
+        else body.m_randomWeapon = weapons.ToArray();
         if (player) { go.AddComponent<VisEquipment>(); go.AddComponent<PlayerController>(); }
         else { go.AddComponent<MonsterAI>(); go.AddComponent<CharacterDrop>(); }
         go.AddComponent<ZSyncTransform>();
