@@ -12,7 +12,7 @@ using UnityEngine;
 internal static class GameContent
 {
     // creature <name> <capsule radius> <capsule height> [weapon ...]  (no weapon named: the plain SwordIron)
-    //   capsules sit within the plug-in's Rift body reserves; other creatures take 0.5 x 2
+    //   capsules: the plug-in's Rift body reserve for that source (radius at most half the height); others 0.5 x 2
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
     // weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
@@ -22,7 +22,7 @@ internal static class GameContent
         "player Player 0.5 2 PlayerUnarmed",
         "creature Greyling 0.65 2.5", "creature Greydwarf 0.75 3", "creature Greydwarf_Elite 1.1 4",
         "creature Greydwarf_Shaman 0.85 3.5", "creature Greydwarf_Frozen 1 3.5", "creature Troll 1.5 8 troll_log_swing_h troll_log_swing_v troll_groundslam",
-        "creature TrollFrost 4 8", "creature Bjorn 0.5 2", "creature Goblin 0.7 2.5 GoblinClub GoblinSword GoblinSpear",
+        "creature TrollFrost 4 27", "creature Bjorn 0.5 2", "creature Goblin 0.7 2.5 GoblinClub GoblinSword GoblinSpear",
         "creature GoblinArcher 0.5 2", "creature GoblinBrute 1.8 6", "creature GoblinShaman 0.7 3", "creature Skeleton 0.55 2.5",
         "creature Skeleton_Poison 0.8 3", "creature Charred_Melee 0.8 3.5", "creature Charred_Archer 0.8 3.5", "creature Charred_Mage 1.1 4",
         "creature Charred_Twitcher 1 3.5", "creature Abomination 2.25 6", "creature Draugr 0.7 3", "creature Draugr_Ranged 0.7 3",
