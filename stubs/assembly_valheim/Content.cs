@@ -11,7 +11,7 @@ using UnityEngine;
 
 internal static class GameContent
 {
-    // creature <name> <capsule radius> <capsule height> [weapon ...]  (no weapon named: the plain SwordIron)
+    // creature <name> <capsule radius> <capsule height> [weapon ...]  (named weapons: its random weapons; none: the plain SwordIron)
     //   capsules: the plug-in's Rift body reserve for that source (radius at most half the height); others 0.5 x 2
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
     // weapon <name> <damage> [projectile]; weapons <damage> <name ...>
@@ -220,8 +220,8 @@ internal static class GameContent
         visual.AddComponent<Animator>();
         var weapons = new List<GameObject>();
         for (int i = 4; i < v.Length; i++) weapons.Add(Prefabs[v[i]]);
-        if (weapons.Count == 0) weapons.Add(Prefabs["SwordIron"]);
         if (player) body.m_unarmedWeapon = weapons[0].GetComponent<ItemDrop>();
+        else if (weapons.Count == 0) body.m_defaultItems = new[] { Prefabs["SwordIron"] };
         else body.m_randomWeapon = weapons.ToArray();
         if (player) { go.AddComponent<VisEquipment>(); go.AddComponent<PlayerController>(); }
         else { go.AddComponent<MonsterAI>(); go.AddComponent<CharacterDrop>(); }
