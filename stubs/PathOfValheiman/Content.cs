@@ -152,6 +152,7 @@ namespace PassiveTree
             ItemDrop.ItemData.SharedData attack = weapon.GetComponent<ItemDrop>().m_itemData.m_shared;
             attack.m_damages.m_blunt = damage;
             attack.m_attack.m_attackAnimation = "attack";
+            prefabs.Add(weapon);
             body.m_defaultItems = new[] { weapon };
             go.AddComponent<MonsterAI>();
             go.AddComponent<CharacterDrop>();

@@ -14,7 +14,7 @@ internal static class GameContent
     // creature <name> <capsule radius> <capsule height> [weapon ...]  (named weapons: its random weapons; none: the plain SwordIron)
     //   capsules: the plug-in's Rift body reserve for that source (radius at most half the height); others 0.5 x 2
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
-    // weapon <name> <damage> [projectile]; weapons <damage> <name ...>
+    // model <name> <component> (a plain model, found by its component); weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them
     private static readonly string[] Rows =
@@ -72,7 +72,7 @@ internal static class GameContent
         "weapons 10 SwordNiedhoggLightning THSwordSlayerLightning",
         "armor ArmorIronChest",
         "chest piece_chest", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
-        "npc Haldor", "npc Hildir",
+        "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
         "asset Bush01 dbaa58657db866140b989ca4a0fc01c2", "asset FirTree 2df9e7c6781b0445d80ec9b77abcaac7",
@@ -113,7 +113,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "items", "food", "armor", "piece", "chest", "npc", "asset", "material", "creature", "player" })
+        foreach (string kind in new[] { "weapon", "weapons", "items", "food", "armor", "piece", "chest", "npc", "model", "asset", "material", "creature", "player" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -175,6 +175,12 @@ internal static class GameContent
                 go.AddComponent<CapsuleCollider>();
                 go.AddComponent<Trader>();
                 new GameObject("Visual").transform.SetParent(go.transform, false);
+                return go;
+            }
+            case "model":
+            {
+                GameObject go = New(name);
+                go.AddComponent(Type.GetType(v[2]));
                 return go;
             }
             case "asset": return (GameObject)(Runtime.s_assets[Id(v[2])] = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false));
