@@ -465,7 +465,6 @@ namespace Beyond.Core
         Furnace,
         Conductor,
         Crucible,
-        WarlordArchon,
         StormRevenant,
         ConduitIdol,
         SiegeColossus,
@@ -474,7 +473,9 @@ namespace Beyond.Core
         Mistcaller,
         Vigilant,
         Ash,
-        Mercy
+        Mercy,
+        // The plug-in's name for the Archon (its legacy Archon health).
+        WarlordArchon = Archon
     }
 
     /// <summary>Conclave roles; Lieutenant is the same value as Elite, and Ruler and the boss waves as Boss.</summary>
@@ -777,11 +778,11 @@ namespace Beyond.Core
 
     public enum PreparationPhase
     {
+        Queued,
         Ready,
         Failed,
         Cancelled,
         Building,
-        Queued,
         Prepared,
         Complete
     }

@@ -5,7 +5,7 @@ namespace Beyond.Core;
 /// <summary>Pure Tablet-drop rule. The server owns randomness and saved state.</summary>
 public static class EmpoweredTabletDropRules
 {
-    public const int Revision = 1;
+    public const int Revision = 2;
     public const int MinimumTier = 1;
     public const int OrdinaryChanceBasisPoints = 200;
     public const int EmpoweredChanceBasisPoints = 400;
@@ -50,9 +50,9 @@ public static class EmpoweredTabletDropRules
     {
         if (request is null) throw new ArgumentNullException(nameof(request));
         if (!EligibleTier(request.Rank) || !named || cheated) return 0;
-        // Under rule 1 a Tablet without affixes or corruption drops at the
-        // ordinary chance.
-        if (request.TabletDropRule == Revision && request.Empowered is not null)
+        // Under rule 1 (and rule 2, which has no branch of its own) a Tablet without affixes or
+        // corruption drops at the ordinary chance.
+        if (request.TabletDropRule >= 1 && request.Empowered is not null)
         {
             if (!EmpoweredTabletRules.TryDecode(
                     request.Empowered, out var values, out string tabletError))

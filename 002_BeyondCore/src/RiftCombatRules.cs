@@ -6,7 +6,7 @@ namespace Beyond.Core;
 public static class RiftCombatRules
 {
     /// <summary>Tier 6+ pacing and Dexterity/Intelligence/void progression affecting the generated run shape.</summary>
-    public const int Revision = 6;
+    public const int Revision = 7;
     /// <summary>
     /// The uint cast turns negative revisions into huge values, so one comparison covers both ends.
     /// </summary>
