@@ -428,10 +428,18 @@ namespace Beyond.Core
         Sentry,
         HighTemplar,
         Immortal,
-        Archon,
+        // WarlordArchon, RiftCarrier and Wingling are the plug-in's names for the Archon (its
+        // legacy Archon health), the Carrier and the Interceptors it launches. Each stands next to
+        // its kind with the same value, so later values stay as they are; the order within each
+        // pair is the one for which ToString (and so ConclaveDefinition.Prefab) gives the kind's
+        // own name (see CoreEnumTests).
+        WarlordArchon,
+        Archon = WarlordArchon,
         Colossus,
         Carrier,
+        RiftCarrier = Carrier,
         Interceptor,
+        Wingling = Interceptor,
         Dragoon,
         Mothership,
         ArchonOfIfrit,
@@ -452,8 +460,6 @@ namespace Beyond.Core
         Warden,
         Scout,
         Bulwark,
-        RiftCarrier,
-        Wingling,
         Sovereign,
         MysticalCloak,
         ShadeOfAscension,
@@ -473,9 +479,7 @@ namespace Beyond.Core
         Mistcaller,
         Vigilant,
         Ash,
-        Mercy,
-        // The plug-in's name for the Archon (its legacy Archon health).
-        WarlordArchon = Archon
+        Mercy
     }
 
     /// <summary>Conclave roles; Lieutenant is the same value as Elite, and Ruler and the boss waves as Boss.</summary>
@@ -496,16 +500,17 @@ namespace Beyond.Core
         BossSecondWave = Boss
     }
 
+    /// <summary>Portal art kinds; the plug-in indexes three-entry tables by the value, and its other names are the same kinds.</summary>
     public enum EmpoweredPortalKind
     {
         Empowered,
         Corrupted,
         Uber,
-        Ordinary,
-        CorruptedEmpowered,
-        Fortune,
-        Defense,
-        Combat
+        Ordinary = Empowered,
+        Fortune = Empowered,
+        CorruptedEmpowered = Corrupted,
+        Defense = Corrupted,
+        Combat = Corrupted
     }
 
     public enum EmpoweredRiftDecision
@@ -657,13 +662,13 @@ namespace Beyond.Core
         GolemCrystal
     }
 
-    /// <summary>Floor objectives; Survival is the same value as Survive.</summary>
+    /// <summary>Floor objectives; Survival is the same value as Survive, and CheckpointProgress (numbered floors, completed through CompleteBoss) as BossKill.</summary>
     public enum FloorObjective
     {
         Survive,
         Survival = Survive,
         BossKill,
-        CheckpointProgress
+        CheckpointProgress = BossKill
     }
 
     public enum FloorPhase
@@ -741,7 +746,8 @@ namespace Beyond.Core
         None,
         Failure,
         Victory,
-        InsulterDied
+        // The plug-in's name for the failure when the insulter died.
+        InsulterDied = Failure
     }
 
     public enum OdinMove
@@ -783,8 +789,9 @@ namespace Beyond.Core
         Failed,
         Cancelled,
         Building,
-        Prepared,
-        Complete
+        // The loading screen's and the shared realm's names for finished work.
+        Prepared = Ready,
+        Complete = Ready
     }
 
     public enum ProgressCreditDecision
@@ -925,13 +932,14 @@ namespace Beyond.Core
         ReturnGrave
     }
 
+    /// <summary>Party member lives, sent as int; Active and Down are the plug-in's names for Fighting and Downed.</summary>
     public enum RevivalLife
     {
         Fighting,
         Downed,
         Eliminated,
-        Active,
-        Down
+        Active = Fighting,
+        Down = Downed
     }
 
     public enum RiftConnectorStyle
@@ -1155,12 +1163,14 @@ namespace Beyond.Core
         Live,
         Shared,
         LocalPortal,
-        Bleed,
-        Creature,
-        Territory,
-        Boss,
-        Shop,
-        Gate
+        // The floors' names: a spawned target is a live dot, an unspawned one its territory ring,
+        // and the shop gate a portal.
+        Creature = Live,
+        Boss = Live,
+        Bleed = Shared,
+        Territory = Shared,
+        Shop = LocalPortal,
+        Gate = LocalPortal
     }
 
     public enum VoidAttack

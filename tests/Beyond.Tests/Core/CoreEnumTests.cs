@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Beyond.Core;
 using Xunit;
 
@@ -31,4 +32,55 @@ public class CoreEnumTests
         var request = new RiftRequest(1, 3, atlas, 4, 1, 1, 1, 2, 0, 0, 7, null, 2, 2);
         Assert.True(RiftPackXpRules.Applies(request.Rank, request.CombatRule));
     }
+
+    [Fact]
+    public void FinishedPreparationIsWhatTheLoadingScreenAndRealmCallPreparedAndComplete()
+    {
+        var work = new PreparationWork(Enumerable.Empty<Action>().GetEnumerator());
+        work.Step();
+        Assert.Equal(PreparationPhase.Prepared, work.Phase);
+        Assert.Equal(PreparationPhase.Complete, work.Phase);
+    }
+
+    [Fact]
+    public void CarrierNamesReachTheRosterAndPrefabsKeepTheKindNames()
+    {
+        Assert.Equal(2 + ConclaveRoster.CarrierLiving, ConclaveRoster.WingBase([ConclaveKind.RiftCarrier, ConclaveKind.RiftCarrier], 1));
+        Assert.Equal("Beyond_ConclaveInterceptor", ConclaveRoster.For(ConclaveKind.Wingling).Prefab);
+        Assert.Equal(["Zealot", "Adept", "Stalker", "DarkTemplar", "Phoenix", "Sentry", "HighTemplar", "Immortal", "Archon", "Colossus", "Carrier", "Interceptor"],
+            ConclaveRoster.All.Select(d => d.Prefab["Beyond_Conclave".Length..]));
+    }
+
+    [Fact]
+    public void FloorMapFrameWithTargetsAndGateEncodes()
+    {
+        var scope = new VisitMapScope(1, 3, 0, Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), "0.131.29");
+        var frame = new VisitMapFrame(scope, 1, [new(1, 0, 0, 0, VisitMapMark.Boss), new(2, 0, 0, 0, VisitMapMark.Territory), new(ushort.MaxValue, 0, 0, 0, VisitMapMark.Gate)]);
+        Assert.True(VisitMapFrame.TryDecode(frame.Encode(), out var decoded));
+        Assert.Equal([VisitMapMark.Live, VisitMapMark.Shared, VisitMapMark.LocalPortal], decoded.Dots.Select(d => d.Mark));
+    }
+
+    [Fact]
+    public void PluginPortalNamesAreTheArtKinds()
+    {
+        Assert.Equal(EmpoweredPortalArt.Tint(EmpoweredPortalKind.Empowered), EmpoweredPortalArt.Tint(EmpoweredPortalKind.Ordinary));
+        Assert.Equal(EmpoweredPortalArt.Fractures(EmpoweredPortalKind.Corrupted), EmpoweredPortalArt.Fractures(EmpoweredPortalKind.CorruptedEmpowered));
+    }
+
+    [Fact]
+    public void DownedMemberReadsAsThePluginsDown()
+    {
+        var party = new RevivalParty(Guid.NewGuid().ToString("N"), [1, 2]);
+        Assert.True(party.TryDown(1, 0));
+        Assert.Equal(RevivalLife.Down, party.Get(1).Life);
+        Assert.Equal(RevivalLife.Active, party.Get(2).Life);
+    }
+
+    [Fact]
+    public void DeadInsulterIsThePluginsInsulterDied() =>
+        Assert.Equal(OdinChallengeOutcome.InsulterDied, OdinChallengeRules.Resolve(OdinChallengeOutcome.None, true, true));
+
+    [Fact]
+    public void NumberedFloorRulesAcceptCheckpointProgress() =>
+        Assert.Equal(FloorObjective.BossKill, new FloorRules(3, objective: FloorObjective.CheckpointProgress).Objective);
 }
