@@ -482,7 +482,7 @@ namespace Beyond.Core
         Mercy
     }
 
-    /// <summary>Conclave roles; Lieutenant is the same value as Elite, and Ruler and the boss waves as Boss.</summary>
+    /// <summary>Conclave roles; Lieutenant is the same value as Elite, Ruler and the boss waves as Boss, and Launch (launched Interceptors) as Summon.</summary>
     public enum ConclaveRole
     {
         Normal,
@@ -490,14 +490,14 @@ namespace Beyond.Core
         Elite,
         Boss,
         Summon,
-        Launch,
         Magic,
         Artillery,
         Shielded,
         Lieutenant = Elite,
         Ruler = Boss,
         BossFirstWave = Boss,
-        BossSecondWave = Boss
+        BossSecondWave = Boss,
+        Launch = Summon
     }
 
     /// <summary>Portal art kinds; the plug-in indexes three-entry tables by the value, and its other names are the same kinds.</summary>
@@ -536,17 +536,18 @@ namespace Beyond.Core
         Prefix
     }
 
+    /// <summary>Corruption outcomes; Destroyed and Uber are the plug-in's names for Destroy and Implicit, the others corrupt normally.</summary>
     public enum EmpoweredTabletCorruptionOutcome
     {
         Destroy,
         Implicit,
-        Destroyed,
         Converted,
         Gained,
-        Uber,
         Failed,
         Restored,
-        Nothing
+        Nothing,
+        Destroyed = Destroy,
+        Uber = Implicit
     }
 
     public enum EmpoweredTabletMagicOperation
@@ -750,8 +751,11 @@ namespace Beyond.Core
         InsulterDied = Failure
     }
 
+    /// <summary>Odin moves; the plug-in clears a finished move to 0 and reads that as Idle (None), so Idle is first.</summary>
     public enum OdinMove
     {
+        Idle,
+        None = Idle,
         Sentence,
         Volley,
         Stormbreak,
@@ -759,8 +763,6 @@ namespace Beyond.Core
         Dive,
         Charge,
         Ranged,
-        None,
-        Idle,
         RavenTalons,
         RavenVolley,
         Calling,

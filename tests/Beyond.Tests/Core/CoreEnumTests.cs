@@ -83,4 +83,24 @@ public class CoreEnumTests
     [Fact]
     public void NumberedFloorRulesAcceptCheckpointProgress() =>
         Assert.Equal(FloorObjective.BossKill, new FloorRules(3, objective: FloorObjective.CheckpointProgress).Objective);
+
+    [Fact]
+    public void ClearedOdinMoveReadsAsIdle()
+    {
+        Assert.Equal(OdinMove.Idle, (OdinMove)0);
+        Assert.Equal(OdinMove.None, (OdinMove)0);
+    }
+
+    [Fact]
+    public void PluginCorruptionOutcomesShatterAndMakeUber()
+    {
+        var rng = new Random(1);
+        EmpoweredRiftModifierData[] rows = [EmpoweredTabletRules.Roll("tablet.chests", 1, rng)];
+        Assert.True(EmpoweredTabletCorruptionRules.Prepare(rows, 2, EmpoweredTabletCorruptionOutcome.Destroyed, rng).Destroyed);
+        Assert.True(EmpoweredTabletCorruptionRules.Prepare(rows, 2, EmpoweredTabletCorruptionOutcome.Uber, rng).IsUber);
+    }
+
+    [Fact]
+    public void InterceptorsAreTheLaunchRole() =>
+        Assert.Equal(ConclaveRole.Launch, ConclaveRoster.For(ConclaveKind.Interceptor).Role);
 }
