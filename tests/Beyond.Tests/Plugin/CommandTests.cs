@@ -62,8 +62,16 @@ public class CommandTests
     }
 
     [Fact]
-    public void ConclaveWillNotSpawnWithoutItsRegistry() =>
-        Assert.StartsWith("Conclave registry: 0/12; incomplete; do not spawn.", Type("beyond_conclave spawn carrier"));
+    public void ConclaveSpawnsAndClearsItsTestGroup()
+    {
+        static int Conclave() => UnityEngine.Object.FindObjectsOfType<Character>().Count(c => c.name.Contains("Conclave"));
+        Assert.StartsWith("Queued Carrier on supported clear ground.", Type("beyond_conclave spawn carrier"));
+        Type("wait 2");
+        Assert.True(Conclave() > 0);
+        Assert.StartsWith("Clearing your exact test groups", Type("beyond_conclave clear"));
+        Type("wait 1");
+        Assert.Equal(0, Conclave());
+    }
 
     [Fact]
     public void MirrorEncounterReportsAndGuardsItsStart()
