@@ -727,19 +727,20 @@ namespace Beyond.Core
         Boss
     }
 
+    /// <summary>Odin's actors; the plug-in's other names are the Allfather boss (Odin) and the raven (its sound code's Sigrun), and ToString gives the model key.</summary>
     public enum OdinActor
     {
         Odin,
         Raven,
         Valkyrie,
-        AllFather,
-        Challenger,
-        Father,
-        Odd,
-        Sigrun,
-        Ravn,
-        All,
-        Allfather = AllFather
+        Allfather = Odin,
+        AllFather = Odin,
+        Father = Odin,
+        Challenger = Odin,
+        All = Odin,
+        Odd = Raven,
+        Ravn = Raven,
+        Sigrun = Raven
     }
 
     public enum OdinChallengeOutcome
@@ -1236,22 +1237,23 @@ namespace Beyond.Core
         Abomination
     }
 
+    /// <summary>The three cloned Void creatures; the plug-in's other names are the same kinds (the blob's sounds use the caster's).</summary>
     public enum VoidKind
     {
         Stalker,
         Cantor,
         Eidolon,
-        Riftstalker,
-        Void,
-        Blob,
-        Boss,
-        Hollow,
-        Ordered,
-        Sentinel,
-        Skirmisher,
-        Ranged,
-        Hunter,
-        Herald,
-        HollowCantor
+        Riftstalker = Stalker,
+        Skirmisher = Stalker,
+        Hunter = Stalker,
+        Sentinel = Stalker,
+        Hollow = Cantor,
+        HollowCantor = Cantor,
+        Ranged = Cantor,
+        Herald = Cantor,
+        Blob = Cantor,
+        Boss = Eidolon,
+        Void = Eidolon,
+        Ordered = Eidolon
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -196,7 +197,7 @@ internal static class OdinCreatures
     internal static string Status()
     {
         var total = 0;
-        foreach (Core.OdinActor actor in Enum.GetValues(typeof(Core.OdinActor)))
+        foreach (Core.OdinActor actor in Enum.GetValues(typeof(Core.OdinActor)).Cast<Core.OdinActor>().Distinct())
         {
             var prefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(Core.OdinCombatRules.Prefab(actor).GetStableHashCode());
             if (prefab != null && prefab.GetComponent<OdinAgent>() != null && prefab.GetComponent<OdinMotion>() != null) ++total;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Beyond.Core;
 using HarmonyLib;
 using Jotunn.Entities;
@@ -188,7 +189,7 @@ internal static class VoidCreatures
     {
         int ready = 0;
         var missing = new List<string>();
-        foreach (VoidKind kind in Enum.GetValues(typeof(VoidKind)))
+        foreach (VoidKind kind in Enum.GetValues(typeof(VoidKind)).Cast<VoidKind>().Distinct())
         {
             var name = VoidCreatureRules.Prefab(kind);
             var prefab = ZNetScene.instance == null ? null : ZNetScene.instance.GetPrefab(name.GetStableHashCode());

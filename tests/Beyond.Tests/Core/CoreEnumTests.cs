@@ -103,4 +103,21 @@ public class CoreEnumTests
     [Fact]
     public void InterceptorsAreTheLaunchRole() =>
         Assert.Equal(ConclaveRole.Launch, ConclaveRoster.For(ConclaveKind.Interceptor).Role);
+
+    [Fact]
+    public void PluginVoidRoleNamesAreTheThreeClonedKinds()
+    {
+        Assert.Equal(["Beyond_VoidEidolon", "Beyond_Riftstalker", "Beyond_HollowCantor"],
+            new[] { VoidKind.Boss, VoidKind.Skirmisher, VoidKind.Ranged }.Select(VoidCreatureRules.Prefab));
+        Assert.Equal(3, Enum.GetValues<VoidKind>().Distinct().Count());
+        Assert.Equal("riftstalker", Beyond.Plugin.World.VoidRevisionArt.Subject(VoidKind.Stalker));
+    }
+
+    [Fact]
+    public void AllfatherAndRavenNamesGiveOdinsModelKeysAndPrefabs()
+    {
+        Assert.Equal(["odin", "raven", "valkyrie"], Enum.GetValues<OdinActor>().Distinct().Select(OdinCombatRules.Actor));
+        Assert.Equal("Beyond_Odin", OdinCombatRules.Prefab(OdinActor.Allfather));
+        Assert.Equal("raven", OdinCombatRules.Actor(OdinActor.Sigrun));
+    }
 }
