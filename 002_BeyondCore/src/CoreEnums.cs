@@ -15,13 +15,14 @@ namespace Beyond.Core
         Armour = Defence
     }
 
+    /// <summary>Atlas node kinds; Minor and Passive (the small-icon nodes) are the same value as Small.</summary>
     public enum AtlasNodeKind
     {
         Small,
         Keystone,
         Notable,
-        Minor,
-        Passive,
+        Minor = Small,
+        Passive = Small,
         Curse,
         Compound
     }

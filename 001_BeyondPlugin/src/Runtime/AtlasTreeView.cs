@@ -408,7 +408,7 @@ internal sealed class AtlasTreeView : IDisposable
         dropdown.template = template;
         // Options follow the enum's declaration order. The dropdown index is cast straight back to
         // AtlasAffixFocus, so that order must match the numeric values.
-        dropdown.AddOptions(Enum.GetValues(typeof(AtlasAffixFocus)).Cast<AtlasAffixFocus>().Select(FocusTitle).ToList());
+        dropdown.AddOptions(Enum.GetValues(typeof(AtlasAffixFocus)).Cast<AtlasAffixFocus>().Distinct().Select(FocusTitle).ToList());
         dropdown.onValueChanged.AddListener(Focus);
         template.gameObject.SetActive(false);
         return dropdown;

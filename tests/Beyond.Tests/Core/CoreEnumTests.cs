@@ -120,4 +120,23 @@ public class CoreEnumTests
         Assert.Equal("Beyond_Odin", OdinCombatRules.Prefab(OdinActor.Allfather));
         Assert.Equal("raven", OdinCombatRules.Actor(OdinActor.Sigrun));
     }
+
+    [Fact]
+    public void SmallAtlasNodesTakeTheirBranchPassiveIcon() =>
+        Assert.Equal("coins", Beyond.Plugin.Runtime.AtlasBranchIcons.IconKey(AtlasCatalogue.ById["bounty.01"]));
+}
+
+/// <summary>Enum mappings seen through the plug-in in the host world.</summary>
+[Collection("host")]
+public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
+{
+    [Fact]
+    public void AtlasFocusDropdownListsEachFocusOnce()
+    {
+        host.Type("beyond_atlas");
+        host.Type("wait 1");
+        var focus = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Dropdown>().Single(d => d.name == "AffixFocus");
+        host.Type("click Close");
+        Assert.Equal(["Lightning", "Physical", "Fire", "Cold", "Life", "Defence"], focus.options.Select(o => o.text));
+    }
 }
