@@ -225,9 +225,9 @@ namespace Beyond.Plugin.World
                 EnemyPrefabRegistry.Require(d.Prefab),
                 point, parentZdo?.GetRotation() ?? group.GetRotation());
             ZDO z = go.GetComponent<ZNetView>().GetZDO();
-            z.Set(Key + "group", group.m_uid);
-            z.Set(Key + "groupToken", group.GetString(Key + "token", ""));
-            z.Set(Key + "slot", slot);
+            z.Set(ConclaveAgent.Key + "group", group.m_uid);
+            z.Set(ConclaveAgent.Key + "groupToken", group.GetString(Key + "token", ""));
+            z.Set(ConclaveAgent.Key + "slot", slot);
             // Members start as developer creatures. A realm group overrides this flag below.
             z.Set("mellarel.beyond.conclave.developer", true);
             z.Set("mellarel.beyond.conclave.parent", parent);

@@ -62,8 +62,16 @@ public class CommandTests
     }
 
     [Fact]
-    public void ConclaveWillNotSpawnWithoutItsRegistry() =>
-        Assert.StartsWith("Conclave registry: 0/12; incomplete; do not spawn.", Type("beyond_conclave spawn carrier"));
+    public void ConclaveArmySpawnsAndIsCleared()
+    {
+        static int Units() => UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Length;
+        Assert.StartsWith("Queued Conclave army: 38 adults", Type("beyond_conclave army 54"));
+        Type("wait 5");
+        Assert.True(Units() > 5, "units: " + Units());
+        Type("beyond_conclave clear");
+        Type("wait 1");
+        Assert.Equal(0, Units());
+    }
 
     [Fact]
     public void MirrorEncounterReportsAndGuardsItsStart()
