@@ -323,7 +323,6 @@ namespace Beyond.Core
         ArmBlade,
         ArtilleryLob,
         AuroraAdeptStrike,
-        BayLaunch,
         Bombardment,
         BreakerSweep,
         CarrierAssembles,
@@ -363,7 +362,9 @@ namespace Beyond.Core
         TwilightSortie,
         TwinBlade,
         Warp,
-        WarpAnchor
+        WarpAnchor,
+        // The test army's name for the Carrier's Launch (the attack under which it launches Interceptors).
+        BayLaunch = Launch
     }
 
     /// <summary>Sound cues; ConclaveSound.Render accepts values 0 to 23.</summary>
