@@ -399,24 +399,26 @@ namespace Beyond.Core
         ArchonSkyfall,
         Attack,
         BlinkIn,
-        ConclaveHover,
         DockingActivate,
         DockingImpact,
         DockingLock,
         DroneBlast,
         EnergyHum,
-        FastStep,
         Fire,
         FlameContact,
         GuardianPulse,
         Impact,
         LifestealRage,
         MeleeCut,
-        MeleeImpact,
         RageAura,
         Soulrend,
-        Spawn,
-        Temporal
+        Temporal,
+        // The plug-in's names for cues of the 24 above: the flyers' hover loop, the walkers'
+        // footstep, the melee hit and the warp-in at spawn.
+        ConclaveHover = Hover,
+        FastStep = Step,
+        MeleeImpact = BladeHit,
+        Spawn = Warp
     }
 
     /// <summary>Conclave unit kinds; the first twelve follow ConclaveRoster.All, which is indexed by the value.</summary>

@@ -122,6 +122,14 @@ public class CoreEnumTests
     }
 
     [Fact]
+    public void RosterSoundCuesAreInTheSoundBank()
+    {
+        Assert.True(ConclaveSound.Loop(ConclaveCue.ConclaveHover));
+        foreach (var cue in new[] { ConclaveCue.ConclaveHover, ConclaveCue.FastStep, ConclaveCue.MeleeImpact, ConclaveCue.Spawn })
+            Assert.NotEmpty(ConclaveSound.Render(cue, 1));
+    }
+
+    [Fact]
     public void SmallAtlasNodesTakeTheirBranchPassiveIcon() =>
         Assert.Equal("coins", Beyond.Plugin.Runtime.AtlasBranchIcons.IconKey(AtlasCatalogue.ById["bounty.01"]));
 }
