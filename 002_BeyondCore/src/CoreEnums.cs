@@ -15,13 +15,14 @@ namespace Beyond.Core
         Armour = Defence
     }
 
+    /// <summary>Atlas node kinds; Minor and Passive (the small-icon nodes) are the same value as Small.</summary>
     public enum AtlasNodeKind
     {
         Small,
         Keystone,
         Notable,
-        Minor,
-        Passive,
+        Minor = Small,
+        Passive = Small,
         Curse,
         Compound
     }
@@ -322,7 +323,6 @@ namespace Beyond.Core
         ArmBlade,
         ArtilleryLob,
         AuroraAdeptStrike,
-        BayLaunch,
         Bombardment,
         BreakerSweep,
         CarrierAssembles,
@@ -362,7 +362,9 @@ namespace Beyond.Core
         TwilightSortie,
         TwinBlade,
         Warp,
-        WarpAnchor
+        WarpAnchor,
+        // The test army's name for the Carrier's Launch (the attack under which it launches Interceptors).
+        BayLaunch = Launch
     }
 
     /// <summary>Sound cues; ConclaveSound.Render accepts values 0 to 23.</summary>
@@ -397,24 +399,26 @@ namespace Beyond.Core
         ArchonSkyfall,
         Attack,
         BlinkIn,
-        ConclaveHover,
         DockingActivate,
         DockingImpact,
         DockingLock,
         DroneBlast,
         EnergyHum,
-        FastStep,
         Fire,
         FlameContact,
         GuardianPulse,
         Impact,
         LifestealRage,
         MeleeCut,
-        MeleeImpact,
         RageAura,
         Soulrend,
-        Spawn,
-        Temporal
+        Temporal,
+        // The plug-in's names for cues of the 24 above: the flyers' hover loop, the walkers'
+        // footstep, the melee hit and the warp-in at spawn.
+        ConclaveHover = Hover,
+        FastStep = Step,
+        MeleeImpact = BladeHit,
+        Spawn = Warp
     }
 
     /// <summary>Conclave unit kinds; the first twelve follow ConclaveRoster.All, which is indexed by the value.</summary>
@@ -727,19 +731,20 @@ namespace Beyond.Core
         Boss
     }
 
+    /// <summary>Odin's actors; the plug-in's other names are the Allfather boss (Odin) and the raven (its sound code's Sigrun), and ToString gives the model key.</summary>
     public enum OdinActor
     {
         Odin,
         Raven,
         Valkyrie,
-        AllFather,
-        Challenger,
-        Father,
-        Odd,
-        Sigrun,
-        Ravn,
-        All,
-        Allfather = AllFather
+        Allfather = Odin,
+        AllFather = Odin,
+        Father = Odin,
+        Challenger = Odin,
+        All = Odin,
+        Odd = Raven,
+        Ravn = Raven,
+        Sigrun = Raven
     }
 
     public enum OdinChallengeOutcome
@@ -1236,22 +1241,23 @@ namespace Beyond.Core
         Abomination
     }
 
+    /// <summary>The three cloned Void creatures; the plug-in's other names are the same kinds (the blob's sounds use the caster's).</summary>
     public enum VoidKind
     {
         Stalker,
         Cantor,
         Eidolon,
-        Riftstalker,
-        Void,
-        Blob,
-        Boss,
-        Hollow,
-        Ordered,
-        Sentinel,
-        Skirmisher,
-        Ranged,
-        Hunter,
-        Herald,
-        HollowCantor
+        Riftstalker = Stalker,
+        Skirmisher = Stalker,
+        Hunter = Stalker,
+        Sentinel = Stalker,
+        Hollow = Cantor,
+        HollowCantor = Cantor,
+        Ranged = Cantor,
+        Herald = Cantor,
+        Blob = Cantor,
+        Boss = Eidolon,
+        Void = Eidolon,
+        Ordered = Eidolon
     }
 }

@@ -103,4 +103,70 @@ public class CoreEnumTests
     [Fact]
     public void InterceptorsAreTheLaunchRole() =>
         Assert.Equal(ConclaveRole.Launch, ConclaveRoster.For(ConclaveKind.Interceptor).Role);
+
+    [Fact]
+    public void PluginVoidRoleNamesAreTheThreeClonedKinds()
+    {
+        Assert.Equal(["Beyond_VoidEidolon", "Beyond_Riftstalker", "Beyond_HollowCantor"],
+            new[] { VoidKind.Boss, VoidKind.Skirmisher, VoidKind.Ranged }.Select(VoidCreatureRules.Prefab));
+        Assert.Equal(3, Enum.GetValues<VoidKind>().Distinct().Count());
+        Assert.Equal("riftstalker", Beyond.Plugin.World.VoidRevisionArt.Subject(VoidKind.Stalker));
+    }
+
+    [Fact]
+    public void AllfatherAndRavenNamesGiveOdinsModelKeysAndPrefabs()
+    {
+        Assert.Equal(["odin", "raven", "valkyrie"], Enum.GetValues<OdinActor>().Distinct().Select(OdinCombatRules.Actor));
+        Assert.Equal("Beyond_Odin", OdinCombatRules.Prefab(OdinActor.Allfather));
+        Assert.Equal("raven", OdinCombatRules.Actor(OdinActor.Sigrun));
+    }
+
+    [Fact]
+    public void RosterSoundCuesAreInTheSoundBank()
+    {
+        Assert.True(ConclaveSound.Loop(ConclaveCue.ConclaveHover));
+        foreach (var cue in new[] { ConclaveCue.ConclaveHover, ConclaveCue.FastStep, ConclaveCue.MeleeImpact, ConclaveCue.Spawn })
+            Assert.NotEmpty(ConclaveSound.Render(cue, 1));
+    }
+
+    [Fact]
+    public void SmallAtlasNodesTakeTheirBranchPassiveIcon() =>
+        Assert.Equal("coins", Beyond.Plugin.Runtime.AtlasBranchIcons.IconKey(AtlasCatalogue.ById["bounty.01"]));
+}
+
+/// <summary>Enum mappings seen through the plug-in in the host world.</summary>
+[Collection("host")]
+public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
+{
+    [Fact]
+    public void AtlasFocusDropdownListsEachFocusOnce()
+    {
+        host.Type("beyond_atlas");
+        host.Type("wait 1");
+        var focus = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Dropdown>().Single(d => d.name == "AffixFocus");
+        host.Type("click Close");
+        Assert.Equal(["Lightning", "Physical", "Fire", "Cold", "Life", "Defence"], focus.options.Select(o => o.text));
+    }
+
+    [Fact]
+    public void CarrierCastingLaunchLaunchesInterceptors()
+    {
+        static int Count(ConclaveKind kind) => UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Count(a => a.Kind == kind);
+        host.Type("beyond_conclave spawn carrier");
+        host.Type("wait 1");
+        var carrier = UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Single(a => a.Kind == ConclaveKind.Carrier);
+        // The carrier begins its Launch attack, recorded as ConclaveAgent.Begin records an attack.
+        var z = carrier.GetComponent<ZNetView>().GetZDO();
+        const string key = "mellarel.beyond.conclave.";
+        z.Set(key + "owner", z.GetOwner());
+        z.Set(key + "ownerRevision", (int)z.OwnerRevision);
+        z.Set(key + "start", Beyond.Plugin.World.ConclaveAgent.Ticks(Beyond.Plugin.World.ConclaveAgent.Now));
+        z.Set(key + "attack", (int)ConclaveAttack.Launch);
+        host.Type("wait 2");
+        int launched = Count(ConclaveKind.Interceptor);
+        host.Type("beyond_conclave clear");
+        host.Type("wait 1");
+        Assert.True(launched > 0);
+        Assert.Equal(0, Count(ConclaveKind.Carrier));
+    }
 }

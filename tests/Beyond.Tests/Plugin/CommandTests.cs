@@ -62,15 +62,15 @@ public class CommandTests
     }
 
     [Fact]
-    public void ConclaveSpawnsAndClearsItsTestGroup()
+    public void ConclaveArmySpawnsAndIsCleared()
     {
-        static int Conclave() => UnityEngine.Object.FindObjectsOfType<Character>().Count(c => c.name.Contains("Conclave"));
-        Assert.StartsWith("Queued Carrier on supported clear ground.", Type("beyond_conclave spawn carrier"));
-        Type("wait 2");
-        Assert.True(Conclave() > 0);
-        Assert.StartsWith("Clearing your exact test groups", Type("beyond_conclave clear"));
+        static int Units() => UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Length;
+        Assert.StartsWith("Queued Conclave army: 38 adults", Type("beyond_conclave army 54"));
+        Type("wait 5");
+        Assert.True(Units() > 5, "units: " + Units());
+        Type("beyond_conclave clear");
         Type("wait 1");
-        Assert.Equal(0, Conclave());
+        Assert.Equal(0, Units());
     }
 
     [Fact]
