@@ -217,6 +217,7 @@ internal static class GameContent
         Humanoid body = player ? go.AddComponent<Player>() : go.AddComponent<Humanoid>();
         body.m_name = name;
         body.m_health = Health;
+        body.m_faction = player ? Character.Faction.Players : Character.Faction.ForestMonsters;
         var eye = new GameObject("EyePos").transform;
         eye.SetParent(go.transform, false);
         eye.localPosition = new Vector3(0f, capsule.height * 0.9f, 0f);
