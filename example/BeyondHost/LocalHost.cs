@@ -139,6 +139,11 @@ namespace BeyondHost
                 .Where(go => string.Equals(go.name.Replace("(Clone)", ""), name, StringComparison.OrdinalIgnoreCase) && go.GetComponentInParent<Interactable>() != null)
                 .OrderBy(go => Vector3.Distance(go.transform.position, player.transform.position)).FirstOrDefault();
             if (target == null) return new List<string> { "Nothing to use here: " + name };
+            // The player first walks up to it (to the ground 2 m short of it), as a user would before pressing the use key.
+            Vector3 to = target.transform.position, away = player.transform.position - to;
+            away.y = 0f;
+            if (away.magnitude > 2.5f && Physics.Raycast(to + away.normalized * 2f + Vector3.up * 5f, Vector3.down, out RaycastHit ground, 20f))
+                player.transform.position = ground.point;
             bool used = player.Interact(target, false, false);
             Tick(3);
             return used ? new List<string>() : new List<string> { "Nothing happens." };
@@ -204,7 +209,9 @@ namespace BeyondHost
                 foreach (string message in new[] { "Update", "LateUpdate", "OnGUI" })
                     foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
                         if (behaviour != null && behaviour.isActiveAndEnabled)
-                            behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(behaviour, null);
+                            // As the engine does, a message that throws is logged and the frame goes on.
+                            try { behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(behaviour, null); }
+                            catch (TargetInvocationException error) { Debug.LogException(error.InnerException); }
                 Input.EndFrame();
             }
         }

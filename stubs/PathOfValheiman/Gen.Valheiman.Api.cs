@@ -36,7 +36,8 @@ namespace Valheiman.Api
     }
     public partial class Creatures
     {
-        public static Valheiman.Api.Rarity RarityOf(Character enemy) { return Valheiman.Api.Rarity.Normal; }
+        // The rarity CreatureRarity.Set stored on the creature's network object.
+        public static PassiveTree.ItemRarity RarityOf(Character enemy) { ZNetView view = enemy != null ? enemy.GetComponent<ZNetView>() : null; return view != null && view.IsValid() ? (PassiveTree.ItemRarity)view.GetZDO().GetInt("pt.crar", 0) : PassiveTree.ItemRarity.Common; }
         public static List<string> ModifiersOf(Character enemy) { return new List<string>(); }
         public static int Level(Character enemy) { return enemy == null ? 0 : enemy.GetLevel(); }
         public static float DamageFactor(Character enemy) { return 1f; }

@@ -100,6 +100,26 @@ public class Terminal : MonoBehaviour
     }
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+    // The game's own developer command: kills the non-player characters near the local player.
+    static Terminal()
+    {
+        new ConsoleCommand("killall", "kills nearby creatures", args =>
+        {
+            var near = new List<Character>();
+            if (Player.m_localPlayer != null) Character.GetCharactersInRange(Player.m_localPlayer.transform.position, 100f, near);
+            int killed = 0;
+            foreach (Character c in near.ToArray())
+            {
+                if (c.IsPlayer() || c.IsDead()) continue;
+                var hit = new HitData();
+                hit.m_damage.m_damage = 1E+10f;
+                c.Damage(hit);
+                killed++;
+            }
+            args.Context.AddString("Killing all the monsters: " + killed);
+        }, isCheat: true);
+    }
     // Developer commands ("devcommands"); a host sets this as on a local host with devcommands enabled.
     public static bool m_cheat;
     public static bool m_showTests;

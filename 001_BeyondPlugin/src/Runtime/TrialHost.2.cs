@@ -303,8 +303,8 @@ internal sealed partial class TrialHost : IDisposable
     {
         TrimClearRewards();
         // At most four finished operations are removed per call; failed ones go only once they are
-        // confirmed, and waiting ones always stay.
-        foreach (var operation in _journal.Data.commerce.Where(o => o.character == character &&
+        // confirmed, waiting ones always stay, and so does a journaled clear's payment or credit.
+        foreach (var operation in _journal.Data.commerce.Where(o => o.character == character && !RetainClearCommerce(o) &&
                  (o.state == "done" || o.state == "declined" || (o.state == "failed" && o.confirmed)))
                  .ToArray().Take(4))
         {

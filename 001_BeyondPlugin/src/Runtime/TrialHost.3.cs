@@ -734,6 +734,8 @@ internal sealed partial class TrialHost : IDisposable
         {
             FloorAttempt attempt = owned.Attempt;
             state.run = owned.Run; state.slot = owned.Slot; state.completedFloor = owned.Floor;
+            // The client answers its support readiness with this session's token.
+            state.supportToken = owned.SupportToken;
             state.prices = owned.Prices; state.phase = (int)attempt.Phase;
             state.entry = (float)attempt.EntrySecondsRemaining; state.arrival = (float)attempt.ArrivalSecondsRemaining;
             state.remaining = (float)attempt.SurvivalSecondsRemaining; state.pressure = attempt.EnemyPressureStage;
@@ -763,6 +765,9 @@ internal sealed partial class TrialHost : IDisposable
         {
             state.preparation = _preparing.Token; state.preparingFloor = _preparing.Floor;
             state.preparingSlot = _preparing.Slot;
+            // The preparer's client checks that this gate position is still clear before it reports ready.
+            state.gatePosition = new Vector3(_preparing.Gate.X, _preparing.Gate.Y, _preparing.Gate.Z);
+            state.gateYaw = _preparing.Gate.Yaw;
         }
         SharedHubState(member, state);
         _network.State(member.Peer, state);
