@@ -117,7 +117,7 @@ public class Terminal : MonoBehaviour
                 c.Damage(hit);
                 killed++;
             }
-            args.Context.AddString("Killing all the monsters: " + killed);
+            args.Context.AddString("Killed " + killed + " creatures.");
         }, isCheat: true);
     }
     // Developer commands ("devcommands"); a host sets this as on a local host with devcommands enabled.
