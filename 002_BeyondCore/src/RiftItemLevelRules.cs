@@ -5,7 +5,7 @@ namespace Beyond.Core
     /// <summary>Deterministic minimum item-level contract for native Rift loot selection.</summary>
     public static class RiftItemLevelRules
     {
-        public const int Revision = 1;
+        public const int Revision = 2;
 
         /// <summary>
         /// Rules 0 through the current revision stay accepted so stored requests keep their
