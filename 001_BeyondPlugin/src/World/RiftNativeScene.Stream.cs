@@ -22,7 +22,7 @@ internal sealed partial class RiftNativeScene
         yield return build.CreateRoom;
         foreach (var step in CloneRoomSteps(build.room, _session.Module(build.layout.Prefab), 0))
             yield return step;
-        foreach (var step in AquaticSteps(build.room, 0)) yield return step;
+        foreach (var step in AquaticSteps(build.room, 0, descriptor.ContentHash)) yield return step;
         yield return build.FinalizeRoom;
         yield return Lambdas.Instance.SyncPhysicsAfterStream;
         yield return build.Validate;
