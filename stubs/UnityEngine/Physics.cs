@@ -1,5 +1,6 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
-// No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes.
+// No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes
+// (a non-convex mesh collider's: those of its triangles).
 using System;
 using System.Collections.Generic;
 
@@ -199,9 +200,14 @@ namespace UnityEngine
             if (dir.sqrMagnitude < 0.5f) return hits.ToArray();
             foreach (Collider c in Candidates(layerMask, triggers))
             {
-                Bounds b = c.bounds;
-                b.Expand(halfSize * 2f);
-                if (Hit(c, b, origin, dir, maxDistance, out RaycastHit hit)) hits.Add(hit);
+                RaycastHit nearest = default;
+                foreach (Bounds box in Boxes(c))
+                {
+                    Bounds b = box;
+                    b.Expand(halfSize * 2f);
+                    if (Hit(c, b, origin, dir, maxDistance, out RaycastHit hit) && (nearest.collider == null || hit.distance < nearest.distance)) nearest = hit;
+                }
+                if (nearest.collider != null) hits.Add(nearest);
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
@@ -221,7 +227,24 @@ namespace UnityEngine
         }
 
         private static Collider[] Overlap(Func<Bounds, bool> touches, int layerMask, QueryTriggerInteraction triggers)
-            => Candidates(layerMask, triggers).FindAll(c => touches(c.bounds)).ToArray();
+            => Candidates(layerMask, triggers).FindAll(c => { foreach (Bounds b in Boxes(c)) if (touches(b)) return true; return false; }).ToArray();
+
+        // A collider's world boxes: a mesh collider that is not convex is the boxes of its triangles (a hollow or terraced mesh
+        // does not fill its whole box); any other collider is its one box.
+        private static IEnumerable<Bounds> Boxes(Collider c)
+        {
+            int[] t = c is MeshCollider { convex: false, sharedMesh: { } mesh } ? mesh.triangles : Array.Empty<int>();
+            if (t.Length < 3) { yield return c.bounds; yield break; }
+            Vector3[] v = ((MeshCollider)c).sharedMesh.vertices;
+            Matrix4x4 m = c.transform.localToWorldMatrix;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                var b = new Bounds(m.MultiplyPoint3x4(v[t[i]]), Vector3.zero);
+                b.Encapsulate(m.MultiplyPoint3x4(v[t[i + 1]]));
+                b.Encapsulate(m.MultiplyPoint3x4(v[t[i + 2]]));
+                yield return b;
+            }
+        }
 
         private static bool TouchesSphere(Bounds b, Vector3 position, float radius) => (b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius;
 

@@ -16,7 +16,9 @@ internal static class GameContent
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
     // model <name> <component> (a plain model, found by its component); weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
-    // asset <name> <id> / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them
+    // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
+    //   an asset is a plain box mesh and solid box of that size, 1 m if none (the floor's 2 m is the plug-in's room-kit check);
+    //   ground cover (instanced_*) is an instance renderer's box mesh
     private static readonly string[] Rows =
     {
         "player Player 0.5 2 PlayerUnarmed",
@@ -71,9 +73,9 @@ internal static class GameContent
         "weapons 10 AxeBerzerkrLightning BowAshlandsStorm CrossbowRipperLightning MaceEldnerLightning StaffLightning",
         "weapons 10 SwordNiedhoggLightning THSwordSlayerLightning",
         "armor ArmorIronChest",
-        "chest piece_chest", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
+        "chest piece_chest", "chest piece_chest_grausten", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
-        "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
+        "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5 2 0.5 2", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
         "asset Bush01 dbaa58657db866140b989ca4a0fc01c2", "asset FirTree 2df9e7c6781b0445d80ec9b77abcaac7",
         "asset SwampTree2 493d9250796534ef1bde7b83c5b89645", "asset instanced_swamp_grass 9ae8c2c3c3aea40da805a1789d66705b",
@@ -166,7 +168,7 @@ internal static class GameContent
             {
                 GameObject go = New(name);
                 go.AddComponent<Piece>();
-                if (v[0] == "chest") go.AddComponent<Container>();
+                if (v[0] == "chest") { go.AddComponent<Container>(); go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f; } // a 1 m box
                 return go;
             }
             case "npc":
@@ -183,7 +185,21 @@ internal static class GameContent
                 go.AddComponent(Type.GetType(v[2]));
                 return go;
             }
-            case "asset": return (GameObject)(Runtime.s_assets[Id(v[2])] = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false));
+            case "asset":
+            {
+                GameObject go = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false);
+                Vector3 size = v.Length > 5 ? new Vector3(F(v[3]), F(v[4]), F(v[5])) : Vector3.one;
+                var mesh = new Mesh { name = name, vertices = new[] { size * -0.5f, size * 0.5f } };
+                mesh.RecalculateBounds();
+                if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = mesh; // ground cover
+                else
+                {
+                    go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    go.AddComponent<MeshRenderer>();
+                    go.AddComponent<BoxCollider>().size = size;
+                }
+                return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
+            }
             case "material": Runtime.s_assets[Id(v[2])] = new Material((Shader)null) { name = name }; return null;
             default: return Creature(v);
         }
