@@ -37,6 +37,7 @@ namespace BeyondHost
             world.AddComponent<ZNetScene>();
             world.AddComponent<ObjectDB>();
             world.AddComponent<ZoneSystem>().SetLocationIcon("StartTemple", Vector3.zero);
+            world.AddComponent<Pathfinding>();
             world.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Host") { m_playerID = 1001 });
             world.AddComponent<global::Console>();
             Terminal.m_cheat = true;
