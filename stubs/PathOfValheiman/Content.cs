@@ -27,7 +27,7 @@ namespace PassiveTree
             "PT_GreatRuneOfAwakening", "PT_GreatRuneOfFate", "PT_GreatRuneOfFirstEssence", "PT_GreatRuneOfOblivion", "PT_GreatRuneOfReturn",
             "PT_RuneOfAscent", "PT_RuneOfBloodChallenge", "PT_RuneOfChange", "PT_RuneOfCorruption", "PT_RuneOfCrimsonSeal", "PT_RuneOfGuise",
             "PT_RuneOfInsight", "PT_RuneOfJarl", "PT_RuneOfRenewedTrade", "PT_RuneOfSpark", "PT_RuneOfWeaving",
-            "PT_Jewel_AmberOfTheFirstRoot", "PT_Jewel_BarrowVolley", "PT_Jewel_ChoirOfTheUnburied", "PT_Jewel_CircletOfEmeraldFlame",
+            "PT_Jewel", "PT_Jewel_AmberOfTheFirstRoot", "PT_Jewel_BarrowVolley", "PT_Jewel_ChoirOfTheUnburied", "PT_Jewel_CircletOfEmeraldFlame",
             "PT_Jewel_DeadCrownBreath", "PT_Jewel_DeadCrownFlesh", "PT_Jewel_DeadCrownSpirit", "PT_Jewel_DeadCrownVeil", "PT_Jewel_EmptyThrone",
             "PT_Jewel_EyeBetweenWorlds", "PT_Jewel_FlameWithoutABurial", "PT_Jewel_HeartOfElderRunes", "PT_Jewel_HeartOfFallenRunes",
             "PT_Jewel_HeartOfTheMountainMother", "PT_Jewel_HuginsMemory", "PT_Jewel_OathOfIron", "PT_Jewel_SeidrOfTheSilent",
@@ -40,6 +40,18 @@ namespace PassiveTree
             "PT_SigilFrostWing", "PT_SigilGraveMire", "PT_SigilLastFlame", "PT_SigilMistHive", "PT_SigilOathDevourer",
             "PT_SigilOfFire", "PT_SigilOfFrost", "PT_SigilOfLightning", "PT_SigilOfPoison",
             "PT_StaffSpark", "PT_Unique_ForgedBody", "PT_WhetstoneBlackMetal", "PT_WhetstoneFlametal", "PoV_TreasureMap_Meadows",
+        };
+
+        // The mod's boss sigils: primal runes socketed from their essence (the corrupted ones also from corrupted azurite
+        // dust), as the plug-in's sigil table names them.
+        private static readonly string[] Sigils =
+        {
+            "PT_SigilOfFire PT_EssenceOfFire", "PT_SigilOfFrost PT_EssenceOfFrost", "PT_SigilOfLightning PT_EssenceOfLightning",
+            "PT_SigilOfPoison PT_EssenceOfPoison", "PT_SigilFirstStorm PT_EssenceOfEikthyr", "PT_SigilAncientRoots PT_EssenceOfTheElder",
+            "PT_SigilGraveMire PT_EssenceOfBonemass", "PT_SigilFrostWing PT_EssenceOfModer", "PT_SigilAshenCrown PT_EssenceOfYagluth",
+            "PT_SigilMistHive PT_EssenceOfTheQueen", "PT_SigilLastFlame PT_EssenceOfFader", "PT_SigilBrokenChains PT_EssenceOfKall",
+            "PT_SigilFirstOath PT_EssenceOfRungard", "PT_SigilOathDevourer PT_EssenceOfMorgrim PT_CorruptedAzuriteDust",
+            "PT_SigilCrimsonBrood PT_EssenceOfTheMistMother PT_CorruptedAzuriteDust",
         };
 
         private static GameObject root;
@@ -71,6 +83,11 @@ namespace PassiveTree
             icon = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
             prefabs = new List<GameObject>();
             foreach (string name in ItemNames) prefabs.Add(Item(name, ItemDrop.ItemData.ItemType.Material));
+            foreach (string[] v in System.Array.ConvertAll(Sigils, row => row.Split(' ')))
+                Runes.All.Add(new Runes.Kind { Id = v[0], Cat = Runes.RuneCat.Primal, Recipe = string.Join(",", System.Array.ConvertAll(v[1..], id => id + ":1")) });
+            // One plain base jewel, and the dungeon chest's loot table: one roll on average, gear, currency and jewels alike.
+            Jewels.Bases.Add(new Jewels.Kind { Id = "PT_Jewel", Name = "Jewel" });
+            Loot.LootCatalog.Sources["dungeon-chest"] = new Loot.LootCatalog.TableDef { Lambda = 1f, Gear = 1f, Currency = 1f, Jewel = 1f };
             prefabs.Add(Creature("PT_Rungard", 6000f, 90f));
             prefabs.Add(Creature("PT_Morgrim", 8000f, 110f));
             prefabs.Add(Creature("PT_MistMother", 7000f, 100f));
@@ -124,7 +141,7 @@ namespace PassiveTree
             shared.m_itemType = type;
             shared.m_icons = new[] { icon };
             // Jewels, uniques and gear are single; runes, ores and other currency stack.
-            bool single = name.StartsWith("PT_Jewel_") || name.StartsWith("PT_Unique_") || name.StartsWith("PT_Belt") || name == "PT_StaffSpark";
+            bool single = name.StartsWith("PT_Jewel") || name.StartsWith("PT_Unique_") || name.StartsWith("PT_Belt") || name == "PT_StaffSpark";
             shared.m_maxStackSize = single ? 1 : 100;
             return go;
         }

@@ -58,7 +58,13 @@ namespace PassiveTree.Loot
         public static bool Apply(string brand, ItemDrop.ItemData candidate, ref string why) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int Level(ItemDrop.ItemData candidate) { return default; }
         public static bool Is(string id) { return default; }
-        public static Dictionary<string, Heightmap.Biome> Targets { get; set; } = new Dictionary<string, Heightmap.Biome>();
+        // Each boss Brand raises an item to the next biome (as the plug-in's own Brand table reads them).
+        public static Dictionary<string, Heightmap.Biome> Targets { get; set; } = new Dictionary<string, Heightmap.Biome>
+        {
+            ["PT_BrandEikthyr"] = Heightmap.Biome.BlackForest, ["PT_BrandElder"] = Heightmap.Biome.Swamp, ["PT_BrandBonemass"] = Heightmap.Biome.Mountain,
+            ["PT_BrandModer"] = Heightmap.Biome.Plains, ["PT_BrandYagluth"] = Heightmap.Biome.Mistlands, ["PT_BrandQueen"] = Heightmap.Biome.AshLands,
+            ["PT_BrandFader"] = Heightmap.Biome.DeepNorth, ["PT_BrandKall"] = Heightmap.Biome.DeepNorth,
+        };
         private static Dictionary<string, Heightmap.Biome> biomeCache = new Dictionary<string, Heightmap.Biome>();
         [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.EnemyDifficulty.Stage SummonStage(string prefab) { return PassiveTree.EnemyDifficulty.Stage.Meadows; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemAscension.Data Of(ItemDrop.ItemData candidate) { return null; }
@@ -414,7 +420,7 @@ namespace PassiveTree.Loot
     public partial class BossSigils
     {
         public static PassiveTree.Loot.BossSigils.Slot SlotOf(ItemDrop.ItemData source) { return default; }
-        public static bool Known(string sigil) { return default; }
+        public static bool Known(string sigil) => PassiveTree.Runes.All.Exists(kind => kind.Id == sigil && kind.Cat == PassiveTree.Runes.RuneCat.Primal);
         public static List<PassiveTree.Loot.BossSigils.Line> Lines { get; set; } = new List<PassiveTree.Loot.BossSigils.Line>();
     }
     public partial class BossSigils

@@ -47,7 +47,7 @@ namespace PassiveTree
         public static float BossShare(PassiveTree.EnemyDifficulty.Stage native, bool a1, float a2) { return default; }
         /// <summary>The mod's difficulty setting, kept in its configuration file (on unless turned off).</summary>
         public static bool SystemOn { get { return Plugin.DifficultyOn != null && Plugin.DifficultyOn.Value; } set { if (Plugin.DifficultyOn != null) Plugin.DifficultyOn.Value = value; } }
-        public static void SetScaledMaxHealth(Character body, float maximum) {  }
+        public static void SetScaledMaxHealth(Character body, float maximum) { if (body != null) body.SetMaxHealth(maximum); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Ensure(Character body) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.EnemyDifficulty.Stage CreatureStage(Character c) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HomeDistance(Character c) { return default; }
@@ -85,7 +85,7 @@ namespace PassiveTree
     public partial class RarityRoll
     {
         public static float DamageFactor(int nativeLevel) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float HealthFactor(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float HealthFactor(Character character) { return 1f; } // no rolled rarity scales health here
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(Character c) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void RollStars(Character character, int count) {  }
         public static PassiveTree.Tunables.Knob StarHealth { get; set; }
@@ -103,12 +103,13 @@ namespace PassiveTree
     public partial class CreatureRarity
     {
         public static bool Working { get; set; }
-        /// <summary>Gives the creature its rarity, kept on its network object.</summary>
-        public static void Set(Character character, PassiveTree.ItemRarity rarity)
+        /// <summary>Gives the creature its rarity, kept on its network object; false when it has none to keep it on.</summary>
+        public static bool Set(Character character, PassiveTree.ItemRarity rarity)
         {
             ZNetView view = character != null ? character.GetComponent<ZNetView>() : null;
-            if (view == null || !view.IsValid()) return;
-            view.GetZDO().Set("pt.rarity", (int)rarity);
+            if (view == null || !view.IsValid()) return false;
+            view.GetZDO().Set("pt.crar", (int)rarity);
+            return true;
         }
     }
     public partial class Belts

@@ -36,8 +36,17 @@ namespace Valheiman.Api
     }
     public partial class Creatures
     {
-        public static Valheiman.Api.Rarity RarityOf(Character enemy) { return Valheiman.Api.Rarity.Normal; }
-        public static List<string> ModifiersOf(Character enemy) { return new List<string>(); }
+        // The creature's rarity and modifiers as the mod keeps them on its network object.
+        public static PassiveTree.ItemRarity RarityOf(Character enemy) { return (PassiveTree.ItemRarity)(Zdo(enemy)?.GetInt("pt.crar", 0) ?? 0); }
+        public static List<string> ModifiersOf(Character enemy)
+        {
+            var mods = PassiveTree.RarityMods.Read(Zdo(enemy));
+            var ids = new List<string>();
+            foreach (PassiveTree.RarityMods.Mod mod in Enum.GetValues(typeof(PassiveTree.RarityMods.Mod)))
+                if (mod != PassiveTree.RarityMods.Mod.None && mods.HasFlag(mod)) ids.Add(mod.ToString().ToLowerInvariant());
+            return ids;
+        }
+        private static ZDO Zdo(Character enemy) { ZNetView view = enemy != null ? enemy.GetComponent<ZNetView>() : null; return view != null && view.IsValid() ? view.GetZDO() : null; }
         public static int Level(Character enemy) { return enemy == null ? 0 : enemy.GetLevel(); }
         public static float DamageFactor(Character enemy) { return 1f; }
     }

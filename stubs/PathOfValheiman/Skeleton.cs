@@ -121,7 +121,7 @@ namespace PassiveTree
     public partial class RarityHud { }
     public partial class RarityMods
     {
-        public enum Mod { None, Swift, Furious, Armored, Hardy, Keen, Steadfast }
+        [System.Flags] public enum Mod { None = 0, Swift = 1, Furious = 2, Armored = 4, Hardy = 8, Keen = 16, Steadfast = 32 } // one flag each, as the plug-in parses a list of them
     }
     public partial class RarityMods3
     {
