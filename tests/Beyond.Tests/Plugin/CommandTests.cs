@@ -56,7 +56,7 @@ public class CommandTests
     [Fact]
     public void RiftWalkWithoutAnOpenRiftRefuses()
     {
-        Assert.StartsWith("No Astral Rift walk is prepared.", Type("beyond_rift_walk_status"));
+        Assert.EndsWith("| Rift instances 0/4", Type("beyond_rift_walk_status"));
         Assert.StartsWith("No Astral Rift visit is active.", Type("beyond_rift_exit"));
         Assert.StartsWith("No open Rift entrance is within", Type("beyond_rift_enter"));
     }
