@@ -22,10 +22,10 @@ public class RiftAndQuestTests
         locks.Value = false;
         try
         {
-            Type("beyond_bank_add 1000");
             // The Rift's room kit is built in the background from the game's dungeon pieces, a little each frame.
             for (int i = 0; i < 400 && !(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready); i++) _host.Host.Tick(50);
             Assert.True(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready, RiftRoomSessionCache.WarmStatus + "; " + RiftCreatures.Status);
+            Type("beyond_bank_add 1000"); // the entry cost, paid on opening
             Type("key F8");
             Type("click Early · T0");
             Assert.Contains("Astral Rift walk requested", Type("click Open Astral Rift"));
