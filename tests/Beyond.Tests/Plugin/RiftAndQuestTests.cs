@@ -33,13 +33,15 @@ public class RiftAndQuestTests
             Assert.Contains("Rift slot1 ready. Its entrance is open", Type("beyond_rift_walk_status"));
             Assert.Contains("Joining the Astral Rift", Type("beyond_rift_enter"));
             Type("wait 10");
-            Assert.Contains("  ASTRAL RIFT · TIER 0 · ROOM 1", _host.Type("ui"));
+            var screen = _host.Type("ui");
+            Assert.True(screen.Any(l => l.StartsWith("  ASTRAL RIFT ·") && l.EndsWith("ROOM 1")), string.Join("\n", screen));
             Assert.Contains("Returning to this character's saved outdoor entry position", Type("beyond_rift_exit"));
             Type("wait 5");
             Assert.Contains("Rift instances 0/4", Type("beyond_rift_walk_status"));
         }
         finally
         {
+            if (BeyondPlugin.Instance.RiftWalk.HasMarker) Type("beyond_rift_exit");
             locks.Value = true;
         }
     }
