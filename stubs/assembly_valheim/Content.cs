@@ -70,8 +70,8 @@ internal static class GameContent
         "food 100 MeatPlatter FishAndBread MushroomOmelette Salad SeekerAspic YggdrasilPorridge MagicallyStuffedShroom",
         "food 100 PiquantPie RoastedCrustPie MarinatedGreens SealSoup MooseKebab Pancakes OatmealLingonberryJam FishSoup",
         "food 100 OvenPancake MeadHealthMajor MeadEitrMinor MeadHealthLingering MeadStaminaLingering MeadEitrLingering",
-        "weapons 10 AxeBerzerkrLightning BowAshlandsStorm CrossbowRipperLightning MaceEldnerLightning StaffLightning",
-        "weapons 10 SwordNiedhoggLightning THSwordSlayerLightning",
+        "lightning 10 AxeBerzerkrLightning BowAshlandsStorm CrossbowRipperLightning MaceEldnerLightning StaffLightning",
+        "lightning 10 SwordNiedhoggLightning THSwordSlayerLightning",
         "armor ArmorIronChest",
         "chest piece_chest", "chest piece_chest_grausten", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
@@ -115,12 +115,12 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "items", "food", "armor", "piece", "chest", "npc", "model", "asset", "material", "creature", "player" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "chest", "npc", "model", "asset", "material", "creature", "player" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
                 if (v[0] != kind) continue;
-                if (kind is "weapons" or "items" or "food")
+                if (kind is "weapons" or "lightning" or "items" or "food")
                     for (int i = 2; i < v.Length; i++) Prefabs[v[i]] = Add(new[] { kind, v[i], v[1] });
                 else if (Add(v) is GameObject go) Prefabs[v[1]] = go;
             }
@@ -143,10 +143,12 @@ internal static class GameContent
         {
             case "weapon":
             case "weapons":
+            case "lightning":
             {
                 GameObject go = Item(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
                 var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
-                shared.m_damages.m_slash = F(v[2]);
+                if (v[0] == "lightning") shared.m_damages.m_lightning = F(v[2]);
+                else shared.m_damages.m_slash = F(v[2]);
                 shared.m_attack.m_attackAnimation = name;
                 if (v.Length > 3)
                 {
