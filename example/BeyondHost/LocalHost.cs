@@ -33,7 +33,7 @@ namespace BeyondHost
             BepInEx.Logging.Logger.LineWritten += _log.Add;
             // The game's own world: this machine hosts it, with developer commands on.
             var world = new GameObject("_NetScene");
-            world.AddComponent<ZNet>().SetupLocalHost(new World("HostWorld", "HostSeed"));
+            world.AddComponent<ZNet>().SetupLocalHost(new World("HostWorld", "HostSeed") { m_uid = WorldId(folder) });
             world.AddComponent<ZNetScene>();
             world.AddComponent<ObjectDB>();
             world.AddComponent<ZoneSystem>().SetLocationIcon("StartTemple", Vector3.zero);
@@ -51,6 +51,17 @@ namespace BeyondHost
             GUIManager.CreateCustomGUI();
             _gameThread = UnitySynchronizationContext.InitializeSynchronizationContext();
             MakeGround();
+        }
+
+        /// <summary>The world's id, kept in its file as the game keeps it, so the records keyed to the world last between runs.</summary>
+        private static long WorldId(string folder)
+        {
+            string file = Path.Combine(folder, "save", "worlds_local", "HostWorld.fwl");
+            if (File.Exists(file) && long.TryParse(File.ReadAllText(file), out long id)) return id;
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            id = Utils.GenerateUID();
+            File.WriteAllText(file, id.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            return id;
         }
 
         /// <summary>The world's flat ground: a terrain collider whose top stands 2 m above the water, with the local player on it.</summary>

@@ -286,6 +286,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void OnDeath()
     {
         m_dead = true;
+        // A boss's defeat key becomes a world key and, for the local player, a key of the character.
+        if (m_defeatSetGlobalKey.Length > 0) { ZoneSystem.instance?.SetGlobalKey(m_defeatSetGlobalKey); Player.m_addUniqueKeyQueue.Add(m_defeatSetGlobalKey); }
         m_onDeath?.Invoke();
         m_nview?.GetZDO()?.Set(ZDOVars.s_dead, true);
         if (m_nview != null && m_nview.GetZDO() != null) ZNetScene.instance?.Destroy(gameObject);
@@ -526,7 +528,7 @@ public class Player : Humanoid
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     public HashSet<string> m_uniques = new HashSet<string>();
     public HashSet<string> m_trophies = new HashSet<string>();
-    public List<string> m_addUniqueKeyQueue = new List<string>();
+    public static List<string> m_addUniqueKeyQueue = new List<string>();
     public bool m_teleporting;
     public bool m_inCutscene;
     public bool m_inIntro;
@@ -563,6 +565,9 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>();
         m_inventory = new Inventory("Inventory", null, 8, 4);
     }
+
+    // The local player takes the defeat keys its world queued as keys of its own.
+    public void Update() { if (m_localPlayer != this) return; foreach (string key in m_addUniqueKeyQueue) AddUniqueKey(key); m_addUniqueKeyQueue.Clear(); }
 
     public override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 

@@ -119,6 +119,15 @@ public class Terminal : MonoBehaviour
             }
             args.Context.AddString("Killed " + killed + " creatures.");
         }, isCheat: true);
+        new ConsoleCommand("spawn", "[name] [amount] spawns in front of the player", args =>
+        {
+            GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (prefab == null || Player.m_localPlayer == null) { args.Context.AddString("Missing object " + (args.Length > 1 ? args[1] : "")); return; }
+            int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? n : 1;
+            Transform at = Player.m_localPlayer.transform;
+            for (int i = 0; i < amount; i++) UnityEngine.Object.Instantiate(prefab, at.position + at.forward * 2f + Vector3.up, Quaternion.identity);
+            args.Context.AddString("Spawning object " + args[1]);
+        }, isCheat: true);
     }
     // Developer commands ("devcommands"); a host sets this as on a local host with devcommands enabled.
     public static bool m_cheat;

@@ -13,7 +13,10 @@ internal static class GameContent
 {
     // creature <name> <capsule radius> <capsule height> [weapon ...]  (named weapons: its random weapons; none: the plain SwordIron)
     //   capsules: the plug-in's Rift body reserve for that source (radius at most half the height); others 0.5 x 2
+    // boss <name> <defeat key>: that creature is a boss whose defeat sets the key
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
+    // prop <name> <x> <y> <z> [<x>,<y>,<z> ...]: a piece with a plain box mesh and solid box of that size standing on its
+    //   origin, and snap points at the listed positions
     // model <name> <component> (a plain model, found by its component); weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
@@ -37,6 +40,8 @@ internal static class GameContent
         "creature JotunWarriorDualWield 2.5 7", "creature JotunWitch 1.5 6", "creature Leech 0.75 1.5", "creature Neck 0.5 2",
         "creature Serpent 0.5 2", "creature Dverger 0.5 2", "creature Eikthyr 3.5 7", "creature gd_king 5 16", "creature Bonemass 5 12",
         "creature Dragon 5 10", "creature GoblinKing 5 13", "creature SeekerQueen 5 14", "creature Fader 5 16", "creature FrozenKing_p3 5 16",
+        "boss Eikthyr defeated_eikthyr", "boss gd_king defeated_gdking", "boss Bonemass defeated_bonemass", "boss Dragon defeated_dragon",
+        "boss GoblinKing defeated_goblinking", "boss SeekerQueen defeated_queen", "boss Fader defeated_fader", "boss FrozenKing_p3 defeated_frozenking_p3",
         "weapon SwordIron 55", "weapon PlayerUnarmed 10", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
         "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 bow_projectile", "weapon gjall_attack_spit 10 bow_projectile",
         "items 100 Coins Iron DragonEgg Thunderstone Acorn ArrowBloodGold ArrowBronze ArrowCarapace ArrowCharred ArrowFire",
@@ -74,6 +79,8 @@ internal static class GameContent
         "lightning 10 SwordNiedhoggLightning THSwordSlayerLightning",
         "armor ArmorIronChest",
         "chest piece_chest", "chest piece_chest_grausten", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
+        "prop piece_brazierfloor01 1 1 1", "prop Rock_7 4 3 4",
+        "prop wood_roof_45 2 2 2 -1,0,-1 1,0,-1 -1,2,1 1,2,1",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5 2 0.5 2", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
@@ -115,7 +122,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "chest", "npc", "model", "asset", "material", "creature", "player" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "chest", "npc", "model", "asset", "material", "creature", "player", "boss" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -173,6 +180,27 @@ internal static class GameContent
                 if (v[0] == "chest") { go.AddComponent<Container>(); go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f; } // a 1 m box
                 return go;
             }
+            case "prop":
+            {
+                GameObject go = New(name);
+                go.AddComponent<Piece>();
+                var size = new Vector3(F(v[2]), F(v[3]), F(v[4]));
+                var mesh = new Mesh { name = name, vertices = new[] { new Vector3(-size.x * 0.5f, 0f, -size.z * 0.5f), new Vector3(size.x * 0.5f, size.y, size.z * 0.5f) } };
+                mesh.RecalculateBounds();
+                go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = name, mainTexture = Texture2D.whiteTexture };
+                var box = go.AddComponent<BoxCollider>();
+                box.size = size;
+                box.center = Vector3.up * (size.y * 0.5f);
+                for (int i = 5; i < v.Length; i++)
+                {
+                    string[] p = v[i].Split(',');
+                    var snap = new GameObject("_snappoint") { tag = "snappoint" };
+                    snap.transform.SetParent(go.transform, false);
+                    snap.transform.localPosition = new Vector3(F(p[0]), F(p[1]), F(p[2]));
+                }
+                return go;
+            }
             case "npc":
             {
                 GameObject go = New(name);
@@ -203,6 +231,13 @@ internal static class GameContent
                 return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
             }
             case "material": Runtime.s_assets[Id(v[2])] = new Material((Shader)null) { name = name }; return null;
+            case "boss":
+            {
+                var boss = Prefabs[name].GetComponent<Character>();
+                boss.m_boss = true;
+                boss.m_defeatSetGlobalKey = v[2];
+                return Prefabs[name];
+            }
             default: return Creature(v);
         }
     }
