@@ -1,6 +1,6 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
 // No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes
-// (a non-convex mesh collider's: those of its triangles).
+// (a non-convex mesh collider's: those of its triangles; a ray meets the triangles themselves).
 using System;
 using System.Collections.Generic;
 
@@ -201,7 +201,9 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, triggers))
             {
                 RaycastHit nearest = default;
-                foreach (Bounds box in Boxes(c))
+                if (halfSize == Vector3.zero && c is MeshCollider { convex: false, sharedMesh: { } mesh } && mesh.triangles.Length >= 3)
+                    nearest = TriangleHit((MeshCollider)c, mesh, origin, dir, maxDistance);
+                else foreach (Bounds box in Boxes(c))
                 {
                     Bounds b = box;
                     b.Expand(halfSize * 2f);
@@ -211,6 +213,32 @@ namespace UnityEngine
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
+        }
+
+        // A ray against a non-convex mesh collider meets its triangles (either face), with the face's normal turned to the ray.
+        private static RaycastHit TriangleHit(MeshCollider c, Mesh mesh, Vector3 origin, Vector3 dir, float maxDistance)
+        {
+            RaycastHit nearest = default;
+            int[] t = mesh.triangles;
+            Vector3[] v = mesh.vertices;
+            Matrix4x4 m = c.transform.localToWorldMatrix;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = m.MultiplyPoint3x4(v[t[i]]), e1 = m.MultiplyPoint3x4(v[t[i + 1]]) - a, e2 = m.MultiplyPoint3x4(v[t[i + 2]]) - a;
+                Vector3 p = Vector3.Cross(dir, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1E-10f) continue;
+                Vector3 s = origin - a;
+                float u = Vector3.Dot(s, p) / det;
+                if (u < 0f || u > 1f) continue;
+                Vector3 q = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(dir, q) / det, distance = Vector3.Dot(e2, q) / det;
+                if (w < 0f || u + w > 1f || distance < 0f || distance > maxDistance || nearest.collider != null && distance >= nearest.distance) continue;
+                Vector3 normal = Vector3.Cross(e1, e2).normalized;
+                if (Vector3.Dot(normal, dir) > 0f) normal = -normal;
+                nearest = new RaycastHit { point = origin + dir * distance, normal = normal, distance = distance, collider = c };
+            }
+            return nearest;
         }
 
         private static bool First(RaycastHit[] hits, out RaycastHit hitInfo)

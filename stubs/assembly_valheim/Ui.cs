@@ -603,9 +603,24 @@ public class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FillList()
     {
+        foreach (GameObject row in m_itemList) Destroy(row);
         m_itemList.Clear();
         if (m_trader == null) return;
         List<Trader.TradeItem> items = m_trader.GetAvailableItems();
+        // One row of the list element a ware: its icon, name (with the stack), price; clicking it selects it.
+        for (int i = 0; i < items.Count; i++)
+        {
+            Trader.TradeItem item = items[i];
+            GameObject row = Instantiate(m_listElement, m_listRoot);
+            row.SetActive(true);
+            row.transform.Find("icon").GetComponent<Image>().sprite = item.m_prefab.m_itemData.GetIcon();
+            string name = Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name);
+            row.transform.Find("name").GetComponent<TMPro.TMP_Text>().text = item.m_stack > 1 ? name + " x" + item.m_stack : name;
+            row.transform.Find("price").GetComponent<TMPro.TMP_Text>().text = item.m_price.ToString();
+            int index = i;
+            row.GetComponent<Button>().onClick.AddListener(() => SelectItem(index, false));
+            m_itemList.Add(row);
+        }
         if (m_selectedItem == null && items.Count > 0) m_selectedItem = items[0];
     }
 
@@ -895,6 +910,10 @@ internal static class InGameGui
         store.m_rootPanel = Part("Store", store.transform, false);
         store.m_listRoot = Rect("ListRoot", store.m_rootPanel.transform);
         store.m_listElement = Part("ItemElement", store.m_rootPanel.transform, false);
+        store.m_listElement.AddComponent<Image>();
+        store.m_listElement.AddComponent<Button>();
+        store.m_listElement.AddComponent<UITooltip>();
+        Part("icon", store.m_listElement.transform).AddComponent<Image>();
         Label("name", store.m_listElement.transform);
         Label("price", store.m_listElement.transform);
         store.m_listScroll = Part("Scrollbar", store.m_rootPanel.transform).AddComponent<Scrollbar>();

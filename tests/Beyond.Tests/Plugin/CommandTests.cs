@@ -16,9 +16,9 @@ public class CommandTests
     [Fact]
     public void BankAddCreditsTheCharactersBank()
     {
-        var added = Regex.Match(Type("beyond_bank_add 500"), @"Added 500 coins\. Beyond bank: (\d+)\.");
+        var added = Regex.Match(Type("beyond_bank_add 500"), @"Added 500 coins\. Beyond bank: ([\d,]+)\.");
         Assert.True(added.Success);
-        Assert.Contains("balance=" + added.Groups[1].Value + ";", Type("beyond_rewards"));
+        Assert.Contains("balance=" + added.Groups[1].Value.Replace(",", "") + ";", Type("beyond_rewards"));
         Assert.StartsWith("Local host, devcommands: beyond_bank_add", Type("beyond_bank_add -5"));
     }
 
