@@ -529,6 +529,7 @@ public class Player : Humanoid
     public HashSet<string> m_uniques = new HashSet<string>();
     public HashSet<string> m_trophies = new HashSet<string>();
     public static List<string> m_addUniqueKeyQueue = new List<string>();
+    public bool m_isLoading;
     public bool m_teleporting;
     public bool m_inCutscene;
     public bool m_inIntro;

@@ -44,7 +44,7 @@ internal static class GameContent
         "boss GoblinKing defeated_goblinking", "boss SeekerQueen defeated_queen", "boss Fader defeated_fader", "boss FrozenKing_p3 defeated_frozenking_p3",
         "weapon SwordIron 55", "weapon PlayerUnarmed 10", "weapon troll_log_swing_h 10", "weapon troll_log_swing_v 10", "weapon troll_groundslam 10",
         "weapon GoblinClub 10", "weapon GoblinSword 10", "weapon GoblinSpear 10 bow_projectile", "weapon gjall_attack_spit 10 bow_projectile",
-        "items 100 Coins Iron DragonEgg Thunderstone Acorn ArrowBloodGold ArrowBronze ArrowCarapace ArrowCharred ArrowFire",
+        "items 999 Coins", "items 100 Iron DragonEgg Thunderstone Acorn ArrowBloodGold ArrowBronze ArrowCarapace ArrowCharred ArrowFire",
         "items 100 ArrowFlint ArrowFrost ArrowIron ArrowNeedle ArrowObsidian ArrowPoison ArrowSilver ArrowWood AskBladder",
         "items 100 AskHide AsksvinMeat BarkaBranch Barley BarleyFlour BeechSeeds Bilebag BirchSeeds BjornHide BjornMeat",
         "items 100 BjornPaw BlackCore BlackMarble BlackMetal Blackwood BlobVial Bloodbag Blueberries BoltBlackmetal",

@@ -730,6 +730,12 @@ internal sealed partial class TrialHost : IDisposable
             stoneBusy = _stoneLease.Owner != 0 && !stoneOwner,
             prices = _settings.SnapshotShop()
         };
+        // A waiting bank transfer tells the client which coin order to carry out.
+        if (Bank.Pending(member.Character) is BankTransfer transfer)
+        {
+            state.bankTransaction = transfer.transaction; state.bankKind = transfer.kind;
+            state.bankAmount = transfer.amount; state.bankBeforeBalance = transfer.beforeBalance;
+        }
         if (owned != null)
         {
             FloorAttempt attempt = owned.Attempt;

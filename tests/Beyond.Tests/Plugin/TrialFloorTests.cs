@@ -28,18 +28,21 @@ public class TrialFloorTests
 
     // The trader opens once the Trial is cleared and Eikthyr is defeated: the menu's travel pays and
     // takes the player to the refuge, the trader's shop sells from the bank, and the refuge's return
-    // portal brings the player back to where the trip began.
+    // portal brings the player back to where the trip began; its bank panel moves coins both ways.
     [Fact]
     public void TraderTripFromTheMenuBuysFromTheBankAndReturns()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
         Do("click Travel to trader · 100 coins", "wait 15");
         Vector3 inside = Player.m_localPlayer.transform.position;
-        string shop = Do("use Beyond Ruby pavilion trader", "wait 2", "ui", "click Runic Punch", "click Buy", "wait 3", "ui");
+        string shop = Do("use Beyond Ruby pavilion trader", "wait 2", "ui", "click Runic Punch", "click Buy", "wait 3", "ui",
+            "click Withdraw 500", "wait 3", "ui", "click Deposit 500", "wait 3", "ui");
         Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
         Assert.True(Vector3.Distance(inside, SharedTraderHubSpace.Center) < 30f, "in the refuge: " + inside);
         Assert.Contains("Runic Punch", shop);
         Assert.Contains("Bought 1 Runic Punch.", shop);
+        Assert.Contains("Withdrew 500 coins.", shop);
+        Assert.Contains("Deposited 500 coins.", shop);
         Assert.True(Vector3.Distance(Player.m_localPlayer.transform.position, Vector3.zero) < 40f, "back outside: " + Player.m_localPlayer.transform.position);
     }
 }
