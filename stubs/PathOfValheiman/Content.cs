@@ -54,6 +54,16 @@ namespace PassiveTree
             "PT_SigilCrimsonBrood PT_EssenceOfTheMistMother PT_CorruptedAzuriteDust",
         };
 
+        // The mod's weapon affixes that the plug-in's tribute names: id, place, scope (local to the item or global), stat, form and
+        // subjects, as its theme table reads them; each has its own group, rolls on weapons and has five tiers (Tier below).
+        private static readonly string[] WeaponAffixes =
+        {
+            "weapon.added-lightning prefix local DamagePct Added Item,Lightning", "tree.damagepct-elemental.w prefix global DamagePct Native Elemental",
+            "weapon.local-damage prefix local DamagePct Inc Item", "weapon.shock-build suffix local AilmentBuildPct Inc Item,Shock",
+            "weapon.shock-effect suffix global AilmentEffectPct Inc Shock", "weapon.local-crit suffix local CritChance Inc Item",
+            "weapon.local-crit-flat suffix local CritChance Added Item", "weapon.local-attack-speed suffix local AttackSpeedPct Inc Item",
+        };
+
         private static GameObject root;
         private static List<GameObject> prefabs;
         private static Sprite icon;
@@ -88,6 +98,7 @@ namespace PassiveTree
             // One plain base jewel, and the dungeon chest's loot table: one roll on average, gear, currency and jewels alike.
             Jewels.Bases.Add(new Jewels.Kind { Id = "PT_Jewel", Name = "Jewel" });
             Loot.LootCatalog.Sources["dungeon-chest"] = new Loot.LootCatalog.TableDef { Lambda = 1f, Gear = 1f, Currency = 1f, Jewel = 1f };
+            foreach (string row in WeaponAffixes) if (Loot.LootCatalog.Find(row.Split(' ')[0]) == null) Loot.LootCatalog.Affixes.Add(Affix(row.Split(' ')));
             prefabs.Add(Creature("PT_Rungard", 6000f, 90f));
             prefabs.Add(Creature("PT_Morgrim", 8000f, 110f));
             prefabs.Add(Creature("PT_MistMother", 7000f, 100f));
@@ -103,6 +114,29 @@ namespace PassiveTree
             Net("PoV_Wanderer", false).AddComponent<Wanderer>();
             Net("PoV_HallMapShop", false);
         }
+
+        private static Loot.LootCatalog.AffixDef Affix(string[] v)
+        {
+            var def = new Loot.LootCatalog.AffixDef
+            {
+                Id = v[0], Group = v[0], Rev = 1, Weight = 100f, Generation = true, MinLevel = 1, AutoText = true,
+                Place = v[1] == "prefix" ? Loot.LootCatalog.Place.Prefix : Loot.LootCatalog.Place.Suffix,
+                Target = v[2] == "local" ? Loot.LootCatalog.Target.Local : Loot.LootCatalog.Target.Global,
+                AllowAny = new[] { "weapon" }, Families = v[5].Contains("Lightning") || v[5].Contains("Shock") ? new[] { "lightning" } : new string[0],
+            };
+            def.Mods.Add(new Loot.LootCatalog.ModTemplate
+            {
+                Stat = (int)System.Enum.Parse(typeof(Stat), v[3]), Form = (int)System.Enum.Parse(typeof(Form), v[4]), Scale = 1f,
+                Overs = System.Array.ConvertAll(v[5].Split(','), s => (Subject)System.Enum.Parse(typeof(Subject), s)),
+            });
+            for (int n = 1; n <= 5; n++) def.Tiers.Add(Tier(n));
+            return def;
+        }
+
+        // Tier n (T1 weakest to T5 strongest) opens at item level 20 (n - 1) and stays open to level 100000 (the item levels' top, as
+        // the plug-in's own catalogue entries use it); it rolls whole steps from 4n to 6n and grows rarer.
+        private static Loot.LootCatalog.TierDef Tier(int n) =>
+            new Loot.LootCatalog.TierDef { Id = "T" + n, MinLevel = 20 * (n - 1), MaxLevel = 100000, Min = 4 * n, Max = 6 * n, Step = 1f, Weight = 120 - 20 * n };
 
         private static GameObject New(string name)
         {

@@ -224,7 +224,14 @@ namespace PassiveTree.Loot
             public PassiveTree.Loot.LootCatalog.TierDef Tier(string tier) { foreach (var t in Tiers) if (t != null && t.Id == tier) return t; return null; }
             public PassiveTree.Loot.LootCatalog.Place Place { get; set; }
             [MethodImpl(MethodImplOptions.NoInlining)] public bool Fits(PassiveTree.Loot.ItemTags tags, int itemLevel) { return UsableOn(tags); }
-            [MethodImpl(MethodImplOptions.NoInlining)] public bool FitsTags(PassiveTree.Loot.ItemTags tags) { return true; }
+            // The item's tags must hold one of AllowAny (when listed), all of AllowAll and none of DenyAny.
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool FitsTags(PassiveTree.Loot.ItemTags tags)
+            {
+                if (tags == null) return false;
+                if (AllowAny != null && AllowAny.Length > 0 && !Array.Exists(AllowAny, tags.Has)) return false;
+                if (AllowAll != null && !Array.TrueForAll(AllowAll, tags.Has)) return false;
+                return DenyAny == null || !Array.Exists(DenyAny, tags.Has);
+            }
             [MethodImpl(MethodImplOptions.NoInlining)] public bool SummonOk(PassiveTree.Loot.ItemTags tags) { return true; }
             [MethodImpl(MethodImplOptions.NoInlining)] public bool UsableOn(PassiveTree.Loot.ItemTags tags) { return FitsTags(tags) && SummonOk(tags); }
         }
@@ -241,7 +248,7 @@ namespace PassiveTree.Loot
             public int MaxLevel { get; set; }
             public int Weight { get; set; }
             public bool Special { get; set; }
-            [MethodImpl(MethodImplOptions.NoInlining)] public bool Allows(int itemLevel) { return default; }
+            [MethodImpl(MethodImplOptions.NoInlining)] public bool Allows(int itemLevel) { return itemLevel >= MinLevel && (MaxLevel <= 0 || itemLevel <= MaxLevel); }
         }
     }
     public partial class GearEnvelope
@@ -281,7 +288,23 @@ namespace PassiveTree.Loot
     }
     public partial class LootRoller
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.GearEnvelope.Affix Rematerialize(PassiveTree.Loot.LootCatalog.AffixDef definition, PassiveTree.Loot.LootCatalog.TierDef tier, PassiveTree.Loot.ItemTags tags, System.Random rng) { return default; }
+        // One affix of that definition at that tier: each of its mods rolls a value on the tier's steps from Min to Max, scaled by the mod.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.GearEnvelope.Affix Rematerialize(PassiveTree.Loot.LootCatalog.AffixDef definition, PassiveTree.Loot.LootCatalog.TierDef tier, PassiveTree.Loot.ItemTags tags, System.Random rng)
+        {
+            if (definition == null || tier == null || rng == null || !definition.Tiers.Contains(tier)) return null;
+            var affix = new PassiveTree.Loot.GearEnvelope.Affix { Def = definition.Id, Rev = definition.Rev, Target = definition.Target, Place = definition.Place, Tier = tier.Id };
+            int steps = tier.Step > 0f && tier.Max > tier.Min ? (int)Math.Floor((tier.Max - tier.Min) / tier.Step + 1e-4) : 0;
+            foreach (PassiveTree.Loot.LootCatalog.ModTemplate template in definition.Mods)
+            {
+                float rolled = tier.Min + tier.Step * rng.Next(steps + 1);
+                affix.Mods.Add(new PassiveTree.Loot.GearEnvelope.RawMod
+                {
+                    Rolled = rolled, Value = rolled * template.Scale, Known = true, Stat = template.Stat, Form = template.Form,
+                    Overs = template.Overs == null ? new int[0] : Array.ConvertAll(template.Overs, subject => (int)subject),
+                });
+            }
+            return affix;
+        }
         public static float Curve(float rarity) { return default; }
         public static float BestTierMult { get; set; }
         public static float RareBias { get; set; }
@@ -301,8 +324,24 @@ namespace PassiveTree.Loot
     }
     public partial class ItemTags
     {
-        public bool Has(string tag) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemTags Of(ItemDrop.ItemData item) { return default; }
+        public bool Has(string tag) { return tag != null && set.Contains(tag); }
+        // An item's tags: weapon, shield or armour, one_handed or two_handed for weapons, and the damage types it deals.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.ItemTags Of(ItemDrop.ItemData item)
+        {
+            var tags = new PassiveTree.Loot.ItemTags();
+            if (item == null || item.m_shared == null) return tags;
+            if (item.IsWeapon()) { tags.Add("weapon"); tags.Add(item.IsTwoHanded() ? "two_handed" : "one_handed"); }
+            else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) tags.Add("shield");
+            else if (Rarity.CanHave(item)) tags.Add("armour");
+            HitData.DamageTypes damage = item.m_shared.m_damages;
+            if (damage.m_slash > 0f || damage.m_pierce > 0f || damage.m_blunt > 0f) tags.Add("physical");
+            if (damage.m_fire > 0f) tags.Add("fire");
+            if (damage.m_frost > 0f) tags.Add("frost");
+            if (damage.m_lightning > 0f) tags.Add("lightning");
+            if (damage.m_poison > 0f) tags.Add("poison");
+            return tags;
+        }
+        private void Add(string tag) { if (set.Add(tag)) All.Add(tag); }
         public System.Collections.Generic.List<string> All { get; set; } = new System.Collections.Generic.List<string>();
         private HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);
     }

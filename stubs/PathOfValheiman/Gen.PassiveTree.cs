@@ -119,7 +119,13 @@ namespace PassiveTree
     }
     public partial class Rarity
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanHave(ItemDrop.ItemData item) { return default; }
+        // Gear takes a rarity: single weapons (torches aside), shields, armour and worn utility pieces; not tools, ammo or stacks.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanHave(ItemDrop.ItemData item)
+        {
+            if (item == null || item.m_shared == null || item.m_shared.m_maxStackSize > 1 || !item.IsEquipable()) return false;
+            ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+            return type != ItemDrop.ItemData.ItemType.Tool && type != ItemDrop.ItemData.ItemType.Ammo && type != ItemDrop.ItemData.ItemType.Torch;
+        }
         public static PassiveTree.ItemRarity Capped(ItemDrop.ItemData item, PassiveTree.ItemRarity rarity) { return default; }
         public partial class Def { public PassiveTree.ItemRarity Rarity { get; set; } public Color Name { get; set; } }
         public static bool Fixed(ItemDrop.ItemData item, out PassiveTree.ItemRarity rarity) { rarity = Of(item); return false; }

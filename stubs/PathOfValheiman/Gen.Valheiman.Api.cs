@@ -75,9 +75,32 @@ namespace Valheiman.Api
     public partial class Items
     {
         public static string Kind(ItemDrop.ItemData donor) { return default; }
-        public static int AffixLimit(Valheiman.Api.Rarity magic, Valheiman.Api.AffixPlace prefix) { return default; }
+        // How many affixes of one place a rarity holds: the loot roller's capacity for it (none on normal items).
+        public static int AffixLimit(Valheiman.Api.Rarity magic, Valheiman.Api.AffixPlace prefix)
+        {
+            if (magic == Valheiman.Api.Rarity.Normal) return 0;
+            return PassiveTree.Loot.LootRoller.Capacity(magic == Valheiman.Api.Rarity.Magic ? PassiveTree.ItemRarity.Magic : PassiveTree.ItemRarity.Rare,
+                prefix == Valheiman.Api.AffixPlace.Prefix ? PassiveTree.Loot.LootCatalog.Place.Prefix : PassiveTree.Loot.LootCatalog.Place.Suffix);
+        }
         public static IReadOnlyList<Valheiman.Api.SocketInfo> Sockets(ItemDrop.ItemData item) { return new List<Valheiman.Api.SocketInfo>(); }
-        public static IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item) { return new List<Valheiman.Api.AffixInfo>(); }
+        // The affixes the item's gear envelope holds, in order, with their tier's range and each rolled stat.
+        public static IReadOnlyList<Valheiman.Api.AffixInfo> Affixes(ItemDrop.ItemData item)
+        {
+            var affixes = new List<Valheiman.Api.AffixInfo>();
+            if (!PassiveTree.Loot.GearEnvelope.Has(item)) return affixes;
+            foreach (PassiveTree.Loot.GearEnvelope.Affix affix in PassiveTree.Loot.GearEnvelope.Of(item).Affixes)
+            {
+                if (affix == null) continue;
+                PassiveTree.Loot.LootCatalog.AffixDef def = affix.Definition;
+                PassiveTree.Loot.LootCatalog.TierDef tier = def?.Tier(affix.Tier);
+                affixes.Add(new Valheiman.Api.AffixInfo
+                {
+                    Id = affix.Def, Tier = affix.Tier, Text = def?.Text, Min = tier?.Min ?? 0f, Max = tier?.Max ?? 0f,
+                    Stats = affix.Mods.ConvertAll(mod => AffixCatalog.StatOf(mod.Stat, mod.Form, mod.Overs, mod.Value, mod.Rolled != 0f ? mod.Value / mod.Rolled : 1f)).ToArray(),
+                });
+            }
+            return affixes;
+        }
         public static bool IsCorrupted(ItemDrop.ItemData item) { return PassiveTree.ItemCorruption.Is(item); }
         public static bool IsIdentified(ItemDrop.ItemData item) { return item != null && !PassiveTree.Identify.Unidentified(item); }
         public static Valheiman.Api.Rarity RarityOf(ItemDrop.ItemData item) { var r = PassiveTree.Rarity.Of(item); return r == PassiveTree.ItemRarity.Magic ? Valheiman.Api.Rarity.Magic : r == PassiveTree.ItemRarity.Common ? Valheiman.Api.Rarity.Normal : Valheiman.Api.Rarity.Rare; }
@@ -91,9 +114,38 @@ namespace Valheiman.Api
     }
     public partial class AffixCatalog
     {
-        public static List<string> TagsOf(ItemDrop.ItemData donor) { return new List<string>(); }
-        public static Valheiman.Api.AffixDefinition Get(string id) { return null; }
-        public static bool CanRollOn(string id, ItemDrop.ItemData donor, int level) { return false; }
+        public static List<string> TagsOf(ItemDrop.ItemData donor) { return new List<string>(PassiveTree.Loot.ItemTags.Of(donor).All); }
+        // The mod's catalogue entry as the API shows it: local when it targets the item itself, one stat per mod.
+        public static Valheiman.Api.AffixDefinition Get(string id)
+        {
+            PassiveTree.Loot.LootCatalog.AffixDef def = PassiveTree.Loot.LootCatalog.Find(id);
+            if (def == null) return null;
+            var result = new Valheiman.Api.AffixDefinition
+            {
+                Id = def.Id, Group = def.Group, Weight = def.Weight, Rolls = def.Generation, Local = def.Target == PassiveTree.Loot.LootCatalog.Target.Local,
+                Place = def.Place == PassiveTree.Loot.LootCatalog.Place.Prefix ? Valheiman.Api.AffixPlace.Prefix : Valheiman.Api.AffixPlace.Suffix,
+            };
+            foreach (PassiveTree.Loot.LootCatalog.TierDef tier in def.Tiers)
+                if (tier != null) result.Tiers.Add(new Valheiman.Api.AffixTierInfo { Id = tier.Id, Min = tier.Min, Max = tier.Max, MinLevel = tier.MinLevel, MaxLevel = tier.MaxLevel, Weight = tier.Weight, Special = tier.Special });
+            foreach (PassiveTree.Loot.LootCatalog.ModTemplate mod in def.Mods)
+                if (mod != null) result.Stats.Add(StatOf(mod.Stat, mod.Form, mod.Overs == null ? null : Array.ConvertAll(mod.Overs, subject => (int)subject), 0f, mod.Scale));
+            return result;
+        }
+        // An affix rolls on the item when it generates, its level range holds the level, the item's tags fit and one of its tiers allows the level.
+        public static bool CanRollOn(string id, ItemDrop.ItemData donor, int level)
+        {
+            PassiveTree.Loot.LootCatalog.AffixDef def = PassiveTree.Loot.LootCatalog.Find(id);
+            if (def == null || donor == null || !def.Generation || level < def.MinLevel || def.MaxLevel > 0 && level > def.MaxLevel) return false;
+            return def.Fits(PassiveTree.Loot.ItemTags.Of(donor), level) && def.Tiers.Exists(tier => tier != null && tier.Allows(level));
+        }
+        // Stat, form and subjects by their names; an added (flat) amount reads "Flat".
+        internal static Valheiman.Api.AffixStat StatOf(int stat, int form, int[] overs, float value, float scale)
+        {
+            var result = new Valheiman.Api.AffixStat { Stat = ((PassiveTree.Stat)stat).ToString(), Value = value, Scale = scale };
+            result.Form = (PassiveTree.Form)form == PassiveTree.Form.Added ? "Flat" : ((PassiveTree.Form)form).ToString();
+            if (overs != null) foreach (int subject in overs) result.Subjects.Add(((PassiveTree.Subject)subject).ToString());
+            return result;
+        }
     }
     public partial class AffixInfo
     {

@@ -172,9 +172,9 @@ namespace PassiveTree
     public partial class LegacyProfile { }
     public enum ItemRarity { Common, Legendary, Magic, Rare, Set, Spark, Unique, White }
     public enum NodeSize { Focal, Keystone, Large, Medium, Rift, Small }
-    public enum Stat { Agility, AttackSpeed, BaseAttackSpeed, EnemyArmourBreakBuild, Strength, Wisdom }
-    public enum Subject { ArmourBreakBuild, DamageAll, Native, Weapon, WeaponAttackSpeed, WeaponCrit, WeaponCritFlat, WeaponCritMultiplier, WeaponCritMultiplierFlat, WeaponLightning, WeaponPhysical, WeaponShock }
-    public enum Form { Added, Inc, More }
+    public enum Stat { Agility, AttackSpeed, BaseAttackSpeed, EnemyArmourBreakBuild, Strength, Wisdom, DamagePct, AilmentBuildPct, AilmentEffectPct, CritChance, AttackSpeedPct }
+    public enum Subject { ArmourBreakBuild, DamageAll, Native, Weapon, WeaponAttackSpeed, WeaponCrit, WeaponCritFlat, WeaponCritMultiplier, WeaponCritMultiplierFlat, WeaponLightning, WeaponPhysical, WeaponShock, Item, Lightning, Elemental, Shock }
+    public enum Form { Added, Inc, More, Native }
     public partial class Progress
     {
         public enum RespecPay { Coins, Eyes }
