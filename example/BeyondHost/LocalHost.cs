@@ -23,6 +23,7 @@ namespace BeyondHost
         private readonly List<string> _log = new List<string>();
         private GameObject _plugin;
         private UnitySynchronizationContext _gameThread;
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<MonoBehaviour, object> _started = new System.Runtime.CompilerServices.ConditionalWeakTable<MonoBehaviour, object>();
 
         public LocalHost(string folder)
         {
@@ -211,16 +212,16 @@ namespace BeyondHost
         private static string Label(Button button)
             => button.GetComponentsInChildren<Graphic>().Select(Text).FirstOrDefault(t => t.Length > 0) ?? "";
 
-        /// <summary>Runs frames as the engine does: Update, LateUpdate and OnGUI of every live behaviour.</summary>
+        /// <summary>Runs frames as the engine does: Start once before a live behaviour's first Update, then Update, LateUpdate and OnGUI of every live behaviour.</summary>
         public void Tick(int frames)
         {
             for (int frame = 0; frame < frames; frame++)
             {
                 Time.Advance(0.02f);
                 _gameThread.ExecuteTasks();
-                foreach (string message in new[] { "Update", "LateUpdate", "OnGUI" })
+                foreach (string message in new[] { "Start", "Update", "LateUpdate", "OnGUI" })
                     foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-                        if (behaviour != null && behaviour.isActiveAndEnabled)
+                        if (behaviour != null && behaviour.isActiveAndEnabled && (message != "Start" || _started.TryAdd(behaviour, null)))
                             // As the engine does, a message that throws is logged and the frame goes on.
                             try { behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(behaviour, null); }
                             catch (TargetInvocationException error) { Debug.LogException(error.InnerException); }
