@@ -16,7 +16,8 @@ internal static class GameContent
     // boss <name> <defeat key>: that creature is a boss whose defeat sets the key
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
     // prop <name> <x> <y> <z> [<x>,<y>,<z> ...]: a piece with a plain box mesh and solid box of that size standing on its
-    //   origin, and snap points at the listed positions
+    //   origin, and snap points at the listed positions; natural <name> <x> <y> <z>: the same without the piece (trees, rocks);
+    //   an asset of the same name keeps that mesh
     // model <name> <component> (a plain model, found by its component); weapon <name> <damage> [projectile]; weapons <damage> <name ...>
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
@@ -78,9 +79,13 @@ internal static class GameContent
         "lightning 10 AxeBerzerkrLightning BowAshlandsStorm CrossbowRipperLightning MaceEldnerLightning StaffLightning",
         "lightning 10 SwordNiedhoggLightning THSwordSlayerLightning",
         "armor ArmorIronChest",
-        "chest piece_chest", "chest piece_chest_grausten", "piece StatueEvil", "piece portal_wood", "piece stone_floor_2x2", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
+        "chest piece_chest", "chest piece_chest_grausten", "piece StatueEvil", "piece portal_wood", "piece stone_wall_4x2", "piece piece_groundtorch_blue",
         "prop piece_brazierfloor01 1 1 1", "prop Rock_7 4 3 4",
         "prop wood_roof_45 2 2 2 -1,0,-1 1,0,-1 -1,2,1 1,2,1",
+        "prop stone_wall_2x1 2 1 1 -1,0,-0.5 1,0,-0.5 -1,0,0.5 1,0,0.5 -1,1,-0.5 1,1,-0.5 -1,1,0.5 1,1,0.5",
+        "prop stone_floor_2x2 2 1 2 -1,1,-1 1,1,-1 -1,1,1 1,1,1", "prop wood_pole2 0.2 2 0.2 0,0,0 0,2,0",
+        "natural Bush01_heath 2 1.5 2", "natural FirTree 4 14 4", "natural PineTree 5 18 5", "natural FirTree_oldLog 1 1 8",
+        "natural Rock_3 3 2 3", "natural Rock_4 4 3 4", "natural highstone 4 10 4", "natural SwampTree2_log 1.5 1.5 10",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5 2 0.5 2", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
@@ -122,7 +127,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "chest", "npc", "model", "asset", "material", "creature", "player", "boss" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "creature", "player", "boss" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -181,9 +186,10 @@ internal static class GameContent
                 return go;
             }
             case "prop":
+            case "natural":
             {
                 GameObject go = New(name);
-                go.AddComponent<Piece>();
+                if (v[0] == "prop") go.AddComponent<Piece>();
                 var size = new Vector3(F(v[2]), F(v[3]), F(v[4]));
                 var mesh = new Mesh { name = name, vertices = new[] { new Vector3(-size.x * 0.5f, 0f, -size.z * 0.5f), new Vector3(size.x * 0.5f, size.y, size.z * 0.5f) } };
                 mesh.RecalculateBounds();
@@ -222,7 +228,7 @@ internal static class GameContent
                 var mesh = new Mesh { name = name, vertices = new[] { size * -0.5f, size * 0.5f } };
                 mesh.RecalculateBounds();
                 if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = mesh; // ground cover
-                else
+                else if (go.GetComponent<MeshFilter>() == null)
                 {
                     go.AddComponent<MeshFilter>().sharedMesh = mesh;
                     go.AddComponent<MeshRenderer>();
