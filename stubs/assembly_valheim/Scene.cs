@@ -19,6 +19,7 @@ public class ZNetView : MonoBehaviour
 
     public virtual void Awake()
     {
+        m_functions = new Dictionary<int, Delegate>(m_functions); // each view its own table: a copied view does not share its original's
         if (m_useInitZDO && m_initZDO != null) { m_zdo = m_initZDO; m_initZDO = null; }
         else if (ZDOMan.instance != null)
         {
