@@ -1,6 +1,6 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
 // No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes
-// (a non-convex mesh collider's: those of its triangles; a ray meets the triangles themselves).
+// (a non-convex mesh collider's: those of its triangles, tightened where they meet a shape; a ray meets the triangles themselves).
 using System;
 using System.Collections.Generic;
 
@@ -255,7 +255,35 @@ namespace UnityEngine
         }
 
         private static Collider[] Overlap(Func<Bounds, bool> touches, int layerMask, QueryTriggerInteraction triggers)
-            => Candidates(layerMask, triggers).FindAll(c => { foreach (Bounds b in Boxes(c)) if (touches(b)) return true; return false; }).ToArray();
+            => Candidates(layerMask, triggers).FindAll(c => Touches(c, touches)).ToArray();
+
+        // A non-convex mesh collider is touched where one of its triangles is: each triangle's box, halved down to
+        // about 1/64 of its sides where it meets the shape; any other collider is touched where its box is.
+        private static bool Touches(Collider c, Func<Bounds, bool> touches)
+        {
+            if (c is MeshCollider { convex: false, sharedMesh: { } mesh } && mesh.triangles.Length >= 3)
+            {
+                int[] t = mesh.triangles;
+                Vector3[] v = mesh.vertices;
+                Matrix4x4 m = c.transform.localToWorldMatrix;
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                    if (Touches(m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]), touches, 6)) return true;
+                return false;
+            }
+            foreach (Bounds b in Boxes(c)) if (touches(b)) return true;
+            return false;
+        }
+
+        private static bool Touches(Vector3 a, Vector3 b, Vector3 c, Func<Bounds, bool> touches, int depth)
+        {
+            var box = new Bounds(a, Vector3.zero);
+            box.Encapsulate(b);
+            box.Encapsulate(c);
+            if (!touches(box)) return false;
+            if (depth == 0) return true;
+            Vector3 ab = (a + b) * 0.5f, bc = (b + c) * 0.5f, ca = (c + a) * 0.5f;
+            return Touches(a, ab, ca, touches, depth - 1) || Touches(ab, b, bc, touches, depth - 1) || Touches(ca, bc, c, touches, depth - 1) || Touches(ab, bc, ca, touches, depth - 1);
+        }
 
         // A collider's world boxes: a mesh collider that is not convex is the boxes of its triangles (a hollow or terraced mesh
         // does not fill its whole box); any other collider is its one box.

@@ -328,7 +328,16 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncScale;
     public bool m_syncBodyVelocity;
     public bool m_characterParentSync;
-    public void SyncNow() { }
+    public void SyncNow() => LateUpdate();
+
+    // The owner writes where its object stands into the object's ZDO each frame, where the others read it.
+    public void LateUpdate()
+    {
+        ZDO zdo = GetComponent<ZNetView>()?.GetZDO();
+        if (zdo == null || !zdo.IsOwner()) return;
+        if (m_syncPosition && zdo.GetPosition() != transform.position) zdo.SetPosition(transform.position);
+        if (m_syncRotation && zdo.GetRotation() != transform.rotation) zdo.SetRotation(transform.rotation);
+    }
 }
 
 public class VisEquipment : MonoBehaviour

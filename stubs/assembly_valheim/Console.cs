@@ -119,6 +119,14 @@ public class Terminal : MonoBehaviour
             }
             args.Context.AddString("Killed " + killed + " creatures.");
         }, isCheat: true);
+        new ConsoleCommand("goto", "[x] [z] moves the player to the ground there", args =>
+        {
+            if (args.Length < 3 || Player.m_localPlayer == null || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z)) { args.Context.AddString("goto [x] [z]"); return; }
+            Transform player = Player.m_localPlayer.transform;
+            if (Physics.Raycast(new Vector3(x, player.position.y + 100f, z), Vector3.down, out RaycastHit ground, 1000f)) player.position = ground.point;
+            args.Context.AddString("Player at " + player.position);
+        }, isCheat: true);
         new ConsoleCommand("spawn", "[name] [amount] spawns in front of the player", args =>
         {
             GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;

@@ -173,7 +173,8 @@ internal sealed partial class TrialHost : IDisposable
     /// that clear record exists.
     /// </summary>
     private bool RetainClearCommerce(CommerceOperation operation) =>
-        _journal.Data.clearRewards.Any(r => r.payment == operation.id || r.recipients.Any(recipient => recipient.transaction == operation.id));
+        _journal.Data.clearRewards.Any(r => r.payment == operation.id || r.recipients.Any(recipient => recipient.transaction == operation.id)) ||
+        _journal.Data.keyOpenings.Any(k => k.coinPayment && k.state == "opened" && k.transaction == operation.id);
 
     private void ReconcileClearProgress(Member member)
     {

@@ -775,6 +775,11 @@ internal sealed partial class TrialHost : IDisposable
             state.gatePosition = new Vector3(_preparing.Gate.X, _preparing.Gate.Y, _preparing.Gate.Z);
             state.gateYaw = _preparing.Gate.Yaw;
         }
+        // The opener's client pays a waiting floor opening under this transaction.
+        if (_pendingOpening is { } paying && paying.State.Peer == member.Peer && paying.Record.state == "waiting")
+        {
+            state.paymentPending = true; state.paymentTransaction = paying.State.Transaction;
+        }
         SharedHubState(member, state);
         _network.State(member.Peer, state);
     }
