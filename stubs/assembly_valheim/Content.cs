@@ -268,6 +268,7 @@ internal static class GameContent
         string name = v[1];
         bool player = v[0] == "player";
         GameObject go = New(name);
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<Rigidbody>();
         var capsule = go.AddComponent<CapsuleCollider>();
         capsule.radius = F(v[2]);
