@@ -1153,9 +1153,10 @@ namespace Beyond.Core
         Surface,
         Beam,
         Roof,
-        LowerSockets,
-        NativeSurface,
-        roof_45
+        // The names the numbered landscape reads for the same parts.
+        LowerSockets = Piece,
+        NativeSurface = Surface,
+        roof_45 = Roof
     }
 
     public enum TrialCreature

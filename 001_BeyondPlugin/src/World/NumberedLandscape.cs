@@ -297,13 +297,13 @@ namespace Beyond.Plugin.World
                         Vector3 position = Point(captured.Point);
                         switch (captured.Kind)
                         {
-                            case SitePartKind.Piece:
+                            case SitePartKind.LowerSockets:
                                 _scenery.PlaceAtLowerSockets(_parent, captured.Prefab, position, (float)captured.Yaw, Snow); break;
-                            case SitePartKind.Surface:
+                            case SitePartKind.NativeSurface:
                                 _scenery.PlaceNativeSurface(_parent, captured.Prefab, position, (float)captured.Yaw); break;
                             case SitePartKind.Beam:
                                 _scenery.PlaceNumberedBeam(_parent, captured.Prefab, position, Point(captured.End), Snow); break;
-                            case SitePartKind.Roof:
+                            case SitePartKind.roof_45:
                             {
                                 Vector3 direction = Point(captured.End) - position; direction.y = 0;
                                 // The roof yaw is the bearing from point to end minus the

@@ -169,4 +169,14 @@ public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
         Assert.True(launched > 0);
         Assert.Equal(0, Count(ConclaveKind.Carrier));
     }
+
+    // The numbered landscape places a hall's walls, floors and roof by the kinds its blueprint gives them.
+    [Fact]
+    public void HallBlueprintPartsAreTheKindsTheLandscapePlaces()
+    {
+        var kinds = NumberedSiteBlueprint.Build(1, new FloorSite(FloorSiteKind.Hall, 0, 0, 0)).Parts.Select(part => part.Kind).ToHashSet();
+        Assert.Contains(SitePartKind.LowerSockets, kinds);
+        Assert.Contains(SitePartKind.NativeSurface, kinds);
+        Assert.Contains(SitePartKind.roof_45, kinds);
+    }
 }
