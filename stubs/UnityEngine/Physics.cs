@@ -201,9 +201,9 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, triggers))
             {
                 RaycastHit nearest = default;
-                if (halfSize == Vector3.zero && c is MeshCollider { convex: false, sharedMesh: { } mesh } && mesh.triangles.Length >= 3)
-                    nearest = TriangleHit((MeshCollider)c, mesh, origin, dir, maxDistance);
-                else foreach (Bounds box in Boxes(c))
+                var triangles = Triangles(c);
+                if (halfSize == Vector3.zero && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
+                else foreach (Bounds box in Boxes(c, triangles))
                 {
                     Bounds b = box;
                     b.Expand(halfSize * 2f);
@@ -216,15 +216,12 @@ namespace UnityEngine
         }
 
         // A ray against a non-convex mesh collider meets its triangles (either face), with the face's normal turned to the ray.
-        private static RaycastHit TriangleHit(MeshCollider c, Mesh mesh, Vector3 origin, Vector3 dir, float maxDistance)
+        private static RaycastHit TriangleHit(Collider c, List<(Vector3 A, Vector3 B, Vector3 C)> triangles, Vector3 origin, Vector3 dir, float maxDistance)
         {
             RaycastHit nearest = default;
-            int[] t = mesh.triangles;
-            Vector3[] v = mesh.vertices;
-            Matrix4x4 m = c.transform.localToWorldMatrix;
-            for (int i = 0; i + 2 < t.Length; i += 3)
+            foreach (var (a, b, corner) in triangles)
             {
-                Vector3 a = m.MultiplyPoint3x4(v[t[i]]), e1 = m.MultiplyPoint3x4(v[t[i + 1]]) - a, e2 = m.MultiplyPoint3x4(v[t[i + 2]]) - a;
+                Vector3 e1 = b - a, e2 = corner - a;
                 Vector3 p = Vector3.Cross(dir, e2);
                 float det = Vector3.Dot(e1, p);
                 if (Mathf.Abs(det) < 1E-10f) continue;
@@ -261,16 +258,9 @@ namespace UnityEngine
         // about 1/64 of its sides where it meets the shape; any other collider is touched where its box is.
         private static bool Touches(Collider c, Func<Bounds, bool> touches)
         {
-            if (c is MeshCollider { convex: false, sharedMesh: { } mesh } && mesh.triangles.Length >= 3)
-            {
-                int[] t = mesh.triangles;
-                Vector3[] v = mesh.vertices;
-                Matrix4x4 m = c.transform.localToWorldMatrix;
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                    if (Touches(m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]), touches, 6)) return true;
-                return false;
-            }
-            foreach (Bounds b in Boxes(c)) if (touches(b)) return true;
+            var triangles = Triangles(c);
+            if (triangles.Count == 0) return touches(c.bounds);
+            foreach (var (a, b, corner) in triangles) if (Touches(a, b, corner, touches, 6)) return true;
             return false;
         }
 
@@ -285,20 +275,30 @@ namespace UnityEngine
             return Touches(a, ab, ca, touches, depth - 1) || Touches(ab, b, bc, touches, depth - 1) || Touches(ca, bc, c, touches, depth - 1) || Touches(ab, bc, ca, touches, depth - 1);
         }
 
-        // A collider's world boxes: a mesh collider that is not convex is the boxes of its triangles (a hollow or terraced mesh
-        // does not fill its whole box); any other collider is its one box.
-        private static IEnumerable<Bounds> Boxes(Collider c)
+        // A non-convex mesh collider's triangles in world space; none for any other collider.
+        private static List<(Vector3 A, Vector3 B, Vector3 C)> Triangles(Collider c)
         {
-            int[] t = c is MeshCollider { convex: false, sharedMesh: { } mesh } ? mesh.triangles : Array.Empty<int>();
-            if (t.Length < 3) { yield return c.bounds; yield break; }
-            Vector3[] v = ((MeshCollider)c).sharedMesh.vertices;
+            var triangles = new List<(Vector3 A, Vector3 B, Vector3 C)>();
+            if (!(c is MeshCollider { convex: false, sharedMesh: { } mesh })) return triangles;
+            int[] t = mesh.triangles;
+            Vector3[] v = mesh.vertices;
             Matrix4x4 m = c.transform.localToWorldMatrix;
             for (int i = 0; i + 2 < t.Length; i += 3)
+                triangles.Add((m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]])));
+            return triangles;
+        }
+
+        // A collider's world boxes: a mesh collider that is not convex is the boxes of its triangles (a hollow or terraced mesh
+        // does not fill its whole box); any other collider is its one box.
+        private static IEnumerable<Bounds> Boxes(Collider c, List<(Vector3 A, Vector3 B, Vector3 C)> triangles)
+        {
+            if (triangles.Count == 0) { yield return c.bounds; yield break; }
+            foreach (var (a, b, corner) in triangles)
             {
-                var b = new Bounds(m.MultiplyPoint3x4(v[t[i]]), Vector3.zero);
-                b.Encapsulate(m.MultiplyPoint3x4(v[t[i + 1]]));
-                b.Encapsulate(m.MultiplyPoint3x4(v[t[i + 2]]));
-                yield return b;
+                var box = new Bounds(a, Vector3.zero);
+                box.Encapsulate(b);
+                box.Encapsulate(corner);
+                yield return box;
             }
         }
 

@@ -191,13 +191,7 @@ internal static class GameContent
                 GameObject go = New(name);
                 if (v[0] == "prop") go.AddComponent<Piece>();
                 var size = new Vector3(F(v[2]), F(v[3]), F(v[4]));
-                var mesh = new Mesh { name = name, vertices = new[] { new Vector3(-size.x * 0.5f, 0f, -size.z * 0.5f), new Vector3(size.x * 0.5f, size.y, size.z * 0.5f) } };
-                mesh.RecalculateBounds();
-                go.AddComponent<MeshFilter>().sharedMesh = mesh;
-                go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = name, mainTexture = Texture2D.whiteTexture };
-                var box = go.AddComponent<BoxCollider>();
-                box.size = size;
-                box.center = Vector3.up * (size.y * 0.5f);
+                AddBox(go, name, Vector3.up * (size.y * 0.5f), size).sharedMaterial = new Material((Shader)null) { name = name, mainTexture = Texture2D.whiteTexture };
                 for (int i = 5; i < v.Length; i++)
                 {
                     string[] p = v[i].Split(',');
@@ -225,15 +219,8 @@ internal static class GameContent
             {
                 GameObject go = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false);
                 Vector3 size = v.Length > 5 ? new Vector3(F(v[3]), F(v[4]), F(v[5])) : Vector3.one;
-                var mesh = new Mesh { name = name, vertices = new[] { size * -0.5f, size * 0.5f } };
-                mesh.RecalculateBounds();
-                if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = mesh; // ground cover
-                else if (go.GetComponent<MeshFilter>() == null)
-                {
-                    go.AddComponent<MeshFilter>().sharedMesh = mesh;
-                    go.AddComponent<MeshRenderer>();
-                    go.AddComponent<BoxCollider>().size = size;
-                }
+                if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = BoxMesh(name, Vector3.zero, size); // ground cover
+                else if (go.GetComponent<MeshFilter>() == null) AddBox(go, name, Vector3.zero, size);
                 return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
             }
             case "material": Runtime.s_assets[Id(v[2])] = new Material((Shader)null) { name = name }; return null;
@@ -246,6 +233,23 @@ internal static class GameContent
             }
             default: return Creature(v);
         }
+    }
+
+    // A plain box of that size about centre: its mesh (two corners), a solid box and a renderer, which it returns.
+    private static MeshRenderer AddBox(GameObject go, string name, Vector3 centre, Vector3 size)
+    {
+        go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(name, centre, size);
+        var box = go.AddComponent<BoxCollider>();
+        box.center = centre;
+        box.size = size;
+        return go.AddComponent<MeshRenderer>();
+    }
+
+    private static Mesh BoxMesh(string name, Vector3 centre, Vector3 size)
+    {
+        var mesh = new Mesh { name = name, vertices = new[] { centre - size * 0.5f, centre + size * 0.5f } };
+        mesh.RecalculateBounds();
+        return mesh;
     }
 
     private static AssetID Id(string text) { AssetID.TryParse(text, out AssetID id); return id; }
