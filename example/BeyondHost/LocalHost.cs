@@ -41,6 +41,7 @@ namespace BeyondHost
             world.AddComponent<Pathfinding>();
             world.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Host") { m_playerID = 1001 });
             world.AddComponent<global::Console>();
+            world.AddComponent<SteamManager>(); // the game's Steam client, signed in as the local user
             Terminal.m_cheat = true;
             // The local character enters the world from the game's Player prefab, carrying one plain weapon.
             var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
@@ -92,7 +93,7 @@ namespace BeyondHost
             Tick(3);
         }
 
-        /// <summary>Does a user's action (key, click, use, wait, ui) or types the line into the game's console; returns what the console printed and what the action showed.</summary>
+        /// <summary>Does a user's action (key, click, type, use, wait, ui) or types the line into the game's console; returns what the console printed and what the action showed.</summary>
         public IReadOnlyList<string> Run(string line)
         {
             Terminal.s_log.Clear();
@@ -102,6 +103,7 @@ namespace BeyondHost
             {
                 "key" => PressKeys(argument),
                 "click" => Click(argument),
+                "type" => TypeText(argument),
                 "use" => Use(argument),
                 "wait" => Wait(argument),
                 "ui" => Screen(),
@@ -131,15 +133,39 @@ namespace BeyondHost
             return new List<string>();
         }
 
-        /// <summary>Clicks the visible button with that label, as the mouse would.</summary>
+        /// <summary>Clicks the visible button with that label, else a shown object of that name that takes pointer clicks, as the mouse would.</summary>
         private List<string> Click(string label)
         {
             Button button = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Button>())
                 .Where(b => Shown(b.transform) && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(b => b.IsInteractable() ? 0 : 1).FirstOrDefault();
-            if (button == null) return new List<string> { "No visible button: " + label };
+            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            if (button == null)
+            {
+                GameObject shown = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Transform>()).Select(t => t.gameObject)
+                    .FirstOrDefault(go => go.name == label && Shown(go.transform) && go.GetComponents<IPointerClickHandler>().Length > 0);
+                if (shown == null) return new List<string> { "No visible button: " + label };
+                foreach (IPointerClickHandler handler in shown.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(click);
+                Tick(3);
+                return new List<string>();
+            }
             if (!button.IsInteractable()) return new List<string> { "The button cannot be pressed now: " + label };
-            button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            button.OnPointerClick(click);
+            Tick(3);
+            return new List<string>();
+        }
+
+        /// <summary>Types the text into the focused input field, else the only one shown, a character at a time as a user would.</summary>
+        private List<string> TypeText(string text)
+        {
+            List<InputField> fields = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<InputField>()).Where(f => Shown(f.transform) && f.IsInteractable()).ToList();
+            InputField field = fields.FirstOrDefault(f => f.isFocused) ?? (fields.Count == 1 ? fields[0] : null);
+            if (field == null) return new List<string> { fields.Count == 0 ? "No visible input field." : "More than one input field is shown and none has focus." };
+            field.Select();
+            field.ActivateInputField();
+            // A field's validator may change or refuse (with '\0') each character.
+            foreach (char typed in text)
+                if ((field.onValidateInput == null ? typed : field.onValidateInput(field.text, field.text.Length, typed)) is char kept && kept != '\0') field.text += kept;
             Tick(3);
             return new List<string>();
         }

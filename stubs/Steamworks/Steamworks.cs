@@ -1,9 +1,12 @@
 // Plain stand-in for Steamworks.NET (the Steam client API), written from this project's calls:
 // the global chat's lobbies and the marketplace's sign-in ticket.
-// Steam is a sign-in and network service that is not available here: no user is logged on, every
-// id is invalid, no lobby exists or is created, calls return invalid handles and no callback or
-// call result ever fires. The calling code takes its own "Steam unavailable" paths.
+// Once initialised, one local user is signed in, with a steam id of its own; lobbies are plain
+// in-memory ones on this machine. An asynchronous call completes at once; its call result and the
+// events it raises reach their listeners when the game runs the callbacks (once a frame). No
+// application id is known and no web sign-in ticket is issued: only Steam's servers could verify one.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -225,12 +228,51 @@ namespace Steamworks
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2560)] public byte[] m_rgubTicket;
     }
 
-    /// <summary>
-    /// Waits for the result of one asynchronous call. Calls here return SteamAPICall_t.Invalid, so a
-    /// set call result never becomes active and its handler is never called.
-    /// </summary>
+    /// <summary>The client: its start, the local user, the lobbies, and the results and events waiting for the next callbacks run.</summary>
+    public static class SteamAPI
+    {
+        internal sealed class Lobby
+        {
+            public int Limit;
+            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            public readonly List<CSteamID> Members = new List<CSteamID>();
+            public readonly List<(CSteamID Sender, byte[] Body)> Chat = new List<(CSteamID, byte[])>();
+        }
+
+        internal static bool s_Initialized;
+        internal static readonly CSteamID s_User = new CSteamID(76561197960265729UL);
+        internal static readonly Dictionary<ulong, Lobby> s_Lobbies = new Dictionary<ulong, Lobby>();
+        internal static readonly Dictionary<ulong, object> s_Results = new Dictionary<ulong, object>();
+        private static readonly Queue<Action> s_Events = new Queue<Action>();
+        private static ulong s_LastId = 0x1860000000000000UL;
+
+        public static bool Init() => s_Initialized = true;
+
+        /// <summary>Hands the completed calls' results to their call results and the raised events to their listeners.</summary>
+        public static void RunCallbacks()
+        {
+            for (int count = s_Events.Count; count > 0; count--) s_Events.Dequeue()();
+        }
+
+        internal static ulong NextId() => ++s_LastId;
+
+        // A call that completes at once with its result.
+        internal static SteamAPICall_t Complete<T>(T result) where T : struct
+        {
+            var call = new SteamAPICall_t(NextId());
+            s_Results[call.m_SteamAPICall] = result;
+            s_Events.Enqueue(() => CallResult<T>.Deliver(call, result));
+            return call;
+        }
+
+        internal static void Raise<T>(T data) where T : struct => s_Events.Enqueue(() => Callback<T>.Deliver(data));
+    }
+
+    /// <summary>Waits for the result of one asynchronous call; its handler is called when the callbacks run after the call completed.</summary>
     public sealed class CallResult<T> : IDisposable where T : struct
     {
+        private static readonly List<CallResult<T>> s_Waiting = new List<CallResult<T>>();
+
         public delegate void APIDispatchDelegate(T param, bool bIOFailure);
 
         private SteamAPICall_t _call = SteamAPICall_t.Invalid;
@@ -244,41 +286,55 @@ namespace Steamworks
         {
             if (func != null) _func = func;
             _call = hAPICall;
+            if (!s_Waiting.Contains(this)) s_Waiting.Add(this);
+        }
+
+        internal static void Deliver(SteamAPICall_t call, T result)
+        {
+            foreach (CallResult<T> waiting in s_Waiting.Where(w => w._call == call).ToList())
+            {
+                waiting._call = SteamAPICall_t.Invalid;
+                s_Waiting.Remove(waiting);
+                waiting._func?.Invoke(result, false);
+            }
         }
 
         public bool IsActive() => _call != SteamAPICall_t.Invalid;
 
-        public void Cancel() { _call = SteamAPICall_t.Invalid; }
+        public void Cancel() { _call = SteamAPICall_t.Invalid; s_Waiting.Remove(this); }
 
         public void Dispose() { Cancel(); _func = null; }
     }
 
-    /// <summary>Listens for one kind of Steam event; with Steam absent none arrives.</summary>
+    /// <summary>Listens for one kind of Steam event until unregistered.</summary>
     public sealed class Callback<T> : IDisposable where T : struct
     {
         public delegate void DispatchDelegate(T param);
 
+        private static readonly List<Callback<T>> s_Listening = new List<Callback<T>>();
         private DispatchDelegate _func;
 
         public static Callback<T> Create(DispatchDelegate func) => new Callback<T>(func);
 
-        public Callback(DispatchDelegate func) { _func = func; }
+        public Callback(DispatchDelegate func) { _func = func; s_Listening.Add(this); }
 
-        public void Unregister() { _func = null; }
+        internal static void Deliver(T data) => s_Listening.ToList().ForEach(listener => listener._func?.Invoke(data));
+
+        public void Unregister() { _func = null; s_Listening.Remove(this); }
 
         public void Dispose() => Unregister();
     }
 
-    /// <summary>The signed-in user: nobody is logged on.</summary>
+    /// <summary>The signed-in user: the local one, once the client is initialised.</summary>
     public static class SteamUser
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool BLoggedOn() => false;
+        public static bool BLoggedOn() => SteamAPI.s_Initialized;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static CSteamID GetSteamID() => CSteamID.Nil;
+        public static CSteamID GetSteamID() => SteamAPI.s_Initialized ? SteamAPI.s_User : CSteamID.Nil;
 
-        /// <summary>Asks for a web sign-in ticket; refused, so the handle is invalid.</summary>
+        /// <summary>Asks for a web sign-in ticket; refused (no Steam server here), so the handle is invalid.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity) => HAuthTicket.Invalid;
 
@@ -286,7 +342,7 @@ namespace Steamworks
         public static void CancelAuthTicket(HAuthTicket hAuthTicket) { }
     }
 
-    /// <summary>Steam utilities: no application runs and no call completes.</summary>
+    /// <summary>Steam utilities: no application id is known; a call is completed once its result is held.</summary>
     public static class SteamUtils
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -296,58 +352,102 @@ namespace Steamworks
         public static bool IsAPICallCompleted(SteamAPICall_t hSteamAPICall, out bool pbFailed)
         {
             pbFailed = false;
-            return false;
+            return SteamAPI.s_Results.ContainsKey(hSteamAPICall.m_SteamAPICall);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool GetAPICallResult(SteamAPICall_t hSteamAPICall, IntPtr pCallback, int cubCallback, int iCallbackExpected, out bool pbFailed)
         {
-            pbFailed = true;
-            return false;
+            pbFailed = !SteamAPI.s_Results.TryGetValue(hSteamAPICall.m_SteamAPICall, out object result) || Marshal.SizeOf(result) > cubCallback;
+            if (!pbFailed) Marshal.StructureToPtr(result, pCallback, false);
+            return !pbFailed;
         }
     }
 
-    /// <summary>Lobbies: none is found, created or joined, and no lobby has data or members.</summary>
+    /// <summary>Lobbies held in memory: created, found with the search filters, joined and left; their data, members and chat messages.</summary>
     public static class SteamMatchmaking
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType) { }
+        private static readonly List<Func<SteamAPI.Lobby, bool>> s_Filters = new List<Func<SteamAPI.Lobby, bool>>();
+        private static int s_MaxResults = 50;
+        private static List<CSteamID> s_Found = new List<CSteamID>();
 
+        private static SteamAPI.Lobby Find(CSteamID lobby) => SteamAPI.s_Lobbies.TryGetValue(lobby.m_SteamID, out SteamAPI.Lobby found) ? found : null;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType)
+            => s_Filters.Add(lobby => (lobby.Data.TryGetValue(pchKeyToMatch, out string value) && value == pchValueToMatch) == (eComparisonType != ELobbyComparison.k_ELobbyComparisonNotEqual));
+
+        // Every lobby is on this machine, so each distance matches.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddRequestLobbyListDistanceFilter(ELobbyDistanceFilter eLobbyDistanceFilter) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddRequestLobbyListResultCountFilter(int cMaxResults) { }
+        public static void AddRequestLobbyListResultCountFilter(int cMaxResults) => s_MaxResults = cMaxResults;
+
+        /// <summary>Finds the lobbies that pass this search's filters; the filters then start afresh.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SteamAPICall_t RequestLobbyList()
+        {
+            s_Found = SteamAPI.s_Lobbies.Where(l => s_Filters.All(filter => filter(l.Value))).Select(l => new CSteamID(l.Key)).Take(s_MaxResults).ToList();
+            s_Filters.Clear();
+            s_MaxResults = 50;
+            return SteamAPI.Complete(new LobbyMatchList_t { m_nLobbiesMatching = (uint)s_Found.Count });
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static SteamAPICall_t RequestLobbyList() => SteamAPICall_t.Invalid;
+        public static CSteamID GetLobbyByIndex(int iLobby) => iLobby >= 0 && iLobby < s_Found.Count ? s_Found[iLobby] : CSteamID.Nil;
+
+        /// <summary>Opens a lobby with the local user as its first member.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
+        {
+            ulong id = SteamAPI.NextId();
+            SteamAPI.s_Lobbies[id] = new SteamAPI.Lobby { Limit = cMaxMembers, Members = { SteamAPI.s_User } };
+            return SteamAPI.Complete(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static CSteamID GetLobbyByIndex(int iLobby) => CSteamID.Nil;
+        public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
+        {
+            SteamAPI.Lobby lobby = Find(steamIDLobby);
+            EChatRoomEnterResponse response = lobby == null ? EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist
+                : lobby.Members.Count >= lobby.Limit && !lobby.Members.Contains(SteamAPI.s_User) ? EChatRoomEnterResponse.k_EChatRoomEnterResponseFull
+                : EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
+            if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess && !lobby.Members.Contains(SteamAPI.s_User)) lobby.Members.Add(SteamAPI.s_User);
+            return SteamAPI.Complete(new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
+        }
+
+        /// <summary>The local user leaves; a lobby left empty is gone.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void LeaveLobby(CSteamID steamIDLobby)
+        {
+            SteamAPI.Lobby lobby = Find(steamIDLobby);
+            if (lobby != null && lobby.Members.Remove(SteamAPI.s_User) && lobby.Members.Count == 0) SteamAPI.s_Lobbies.Remove(steamIDLobby.m_SteamID);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers) => SteamAPICall_t.Invalid;
+        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => Find(steamIDLobby)?.Members.Count ?? 0;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby) => SteamAPICall_t.Invalid;
+        public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember)
+            => Find(steamIDLobby) is SteamAPI.Lobby lobby && iMember >= 0 && iMember < lobby.Members.Count ? lobby.Members[iMember] : CSteamID.Nil;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LeaveLobby(CSteamID steamIDLobby) { }
+        public static int GetLobbyMemberLimit(CSteamID steamIDLobby) => Find(steamIDLobby)?.Limit ?? 0;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => 0;
+        public static string GetLobbyData(CSteamID steamIDLobby, string pchKey)
+            => Find(steamIDLobby) is SteamAPI.Lobby lobby && lobby.Data.TryGetValue(pchKey, out string value) ? value : "";
 
+        /// <summary>A member sets the lobby's data.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember) => CSteamID.Nil;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static int GetLobbyMemberLimit(CSteamID steamIDLobby) => 0;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetLobbyData(CSteamID steamIDLobby, string pchKey) => "";
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue) => false;
+        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue)
+        {
+            SteamAPI.Lobby lobby = Find(steamIDLobby);
+            if (lobby == null || !lobby.Members.Contains(SteamAPI.s_User)) return false;
+            lobby.Data[pchKey] = pchValue;
+            return true;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool GetLobbyGameServer(CSteamID steamIDLobby, out uint punGameServerIP, out ushort punGameServerPort, out CSteamID psteamIDGameServer)
@@ -358,15 +458,28 @@ namespace Steamworks
             return false;
         }
 
+        /// <summary>A member's message goes to the lobby's chat, and every member (the sender too) hears of it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody) => false;
+        public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody)
+        {
+            SteamAPI.Lobby lobby = Find(steamIDLobby);
+            if (lobby == null || !lobby.Members.Contains(SteamAPI.s_User) || cubMsgBody < 0 || cubMsgBody > pvMsgBody.Length) return false;
+            lobby.Chat.Add((SteamAPI.s_User, pvMsgBody.Take(cubMsgBody).ToArray()));
+            SteamAPI.Raise(new LobbyChatMsg_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_ulSteamIDUser = SteamAPI.s_User.m_SteamID, m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)lobby.Chat.Count - 1 });
+            return true;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int GetLobbyChatEntry(CSteamID steamIDLobby, int iChatID, out CSteamID pSteamIDUser, byte[] pvData, int cubData, out EChatEntryType peChatEntryType)
         {
             pSteamIDUser = CSteamID.Nil;
             peChatEntryType = EChatEntryType.k_EChatEntryTypeInvalid;
-            return 0;
+            if (!(Find(steamIDLobby) is SteamAPI.Lobby lobby) || iChatID < 0 || iChatID >= lobby.Chat.Count) return 0;
+            (pSteamIDUser, byte[] body) = lobby.Chat[iChatID];
+            peChatEntryType = EChatEntryType.k_EChatEntryTypeChatMsg;
+            int size = Math.Min(body.Length, Math.Min(cubData, pvData.Length));
+            Array.Copy(body, pvData, size);
+            return size;
         }
     }
 

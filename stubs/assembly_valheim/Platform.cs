@@ -99,10 +99,16 @@ public class GraphicsSettingsManager : MonoBehaviour
     public virtual void Awake() => Instance = this;
 }
 
-public static class SteamManager
+// The game's Steam start: the client is initialised with the game's matchmaking, and its callbacks run once a frame.
+public class SteamManager : MonoBehaviour
 {
-    // Steam is not running on this machine.
-    public static bool Initialized => false;
+    public static bool Initialized { get; private set; }
+    public virtual void Awake()
+    {
+        Initialized = SteamAPI.Init();
+        if (Initialized && ZSteamMatchmaking.instance == null) new ZSteamMatchmaking();
+    }
+    public virtual void Update() => SteamAPI.RunCallbacks();
 }
 
 public class ServerData

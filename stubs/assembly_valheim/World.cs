@@ -142,9 +142,15 @@ public class Localization
 public static class ZInput
 {
     public static readonly HashSet<string> s_down = new HashSet<string>();
+    // The buttons the plug-in reads that the game binds to keys, on their default keys.
+    public static readonly Dictionary<string, KeyCode> s_keys = new Dictionary<string, KeyCode>
+    {
+        ["Map"] = KeyCode.M, ["Inventory"] = KeyCode.Tab, ["Use"] = KeyCode.E,
+        ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D,
+    };
     public static bool VirtualKeyboardOpen;
-    public static bool GetButtonDown(string name) => s_down.Contains(name);
-    public static bool GetButton(string name) => s_down.Contains(name);
+    public static bool GetButtonDown(string name) => s_down.Contains(name) || s_keys.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+    public static bool GetButton(string name) => s_down.Contains(name) || s_keys.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
     public static bool GetButtonUp(string name) => false;
     public static void ResetButtonStatus(string name) => s_down.Remove(name);
     public static void SetButtonDown(string name) => s_down.Add(name);
