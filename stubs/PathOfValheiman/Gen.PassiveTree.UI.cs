@@ -22,7 +22,7 @@ namespace PassiveTree.UI
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.UI.ItemTooltip.Model BuildCore(ItemDrop.ItemData item) { return new PassiveTree.UI.ItemTooltip.Model(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Show(PassiveTree.UI.ItemTooltip.Sheet sheet, PassiveTree.UI.ItemTooltip.Model model) { }
     }
-    public partial class NodeView
+    public partial class NodeView : UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler, UnityEngine.EventSystems.IPointerClickHandler
     {
         public PassiveTree.Node Node { get; set; }
         public PassiveTree.UI.TreeWindow Window { get; set; }
