@@ -165,7 +165,10 @@ namespace BeyondHost
             field.ActivateInputField();
             // A field's validator may change or refuse (with '\0') each character.
             foreach (char typed in text)
-                if ((field.onValidateInput == null ? typed : field.onValidateInput(field.text, field.text.Length, typed)) is char kept && kept != '\0') field.text += kept;
+            {
+                char kept = field.onValidateInput?.Invoke(field.text, field.text.Length, typed) ?? typed;
+                if (kept != '\0') field.text += kept;
+            }
             Tick(3);
             return new List<string>();
         }

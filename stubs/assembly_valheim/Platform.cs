@@ -106,7 +106,7 @@ public class SteamManager : MonoBehaviour
     public virtual void Awake()
     {
         Initialized = SteamAPI.Init();
-        if (Initialized && ZSteamMatchmaking.instance == null) new ZSteamMatchmaking();
+        if (Initialized) new ZSteamMatchmaking();
     }
     public virtual void Update() => SteamAPI.RunCallbacks();
 }
