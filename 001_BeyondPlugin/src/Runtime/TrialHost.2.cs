@@ -303,10 +303,13 @@ internal sealed partial class TrialHost : IDisposable
     private void TrimCommerce(string character)
     {
         TrimClearRewards();
-        // At most four finished operations are removed per call; failed ones go only once they are
-        // confirmed, waiting ones always stay, and so does a journaled clear's payment or credit.
+        // At most four done and confirmed operations of the listed sources are removed per call ("rift:" only
+        // for entries and refunds); a journaled clear's payment or credit stays, and so do trader payments,
+        // which the admission retirement removes with their admission.
         foreach (var operation in _journal.Data.commerce.Where(o => o.character == character && !RetainClearCommerce(o) &&
-                 (o.state == "done" || o.state == "declined" || (o.state == "failed" && o.confirmed)))
+                 o.state == "done" && o.confirmed && (new[] { "trial:", "slot:", "arena:", "dismiss:", "fortune:", "runechest:",
+                     "anvil:", "rift:riftkey:", "auricbounty:", "rift:boss:", "rift:clear:", "auric:" }.Any(p => o.source.StartsWith(p, StringComparison.Ordinal)) ||
+                  o.source.StartsWith("rift:", StringComparison.Ordinal) && (o.kind == "entry" || o.kind == "refund")))
                  .ToArray().Take(4))
         {
             // Bounty operations stay until the realm reports them retired; a missing realm keeps
