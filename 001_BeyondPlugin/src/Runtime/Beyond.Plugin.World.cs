@@ -61,7 +61,8 @@ namespace Beyond.Plugin.Runtime
                 Integration.CompletedRecordRetirementFiles.Resume(directory, ClosedPurchase);
                 return;
             }
-            var op = _journal.Data.commerce.FirstOrDefault(ClosedPurchase);
+            var op = _journal.Data.commerce.FirstOrDefault(o => (Integration.PrivateAnvilPurchasePolicy.IsDirect(o) ||
+                Integration.PrivateRunicChestPurchasePolicy.IsDirect(o)) && ClosedPurchase(o));
             if (op != null)
             {
                 // Direct runic chest purchases and anvil purchases keep their completed records
