@@ -109,7 +109,7 @@ namespace PassiveTree
             GameObject ballista = Net("PT_Ballista", true); ballista.AddComponent<WearNTear>(); ballista.AddComponent<BallistaPiece>();
             GameObject blade = Net("PT_ForgeBlade", false); blade.AddComponent<Rigidbody>(); blade.AddComponent<CapsuleCollider>();
             blade.AddComponent<Character>().m_name = "Forge Blade"; blade.AddComponent<ForgeHost.Blade>();
-            Net("PoV_Ragn", false).AddComponent<RagnStall>();
+            Net("PoV_Ragn", false).AddComponent<RagnStall>().gameObject.AddComponent<Trader>(); // Ragn is a trader whose talk the mod hooks
             Net("PoV_Sigrid", false).AddComponent<Sigrid>();
             Net("PoV_Wanderer", false).AddComponent<Wanderer>();
             Net("PoV_HallMapShop", false);

@@ -118,8 +118,27 @@ public class ZNetScene : MonoBehaviour
         finally { ZNetView.m_useInitZDO = false; ZNetView.m_initZDO = null; }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects) { foreach (ZDO z in currentNearObjects) if (!m_instances.ContainsKey(z)) CreateObject(z); }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CreateObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
+    {
+        foreach (List<ZDO> list in new[] { currentNearObjects, currentDistantObjects })
+            foreach (ZDO z in list) if (!m_instances.ContainsKey(z)) CreateObject(z);
+    }
+
+    // As in the game, the object of a ZDO no longer in the active area goes, and so does a ZDO of this session's that does not persist.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
+    {
+        var current = new HashSet<ZDO>(currentNearObjects);
+        current.UnionWith(currentDistantObjects);
+        foreach (KeyValuePair<ZDO, ZNetView> kv in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
+        {
+            if (current.Contains(kv.Key)) continue;
+            m_instances.Remove(kv.Key);
+            if (kv.Value != null) { kv.Value.ResetZDO(); UnityEngine.Object.Destroy(kv.Value.gameObject); }
+            if (!kv.Key.Persistent && kv.Key.IsOwner()) ZDOMan.instance?.DestroyZDO(kv.Key);
+        }
+    }
 
     public void Destroy(GameObject go)
     {
@@ -143,6 +162,16 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(view.gameObject);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Update() { }
+    // Each frame, as the game does, the ZDOs in the active area about the reference point get their objects and the others lose theirs.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+        if (ZDOMan.instance == null || ZNet.instance == null || ZoneSystem.instance == null) return;
+        var near = new List<ZDO>();
+        var distant = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), ZoneSystem.instance.m_activeArea, ZoneSystem.instance.m_activeDistantArea, near, distant);
+        CreateObjects(near, distant);
+        RemoveObjects(near, distant);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void OnDestroy() { if (instance == this) instance = null; }
 }

@@ -128,7 +128,14 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) { m_prefab = prefab; Changed(); }
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) { m_position = pos; m_sector = ZoneSystem.GetZone(pos); }
+    // As in the game, a ZDO that moves to another zone moves to that zone's list of its manager.
+    public void SetPosition(Vector3 pos)
+    {
+        m_position = pos;
+        Vector2i sector = ZoneSystem.GetZone(pos);
+        if (!sector.Equals(m_sector) && ZDOMan.instance?.GetZDO(m_uid) == this) { ZDOMan.instance.RemoveFromSector(this, m_sector); ZDOMan.instance.AddToSector(this, sector); }
+        m_sector = sector;
+    }
     public Vector2i GetSector() => m_sector;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; Changed(); }
