@@ -170,6 +170,7 @@ public class InventoryGui : MonoBehaviour
     public void UpdateContainer(Player player)
     {
         if (m_currentContainer == null) return;
+        if (m_containerName != null) m_containerName.text = Localization.instance.Localize(m_currentContainer.GetInventory().GetName());
         m_containerGrid?.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         m_firstContainerUpdate = false;
     }
