@@ -388,7 +388,7 @@ namespace PassiveTree.Encounters.HallMaps
     {
         public static ShopSource Current { get; private set; }
         public static bool IsOpen { get { return Current != null; } }
-        public static void Open(ShopSource source) { Current = source; }
-        public static void Close() { Current = null; }
+        public static void Open(ShopSource source) { Current = source; Draw(); }
+        public static void Close() { Current = null; Draw(); }
     }
 }

@@ -27,18 +27,48 @@ namespace PassiveTree.Encounters
     }
     public partial class Merchants
     {
-        public static string Pack(ItemDrop.ItemData item) { return default; }
+        // An item as its prefab, stack and quality; Unpack makes it again from its prefab.
+        public static string Pack(ItemDrop.ItemData item) { return item == null || item.m_dropPrefab == null ? null : item.m_dropPrefab.name + "|" + item.m_stack + "|" + item.m_quality; }
         public static bool OpenTo(Player player, ItemDrop.ItemData item, int level) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void OnAsk(long sender, ZPackage pkg) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Deliver(PassiveTree.Encounters.Merchants.Entry e, ZDOID? where, UnityEngine.Vector3 vector3) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Settle(ZDOID zid, UnityEngine.Vector3 vector3) {  }
-        public static PassiveTree.Encounters.Merchants.Cat[] Cats { get; set; } = new PassiveTree.Encounters.Merchants.Cat[0];
-        public static List<GameObject> Bases(PassiveTree.Encounters.Merchants.Cat cat, Player player, int level) { return new List<GameObject>(); }
-        public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return 0; }
-        public static string CatName(PassiveTree.Encounters.Merchants.Cat cat) { return cat.ToString(); }
-        public static List<PassiveTree.Encounters.Merchants.Entry> Ledger(ZDO actor) { return new List<PassiveTree.Encounters.Merchants.Entry>(); }
-        public static ItemDrop.ItemData Unpack(string packed) { return null; }
-        public static ItemDrop.ItemData ItemOf(PassiveTree.Encounters.Merchants.Entry entry, Player player, Vector3 origin) { return null; }
+        // Ragn's gambling kinds: a name, the equipment bases the bundle is rolled from, and a price that grows with the level.
+        private static readonly string[] Names = { "Weapons", "Armour" };
+        private static readonly string[][] Kinds = { new[] { "SwordIron" }, new[] { "ArmorIronChest" } };
+        private static readonly int[] BasePrice = { 150, 200 };
+        public static PassiveTree.Encounters.Merchants.Cat[] Cats { get; set; } = { (Cat)0, (Cat)1 };
+        public static List<GameObject> Bases(PassiveTree.Encounters.Merchants.Cat cat, Player player, int level)
+        {
+            var bases = new List<GameObject>();
+            if ((int)cat >= 0 && (int)cat < Kinds.Length && ObjectDB.instance != null)
+                foreach (var name in Kinds[(int)cat]) { var prefab = ObjectDB.instance.GetItemPrefab(name); if (prefab != null) bases.Add(prefab); }
+            return bases;
+        }
+        public static int Price(PassiveTree.Encounters.Merchants.Cat cat, int level) { return BasePrice[(int)cat] + 10 * Math.Max(1, level); }
+        public static string CatName(PassiveTree.Encounters.Merchants.Cat cat) { return Names[(int)cat]; }
+        // The actor's ledger of bought bundles, as written under "pt.merch.ledger".
+        public static List<PassiveTree.Encounters.Merchants.Entry> Ledger(ZDO actor)
+        {
+            var entries = new List<PassiveTree.Encounters.Merchants.Entry>();
+            foreach (var text in actor.GetString("pt.merch.ledger", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { var e = Entry.Decode(text); if (e != null) entries.Add(e); }
+            return entries;
+        }
+        public static ItemDrop.ItemData Unpack(string packed)
+        {
+            var parts = (packed ?? "").Split('|');
+            var prefab = parts.Length == 3 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(parts[0]) : null;
+            if (prefab == null) return null;
+            var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab; item.m_stack = int.Parse(parts[1]); item.m_quality = int.Parse(parts[2]);
+            return item;
+        }
+        // The bundle an entry rolls: one of its kind's bases, chosen by the entry's seed.
+        public static ItemDrop.ItemData ItemOf(PassiveTree.Encounters.Merchants.Entry entry, Player player, Vector3 origin)
+        {
+            var bases = entry == null ? new List<GameObject>() : Bases((Cat)entry.Cat, player, entry.Level);
+            return bases.Count == 0 ? null : Unpack(bases[(int)((uint)entry.Seed % (uint)bases.Count)].name + "|1|1");
+        }
     }
     public partial class Wanderer
     {
@@ -69,13 +99,18 @@ namespace PassiveTree.Encounters
             public int Price { get; set; }
             public int Seed { get; set; }
             public string Biome { get; set; }
-            public string Encode() { return default; }
-            public static PassiveTree.Encounters.Merchants.Entry Decode(string entry) { return null; }
+            public string Encode() { return string.Join(",", Nonce, Player, (int)Kind, Cat, Level, Price, Seed, Biome); }
+            public static PassiveTree.Encounters.Merchants.Entry Decode(string entry)
+            {
+                var v = (entry ?? "").Split(',');
+                if (v.Length != 8) return null;
+                return new Entry { Nonce = v[0], Player = long.Parse(v[1]), Kind = (Kind)int.Parse(v[2]), Cat = int.Parse(v[3]), Level = int.Parse(v[4]), Price = int.Parse(v[5]), Seed = int.Parse(v[6]), Biome = v[7] };
+            }
         }
     }
     public partial class RagnStall
     {
-        public static string Name { get; set; }
+        public static string Name { get; set; } = "Ragn";
         [MethodImpl(MethodImplOptions.NoInlining)] public void Tick() {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public void Awake() {  }
     }

@@ -12,15 +12,19 @@ public class RefugeServiceTests
 
     private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
 
-    // The scene makes the refuge's runic anvil when the player arrives beside it; using it opens
-    // the player's private anvil stash, and the refuge's portal then leads back.
+    // The scene makes the refuge's services when the player arrives beside them: Ragn's shop lists
+    // his gambling kinds with their prices, and the runic anvil opens the player's private anvil
+    // stash; the refuge's portal then leads back.
     [Fact]
-    public void RunicAnvilInTheRefugeOpensThePrivateAnvil()
+    public void RefugeServicesShowRagnsShopAndThePrivateAnvil()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
         Do("click Travel to trader · 100 coins", "wait 15");
+        string shop = Do("use PoV_Ragn", "ui", "click Close");
         string anvil = Do("use PT_RunicAnvil", "wait 2", "ui");
         Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
+        Assert.Contains("[HallMapShop]\n  Ragn\n  Choose a kind.", shop);
+        Assert.Contains("  Weapons\n  160 coins\n  Armour\n  210 coins", shop);
         Assert.Contains("[InventoryGui]\n  Private Beyond Anvil", anvil);
     }
 }
