@@ -807,10 +807,11 @@ namespace Beyond.Core
         Wait,
         Grant,
         Obsolete,
-        NoCredit,
-        AlreadyRecorded,
-        Reject,
-        Deferred
+        // The plug-in's challenge credit reads these names: a credit refused, or one that waits.
+        NoCredit = Obsolete,
+        AlreadyRecorded = Wait,
+        Reject = Obsolete,
+        Deferred = Wait
     }
 
     public enum QuestAmbushRole

@@ -179,4 +179,15 @@ public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
         Assert.Contains(SitePartKind.NativeSurface, kinds);
         Assert.Contains(SitePartKind.roof_45, kinds);
     }
+
+    // The challenge credit refuses a victory earned before the character's progress was reset, and waits on a journal of another epoch.
+    [Fact]
+    public void ChallengeCreditOfAnOldEpochIsRefusedAndAnUnconfirmedOneWaits()
+    {
+        string earned = Guid.NewGuid().ToString("N"), current = Guid.NewGuid().ToString("N");
+        Assert.Equal(ProgressCreditDecision.NoCredit, ProgressCreditRules.Decide(earned, current, ""));
+        Assert.Equal(ProgressCreditDecision.Reject, ProgressCreditRules.Decide(earned, current, ""));
+        Assert.Equal(ProgressCreditDecision.AlreadyRecorded, ProgressCreditRules.Decide(earned, "", current));
+        Assert.Equal(ProgressCreditDecision.Deferred, ProgressCreditRules.Decide(earned, "", current));
+    }
 }
