@@ -281,6 +281,8 @@ namespace UnityEngine
             c.Attach(this);
             m_Components.Add(c);
             if (activeInHierarchy) c.Activate();
+            // A particle system draws through its renderer, which the engine adds with it.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             return c;
         }
 

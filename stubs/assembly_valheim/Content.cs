@@ -23,6 +23,9 @@ internal static class GameContent
     // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
     //   an asset is a plain box mesh and solid box of that size, 1 m if none (the floor's 2 m is the plug-in's room-kit check);
     //   ground cover (instanced_*) is an instance renderer's box mesh
+    // fx <name> <shader>: an effect whose particle renderer draws with a material of the game's legacy particle shader of that name
+    // stone <location> <name> <x> <z>: a boss stone (a BossStone with its 2 x 3 x 2 box mesh and solid box) of that location, at
+    //   that place about its centre; the world places the location at its icon
     private static readonly string[] Rows =
     {
         "player Player 0.5 2 PlayerUnarmed",
@@ -109,6 +112,9 @@ internal static class GameContent
         "asset fire_pit_iron ba64841fbb6c42f19ab51d0c862a1afa", "asset piece_groundtorch_blue 4a7b8bb81be70f076b226ffa8672d5ab",
         "material Curvedrock_mat c97d02abb40f3f647b375d30047487ae", "material Pillar_mat 9cf94977b7a8cd74d918cd3003484e6e",
         "material water_surface 0dc2c0d4d016f4335a32e1b95288bf27",
+        "fx staff_skeleton_projectile Alpha Blended", "fx fx_DvergerMage_Mistile_die Additive",
+        "stone StartTemple BossStone_Eikthyr 12 0", "stone StartTemple BossStone_TheElder 3.7 11.4", "stone StartTemple BossStone_Bonemass -9.7 7.1",
+        "stone StartTemple BossStone_DragonQueen -9.7 -7.1", "stone StartTemple BossStone_Yagluth 3.7 -11.4",
     };
 
     private const float Health = 100f;
@@ -117,6 +123,9 @@ internal static class GameContent
 
     /// <summary>The game's scene prefabs (the loose on-demand assets aside), for ZNetScene.</summary>
     internal static IEnumerable<GameObject> ScenePrefabs() { Build(); foreach (GameObject p in Prefabs.Values) if (p.GetComponent<ZNetView>() != null) yield return p; }
+
+    /// <summary>A location of that name (its boss stones), or null, for the world to place.</summary>
+    internal static GameObject Location(string name) { Build(); return Prefabs.TryGetValue(name, out GameObject p) ? p : null; }
 
     /// <summary>The item prefabs (those with an ItemDrop), for ObjectDB.</summary>
     internal static IEnumerable<GameObject> Items() { Build(); foreach (GameObject p in Prefabs.Values) if (p.GetComponent<ItemDrop>() != null) yield return p; }
@@ -127,7 +136,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "creature", "player", "boss" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "fx", "stone", "creature", "player", "boss" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -191,7 +200,7 @@ internal static class GameContent
                 GameObject go = New(name);
                 if (v[0] == "prop") go.AddComponent<Piece>();
                 var size = new Vector3(F(v[2]), F(v[3]), F(v[4]));
-                AddBox(go, name, Vector3.up * (size.y * 0.5f), size).sharedMaterial = new Material((Shader)null) { name = name, mainTexture = Texture2D.whiteTexture };
+                AddBox(go, name, Vector3.up * (size.y * 0.5f), size).sharedMaterial = Material(name, "Custom/Piece");
                 for (int i = 5; i < v.Length; i++)
                 {
                     string[] p = v[i].Split(',');
@@ -206,7 +215,10 @@ internal static class GameContent
                 GameObject go = New(name);
                 go.AddComponent<CapsuleCollider>();
                 go.AddComponent<Trader>();
-                new GameObject("Visual").transform.SetParent(go.transform, false);
+                var visual = new GameObject("Visual");
+                visual.transform.SetParent(go.transform, false);
+                visual.AddComponent<MeshFilter>().sharedMesh = BoxMesh(name, Vector3.up, new Vector3(1f, 2f, 1f));
+                visual.AddComponent<MeshRenderer>();
                 return go;
             }
             case "model":
@@ -220,10 +232,25 @@ internal static class GameContent
                 GameObject go = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false);
                 Vector3 size = v.Length > 5 ? new Vector3(F(v[3]), F(v[4]), F(v[5])) : Vector3.one;
                 if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = BoxMesh(name, Vector3.zero, size); // ground cover
-                else if (go.GetComponent<MeshFilter>() == null) AddBox(go, name, Vector3.zero, size);
+                else if (go.GetComponent<MeshFilter>() == null) AddBox(go, name, Vector3.zero, size).sharedMaterial = Material(name, "Custom/Piece");
                 return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
             }
-            case "material": Runtime.s_assets[Id(v[2])] = new Material((Shader)null) { name = name }; return null;
+            case "material": Runtime.s_assets[Id(v[2])] = Material(name, "Custom/StaticRock"); return null;
+            case "fx":
+            {
+                GameObject go = New(name);
+                go.AddComponent<ParticleSystemRenderer>().sharedMaterial = Material(name, "Legacy Shaders/Particles/" + string.Join(" ", v, 2, v.Length - 2), "_MainTex", "_TintColor");
+                return go;
+            }
+            case "stone":
+            {
+                if (!Prefabs.TryGetValue(name, out GameObject location)) location = New(name, false);
+                var stone = new GameObject(v[2]);
+                stone.transform.SetParent(location.transform, false);
+                stone.transform.localPosition = new Vector3(F(v[3]), 0f, F(v[4]));
+                stone.AddComponent<BossStone>().m_mesh = AddBox(stone, v[2], Vector3.up * 1.5f, new Vector3(2f, 3f, 2f));
+                return location;
+            }
             case "boss":
             {
                 var boss = Prefabs[name].GetComponent<Character>();
@@ -250,6 +277,14 @@ internal static class GameContent
         var mesh = new Mesh { name = name, vertices = new[] { centre - size * 0.5f, centre + size * 0.5f } };
         mesh.RecalculateBounds();
         return mesh;
+    }
+
+    // A material of the game's shader of that name, with the properties its shader has.
+    private static Material Material(string name, string shader, params string[] properties)
+    {
+        var material = new Material(Shader.Find(shader)) { name = name, mainTexture = Texture2D.whiteTexture };
+        foreach (string property in properties) if (!material.HasProperty(property)) material.SetFloat(property, 0f);
+        return material;
     }
 
     private static AssetID Id(string text) { AssetID.TryParse(text, out AssetID id); return id; }
@@ -289,6 +324,7 @@ internal static class GameContent
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         visual.AddComponent<Animator>();
+        visual.AddComponent<SkinnedMeshRenderer>().sharedMaterial = Material(name, "Custom/Creature", "_MainTex", "_Color", "_BumpMap", "_MetallicGlossMap", "_UseGlossmap", "_EmissionMap", "_EmissionColor");
         var weapons = new List<GameObject>();
         for (int i = 4; i < v.Length; i++) weapons.Add(Prefabs[v[i]]);
         if (player) body.m_unarmedWeapon = weapons[0].GetComponent<ItemDrop>();

@@ -479,6 +479,20 @@ public class ZoneSystem : MonoBehaviour
 
     public virtual void Awake() => instance = this;
 
+    // The locations with a placed icon (the start temple at the spawn) stand on the ground there, on their zone's heightmap.
+    public virtual void Start()
+    {
+        foreach (KeyValuePair<string, Vector3> icon in m_locationIconPositions)
+            if (GameContent.Location(icon.Key) is GameObject location)
+            {
+                var ground = new Vector3(icon.Value.x, GetGroundHeight(icon.Value), icon.Value.z);
+                Instantiate(location, ground, Quaternion.identity);
+                var zone = new GameObject("Heightmap");
+                zone.transform.position = GetZonePos(GetZone(ground)) + Vector3.up * ground.y;
+                zone.AddComponent<Heightmap>().m_width = (int)m_zoneSize;
+            }
+    }
+
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + m_zoneSize / 2f) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2f) / m_zoneSize));
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * m_zoneSize, 0f, id.y * m_zoneSize);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
