@@ -191,7 +191,7 @@ internal static class GameContent
             {
                 GameObject go = New(name);
                 go.AddComponent<Piece>();
-                if (v[0] == "chest") { go.AddComponent<Container>(); go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f; } // a 1 m box
+                if (v[0] == "chest") { go.AddComponent<Container>().m_width = 4; go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f; } // a 1 m box, four columns as the Allfather's tribute lays out
                 return go;
             }
             case "prop":
