@@ -162,6 +162,8 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         if (!m_visible) return;
+        // As in the game, Escape or the inventory button closes the window.
+        if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Inventory")) { Hide(); return; }
         Player player = Player.m_localPlayer;
         if (player != null) UpdateContainer(player);
     }
