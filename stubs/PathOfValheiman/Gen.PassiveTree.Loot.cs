@@ -281,7 +281,7 @@ namespace PassiveTree.Loot
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CanTarget(string rune, ItemDrop.ItemData it) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Apply(string rune, ItemDrop.ItemData it, ref string why, ref string done, Inventory holder) { return default; }
         public static bool SelfUse(string id) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Raise(ItemDrop.ItemData itemData, PassiveTree.ItemRarity itemRarity, PassiveTree.ItemRarity itemRarity2, System.Random random, float amount, string id, ref string id2, ref string id22) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool Raise(ItemDrop.ItemData it, PassiveTree.ItemRarity from, PassiveTree.ItemRarity to, System.Random rng, float rarity, string name, ref string why, ref string done) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(string id, Player player, ref string id2) { return false; }
         public static Dictionary<string, string> Essences { get; set; } = new Dictionary<string, string>();
         public static ItemDrop.ItemData LastResult { get; set; }
@@ -319,7 +319,7 @@ namespace PassiveTree.Loot
         public static float MagicPlusBoost(int level, float rarity) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int Capacity(PassiveTree.ItemRarity r, PassiveTree.Loot.LootCatalog.Place place) { return r == PassiveTree.ItemRarity.Magic ? 1 : r == PassiveTree.ItemRarity.Rare ? 3 : 0; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Generate(ItemDrop.ItemData item, int itemLevel, PassiveTree.ItemRarity rarity, float rarityBonus, System.Random rng, string origin, out string rollReason) { rollReason = null; return false; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int RollCount(System.Random rng, List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return table == null || table.Count == 0 ? 0 : 1; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static int RollCount(System.Random rng, List<PassiveTree.Loot.LootCatalog.CountWeight> table) { return table == null || table.Count == 0 ? 0 : 1; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool AddAffix(ItemDrop.ItemData candidate, string id, PassiveTree.Loot.LootCatalog.Place? place, float rarity, System.Random rng, ref string rollDetail) { return false; }
     }
     public partial class ItemTags

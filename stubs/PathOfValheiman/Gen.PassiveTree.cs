@@ -232,7 +232,8 @@ namespace PassiveTree
     }
     public partial class CustomStats
     {
-        public static bool Find(string attributeId, out PassiveTree.Stat stat) { stat = default; return default; }
+        public static readonly Dictionary<string, PassiveTree.Stat> Ids = new Dictionary<string, PassiveTree.Stat>(StringComparer.Ordinal);
+        public static bool Find(string attributeId, out PassiveTree.Stat stat) { stat = default; return attributeId != null && Ids.TryGetValue(attributeId, out stat); }
     }
     public partial class ItemCorruption
     {
@@ -240,7 +241,7 @@ namespace PassiveTree
         public static string LastDetail { get; set; }
         public static PassiveTree.ItemCorruption.Outcome Last { get; set; }
         public static void Set(ItemDrop.ItemData candidate) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Pick(System.Random random, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.ItemCorruption.Outcome Pick(System.Random rng, bool allowDestroy) { return default; }
         public static PassiveTree.ItemCorruption.Outcome? Forced { get; set; }
         public static bool BornCorrupted(ItemDrop.ItemData item) { return item != null && item.m_customData != null && item.m_customData.ContainsKey("pt.corrupt.born"); }
         public static bool BornCorrupted(string id) { return false; }

@@ -17,8 +17,21 @@ namespace Valheiman.Api
     {
         public static readonly Dictionary<string, Valheiman.Api.CustomAttribute> Registered = new Dictionary<string, Valheiman.Api.CustomAttribute>(StringComparer.Ordinal);
         public static readonly Dictionary<string, Valheiman.Api.CustomAffix> RegisteredAffixes = new Dictionary<string, Valheiman.Api.CustomAffix>(StringComparer.Ordinal);
-        public static bool Register(Valheiman.Api.CustomAttribute attribute) { if (attribute == null || string.IsNullOrEmpty(attribute.Id) || Registered.ContainsKey(attribute.Id)) return false; Registered[attribute.Id] = attribute; return true; }
-        public static bool AddAffix(Valheiman.Api.CustomAffix affix) { if (affix == null || string.IsNullOrEmpty(affix.Id) || RegisteredAffixes.ContainsKey(affix.Id)) return false; RegisteredAffixes[affix.Id] = affix; return true; }
+        // A registered attribute gets the next stat number after the mod's own; CustomStats.Find reads it back.
+        public static bool Register(Valheiman.Api.CustomAttribute attribute) { if (attribute == null || string.IsNullOrEmpty(attribute.Id) || Registered.ContainsKey(attribute.Id)) return false; Registered[attribute.Id] = attribute; PassiveTree.CustomStats.Ids[attribute.Id] = (PassiveTree.Stat)(1000 + PassiveTree.CustomStats.Ids.Count); return true; }
+        // An added affix becomes the catalogue row "ext.<id>": one mod of its attribute's stat, on armour, one tier from Min to Max.
+        public static bool AddAffix(Valheiman.Api.CustomAffix affix)
+        {
+            PassiveTree.Stat stat;
+            if (affix == null || string.IsNullOrEmpty(affix.Id) || RegisteredAffixes.ContainsKey(affix.Id) || !PassiveTree.CustomStats.Find(affix.Attribute, out stat)) return false;
+            RegisteredAffixes[affix.Id] = affix;
+            var row = new PassiveTree.Loot.LootCatalog.AffixDef { Id = "ext." + affix.Id, Rev = 1, Target = PassiveTree.Loot.LootCatalog.Target.Armour, AllowAny = affix.ItemTags.ToArray(),
+                Place = affix.Prefix ? PassiveTree.Loot.LootCatalog.Place.Prefix : PassiveTree.Loot.LootCatalog.Place.Suffix, Weight = affix.Weight, MinLevel = affix.MinLevel, MaxLevel = affix.MaxLevel, Generation = true };
+            row.Mods.Add(new PassiveTree.Loot.LootCatalog.ModTemplate { Stat = (int)stat, Scale = Registered[affix.Attribute].Percent ? .01f : 1f });
+            row.Tiers.Add(new PassiveTree.Loot.LootCatalog.TierDef { Id = "1", Min = affix.Min, Max = affix.Max, Step = affix.Step, MinLevel = affix.MinLevel, MaxLevel = affix.MaxLevel, Weight = affix.Weight });
+            PassiveTree.Loot.LootCatalog.Affixes.Add(row);
+            return true;
+        }
         public static string Describe(Valheiman.Api.AttributeRow row) { return row == null ? "" : string.Join(" ", row.Chips); }
     }
     public partial class CustomAffix
