@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using HarmonyLib;
+using PassiveTree;
+using PassiveTree.Loot;
+using Xunit;
+
+namespace Beyond.Tests.Plugin;
+
+/// <summary>Floor 0 behind the Empowered Tablet's digest check of the required mod.</summary>
+[Collection("host")]
+public class TabletFloorTests
+{
+    private readonly HostFixture _host;
+    public TabletFloorTests(HostFixture host) => _host = host;
+
+    private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
+    private int Balance() => int.Parse(Regex.Match(Do("beyond_rewards"), @"Local account: .*?balance=(\d+)").Groups[1].Value);
+
+    // Only this test gives the Tablet runes the state their contract check leaves when it passes
+    // (the checked members found, the contract marked passed), before the floor's preparation; then
+    // Floor 0 runs from the menu to its reward, and the state is put back for the other tests.
+    [Fact]
+    public void FloorZeroBehindTheTabletDigestRunsFromTheMenuToItsReward()
+    {
+        Assembly plugin = typeof(Beyond.Plugin.BeyondPlugin).Assembly;
+        Type runes = plugin.GetType("Beyond.Plugin.Integration.EmpoweredTabletRunes", true)!;
+        Dictionary<FieldInfo, object> saved = new[] { runes, plugin.GetType("Beyond.Plugin.Integration.EmpoweredTabletItem", true)! }
+            .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.NonPublic)).Where(field => !field.IsInitOnly && !field.IsLiteral)
+            .ToDictionary(field => field, field => field.GetValue(null));
+        void Set(string name, object value) => runes.GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, value);
+        try
+        {
+            Set("_raise", AccessTools.DeclaredMethod(typeof(RuneActions), "Raise"));
+            Set("_rollCount", AccessTools.DeclaredMethod(typeof(LootRoller), "RollCount"));
+            Set("_pickCorruption", AccessTools.DeclaredMethod(typeof(ItemCorruption), "Pick"));
+            Set("_vaultCraft", AccessTools.DeclaredMethod(typeof(RuneChest), "Craft"));
+            Set("_contract", true);
+            int before = Balance();
+            string shown = Do("wait 5", "key F8", "click Trial [0]", "click Open portal", "wait 5",
+                "use mellarel.beyond.portal interaction", "wait 10", "ui", "wait 125", "killall", "wait 10", "ui");
+            Assert.Contains("THE GATE IS OPEN", shown);
+            Assert.Contains("Floor complete! 200 coins banked.", shown);
+            Assert.Equal(before + 200, Balance());
+            // The trader portal leads to the shared refuge, whose portal brings the player back outside.
+            Do("use mellarel.beyond.portal interaction", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
+        }
+        finally { foreach (KeyValuePair<FieldInfo, object> field in saved) field.Key.SetValue(null, field.Value); }
+            }
+}
