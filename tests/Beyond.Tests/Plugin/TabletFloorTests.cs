@@ -49,5 +49,5 @@ public class TabletFloorTests
             Do("use mellarel.beyond.portal interaction", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
         }
         finally { foreach (KeyValuePair<FieldInfo, object> field in saved) field.Key.SetValue(null, field.Value); }
-            }
+    }
 }
