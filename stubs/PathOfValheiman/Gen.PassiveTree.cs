@@ -65,6 +65,16 @@ namespace PassiveTree
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
         public static float CreatureHealthFactor(string species, float value) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool Eligible(Character c) { return c != null && !c.IsPlayer(); }
+        // A creature's health as one plan: its maximum and current health, written with the health factor on its net object.
+        private struct HealthPlan { public float Maximum; public float Current; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void WriteHealth(Character c, HealthPlan plan, float factor)
+        {
+            ZNetView view = c != null ? c.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid()) return;
+            c.SetMaxHealth(plan.Maximum);
+            c.SetHealth(plan.Current);
+            view.GetZDO().Set("PT_EnemyHealthFactor", factor);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] private static float GradedPen(PassiveTree.EnemyDifficulty.Profile profile, Character c, bool boss) { return 0f; }
     }
     public partial class EnemyDifficulty
