@@ -65,6 +65,8 @@ namespace PassiveTree
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
         public static float CreatureHealthFactor(string species, float value) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool Eligible(Character c) { return c != null && !c.IsPlayer(); }
+        // A hit scaled by the difficulty's factor, as a new hit.
+        [MethodImpl(MethodImplOptions.NoInlining)] private static HitData ScaleHit(HitData hit, float factor) { if (hit == null) return null; HitData scaled = hit.Clone(); scaled.m_damage.Modify(factor); return scaled; }
         // A creature's health as one plan: its maximum and current health, written with the health factor on its net object.
         private struct HealthPlan { public float Maximum; public float Current; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static void WriteHealth(Character c, HealthPlan plan, float factor)
