@@ -65,6 +65,18 @@ namespace PassiveTree
         private static PassiveTree.EnemyDifficulty.Profile Current { get; set; } = new PassiveTree.EnemyDifficulty.Profile();
         public static float CreatureHealthFactor(string species, float value) { return 1f; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool Eligible(Character c) { return c != null && !c.IsPlayer(); }
+        // A hit scaled by the difficulty's factor, as a new hit.
+        [MethodImpl(MethodImplOptions.NoInlining)] private static HitData ScaleHit(HitData hit, float factor) { if (hit == null) return null; HitData scaled = hit.Clone(); scaled.m_damage.Modify(factor); return scaled; }
+        // A creature's health as one plan: its maximum and current health, written with the health factor on its net object.
+        private struct HealthPlan { public float Maximum; public float Current; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void WriteHealth(Character c, HealthPlan plan, float factor)
+        {
+            ZNetView view = c != null ? c.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid()) return;
+            c.SetMaxHealth(plan.Maximum);
+            c.SetHealth(plan.Current);
+            view.GetZDO().Set("PT_EnemyHealthFactor", factor);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] private static float GradedPen(PassiveTree.EnemyDifficulty.Profile profile, Character c, bool boss) { return 0f; }
     }
     public partial class EnemyDifficulty
@@ -232,7 +244,8 @@ namespace PassiveTree
     }
     public partial class CustomStats
     {
-        public static bool Find(string attributeId, out PassiveTree.Stat stat) { stat = default; return default; }
+        public static readonly Dictionary<string, PassiveTree.Stat> Ids = new Dictionary<string, PassiveTree.Stat>(StringComparer.Ordinal);
+        public static bool Find(string attributeId, out PassiveTree.Stat stat) { stat = default; return attributeId != null && Ids.TryGetValue(attributeId, out stat); }
     }
     public partial class ItemCorruption
     {
@@ -240,7 +253,7 @@ namespace PassiveTree
         public static string LastDetail { get; set; }
         public static PassiveTree.ItemCorruption.Outcome Last { get; set; }
         public static void Set(ItemDrop.ItemData candidate) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.ItemCorruption.Outcome Pick(System.Random random, bool flag) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.ItemCorruption.Outcome Pick(System.Random rng, bool allowDestroy) { return default; }
         public static PassiveTree.ItemCorruption.Outcome? Forced { get; set; }
         public static bool BornCorrupted(ItemDrop.ItemData item) { return item != null && item.m_customData != null && item.m_customData.ContainsKey("pt.corrupt.born"); }
         public static bool BornCorrupted(string id) { return false; }
