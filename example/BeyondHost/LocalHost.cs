@@ -88,8 +88,9 @@ namespace BeyondHost
             PrefabManager.InvokeOnVanillaPrefabsAvailable();
             PrefabManager.InvokeOnPrefabsRegistered();
             ItemManager.InvokeOnItemsRegistered();
-            // The character enters the world: its file, when there is one, is read back onto the local player.
-            if (Game.instance.GetPlayerProfile().Load()) Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer);
+            // The character enters the world: its profile (its file, when there is one) is read onto the local player.
+            Game.instance.GetPlayerProfile().Load();
+            Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer);
             Tick(3);
         }
 
@@ -186,6 +187,7 @@ namespace BeyondHost
             away.y = 0f;
             if (away.magnitude > 2.5f && Physics.Raycast(to + away.normalized * 2f + Vector3.up * 5f, Vector3.down, out RaycastHit ground, 20f))
                 player.transform.position = ground.point;
+            Tick(1);
             bool used = player.Interact(target, false, false);
             Tick(3);
             return used ? new List<string>() : new List<string> { "Nothing happens." };

@@ -1,5 +1,5 @@
 // Plain stand-in for the Unity engine (meshes, materials, textures, renderers, lights, cameras), written from this
-// project's calls. There is no graphics device: values are held and read back, nothing is drawn.
+// project's calls. The graphics device draws nothing: values are held and read back.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -739,11 +739,14 @@ namespace UnityEngine
         public static Material skybox { get; set; }
     }
 
-    // As on a dedicated server: no graphics device.
+    // As on the game's client: a graphics device (that draws nothing here); none, as on a dedicated server, when the
+    // engine was started with -nographics or the host sets it headless.
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static bool supportsInstancing => false;
+        private static bool s_Headless = Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0;
+        public static GraphicsDeviceType graphicsDeviceType => s_Headless ? GraphicsDeviceType.Null : GraphicsDeviceType.Vulkan;
+        public static bool supportsInstancing => !s_Headless;
+        public static void SetHeadless(bool headless) => s_Headless = headless;
     }
 
     public static class Graphics
@@ -875,7 +878,7 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
     public enum ReflectionProbeUsage { Off, BlendProbes }
-    public enum GraphicsDeviceType { Null = 4 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
     public enum CullMode { Off = 0, Front = 1, Back = 2 }

@@ -86,7 +86,7 @@ internal static class GameContent
         "prop piece_brazierfloor01 1 1 1", "prop Rock_7 4 3 4",
         "prop wood_roof_45 2 2 2 -1,0,-1 1,0,-1 -1,2,1 1,2,1",
         "prop stone_wall_2x1 2 1 1 -1,0,-0.5 1,0,-0.5 -1,0,0.5 1,0,0.5 -1,1,-0.5 1,1,-0.5 -1,1,0.5 1,1,0.5",
-        "prop stone_floor_2x2 2 1 2 -1,1,-1 1,1,-1 -1,1,1 1,1,1", "prop wood_pole2 0.2 2 0.2 0,0,0 0,2,0",
+        "prop stone_floor_2x2 2 1 2 -1,1,-1 1,1,-1 -1,1,1 1,1,1", "prop wood_pole2 0.2 2 0.2 0,0,0 0,2,0", "prop blackmarble_head_big02 2 2 2",
         "natural Bush01_heath 2 1.5 2", "natural FirTree 4 14 4", "natural PineTree 5 18 5", "natural FirTree_oldLog 1 1 8",
         "natural Rock_3 3 2 3", "natural Rock_4 4 3 4", "natural highstone 4 10 4", "natural SwampTree2_log 1.5 1.5 10",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",

@@ -13,6 +13,7 @@ public sealed class HostFixture : IDisposable
     public HostFixture()
     {
         Folder = Path.Combine(Path.GetTempPath(), "beyond-tests-" + Guid.NewGuid().ToString("N"));
+        UnityEngine.SystemInfo.SetHeadless(true); // the shared test world runs as with -nographics (no graphics device)
         Host = new LocalHost(Folder);
         Host.Start(typeof(PassiveTree.Plugin).Assembly, typeof(Beyond.Plugin.BeyondPlugin).Assembly);
     }
