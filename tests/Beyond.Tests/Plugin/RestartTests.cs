@@ -8,12 +8,14 @@ namespace Beyond.Tests.Plugin;
 [Collection("host")]
 public class RestartTests
 {
-    // Runs the host program (BeyondHost.dll beside the tests) in the folder, with the user's lines on its standard input.
-    private static string Start(string folder, params string[] lines)
+    // Runs the host program (BeyondHost.dll beside the tests) in the folder, with the user's lines on its standard input;
+    // without a graphics device, the engine's -nographics, unless graphics is asked for.
+    internal static string Start(string folder, bool graphics, params string[] lines)
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
         foreach (string argument in new[] { typeof(BeyondHost.LocalHost).Assembly.Location, "-beyond-test-savedir", folder })
             start.ArgumentList.Add(argument);
+        if (!graphics) start.ArgumentList.Add("-nographics");
         using var host = Process.Start(start);
         host.StandardInput.Write(string.Join("\n", lines) + "\n");
         host.StandardInput.Close();
@@ -28,9 +30,9 @@ public class RestartTests
     public void AfterATraderTripTheNextStartIsReadyWithTheBankKept()
     {
         string folder = Directory.CreateTempSubdirectory("beyond-restart-").FullName;
-        Start(folder, "wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8",
+        Start(folder, false, "wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8",
             "click Travel to trader · 100 coins", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
-        string shown = Start(folder, "wait 5", "beyond_bank_add 10");
+        string shown = Start(folder, false, "wait 5", "beyond_bank_add 10");
         Directory.Delete(folder, true);
         Assert.Contains("Added 10 coins. Beyond bank: 1,910.", shown);
     }
