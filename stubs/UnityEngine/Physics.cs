@@ -1,6 +1,7 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
 // No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes
-// (a non-convex mesh collider's: those of its triangles, tightened where they meet a shape; a ray meets the triangles themselves).
+// (a non-convex mesh collider's: those of its triangles, tightened where they meet a shape; a ray meets the triangles themselves;
+// a collider's own Raycast meets its box turned with it).
 using System;
 using System.Collections.Generic;
 
@@ -36,8 +37,13 @@ namespace UnityEngine
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
+            // This one collider's own box, in its own frame (turned with it), the hit put back in the world.
+            Matrix4x4 w = transform.worldToLocalMatrix;
             hitInfo = default;
-            return enabled && gameObject.activeInHierarchy && Physics.Hit(this, bounds, ray.origin, ray.direction, maxDistance, out hitInfo);
+            if (!enabled || !gameObject.activeInHierarchy || !Physics.Hit(this, LocalBounds(), w.MultiplyPoint3x4(ray.origin), w.MultiplyVector(ray.direction), maxDistance, out hitInfo)) return false;
+            hitInfo.point = ray.origin + ray.direction * hitInfo.distance;
+            hitInfo.normal = transform.TransformDirection(hitInfo.normal);
+            return true;
         }
     }
 
