@@ -50,7 +50,8 @@ namespace PassiveTree.Loot
     }
     public partial class ItemAscension
     {
-        public static Heightmap.Biome BaseBiome(string name) { return default; }
+        // A known item's base biome is the biome of its craft level.
+        public static Heightmap.Biome BaseBiome(string name) { return ObjectDB.instance?.GetItemPrefab(name) == null ? Heightmap.Biome.None : PassiveTree.BiomeLevels.BiomeAt(CraftLevel.OfPrefab(name)); }
         public static string ClassOf(ItemDrop.ItemData.SharedData shared, string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeOf(ItemDrop.ItemData item) { return default; }
         public static bool Has(ItemDrop.ItemData item) { return default; }

@@ -205,8 +205,21 @@ namespace PassiveTree
     }
     public partial class BiomeLevels
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(int level) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static int Of(Heightmap.Biome floorBiome) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(int level)
+        {
+            // The last biome whose first level the level reaches (the levels the plug-in pairs with each biome's floors).
+            int[] first = { 1, 19, 43, 77, 97, 130, 181, 246 };
+            int rank = 0;
+            while (rank < first.Length && level >= first[rank]) rank++;
+            foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome))) if (rank > 0 && Of(biome) == rank) return biome;
+            return Heightmap.Biome.None;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static int Of(Heightmap.Biome floorBiome)
+        {
+            // The biome's place in the game's progression from 1 (Meadows); 0 for one off that path.
+            return Array.IndexOf(new[] { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+                Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth }, floorBiome) + 1;
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float ShareOfLevel(int areaLevel, int level)
         {
             // A character above the area's level gets a smaller share, down to a tenth.

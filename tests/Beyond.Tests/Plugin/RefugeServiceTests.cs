@@ -1,4 +1,5 @@
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Beyond.Tests.Plugin;
@@ -11,20 +12,25 @@ public class RefugeServiceTests
     public RefugeServiceTests(HostFixture host) => _host = host;
 
     private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
+    private static int Coins() => Player.m_localPlayer.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
     // The scene makes the refuge's services when the player arrives beside them: Ragn's shop lists
-    // his gambling kinds with their prices, and the runic anvil opens the player's private anvil
-    // stash; the refuge's portal then leads back.
+    // his gambling kinds with their prices and sells one for coins withdrawn at the pavilion trader,
+    // and the runic anvil opens the player's private anvil stash; the refuge's portal then leads back.
     [Fact]
     public void RefugeServicesShowRagnsShopAndThePrivateAnvil()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
         Do("click Travel to trader · 100 coins", "wait 15");
-        string shop = Do("use PoV_Ragn", "ui", "click Close");
+        Do("use Beyond Ruby pavilion trader", "click Withdraw 500", "key Escape");
+        int carried = Coins();
+        string shop = Do("use PoV_Ragn", "ui", "click Weapons", "wait 3", "ui", "click Close");
         string anvil = Do("use PT_RunicAnvil", "wait 2", "ui");
         Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
         Assert.Contains("[HallMapShop]\n  Ragn\n  Choose a kind.", shop);
         Assert.Contains("  Weapons\n  160 coins\n  Armour\n  210 coins", shop);
+        Assert.Contains("Your purchase has been saved.", shop);
+        Assert.Equal(160, carried - Coins());
         Assert.Contains("[InventoryGui]\n  Private Beyond Anvil", anvil);
     }
 }
