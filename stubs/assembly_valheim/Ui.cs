@@ -596,7 +596,7 @@ public class StoreGui : MonoBehaviour
     public void Hide() { m_trader = null; m_visible = false; m_selectedItem = null; m_rootPanel?.SetActive(false); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { if (!m_visible) return; UpdateRecipeGamepadInput(); }
+    public void Update() { if (!m_visible) return; if (ZInput.GetKeyDown(KeyCode.Escape)) { Hide(); return; } UpdateRecipeGamepadInput(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipeGamepadInput() { }
