@@ -162,6 +162,7 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         if (!m_visible) return;
+        if (ZInput.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
         Player player = Player.m_localPlayer;
         if (player != null) UpdateContainer(player);
     }
