@@ -243,7 +243,7 @@ namespace BeyondHost
         private static string Label(Button button)
             => button.GetComponentsInChildren<Graphic>().Select(Text).FirstOrDefault(t => t.Length > 0) ?? "";
 
-        /// <summary>Runs frames as the engine does: Start once before a live behaviour's first Update, then Update, LateUpdate and OnGUI of every live behaviour.</summary>
+        /// <summary>Runs frames as the engine does: Start once before a live behaviour's first Update (one made during a frame waits for the next frame's Start), then Update, LateUpdate and OnGUI of every live behaviour.</summary>
         public void Tick(int frames)
         {
             for (int frame = 0; frame < frames; frame++)
@@ -252,7 +252,7 @@ namespace BeyondHost
                 _gameThread.ExecuteTasks();
                 foreach (string message in new[] { "Start", "Update", "LateUpdate", "OnGUI" })
                     foreach (MonoBehaviour behaviour in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
-                        if (behaviour != null && behaviour.isActiveAndEnabled && (message != "Start" || _started.TryAdd(behaviour, null)))
+                        if (behaviour != null && behaviour.isActiveAndEnabled && (message == "Start" ? _started.TryAdd(behaviour, null) : _started.TryGetValue(behaviour, out _)))
                             // As the engine does, a message that throws is logged and the frame goes on.
                             try { behaviour.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(behaviour, null); }
                             catch (TargetInvocationException error) { Debug.LogException(error.InnerException); }
