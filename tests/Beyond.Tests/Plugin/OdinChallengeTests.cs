@@ -18,6 +18,7 @@ public class OdinChallengeTests
         string receipt = File.ReadAllText(Directory.GetFiles(folder, "odin-challenge.json", SearchOption.AllDirectories).Single());
         Directory.Delete(folder, true);
         Assert.Contains("Allfather close hovering arrival selected site", shown);
+        Assert.DoesNotContain("NullReferenceException", shown); // the Allfather made mid-frame is started before his first LateUpdate
         Assert.Contains("Highest clear\n  The Silent Aurora [14]", shown);
         Assert.Contains("\"result\": \"victory\"", receipt);
     }
