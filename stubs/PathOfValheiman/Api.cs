@@ -132,8 +132,15 @@ namespace PassiveTree.UI
         public static Container Current { get { return shown; } }
         public static void Open(Container container) { shown = container; }
         public static void Close() { shown = null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui) { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
+        // Each frame the inventory shows a container: open on it when it is a rune chest (drawn from its book), else restore.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui)
+        {
+            Container c = gui == null ? null : gui.m_currentContainer;
+            if (c == null || !PassiveTree.RuneChest.Is(c)) { if (shown != null) Restore(); return; }
+            Draw(gui, c);
+        }
+        // The window closes and the game's container panel is as the game shows it again.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; Hide(window); }
         // The mod's hooks on the game's inventory callbacks while the rune chest is shown: the chest takes them over.
         private static class TakeAll
         {
@@ -167,15 +174,30 @@ namespace PassiveTree.UI
         public static Container Current { get { return shown; } }
         public static void Open(Container container) { shown = container; }
         public static void Close() { shown = null; }
+        // Each frame the inventory shows a container: open on it when it is a runic anvil (drawn from its stock and slots), else restore.
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Refresh(InventoryGui gui)
         {
-            if (gui == null || shown == null) return;
+            Container c = gui == null ? null : gui.m_currentContainer;
+            if (c == null || !PassiveTree.RunicCraft.Anvil.Is(c)) { if (shown != null) Restore(); return; }
+            Draw(gui, c);
             // The anvil takes the place of the game's container panel while it is shown.
-            if (gui.m_container != null) gui.m_container.gameObject.SetActive(false);
+            gui.m_container.gameObject.SetActive(false);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnForge() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnUpgrade() { }
+        // The window closes and the game's container panel is as the game shows it again.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Restore() { shown = null; RuneChestWindow.Hide(window); }
+        // Forge commits the slotted modifiers to the target; Upgrade raises the anvil a stage; each says why it did not.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnForge()
+        {
+            if (shown == null) return;
+            var mods = new List<string>(Array.FindAll(PassiveTree.RunicCraft.Anvil.Slots(shown), id => !string.IsNullOrEmpty(id)));
+            string why = PassiveTree.RunicCraft.Craft.Commit(shown, mods).Why;
+            if (!string.IsNullOrEmpty(why)) Player.m_localPlayer?.Message(MessageHud.MessageType.Center, why);
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void OnUpgrade()
+        {
+            string why = null;
+            if (shown != null && !PassiveTree.RunicCraft.Anvil.Upgrade(shown, ref why)) Player.m_localPlayer?.Message(MessageHud.MessageType.Center, why);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void OnRepair() { }
         // The mod's hooks on the game's inventory callbacks while the anvil is shown: the anvil takes them over.
         private static class TakeAll
@@ -350,7 +372,10 @@ namespace PassiveTree
             RespecFree = Config.Bind("Tree", "RespecFree", false, "Refunds of tree points cost nothing.");
             DifficultyOn = Config.Bind("Difficulty", "Enabled", true, "The mod's enemy difficulty system.");
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ModContent.Register;
+            // The mod's hook on the game's inventory window, put in once per process.
+            if (!hooked) { hooked = true; new HarmonyLib.Harmony(Guid).CreateClassProcessor(typeof(PassiveTree.UI.InventoryHook)).Patch(); }
         }
+        private static bool hooked;
         // The local player's tree progress follows the local player.
         private void Update()
         {

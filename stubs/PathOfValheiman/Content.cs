@@ -42,6 +42,10 @@ namespace PassiveTree
             "PT_StaffSpark", "PT_Unique_ForgedBody", "PT_WhetstoneBlackMetal", "PT_WhetstoneFlametal", "PoV_TreasureMap_Meadows",
         };
 
+        // What a runic anvil stocks (its alloys, ores and glyphs), and the rune chest's slot rows (runes, then great runes).
+        internal static readonly string[] Stocked = System.Array.FindAll(ItemNames, name => name.StartsWith("PT_Alloy") || name.StartsWith("PT_Ore") || name.StartsWith("PT_Glyph"));
+        internal static readonly string[][] RuneRows = { System.Array.FindAll(ItemNames, name => name.StartsWith("PT_RuneOf")), System.Array.FindAll(ItemNames, name => name.StartsWith("PT_GreatRuneOf")) };
+
         // The mod's boss sigils: primal runes socketed from their essence (the corrupted ones also from corrupted azurite
         // dust), as the plug-in's sigil table names them.
         private static readonly string[] Sigils =
@@ -146,7 +150,7 @@ namespace PassiveTree
         }
 
         // "PT_GreatRuneOfFate" reads "Great Rune Of Fate".
-        private static string Title(string name) => Regex.Replace(Regex.Replace(name, "^(PT|PoV)_", ""), "(?<=[a-z])(?=[A-Z])|_", " ").Trim();
+        internal static string Title(string name) => Regex.Replace(Regex.Replace(name, "^(PT|PoV)_", ""), "(?<=[a-z])(?=[A-Z])|_", " ").Trim();
 
         private static GameObject Net(string name, bool piece)
         {

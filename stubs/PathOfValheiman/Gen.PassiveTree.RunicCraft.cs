@@ -8,7 +8,7 @@ namespace PassiveTree.RunicCraft
 {
     public partial class Defs
     {
-        public static bool Stockable(string item) { return default; }
+        public static bool Stockable(string item) { return Array.IndexOf(PassiveTree.ModContent.Stocked, item) >= 0; }
         public static PassiveTree.RunicCraft.AlloyDef Alloy(string id) { return default; }
         public static PassiveTree.RunicCraft.GlyphDef Glyph(string id) { return default; }
         public static bool IsModifier(string @value) { return default; }
@@ -27,7 +27,7 @@ namespace PassiveTree.RunicCraft
         public static bool IsCache(Container c) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Waiting(Container c) { return default; }
         public static void Strike(Container c, int a1) {  }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container c, System.Action act) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Do(Container c, System.Action act) { if (c != null) act?.Invoke(); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Upgrade(Container c, ref string why)
         {
             // One stage up, kept on the anvil's network object, until the last stage.

@@ -247,7 +247,14 @@ namespace PassiveTree.UI
     }
     public partial class RunicAnvilWindow
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RunicAnvilWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button) {  }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RunicAnvilWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button)
+        {
+            // A material's cell hands a stack of it (one with the right button) to the player, as the anvil's own action.
+            Container c = shown;
+            if (c == null || cell == null || cell.Target || cell.Slot >= 0 || string.IsNullOrEmpty(cell.Id) || Player.m_localPlayer == null) return;
+            int want = button == UnityEngine.EventSystems.PointerEventData.InputButton.Right ? 1 : int.MaxValue;
+            PassiveTree.RunicCraft.Anvil.Do(c, () => PassiveTree.RunicCraft.Anvil.Withdraw(c, cell.Id, Player.m_localPlayer.GetInventory(), want));
+        }
         private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> stockCells;
         private static System.Collections.Generic.List<PassiveTree.UI.RunicAnvilWindow.Cell> slotCells;
         private static UnityEngine.UI.Button forge;
@@ -271,8 +278,12 @@ namespace PassiveTree.UI
     }
     public partial class RuneChestWindow
     {
-        public static string[][] SlotRows { [MethodImpl(MethodImplOptions.NoInlining)] get; set; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RuneChestWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button) {  }
+        public static string[][] SlotRows { [MethodImpl(MethodImplOptions.NoInlining)] get; set; } = PassiveTree.ModContent.RuneRows;
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Click(PassiveTree.UI.RuneChestWindow.Cell cell, UnityEngine.EventSystems.PointerEventData.InputButton button)
+        {
+            // A rune's cell hands a stack of it to the player.
+            if (shown != null && cell != null && cell.Id != null && Player.m_localPlayer != null) PassiveTree.RuneChest.Withdraw(shown, cell.Id, Player.m_localPlayer.GetInventory());
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static InventoryElement WorkingElement(ItemDrop.ItemData itemData) { return default; }
         private static System.Collections.Generic.List<PassiveTree.UI.RuneChestWindow.Cell> cells;
         private static float builtSpace;
@@ -282,7 +293,7 @@ namespace PassiveTree.UI
         public partial class Cell
         {
             [MethodImpl(MethodImplOptions.NoInlining)] public void OnDrop(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
-            [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerDown(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
+            [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerDown(UnityEngine.EventSystems.PointerEventData pointerEventData) { Click(this, pointerEventData.button); }
             public UnityEngine.UI.Image Icon;
             public TMPro.TMP_Text Number;
             public UITooltip Tip;

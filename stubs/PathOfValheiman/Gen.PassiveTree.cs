@@ -502,7 +502,8 @@ namespace PassiveTree
     }
     public partial class RuneChest
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Currency(ItemDrop.ItemData it) { return default; }
+        // The chest's currency: the runes it has a slot for.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Currency(ItemDrop.ItemData it) { string key = KeyOf(it); return key != null && Array.Exists(PassiveTree.UI.RuneChestWindow.SlotRows, row => Array.IndexOf(row, key) >= 0); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Craft(Container c, Inventory holder, string id, ItemDrop.ItemData item, ref string why, ref string done) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool UseSelf(Container c, string id) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static int StackFrom(Container c, System.Collections.Generic.IEnumerable<ItemDrop.ItemData> items, bool flag) { return default; }

@@ -874,6 +874,7 @@ internal static class InGameGui
         GameObject gui = Part("GUI", null);
         gui.AddComponent<Canvas>();
         gui.AddComponent<GraphicRaycaster>();
+        ((RectTransform)gui.transform).sizeDelta = new Vector2(Screen.width, Screen.height); // the screen
         Transform root = gui.transform;
 
         Hud hud = Part("Hud", root).AddComponent<Hud>();
@@ -894,6 +895,7 @@ internal static class InGameGui
         InventoryGui inventory = Part("InventoryGui", root).AddComponent<InventoryGui>();
         inventory.m_inventoryRoot = Rect("root", inventory.transform, false);
         inventory.m_player = Rect("Player", inventory.m_inventoryRoot);
+        inventory.m_player.anchoredPosition = new Vector2(0f, 250f); inventory.m_player.sizeDelta = new Vector2(600f, 300f); // the upper middle
         inventory.m_playerGrid = Part("PlayerGrid", inventory.m_player).AddComponent<InventoryGrid>();
         inventory.m_playerGrid.m_gridRoot = Rect("Root", inventory.m_playerGrid.transform);
         inventory.m_container = Rect("Container", inventory.m_inventoryRoot, false);
