@@ -134,7 +134,7 @@ namespace BeyondHost
             return new List<string>();
         }
 
-        /// <summary>Clicks the visible button with that label, else a shown object of that name that takes pointer presses or clicks, as the mouse would.</summary>
+        /// <summary>Clicks the visible button with that label, else a shown object of that name that takes pointer clicks, as the mouse would.</summary>
         private List<string> Click(string label)
         {
             Button button = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Button>())
@@ -144,10 +144,8 @@ namespace BeyondHost
             if (button == null)
             {
                 GameObject shown = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Transform>()).Select(t => t.gameObject)
-                    .FirstOrDefault(go => go.name == label && Shown(go.transform) && go.GetComponents<IEventSystemHandler>().Any(h => h is IPointerClickHandler || h is IPointerDownHandler));
+                    .FirstOrDefault(go => go.name == label && Shown(go.transform) && go.GetComponents<IPointerClickHandler>().Length > 0);
                 if (shown == null) return new List<string> { "No visible button: " + label };
-                // A press, then the click, as the mouse gives them.
-                foreach (IPointerDownHandler handler in shown.GetComponents<IPointerDownHandler>()) handler.OnPointerDown(click);
                 foreach (IPointerClickHandler handler in shown.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(click);
                 Tick(3);
                 return new List<string>();

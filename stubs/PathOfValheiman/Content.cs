@@ -42,8 +42,8 @@ namespace PassiveTree
             "PT_StaffSpark", "PT_Unique_ForgedBody", "PT_WhetstoneBlackMetal", "PT_WhetstoneFlametal", "PoV_TreasureMap_Meadows",
         };
 
-        // What a runic anvil stocks (its alloys, ores and glyphs), and the rune chest's slot rows (runes, then great runes).
-        internal static readonly string[] Stocked = System.Array.FindAll(ItemNames, name => name.StartsWith("PT_Alloy") || name.StartsWith("PT_Ore") || name.StartsWith("PT_Glyph"));
+        // What a runic anvil stocks (its alloys, ores, glyphs and azurite dusts), and the rune chest's slot rows (runes, then great runes).
+        internal static readonly string[] Stocked = System.Array.FindAll(ItemNames, name => name.StartsWith("PT_Alloy") || name.StartsWith("PT_Ore") || name.StartsWith("PT_Glyph") || name.EndsWith("AzuriteDust"));
         internal static readonly string[][] RuneRows = { System.Array.FindAll(ItemNames, name => name.StartsWith("PT_RuneOf")), System.Array.FindAll(ItemNames, name => name.StartsWith("PT_GreatRuneOf")) };
 
         // The mod's boss sigils: primal runes socketed from their essence (the corrupted ones also from corrupted azurite

@@ -293,7 +293,7 @@ namespace PassiveTree.UI
         public partial class Cell
         {
             [MethodImpl(MethodImplOptions.NoInlining)] public void OnDrop(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
-            [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerDown(UnityEngine.EventSystems.PointerEventData pointerEventData) { Click(this, pointerEventData.button); }
+            [MethodImpl(MethodImplOptions.NoInlining)] public void OnPointerDown(UnityEngine.EventSystems.PointerEventData pointerEventData) {  }
             public UnityEngine.UI.Image Icon;
             public TMPro.TMP_Text Number;
             public UITooltip Tip;

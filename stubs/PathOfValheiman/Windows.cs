@@ -194,7 +194,10 @@ namespace PassiveTree.UI
             gui.m_container.gameObject.SetActive(gui.m_currentContainer != null);
         }
 
-        // A cell takes the pointer's press.
-        public partial class Cell : UnityEngine.EventSystems.IPointerDownHandler { }
+        // A cell takes the pointer's clicks.
+        public partial class Cell : UnityEngine.EventSystems.IPointerClickHandler
+        {
+            public void OnPointerClick(UnityEngine.EventSystems.PointerEventData data) { Click(this, data.button); }
+        }
     }
 }
