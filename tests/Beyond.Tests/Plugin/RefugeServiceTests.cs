@@ -31,6 +31,6 @@ public class RefugeServiceTests
         Assert.Contains("  Weapons\n  160 coins\n  Armour\n  210 coins", shop);
         Assert.Contains("Your purchase has been saved.", shop);
         Assert.Equal(160, carried - Coins());
-        Assert.Contains("[InventoryGui]\n  Private Beyond Anvil", anvil);
+        Assert.Contains("  Private Beyond Anvil\n  Private storage", anvil);
     }
 }
