@@ -157,9 +157,12 @@ namespace PassiveTree.UI
                 if (cell.Id == null) continue;
                 PassiveTree.RuneChest.Balance balance;
                 System.Numerics.BigInteger count = book.TryGetValue(cell.Id, out balance) ? balance.Count : 0;
+                ItemDrop.ItemData sample = PassiveTree.RuneChest.Sample(c, cell.Id);
+                string name = sample != null ? Localization.instance.Localize(sample.m_shared.m_name) : ModContent.Title(cell.Id);
                 cell.Number.text = count.ToString();
-                cell.Icon.sprite = PassiveTree.RuneChest.Sample(c, cell.Id)?.GetIcon();
-                cell.Tip.Set(ModContent.Title(cell.Id), count.ToString());
+                cell.Icon.sprite = sample?.GetIcon();
+                cell.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text = name;
+                cell.Tip.Set(name, count.ToString());
             }
         }
 
