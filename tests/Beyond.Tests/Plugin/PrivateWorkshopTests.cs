@@ -46,6 +46,7 @@ public class PrivateWorkshopTests
         Assert.Equal(200, paid);
         Assert.Equal(Shown(opened, @"\n  Azurite Dust (\d+)") + 100, Shown(bought, @"\n  Azurite Dust (\d+)"));
         Assert.Equal(Shown(bought, @"\n  Azurite Dust (\d+)") - 100, Shown(withdrawn, @"\n  Azurite Dust (\d+)"));
+        Assert.True(Player.m_localPlayer.GetInventory().CountItems("Azurite Dust") >= 100);
         Assert.True(InventoryGui.instance.m_containerGrid.gameObject.activeSelf);
     }
 
