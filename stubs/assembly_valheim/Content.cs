@@ -89,6 +89,9 @@ internal static class GameContent
         "prop stone_floor_2x2 2 1 2 -1,1,-1 1,1,-1 -1,1,1 1,1,1", "prop wood_pole2 0.2 2 0.2 0,0,0 0,2,0", "prop blackmarble_head_big02 2 2 2",
         "natural Bush01_heath 2 1.5 2", "natural FirTree 4 14 4", "natural PineTree 5 18 5", "natural FirTree_oldLog 1 1 8",
         "natural Rock_3 3 2 3", "natural Rock_4 4 3 4", "natural highstone 4 10 4", "natural SwampTree2_log 1.5 1.5 10",
+        // floors 6, 8-12, 16, 18, 20
+        "natural SwampTree2 5 12 5", "natural Pickable_MountainCaveCrystal 1 2 1",
+        "prop woodwall 2 2 0.18 -1,0,0 1,0,0 -1,2,0 1,2,0", "prop wood_floor 2 0.2 2",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5 2 0.5 2", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
