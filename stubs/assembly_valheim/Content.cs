@@ -26,6 +26,7 @@ internal static class GameContent
     // fx <name> <shader>: an effect whose particle renderer draws with a material of the game's legacy particle shader of that name
     // stone <location> <name> <x> <z>: a boss stone (a BossStone with its 2 x 3 x 2 box mesh and solid box) of that location, at
     //   that place about its centre; the world places the location at its icon
+    // zone <name>: the world's zone prefab, with its water volume and the volume's surface
     private static readonly string[] Rows =
     {
         "player Player 0.5 2 PlayerUnarmed",
@@ -89,6 +90,9 @@ internal static class GameContent
         "prop stone_floor_2x2 2 1 2 -1,1,-1 1,1,-1 -1,1,1 1,1,1", "prop wood_pole2 0.2 2 0.2 0,0,0 0,2,0", "prop blackmarble_head_big02 2 2 2",
         "natural Bush01_heath 2 1.5 2", "natural FirTree 4 14 4", "natural PineTree 5 18 5", "natural FirTree_oldLog 1 1 8",
         "natural Rock_3 3 2 3", "natural Rock_4 4 3 4", "natural highstone 4 10 4", "natural SwampTree2_log 1.5 1.5 10",
+        // floors 2-5, 7, 13, 14, 17, 19
+        "natural Bush01 2 1.5 2", "natural SwampTree1 4 14 4", "natural SwampTree2 4 14 4",
+        "prop woodwall 2 2 0.18 -1,0,0 1,0,0 -1,2,0 1,2,0", "prop wood_floor 2 0.2 2", "natural Pickable_MountainCaveCrystal 1 1.5 1", "zone Zone",
         "npc Haldor", "npc Hildir", "model odin Odin", "model Hugin Raven", "model Valkyrie Valkyrie",
         "asset MountainKit_int_floor_2x2 947ed4e5788c48d489cd85a2ab2ec3f5 2 0.5 2", "asset MountainKit_int_wall_4x4 743ef4c4e31e8de4098c5295aea7ac6f",
         "asset stone_wall_2x1 30d8ded92eca649c4b4428f26371a4f2", "asset Rock_4 1f4f8415c2ce74b109fd444ce9bc571b",
@@ -144,7 +148,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "fx", "stone", "creature", "player", "boss" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "fx", "stone", "zone", "creature", "player", "boss" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -258,6 +262,15 @@ internal static class GameContent
                 stone.transform.localPosition = new Vector3(F(v[3]), 0f, F(v[4]));
                 stone.AddComponent<BossStone>().m_mesh = AddBox(stone, v[2], Vector3.up * 1.5f, new Vector3(2f, 3f, 2f));
                 return location;
+            }
+            case "zone":
+            {
+                GameObject go = New(name, false), water = New("WaterVolume", false);
+                water.transform.SetParent(go.transform, false);
+                var surface = water.AddComponent<MeshRenderer>();
+                surface.sharedMaterial = Material("water_surface", "Custom/Water");
+                water.AddComponent<WaterVolume>().m_waterSurface = surface;
+                return go;
             }
             case "boss":
             {

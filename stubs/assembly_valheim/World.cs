@@ -485,9 +485,10 @@ public class ZoneSystem : MonoBehaviour
 
     public virtual void Awake() => instance = this;
 
-    // The locations with a placed icon (the start temple at the spawn) stand on the ground there, on their zone's heightmap.
+    // The zone prefab is the game content's; the locations with a placed icon (the start temple at the spawn) stand on the ground there, on their zone's heightmap.
     public virtual void Start()
     {
+        m_zonePrefab = GameContent.Location("Zone");
         foreach (KeyValuePair<string, Vector3> icon in m_locationIconPositions)
             if (GameContent.Location(icon.Key) is GameObject location)
             {
