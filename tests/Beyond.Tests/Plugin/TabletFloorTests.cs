@@ -21,11 +21,9 @@ public class TabletFloorTests
     private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
     private int Balance() => int.Parse(Regex.Match(Do("beyond_rewards"), @"Local account: .*?balance=(\d+)").Groups[1].Value);
 
-    // Only this test gives the Tablet runes the state their contract check leaves when it passes
-    // (the checked members found, the contract marked passed), before the floor's preparation; then
-    // Floor 0 runs from the menu to its reward, and the state is put back for the other tests.
-    [Fact]
-    public void FloorZeroBehindTheTabletDigestRunsFromTheMenuToItsReward()
+    // Only these tests give the Tablet runes the state their contract check leaves when it passes (the checked
+    // members found, the contract marked passed), run the job, and put the state back for the other tests.
+    private static void BehindTheTabletCheck(Action job)
     {
         Assembly plugin = typeof(Beyond.Plugin.BeyondPlugin).Assembly;
         Type runes = plugin.GetType("Beyond.Plugin.Integration.EmpoweredTabletRunes", true)!;
@@ -40,38 +38,35 @@ public class TabletFloorTests
             Set("_pickCorruption", AccessTools.DeclaredMethod(typeof(ItemCorruption), "Pick"));
             Set("_vaultCraft", AccessTools.DeclaredMethod(typeof(RuneChest), "Craft"));
             Set("_contract", true);
-            int before = Balance();
-            string shown = Do("wait 5", "key F8", "click Trial [0]", "click Open portal", "wait 5",
-                "use mellarel.beyond.portal interaction", "wait 10", "ui", "wait 125", "killall", "wait 10", "ui");
-            Assert.Contains("THE GATE IS OPEN", shown);
-            Assert.Contains("Floor complete! 200 coins banked.", shown);
-            Assert.Equal(before + 200, Balance());
-            // The trader portal leads to the shared refuge, whose portal brings the player back outside.
-            Do("use mellarel.beyond.portal interaction", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
+            job();
         }
         finally { foreach (KeyValuePair<FieldInfo, object> field in saved) field.Key.SetValue(null, field.Value); }
     }
+
+    // Behind the Tablet's check, Floor 0 runs from the menu to its reward.
+    [Fact]
+    public void FloorZeroBehindTheTabletDigestRunsFromTheMenuToItsReward() => BehindTheTabletCheck(() =>
+    {
+        int before = Balance();
+        string shown = Do("wait 5", "key F8", "click Trial [0]", "click Open portal", "wait 5",
+            "use mellarel.beyond.portal interaction", "wait 10", "ui", "wait 125", "killall", "wait 10", "ui");
+        Assert.Contains("THE GATE IS OPEN", shown);
+        Assert.Contains("Floor complete! 200 coins banked.", shown);
+        Assert.Equal(before + 200, Balance());
+        // The trader portal leads to the shared refuge, whose portal brings the player back outside.
+        Do("use mellarel.beyond.portal interaction", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
+    });
 
     // Behind the same set-aside, with boss locks off as the host may set them, floors 2 to 20 are opened from the menu in
     // turn: each prepares, takes its entry fee from the bank and stands its gate portal; nobody enters, and once its
     // admission closes the menu opens the next.
     [Fact]
-    public void FloorsTwoToTwentyBehindTheTabletDigestPrepareAndTakeTheirEntryFromTheMenu()
+    public void FloorsTwoToTwentyBehindTheTabletDigestPrepareAndTakeTheirEntryFromTheMenu() => BehindTheTabletCheck(() =>
     {
-        Assembly plugin = typeof(Beyond.Plugin.BeyondPlugin).Assembly;
-        Type runes = plugin.GetType("Beyond.Plugin.Integration.EmpoweredTabletRunes", true)!;
-        Dictionary<FieldInfo, object> saved = new[] { runes, plugin.GetType("Beyond.Plugin.Integration.EmpoweredTabletItem", true)! }
-            .SelectMany(type => type.GetFields(BindingFlags.Static | BindingFlags.NonPublic)).Where(field => !field.IsInitOnly && !field.IsLiteral)
-            .ToDictionary(field => field, field => field.GetValue(null));
-        void Set(string name, object value) => runes.GetField(name, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, value);
         var locks = Beyond.Plugin.BeyondPlugin.Instance.Settings.LockFloorsBehindBossProgression;
+        bool locked = locks.Value;
         try
         {
-            Set("_raise", AccessTools.DeclaredMethod(typeof(RuneActions), "Raise"));
-            Set("_rollCount", AccessTools.DeclaredMethod(typeof(LootRoller), "RollCount"));
-            Set("_pickCorruption", AccessTools.DeclaredMethod(typeof(ItemCorruption), "Pick"));
-            Set("_vaultCraft", AccessTools.DeclaredMethod(typeof(RuneChest), "Craft"));
-            Set("_contract", true);
             locks.Value = false;
             Do("wait 10", "beyond_unlockall", "beyond_bank_add 11000", "key F8");
             var opened = new List<string>();
@@ -87,10 +82,6 @@ public class TabletFloorTests
             Assert.Equal(Enumerable.Range(2, 19).Select(floor => floor + ": paid " + EntryPriceRules.DefaultFloorRate * floor + ", portal"), opened);
             Do("wait 15", "key F8"); // the last admission closes, and the menu with it
         }
-        finally
-        {
-            locks.Value = true;
-            foreach (KeyValuePair<FieldInfo, object> field in saved) field.Key.SetValue(null, field.Value);
-        }
-    }
+        finally { locks.Value = locked; }
+    });
 }
