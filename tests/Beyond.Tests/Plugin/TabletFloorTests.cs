@@ -75,12 +75,12 @@ public class TabletFloorTests
                 int before = Balance();
                 string shown = Do("click " + FloorCatalog.Name(floor) + " [" + floor + "]");
                 for (int i = 0; i < 30 && (shown = Do("click Open portal")).Contains("cannot be pressed now"); i++) Do("wait 1");
-                for (int i = 0; i < 60 && Balance() == before && !shown.Contains("Floor preparation failed"); i++) shown += Do("wait 1");
+                for (int i = 0; i < 60 && Balance() == before && !shown.Contains("Message: Floor preparation failed"); i++) shown += Do("wait 1");
                 shown += Do("key F8", "ui");
-                opened.Add(floor + ": paid " + (before - Balance()) + (shown.Contains("A portal is open.") ? ", portal" : "") + Regex.Match(shown, @" Floor preparation failed.*").Value);
+                opened.Add(floor + ": paid " + (before - Balance()) + (shown.Contains("A portal is open.") ? ", portal" : "") + Regex.Match(shown, @"Message: Floor preparation failed.*").Value);
             }
-            Assert.Equal(Enumerable.Range(2, 19).Select(floor => floor + ": paid " + EntryPriceRules.DefaultFloorRate * floor + ", portal"), opened);
             Do("wait 15", "key F8"); // the last admission closes, and the menu with it
+            Assert.Equal(Enumerable.Range(2, 19).Select(floor => floor + ": paid " + EntryPriceRules.DefaultFloorRate * floor + ", portal"), opened);
         }
         finally { locks.Value = locked; }
     });
