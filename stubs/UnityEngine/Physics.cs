@@ -1,7 +1,6 @@
 // Plain stand-in for the Unity engine (physics), written from this project's calls.
-// No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' world boxes
-// (a non-convex mesh collider's: those of its triangles, tightened where they meet a shape; a ray meets the triangles themselves;
-// a collider's own Raycast meets its box turned with it).
+// No physics world runs here: colliders and bodies hold their values; casts and overlaps test the colliders' boxes turned with them
+// (a non-convex mesh collider's: the world boxes of its triangles, tightened where they meet a shape; a ray meets the triangles themselves).
 using System;
 using System.Collections.Generic;
 
@@ -147,7 +146,7 @@ namespace UnityEngine
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
     }
 
-    // No bodies move here, but queries test the enabled colliders of active objects by their world boxes (Collider.bounds):
+    // No bodies move here, but queries test the enabled colliders of active objects by their boxes, turned with their transforms:
     // the layer mask picks the layers, triggers count unless the query ignores them, and a cast starting inside a box does not hit it.
     public static class Physics
     {
@@ -198,22 +197,26 @@ namespace UnityEngine
             return true;
         }
 
-        // A shape swept along a ray: each box is grown by the shape's half size, nearest hit first.
-        private static RaycastHit[] Cast(Vector3 origin, Vector3 direction, Vector3 halfSize, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        // A ray, sphere or capsule (point1 to point2, radius) swept along a direction: each box is grown, in its own frame, by the
+        // shape's half size there; the hit is put back in the world; nearest hit first.
+        private static RaycastHit[] Cast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
         {
             var hits = new List<RaycastHit>();
-            Vector3 dir = direction.normalized;
+            Vector3 dir = direction.normalized, origin = (point1 + point2) * 0.5f;
             if (dir.sqrMagnitude < 0.5f) return hits.ToArray();
             foreach (Collider c in Candidates(layerMask, triggers))
             {
                 RaycastHit nearest = default;
                 var triangles = Triangles(c);
-                if (halfSize == Vector3.zero && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
-                else foreach (Bounds box in Boxes(c, triangles))
+                if (CapsuleHalf(point1, point2, radius) == Vector3.zero && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
+                else foreach (var (box, into) in Boxes(c, triangles))
                 {
                     Bounds b = box;
-                    b.Expand(halfSize * 2f);
-                    if (Hit(c, b, origin, dir, maxDistance, out RaycastHit hit) && (nearest.collider == null || hit.distance < nearest.distance)) nearest = hit;
+                    b.Expand(CapsuleHalf(into.MultiplyPoint3x4(point1), into.MultiplyPoint3x4(point2), radius) * 2f);
+                    if (!Hit(c, b, into.MultiplyPoint3x4(origin), into.MultiplyVector(dir), maxDistance, out RaycastHit hit) || nearest.collider != null && hit.distance >= nearest.distance) continue;
+                    hit.point = origin + dir * hit.distance;
+                    hit.normal = into.inverse.MultiplyVector(hit.normal);
+                    nearest = hit;
                 }
                 if (nearest.collider != null) hits.Add(nearest);
             }
@@ -257,17 +260,28 @@ namespace UnityEngine
             return n;
         }
 
-        private static Collider[] Overlap(Func<Bounds, bool> touches, int layerMask, QueryTriggerInteraction triggers)
+        // The shape test is given a box and the matrix that takes world points into that box's frame.
+        private static Collider[] Overlap(Func<Bounds, Matrix4x4, bool> touches, int layerMask, QueryTriggerInteraction triggers)
             => Candidates(layerMask, triggers).FindAll(c => Touches(c, touches)).ToArray();
 
-        // A non-convex mesh collider is touched where one of its triangles is: each triangle's box, halved down to
-        // about 1/64 of its sides where it meets the shape; any other collider is touched where its box is.
-        private static bool Touches(Collider c, Func<Bounds, bool> touches)
+        // A non-convex mesh collider is touched where one of its triangles is: each triangle's world box, halved down to
+        // about 1/64 of its sides where it meets the shape; any other collider is touched where its box, turned with it, is.
+        private static bool Touches(Collider c, Func<Bounds, Matrix4x4, bool> touches)
         {
             var triangles = Triangles(c);
-            if (triangles.Count == 0) return touches(c.bounds);
-            foreach (var (a, b, corner) in triangles) if (Touches(a, b, corner, touches, 6)) return true;
+            if (triangles.Count == 0) { var (box, into) = Turned(c); return touches(box, into); }
+            Func<Bounds, bool> world = box => touches(box, Matrix4x4.identity);
+            foreach (var (a, b, corner) in triangles) if (Touches(a, b, corner, world, 6)) return true;
             return false;
+        }
+
+        // A collider's box (scaled) in its own turned frame, and the matrix that takes world points into that frame (a turn and a shift).
+        private static (Bounds Box, Matrix4x4 Into) Turned(Collider c)
+        {
+            Bounds local = c.LocalBounds();
+            Vector3 s = c.transform.lossyScale;
+            return (new Bounds(Vector3.Scale(local.center, s), Vector3.Scale(local.size, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)))),
+                Matrix4x4.Rotate(Quaternion.Inverse(c.transform.rotation)) * Matrix4x4.Translate(-c.transform.position));
         }
 
         private static bool Touches(Vector3 a, Vector3 b, Vector3 c, Func<Bounds, bool> touches, int depth)
@@ -294,35 +308,49 @@ namespace UnityEngine
             return triangles;
         }
 
-        // A collider's world boxes: a mesh collider that is not convex is the boxes of its triangles (a hollow or terraced mesh
-        // does not fill its whole box); any other collider is its one box.
-        private static IEnumerable<Bounds> Boxes(Collider c, List<(Vector3 A, Vector3 B, Vector3 C)> triangles)
+        // A collider's boxes with the matrices into their frames: a mesh collider that is not convex is the world boxes of its
+        // triangles (a hollow or terraced mesh does not fill its whole box); any other collider is its one box, turned with it.
+        private static IEnumerable<(Bounds Box, Matrix4x4 Into)> Boxes(Collider c, List<(Vector3 A, Vector3 B, Vector3 C)> triangles)
         {
-            if (triangles.Count == 0) { yield return c.bounds; yield break; }
+            if (triangles.Count == 0) { yield return Turned(c); yield break; }
             foreach (var (a, b, corner) in triangles)
             {
                 var box = new Bounds(a, Vector3.zero);
                 box.Encapsulate(b);
                 box.Encapsulate(corner);
-                yield return box;
+                yield return (box, Matrix4x4.identity);
             }
         }
 
-        private static bool TouchesSphere(Bounds b, Vector3 position, float radius) => (b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius;
-
-        private static bool TouchesCapsule(Bounds b, Vector3 point0, Vector3 point1, float radius)
+        private static bool TouchesSphere(Bounds b, Matrix4x4 into, Vector3 position, float radius)
         {
-            b.Expand(radius * 2f);
-            Vector3 d = point1 - point0;
-            return b.Contains(point0) || Enter(b, point0, d.normalized, d.magnitude, out _, out _);
+            position = into.MultiplyPoint3x4(position);
+            return (b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius;
         }
 
-        private static Bounds OrientedBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        // The capsule's segment against the box grown by the radius, then its nearest point to the box (the distance is convex
+        // along the segment, found by thirds) against the radius, so a box's edge or corner is met by the capsule's round.
+        private static bool TouchesCapsule(Bounds b, Matrix4x4 into, Vector3 point0, Vector3 point1, float radius)
+        {
+            Bounds grown = b;
+            grown.Expand(radius * 2f);
+            point0 = into.MultiplyPoint3x4(point0);
+            point1 = into.MultiplyPoint3x4(point1);
+            Vector3 d = point1 - point0;
+            if (!grown.Contains(point0) && !Enter(grown, point0, d.normalized, d.magnitude, out _, out _)) return false;
+            float Gap(float t) => (b.ClosestPoint(Vector3.Lerp(point0, point1, t)) - Vector3.Lerp(point0, point1, t)).sqrMagnitude;
+            float lo = 0f, hi = 1f;
+            for (int i = 0; i < 30; i++) if (Gap(lo + (hi - lo) / 3f) < Gap(hi - (hi - lo) / 3f)) hi -= (hi - lo) / 3f; else lo += (hi - lo) / 3f;
+            return Gap((lo + hi) * 0.5f) <= radius * radius;
+        }
+
+        // The box around a turned box, in the frame that the matrix takes world points into.
+        private static Bounds OrientedBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, Matrix4x4 into)
         {
             if (orientation.Equals(default(Quaternion))) orientation = Quaternion.identity;
-            var b = new Bounds(center, Vector3.zero);
+            var b = new Bounds(into.MultiplyPoint3x4(center), Vector3.zero);
             for (int i = 0; i < 8; i++)
-                b.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+                b.Encapsulate(into.MultiplyPoint3x4(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z)));
             return b;
         }
 
@@ -336,7 +364,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, direction, Vector3.zero, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(Cast(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
@@ -347,7 +375,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, Vector3.zero, maxDistance, layerMask, queryTriggerInteraction);
+            => Cast(origin, origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Copy(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
@@ -363,13 +391,13 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Copy(Cast(origin, direction, Vector3.one * radius, maxDistance, layerMask, queryTriggerInteraction), results);
+            => Copy(Cast(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -377,11 +405,11 @@ namespace UnityEngine
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(Cast((point1 + point2) * 0.5f, direction, CapsuleHalf(point1, point2, radius), maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+            => First(Cast(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(b => TouchesSphere(b, position, radius), layerMask, queryTriggerInteraction).Length > 0;
+            => Overlap((b, into) => TouchesSphere(b, into, position, radius), layerMask, queryTriggerInteraction).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
@@ -391,16 +419,13 @@ namespace UnityEngine
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            Bounds box = OrientedBox(center, halfExtents, orientation);
-            return Overlap(b => b.Intersects(box), layerMask, queryTriggerInteraction);
-        }
+            => Overlap((b, into) => b.Intersects(OrientedBox(center, halfExtents, orientation, into)), layerMask, queryTriggerInteraction);
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Copy(Overlap(b => TouchesSphere(b, position, radius), layerMask, queryTriggerInteraction), results);
+            => Copy(Overlap((b, into) => TouchesSphere(b, into, position, radius), layerMask, queryTriggerInteraction), results);
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(b => TouchesCapsule(b, point0, point1, radius), layerMask, queryTriggerInteraction);
+            => Overlap((b, into) => TouchesCapsule(b, into, point0, point1, radius), layerMask, queryTriggerInteraction);
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Copy(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
