@@ -22,7 +22,7 @@ internal static class GameContent
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
     //   an asset is a plain box mesh and solid box of that size, 1 m if none (the floor's 2 m is the plug-in's room-kit check);
-    //   ground cover (instanced_*) is an instance renderer's box mesh
+    //   ground cover (instanced_*) is an instance renderer's box mesh; a round one (the cave rocks) is a 1 m ball mesh and solid mesh
     // fx <name> <shader>: an effect whose particle renderer draws with a material of the game's legacy particle shader of that name
     // stone <location> <name> <x> <z>: a boss stone (a BossStone with its 2 x 3 x 2 box mesh and solid box) of that location, at
     //   that place about its centre; the world places the location at its icon
@@ -96,11 +96,11 @@ internal static class GameContent
         "asset SwampTree2 493d9250796534ef1bde7b83c5b89645", "asset instanced_swamp_grass 9ae8c2c3c3aea40da805a1789d66705b",
         "asset instanced_swamp_ormbunke c4e4bc20650af483c8466f36ef6b1ddd", "asset instanced_meadows_grass bbfe65a2578914f908dbcf4cabe8f40f",
         "asset instanced_meadows_grass_short add19f016d42f432b947dc85bced4290", "asset instanced_forest_groundcover_snow bafb8632bb40e214a8ea8ddd2816e882",
-        "asset SnowFirTree_small 448832aecb830884c977d2295beee5f1", "asset caverock_curvedrock af884e287e72932408253b6e0d145917",
+        "asset SnowFirTree_small 448832aecb830884c977d2295beee5f1", "asset caverock_curvedrock af884e287e72932408253b6e0d145917 round",
         "asset caverock_curvedwallbig 425d10da7d40cc4498fa695eb3e9e429", "asset caverock_floorbig 4e7e148c113af754d995ff7f3a36df04",
         "asset caverock_floorsmall dab67317e44e1c246b0bfc9f51582d77", "asset caverock_pillar 747736bf0bf282b42b433d50804a12d1",
         "asset caverock_stalagmite 562542d4063fbdf459f2ff515fec3798", "asset caverock_stalagtite b8f71307c76921d47820d3b06dafcd1d",
-        "asset caverock_rockbun bef271839ce739f4dbbefb8281a0fc1d", "asset HoleRock_small1 2a03fc3cfbef8b2ccbb62a5c06b95ac9",
+        "asset caverock_rockbun bef271839ce739f4dbbefb8281a0fc1d round", "asset HoleRock_small1 2a03fc3cfbef8b2ccbb62a5c06b95ac9",
         "asset crypt_skeleton_laying 0f23c459f3365624cb1138b89b8d4caf", "asset crypt_hangingchain 51285f66a4a7cc2468da281ec10bbc98",
         "asset crypt_hangingskeleton b3a8cef269fba498ca8198a89d268e86", "asset Morkhalla_Statue_base 2586c2e32bce363e9a48da184558aac0",
         "asset Morkhalla_StatuePieceFace 5152882fb3f38b943854849ab7a08eed", "asset Morkhalla_StonePillar 2fc16b297a13e4c878e4817b93798e2b",
@@ -240,6 +240,11 @@ internal static class GameContent
                 GameObject go = Prefabs.TryGetValue(name, out GameObject piece) ? piece : New(name, false);
                 Vector3 size = v.Length > 5 ? new Vector3(F(v[3]), F(v[4]), F(v[5])) : Vector3.one;
                 if (name.StartsWith("instanced_", StringComparison.Ordinal)) go.AddComponent<InstanceRenderer>().m_mesh = BoxMesh(name, Vector3.zero, size); // ground cover
+                else if (v[v.Length - 1] == "round")
+                {
+                    go.AddComponent<MeshCollider>().sharedMesh = go.AddComponent<MeshFilter>().sharedMesh = BallMesh(name);
+                    go.AddComponent<MeshRenderer>().sharedMaterial = Material(name, "Custom/Piece");
+                }
                 else if (go.GetComponent<MeshFilter>() == null) AddBox(go, name, Vector3.zero, size).sharedMaterial = Material(name, "Custom/Piece");
                 return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
             }
@@ -278,6 +283,21 @@ internal static class GameContent
         box.center = centre;
         box.size = size;
         return go.AddComponent<MeshRenderer>();
+    }
+
+    // A ball of 1 m about the origin, 8 sides and 6 bands.
+    private static Mesh BallMesh(string name)
+    {
+        var vertices = new List<Vector3>();
+        var triangles = new List<int>();
+        for (int band = 0; band <= 6; band++)
+            for (int side = 0; side <= 8; side++)
+            {
+                float a = Mathf.PI * band / 6f, b = Mathf.PI * side / 4f;
+                vertices.Add(new Vector3(Mathf.Sin(a) * Mathf.Cos(b), Mathf.Cos(a), Mathf.Sin(a) * Mathf.Sin(b)) * 0.5f);
+                if (band < 6 && side < 8) triangles.AddRange(new[] { band * 9 + side, band * 9 + side + 9, band * 9 + side + 1, band * 9 + side + 1, band * 9 + side + 9, band * 9 + side + 10 });
+            }
+        return new Mesh { name = name, vertices = vertices.ToArray(), triangles = triangles.ToArray() };
     }
 
     private static Mesh BoxMesh(string name, Vector3 centre, Vector3 size)
