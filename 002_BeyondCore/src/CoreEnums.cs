@@ -927,8 +927,9 @@ namespace Beyond.Core
         AzuriteGlow,
         Coals,
         CookingTrench,
-        Platform,
-        Torch
+        Torch,
+        // The plug-in's name for the bedrock kind, whose Y marks its top (the Core's layout and boundary meshes read it so).
+        Platform = Bedrock
     }
 
     public enum RealmResetAction
