@@ -837,10 +837,10 @@ namespace Beyond.Core
         Greydwarf,
         Elite,
         Troll,
-        Brute,
         // The plug-in's names for the stationary cave-troll brute (ambush actor 0, the rescue jailer).
         Butcher = CaveTroll,
-        Stationary = CaveTroll
+        Stationary = CaveTroll,
+        Brute = CaveTroll
     }
 
     public enum QuestMapObjectiveStage
