@@ -101,24 +101,27 @@ public class Terminal : MonoBehaviour
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
-    // The game's own developer command: kills the non-player characters near the local player.
+    // The game's own developer commands: killall kills the non-player characters near the local player, killenemies those
+    // of them not on the players' side (not tamed, not player-spawned).
     static Terminal()
     {
-        new ConsoleCommand("killall", "kills nearby creatures", args =>
+        void Kill(ConsoleEventArgs args, bool enemies)
         {
             var near = new List<Character>();
             if (Player.m_localPlayer != null) Character.GetCharactersInRange(Player.m_localPlayer.transform.position, 100f, near);
             int killed = 0;
             foreach (Character c in near.ToArray())
             {
-                if (c.IsPlayer() || c.IsDead()) continue;
+                if (c.IsPlayer() || c.IsDead() || enemies && (c.IsTamed() || c.GetFaction() == Character.Faction.PlayerSpawned)) continue;
                 var hit = new HitData();
                 hit.m_damage.m_damage = 1E+10f;
                 c.Damage(hit);
                 killed++;
             }
             args.Context.AddString("Killed " + killed + " creatures.");
-        }, isCheat: true);
+        }
+        new ConsoleCommand("killall", "kills nearby creatures", args => Kill(args, false), isCheat: true);
+        new ConsoleCommand("killenemies", "kills nearby enemies", args => Kill(args, true), isCheat: true);
         new ConsoleCommand("goto", "[x] [z] moves the player to the ground there", args =>
         {
             if (args.Length < 3 || Player.m_localPlayer == null || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
