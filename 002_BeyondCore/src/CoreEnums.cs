@@ -837,10 +837,10 @@ namespace Beyond.Core
         Greydwarf,
         Elite,
         Troll,
-        Brute,
         // The plug-in's names for the stationary cave-troll brute (ambush actor 0, the rescue jailer).
         Butcher = CaveTroll,
-        Stationary = CaveTroll
+        Stationary = CaveTroll,
+        Brute = CaveTroll
     }
 
     public enum QuestMapObjectiveStage
@@ -927,8 +927,9 @@ namespace Beyond.Core
         AzuriteGlow,
         Coals,
         CookingTrench,
-        Platform,
-        Torch
+        Torch,
+        // The plug-in's name for the bedrock kind, whose Y marks its top (the Core's layout and boundary meshes read it so).
+        Platform = Bedrock
     }
 
     public enum RealmResetAction
