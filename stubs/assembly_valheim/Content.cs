@@ -116,6 +116,7 @@ internal static class GameContent
         "asset forge_ext3 9aeb8a925b5644b3292e362f73eab508", "asset forge_ext4 9b504c4f3e5b54e70ab355fe864ef492", "asset forge_ext5 0d6f7df90e3df481abea89f337113de9",
         "asset blackforge b54ead43818db1b4ba019f9ad1211e90", "asset Hammer 461103794f2a242d2bbc1802f8deae58", "asset PickaxeIron 9dc3d90da8961493395db064a71c27ab",
         "asset stone_arch 525ee4d5e79044161bfa09463eb9e008", "asset stonewall c6c7f21cb32fc40f1bf0a3abe137ab5f",
+        "asset ForceField a5b9ec06e50ce46ee815658f83785f89",
         "asset piece_walltorch 778da688a38474f53ac49b87e1169858", "asset piece_brazierceiling01 9868abb743f0ae142b322b302b3dfd4c",
         "asset fire_pit_iron ba64841fbb6c42f19ab51d0c862a1afa", "asset piece_groundtorch_blue 4a7b8bb81be70f076b226ffa8672d5ab",
         // the quest's native sources, their sizes as the quest's reviewed dimensions
