@@ -141,7 +141,7 @@ namespace PassiveTree.UI
                     Cell cell = Place(window, ids[i], 12f + 68f * (i % 8), 120f + 64f * (i / 8)).gameObject.AddComponent<Cell>();
                     cell.Id = ids[i];
                     cell.Icon = UiKit.Image(cell.transform, "Icon", null, Color.white);
-                    UiKit.Text(cell.transform, "Name", ModContent.Title(ids[i]), 12f, UiKit.Body, TMPro.TextAlignmentOptions.TopLeft, false);
+                    cell.label = UiKit.Text(cell.transform, "Name", ModContent.Title(ids[i]), 12f, UiKit.Body, TMPro.TextAlignmentOptions.TopLeft, false);
                     cell.Number = UiKit.Text(cell.transform, "Number", "0", 12f, UiKit.Gold, TMPro.TextAlignmentOptions.MidlineRight, false);
                     cell.Tip = cell.gameObject.AddComponent<UITooltip>();
                     cells.Add(cell);
@@ -161,7 +161,7 @@ namespace PassiveTree.UI
                 string name = sample != null ? Localization.instance.Localize(sample.m_shared.m_name) : ModContent.Title(cell.Id);
                 cell.Number.text = count.ToString();
                 cell.Icon.sprite = sample?.GetIcon();
-                cell.transform.Find("Name").GetComponent<TMPro.TMP_Text>().text = name;
+                cell.label.text = name;
                 cell.Tip.Set(name, count.ToString());
             }
         }
@@ -200,6 +200,7 @@ namespace PassiveTree.UI
         // A cell takes the pointer's clicks.
         public partial class Cell : UnityEngine.EventSystems.IPointerClickHandler
         {
+            internal TMPro.TMP_Text label;
             public void OnPointerClick(UnityEngine.EventSystems.PointerEventData data) { Click(this, data.button); }
         }
     }

@@ -203,12 +203,13 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized, origin = (point1 + point2) * 0.5f;
+            bool ray = CapsuleHalf(point1, point2, radius) == Vector3.zero;
             if (dir.sqrMagnitude < 0.5f) return hits.ToArray();
             foreach (Collider c in Candidates(layerMask, triggers))
             {
                 RaycastHit nearest = default;
                 var triangles = Triangles(c);
-                if (CapsuleHalf(point1, point2, radius) == Vector3.zero && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
+                if (ray && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
                 else foreach (var (box, into) in Boxes(c, triangles))
                 {
                     Bounds b = box;
