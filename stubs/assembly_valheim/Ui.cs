@@ -25,7 +25,38 @@ public class InventoryGrid : MonoBehaviour
     public Inventory m_inventory;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
 
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) { m_inventory = inventory; if (inventory != null) { m_width = inventory.GetWidth(); m_height = inventory.GetHeight(); } }
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory; if (inventory != null) { m_width = inventory.GetWidth(); m_height = inventory.GetHeight(); }
+        if (inventory == null || m_elementPrefab == null) return;
+        // A slot a cell, row by row, from the element prefab: it is named after the item in it, shows its icon and
+        // equipped mark, and its clicks select (left) or use (right) what is in that cell.
+        if (m_elements.Count != m_width * m_height)
+        {
+            foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
+            m_elements.Clear();
+            for (int i = 0; i < m_width * m_height; i++)
+            {
+                var pos = new Vector2i(i % m_width, i / m_width);
+                InventoryElement element = Instantiate(m_elementPrefab, m_gridRoot, false).GetComponent<InventoryElement>();
+                element.Initialize(pos.x, pos.y);
+                UIInputHandler input = element.GetComponent<UIInputHandler>();
+                input.m_onLeftClick = _ => m_onSelected?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos, Modifier.Select);
+                input.m_onRightClick = _ => m_onRightClick?.Invoke(this, m_inventory.GetItemAt(pos.x, pos.y), pos);
+                m_elements.Add(element);
+            }
+        }
+        foreach (InventoryElement element in m_elements)
+        {
+            ItemDrop.ItemData item = inventory.GetItemAt(element.m_pos.x, element.m_pos.y);
+            element.name = item?.m_dropPrefab != null ? item.m_dropPrefab.name : "Empty";
+            element.m_used = item != null;
+            element.m_icon.enabled = item != null;
+            element.m_icon.sprite = item?.GetIcon();
+            element.m_equiped.enabled = item != null && item.m_equipped;
+            element.m_tooltip.Set(item?.m_shared.m_name ?? "", item?.GetTooltip() ?? "", m_tooltipAnchor);
+        }
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public Inventory GetInventory() => m_inventory;
     [MethodImpl(MethodImplOptions.NoInlining)] public ItemDrop.ItemData GetGamepadSelectedItem() => m_inventory?.GetItemAt(m_selected.x, m_selected.y);
     [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateGamepad() { }
@@ -98,7 +129,7 @@ public class InventoryGui : MonoBehaviour
     public TMPro.TMP_Text m_craftingStationName;
     public RectTransform m_info;
     public RectTransform m_infoPanel;
-    public bool m_animator;
+    public Animator m_animator;
     public Container m_currentContainer;
     public bool m_firstContainerUpdate = true;
     public GameObject m_dragGo;
@@ -122,6 +153,7 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_inventoryRoot?.gameObject.SetActive(true);
+        m_animator?.SetBool("visible", true);
         m_activeGroupIndex = activeGroup;
         if (m_currentContainer != null && m_currentContainer != container) CloseContainer();
         m_currentContainer = container;
@@ -136,6 +168,7 @@ public class InventoryGui : MonoBehaviour
         if (!m_visible) return;
         m_visible = false;
         m_inventoryRoot?.gameObject.SetActive(false);
+        m_animator?.SetBool("visible", false);
         SetupDragItem(null, null, 1);
         CloseContainer();
     }
@@ -156,6 +189,8 @@ public class InventoryGui : MonoBehaviour
         m_dragItem = item;
         m_dragInventory = inventory;
         m_dragAmount = amount;
+        // A held item is shown by a drag visual under the window, as in the game.
+        if (item != null) { m_dragGo = new GameObject("drag_item", typeof(RectTransform)); m_dragGo.transform.SetParent(transform, false); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -165,7 +200,7 @@ public class InventoryGui : MonoBehaviour
         // As in the game, Escape or the inventory button closes the window.
         if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Inventory")) { Hide(); return; }
         Player player = Player.m_localPlayer;
-        if (player != null) UpdateContainer(player);
+        if (player != null) { m_playerGrid?.UpdateInventory(player.GetInventory(), player, m_dragItem); UpdateContainer(player); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -258,8 +293,12 @@ public class UIGroupHandler : MonoBehaviour
     public void SetActive(bool active) => m_active = active;
 }
 
-public class UIInputHandler : MonoBehaviour
+public class UIInputHandler : MonoBehaviour, UnityEngine.EventSystems.IPointerClickHandler
 {
+    // A click calls the handler of its mouse button.
+    public void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData)
+        => (eventData.button == UnityEngine.EventSystems.PointerEventData.InputButton.Left ? m_onLeftClick
+            : eventData.button == UnityEngine.EventSystems.PointerEventData.InputButton.Right ? m_onRightClick : m_onMiddleClick)?.Invoke(this);
     public Action<UIInputHandler> m_onLeftDown;
     public Action<UIInputHandler> m_onLeftUp;
     public Action<UIInputHandler> m_onLeftClick;
@@ -910,6 +949,28 @@ internal static class InGameGui
         inventory.m_info = Rect("Info", inventory.m_inventoryRoot);
         inventory.m_infoPanel = Rect("InfoPanel", inventory.m_info);
         inventory.m_splitPanel = Part("SplitDialog", inventory.transform, false);
+        inventory.m_player.SetAsLastSibling(); // the player's slots after the container's, so a slot is found by its name after a cell of a container
+        inventory.m_animator = inventory.gameObject.AddComponent<Animator>();
+        inventory.m_playerGrid.m_onSelected = inventory.OnSelectedItem;
+        inventory.m_playerGrid.m_onRightClick = inventory.OnRightClickItem;
+        // The grid's slot prefab, kept aside unshown: its icon, texts, marks, bar, tooltip and the handlers of its clicks and drops.
+        GameObject slot = Part("InventoryElement", Part("Prefabs", inventory.transform, false).transform);
+        slot.AddComponent<Image>();
+        InventoryElement element = slot.AddComponent<InventoryElement>();
+        element.m_button = slot.AddComponent<Button>();
+        element.m_tooltip = slot.AddComponent<UITooltip>();
+        slot.AddComponent<UIInputHandler>();
+        slot.AddComponent<UIDragHandler>();
+        element.m_icon = Part("icon", slot.transform).AddComponent<Image>();
+        element.m_amount = Label("amount", slot.transform);
+        element.m_quality = Label("quality", slot.transform);
+        element.m_equiped = Part("equiped", slot.transform).AddComponent<Image>();
+        element.m_queued = Part("queued", slot.transform).AddComponent<Image>();
+        element.m_noteleport = Part("noteleport", slot.transform).AddComponent<Image>();
+        element.m_food = Part("foodicon", slot.transform).AddComponent<Image>();
+        element.m_selected = Part("selected", slot.transform, false);
+        element.m_durability = Part("durability", slot.transform).AddComponent<GuiBar>();
+        inventory.m_playerGrid.m_elementPrefab = slot;
 
         StoreGui store = Part("Store", root).AddComponent<StoreGui>();
         store.m_rootPanel = Part("Store", store.transform, false);
