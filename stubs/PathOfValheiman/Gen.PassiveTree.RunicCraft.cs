@@ -110,9 +110,18 @@ namespace PassiveTree.RunicCraft
     }
     public partial class Potential
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Eligible(ItemDrop.ItemData item) { return default; }
+        // A piece that can have a rarity, unless unique, has forging potential.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Eligible(ItemDrop.ItemData item) { return PassiveTree.Rarity.CanHave(item) && PassiveTree.Rarity.Of(item) != PassiveTree.ItemRarity.Unique; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static float Bonus(ItemDrop.ItemData item) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static void Of(ItemDrop.ItemData item, ref int current, ref int maximum) {  }
+        // The item's record "schema:value:base maximum": schema 1 keeps the potential left, schema 2 the potential spent.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void Of(ItemDrop.ItemData item, ref int current, ref int maximum)
+        {
+            string s; string[] v = item != null && item.m_customData != null && item.m_customData.TryGetValue("pt.potential", out s) ? s.Split(':') : new string[0];
+            int schema, value, max;
+            if (v.Length != 3 || !int.TryParse(v[0], out schema) || !int.TryParse(v[1], out value) || !int.TryParse(v[2], out max)) { current = maximum = 0; return; }
+            maximum = max;
+            current = Math.Max(0, Math.Min(max, schema == 1 ? value : max - value));
+        }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Set(ItemDrop.ItemData itemData, int count, int count2) {  }
     }
     public partial class GlyphDef
