@@ -57,6 +57,8 @@ public class BaseAI : MonoBehaviour
     }
 
     public virtual void OnDestroy() => s_instances.Remove(this);
+    // The owner's AI thinks each frame, as the game's AI update does.
+    public void Update() { if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) UpdateAI(Time.deltaTime); }
     public static List<BaseAI> GetAllInstances() => s_instances;
     public static List<BaseAI> BaseAIInstances => s_instances;
 
@@ -210,7 +212,7 @@ public class MonsterAI : BaseAI
         Character best = null; float bestDistance = m_viewRange;
         foreach (Character c in Character.GetAllCharacters())
         {
-            if (c == humanoid || c.IsDead() || !IsEnemy(humanoid, c)) continue;
+            if (c == humanoid || c.IsDead() || c.m_aiSkipTarget || !IsEnemy(humanoid, c)) continue;
             float d = Vector3.Distance(c.transform.position, transform.position);
             if (d < bestDistance) { bestDistance = d; best = c; }
         }

@@ -111,6 +111,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDestroy() => s_characters.Remove(this);
 
+    // Each frame the character steps along its move direction at its run, walk or plain speed, kept on the ground under it.
+    public void Update()
+    {
+        if (m_moveDir == Vector3.zero || !CanMove()) return;
+        Vector3 p = transform.position + m_moveDir * ((m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed) * Time.deltaTime);
+        if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit ground, 2f, ~LayerMask.GetMask("character"), QueryTriggerInteraction.Ignore)) p.y = ground.point.y;
+        transform.position = p;
+    }
+
     public static List<Character> GetAllCharacters() => s_characters;
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {

@@ -122,12 +122,13 @@ public class Terminal : MonoBehaviour
         }
         new ConsoleCommand("killall", "kills nearby creatures", args => Kill(args, false), isCheat: true);
         new ConsoleCommand("killenemies", "kills nearby enemies", args => Kill(args, true), isCheat: true);
-        new ConsoleCommand("goto", "[x] [z] moves the player to the ground there", args =>
+        new ConsoleCommand("goto", "[x] [z] [y] moves the player to the ground there (the ground below height y, when given)", args =>
         {
             if (args.Length < 3 || Player.m_localPlayer == null || !float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float x)
-                || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z)) { args.Context.AddString("goto [x] [z]"); return; }
+                || !float.TryParse(args[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float z)) { args.Context.AddString("goto [x] [z] [y]"); return; }
             Transform player = Player.m_localPlayer.transform;
-            if (Physics.Raycast(new Vector3(x, player.position.y + 100f, z), Vector3.down, out RaycastHit ground, 1000f)) player.position = ground.point;
+            float top = args.Length > 3 && float.TryParse(args[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float y) ? y : player.position.y + 100f;
+            if (Physics.Raycast(new Vector3(x, top, z), Vector3.down, out RaycastHit ground, 1000f)) player.position = ground.point;
             args.Context.AddString("Player at " + player.position);
         }, isCheat: true);
         new ConsoleCommand("spawn", "[name] [amount] spawns in front of the player", args =>
