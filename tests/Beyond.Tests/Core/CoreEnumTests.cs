@@ -152,17 +152,9 @@ public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
     public void CarrierCastingLaunchLaunchesInterceptors()
     {
         static int Count(ConclaveKind kind) => UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Count(a => a.Kind == kind);
+        // After its Warp_In the carrier's own AI takes the player beside it as its target and begins its sequence's first attack, Launch.
         host.Type("beyond_conclave spawn carrier");
-        host.Type("wait 1");
-        var carrier = UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().Single(a => a.Kind == ConclaveKind.Carrier);
-        // The carrier begins its Launch attack, recorded as ConclaveAgent.Begin records an attack.
-        var z = carrier.GetComponent<ZNetView>().GetZDO();
-        const string key = "mellarel.beyond.conclave.";
-        z.Set(key + "owner", z.GetOwner());
-        z.Set(key + "ownerRevision", (int)z.OwnerRevision);
-        z.Set(key + "start", Beyond.Plugin.World.ConclaveAgent.Ticks(Beyond.Plugin.World.ConclaveAgent.Now));
-        z.Set(key + "attack", (int)ConclaveAttack.Launch);
-        host.Type("wait 2");
+        host.Type("wait 3");
         int launched = Count(ConclaveKind.Interceptor);
         host.Type("beyond_conclave clear");
         host.Type("wait 1");
