@@ -208,6 +208,7 @@ namespace UnityEngine
             foreach (Collider c in Candidates(layerMask, triggers))
             {
                 RaycastHit nearest = default;
+                if (Around(c, CapsuleHalf(point1, point2, radius) * 2f) is Bounds w && !Enter(w, origin, dir, maxDistance, out _, out _)) continue;
                 var triangles = Triangles(c);
                 if (ray && triangles.Count > 0) nearest = TriangleHit(c, triangles, origin, dir, maxDistance);
                 else foreach (var (box, into) in Boxes(c, triangles))
@@ -269,6 +270,7 @@ namespace UnityEngine
         // about 1/64 of its sides where it meets the shape; any other collider is touched where its box, turned with it, is.
         private static bool Touches(Collider c, Func<Bounds, Matrix4x4, bool> touches)
         {
+            if (Around(c, Vector3.zero) is Bounds w && !touches(w, Matrix4x4.identity)) return false;
             var triangles = Triangles(c);
             if (triangles.Count == 0) { var (box, into) = Turned(c); return touches(box, into); }
             Func<Bounds, bool> world = box => touches(box, Matrix4x4.identity);
@@ -307,6 +309,26 @@ namespace UnityEngine
             for (int i = 0; i + 2 < t.Length; i += 3)
                 triangles.Add((m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]])));
             return triangles;
+        }
+
+        // A non-convex mesh collider's world box around all its vertices, grown by the given size and 2 cm against rounding:
+        // a shape that misses it misses every triangle, so the triangles need not be built (none for any other collider).
+        private static Bounds? Around(Collider c, Vector3 grow)
+        {
+            if (!(c is MeshCollider { convex: false, sharedMesh: { vertexCount: > 0 } mesh })) return null;
+            Vector3[] v = mesh.vertices;
+            Vector3 lo = v[0], hi = v[0];
+            foreach (Vector3 p in v)
+            {
+                if (p.x < lo.x) lo.x = p.x; else if (p.x > hi.x) hi.x = p.x;
+                if (p.y < lo.y) lo.y = p.y; else if (p.y > hi.y) hi.y = p.y;
+                if (p.z < lo.z) lo.z = p.z; else if (p.z > hi.z) hi.z = p.z;
+            }
+            Matrix4x4 m = c.transform.localToWorldMatrix;
+            var b = new Bounds(m.MultiplyPoint3x4(lo), Vector3.zero);
+            for (int i = 1; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? lo.x : hi.x, (i & 2) == 0 ? lo.y : hi.y, (i & 4) == 0 ? lo.z : hi.z)));
+            b.Expand(grow + Vector3.one * 0.02f);
+            return b;
         }
 
         // A collider's boxes with the matrices into their frames: a mesh collider that is not convex is the world boxes of its
