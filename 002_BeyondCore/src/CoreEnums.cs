@@ -884,18 +884,6 @@ namespace Beyond.Core
         Gate,
         Mirrors,
         Return3,
-        ReachForeman,
-        SurviveFirstBreach,
-        BreakCageGuards,
-        OpenCage,
-        GuideMinerOut,
-        KeepMinerSafe,
-        ReturnToElian,
-        ApproachBalrogBridge,
-        OpenForgeSeal,
-        WaitForAltarSave,
-        ReturnAfterFinalQuest,
-        BreakBalrogShield,
         None,
         TomardCage,
         TomardDown,
@@ -906,7 +894,21 @@ namespace Beyond.Core
         Ember,
         ReturnMiner,
         Entrance,
-        Descent
+        Descent,
+        // The guidance text's names for the stages QuestMapObjectives.Select returns (EscortReturning
+        // has none: that visit cannot advance).
+        ReachForeman = Foreman,
+        SurviveFirstBreach = AmbushEscape,
+        BreakCageGuards = CageKey,
+        OpenCage = GobbosKey,
+        GuideMinerOut = MinerFree,
+        KeepMinerSafe = ReleaseMiner,
+        ReturnToElian = MinerManifest,
+        ApproachBalrogBridge = Balrog,
+        OpenForgeSeal = Forge,
+        WaitForAltarSave = Restoring,
+        ReturnAfterFinalQuest = ReturnToTraders,
+        BreakBalrogShield = BalrogMirror
     }
 
     public enum QuestSceneryKind

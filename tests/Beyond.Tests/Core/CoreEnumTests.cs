@@ -129,6 +129,11 @@ public class CoreEnumTests
             Assert.NotEmpty(ConclaveSound.Render(cue, 1));
     }
 
+    // The guidance text names its stages apart from Select; a first visit of chapter 1 must read as the foreman.
+    [Fact]
+    public void ChapterOneFirstVisitIsTheGuidanceTextsReachForeman() =>
+        Assert.Equal(QuestMapObjectiveStage.ReachForeman, QuestMapObjectives.Select(1, 0, true, false, false));
+
     [Fact]
     public void SmallAtlasNodesTakeTheirBranchPassiveIcon() =>
         Assert.Equal("coins", Beyond.Plugin.Runtime.AtlasBranchIcons.IconKey(AtlasCatalogue.ById["bounty.01"]));
