@@ -880,21 +880,10 @@ namespace Beyond.Core
         FindCage,
         Escort,
         FinishEscort,
-        Return,
         Gate,
         Mirrors,
         Return3,
         None,
-        TomardCage,
-        TomardDown,
-        TomardEscort,
-        Bridge,
-        Crossing,
-        Shrine,
-        Ember,
-        ReturnMiner,
-        Entrance,
-        Descent,
         // The guidance text's names for the stages QuestMapObjectives.Select returns (EscortReturning
         // has none: that visit cannot advance).
         ReachForeman = Foreman,
@@ -908,7 +897,19 @@ namespace Beyond.Core
         OpenForgeSeal = Forge,
         WaitForAltarSave = Restoring,
         ReturnAfterFinalQuest = ReturnToTraders,
-        BreakBalrogShield = BalrogMirror
+        BreakBalrogShield = BalrogMirror,
+        // The map goals' names for the same stages (the guards' chamber, CageKey, deliberately has no goal).
+        Descent = CageKey,
+        TomardCage = GobbosKey,
+        TomardDown = MinerFree,
+        TomardEscort = ReleaseMiner,
+        ReturnMiner = MinerManifest,
+        Return = ReturnToTraders,
+        Entrance = AmbushEscape,
+        Bridge = Balrog,
+        Crossing = BalrogMirror,
+        Shrine = Forge,
+        Ember = Restoring
     }
 
     public enum QuestSceneryKind
