@@ -896,7 +896,7 @@ namespace PassiveTree
     }
     public partial class CreatureArmour
     {
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(Character character) { return default; }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Of(Character c) { return default; }
     }
     public partial class Effects
     {

@@ -22,7 +22,8 @@ internal static class GameContent
     // items <max stack> <name ...> (materials); food <max stack> <name ...> (consumables)
     // asset <name> <id> [<x> <y> <z>] / material <name> <id>: loaded on demand by id, as the plug-in's Rift kit names them;
     //   an asset is a plain box mesh and solid box of that size, 1 m if none (the floor's 2 m is the plug-in's room-kit check);
-    //   ground cover (instanced_*) is an instance renderer's box mesh; a round one (the cave rocks) is a 1 m ball mesh and solid mesh
+    //   ground cover (instanced_*) is an instance renderer's box mesh; a round one (the cave rocks) is a 1 m ball mesh and solid mesh;
+    //   a field (the trader forcefield) is the game's 1 m "Sphere" of 515 vertices with its distortion material and blank 64 x 64 wave normals
     // fx <name> <shader>: an effect whose particle renderer draws with a material of the game's legacy particle shader of that name
     // stone <location> <name> <x> <z>: a boss stone (a BossStone with its 2 x 3 x 2 box mesh and solid box) of that location, at
     //   that place about its centre; the world places the location at its icon
@@ -116,7 +117,7 @@ internal static class GameContent
         "asset forge_ext3 9aeb8a925b5644b3292e362f73eab508", "asset forge_ext4 9b504c4f3e5b54e70ab355fe864ef492", "asset forge_ext5 0d6f7df90e3df481abea89f337113de9",
         "asset blackforge b54ead43818db1b4ba019f9ad1211e90", "asset Hammer 461103794f2a242d2bbc1802f8deae58", "asset PickaxeIron 9dc3d90da8961493395db064a71c27ab",
         "asset stone_arch 525ee4d5e79044161bfa09463eb9e008", "asset stonewall c6c7f21cb32fc40f1bf0a3abe137ab5f",
-        "asset ForceField a5b9ec06e50ce46ee815658f83785f89",
+        "asset ForceField a5b9ec06e50ce46ee815658f83785f89 field",
         "asset piece_walltorch 778da688a38474f53ac49b87e1169858", "asset piece_brazierceiling01 9868abb743f0ae142b322b302b3dfd4c",
         "asset fire_pit_iron ba64841fbb6c42f19ab51d0c862a1afa", "asset piece_groundtorch_blue 4a7b8bb81be70f076b226ffa8672d5ab",
         // the quest's native sources, their sizes as the quest's reviewed dimensions
@@ -254,6 +255,12 @@ internal static class GameContent
                     go.AddComponent<MeshCollider>().sharedMesh = go.AddComponent<MeshFilter>().sharedMesh = BallMesh(name);
                     go.AddComponent<MeshRenderer>().sharedMaterial = Material(name, "Custom/Piece");
                 }
+                else if (v[v.Length - 1] == "field")
+                {
+                    go.AddComponent<MeshFilter>().sharedMesh = BallMesh("Sphere", 10, 56);
+                    Material field = go.AddComponent<MeshRenderer>().sharedMaterial = Material(name, "Custom/Distortion", "_Color", "_NormalTex", "_WaveVel", "_RefractionIntensity");
+                    field.SetTexture("_NormalTex", new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "wave-normal_low" });
+                }
                 else if (go.GetComponent<MeshFilter>() == null) AddBox(go, name, Vector3.zero, size).sharedMaterial = Material(name, "Custom/Piece");
                 return (GameObject)(Runtime.s_assets[Id(v[2])] = go);
             }
@@ -303,17 +310,20 @@ internal static class GameContent
         return go.AddComponent<MeshRenderer>();
     }
 
-    // A ball of 1 m about the origin, 8 sides and 6 bands.
-    private static Mesh BallMesh(string name)
+    // A ball of 1 m about the origin, of that many bands and sides (one vertex at each pole, a seam of two).
+    private static Mesh BallMesh(string name, int bands = 6, int sides = 8)
     {
         var vertices = new List<Vector3>();
         var triangles = new List<int>();
-        for (int band = 0; band <= 6; band++)
-            for (int side = 0; side <= 8; side++)
+        int I(int band, int side) => band == 0 ? 0 : 1 + (Math.Min(band, bands - 1) - 1) * (sides + 1) + (band == bands ? sides + 1 : side);
+        for (int band = 0; band <= bands; band++)
+            for (int side = 0; side <= sides; side++)
             {
-                float a = Mathf.PI * band / 6f, b = Mathf.PI * side / 4f;
-                vertices.Add(new Vector3(Mathf.Sin(a) * Mathf.Cos(b), Mathf.Cos(a), Mathf.Sin(a) * Mathf.Sin(b)) * 0.5f);
-                if (band < 6 && side < 8) triangles.AddRange(new[] { band * 9 + side, band * 9 + side + 9, band * 9 + side + 1, band * 9 + side + 1, band * 9 + side + 9, band * 9 + side + 10 });
+                float a = Mathf.PI * band / bands, b = 2f * Mathf.PI * side / sides;
+                if (side == 0 || (band > 0 && band < bands)) vertices.Add(new Vector3(Mathf.Sin(a) * Mathf.Cos(b), Mathf.Cos(a), Mathf.Sin(a) * Mathf.Sin(b)) * 0.5f);
+                if (band == bands || side == sides) continue;
+                if (band > 0) triangles.AddRange(new[] { I(band, side), I(band + 1, side), I(band, side + 1) });
+                if (band < bands - 1) triangles.AddRange(new[] { I(band, side + 1), I(band + 1, side), I(band + 1, side + 1) });
             }
         return new Mesh { name = name, vertices = vertices.ToArray(), triangles = triangles.ToArray() };
     }
