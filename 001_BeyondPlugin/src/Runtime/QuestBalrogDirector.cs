@@ -285,6 +285,7 @@ namespace Beyond.Plugin.Runtime
             data.Set("mellarel.beyond.balrog.initialized", true);
             data.Set("mellarel.beyond.balrog.home", start);
             data.Set("mellarel.beyond.balrog.cooldown", BalrogAgent.Ticks(BalrogAgent.Now + 2d));
+            QuestBalrogLoadedHealth.MarkFreshPartyBudget(data);
             var control = _instance.GetComponent<QuestBalrogControl>() ??
                 throw new InvalidOperationException("Native Balrog phase control is not prepared.");
             control.Director = this;
