@@ -357,7 +357,7 @@ internal static class GameContent
     }
 
     // A body as the game's creatures have: net view, physics, capsule, humanoid with its eye and animated visual,
-    // AI, drops and sync; the player has its equipment view and controller instead of the AI and drops.
+    // AI, drops and sync; the player has its equipment view (a player's, with its visual as its one body model) and controller instead of the AI and drops.
     private static GameObject Creature(string[] v)
     {
         string name = v[1];
@@ -386,7 +386,7 @@ internal static class GameContent
         if (player) body.m_unarmedWeapon = weapons[0].GetComponent<ItemDrop>();
         else if (weapons.Count == 0) body.m_defaultItems = new[] { Prefabs["SwordIron"] };
         else body.m_randomWeapon = weapons.ToArray();
-        if (player) { go.AddComponent<VisEquipment>(); go.AddComponent<PlayerController>(); }
+        if (player) { var look = go.AddComponent<VisEquipment>(); look.m_isPlayer = true; look.m_models = new[] { visual }; go.AddComponent<PlayerController>(); }
         else { go.AddComponent<MonsterAI>(); go.AddComponent<CharacterDrop>(); }
         go.AddComponent<ZSyncTransform>();
         go.AddComponent<ZSyncAnimation>();

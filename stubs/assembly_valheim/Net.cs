@@ -258,8 +258,10 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public float GetWrappedDayTimeSeconds() => (float)(m_netTime % 1800.0);
     public void SetNetTime(double time) => m_netTime = time;
-    // As in the game, the server's network time runs on with the frames, and the reference point follows the local player.
-    private void Update() { if (m_isServer) m_netTime += Time.deltaTime; if (Player.m_localPlayer != null) m_referencePosition = Player.m_localPlayer.transform.position; }
+    // As in the game, the server's network time runs on with the frames, and the reference point follows the local player
+    // (after the frame's moves, as the player's own net object does, so a player moved between frames keeps its object).
+    private void Update() { if (m_isServer) m_netTime += Time.deltaTime; }
+    private void LateUpdate() { if (Player.m_localPlayer != null) m_referencePosition = Player.m_localPlayer.transform.position; }
     public List<ZNetPeer> GetPeers() => m_peers;
     public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers);
     public int GetNrOfPlayers() => m_peers.Count + 1;
