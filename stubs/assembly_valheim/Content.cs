@@ -189,6 +189,7 @@ internal static class GameContent
                 if (v[0] == "lightning") shared.m_damages.m_lightning = F(v[2]);
                 else shared.m_damages.m_slash = F(v[2]);
                 shared.m_attack.m_attackAnimation = name;
+                shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) }; // a blank icon, as the player's images take only weapons with one
                 if (v.Length > 3)
                 {
                     if (!Prefabs.TryGetValue(v[3], out GameObject projectile))
