@@ -366,6 +366,21 @@ public class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+        m_inventory = new Inventory("Inventory", null, 8, 4); // each body its own, not its prefab's
+    }
+
+    // A creature's owner puts its default items in its fresh inventory and equips them (the quest's player images start with their one sword).
+    public virtual void Start()
+    {
+        if (IsPlayer() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            if (m_inventory.AddItem(item)) EquipItem(item, false);
+        }
     }
 
     public Inventory GetInventory() => m_inventory;
