@@ -134,13 +134,15 @@ namespace BeyondHost
             return new List<string>();
         }
 
-        /// <summary>Clicks the visible button with that label, else a shown object of that name that takes pointer clicks, as the mouse would.</summary>
+        /// <summary>Clicks the visible button with that label, else a shown object of that name that takes pointer clicks, as the mouse would; "right" before the label clicks with the right button.</summary>
         private List<string> Click(string label)
         {
+            bool right = label.StartsWith("right ", StringComparison.OrdinalIgnoreCase);
+            if (right) label = label.Substring(6).Trim();
             Button button = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Button>())
                 .Where(b => Shown(b.transform) && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(b => b.IsInteractable() ? 0 : 1).FirstOrDefault();
-            var click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            var click = new PointerEventData(EventSystem.current) { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
             if (button == null)
             {
                 GameObject shown = VisibleWindows().SelectMany(w => w.GetComponentsInChildren<Transform>()).Select(t => t.gameObject)
