@@ -16,11 +16,37 @@ public class LastEmberTests
 
     private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
 
-    // Only this test gives the quest health the state its Cave Troll check leaves when it passes (the mod's
-    // health plan, its fields and writer found, the checked assembly recorded); then chapter 1 opens from the
-    // console, its entrance takes the player into the quest, and the entrance portal brings the player back.
+    // Chapter 1 opens from the console, its entrance takes the player into the quest, and the entrance portal
+    // brings the player back.
     [Fact]
-    public void ChapterOneBehindTheCaveTrollDigestOpensAndTakesThePlayerIn()
+    public void ChapterOneBehindTheCaveTrollDigestOpensAndTakesThePlayerIn() => BehindTheCaveTrollDigest(() =>
+    {
+        Assert.Contains("Close the console to prepare the selected quest", Do("wait 5", "the_last_ember_1"));
+        Assert.Contains("Quest request-to-entrance", Do("wait 25"));
+        Assert.True(BeyondPlugin.Instance.RiftWalk.HasMarker);
+        Assert.Contains("Quest 1 · The Last Shift", Do("ui"));
+        Assert.Contains("Leaving the mine without completing this mission", Do("use Beyond quest portal", "beyond_rift_walk_status"));
+        Do("wait 5");
+        Assert.False(BeyondPlugin.Instance.RiftWalk.HasMarker);
+    });
+
+    // Chapter 3's Balrog: at the bridge start the party's health is committed, two mirror phases of the player's images
+    // (each armed with its sword) break its shield, and its death breaks the forge seal.
+    [Fact]
+    public void ChapterThreeBalrogFallsAfterItsTwoMirrorPhases() => BehindTheCaveTrollDigest(() =>
+    {
+        Assert.Contains("Quest Balrog allocated", Do("wait 5", "the_last_ember_3", "wait 60"));
+        Assert.Contains("Quest Balrog party health committed", Do("goto -2048 -2028 14002", "wait 25"));
+        string fight = Do(Enumerable.Repeat(new[] { "killenemies", "wait 5" }, 5).SelectMany(step => step).ToArray());
+        Assert.Contains("mirror phase 2", fight);
+        Assert.Contains("Quest Balrog actual native death", fight);
+        Assert.Contains("The Balrog has fallen. The forge seal is broken.", Do("ui"));
+        Do("use Beyond quest portal", "wait 8");
+    });
+
+    // Only these tests give the quest health the state its Cave Troll check leaves when it passes (the mod's
+    // health plan, its fields and writer found, the checked assembly recorded), and restore it after the play.
+    private void BehindTheCaveTrollDigest(Action play)
     {
         Type health = typeof(BeyondPlugin).Assembly.GetType("Beyond.Plugin.Integration.PovSpawnHealth", true)!;
         Dictionary<FieldInfo, object> saved = health.GetFields(BindingFlags.Static | BindingFlags.NonPublic)
@@ -35,13 +61,7 @@ public class LastEmberTests
             Set("_planCurrent", plan.GetField("Current")!);
             Set("_writeHealth", typeof(PassiveTree.EnemyDifficulty).GetMethod("WriteHealth", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!);
             Set("_caveTrollAssembly", typeof(PassiveTree.EnemyDifficulty).Assembly);
-            Assert.Contains("Close the console to prepare the selected quest", Do("wait 5", "the_last_ember_1"));
-            Assert.Contains("Quest request-to-entrance", Do("wait 25"));
-            Assert.True(BeyondPlugin.Instance.RiftWalk.HasMarker);
-            Assert.Contains("Quest 1 · The Last Shift", Do("ui"));
-            Assert.Contains("Leaving the mine without completing this mission", Do("use Beyond quest portal", "beyond_rift_walk_status"));
-            Do("wait 5");
-            Assert.False(BeyondPlugin.Instance.RiftWalk.HasMarker);
+            play();
         }
         finally { foreach (KeyValuePair<FieldInfo, object> field in saved) field.Key.SetValue(null, field.Value); }
     }
