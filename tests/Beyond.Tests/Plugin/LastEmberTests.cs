@@ -25,8 +25,7 @@ public class LastEmberTests
         Assert.Contains("Quest request-to-entrance", Do("wait 25"));
         Assert.True(BeyondPlugin.Instance.RiftWalk.HasMarker);
         Assert.Contains("Quest 1 · The Last Shift", Do("ui"));
-        Assert.Contains("Leaving the mine without completing this mission", Do("use Beyond quest portal", "beyond_rift_walk_status"));
-        Do("wait 5");
+        Assert.Contains("Leaving the mine without completing this mission", Do("use Beyond quest portal", "wait 5"));
         Assert.False(BeyondPlugin.Instance.RiftWalk.HasMarker);
     });
 
