@@ -25,7 +25,10 @@ public class LastEmberTests
         Assert.Contains("Quest request-to-entrance", Do("wait 25"));
         Assert.True(BeyondPlugin.Instance.RiftWalk.HasMarker);
         Assert.Contains("Quest 1 · The Last Shift", Do("ui"));
-        Assert.Contains("Leaving the mine without completing this mission", Do("use Beyond quest portal", "wait 5"));
+        // The leaving notice is the walk status until the emptied quest's own status follows it a few frames later.
+        string left = Do("use Beyond quest portal", "beyond_rift_walk_status");
+        Assert.True(left.Contains("Leaving the mine without completing this mission") || left.Contains("The last player left"), left);
+        Do("wait 5");
         Assert.False(BeyondPlugin.Instance.RiftWalk.HasMarker);
     });
 
