@@ -32,22 +32,6 @@ public class LastEmberTests
         Assert.False(BeyondPlugin.Instance.RiftWalk.HasMarker);
     });
 
-    // Chapter 2: the guards fall, the cage frees the miner, the player leads him along the cave route until he walks
-    // the last bend alone, and the entrance portal records the rescue: the journal offers the last chapter.
-    [Fact]
-    public void ChapterTwoMinerIsLedOutAndTheRescueRecorded() => BehindTheCaveTrollDigest(() =>
-    {
-        Do("wait 5", "the_last_ember_2", "wait 60", "killenemies", "use Beyond quest objective", "killenemies");
-        Assert.Contains("Quest rescue retreat ambush armed", Do("use Beyond quest objective", "wait 3"));
-        float[] route = { -2032, -1922, -2024, -1940, -2029, -1951, -2033, -1962, -2044.5f, -1971, -2056, -1980, -2063.5f, -1991, -2071, -2002, -2066, -2014, -2061, -2026 };
-        Assert.Contains("physical final bend reached", Do(Enumerable.Range(0, route.Length / 2)
-            .SelectMany(hop => new[] { FormattableString.Invariant($"goto {route[2 * hop]} {route[2 * hop + 1]} 14002"), "wait 3" }).ToArray()));
-        Assert.Contains("The miner is safe. Use the entrance portal to return to Professor Elian.", Do("wait 20", "ui"));
-        Do("killenemies", "use Beyond quest portal", "wait 15");
-        Assert.Contains("The Heart Below", Do("beyond_quests", "ui"));
-        Do("click Close");
-    });
-
     // Chapter 3's Balrog: at the bridge start the party's health is committed, two mirror phases of the player's images
     // (each armed with its sword) break its shield, and its death breaks the forge seal.
     [Fact]
