@@ -588,7 +588,6 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
-        m_inventory = new Inventory("Inventory", null, 8, 4);
     }
 
     // The local player takes the defeat keys its world queued as keys of its own.
