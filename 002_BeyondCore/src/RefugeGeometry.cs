@@ -268,8 +268,9 @@ public static class RefugeGeometry
     public static Shape Furniture(int part)
     {
         // Part 0 is bodies, part 1 is tops and part 2 is thin details. Each call builds one part
-        // for every piece of furniture.
-        if (part < 0 || part > 2) throw new ArgumentOutOfRangeException(nameof(part));
+        // for every piece of furniture. Part 3 is the shared hub's compact chair at the table's
+        // south end, facing it.
+        if (part < 0 || part > 3) throw new ArgumentOutOfRangeException(nameof(part));
         var b = new Builder();
         void Prism(double x, double y, double z, double width, double height, double depth)
         {
@@ -340,6 +341,11 @@ public static class RefugeGeometry
             {
                 Prism(x, .665, 2, .07, .014, 2.25);
             }
+        }
+        if (part == 3)
+        {
+            Prism(-7.5, -.08, .2, .5, .53, .5);
+            Prism(-7.5, .45, -.01, .5, .55, .08);
         }
         return b.Done();
     }

@@ -20,7 +20,7 @@ internal sealed class TraderRefuge : IDisposable
     private readonly Mesh[] _furniture = new Mesh[3];
     private readonly Mesh[] _memorials = new Mesh[RefugeGeometry.TrophyMemorialCount];
     private IEnumerator<Action> _preparation;
-    private Mesh _island, _outcrops, _pavilion, _trim, _chart, _lanterns, _horizon, _stars;
+    private Mesh _island, _outcrops, _pavilion, _trim, _chart, _lanterns, _horizon, _stars, _chair;
     private Material _ground, _stone, _glow, _sky;
     private string _failure = "";
     private bool _ready;
@@ -90,7 +90,10 @@ internal sealed class TraderRefuge : IDisposable
         _scenery.Run(() => RestFire(root.transform, center));
         if (!ServerPresentation.Headless) _scenery.Run(() => Sky(root.transform, center));
         if ((center - SharedTraderHubSpace.Center).sqrMagnitude < 0.0001f)
+        {
             _scenery.Run(() => RefugeTraderShield.Attach(root.transform, center));
+            _scenery.Run(() => Chair(root.transform, center));
+        }
     }
 
     /// <summary>
@@ -159,6 +162,7 @@ internal sealed class TraderRefuge : IDisposable
         {
             for (int part = 0; part < _furniture.Length; part++)
                 _furniture[part] = Own(MeshOf("Beyond refuge furniture " + part, RefugeGeometry.Furniture(part)));
+            _chair = Own(MeshOf("Beyond compact chair", RefugeGeometry.Furniture(3)));
         };
         for (int tier = 1; tier <= _memorials.Length; tier++)
         {
@@ -221,6 +225,18 @@ internal sealed class TraderRefuge : IDisposable
             item.AddComponent<MeshRenderer>().sharedMaterial = material;
         }
         return item;
+    }
+
+    // Hallvard's compact black-marble chair at the table's south end, facing the table along +z.
+    private void Chair(Transform root, Vector3 center)
+    {
+        var seat = Part(root, "compact black-marble chair", _chair, _stone, true).AddComponent<HallvardTableSeat>();
+        seat.Attach = new GameObject("Beyond compact chair seat").transform;
+        seat.Attach.SetParent(seat.transform, false);
+        seat.Attach.localPosition = new Vector3(-7.5f, .45f, .2f);
+        seat.Table = center + new Vector3(-7.5f, .96f, 2f);
+        seat.ActorRoot = center + new Vector3(-7.5f, RefugeGeometry.IslandHeight(-7.5f, .2f), .2f);
+        seat.Error = "";
     }
 
     // A native brazier with a heat area the rest-fire checks accept.
