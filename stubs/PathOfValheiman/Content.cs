@@ -117,6 +117,7 @@ namespace PassiveTree
             Net("PoV_Sigrid", false).AddComponent<Sigrid>();
             Net("PoV_Wanderer", false).AddComponent<Wanderer>();
             Net("PoV_HallMapShop", false);
+            foreach (var room in Encounters.HallMaps.HallMapDefs.All) { GameObject map = Item(room.Id, ItemDrop.ItemData.ItemType.Misc); map.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 1; prefabs.Add(map); }
         }
 
         private static Loot.LootCatalog.AffixDef Affix(string[] v)
