@@ -75,7 +75,7 @@ internal enum MarketplacePriceProblem { None, Missing, Digits, Bounds, Minimum }
 
 internal enum MarketplaceSort { Newest, PriceAscending, PriceDescending }
 
-internal enum MarketplaceTab { Buy, Sell, Listings, Deliveries, Browse, Claims, Market }
+internal enum MarketplaceTab { Buy, Sell, Listings, Deliveries, Browse = Buy, Claims = Deliveries, Market = Buy }
 
 internal enum MarketplaceTradeClaimKind { BuyerItem, SellerCoins, SellerReturn }
 
