@@ -286,7 +286,8 @@ namespace Beyond.Core
         Hard,
         Hell,
         BEYOND,
-        Story
+        // The plug-in's name for the unscaled native game (x1 health, x1 damage).
+        Story = Normal
     }
 
     /// <summary>Attack ids; ConclaveSoundTiming keeps 25 plan slots indexed by the value.</summary>

@@ -19,6 +19,7 @@ public class OdinChallengeTests
         Directory.Delete(folder, true);
         Assert.Contains("Allfather close hovering arrival selected site", shown);
         Assert.DoesNotContain("NullReferenceException", shown); // the Allfather made mid-frame is started before his first LateUpdate
+        Assert.DoesNotContain("ArgumentOutOfRangeException", shown); // his strikes on the player read his (unmanaged) Story difficulty as x1
         Assert.Contains("Highest clear\n  The Silent Aurora [14]", shown);
         Assert.Contains("\"result\": \"victory\"", receipt);
     }
