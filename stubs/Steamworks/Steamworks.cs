@@ -2,8 +2,9 @@
 // the global chat's lobbies and the marketplace's sign-in ticket.
 // Once initialised, one local user is signed in, with a steam id of its own; lobbies are plain
 // in-memory ones on this machine. An asynchronous call completes at once; its call result and the
-// events it raises reach their listeners when the game runs the callbacks (once a frame). No
-// application id is known and no web sign-in ticket is issued: only Steam's servers could verify one.
+// events it raises reach their listeners when the game runs the callbacks (once a frame). The client
+// runs the game's application id; a web sign-in ticket carries the signed-in user's steam id and the
+// identity it was asked for, for a sign-in service to read.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -241,6 +242,8 @@ namespace Steamworks
 
         internal static bool s_Initialized;
         internal static readonly CSteamID s_User = new CSteamID(76561197960265729UL);
+        internal static readonly AppId_t s_App = new AppId_t(892970);
+        internal static readonly HashSet<uint> s_Tickets = new HashSet<uint>();
         internal static readonly Dictionary<ulong, Lobby> s_Lobbies = new Dictionary<ulong, Lobby>();
         internal static readonly Dictionary<ulong, object> s_Results = new Dictionary<ulong, object>();
         private static readonly Queue<Action> s_Events = new Queue<Action>();
@@ -266,6 +269,8 @@ namespace Steamworks
         }
 
         internal static void Raise<T>(T data) where T : struct => s_Events.Enqueue(() => Callback<T>.Deliver(data));
+
+        internal static void RaiseWhile<T>(Func<bool> live, T data) where T : struct => s_Events.Enqueue(() => { if (live()) Callback<T>.Deliver(data); });
     }
 
     /// <summary>Waits for the result of one asynchronous call; its handler is called when the callbacks run after the call completed.</summary>
@@ -334,19 +339,30 @@ namespace Steamworks
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static CSteamID GetSteamID() => SteamAPI.s_Initialized ? SteamAPI.s_User : CSteamID.Nil;
 
-        /// <summary>Asks for a web sign-in ticket; refused (no Steam server here), so the handle is invalid.</summary>
+        /// <summary>Issues a web sign-in ticket: its handle now, and the ticket (the user's steam id, 8 bytes
+        /// little-endian, then the identity in UTF-8) at the next callbacks run, unless it was cancelled by then.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity) => HAuthTicket.Invalid;
+        public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity)
+        {
+            if (!SteamAPI.s_Initialized) return HAuthTicket.Invalid;
+            var handle = new HAuthTicket((uint)SteamAPI.NextId());
+            SteamAPI.s_Tickets.Add(handle.m_HAuthTicket);
+            byte[] ticket = BitConverter.GetBytes(SteamAPI.s_User.m_SteamID).Concat(System.Text.Encoding.UTF8.GetBytes(pchIdentity ?? "")).ToArray();
+            var response = new GetTicketForWebApiResponse_t { m_hAuthTicket = handle, m_eResult = EResult.k_EResultOK, m_cubTicket = ticket.Length, m_rgubTicket = new byte[2560] };
+            Array.Copy(ticket, response.m_rgubTicket, ticket.Length);
+            SteamAPI.RaiseWhile(() => SteamAPI.s_Tickets.Contains(handle.m_HAuthTicket), response);
+            return handle;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void CancelAuthTicket(HAuthTicket hAuthTicket) { }
+        public static void CancelAuthTicket(HAuthTicket hAuthTicket) => SteamAPI.s_Tickets.Remove(hAuthTicket.m_HAuthTicket);
     }
 
-    /// <summary>Steam utilities: no application id is known; a call is completed once its result is held.</summary>
+    /// <summary>Steam utilities: the running game's application id; a call is completed once its result is held.</summary>
     public static class SteamUtils
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static AppId_t GetAppID() => AppId_t.Invalid;
+        public static AppId_t GetAppID() => SteamAPI.s_Initialized ? SteamAPI.s_App : AppId_t.Invalid;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsAPICallCompleted(SteamAPICall_t hSteamAPICall, out bool pbFailed)
