@@ -76,7 +76,8 @@ namespace Valheiman.Api
     }
     public partial class Equipment
     {
-        public static int BackpackRows(Player player) { return default; }
+        // The equipment cells hold no place in the inventory's grid here, so the normal backpack is all of its rows.
+        public static int BackpackRows(Player player) { return player == null ? 0 : player.GetInventory().GetHeight(); }
         public static bool IsCellPosition(Player player, Vector2i cell) { return default; }
         public static bool On { get; set; }
         public static string HostedBy { get; set; }

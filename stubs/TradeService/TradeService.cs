@@ -28,7 +28,7 @@ public sealed class TradeServiceHost : IDisposable
     private const string Host = "trade-service.example";
     private sealed record Challenge(string PollToken, string Nonce, string Audience, string Account);
     private sealed record Session(ulong SteamId, DateTime Created, DateTime Expires);
-    private sealed class Account { public long Revision; public List<object> Listings = new(), Reservations = new(), Claims = new(), Transfers = new(); }
+    private sealed class Account { public long Revision = 0; public List<object> Listings = new(), Reservations = new(), Claims = new(), Transfers = new(); }
 
     private readonly string _generation = Guid.NewGuid().ToString("N");
     private readonly Dictionary<string, Challenge> _challenges = new();
