@@ -1893,7 +1893,7 @@ internal sealed class MarketplaceSession: IDisposable, IMarketplaceAccountTransp
 
         internal MarketplaceCard Card() => new(
             Id, Preview.Name, Preview.Description, 0L,
-            Eligible ? MarketplaceCardAction.List : MarketplaceCardAction.None,
+            Eligible ? MarketplaceCardAction.Sell : MarketplaceCardAction.View,
             Preview.Rarity, Preview.ItemType, Preview.Quality, Preview.Level, Preview.Stack);
     }
 

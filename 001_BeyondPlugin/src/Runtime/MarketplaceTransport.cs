@@ -67,7 +67,7 @@ internal enum MarketplaceAccountStep { Arm, Commit, Release, NativeDispositionCh
 /// </summary>
 internal enum MarketplaceAvailabilityFailure { Timeout, Transport, TemporaryHttp }
 
-internal enum MarketplaceCardAction { None, Buy, PayReservation, List, CancelListing, Collect, Cancel, Return, Sell, View }
+internal enum MarketplaceCardAction { None, Buy, PayReservation, List, CancelListing, Collect, Cancel, Return, Sell = List, View = None }
 
 internal enum MarketplaceFilter { All, Weapons, Armour, Accessories }
 
