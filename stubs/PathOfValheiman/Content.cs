@@ -103,6 +103,13 @@ namespace PassiveTree
             Jewels.Bases.Add(new Jewels.Kind { Id = "PT_Jewel", Name = "Jewel" });
             Loot.LootCatalog.Sources["dungeon-chest"] = new Loot.LootCatalog.TableDef { Lambda = 1f, Gear = 1f, Currency = 1f, Jewel = 1f };
             foreach (string row in WeaponAffixes) if (Loot.LootCatalog.Find(row.Split(' ')[0]) == null) Loot.LootCatalog.Affixes.Add(Affix(row.Split(' ')));
+            // The loot catalogue's supply currencies (uncut gems and the awakening chisel, single, open at every item level), and
+            // the runic alloys and glyphs: each of weight 100.
+            foreach (string name in ItemNames)
+                if (name.StartsWith("PT_GemUncut") || name == "PT_GemPatternChisel")
+                    Loot.LootCatalog.Currency.Add(new Loot.LootCatalog.CurrencyDef { Id = name, Weight = 100f, MinLevel = 1, MaxLevel = 100000, StackMin = 1, StackMax = 1 });
+                else if (name.StartsWith("PT_Alloy")) RunicCraft.Defs.Alloys.Add(new RunicCraft.AlloyDef { Id = name, Weight = 100f });
+                else if (name.StartsWith("PT_Glyph")) RunicCraft.Defs.Glyphs.Add(new RunicCraft.GlyphDef { Id = name, Weight = 100f });
             prefabs.Add(Creature("PT_Rungard", 6000f, 90f));
             prefabs.Add(Creature("PT_Morgrim", 8000f, 110f));
             prefabs.Add(Creature("PT_MistMother", 7000f, 100f));

@@ -25,8 +25,9 @@ namespace PassiveTree.Loot
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootSystem.Gate GateOf(PassiveTree.Loot.LootSystem.Group currency) { return default; }
         public static bool SpecialItems { get; set; }
         public static bool Disabled { get; set; }
-        public static bool Allows(PassiveTree.Loot.LootSystem.Group currency, string source) { return default; }
-        public static float CurrencyMultiplier { get; set; }
+        // Every loot group is allowed from every source unless the mod's loot is disabled.
+        public static bool Allows(PassiveTree.Loot.LootSystem.Group currency, string source) { return !Disabled; }
+        public static float CurrencyMultiplier { get; set; } = 1f;
         public static float DropRate { get; set; }
         public static float GemMultiplier { get; set; } = 1f;
     }
@@ -184,7 +185,8 @@ namespace PassiveTree.Loot
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyHere(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return context != null && currencyDef != null && context.Level >= currencyDef.MinLevel && (!currencyDef.Corrupted || context.Corrupted); }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return default; }
+        // A currency is open behind an open gate up to its top level.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static bool CurrencyOpen(PassiveTree.Loot.LootDrops.Context context, PassiveTree.Loot.LootSystem.Gate gate, PassiveTree.Loot.LootCatalog.CurrencyDef currencyDef) { return context != null && currencyDef != null && gate == PassiveTree.Loot.LootSystem.Gate.Open && context.Level <= currencyDef.MaxLevel; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static PassiveTree.Loot.LootDrops.Reward Entry(System.Collections.Generic.List<PassiveTree.Loot.LootCatalog.EntryDef> list, System.Random random, bool flag, float amount) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<UnityEngine.GameObject> GearCandidates(Player player, bool anyone = false) { return player == null && !anyone ? new List<GameObject>() : GearPool(player); }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Chest(Container c)
@@ -196,6 +198,8 @@ namespace PassiveTree.Loot
             foreach (ItemDrop.ItemData item in Materialize(ctx, Roll(ctx, rng), rng)) c.GetInventory().AddItem(item);
         }
         [MethodImpl(MethodImplOptions.NoInlining)] private static List<GameObject> GearPool(Player player) { return new List<GameObject>(); }
+        // A gear reward is one of the candidate prefabs, single.
+        [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward GearReward(PassiveTree.Loot.LootDrops.Context ctx, List<GameObject> pool, System.Random rng) { return pool == null || pool.Count == 0 || rng == null ? null : new PassiveTree.Loot.LootDrops.Reward { Prefab = pool[rng.Next(pool.Count)], Stack = 1, Gear = true }; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static PassiveTree.Loot.LootDrops.Reward JewelReward(PassiveTree.Loot.LootDrops.Context ctx, System.Random rng) { return null; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static bool TableAllows(PassiveTree.Loot.LootDrops.Context ctx, string id) { return true; }
         [MethodImpl(MethodImplOptions.NoInlining)] private static List<PassiveTree.Loot.LootCatalog.EntryDef> UniquePool(PassiveTree.Loot.LootDrops.Context ctx) { return new List<PassiveTree.Loot.LootCatalog.EntryDef>(); }

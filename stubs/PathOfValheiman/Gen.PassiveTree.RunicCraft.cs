@@ -9,8 +9,8 @@ namespace PassiveTree.RunicCraft
     public partial class Defs
     {
         public static bool Stockable(string item) { return Array.IndexOf(PassiveTree.ModContent.Stocked, item) >= 0; }
-        public static PassiveTree.RunicCraft.AlloyDef Alloy(string id) { return default; }
-        public static PassiveTree.RunicCraft.GlyphDef Glyph(string id) { return default; }
+        public static PassiveTree.RunicCraft.AlloyDef Alloy(string id) { return Alloys.Find(def => def.Id == id); }
+        public static PassiveTree.RunicCraft.GlyphDef Glyph(string id) { return Glyphs.Find(def => def.Id == id); }
         public static bool IsModifier(string @value) { return default; }
         public static List<PassiveTree.RunicCraft.GlyphDef> Glyphs { get; set; } = new List<PassiveTree.RunicCraft.GlyphDef>();
         public static List<PassiveTree.RunicCraft.AlloyDef> Alloys { get; set; } = new List<PassiveTree.RunicCraft.AlloyDef>();
@@ -20,7 +20,8 @@ namespace PassiveTree.RunicCraft
         public static bool IsScroll(string id) { return default; }
         public static bool Known(object gate, string scroll) { return default; }
         public static int LevelOf(object a0) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static float Chance(PassiveTree.Loot.LootDrops.Context context) { return default; }
+        // One drop in twenty carries a scroll, scaled by the currency multiplier.
+        [MethodImpl(MethodImplOptions.NoInlining)] public static float Chance(PassiveTree.Loot.LootDrops.Context context) { return context == null || PassiveTree.Loot.LootSystem.Disabled ? 0f : 0.05f * PassiveTree.Loot.LootSystem.CurrencyMultiplier; }
     }
     public partial class Anvil
     {
@@ -88,9 +89,12 @@ namespace PassiveTree.RunicCraft
     }
     public partial class GlyphLoot
     {
-        public static float Chance(PassiveTree.Loot.LootDrops.Context context) { return default; }
-        public static int Stage(PassiveTree.Loot.LootDrops.Context context) { return default; }
-        [MethodImpl(MethodImplOptions.NoInlining)] public static bool Open(PassiveTree.RunicCraft.GlyphDef glyphDef, int count, ref float amount) { return default; }
+        // One drop in ten carries a glyph, scaled by the currency multiplier.
+        public static float Chance(PassiveTree.Loot.LootDrops.Context context) { return context == null || PassiveTree.Loot.LootSystem.Disabled ? 0f : 0.1f * PassiveTree.Loot.LootSystem.CurrencyMultiplier; }
+        // The stage is the place of the level's biome in the game's progression (1 for Meadows).
+        public static int Stage(PassiveTree.Loot.LootDrops.Context context) { return context == null ? 0 : PassiveTree.BiomeLevels.Of(PassiveTree.BiomeLevels.BiomeAt(context.Level)); }
+        // Every glyph is open from the first stage on, at its weight.
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool Open(PassiveTree.RunicCraft.GlyphDef glyphDef, int count, ref float amount) { amount = glyphDef != null && count > 0 ? glyphDef.Weight : 0f; return amount > 0f; }
     }
     public partial class Enchants
     {
@@ -127,6 +131,7 @@ namespace PassiveTree.RunicCraft
     public partial class GlyphDef
     {
         public string Id { get; set; }
+        public float Weight { get; set; }
     }
     public partial class Anvil
     {

@@ -1,4 +1,5 @@
 using System.Linq;
+using Beyond.Api;
 using UnityEngine;
 using Xunit;
 
@@ -12,6 +13,7 @@ public class RefugeServiceTests
     public RefugeServiceTests(HostFixture host) => _host = host;
 
     private string Do(params string[] lines) => string.Join("\n", lines.SelectMany(_host.Type));
+    private static int Bank() => BeyondApi.TryGetBankBalance(out int bank) ? bank : -1;
     private static int Coins() => Player.m_localPlayer.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
     // The scene makes the refuge's services when the player arrives beside them: Ragn's shop lists
@@ -32,5 +34,23 @@ public class RefugeServiceTests
         Assert.Contains("Your purchase has been saved.", shop);
         Assert.Equal(160, carried - Coins());
         Assert.Contains("  Private Beyond Anvil\n  Private storage", anvil);
+    }
+
+    // The pavilion trader's store sells the required mod's supplies on its Crafting tab: the glyph page's glyph
+    // is paid from the bank and comes into the inventory.
+    [Fact]
+    public void StoreGlyphIsPaidFromTheBankIntoTheInventory()
+    {
+        Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
+        Do("click Travel to trader · 100 coins", "wait 15");
+        int bank = Bank(), carried = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots");
+        string page = Do("use Beyond Ruby pavilion trader", "click Crafting", "click >", "click >", "ui");
+        string bought = Do("click Glyph Three Knots", "click Buy", "wait 4");
+        int paid = bank - Bank(), gained = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots") - carried;
+        Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
+        Assert.Contains("  Glyph Three Knots\n  500", page);
+        Assert.Contains("Bought 1 Glyph Three Knots.", bought);
+        Assert.Equal(500, paid);
+        Assert.Equal(1, gained);
     }
 }
