@@ -45,7 +45,7 @@ public class RefugeServiceTests
         Do("click Travel to trader · 100 coins", "wait 15");
         int bank = Bank(), carried = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots");
         string page = Do("use Beyond Ruby pavilion trader", "click Crafting", "click >", "click >", "ui");
-        string bought = Do("click Glyph Three Knots", "click Buy", "wait 4");
+        string bought = Do("click Glyph Three Knots", "click Buy", "wait 4", "ui");
         int paid = bank - Bank(), gained = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots") - carried;
         Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
         Assert.Contains("  Glyph Three Knots\n  500", page);
