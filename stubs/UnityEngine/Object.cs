@@ -441,7 +441,7 @@ namespace UnityEngine
 
         private void RemoveFromRegistryWhileBuilding() => s_All.Remove(this);
 
-        // Points references held by cloned components at the cloned objects, as the engine does.
+        // Points references held by cloned components at the cloned objects, and gives their events no listeners, as the engine does.
         internal static void FixReferences(Dictionary<Object, Object> map)
         {
             foreach (Object o in new List<Object>(map.Values))
@@ -451,8 +451,9 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (!typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                         object value = f.GetValue(c);
+                        if (value is Events.UnityEventBase) f.SetValue(c, Activator.CreateInstance(value.GetType()));
+                        if (!typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                         if (value is Object ov && map.TryGetValue(ov, out Object replacement)) f.SetValue(c, replacement);
                     }
                 }

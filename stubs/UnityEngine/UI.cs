@@ -209,8 +209,11 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    // What a clone does not copy: the listeners added at run time.
+    public abstract class UnityEventBase { }
+
     // Listeners are called in the order they were added.
-    public class UnityEvent
+    public class UnityEvent : UnityEventBase
     {
         private readonly List<UnityAction> m_Listeners = new List<UnityAction>();
 
@@ -222,7 +225,7 @@ namespace UnityEngine.Events
         }
     }
 
-    public class UnityEvent<T0>
+    public class UnityEvent<T0> : UnityEventBase
     {
         private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
 
