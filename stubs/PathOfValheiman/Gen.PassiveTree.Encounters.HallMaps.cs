@@ -13,12 +13,12 @@ namespace PassiveTree.Encounters.HallMaps
         internal static readonly List<RoomDef> All = new List<RoomDef>();
         static HallMapDefs()
         {
-            foreach (int level in new[] { 1, 19, 43, 77, 97, 130, 181, 246 })
+            foreach (int level in PassiveTree.BiomeLevels.FirstLevels)
+            {
+                Heightmap.Biome biome = PassiveTree.BiomeLevels.BiomeAt(level);
                 foreach (string kind in new[] { "Barracks", "Vault" })
-                {
-                    Heightmap.Biome biome = PassiveTree.BiomeLevels.BiomeAt(level);
                     All.Add(new RoomDef { Id = "PoV_HallRoom_" + biome + "_" + kind, Biome = (int)biome, Type = kind, Unique = false, MinLevel = level });
-                }
+            }
         }
         public static PassiveTree.Encounters.HallMaps.RoomDef Get(string id) { return All.Find(room => room.Id == id); }
     }

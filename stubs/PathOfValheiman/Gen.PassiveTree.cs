@@ -217,12 +217,13 @@ namespace PassiveTree
     }
     public partial class BiomeLevels
     {
+        // Each biome's first level in the game's progression (the levels the plug-in pairs with each biome's floors).
+        internal static readonly int[] FirstLevels = { 1, 19, 43, 77, 97, 130, 181, 246 };
         [MethodImpl(MethodImplOptions.NoInlining)] public static Heightmap.Biome BiomeAt(int level)
         {
-            // The last biome whose first level the level reaches (the levels the plug-in pairs with each biome's floors).
-            int[] first = { 1, 19, 43, 77, 97, 130, 181, 246 };
+            // The last biome whose first level the level reaches.
             int rank = 0;
-            while (rank < first.Length && level >= first[rank]) rank++;
+            while (rank < FirstLevels.Length && level >= FirstLevels[rank]) rank++;
             foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome))) if (rank > 0 && Of(biome) == rank) return biome;
             return Heightmap.Biome.None;
         }
