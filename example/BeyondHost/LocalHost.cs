@@ -88,6 +88,7 @@ namespace BeyondHost
             PrefabManager.InvokeOnVanillaPrefabsAvailable();
             PrefabManager.InvokeOnPrefabsRegistered();
             ItemManager.InvokeOnItemsRegistered();
+            ZNet.instance.LoadWorld(); // the world's saved objects, from the save folder the plug-ins set
             // The character enters the world: its profile (its file, when there is one) is read onto the local player.
             Game.instance.GetPlayerProfile().Load();
             Game.instance.GetPlayerProfile().LoadPlayerData(Player.m_localPlayer);
@@ -265,6 +266,7 @@ namespace BeyondHost
         public void Dispose()
         {
             Game.instance?.SavePlayerProfile(true); // as on logout
+            ZNet.instance?.Shutdown(); // the world is saved
             if (_plugin != null) UnityEngine.Object.DestroyImmediate(_plugin);
             BepInEx.Logging.Logger.LineWritten -= _log.Add;
         }

@@ -277,10 +277,37 @@ public class ZNet : MonoBehaviour
     public bool InConnectingScreen() => m_inConnectingScreen;
     public bool IsAdmin(string hostName) => m_isServer;
     public bool LocalPlayerIsAdminOrHost() => m_isServer;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadWorld() { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void SaveWorld(bool sync) { }
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { }
-    public void Shutdown(bool save = true) { }
+    // As in the game, the world's save (worlds_local/<name>.db) keeps its persistent net objects (not the local player's own);
+    // loaded back with their ids, the local host owns them, and the active area gives them their objects again.
+    private static string WorldFile() => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "worlds_local", m_world.m_name + ".db");
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadWorld()
+    {
+        if (!File.Exists(WorldFile())) return;
+        var pkg = new ZPackage(File.ReadAllBytes(WorldFile()));
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var zdo = new ZDO();
+            zdo.Deserialize(pkg);
+            zdo.SetOwnerInternal(ZDOMan.GetSessionID());
+            ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
+            ZDOMan.instance.AddToSector(zdo, zdo.GetSector());
+        }
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveWorld(bool sync)
+    {
+        ZDOID own = Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
+        var kept = new List<ZDO>();
+        foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values) if (zdo.Persistent && zdo.m_uid != own) kept.Add(zdo);
+        var pkg = new ZPackage();
+        pkg.Write(kept.Count);
+        foreach (ZDO zdo in kept) zdo.Serialize(pkg);
+        Directory.CreateDirectory(Path.GetDirectoryName(WorldFile()));
+        File.WriteAllBytes(WorldFile(), pkg.GetArray());
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) => SaveWorld(sync);
+    public void Shutdown(bool save = true) { if (save) Save(true); }
 }
 
 // Routed calls between peers by uid; on this one machine a call meant for the local peer, the server (we are it)

@@ -25,15 +25,17 @@ public class RestartTests
     }
 
     // The trip's paid entry stays in the world's journal beside its admission, so the next start
-    // passes the journal's checks: Beyond is ready and the bank is as the trip left it.
+    // passes the journal's checks: Beyond is ready and the bank is as the trip left it. The world keeps
+    // the refuge's objects, so a second trip finds Ragn and opens his shop.
     [Fact]
     public void AfterATraderTripTheNextStartIsReadyWithTheBankKept()
     {
         string folder = Directory.CreateTempSubdirectory("beyond-restart-").FullName;
         Start(folder, false, "wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8",
             "click Travel to trader · 100 coins", "wait 15", "use mellarel.beyond.portal interaction", "wait 10");
-        string shown = Start(folder, false, "wait 5", "beyond_bank_add 10");
+        string shown = Start(folder, false, "wait 5", "beyond_bank_add 10", "key F8", "click Travel to trader · 100 coins", "wait 15", "use PoV_Ragn", "ui");
         Directory.Delete(folder, true);
         Assert.Contains("Added 10 coins. Beyond bank: 1,910.", shown);
+        Assert.Contains("[HallMapShop]", shown);
     }
 }
