@@ -12,8 +12,9 @@ namespace PassiveTree.Gems
     }
     public partial class GemItems
     {
-        public static bool IsUncut(string id) { return default; }
-        public static int RankForLevel(int level) { return default; }
+        public static bool IsUncut(string id) { return id != null && id.StartsWith("PT_GemUncut"); }
+        // An uncut gem's rank is the stage of its level's biome, from 1.
+        public static int RankForLevel(int level) { return Math.Max(1, PassiveTree.RunicCraft.GlyphLoot.Stage(new PassiveTree.Loot.LootDrops.Context { Level = level })); }
     }
     public partial class GemDef
     {

@@ -125,7 +125,7 @@ namespace PassiveTree.Loot
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public static System.Collections.Generic.List<ItemDrop.ItemData> Materialize(PassiveTree.Loot.LootDrops.Context ctx, System.Collections.Generic.List<PassiveTree.Loot.LootDrops.Reward> rewards, System.Random rng)
         {
-            // Each reward becomes an item of its prefab, in its stack size.
+            // Each reward becomes an item of its prefab, in its stack size, with the reward's data; an uncut gem has its level's rank.
             var items = new List<ItemDrop.ItemData>();
             if (rewards == null) return items;
             foreach (PassiveTree.Loot.LootDrops.Reward reward in rewards)
@@ -135,6 +135,8 @@ namespace PassiveTree.Loot
                 ItemDrop.ItemData item = drop.m_itemData.Clone();
                 item.m_dropPrefab = reward.Prefab;
                 item.m_stack = Math.Max(1, reward.Stack);
+                if (reward.Data != null) foreach (var pair in reward.Data) item.m_customData[pair.Key] = pair.Value;
+                if (PassiveTree.Gems.GemItems.IsUncut(reward.Prefab.name)) item.m_quality = PassiveTree.Gems.GemItems.RankForLevel(ctx.Level);
                 items.Add(item);
             }
             return items;

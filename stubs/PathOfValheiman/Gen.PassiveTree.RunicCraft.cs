@@ -17,9 +17,11 @@ namespace PassiveTree.RunicCraft
     }
     public partial class EnchantLoot
     {
-        public static bool IsScroll(string id) { return default; }
-        public static bool Known(object gate, string scroll) { return default; }
-        public static int LevelOf(object a0) { return default; }
+        public static bool IsScroll(string id) { return id == "PT_EnchantScroll"; }
+        // A themed scroll "theme:<theme>:<level>" is learned once the character's level of that theme reaches the scroll's.
+        public static bool Known(object gate, string scroll) { string[] v = scroll != null ? scroll.Split(':') : new string[0]; int level; return v.Length == 3 && v[0] == "theme" && int.TryParse(v[2], out level) && Enchants.Level(gate, new Enchants.Theme { Id = v[1] }) >= level; }
+        // Every two glyph stages raise the scroll level by one, from 1.
+        public static int LevelOf(int stage) { return Math.Max(1, (stage + 1) / 2); }
         // One drop in twenty carries a scroll, scaled by the currency multiplier.
         [MethodImpl(MethodImplOptions.NoInlining)] public static float Chance(PassiveTree.Loot.LootDrops.Context context) { return context == null || PassiveTree.Loot.LootSystem.Disabled ? 0f : 0.05f * PassiveTree.Loot.LootSystem.CurrencyMultiplier; }
     }
@@ -99,7 +101,8 @@ namespace PassiveTree.RunicCraft
     public partial class Enchants
     {
         public static System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme> Themes { get; set; } = new System.Collections.Generic.List<PassiveTree.RunicCraft.Enchants.Theme>();
-        public static int Level(object gate, PassiveTree.RunicCraft.Enchants.Theme theme) { return default; }
+        // The character's learned level of a theme is kept in its custom data, "pt.enchant.<theme>"; 0 when none.
+        public static int Level(object gate, PassiveTree.RunicCraft.Enchants.Theme theme) { Player p = gate as Player; string s; int level; return p != null && theme != null && p.m_customData.TryGetValue("pt.enchant." + theme.Id, out s) && int.TryParse(s, out level) ? level : 0; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool HasBossRows(string source) { return default; }
         [MethodImpl(MethodImplOptions.NoInlining)] public static bool Fits(ItemDrop.ItemData it) { return default; }
         public static List<PassiveTree.RunicCraft.Enchants.Row> Rows { get; set; } = new List<PassiveTree.RunicCraft.Enchants.Row>();

@@ -37,20 +37,26 @@ public class RefugeServiceTests
     }
 
     // The pavilion trader's store sells the required mod's supplies on its Crafting tab: the glyph page's glyph
-    // is paid from the bank and comes into the inventory.
+    // is paid from the bank and comes into the inventory, and with the Elder defeated so does a themed Enchant Scroll.
     [Fact]
     public void StoreGlyphIsPaidFromTheBankIntoTheInventory()
     {
-        Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
-        Do("click Travel to trader · 100 coins", "wait 15");
+        Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "spawn gd_king", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
+        Do("click Travel to trader · 200 coins", "wait 15");
         int bank = Bank(), carried = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots");
         string page = Do("use Beyond Ruby pavilion trader", "click Crafting", "click >", "click >", "ui");
         string bought = Do("click Glyph Three Knots", "click Buy", "wait 4", "ui");
         int paid = bank - Bank(), gained = Player.m_localPlayer.GetInventory().CountItems("Glyph Three Knots") - carried;
+        string scroll = Do("click >", "click >", "click >", "click >", "click >", "click Enchant Scroll", "click Buy", "wait 4", "ui");
+        int spent = bank - Bank();
+        var scrolls = Player.m_localPlayer.GetInventory().GetAllItems().Where(item => item.m_customData.ContainsKey("pt.scroll")).ToList();
         Do("key Escape", "use mellarel.beyond.portal interaction", "wait 10");
         Assert.Contains("  Glyph Three Knots\n  500", page);
         Assert.Contains("Bought 1 Glyph Three Knots.", bought);
         Assert.Equal(500, paid);
         Assert.Equal(1, gained);
+        Assert.Contains("Bought 1 Enchant Scroll.", scroll);
+        Assert.Equal(1500, spent);
+        Assert.StartsWith("theme:", Assert.Single(scrolls).m_customData["pt.scroll"]);
     }
 }
