@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BeyondHost;
 using Xunit;
 
@@ -28,6 +29,13 @@ public sealed class HostFixture : IDisposable
         var text = Host.Run(line).ToList();
         text.AddRange(Host.Log.Skip(before));
         return text;
+    }
+
+    /// <summary>Clicks the open menu's trader travel at the price it shows (it follows the bosses this shared world has seen fall), then waits for the refuge.</summary>
+    public void TravelToTrader()
+    {
+        Type("click " + Regex.Match(string.Join("\n", Type("ui")), @"Travel to trader · [\d,]+ coins").Value);
+        Type("wait 15");
     }
 
     public void Dispose()

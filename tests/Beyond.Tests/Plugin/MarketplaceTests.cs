@@ -40,7 +40,7 @@ public class MarketplaceTests
         try
         {
             Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
-            Do("click Travel to trader · 100 coins", "wait 15");
+            _host.TravelToTrader();
             Do("use Haldor");
             // The sign-in's notice stands until the page it reloads arrives, so the window is read each frame.
             var clock = Stopwatch.StartNew();

@@ -21,7 +21,7 @@ public class PrivateWorkshopTests
     private string Open()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
-        Do("click Travel to trader · 100 coins", "wait 15");
+        _host.TravelToTrader();
         return Do("use PT_RunicAnvil", "wait 2", "ui");
     }
 

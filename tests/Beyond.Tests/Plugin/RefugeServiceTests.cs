@@ -23,7 +23,7 @@ public class RefugeServiceTests
     public void RefugeServicesShowRagnsShopAndThePrivateAnvil()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
-        Do("click Travel to trader · 100 coins", "wait 15");
+        _host.TravelToTrader();
         Do("use Beyond Ruby pavilion trader", "click Withdraw 500", "key Escape");
         int carried = Coins();
         string shop = Do("use PoV_Ragn", "ui", "click Weapons", "wait 3", "ui", "click Close");

@@ -33,7 +33,7 @@ public class TrialFloorTests
     public void TraderTripFromTheMenuBuysFromTheBankAndReturns()
     {
         Do("wait 5", "beyond_unlockall", "spawn Eikthyr", "killall", "beyond_bank_add 2000", "wait 5", "key F8");
-        Do("click Travel to trader · 100 coins", "wait 15");
+        _host.TravelToTrader();
         Vector3 inside = Player.m_localPlayer.transform.position;
         string shop = Do("use Beyond Ruby pavilion trader", "wait 2", "ui", "click Runic Punch", "click Buy", "wait 3", "ui",
             "click Withdraw 500", "wait 3", "ui", "click Deposit 500", "wait 3", "ui");
