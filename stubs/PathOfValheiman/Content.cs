@@ -111,8 +111,12 @@ namespace PassiveTree
                 else if (name.StartsWith("PT_Alloy")) RunicCraft.Defs.Alloys.Add(new RunicCraft.AlloyDef { Id = name, Weight = 100f });
                 else if (name.StartsWith("PT_Glyph")) RunicCraft.Defs.Glyphs.Add(new RunicCraft.GlyphDef { Id = name, Weight = 100f });
             // Three enchantment themes, each with one row.
-            foreach (string id in new[] { "fire", "frost", "lightning" }) RunicCraft.Enchants.Rows.Add(new RunicCraft.Enchants.Row { Theme = new RunicCraft.Enchants.Theme { Id = id } });
-            foreach (RunicCraft.Enchants.Row row in RunicCraft.Enchants.Rows) RunicCraft.Enchants.Themes.Add(row.Theme);
+            foreach (string id in new[] { "fire", "frost", "lightning" })
+            {
+                var theme = new RunicCraft.Enchants.Theme { Id = id };
+                RunicCraft.Enchants.Themes.Add(theme);
+                RunicCraft.Enchants.Rows.Add(new RunicCraft.Enchants.Row { Theme = theme });
+            }
             prefabs.Add(Creature("PT_Rungard", 6000f, 90f));
             prefabs.Add(Creature("PT_Morgrim", 8000f, 110f));
             prefabs.Add(Creature("PT_MistMother", 7000f, 100f));

@@ -14,7 +14,7 @@ namespace PassiveTree.Gems
     {
         public static bool IsUncut(string id) { return id != null && id.StartsWith("PT_GemUncut"); }
         // An uncut gem's rank is the stage of its level's biome, from 1.
-        public static int RankForLevel(int level) { return Math.Max(1, PassiveTree.RunicCraft.GlyphLoot.Stage(new PassiveTree.Loot.LootDrops.Context { Level = level })); }
+        public static int RankForLevel(int level) { return Math.Max(1, PassiveTree.BiomeLevels.Of(PassiveTree.BiomeLevels.BiomeAt(level))); }
     }
     public partial class GemDef
     {
