@@ -96,7 +96,7 @@ namespace PassiveTree
     }
     public partial class RarityRoll
     {
-        public static float DamageFactor(int nativeLevel) { return default; }
+        public static float DamageFactor(int nativeLevel) { return 1f; } // no rolled rarity scales damage here
         [MethodImpl(MethodImplOptions.NoInlining)] public static float HealthFactor(Character character) { return 1f; } // no rolled rarity scales health here
         [MethodImpl(MethodImplOptions.NoInlining)] public static void Sync(Character c) {  }
         [MethodImpl(MethodImplOptions.NoInlining)] public static void RollStars(Character character, int count) {  }
@@ -105,7 +105,7 @@ namespace PassiveTree
     }
     public partial class BossStars
     {
-        public static float DamageFactor(int nativeLevel) { return default; }
+        public static float DamageFactor(int nativeLevel) { return 1f; } // no rolled rarity scales damage here
         /// <summary>Modifier ids the host config turned off for bosses.</summary>
         public static readonly HashSet<string> SilencedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static bool Silenced(string id) { return id != null && SilencedIds.Contains(id); }

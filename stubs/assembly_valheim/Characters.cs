@@ -100,6 +100,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman = new SEMan(this, m_nview);
         m_localMaxHealth = m_health;
         m_localHealth = m_health;
+        m_lookDir = transform.forward;
         if (m_nview != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -111,10 +112,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDestroy() => s_characters.Remove(this);
 
-    // Each frame the character steps along its move direction at its run, walk or plain speed, kept on the ground under it.
+    // Each frame the character turns toward its look direction at its (run) turn speed, and steps along its move direction
+    // at its run, walk or plain speed, kept on the ground under it.
     public void Update()
     {
-        if (m_moveDir == Vector3.zero || !CanMove()) return;
+        if (!CanMove()) return;
+        Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
+        float angle = look.sqrMagnitude > 0.0001f ? Quaternion.Angle(transform.rotation, Quaternion.LookRotation(look)) : 0f;
+        if (angle > 0.01f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(look), (m_run ? m_runTurnSpeed : m_turnSpeed) * Time.deltaTime / angle);
+        if (m_moveDir == Vector3.zero) return;
         Vector3 p = transform.position + m_moveDir * ((m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed) * Time.deltaTime);
         if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit ground, 2f, ~LayerMask.GetMask("character"), QueryTriggerInteraction.Ignore)) p.y = ground.point.y;
         transform.position = p;
