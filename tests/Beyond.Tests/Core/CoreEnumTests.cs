@@ -167,6 +167,26 @@ public class CoreEnumHostTests(Beyond.Tests.Plugin.HostFixture host)
         Assert.Equal(0, Count(ConclaveKind.Carrier));
     }
 
+    // The Sentry reaches its support (its roster name is the agent's healer) and the Zealot's blades run the agent's combo.
+    [Fact]
+    public void SentryHealsAndZealotsBlowLands()
+    {
+        var player = Player.m_localPlayer;
+        host.Type("beyond_conclave spawn sentry");
+        host.Type("beyond_conclave spawn zealot");
+        host.Type("wait 10");
+        float struck = player.GetHealth();
+        var zealot = UnityEngine.Object.FindObjectsOfType<Beyond.Plugin.World.ConclaveAgent>().First(a => a.Kind == ConclaveKind.Zealot).GetComponent<Character>();
+        zealot.SetHealth(zealot.GetMaxHealth() / 2);
+        host.Type("wait 2");
+        bool healed = zealot.GetHealth() > zealot.GetMaxHealth() / 2;
+        host.Type("beyond_conclave clear");
+        host.Type("wait 1");
+        player.SetHealth(player.GetMaxHealth());
+        Assert.True(healed);
+        Assert.True(struck < player.GetMaxHealth());
+    }
+
     // The numbered landscape places a hall's walls, floors and roof by the kinds its blueprint gives them.
     [Fact]
     public void HallBlueprintPartsAreTheKindsTheLandscapePlaces()
