@@ -321,7 +321,6 @@ namespace Beyond.Core
         // Attacks of the plug-in's larger Conclave roster, added after the 25 above so their
         // values stay fixed. ConclaveSoundTiming holds plans for the first 25 only.
         ArtilleryLob,
-        Bombardment,
         DockingHarvest,
         EarthPrison,
         ExplodeSelf,
@@ -357,6 +356,7 @@ namespace Beyond.Core
         ScytheReap = Spin,
         PhoenixDive = IonPair,
         SolsticeStrafe = Strafe,
+        Bombardment = Storm,
         FeedbackJudgment = Feedback,
         ImmortalJudge = CannonPair,
         OverloadJudgment = Overload,
