@@ -70,6 +70,7 @@ public class CommandTests
         Assert.True(Units() > 5, "units: " + Units());
         Type("beyond_conclave clear");
         Type("wait 1");
+        Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth()); // the first Zealots have struck the player
         Assert.Equal(0, Units());
     }
 
