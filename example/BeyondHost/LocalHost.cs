@@ -43,8 +43,9 @@ namespace BeyondHost
             world.AddComponent<global::Console>();
             world.AddComponent<SteamManager>(); // the game's Steam client, signed in as the local user
             Terminal.m_cheat = true;
-            // The local character enters the world from the game's Player prefab, carrying one plain weapon.
-            var player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            // The local character enters the world from the game's Player prefab, carrying one plain weapon; the game respawns it from the same prefab.
+            Game.instance.m_playerPrefab = ZNetScene.instance.GetPrefab("Player");
+            var player = UnityEngine.Object.Instantiate(Game.instance.m_playerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
             player.m_playerID = 1001;
             player.SetLocalPlayer();
             player.EquipItem(player.GetInventory().AddItem("SwordIron", 1, 1, 0, 1001, "Host"));

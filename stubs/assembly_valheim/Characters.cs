@@ -651,6 +651,7 @@ public class Player : Humanoid
     public void CreateTombStone()
     {
         if (m_inventory.NrOfItems() == 0 || m_tombstone == null) return;
+        UnequipAllItems();
         GameObject go = UnityEngine.Object.Instantiate(m_tombstone, GetCenterPoint(), transform.rotation);
         TombStone stone = go.GetComponent<TombStone>();
         Container c = go.GetComponent<Container>();
@@ -666,6 +667,11 @@ public class Player : Humanoid
         CreateTombStone();
         m_onDeath?.Invoke();
         if (Game.instance != null) Game.instance.GetPlayerProfile()?.m_playerStats?.IncrementDeaths();
+        if (Game.instance == null || m_localPlayer != this) return;
+        // The local character's death point and death pin mark where it fell, and the game respawns it after a delay.
+        Game.instance.GetPlayerProfile()?.SetDeathPoint(transform.position);
+        Minimap.instance?.AddPin(transform.position, Minimap.PinType.Death, "", true, false);
+        Game.instance.RequestRespawn(10f, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -673,7 +679,7 @@ public class Player : Humanoid
     {
         pkg.Write(29);
         pkg.Write(GetMaxHealth());
-        pkg.Write(GetHealth());
+        pkg.Write(IsDead() ? GetMaxHealth() : GetHealth()); // a dead character is saved as it respawns, at full health
         pkg.Write(m_stamina);
         pkg.Write(m_firstSpawn);
         pkg.Write(m_guardianPower ?? "");

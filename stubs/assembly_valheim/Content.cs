@@ -15,6 +15,7 @@ internal static class GameContent
     //   capsules: the plug-in's Rift body reserve for that source (radius at most half the height); others 0.5 x 2
     // boss <name> <defeat key>: that creature is a boss whose defeat sets the key
     // player <name> <radius> <height> <unarmed weapon>; npc <name> (a trader); piece <name>; chest <name>; armor <name>
+    // grave <name> <player>: the player's tombstone, a container of the player's inventory size
     // prop <name> <x> <y> <z> [<x>,<y>,<z> ...]: a piece with a plain box mesh and solid box of that size standing on its
     //   origin, and snap points at the listed positions; natural <name> <x> <y> <z>: the same without the piece (trees, rocks);
     //   an asset of the same name keeps that mesh
@@ -30,7 +31,7 @@ internal static class GameContent
     // zone <name>: the world's zone prefab, with its water volume and the volume's surface
     private static readonly string[] Rows =
     {
-        "player Player 0.5 2 PlayerUnarmed",
+        "player Player 0.5 2 PlayerUnarmed", "grave Player_tombstone Player",
         "creature Greyling 0.65 2.5", "creature Greydwarf 0.75 3", "creature Greydwarf_Elite 1.1 4",
         "creature Greydwarf_Shaman 0.85 3.5", "creature Greydwarf_Frozen 1 3.5", "creature Troll 1.5 8 troll_log_swing_h troll_log_swing_v troll_groundslam",
         "creature TrollFrost 4 27", "creature Bjorn 0.5 2", "creature Goblin 0.7 2.5 GoblinClub GoblinSword GoblinSpear",
@@ -154,7 +155,7 @@ internal static class GameContent
         _holder = new GameObject("GameContent");
         _holder.SetActive(false);
         // Weapons and items first, so the creatures that carry them find them.
-        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "fx", "stone", "zone", "creature", "player", "boss" })
+        foreach (string kind in new[] { "weapon", "weapons", "lightning", "items", "food", "armor", "piece", "prop", "natural", "chest", "npc", "model", "asset", "material", "fx", "stone", "zone", "creature", "player", "grave", "boss" })
             foreach (string row in Rows)
             {
                 string[] v = row.Split(' ');
@@ -288,6 +289,16 @@ internal static class GameContent
                 var surface = water.AddComponent<MeshRenderer>();
                 surface.sharedMaterial = Material("water_surface", "Custom/Water");
                 water.AddComponent<WaterVolume>().m_waterSurface = surface;
+                return go;
+            }
+            case "grave":
+            {
+                GameObject go = New(name);
+                go.AddComponent<TombStone>(); // what the player uses there, before its container
+                var grave = go.AddComponent<Container>();
+                grave.m_width = 8;
+                grave.m_height = 4;
+                Prefabs[v[2]].GetComponent<Player>().m_tombstone = go;
                 return go;
             }
             case "boss":

@@ -194,23 +194,38 @@ public class Game : MonoBehaviour
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
     public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate;
     public void Logout(bool save = true, bool changeToStartScene = true) { m_shuttingDown = true; }
-    public void RequestRespawn(float delay, bool afterDeath = false) { m_respawnAfterDeath = afterDeath; m_respawnWait = delay; }
+    private float m_respawnAt = -1f; // the game time a requested respawn's search starts; below 0 when none is requested
+    public void RequestRespawn(float delay, bool afterDeath = false) { m_respawnAfterDeath = afterDeath; m_respawnAt = Time.time + delay; m_respawnWait = 0f; }
 
+    // Once a requested respawn's delay is over, the spawn point is looked for each frame until it is found; the player spawns there.
+    public void Update()
+    {
+        if (m_respawnAt < 0f || Time.time < m_respawnAt || !FindSpawnPoint(out Vector3 point, out _, Time.deltaTime)) return;
+        m_respawnAt = -1f;
+        SpawnPlayer(point);
+    }
+
+    // The profile's custom spawn point, else the start temple's, on the ground.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
         usedLogoutPoint = false;
-        point = m_playerProfile != null && m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : Vector3.zero;
+        if (m_playerProfile != null && m_playerProfile.HaveCustomSpawnPoint()) { point = m_playerProfile.GetCustomSpawnPoint(); return true; }
+        ZoneSystem.instance.GetLocationIcon("StartTemple", out point);
+        point.y = ZoneSystem.instance.GetGroundHeight(point);
         return true;
     }
 
+    // A fresh local player from the player prefab, with the profile's character; the dead body it replaces leaves its character to the profile first.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         if (m_playerPrefab == null) return Player.m_localPlayer;
+        if (Player.m_localPlayer != null) { m_playerProfile.SavePlayerData(Player.m_localPlayer); ZNetScene.instance.Destroy(Player.m_localPlayer.gameObject); }
         GameObject go = UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
         player.SetLocalPlayer();
+        m_playerProfile.LoadPlayerData(player);
         m_firstSpawn = false;
         return player;
     }
