@@ -1,11 +1,12 @@
 using System.Linq;
 using Beyond.Plugin;
 using Beyond.Plugin.World;
+using UnityEngine;
 using Xunit;
 
 namespace Beyond.Tests.Plugin;
 
-/// <summary>The Early Rift opened from the menu, entered and left; the quest portal as far as the stand-ins let it go.</summary>
+/// <summary>The Early Rift opened from the menu, entered and left, and a death inside it; the quest portal as far as the stand-ins let it go.</summary>
 [Collection("host")]
 public class RiftAndQuestTests
 {
@@ -14,30 +15,71 @@ public class RiftAndQuestTests
 
     private string Type(string line) => string.Join("\n", _host.Type(line));
 
+    // The character has not defeated Yagluth: the host turns boss locks off, as the menu tells (the caller turns them back on).
+    private void EnterEarlyRift()
+    {
+        BeyondPlugin.Instance.Settings.LockFloorsBehindBossProgression.Value = false;
+        // The Rift's room kit is built in the background from the game's dungeon pieces, a little each frame.
+        for (int i = 0; i < 400 && !(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready); i++) _host.Host.Tick(50);
+        Assert.True(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready, RiftRoomSessionCache.WarmStatus + "; " + RiftCreatures.Status);
+        Type("beyond_bank_add 1000"); // the entry cost, paid on opening
+        Type("key F8");
+        Type("click Early · T0");
+        Assert.Contains("Astral Rift walk requested", Type("click Open Astral Rift"));
+        Type("wait 5");
+        Assert.Contains("Rift slot1 ready. Its entrance is open", Type("beyond_rift_walk_status"));
+        Assert.Contains("Joining the Astral Rift", Type("beyond_rift_enter"));
+        Type("wait 10");
+    }
+
     [Fact]
     public void EarlyRiftOpensFromTheMenuIsEnteredAndLeft()
     {
-        // The character has not defeated Yagluth: the host turns boss locks off, as the menu tells.
         var locks = BeyondPlugin.Instance.Settings.LockFloorsBehindBossProgression;
-        locks.Value = false;
         try
         {
-            // The Rift's room kit is built in the background from the game's dungeon pieces, a little each frame.
-            for (int i = 0; i < 400 && !(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready); i++) _host.Host.Tick(50);
-            Assert.True(RiftRoomSessionCache.WarmReady && RiftCreatures.Ready, RiftRoomSessionCache.WarmStatus + "; " + RiftCreatures.Status);
-            Type("beyond_bank_add 1000"); // the entry cost, paid on opening
-            Type("key F8");
-            Type("click Early · T0");
-            Assert.Contains("Astral Rift walk requested", Type("click Open Astral Rift"));
-            Type("wait 5");
-            Assert.Contains("Rift slot1 ready. Its entrance is open", Type("beyond_rift_walk_status"));
-            Assert.Contains("Joining the Astral Rift", Type("beyond_rift_enter"));
-            Type("wait 10");
+            EnterEarlyRift();
             var screen = _host.Type("ui");
             Assert.True(screen.Any(l => l.StartsWith("  ASTRAL RIFT ·") && l.EndsWith("ROOM 1")), string.Join("\n", screen));
             Assert.Contains("Returning to this character's saved outdoor entry position", Type("beyond_rift_exit"));
             Type("wait 5");
             Assert.Contains("Rift instances 0/4", Type("beyond_rift_walk_status"));
+        }
+        finally
+        {
+            if (BeyondPlugin.Instance.RiftWalk.HasMarker) Type("beyond_rift_exit");
+            locks.Value = true;
+        }
+    }
+
+    [Fact]
+    public void DeathInTheEarlyRiftLeavesTheGraveAndRespawnsAtItsReturnPoint()
+    {
+        var locks = BeyondPlugin.Instance.Settings.LockFloorsBehindBossProgression;
+        Vector3 entry = Player.m_localPlayer.transform.position;
+        try
+        {
+            EnterEarlyRift();
+            // A Rift creature's killing blow, through the game's damage path.
+            Player dead = Player.m_localPlayer;
+            Character creature = Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead())
+                .OrderBy(c => Vector3.Distance(c.transform.position, dead.transform.position)).First();
+            var hit = new HitData();
+            hit.m_damage.m_slash = 1000f;
+            hit.SetAttacker(creature);
+            dead.Damage(hit);
+            Assert.True(dead.IsDead());
+            Type("wait 20");
+            Player player = Player.m_localPlayer;
+            Assert.True(player != dead && !player.IsDead(), "no living player respawned");
+            Assert.True(Vector3.Distance(player.transform.position, entry) < 10f, "respawned at " + player.transform.position + ", entry " + entry);
+            TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Single();
+            Assert.True(Vector3.Distance(grave.transform.position, entry) < 10f, "grave at " + grave.transform.position);
+            Assert.True(grave.GetComponent<Container>().GetInventory().NrOfItems() > 0);
+            Assert.Contains("Rift instances 0/4", Type("beyond_rift_walk_status"));
+            Type("use Player_tombstone"); // the player takes the inventory back
+            Assert.Equal(0, grave.GetComponent<Container>().GetInventory().NrOfItems());
+            ZNetScene.instance.Destroy(grave.gameObject);
         }
         finally
         {
