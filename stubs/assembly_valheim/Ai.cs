@@ -190,6 +190,13 @@ public class MonsterAI : BaseAI
             return true;
         }
         MoveTo(dt, target, 1.5f, true);
+        // Facing its target, within its weapon's reach it starts its weapon's attack, at most once per attack interval.
+        m_character.SetLookDir(target - transform.position);
+        m_timeSinceAttacking += dt;
+        ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+        if (weapon != null && Vector3.Distance(target, transform.position) <= weapon.m_shared.m_aiAttackRange
+            && m_timeSinceAttacking >= (m_minAttackInterval > 0f ? m_minAttackInterval : 2f) && humanoid.StartAttack(m_targetCreature, false))
+            m_timeSinceAttacking = 0f;
         return true;
     }
 

@@ -375,11 +375,13 @@ public class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4); // each body its own, not its prefab's
     }
 
-    // A creature's owner puts its default items in its fresh inventory and equips them (the quest's player images start with their one sword).
+    // A creature's owner puts its default items and one of its random weapons in its fresh inventory and equips them (the quest's player images start with their one sword).
     public virtual void Start()
     {
         if (IsPlayer() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        foreach (GameObject prefab in m_defaultItems)
+        var items = new List<GameObject>(m_defaultItems);
+        if (m_randomWeapon.Length > 0) items.Add(m_randomWeapon[(int)(UnityEngine.Random.value * m_randomWeapon.Length * 0.9999f)]);
+        foreach (GameObject prefab in items)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) continue;
@@ -387,6 +389,13 @@ public class Humanoid : Character
             item.m_dropPrefab = prefab;
             if (m_inventory.AddItem(item)) EquipItem(item, false);
         }
+    }
+
+    // Each frame the current attack runs on to its hit.
+    public new void Update()
+    {
+        base.Update();
+        if (m_currentAttack != null && !IsDead()) m_currentAttack.Update(Time.deltaTime);
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -388,8 +388,10 @@ public class Attack
         return true;
     }
 
+    // The hit comes this long into the attack, where the game's attack animation fires its event.
+    private const float HitTime = 0.5f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update(float dt) { m_time += dt; }
+    public void Update(float dt) { m_time += dt; if (m_time >= HitTime && m_time - dt < HitTime) OnAttackTrigger(); }
     public bool IsDone() => m_wasTriggered;
     public bool CanStartChainAttack() => false;
     public void Stop() { m_wasTriggered = true; }
@@ -436,7 +438,7 @@ public class Attack
         if (hitAny && m_weapon != null) m_weapon.m_durability = Mathf.Max(0f, m_weapon.m_durability - WeaponDrain());
     }
 
-    // Characters the attacker may hurt within range and inside the given angle around the direction.
+    // Characters the attacker may hurt within range of their upright body and inside the given angle around the direction.
     private List<IDestructible> FindTargets(Vector3 origin, float range, Vector3 direction, float angle)
     {
         var result = new List<IDestructible>();
@@ -444,7 +446,8 @@ public class Attack
         {
             if (c == m_character || c.IsDead()) continue;
             if (!m_hitFriendly && !BaseAI.IsEnemy(m_character, c)) continue;
-            Vector3 to = c.GetCenterPoint() - origin;
+            Vector3 foot = c.transform.position;
+            Vector3 to = new Vector3(foot.x, Mathf.Clamp(origin.y, foot.y, foot.y + c.GetHeight()), foot.z) - origin;
             if (to.magnitude > range + c.GetRadius()) continue;
             if (angle < 360f && to.sqrMagnitude > 0.0001f && Vector3.Angle(direction, to) > angle / 2f) continue;
             result.Add(c);

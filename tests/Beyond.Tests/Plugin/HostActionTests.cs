@@ -17,4 +17,18 @@ public class HostActionTests
         Assert.Contains("[Beyond presentation]", screen);
         Assert.Contains("  Settings", screen);
     }
+
+    // A game creature spawned beside the player runs up and strikes; the player's health is given back after.
+    [Fact]
+    public void SpawnedTrollStrikesThePlayer()
+    {
+        Player player = Player.m_localPlayer;
+        float health = player.GetHealth();
+        _host.Type("spawn Troll");
+        _host.Type("wait 3");
+        float struck = player.GetHealth();
+        _host.Type("killall");
+        player.SetHealth(health);
+        Assert.True(struck < health, "health " + health + " -> " + struck);
+    }
 }

@@ -48,8 +48,9 @@ public class TabletFloorTests
     public void FloorZeroBehindTheTabletDigestRunsFromTheMenuToItsReward() => BehindTheTabletCheck(() =>
     {
         int before = Balance();
-        string shown = Do("wait 5", "key F8", "click Trial [0]", "click Open portal", "wait 5",
-            "use mellarel.beyond.portal interaction", "wait 10", "ui", "wait 125", "killall", "wait 10", "ui");
+        // The Trial's creatures strike, so the player clears them while the survival timer runs.
+        string shown = Do("wait 5", "key F8", "click Trial [0]", "click Open portal", "wait 5", "use mellarel.beyond.portal interaction", "wait 10", "ui")
+            + Do(Enumerable.Repeat(new[] { "killall", "wait 2" }, 63).SelectMany(step => step).ToArray()) + Do("killall", "wait 10", "ui");
         Assert.Contains("THE GATE IS OPEN", shown);
         Assert.Contains("Floor complete! 200 coins banked.", shown);
         Assert.Equal(before + 200, Balance());
