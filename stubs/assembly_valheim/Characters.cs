@@ -100,6 +100,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman = new SEMan(this, m_nview);
         m_localMaxHealth = m_health;
         m_localHealth = m_health;
+        m_lookDir = transform.forward;
         if (m_nview != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -111,10 +112,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDestroy() => s_characters.Remove(this);
 
-    // Each frame the character steps along its move direction at its run, walk or plain speed, kept on the ground under it.
+    // Each frame the character turns toward its look direction at its (run) turn speed, and steps along its move direction
+    // at its run, walk or plain speed, kept on the ground under it.
     public void Update()
     {
-        if (m_moveDir == Vector3.zero || !CanMove()) return;
+        if (!CanMove()) return;
+        Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
+        float angle = look.sqrMagnitude > 0.0001f ? Quaternion.Angle(transform.rotation, Quaternion.LookRotation(look)) : 0f;
+        if (angle > 0.01f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(look), (m_run ? m_runTurnSpeed : m_turnSpeed) * Time.deltaTime / angle);
+        if (m_moveDir == Vector3.zero) return;
         Vector3 p = transform.position + m_moveDir * ((m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed) * Time.deltaTime);
         if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit ground, 2f, ~LayerMask.GetMask("character"), QueryTriggerInteraction.Ignore)) p.y = ground.point.y;
         transform.position = p;
@@ -369,11 +375,13 @@ public class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4); // each body its own, not its prefab's
     }
 
-    // A creature's owner puts its default items in its fresh inventory and equips them (the quest's player images start with their one sword).
+    // A creature's owner puts its default items and one of its random weapons in its fresh inventory and equips them (the quest's player images start with their one sword).
     public virtual void Start()
     {
         if (IsPlayer() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        foreach (GameObject prefab in m_defaultItems)
+        var items = new List<GameObject>(m_defaultItems);
+        if (m_randomWeapon.Length > 0) items.Add(m_randomWeapon[(int)(UnityEngine.Random.value * m_randomWeapon.Length * 0.9999f)]);
+        foreach (GameObject prefab in items)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) continue;
@@ -381,6 +389,13 @@ public class Humanoid : Character
             item.m_dropPrefab = prefab;
             if (m_inventory.AddItem(item)) EquipItem(item, false);
         }
+    }
+
+    // Each frame the current attack runs on to its hit.
+    public new void Update()
+    {
+        base.Update();
+        if (m_currentAttack != null && !IsDead()) m_currentAttack.Update(Time.deltaTime);
     }
 
     public Inventory GetInventory() => m_inventory;
