@@ -60,15 +60,12 @@ public class RiftAndQuestTests
         try
         {
             EnterEarlyRift();
-            // A Rift creature's killing blow, through the game's damage path.
+            // A creature met in the Rift strikes until the player dies; the game's killall then clears it by the body.
             Player dead = Player.m_localPlayer;
-            Character creature = Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.IsDead())
-                .OrderBy(c => Vector3.Distance(c.transform.position, dead.transform.position)).First();
-            var hit = new HitData();
-            hit.m_damage.m_slash = 1000f;
-            hit.SetAttacker(creature);
-            dead.Damage(hit);
-            Assert.True(dead.IsDead());
+            Type("spawn Greydwarf");
+            for (int i = 0; i < 12 && !dead.IsDead(); i++) Type("wait 5");
+            Assert.True(dead.IsDead(), "the player lives with " + dead.GetHealth() + " health");
+            Type("killall");
             Type("wait 20");
             Player player = Player.m_localPlayer;
             Assert.True(player != dead && !player.IsDead(), "no living player respawned");
