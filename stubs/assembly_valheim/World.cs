@@ -177,6 +177,7 @@ public class Game : MonoBehaviour
     public float m_respawnWait;
     public bool m_respawnAfterDeath;
     public float m_respawnLoadDuration = 8f;
+    private float m_respawnAt = -1f; // the game time a requested respawn's search starts; below 0 when none is requested
     public PlayerProfile m_playerProfile;
     public bool m_shuttingDown;
     public bool m_inIntro;
@@ -194,7 +195,6 @@ public class Game : MonoBehaviour
     public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
     public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate;
     public void Logout(bool save = true, bool changeToStartScene = true) { m_shuttingDown = true; }
-    private float m_respawnAt = -1f; // the game time a requested respawn's search starts; below 0 when none is requested
     public void RequestRespawn(float delay, bool afterDeath = false) { m_respawnAfterDeath = afterDeath; m_respawnAt = Time.time + delay; m_respawnWait = 0f; }
 
     // Once a requested respawn's delay is over, the spawn point is looked for each frame until it is found; the player spawns there.
