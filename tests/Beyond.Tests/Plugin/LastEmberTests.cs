@@ -38,8 +38,10 @@ public class LastEmberTests
     public void ChapterThreeBalrogFallsAfterItsTwoMirrorPhases() => BehindTheCaveTrollDigest(() =>
     {
         Assert.Contains("Quest Balrog allocated", Do("wait 5", "the_last_ember_3", "wait 60"));
-        Assert.Contains("Quest Balrog party health committed", Do("goto -2048 -2028 14002", "wait 25"));
-        string fight = Do(Enumerable.Repeat(new[] { "killenemies", "wait 5" }, 5).SelectMany(step => step).ToArray());
+        // The Balrog and the player's images strike, so from the bridge start the player keeps clearing them until it falls.
+        string fight = Do("goto -2048 -2028 14002");
+        for (int i = 0; i < 25 && !fight.Contains("Quest Balrog actual native death"); i++) fight += Do("killenemies", "wait 2");
+        Assert.Contains("Quest Balrog party health committed", fight);
         Assert.Contains("mirror phase 2", fight);
         Assert.Contains("Quest Balrog actual native death", fight);
         Assert.Contains("The Balrog has fallen. The forge seal is broken.", Do("ui"));

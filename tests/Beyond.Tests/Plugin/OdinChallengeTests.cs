@@ -14,7 +14,8 @@ public class OdinChallengeTests
     public void InsultingThePriestBringsTheAllfatherWhoseSurrenderCreditsFloorFourteen()
     {
         string folder = Directory.CreateTempSubdirectory("beyond-odin-").FullName;
-        string shown = RestartTests.Start(folder, true, "wait 5", "use Beyond Allfather priest", "wait 40", "killall", "wait 25", "key F8", "ui");
+        // His first strike, some 35 s after the insult, would kill the player: the player brings him down before it.
+        string shown = RestartTests.Start(folder, true, "wait 5", "use Beyond Allfather priest", "wait 30", "killall", "wait 25", "key F8", "ui");
         string receipt = File.ReadAllText(Directory.GetFiles(folder, "odin-challenge.json", SearchOption.AllDirectories).Single());
         Directory.Delete(folder, true);
         Assert.Contains("Allfather close hovering arrival selected site", shown);
