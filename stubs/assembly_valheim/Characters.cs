@@ -118,8 +118,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     {
         if (!CanMove()) return;
         Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
-        float angle = look.sqrMagnitude > 0.0001f ? Quaternion.Angle(transform.rotation, Quaternion.LookRotation(look)) : 0f;
-        if (angle > 0.01f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(look), (m_run ? m_runTurnSpeed : m_turnSpeed) * Time.deltaTime / angle);
+        if (look.sqrMagnitude > 0.0001f)
+        {
+            Quaternion facing = Quaternion.LookRotation(look);
+            float angle = Quaternion.Angle(transform.rotation, facing);
+            if (angle > 0.01f) transform.rotation = Quaternion.Slerp(transform.rotation, facing, (m_run ? m_runTurnSpeed : m_turnSpeed) * Time.deltaTime / angle);
+        }
         if (m_moveDir == Vector3.zero) return;
         Vector3 p = transform.position + m_moveDir * ((m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed) * Time.deltaTime);
         if (Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit ground, 2f, ~LayerMask.GetMask("character"), QueryTriggerInteraction.Ignore)) p.y = ground.point.y;
