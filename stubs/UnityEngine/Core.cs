@@ -200,5 +200,6 @@ namespace UnityEngine
         RightCommand = 309,
         LeftCommand = 310,
         AltGr = 313,
+        Mouse0 = 323,
     }
 }

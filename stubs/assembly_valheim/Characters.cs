@@ -609,8 +609,16 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>();
     }
 
-    // The local player takes the defeat keys its world queued as keys of its own.
-    public void Update() { if (m_localPlayer != this) return; foreach (string key in m_addUniqueKeyQueue) AddUniqueKey(key); m_addUniqueKeyQueue.Clear(); }
+    // The local player takes the defeat keys its world queued as keys of its own; on the attack button, with no build tool in hand,
+    // it starts its weapon's attack, and its body turns and its attack runs on as a humanoid's.
+    public new void Update()
+    {
+        if (m_localPlayer != this) return;
+        foreach (string key in m_addUniqueKeyQueue) AddUniqueKey(key);
+        m_addUniqueKeyQueue.Clear();
+        if (ZInput.GetButtonDown("Attack") && GetRightItem()?.m_shared.m_buildPieces == null) StartAttack(null, false);
+        base.Update();
+    }
 
     public override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
 
@@ -739,6 +747,7 @@ public class Player : Humanoid
         m_teleporting = false;
         transform.position = pos;
         transform.rotation = rot;
+        m_lookDir = rot * Vector3.forward;
         return true;
     }
 

@@ -142,11 +142,12 @@ public class Localization
 public static class ZInput
 {
     public static readonly HashSet<string> s_down = new HashSet<string>();
-    // The buttons the plug-in reads that the game binds to keys, on their default keys.
+    // The buttons the plug-in and the player read that the game binds to keys, on their default keys.
     public static readonly Dictionary<string, KeyCode> s_keys = new Dictionary<string, KeyCode>
     {
         ["Map"] = KeyCode.M, ["Inventory"] = KeyCode.Tab, ["Use"] = KeyCode.E,
         ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D,
+        ["Attack"] = KeyCode.Mouse0,
     };
     public static bool VirtualKeyboardOpen;
     public static bool GetButtonDown(string name) => s_down.Contains(name) || s_keys.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -79,6 +80,17 @@ public class CommandTests
     {
         Assert.StartsWith("No mirror encounter.", Type("beyond_mirror status"));
         Assert.StartsWith("Use the dedicated copied-save development profile", Type("beyond_mirror start"));
+    }
+
+    // On copied saves the reflection, 2 m in front of the player, falls to the player's sword, swung on the attack button (the left mouse button).
+    [Fact]
+    public void MirrorReflectionFallsToThePlayersSword()
+    {
+        string folder = Directory.CreateTempSubdirectory("beyond-mirror-").FullName;
+        string[] swings = Enumerable.Repeat(new[] { "key Mouse0", "wait 0.5" }, 14).SelectMany(l => l).ToArray();
+        string shown = RestartTests.Start(folder, false, [ "beyond_mirror start", "wait 3", .. swings, "beyond_mirror status" ]);
+        Directory.Delete(folder, true);
+        Assert.Contains("> beyond_mirror status\nAll reflections defeated.", shown);
     }
 
     [Fact]
