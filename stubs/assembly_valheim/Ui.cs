@@ -492,10 +492,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (zdo == null) return;
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
-        string data = pkg.GetBase64();
+        byte[] data = pkg.GetArray();
         zdo.Set(ZDOVars.s_items, data);
         m_lastRevision = zdo.DataRevision;
-        m_lastDataString = data;
+        m_lastDataString = Convert.ToBase64String(data);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -503,10 +503,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         if (zdo == null || zdo.DataRevision == m_lastRevision) return false;
-        string data = zdo.GetString(ZDOVars.s_items, "");
+        byte[] bytes = zdo.GetByteArray(ZDOVars.s_items);
+        string data = bytes == null ? "" : Convert.ToBase64String(bytes);
         if (string.IsNullOrEmpty(data) || data == m_lastDataString) return true;
         m_loading = true;
-        m_inventory.Load(new ZPackage(data));
+        m_inventory.Load(new ZPackage(bytes));
         m_loading = false;
         m_lastRevision = zdo.DataRevision;
         m_lastDataString = data;

@@ -154,7 +154,7 @@ internal sealed partial class RiftWalkService : IDisposable
                     s.Run, frozen.RoomId);
                 journal.Append("continuous-room", new
                 {
-                    lease = s.Run, room = frozen.RoomId, plan = frozen.Encounters.ContentHash,
+                    expedition = s.Run, logicalRoom = frozen.RoomId, plan = frozen.Encounters.ContentHash,
                     layout = frozen.Layout.ContentHash, requested = frozen.Density.RequestedOrdinary,
                     supported = frozen.Density.PlannedOrdinary,
                     healthFactor = frozen.Density.CompactHealthFactor,

@@ -303,13 +303,12 @@ internal sealed partial class TrialHost : IDisposable
     private void TrimCommerce(string character)
     {
         TrimClearRewards();
-        // At most four done and confirmed operations of the listed sources are removed per call ("rift:" only
-        // for entries and refunds); a journaled clear's payment or credit stays, and so do trader payments,
-        // which the admission retirement removes with their admission.
+        // At most four done and confirmed operations of the listed sources are removed per call; a Rift's entry
+        // and refund stay as its run's receipts, which the closed run's retirement removes. A journaled clear's
+        // payment or credit stays, and so do trader payments, which the admission retirement removes with their admission.
         foreach (var operation in _journal.Data.commerce.Where(o => o.character == character && !RetainClearCommerce(o) &&
                  o.state == "done" && o.confirmed && (new[] { "trial:", "slot:", "arena:", "dismiss:", "fortune:", "runechest:",
-                     "anvil:", "rift:riftkey:", "auricbounty:", "rift:boss:", "rift:clear:", "auric:" }.Any(p => o.source.StartsWith(p, StringComparison.Ordinal)) ||
-                  o.source.StartsWith("rift:", StringComparison.Ordinal) && (o.kind == "entry" || o.kind == "refund")))
+                     "anvil:", "rift:riftkey:", "auricbounty:", "rift:boss:", "rift:clear:", "auric:" }.Any(p => o.source.StartsWith(p, StringComparison.Ordinal))))
                  .ToArray().Take(4))
         {
             // Bounty operations stay until the realm reports them retired; a missing realm keeps

@@ -1,4 +1,5 @@
 using System.Linq;
+using Beyond.Api;
 using Beyond.Plugin;
 using Beyond.Plugin.World;
 using UnityEngine;
@@ -6,7 +7,7 @@ using Xunit;
 
 namespace Beyond.Tests.Plugin;
 
-/// <summary>The Early Rift opened from the menu, entered and left, and a death inside it; the quest portal as far as the stand-ins let it go.</summary>
+/// <summary>The Early Rift opened from the menu, entered and left, walked to its first boss, and a death inside it; the quest portal as far as the stand-ins let it go.</summary>
 [Collection("host")]
 public class RiftAndQuestTests
 {
@@ -44,6 +45,44 @@ public class RiftAndQuestTests
             Assert.Contains("Returning to this character's saved outdoor entry position", Type("beyond_rift_exit"));
             Type("wait 5");
             Assert.Contains("Rift instances 0/4", Type("beyond_rift_walk_status"));
+        }
+        finally
+        {
+            if (BeyondPlugin.Instance.RiftWalk.HasMarker) Type("beyond_rift_exit");
+            locks.Value = true;
+        }
+    }
+
+    [Fact]
+    public void EarlyRiftWalksPastItsSupplyChestToItsFirstBossPayout()
+    {
+        var locks = BeyondPlugin.Instance.Settings.LockFloorsBehindBossProgression;
+        try
+        {
+            EnterEarlyRift();
+            Assert.True(BeyondApi.TryGetBankBalance(out int paid));
+            // The rooms lie on a 72 m grid: the player clears each and moves on to the next one's centre, through room 5's branch to the supplies.
+            void Clear(int x, int z) { Type($"goto {x} {z} 14002"); Type("wait 3"); Type("killall"); }
+            Type("killall"); // the entry room's creatures
+            Clear(-2624, -2480); Clear(-2624, -2552); Clear(-2624, -2624); Clear(-2552, -2624); Clear(-2552, -2696);
+            Type("goto -2552 -2768 14002");
+            Inventory supplies = UnityEngine.Object.FindObjectsOfType<RiftSupplyChest>().Single().GetComponent<Container>().GetInventory();
+            Assert.NotEqual(0, supplies.NrOfItems());
+            Type("use Beyond_RiftSupplyChest");
+            Type("click Take all");
+            Assert.Equal(0, supplies.NrOfItems());
+            Type("key Escape");
+            Clear(-2480, -2624); Clear(-2408, -2624); Clear(-2336, -2624); Clear(-2336, -2552);
+            // Entering room 10 chooses its boss; the player steps back to room 9 so as not to stand on the boss's pad.
+            Type("goto -2264 -2552 14002");
+            Type("wait 3");
+            Type("goto -2336 -2552 14002");
+            Type("wait 3");
+            Type("killall");
+            string screen = "";
+            for (int i = 0; i < 5 && !screen.Contains("Floor complete!"); i++) screen = Type("wait 2") + Type("ui");
+            Assert.Contains("Floor complete! 1000 coins banked.", screen);
+            Assert.True(BeyondApi.TryGetBankBalance(out int bank) && bank == paid + 1000, "bank " + bank + ", after the fee " + paid);
         }
         finally
         {
