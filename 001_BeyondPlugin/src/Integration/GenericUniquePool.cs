@@ -45,7 +45,7 @@ namespace Beyond.Plugin.Integration
             // catalog entry takes precedence over the global weight.
             foreach (Jewels.Kind jewel in Jewels.All)
             {
-                if (!LootCatalog.Uniques.Exists(entry => entry.Id == jewel.Id))
+                if (!LootCatalog.Uniques.Exists(entry => entry != null && entry.Id == jewel.Id))
                 {
                     Add(jewel.Id, jewel.GlobalWeight, candidates);
                 }
@@ -53,7 +53,7 @@ namespace Beyond.Plugin.Integration
 
             foreach (Belts.Kind belt in Belts.All)
             {
-                if (belt.Unique && !LootCatalog.Uniques.Exists(entry => entry.Id == belt.Id))
+                if (belt.Unique && !LootCatalog.Uniques.Exists(entry => entry != null && entry.Id == belt.Id))
                 {
                     Add(belt.Id, belt.GlobalWeight, candidates);
                 }
