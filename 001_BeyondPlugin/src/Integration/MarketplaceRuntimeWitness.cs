@@ -155,8 +155,8 @@ namespace Beyond.Plugin.Integration {
               !portableRows.TryGetValue(prefab, out JObject? expected) ||
               (string?)expected["fingerprint"] != portable ||
               (prefab == Heart || prefab == Faces ?
-                  runtimeValue == captureValue :
-                  runtimeValue != captureValue) ||
+                  runtimeValue != captureValue :
+                  runtimeValue == captureValue) ||
               !result.TryAdd(prefab, (portable, runtimeValue))) {
             throw Bad();
           }
