@@ -122,7 +122,7 @@ internal static class NativeUniqueRewards
             if (best.Any(value => ProphecyLuckyRules.Direction(value.Stat) == 0)) continue;
             // Steps between tier min and max, e.g. min 10, max 20, step 2.5 gives 4 and candidate
             // rolls 10, 12.5 … 20.
-            var steps = Mathf.Max(0, Mathf.RoundToInt((tier.Max - tier.Min) / tier.Step));
+            var steps = Mathf.Max(0, Mathf.FloorToInt((tier.Max - tier.Min) / tier.Step + 0.0001f));
             for (var attempt = 1; attempt < candidates; ++attempt)
             {
                 var rolled = tier.Min + tier.Step * rng.Next(0, steps + 1);
