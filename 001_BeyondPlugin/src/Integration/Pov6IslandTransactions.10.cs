@@ -204,6 +204,8 @@ namespace Beyond.Plugin.Integration
                 evidence[name] = actor.GetString(name, "");
             evidence["wandDone"] = actor.GetBool("pt.wand.done", false);
             evidence["wandChoice"] = actor.GetInt("pt.wand.choice", 0);
+            // Reparsed so values carry the same types they have when read back from disk.
+            evidence = JsonConvert.DeserializeObject<JObject>(evidence.ToString(Formatting.None), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, MetadataPropertyHandling = MetadataPropertyHandling.Ignore, MaxDepth = 32 })!;
             // The snapshot is named by the hash of its own compact JSON. An unchanged actor
             // rewrites nothing, and a changed one gets a separate file instead of a conflict.
             var nativeHash = Hash(evidence.ToString(Formatting.None));

@@ -230,6 +230,8 @@ namespace Beyond.Plugin.Integration
                 native[key] = actor.GetString(key, "");
             native["wandDone"] = actor.GetBool("pt.wand.done", false);
             native["wandChoice"] = actor.GetInt("pt.wand.choice", 0);
+            // Reparsed so values carry the same types they have when read back from disk.
+            native = JsonConvert.DeserializeObject<JObject>(native.ToString(Formatting.None), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None, MetadataPropertyHandling = MetadataPropertyHandling.Ignore, MaxDepth = 32 });
             string nativeHash = Hash(native.ToString(Formatting.None));
             WriteExactOnce(Path.Combine(ResetDirectory, "native-originals", nativeHash + ".json"), native);
             // Anchors carry no legacy host state, so only their snapshot is archived.
