@@ -155,7 +155,11 @@ internal static partial class Pov6IslandTransactions
             newestDone = File.Exists(done);
             if (newestDone) RequireLayoutDone(done, newest);
         }
-        if (newestFolder == "layoutRuby20") return ApplyServiceLayout(actor, at, rotation, "layoutRuby20", 20);
+        if (newestFolder == "layoutRuby20")
+        {
+            ReadLayoutPose(newest!["target"]!, out Vector3 rubyTarget, out Quaternion rubyRotation);
+            return ApplyServiceLayout(actor, rubyTarget, rubyRotation, "layoutRuby20", 20);
+        }
         // An actor tagged with layout 20 but with no layoutRuby20 intent on disk means the record
         // was lost, and replaying layout69 or layout71 would move it backwards.
         if (actor.GetInt("mellarel.beyond.pov6.island.layout", 0) == 20) throw new InvalidDataException("The gambler's corner original is missing; no old layout was replayed.");

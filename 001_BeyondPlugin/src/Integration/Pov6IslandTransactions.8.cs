@@ -104,7 +104,11 @@ namespace Beyond.Plugin.Integration
 
             // A Ruby20 intent is always resumed with its own retained target, whatever pose was
             // passed in.
-            if (priorName == "layoutRuby20") return ApplyServiceLayout(actor, at, rotation, "layoutRuby20", 20);
+            if (priorName == "layoutRuby20")
+            {
+                ReadLayoutPose(priorIntent["target"], out Vector3 rubyAt, out Quaternion rubyRotation);
+                return ApplyServiceLayout(actor, rubyAt, rubyRotation, "layoutRuby20", 20);
+            }
             // A marker of 20 without a retained layoutRuby20 intent means the gambler's corner
             // result exists but its original does not. Replaying 69 or 71 here would move the
             // actor back to an older corner, so the move is refused.
