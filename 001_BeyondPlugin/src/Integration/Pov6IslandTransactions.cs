@@ -253,7 +253,7 @@ namespace Beyond.Plugin.Integration
             // they do not block readiness.
             if (!Active(service)) { return new IslandServiceAvailability(true, false, false); }
             // Waiting counts as available, but only the ready phase sets Ready.
-            bool available = prepared && !quarantined && currentActor && phase is "ready" or "waiting";
+            bool available = prepared && !quarantined && !hasError && currentActor && phase is "ready" or "waiting";
             return new IslandServiceAvailability(available, available && phase == "ready",
                 !available && (quarantined || hasError || prepared));
         }
