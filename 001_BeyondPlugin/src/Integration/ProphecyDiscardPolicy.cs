@@ -274,7 +274,7 @@ internal static class ProphecyDiscardPolicy
             ProphecyStateCodec.Read(raw, out JObject parsed);
             return new PendingScan(parsed);
         }
-        catch (InvalidDataException) { }
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException or OverflowException) { }
         // With pending emptied, the rest of the document must still parse. If it does not, the
         // exception propagates and no row-level cleanup is tried.
         JToken[] original = pending.Select(value => value.DeepClone()).ToArray();
