@@ -150,9 +150,10 @@ namespace Beyond.Plugin.Integration {
                 // An append changes the content a running checkpoint was copying, so that
                 // checkpoint is dropped first.
                 CancelCheckpoint();
-                string line = ProtocolJson.Write(new Record { Kind = kind, Json = ProtocolJson.Write(evidence) });
+                string json = ProtocolJson.Write(evidence);
+                string line = ProtocolJson.Write(new Record { Kind = kind, Json = json });
                 // The byte bound counts UTF-8 bytes plus the newline, not characters.
-                if (line.Length > 16384 || _records >= 131072 || _length + System.Text.Encoding.UTF8.GetByteCount(line) + 1 > MaximumBytes) {
+                if (line.Length > 16384 || kind is null || kind.Length > 16 || json is null || json.Length > 14000 || _records >= 131072 || _length + System.Text.Encoding.UTF8.GetByteCount(line) + 1 > MaximumBytes) {
                     throw new InvalidDataException("Prophecy evidence reached its recovery bound; no receipt was discarded.");
                 }
 
@@ -349,6 +350,13 @@ namespace Beyond.Plugin.Integration {
                 return true;
             }
             catch {
+                if (!job.Sealed) {
+                    try {
+                        CancelCheckpoint();
+                    }
+                    catch (IOException) {
+                    }
+                }
                 _checkpoint = null;
                 job.Dispose();
                 throw;
