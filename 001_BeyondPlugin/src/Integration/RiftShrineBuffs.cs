@@ -647,9 +647,9 @@ internal static class RiftShrineBuffs
     {
         if (state.Body != null)
         {
-            // Only the owner clears the networked Aegis fields.
+            // Only the owner empties the networked Aegis amount, keeping its run and event.
             if (Owned(state.Body) && state.AegisEvent.Length > 0)
-                PublishAegis(state.Body, "", "", 0, 0);
+                PublishAegis(state.Body, state.Run, state.AegisEvent, state.Expires, 0);
             SEMan manager = state.Body.GetSEMan();
             if (state.Status != null &&
                 ReferenceEquals(manager.GetStatusEffect(StatusHash), state.Status))
@@ -1101,7 +1101,7 @@ internal static class RiftShrineBuffs
                 out long recipient))
         {
             if (state.AegisEvent.Length > 0)
-                PublishAegis(state.Body, "", "", 0, 0);
+                PublishAegis(state.Body, state.Run, state.AegisEvent, state.Expires, 0);
             state.AegisEvent = "";
             state.Shield = 0;
             state.Expires = 0;
