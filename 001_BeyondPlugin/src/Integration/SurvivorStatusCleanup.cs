@@ -29,6 +29,20 @@ internal static class SurvivorStatusCleanup
             }
             stop(status);
         }
+        // Harmful statuses still queued in pending are removed and stopped the same way.
+        foreach (var status in pending.ToArray()) if (status != null)
+        {
+            if (Index(pending, status) < 0 || !harmful(status)) continue;
+            var hash = cachedHash(status);
+            for (var row = pending.Count; row > 0; row--) if (ReferenceEquals(pending[row - 1], status)) pending.RemoveAt(row - 1);
+            if (hash != 0)
+            {
+                var retained = false;
+                foreach (var other in active) if (other != null && cachedHash(other) == hash) { retained = true; break; }
+                if (!retained) hashes.Remove(hash);
+            }
+            stop(status);
+        }
     }
     private static int Index<T>(System.Collections.Generic.List<T> values, T value) where T : class
     {
