@@ -354,7 +354,7 @@ internal static class EmpoweredTabletTooltip
         if (!EmpoweredTabletItem.Is(item)) return original;
         // When the native tooltip is available and not in plain mode, it already renders the
         // tablet through the patch, so the original string is returned untouched.
-        if (Prepare() && (bool)_plain!.GetValue(null)!) return original;
+        if (Prepare() && !(bool)_plain!.GetValue(null)!) return original;
         bool loaded = EmpoweredTabletItem.TryCaptureModifiers(item, out var captured, out var reason);
         bool usable = !PassiveTree.Identify.Unidentified(item);
         EmpoweredTabletModifiers? modifiers = null;
