@@ -388,7 +388,7 @@ internal sealed partial class MarketplaceSession :
             }
 
             MarketplaceWire.DisplayPage page;
-            if (request.Tab == MarketplaceTab.Active)
+            if (request.Tab == MarketplaceTab.Buy)
             {
                 var path = MarketplaceWire.BrowsePath(
                     request.Query, request.Cursor,
