@@ -107,7 +107,7 @@ namespace Beyond.Plugin.Runtime
                 // keeps the base shape.
                 if (_schema >= 4 || plan.Request.ItemLevelRule != 0 || plan.Request.TabletDropRule != 0)
                 {
-                    var evidence = JObject.FromObject(created);
+                    var evidence = JObject.FromObject(created, JsonSerializer.Create(Serialization));
                     if (_schema >= 4) evidence["snapshot"] = plan.Request.Empowered!.ContentHash;
                     if (_schema == 6) evidence["balrogActor"] = encounters.Actors
                         .Single(actor => actor.Creature.Id == "uber_balrog" && actor.Named && actor.Required).Slot;
@@ -669,9 +669,9 @@ namespace Beyond.Plugin.Runtime
         {
             if (schema is >= 4 and <= 6)
             {
-                if (evidence["encounters"]?.Type != JTokenType.String || evidence["snapshot"]?.Type != JTokenType.String)
+                if (evidence["encounterContent"]?.Type != JTokenType.String || evidence["snapshot"]?.Type != JTokenType.String)
                     throw new InvalidDataException("Uber room creation lacks exact frozen image authority; journal retained.");
-                publications.Bind(LegacyTrackerSchema(schema), expedition, room, evidence.Value<string>("encounters"),
+                publications.Bind(LegacyTrackerSchema(schema), expedition, room, evidence.Value<string>("encounterContent"),
                     evidence.Value<string>("snapshot"));
             }
         }
@@ -691,11 +691,11 @@ namespace Beyond.Plugin.Runtime
             foreach (string name in new[] { "slot", "rank", "balrogActor" })
                 if (evidence[name]?.Type != JTokenType.Integer)
                     throw new InvalidDataException("Balrog jewel room lacks its exact original actor identity; journal retained.");
-            foreach (string name in new[] { "layout", "encounters", "snapshot" })
+            foreach (string name in new[] { "planContent", "encounterContent", "snapshot" })
                 if (evidence[name]?.Type != JTokenType.String)
                     throw new InvalidDataException("Balrog jewel room lacks its exact frozen reward authority; journal retained.");
-            publications.Bind(schema, expedition, room, evidence.Value<int>("slot"), evidence.Value<string>("layout"),
-                evidence.Value<string>("encounters"), evidence.Value<string>("snapshot"), evidence.Value<int>("rank"),
+            publications.Bind(schema, expedition, room, evidence.Value<int>("slot"), evidence.Value<string>("planContent"),
+                evidence.Value<string>("encounterContent"), evidence.Value<string>("snapshot"), evidence.Value<int>("rank"),
                 evidence.Value<int>("balrogActor"));
         }
     }
