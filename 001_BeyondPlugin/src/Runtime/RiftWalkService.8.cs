@@ -137,8 +137,9 @@ namespace Beyond.Plugin.Runtime
                             roomHash = offer.Room.ContentHash, index = offer.Placement.Index, position = point,
                             yaw = offer.Yaw });
                     // The art exists only after the offered record is written. Its callback
-                    // rebroadcasts this offer.
-                    offer.Art = new EmpoweredTabletChest(point, offer.Yaw, () => BroadcastTabletChest(s, offer));
+                    // requests a claim of this offer for the local player.
+                    offer.Art = new EmpoweredTabletChest(point, offer.Yaw,
+                        () => RequestTabletChest(s.Run, offer.Room.Id, offer.Placement.Index));
                     offer.Offered = true;
                 }
                 catch { offer.Skipped = true; throw; }
