@@ -267,9 +267,9 @@ namespace Beyond.Plugin.Runtime
         }
         private void ReconcileTraderRefund(Member m)
         {
-            // This walks every admission of the character, not only the current one, so refunds
-            // left over from older visits are queued too.
-            foreach (TraderVisitAdmission a in _journal.Data.traderAdmissions.Where(x => x.character == m.Character))
+            // This walks every cancelled admission of the character, not only the current one, so
+            // refunds left over from older cancelled visits are queued too.
+            foreach (TraderVisitAdmission a in _journal.Data.traderAdmissions.Where(x => x.character == m.Character && x.state == "cancelled"))
             {
                 CommerceOperation owned = _journal.Data.commerce.Find(row => row.id == a.payment);
                 // Rows superseded by a reset are left alone, so no refund is issued for them.
