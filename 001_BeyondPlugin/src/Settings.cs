@@ -213,7 +213,7 @@ namespace Beyond.Plugin
             {
                 Directory.CreateDirectory(_backupDirectory);
                 string backup = Path.Combine(_backupDirectory, Path.GetFileName(_file.ConfigFilePath) + ".before-layout-0.50.1.bak");
-                if (!File.Exists(backup)) File.Copy(_file.ConfigFilePath, backup, false);
+                if (!File.Exists(backup) && File.Exists(_file.ConfigFilePath)) File.Copy(_file.ConfigFilePath, backup, false);
                 _backedUp = true;
             }
             var entry = _file.Bind(section, key, defaultValue, $"Retired configuration location.");
