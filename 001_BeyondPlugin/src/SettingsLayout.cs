@@ -229,7 +229,7 @@ internal sealed class SettingsLayout : IDisposable
     public T Retire<T>(string section, string key, T defaultValue)
     {
         // The layout backup is taken once, and only when a retired key actually has a saved value.
-        if (!backedUp && HasSaved(section, key))
+        if (!backedUp && HasSaved(section, key) && File.Exists(file.ConfigFilePath))
         {
             Directory.CreateDirectory(backupDirectory);
             string backup = Path.Combine(backupDirectory,
