@@ -175,7 +175,7 @@ namespace Beyond.Plugin.World
                     _manager.m_environments.Add(s);
                 }
                 EnvSetup clear = _manager.m_environments.FirstOrDefault(e => e.m_name == "Clear");
-                _basinEnvironments.Clear(); _refinedBasinEnvironments.Clear(); _darkBasinEnvironments.Clear();
+                _basinEnvironments.Clear(); _refinedBasinEnvironments.Clear(); _darkBasinEnvironments.Clear(); _paintedBasinEnvironments.Clear();
                 foreach (int number in new[] { 1, 2, 3, 6, 12, 13 })
                 {
                     EnvSetup skin = number == 1 ? _canyon
