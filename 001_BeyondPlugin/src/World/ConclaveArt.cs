@@ -224,11 +224,11 @@ internal static class ConclaveArt
             if (!ServerPresentation.Headless)
             {
                 if (native == null) throw new InvalidOperationException("Missing native Conclave render material.");
-                Texture2D color = Texture(id, "basecolor", true);
+                Texture2D color = Texture(id, "basecolor", false);
                 Texture2D bump = Texture(id, "normal", true);
                 Texture2D metallic = Texture(id, "metallic_smoothness", true);
                 Texture2D occlusion = Texture(id, "occlusion", true);
-                Texture2D emission = Texture(id, "emission", true);
+                Texture2D emission = Texture(id, "emission", false);
                 Color32[] pixels = bump.GetPixels32();
                 // Each normal-map pixel is rewritten as (1, g, b, r), moving the original red
                 // channel into alpha.
