@@ -32,7 +32,7 @@ internal sealed class OdinPriest:MonoBehaviour, Hoverable, Interactable
             foreach(var audio in body.GetComponentsInChildren<AudioSource>(true))UnityEngine.Object.DestroyImmediate(audio);
             foreach(var particles in body.GetComponentsInChildren<ParticleSystem>(true))UnityEngine.Object.DestroyImmediate(particles);
             foreach(var animator in body.GetComponentsInChildren<Animator>(true))animator.applyRootMotion=false;
-            body.transform.localPosition=Vector3.zero;body.transform.localRotation=Quaternion.Euler(0,180,0);body.SetActive(true);
+            body.transform.localPosition=Vector3.zero;body.transform.localRotation=Quaternion.Euler(0,180,0);body.SetActive(true);group.SetActive(true);
             float footBelow=float.PositiveInfinity;
             foreach(var renderer in body.GetComponentsInChildren<Renderer>(true))
                 if((renderer is MeshRenderer||renderer is SkinnedMeshRenderer)){
