@@ -15,7 +15,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
         // clipped parts of them, where the lake lies over ground.
         var mesh = new BasinMeshBuilder();
         bool any = false;
-        var bounds = default(Bounds);
+        var bounds = default(Bounds); bool started = false;
         for (int ix = x; ix < x + 16; ix++)
         {
             for (int iz = z; iz < z + 16; iz++)
@@ -68,7 +68,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
         float ground(Vector3 p) => LandscapePreviewLayout.CollisionHeight(new System.Numerics.Vector3(p.x, p.y, p.z));
         // Depth is the water height above the ground divided by WaterMaximumDepth and clamped to
         // 0..1, so 2 units over ground with a maximum of 8 gives 0.25.
-        void Point(Vector3 p) { bounds.Encapsulate(new Vector3(p.x, p.y, p.z)); mesh.Vertex(new(p.x, p.y, p.z), normal: new(0, 1, 0), water: new(1, 1, 0.45f, 1), depth: (float)System.Math.Min(1, Math.Max(0, (p.y - ground(p)) / LandscapePreviewLayout.WaterMaximumDepth)), material1: new(0, 0.08f, 0.92f, 1000)); }
+        void Point(Vector3 p) { if (!started) { bounds = new Bounds(new Vector3(p.x, p.y, p.z), Vector3.zero); started = true; } else bounds.Encapsulate(new Vector3(p.x, p.y, p.z)); mesh.Vertex(new(p.x, p.y, p.z), normal: new(0, 1, 0), water: new(1, 1, 0.45f, 1), depth: (float)System.Math.Min(1, Math.Max(0, (p.y - ground(p)) / LandscapePreviewLayout.WaterMaximumDepth)), material1: new(0, 0.08f, 0.92f, 1000)); }
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ internal sealed partial class SharedRealmWorld : System.IDisposable
                 // Cells are dropped by their centre, which leaves openings at cave mouths and a
                 // round edge instead of a square one.
                 if (centrePoint.magnitude > 499 || CaveMouth(centre.x, centre.z)) continue;
-                triangles.AddRange([i, i + 17 + 1, i + 1, i + 1, i + 17 + 1, i + 17 + 2]);
+                triangles.AddRange([i, i + 17 + 1, i + 1, i, i + 17, i + 17 + 1]);
             }
         // Chunks with no cells left make no object at all.
         if (triangles.Count == 0) return;
