@@ -112,9 +112,9 @@ namespace Beyond.Plugin.World
                 // The second pillar stacks exactly one native pillar height above the first, so
                 // the column stays continuous whatever the prefab measures.
                 PlaceNative("stone_pillar", p + Vector3.up * pillarHeight, 0f);
-                // The wall yaw i*30 matches the station angle, so each wall pair faces the centre
-                // of the ring.
-                for (int h = 0; h < 2; h++) PlaceNative("stone_wall_2x1", p + Vector3.up * h, i * 30);
+                // The wall yaw 90 - i*30 lays each wall's long side along the ring at its
+                // counter-clockwise station angle, so each wall pair faces the centre of the ring.
+                for (int h = 0; h < 2; h++) PlaceNative("stone_wall_2x1", p + Vector3.up * h, 90 - i * 30);
             }
             _legacyBasinEvidence.Append("observatory:horseshoe1|");
         }
