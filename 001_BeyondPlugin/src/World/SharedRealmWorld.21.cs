@@ -32,7 +32,7 @@ namespace Beyond.Plugin.World
                         var part = new GameObject("auric_water");
                         part.transform.parent = _enclave.transform;
                         part.transform.localPosition = new Vector3(
-                            xx, 0f, zz);
+                            xx + 16f, 0f, zz + 16f);
                         var r = part.AddComponent<
                             MeshRenderer>();
                         r.sharedMaterial = Material(
