@@ -84,7 +84,7 @@ namespace Beyond.Plugin.World
                     for (int course = 0; course < height; course++)
                         if (i != count / 2 || course >= 3) Revision4PlaceBasinPiece("stone_wall_2x1", mid.x, course, mid.z, yaw);
                 }
-                _scenery.Run(() => _scenery.BasinFire(_root.transform, new Vector3(0f, 0.86f, 0f) + c));
+                _scenery.Run(() => _scenery.BasinFire(_root.transform, Revision4BasinOrigin + new Vector3(0f, 0.86f, 0f) + c));
                 Revision4BasinRubble(b, 5);
             }
             else if (b.Kind == BasinBuildingKind.Pier)
@@ -444,7 +444,7 @@ namespace Beyond.Plugin.World
                 Vector3 center = mouth + direction * .18f;
                 // The trigger plane is 13 by 10.2 units and set 0.18 units inside the mouth,
                 // turned to face down the tunnel.
-                Revision4BasinTrigger($"BasinCave{id}", center, new Vector3(13f, 10.2f, .36f), Quaternion.LookRotation(side, Vector3.up), RealmPointKind.Return, "Follow the cave to its fertile heart");
+                Revision4BasinTrigger($"BasinCave{id}", center, new Vector3(13f, 10.2f, .36f), Quaternion.LookRotation(direction, Vector3.up), RealmPointKind.Return, "Follow the cave to its fertile heart");
                 float sideTurn = Mathf.Atan2(side.x, side.z) * Mathf.Rad2Deg;
                 Revision4BasinWarning(center + new Vector3(-1.9f, 1.05f, 0f), "Cave route: fertile heart");
                 Revision4BasinWarning(center + new Vector3(1.9f, 1.05f, 0f), "Cave route: fertile heart");
