@@ -314,7 +314,7 @@ namespace Beyond.Plugin.World
         /// </summary>
         private void Revision4DescribeBasinPlace(BasinRevision4Place p)
         {
-            Vector3 c = V(p.Floor);
+            Vector3 c = Revision4BasinOrigin + V(p.Floor);
             Quaternion turn = Quaternion.Euler(0, p.Yaw, 0);
             void Plank(float forward, float rising, int steps, int across, float yaw)
             {
@@ -341,7 +341,7 @@ namespace Beyond.Plugin.World
                 Vector3 at = c + turn * new Vector3(side, 0f, forward);
                 // Places logs through the same rejection checks as natural scenery, so a staged
                 // log may be skipped if its spot is reserved or uneven.
-                Revision4BasinNatural(_showcaseRecipes[0].Log, at.x, at.z, length, p.Yaw + phase * 23f, false, true, 0.22f, glow, p.Light);
+                Revision4BasinNatural(_showcaseRecipes[0].Log, at.x - Revision4BasinOrigin.x, at.z - Revision4BasinOrigin.z, length, p.Yaw + phase * 23f, false, true, 0.22f, glow, p.Light);
             }
             if (p.Kind == BasinPlaceKind.EntryWatch)
             {
