@@ -40,10 +40,10 @@ internal static class VoidSound
                 // One-pole low-pass: each sample keeps 94% of the previous value, turning white
                 // noise into a rumble.
                 filtered = filtered * .94f + noise * .06f;
-                double envelope = Math.Sin(Math.PI * Math.Min(1, u * 5)) * Math.Exp(-u * (cue == 0 ? 1.2 : 4));
+                double envelope = Math.Sin(Math.PI / 2 * Math.Min(1, u * 5)) * Math.Exp(-u * (cue == 0 ? 1.2 : 4));
                 // Past 20% of the clip the attack shape is dropped and a decay toward zero is
                 // used, so every clip ends silent at u = 1.
-                if (u > .2) envelope = Math.Exp(-u * (cue == 0 ? 1.2 : 4)) * (1 - u);
+                if (u > .2) envelope = Math.Exp(-u * (cue == 0 ? 1.2 : 4)) * (1 - u) / .8;
                 double f = cue == 3 ? 46.0 : cue == 2 ? 100 - 50 * u : cue == 0 ? 74 + 85 * u : 58.0;
                 double core = Math.Sin(2 * Math.PI * f * t) + .24 * Math.Sin(2 * Math.PI * f * 1.503 * t) + .16 * Math.Sin(2 * Math.PI * f * 2.01 * t);
                 double sample = cue switch
