@@ -43,7 +43,7 @@ public static class AuricEncounterRules{
  public static bool ValidSlots(System.Collections.Generic.IReadOnlyList<RealmSpawnSlot> slots){
   // Only an empty list or a full legacy or current catalogue may be extended; any other count is
   // refused.
-  if(slots is null or{Count:not(0 or LegacyAdults or LegacySlotCount or SlotCount)})return false;
+  if(slots is null or{Count:not(0 or LegacyAdults or OriginalAdults or LegacySlotCount or SlotCount)})return false;
   for(int i=0;i<slots.Count;i++)if(slots[i]is null||slots[i].slot!=i||!slots[i].Valid(SlotCount,false))return false;
   return true;
  }
