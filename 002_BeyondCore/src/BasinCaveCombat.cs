@@ -53,7 +53,7 @@ namespace Beyond.Core {
         // Sections are placed every 5.4 to 8.6 units of distance along the 3D path; the cursor
         // carries over from one segment into the next.
         while (distance <= walked + length && sections.Count < 28) {
-          float t = Math.Max(0f, Math.Min(1f, (distance - walked) / length));
+          float t = length > 0f ? Math.Max(0f, Math.Min(1f, (distance - walked) / length)) : 0f;
           var center = new RealmPoint(a.X + dx * t, a.Y + dy * t, a.Z + dz * t);
           float span = 9.8f + (float)random.NextDouble() * 2.6f;
           // The reserve keeps each side offset at least half the span plus 3.8 from the centre;

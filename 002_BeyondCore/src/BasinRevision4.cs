@@ -135,9 +135,9 @@ public static class BasinRevision4CaveRockPlan
             // segment, and the gap can cross segment boundaries.
             while (nominal <= accumulated + length && result.Count < 28)
             {
-                // A zero-length segment gives NaN here, and Max/Min then turn it into 0, placing
+                // A zero-length segment would give NaN here, so t is taken as 0 instead, placing
                 // the section at a.
-                var t = Math.Max(0f, Math.Min(1f, (nominal - accumulated) / length));
+                var t = length > 0f ? Math.Max(0f, Math.Min(1f, (nominal - accumulated) / length)) : 0f;
                 var center = new RealmPoint(a.X + dx * t, a.Y + dy * t, a.Z + dz * t);
                 var source = 9.8f + (float)random.NextDouble() * 2.6f;
                 var span = source * 0.5f + 3.8f;

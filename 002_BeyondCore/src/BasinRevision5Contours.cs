@@ -49,7 +49,7 @@ public static class BasinRevision5CaveRockPlan
             // The next mark carries across segments, so spacing continues past path corners.
             for(;next<=passed+segment&&items.Count<28;next+=5.4f+(float)random.NextDouble()*3.2f)
             {
-                float t=System.Math.Max(0,System.Math.Min(1,(next-passed)/segment));var center=new RealmPoint(a.X+dx*t,a.Y+dy*t,a.Z+dz*t);
+                float t=segment>0?System.Math.Max(0,System.Math.Min(1,(next-passed)/segment)):0;var center=new RealmPoint(a.X+dx*t,a.Y+dy*t,a.Z+dz*t);
                 float span=9.8f+(float)random.NextDouble()*2.6f,half=span*.5f+3.8f,left=half+(float)random.NextDouble()*1.2f,right=half+(float)random.NextDouble()*1.6f;
                 // The side vector is the horizontal normal of the segment; a purely vertical
                 // segment has zero flat length and gives non-finite values.
