@@ -244,7 +244,7 @@ public static class MarketplaceAscension616Policy
             var c = Effective(table, donor.Class, donor.Hands);
             // A class with no table cells in any biome counts as fresh and is scaled by curves
             // instead of matched against reference cells.
-            var hands = donor.Hands; var armor = hands == "armour"; var shield = hands == "shield" || armor; var fresh = !Measured(table, c);
+            var hands = donor.Hands; var armor = hands == "armour"; var shield = hands == "shield" || armor; var fresh = !Measured(table, donor.Class);
             if (donor.Class != "summon")
             {
                 if (!shield && donor.OneHanded) 
@@ -261,8 +261,11 @@ public static class MarketplaceAscension616Policy
                     // Damage is only ever scaled up. A zero combat total leaves it unscaled and
                     // avoids a division by zero.
                     if (combat > 0f && peak > combat) matched.Damage = Scale(damage, Number(peak / combat));
-                    if (growthCombat > 0f) matched.Growth = Scale(growth, Number(growthPeak / growthCombat));
-                    else if (Combat(matched.Damage) > 0f) matched.Growth = Scale(matched.Damage, Number(growthPeak / Combat(matched.Damage)));
+                    if (growthPeak > growthCombat)
+                    {
+                        if (growthCombat > 0f) matched.Growth = Scale(growth, Number(growthPeak / growthCombat));
+                        else if (Combat(matched.Damage) > 0f) matched.Growth = Scale(matched.Damage, Number(growthPeak / Combat(matched.Damage)));
+                    }
                 }
                 else if (!shield && (CurveOnly(donor.Class) || fresh)) 
                 {
