@@ -13,8 +13,8 @@ namespace Beyond.Core
         /// </summary>
         private readonly int[] _levels;
         /// <summary>
-        /// Counts Level calls across the instance's whole lifetime and is never reset, so once
-        /// 262144 calls are spent every uncached lookup fails.
+        /// Counts Level calls within one TryLevel query and is reset at its start, so a single
+        /// query fails once it spends more than 262144 calls.
         /// </summary>
         private int _work;
         private readonly Dictionary<string, Recipe> _recipes =
@@ -103,6 +103,7 @@ namespace Beyond.Core
         public bool TryLevel(string prefab, out int level)
         {
             level = 0;
+            _work = 0;
             // Any rejection inside the traversal, including a cycle or the work cap, becomes false
             // here, and a level of 0 is reported as 1.
             try { level = Math.Max(1, Level(prefab, new HashSet<string>(StringComparer.Ordinal)).Level); return true; }
