@@ -810,8 +810,12 @@ namespace Beyond.Core
 
       private float Height(Patch patch, int u, int v)
       {
-        if (patch.Heights.TryGetValue((u, v), out float height))
-          return height;
+        float height;
+        lock (patch.Heights)
+        {
+          if (patch.Heights.TryGetValue((u, v), out height))
+            return height;
+        }
         Vector2 point = new Vector2(u * patch.Step, v * patch.Step);
         Vector3 world = patch.U * point.X + patch.V * point.Y + patch.N * patch.D;
         bool flat = this._cladding.Any(c => world.X >= c.Minimum.X - patch.Band && world.X <= c.Maximum.X + patch.Band && world.Y >= c.Minimum.Y - patch.Band && world.Y <= c.Maximum.Y + patch.Band && world.Z >= c.Minimum.Z - patch.Band && world.Z <= c.Maximum.Z + patch.Band);
@@ -849,7 +853,8 @@ namespace Beyond.Core
             }
           }
         }
-        patch.Heights.Add((u, v), height);
+        lock (patch.Heights)
+          patch.Heights[(u, v)] = height;
         return height;
       }
 
