@@ -58,21 +58,40 @@ namespace Beyond.Core
                 return 0;
             }
             int count = 0;
+            float[] distances = new float[limit];
             for (int index = 0; index < fixtures.Count; index++)
             {
-                // Flame selection counts only braziers. The general selection takes every fixture
-                // in list order.
+                // Flame selection counts only braziers within the visibility range. Both selections
+                // keep the fixtures nearest to the viewer, nearest first.
                 if (flames && fixtures[index].Kind != QuestSceneryKind.Brazier)
                 {
                     continue;
                 }
-                // Throws rather than truncating when more fixtures qualify than the budget allows.
+                float dx = fixtures[index].X - x;
+                float dz = fixtures[index].Z - z;
+                float distance = dx * dx + dz * dz;
+                if (flames && !(distance <= FlameVisibilityRange * FlameVisibilityRange))
+                {
+                    continue;
+                }
+                // Drops the farthest fixture when more fixtures qualify than the budget allows.
                 if (count == limit)
                 {
-                    throw new InvalidOperationException(
-                        "Quest fixtures exceed the stationary lighting budget.");
+                    if (!(distance < distances[limit - 1]))
+                    {
+                        continue;
+                    }
+                    count--;
                 }
-                selected[count++] = index;
+                int slot = count++;
+                while (slot > 0 && distances[slot - 1] > distance)
+                {
+                    distances[slot] = distances[slot - 1];
+                    selected[slot] = selected[slot - 1];
+                    slot--;
+                }
+                distances[slot] = distance;
+                selected[slot] = index;
             }
             return count;
         }
