@@ -157,9 +157,9 @@ public static class RiftInteriorComposition
                 {
                     var p = recipe[i];
                     float rx = p.X, rz = p.Z;
-                    // Each turn rotates the recipe offset 90 degrees, (x, z) to (-z, x), and the
+                    // Each turn rotates the recipe offset 90 degrees, (x, z) to (z, -x), and the
                     // yaw gains 90 per turn to match, so the group keeps its shape.
-                    for (int t = 0; t < turn; t++) (rx, rz) = (-rz, rx);
+                    for (int t = 0; t < turn; t++) (rx, rz) = (rz, -rx);
                     group[i] = new RiftDressing(p.Prefab, anchor.Item1 + rx, p.Y,
                         anchor.Item2 + rz, p.Yaw + turn * 90, p.Kind, p.Length);
                 }
