@@ -16,7 +16,7 @@ namespace Beyond.Core
         /// Uniques scale from 1.5x at tier 1 to 3x at tier 10; tier 0 keeps native odds.
         /// </summary>
         public static double UniqueOpportunityMultiplier(int tier) => tier == 0 ? 1 : 1.5 + 1.5 * Progress(tier);
-        public static double GemOpportunityMultiplier(int tier) => tier == 0 ? 0 : 1.5 + 1.5 * Progress(tier);
+        public static double GemOpportunityMultiplier(int tier) => tier == 0 ? 1 : 1.5 + 1.5 * Progress(tier);
         public static double RareBonusChance(int tier) => tier == 0 ? 0 : Math.Min(1, .25 + .75 * Progress(tier));
         /// <summary>
         /// Tiers 1 through 5 give one candidate, tiers 6 and up give two; tier 0 also gives one.
