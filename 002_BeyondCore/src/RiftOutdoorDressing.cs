@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 
 namespace Beyond.Core;
 
@@ -50,7 +50,7 @@ public static class RiftOutdoorDressing
 
     public const int MaximumClutter = 512;
 
-    private static readonly ConcurrentDictionary<int, System.Collections.ObjectModel.ReadOnlyCollection<RiftOutdoorClutter>> Cached = new();
+    private static readonly ConditionalWeakTable<RiftRoomBlueprint, System.Collections.ObjectModel.ReadOnlyCollection<RiftOutdoorClutter>> Cached = new();
 
     public static string ContentHash { get; } = RiftDigest.Compute(writer =>
     {
@@ -93,17 +93,15 @@ public static class RiftOutdoorDressing
     /// The room's scattered clutter, placed on a jittered grid, filtered by
     /// coordinate noise and sampled inside the room's natural outline. An
     /// empty list when the room has no natural ground. Results are cached
-    /// per natural template.
+    /// per room blueprint.
     /// </summary>
     public static System.Collections.ObjectModel.ReadOnlyCollection<RiftOutdoorClutter> Build(RiftRoomBlueprint room)
     {
         if (room.Natural is null)
             return Array.AsReadOnly(Array.Empty<RiftOutdoorClutter>());
-        // The cache is keyed by natural template only, so rooms that share a template but differ
-        // in enemies, dressing, doors or pools get whichever result was built first.
-        return Cached.GetOrAdd(
-            room.Template.NaturalIndex,
-            _ => BuildPockets(room));
+        // Rooms that share a template can differ in enemies, dressing, doors or pools, so the
+        // cache is keyed by the room's own blueprint.
+        return Cached.GetValue(room, BuildPockets);
     }
 
     private static System.Collections.ObjectModel.ReadOnlyCollection<RiftOutdoorClutter> BuildPockets(
