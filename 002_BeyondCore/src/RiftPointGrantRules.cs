@@ -57,17 +57,18 @@ namespace Beyond.Core
         public static string ReceiptId(long world, string run, string eventId, long checkpoint)
         {
             if (!Guid.TryParseExact(run, "N", out Guid expedition)) { throw new ArgumentException("Invalid Rift expedition identity.", nameof(run)); }
+            string canonical = expedition.ToString("N");
             if (eventId == null) { throw new ArgumentNullException(nameof(eventId)); }
             string prefix = world.ToString(CultureInfo.InvariantCulture) + ":";
             if (eventId.Length == 0)
             {
                 if (checkpoint != -1) { throw new ArgumentOutOfRangeException(nameof(checkpoint), "Legacy point receipts require no checkpoint."); }
-                return prefix + run;
+                return prefix + canonical;
             }
             string expected = RiftBossRewardIdentity.For(run, checkpoint);
             if (!string.Equals(eventId, expected, StringComparison.Ordinal)) { throw new ArgumentException("Rift point event differs from its expedition checkpoint.", nameof(eventId)); }
             // Checkpoint 9 reuses the bare run key, so it shares its receipt with the legacy form.
-            return prefix + (checkpoint == 9 ? run : eventId);
+            return prefix + (checkpoint == 9 ? canonical : eventId);
         }
 
         /// <summary>
