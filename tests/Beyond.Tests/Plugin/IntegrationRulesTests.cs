@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Beyond.Plugin.Integration;
 using Xunit;
 
@@ -19,5 +21,32 @@ public class IntegrationRulesTests
         Assert.False(PrivateAnvilPurchasePolicy.Matches(30, 16, 10, 5));
         Assert.False(PrivateAnvilPurchasePolicy.Matches(35, 15, 10, 5));
         Assert.False(PrivateAnvilPurchasePolicy.Matches(30, 15, 0, 5));
+    }
+
+    [Fact]
+    public void ProphecyEvidenceRefusesABodyItCouldNotReopen()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "beyond-evidence-" + Guid.NewGuid().ToString("N"), "ledger.jsonl");
+        using (var evidence = new ProphecyEvidence(path))
+        {
+            evidence.Append("init", 1);
+            Assert.Throws<InvalidDataException>(() => evidence.Append("note", new string('a', 14100)));
+        }
+        using (var reopened = new ProphecyEvidence(path)) Assert.Single(reopened.Records);
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [Fact]
+    public void ProphecyEvidenceCheckpointCanBeginAgainAfterARefusedOne()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "beyond-evidence-" + Guid.NewGuid().ToString("N"), "ledger.jsonl");
+        using (var evidence = new ProphecyEvidence(path))
+        {
+            evidence.Append("init", 1);
+            Assert.Throws<InvalidDataException>(() => evidence.Checkpoint(Array.Empty<ProphecyEvidence.Record>()));
+            evidence.Checkpoint(new[] { ProphecyEvidence.Entry("init", 1) });
+            Assert.Equal(3, evidence.RecordCount);
+        }
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 }
