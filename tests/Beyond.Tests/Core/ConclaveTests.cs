@@ -18,6 +18,15 @@ public class ConclaveTests
     }
 
     [Fact]
+    public void AnAdultOnlyCatalogueIsExtendedToTheFullCatalogue()
+    {
+        var slots = new System.Collections.Generic.List<RealmSpawnSlot>();
+        for (int slot = 0; slot < AuricEncounterRules.OriginalAdults; slot++) slots.Add(new RealmSpawnSlot { slot = slot });
+        AuricEncounterRules.AppendSlots(slots);
+        Assert.Equal(AuricEncounterRules.SlotCount, slots.Count);
+    }
+
+    [Fact]
     public void OnlyAnEngagedEliteCallsForHelpers()
     {
         Assert.Equal(AuricEncounterRules.Ambush, AuricEncounterRules.Calls(ConclaveKind.Archon, 0, true, 80, 100));
