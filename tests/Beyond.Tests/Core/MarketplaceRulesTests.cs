@@ -38,4 +38,15 @@ public class MarketplaceRulesTests
         Assert.False(MarketplaceAffixShape616Policy.Allows(64, Shape()));
         Assert.True(MarketplaceAffixShape616Policy.Allows(64, Shape(from: 0)));
     }
+
+    [Fact]
+    public void RecipeLevelsStillAnswerAfterManyQueries()
+    {
+        var recipes = new MarketplaceAscension616Recipes(Array.Empty<MarketplaceAscension616Recipes.Recipe>(),
+            new System.Collections.Generic.Dictionary<string, int> { ["Wood"] = 5 }, new System.Collections.Generic.Dictionary<string, int>(),
+            new[] { 1, 10, 20, 30, 40, 50, 60, 70 });
+        for (int query = 0; query < 262144; query++) recipes.TryLevel("Wood", out _);
+        Assert.True(recipes.TryLevel("Wood", out int level));
+        Assert.Equal(5, level);
+    }
 }
