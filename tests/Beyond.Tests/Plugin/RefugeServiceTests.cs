@@ -1,5 +1,6 @@
 using System.Linq;
 using Beyond.Api;
+using Beyond.Plugin.World;
 using UnityEngine;
 using Xunit;
 
@@ -58,5 +59,37 @@ public class RefugeServiceTests
         Assert.Contains("Bought 1 Enchant Scroll.", scroll);
         Assert.Equal(1500, spent);
         Assert.StartsWith("theme:", Assert.Single(scrolls).m_customData["pt.scroll"]);
+    }
+
+    // Reloading the world gives the game a new environment manager; the refuge's atmosphere then builds
+    // its basin setups into the new one as it did into the first.
+    [Fact]
+    public void RefugeAtmosphereBuildsIntoANewEnvironmentManager()
+    {
+        Transform player = Player.m_localPlayer.transform;
+        Vector3 was = player.position;
+        EnvMan previous = EnvMan.instance;
+        var atmosphere = new BeyondAtmosphere(new TrialWorld());
+        var managers = new GameObject("EnvMan");
+        try
+        {
+            player.position = SharedTraderHubSpace.Center;
+            for (int load = 0; load < 2; load++)
+            {
+                EnvMan manager = new GameObject("EnvMan " + load).AddComponent<EnvMan>();
+                manager.transform.SetParent(managers.transform);
+                manager.m_environments.Add(new EnvSetup { m_name = "Misty" });
+                EnvMan.instance = manager;
+                atmosphere.LateUpdate();
+                Assert.Contains(manager.m_environments, e => e.m_name == "mellarel.beyond.basin.1.paint6");
+            }
+        }
+        finally
+        {
+            atmosphere.Dispose();
+            EnvMan.instance = previous;
+            Object.Destroy(managers);
+            player.position = was;
+        }
     }
 }
