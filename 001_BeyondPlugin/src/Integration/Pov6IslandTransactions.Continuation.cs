@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Beyond.Plugin.Integration
 {
-    // Helpers of ContinueExistingFirstBinding (Pov6IslandTransactions.6.cs): a partial first
+    // Helpers of ContinueExistingFirstBinding (Pov6IslandTransactions.Hallvard.cs): a partial first
     // binding moves each healthy service to a fresh independent native address (user, ID 0).
     internal static partial class Pov6IslandTransactions
     {
