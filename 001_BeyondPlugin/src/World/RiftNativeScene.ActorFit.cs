@@ -5,7 +5,7 @@ namespace Beyond.Plugin.World;
 
 internal sealed partial class RiftNativeScene
 {
-    // What the actor-support probes of RiftNativeScene.5.cs share: the room and blueprint probed,
+    // What the actor-support probes of RiftNativeScene.ActorPoints.cs share: the room and blueprint probed,
     // the proposed placement, the layers hit, and the running low/high band of footing heights.
     private struct ActorFitState
     {

@@ -3,7 +3,7 @@ using Object = UnityEngine.Object;
 
 namespace Beyond.Plugin.World;
 
-// The scene's release, as written in RiftNativeScene.2.2.cs (the other copy of this class, left out
+// The scene's release, as written in RiftNativeScene.RoomStepsCopy.cs (the other copy of this class, left out
 // of the build); the rest of the class here holds every member it releases.
 internal sealed partial class RiftNativeScene : IDisposable
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Beyond.Plugin.World;
 
 // The steps of TerraceBackingSteps (RiftNativeScene.Terrain.cs): the timber terrace mesh, its side
-// faces and walls, and its masonry backing. Written as in RiftNativeScene.7.2.cs (the other copy
+// faces and walls, and its masonry backing. Written as in RiftNativeScene.SceneBuildCopy.cs (the other copy
 // of this class, left out of the build), on this copy's Parts, Piece and NaturalSurface.
 internal sealed partial class RiftNativeScene
 {
