@@ -130,14 +130,14 @@ namespace Beyond.Plugin.World
                     rift.m_fogColorNight = colour = RiftColour(palette.Fog);
                     // These chained assignments copy the night fog colour into day, morning and
                     // evening, so every time of day matches.
-                    rift.m_fogColorDay = rift.m_fogColorMorning = rift.m_fogColorEvening = colour = colour;
+                    rift.m_fogColorDay = rift.m_fogColorMorning = rift.m_fogColorEvening = colour;
                     rift.m_fogColorSunNight = colour = rift.m_fogColorDay;
-                    rift.m_fogColorSunDay = rift.m_fogColorSunMorning = rift.m_fogColorSunEvening = colour = colour;
+                    rift.m_fogColorSunDay = rift.m_fogColorSunMorning = rift.m_fogColorSunEvening = colour;
                     float density;
                     rift.m_fogDensityNight = density = palette.FogDensity;
-                    rift.m_fogDensityDay = rift.m_fogDensityMorning = rift.m_fogDensityEvening = density = density;
+                    rift.m_fogDensityDay = rift.m_fogDensityMorning = rift.m_fogDensityEvening = density;
                     rift.m_sunColorNight = colour = RiftColour(palette.Sun);
-                    rift.m_sunColorDay = rift.m_sunColorMorning = rift.m_sunColorEvening = colour = colour;
+                    rift.m_sunColorDay = rift.m_sunColorMorning = rift.m_sunColorEvening = colour;
                     rift.m_lightIntensityNight = density = palette.DirectionalIntensity;
                     rift.m_lightIntensityDay = density;
                     _riftEnvironments[band] = rift;
