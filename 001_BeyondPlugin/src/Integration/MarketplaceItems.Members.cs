@@ -356,7 +356,7 @@ internal static partial class MarketplaceItems
     /// Working state of one typed row while TypedRow builds it: the capture options, the donor's
     /// tags and the state policy with the first reason the row was marked unsupported.
     /// </summary>
-    private sealed class bdb
+    private sealed class TypedRowState
     {
         internal bool compactDonorFields;
         internal PassiveTree.Loot.ItemTags tags;
@@ -364,21 +364,21 @@ internal static partial class MarketplaceItems
         internal string policyFailure;
 
         /// <summary>Marks the row unsupported; the first recorded failure names why.</summary>
-        internal void llc(string failure)
+        internal void MarkUnsupported(string failure)
         {
             policy = "unsupported";
             policyFailure ??= failure;
         }
 
         /// <summary>An affix definition that can roll on this donor's tags.</summary>
-        internal bool lld(PassiveTree.Loot.LootCatalog.AffixDef definition) => definition != null && definition.UsableOn(tags);
+        internal bool CanRollOn(PassiveTree.Loot.LootCatalog.AffixDef definition) => definition != null && definition.UsableOn(tags);
 
         /// <summary>A native metadata key the typed record cannot carry.</summary>
-        internal bool lle(string key) => !SupportedKeys.Contains(key) && key != "pt.base.evasion-coefficient";
+        internal bool IsUnsupportedKey(string key) => !SupportedKeys.Contains(key) && key != "pt.base.evasion-coefficient";
     }
 
     /// <summary>A reflected native table: its runtime type and the instance holding its fields.</summary>
-    private struct bcl
+    private struct ReflectedTable
     {
         internal Type type;
         internal object refs;

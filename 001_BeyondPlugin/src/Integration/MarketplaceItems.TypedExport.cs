@@ -240,7 +240,7 @@ namespace Beyond.Plugin.Integration
         }
         private static MarketplaceItemsSummary TypedSummary(MarketplaceItemsItem item, JObject row) => new MarketplaceItemsSummary(item.Prefab, (string)row["displayName"], (string)row["itemType"], (string)row["family"], (string)row["fixedRarity"] ?? item.Rarity ?? "common", item.Quality, item.Gear?.ItemLevel ?? item.State?.UniqueLevel ?? 0, item.Stack, item.Gear?.Affixes.Length ?? item.State?.LegacyAffixes?.Length ?? 0);
 
-        private static object ReadReflectedField(string name, ref MarketplaceItems.bcl target) { return target.type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)?.GetValue(target.refs); }
+        private static object ReadReflectedField(string name, ref MarketplaceItems.ReflectedTable target) { return target.type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)?.GetValue(target.refs); }
         /// <summary>
         /// Tables must have the exact length and finite values from 0 to one billion; with curve
         /// set, every entry after the first must also be positive.

@@ -196,7 +196,7 @@ namespace Beyond.Plugin.Integration
             bool residentReferences = true,
             JObject marketEligibility = null)
         {
-            bdb s = new bdb();
+            TypedRowState s = new TypedRowState();
             s.compactDonorFields = compactDonorFields;
             if (captureStage != null) captureStage("DonorClassification");
             ItemDrop.ItemData.SharedData sh = donor.m_shared;
@@ -235,7 +235,7 @@ namespace Beyond.Plugin.Integration
             LootCatalog.ItemBaseRolls.TryGetValue(id, out bd);
             // Affix ids are sorted ordinally so the row, and therefore its fingerprint, does not
             // depend on the order of the definitions.
-            string[] affixIds = definitions.Where(s.lld).Select(d => d.Id)
+            string[] affixIds = definitions.Where(s.CanRollOn).Select(d => d.Id)
                 .OrderBy(v => v, StringComparer.Ordinal).ToArray();
             if (captureStage != null) captureStage("NativeGraphProjection");
             JObject donorProjection = DonorProjection(
@@ -255,23 +255,23 @@ namespace Beyond.Plugin.Integration
                 e is InvalidDataException || e is ArgumentException)
             {
                 familyDefinition = new JObject { ["unsupported"] = e.Message };
-                s.llc("family_definition");
+                s.MarkUnsupported("family_definition");
             }
             // A legacy family definition takes over the state policy after the family and unique
             // checks, so the unique_policy test below sees the final policy value.
             if ((string)familyDefinition["rules"]?["kind"] == "legacy-loot-v1")
                 s.policy = "legacy-loot-v1";
-            if (sh.m_questItem) s.llc("quest_item");
+            if (sh.m_questItem) s.MarkUnsupported("quest_item");
             // Limits flag stack sizes outside 1 to 1,000,000, qualities outside 1 to 1000 and
             // variant counts outside 0 to 1024; out-of-range values are flagged and still written
             // into the row.
             if (sh.m_maxStackSize < 1 || sh.m_maxStackSize > 1000000)
-                s.llc("stack_limit");
+                s.MarkUnsupported("stack_limit");
             if (sh.m_maxQuality < 1 || sh.m_maxQuality > 1000)
-                s.llc("quality_limit");
-            if (sh.m_variants < 0 || sh.m_variants > 1024) s.llc("variant_limit");
-            if (donor.m_customData.Keys.Any(s.lle)) s.llc("unknown_metadata_key");
-            if (implErr != null) s.llc("implicit_binding");
+                s.MarkUnsupported("quality_limit");
+            if (sh.m_variants < 0 || sh.m_variants > 1024) s.MarkUnsupported("variant_limit");
+            if (donor.m_customData.Keys.Any(s.IsUnsupportedKey)) s.MarkUnsupported("unknown_metadata_key");
+            if (implErr != null) s.MarkUnsupported("implicit_binding");
             // Legendary gear needs the legacy-loot policy, and unique gear needs either the
             // unique-gear or the legacy-loot policy; any other combination is flagged instead of
             // being traded under a policy that does not fit it.
@@ -279,7 +279,7 @@ namespace Beyond.Plugin.Integration
                 s.policy != "legacy-loot-v1") ||
                 (family == "gear" && fixedRarity == "unique" &&
                  s.policy != "unique-gear-v1" && s.policy != "legacy-loot-v1"))
-                s.llc("unique_policy");
+                s.MarkUnsupported("unique_policy");
             // A row counts as incompletely projected when the donor graph does not report
             // projectionComplete as true, or when any nested object carries an opaqueLocalType
             // property or an unresolvedReference flag; a missing projectionComplete value counts
@@ -288,7 +288,7 @@ namespace Beyond.Plugin.Integration
                 donorProjection.DescendantsAndSelf().OfType<JObject>().Any(
                     o => o.Property("opaqueLocalType", StringComparison.Ordinal) != null ||
                          ((bool?)o["unresolvedReference"]).GetValueOrDefault()))
-                s.llc("native_projection");
+                s.MarkUnsupported("native_projection");
             if (captureStage != null) captureStage("EnhancementRules");
             JObject enhancementRules = TypedEnhancementRules(donor, family);
             if (captureStage != null) captureStage("RowAssembly");
