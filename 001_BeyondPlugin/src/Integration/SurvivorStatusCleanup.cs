@@ -18,23 +18,20 @@ internal static class SurvivorStatusCleanup
             if (index < 0 || !harmful(status)) continue;
             var hash = cachedHash(status);
             active.RemoveAt(index);
-            // Walks backwards so RemoveAt does not skip duplicate references of the same status.
-            for (var row = pending.Count; row > 0; row--) if (ReferenceEquals(pending[row - 1], status)) pending.RemoveAt(row - 1);
-            // A zero hash is never removed from the set.
-            if (hash != 0)
-            {
-                var retained = false;
-                foreach (var other in active) if (other != null && cachedHash(other) == hash) { retained = true; break; }
-                if (!retained) hashes.Remove(hash);
-            }
-            stop(status);
+            Release(status, hash);
         }
         // Harmful statuses still queued in pending are removed and stopped the same way.
         foreach (var status in pending.ToArray()) if (status != null)
         {
             if (Index(pending, status) < 0 || !harmful(status)) continue;
-            var hash = cachedHash(status);
+            Release(status, cachedHash(status));
+        }
+
+        void Release(T status, int hash)
+        {
+            // Walks backwards so RemoveAt does not skip duplicate references of the same status.
             for (var row = pending.Count; row > 0; row--) if (ReferenceEquals(pending[row - 1], status)) pending.RemoveAt(row - 1);
+            // A zero hash is never removed from the set.
             if (hash != 0)
             {
                 var retained = false;
