@@ -50,7 +50,7 @@ internal sealed class OdinPriest:MonoBehaviour, Hoverable, Interactable
             // The collider covers the priest so it can be hovered and interacted with. The
             // placement code ignores it.
             var capsule=group.AddComponent<CapsuleCollider>();capsule.radius=.55f;capsule.height=1.8f;capsule.center=Vector3.up*.9f;
-            group.AddComponent<OdinPriest>();group.SetActive(true);
+            group.AddComponent<OdinPriest>();
             return group;
         }catch{UnityEngine.Object.Destroy(group);throw;}
     }
