@@ -57,9 +57,9 @@ internal sealed class QuestForgeBarrier : IDisposable
                 if (layer < 0) throw new InvalidOperationException("Forge barrier collision layer is unavailable.");
                 _root.layer = layer;
                 _collision = _root.AddComponent<BoxCollider>();
-                // 440m × 112m aperture, 1.2m slab.
+                // 128m × 112m aperture, as wide and high as the forcefield art, 1.2m slab.
                 _collision.center = new Vector3(0f, 24f, 82f);
-                _collision.size = new Vector3(440f, 112f, 1.2f);
+                _collision.size = new Vector3(128f, 112f, 1.2f);
                 _collision.isTrigger = false;
                 // Built first so the archway blocks even before any art loads, and even on
                 // headless servers.
