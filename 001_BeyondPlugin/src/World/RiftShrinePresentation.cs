@@ -64,13 +64,12 @@ internal sealed class RiftShrinePresentation : IDisposable
             if (_offers.TryGetValue(offer.id, out var existing))
             {
                 // An unchanged offer is kept as is. A changed one has its art destroyed and is
-                // marked Failed, and the stored Data is not updated, so it is never rebuilt under
-                // the same id unless it first drops out of a sync and returns as new.
+                // replaced below by a fresh entry with the new Data, so it is rebuilt as a new
+                // offer would be.
                 if (existing.Data.descriptor == offer.descriptor && existing.Data.room == offer.room && existing.Data.kind == offer.kind && (existing.Data.position - offer.position).sqrMagnitude <= 0.001f && Mathf.Abs(Mathf.DeltaAngle(existing.Data.yaw, offer.yaw)) <= 0.01f) continue;
                 if (existing.Root != null) UnityEngine.Object.Destroy(existing.Root);
-                existing.Failed = true;
             }
-            else _offers.Add(offer.id, new Offer { Data = new RiftShrineOfferState { id = offer.id, descriptor = offer.descriptor, room = offer.room, kind = offer.kind, position = offer.position, yaw = offer.yaw } });
+            _offers[offer.id] = new Offer { Data = new RiftShrineOfferState { id = offer.id, descriptor = offer.descriptor, room = offer.room, kind = offer.kind, position = offer.position, yaw = offer.yaw } };
         }
     }
 

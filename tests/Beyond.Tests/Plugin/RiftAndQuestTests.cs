@@ -125,6 +125,25 @@ public class RiftAndQuestTests
     }
 
     [Fact]
+    public void ShrineOfferChangedUnderItsIdIsBuiltAgain()
+    {
+        var player = Player.m_localPlayer;
+        var collider = new GameObject("Test shrine host collider");
+        var shrines = new RiftShrinePresentation(new BepInEx.Logging.ManualLogSource("test")) { InteractOffer = _ => { }, ResolveHostCollider = _ => collider };
+        SystemInfo.SetHeadless(false); // the shrine art is built only with a graphics device
+        try
+        {
+            foreach (int kind in new[] { 0, 1 })
+            {
+                shrines.SyncOffers(new[] { new Beyond.Plugin.Runtime.RiftShrineOfferState { id = "shrine", room = 1, descriptor = "room", kind = kind, position = player.transform.position } });
+                for (int i = 0; i < 20; i++) { Time.frameCount++; shrines.Tick(player.transform.position, true); }
+                Assert.True(shrines.CanInteract("shrine"), "kind " + kind);
+            }
+        }
+        finally { SystemInfo.SetHeadless(true); shrines.Dispose(); Object.Destroy(collider); }
+    }
+
+    [Fact]
     public void QuestPortalStopsAtTheRequiredModsBinaryCheck()
     {
         Assert.Contains("Close the console to prepare the selected quest", Type("the_last_ember_1"));
