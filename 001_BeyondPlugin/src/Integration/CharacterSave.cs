@@ -264,8 +264,8 @@ namespace Beyond.Plugin.Integration
         internal static string PrepareReset(Player player,
             string epoch, long revision, string nextEpoch)
         {
-            var document = (JObject)_document.DeepClone();
             var merged = JObject.FromObject(Get(player));
+            var document = (JObject)_document.DeepClone();
             // Valid is a computed property and must not be stored as a field.
             merged.Remove("Valid");
             document.Merge(merged, new JsonMergeSettings {

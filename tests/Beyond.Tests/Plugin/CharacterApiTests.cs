@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Beyond.Api;
+using Beyond.Plugin.Integration;
 using Xunit;
 
 namespace Beyond.Tests.Plugin;
@@ -27,5 +28,16 @@ public class CharacterApiTests
             Assert.Equal(after, seen[^1]);
         }
         finally { BeyondApi.BankBalanceChanged -= changed; }
+    }
+
+    // A reset prepared right after the game reloads the character reads its record again.
+    [Fact]
+    public void ResetPreparedAfterANativeLoadReadsTheRecordAgain()
+    {
+        Player player = Player.m_localPlayer;
+        var account = CharacterSave.Get(player);
+        CharacterSave.NativeLoaded(player);
+        string json = CharacterSave.PrepareReset(player, account.epoch, account.revision, Guid.NewGuid().ToString("N"));
+        Assert.Contains("\"fullReset\":true", json);
     }
 }
