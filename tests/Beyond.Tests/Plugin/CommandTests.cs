@@ -57,7 +57,7 @@ public class CommandTests
     [Fact]
     public void RiftWalkWithoutAnOpenRiftRefuses()
     {
-        Assert.EndsWith("| Rift instances 0/4", Type("beyond_rift_walk_status"));
+        Assert.EndsWith("| Rift instances 0/4", _host.Type("beyond_rift_walk_status")[0]); // the reply, before any log line it brought
         Assert.StartsWith("No Astral Rift visit is active.", Type("beyond_rift_exit"));
         Assert.StartsWith("No open Rift entrance is within", Type("beyond_rift_enter"));
     }
